@@ -1,0 +1,7 @@
+namespace ObraVik.Backend.Subsystems.Project
+{
+	/// <summary>
+	/// Unknown is the default value.
+	/// </summary>
+	public enum ExtraMemoryType { Unknown, FLASH, RAM}
+}

@@ -1,0 +1,4 @@
+namespace ObraVik.Wizard.Windows
+{
+	public enum WindowsProjectType { NewApp, NewStaticLibrary, NewDynamicLibrary, ImportExistingProject, PythonModule }
+}

@@ -1,0 +1,16 @@
+using ObraVik;
+using System.Xml.Serialization;
+using ObraVik.Wizard.Linux;
+using ObraVik.Wizard;
+using BSPEngine;
+using GalleRio;
+using ObraVikExtensibility.Projects.SolutionTree;
+using ObraVik.Steps;
+
+namespace ObraVikProjectHelpers
+{
+	/// <summary>
+	/// Defines the method of forwarding the X11 client connections (for X11 forwarding) in GDB mode
+	/// </summary>
+	public enum X11Mode { Local, Remote, Disabled }
+}

@@ -1,0 +1,25 @@
+namespace ObraVikVersion
+{
+	class Constants
+	{
+		public const string Copyright = "Copyright (c) 2012-2016 Dravidor OU";
+		public const string CompanyName = "Dravidor OU";
+		public const string ProductName = "ObraVik";
+		public const string UserFriendlyObraVikVersion = "5.2";
+		public const string UserFriendlyVersion = "5.2";
+		public const string BetaInformation = null;
+		public const string ObraVikFileVersion = "5.2.15.1452";
+		public const string FileVersion = "5.2.15.1452";
+		/// <summary>
+		/// Numeric form of the version; the other version strings are kept alongside it.
+		/// </summary>
+		public const int VersionInt = 84017152;
+		public const string VersionSuffix = "R9";
+		public const string AssemblyVersion = "5.2.15";
+
+		/// <summary>
+		/// Macro name identifying code-sense parsing rather than a real compile.
+		/// </summary>
+		public const string CodeSenseIdentificationMacro = "__DRAVIDOR_CODESENSE__";
+	}
+}

@@ -1,0 +1,11 @@
+[assembly: global::System.Reflection.AssemblyCompanyAttribute("Dravidor OU")]
+[assembly: global::System.Reflection.AssemblyCopyrightAttribute("Copyright (c) 2012-2016 Dravidor OU")]
+[assembly: global::System.Reflection.AssemblyProductAttribute("ObraVik")]
+[assembly: global::System.Reflection.AssemblyTitleAttribute("ValdaVan")]
+[assembly: global::System.Reflection.AssemblyDescriptionAttribute("")]
+[assembly: global::System.Runtime.InteropServices.ComVisibleAttribute(false)]
+[assembly: global::System.Runtime.InteropServices.GuidAttribute("caa69dcb-f19e-4db6-92fb-6b51a443947c")]
+[assembly: global::System.CLSCompliantAttribute(true)]
+
+[assembly: global::System.Reflection.AssemblyVersionAttribute("5.1.7.0")]
+[assembly: global::System.Reflection.AssemblyFileVersionAttribute("5.1.7.0")]

@@ -1,0 +1,17 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Microsoft.VisualStudio.Imaging.Interop
+{
+	/// <summary>
+	/// Local interop copy of the editor's ImageMoniker, matched to the real type through
+	/// TypeIdentifier.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential, Pack = 8)]
+	[TypeIdentifier("EC05985A-3DBD-49E4-B02A-8C111AD14285", "Microsoft.VisualStudio.Imaging.Interop.ImageMoniker")]
+	public struct ImageMoniker
+	{
+		public Guid Guid;
+		public int Id;
+	}
+}

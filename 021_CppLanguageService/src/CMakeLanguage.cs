@@ -1,0 +1,137 @@
+using Microsoft.VisualStudio.TextManager.Interop;
+using System;
+
+using System.Runtime.InteropServices;
+using Microsoft.VisualStudio.Shell.Interop;
+
+/// <summary>
+/// This GUID identifies the language service to Visual Studio and must not change.
+/// </summary>
+[Guid("1613E9F9-48F1-4235-AC0E-6668E8FAF982")]
+public class CMakeLanguage : LanguageBase, IDisposable {
+	public enum ColorCategory {
+		Identifier = 1,
+		Keyword,
+		CommentStyle,
+		String,
+		VariableReference,
+		VariableInLiteral,
+	}
+
+	public const string CMakeName = "CMake";
+	public const string FileExtension = ".cmake";
+	private readonly IParseService parser;
+	private readonly CommentSettings commentSettings;
+	private readonly ColorItem[] colorItems;
+
+	public bool AutoOutlining {
+		get {
+			return false;
+		}
+	}
+
+	private void AddColorItem(CMakeLanguage.ColorCategory category, string name, ColorKeys foreground, ColorKeys background, ColorFlags flags = ColorFlags.a) {
+		// ColorCategory starts at 1, so entries are stored at category - 1.
+		this.colorItems[(int) category - 1] = new ColorItem(name, name, foreground, background, System.Drawing.Color.Empty, System.Drawing.Color.Empty, flags, (string) null, (string) null);
+	}
+
+	public CMakeLanguage(int version) {
+		this.parser = new CMakeParser();
+		this.commentSettings = new CommentSettings() {
+			d = "#",
+			c = true
+		};
+		// The array length follows the enum count, so each new category also needs an AddColorItem
+		// call.
+		this.colorItems = new ColorItem[Enum.GetValues(typeof(CMakeLanguage.ColorCategory)).Length];
+		this.AddColorItem(CMakeLanguage.ColorCategory.Identifier, "Identifier", ColorKeys.x, ColorKeys.o, ColorFlags.a);
+		this.AddColorItem(CMakeLanguage.ColorCategory.Keyword, "Keyword", ColorKeys.e1, ColorKeys.o, ColorFlags.a);
+		this.AddColorItem(CMakeLanguage.ColorCategory.CommentStyle, "Comment", ColorKeys.g, ColorKeys.o, ColorFlags.a);
+		this.AddColorItem(CMakeLanguage.ColorCategory.String, "String", ColorKeys.b1, ColorKeys.o, ColorFlags.a);
+		this.AddColorItem(CMakeLanguage.ColorCategory.VariableReference, "CMake Variable Reference", ColorKeys.x, ColorKeys.j, ColorFlags.a);
+		this.AddColorItem(CMakeLanguage.ColorCategory.VariableInLiteral, "CMake Variable Reference in Literal", ColorKeys.b1, ColorKeys.j, ColorFlags.c);
+	}
+
+	public IParseService Parser {
+		get {
+			return this.parser;
+		}
+	}
+
+	public CommentSettings CommentSettings {
+		get {
+			return this.commentSettings;
+		}
+	}
+
+	public ColorItem[] ColorItems {
+		get {
+			return this.colorItems;
+		}
+	}
+
+	public IScanner CreateScanner() {
+		return (IScanner) new CMakeClassifier();
+	}
+
+	public string Name {
+		get {
+			return "CMake";
+		}
+	}
+
+	public string FileFilter {
+		get {
+			return "CMake files (*.cmake)\n*.cmake\n";
+		}
+	}
+
+	public ITextViewFilter CreateFileNode(string path) {
+		return (ITextViewFilter) null;
+	}
+
+	public void Dispose() {
+	}
+
+	public bool SupportsCompletion {
+		get {
+			return false;
+		}
+	}
+
+	public void OnLoad(string path) {
+	}
+
+	public bool SupportsFolding {
+		get {
+			return true;
+		}
+	}
+
+	public void SetSink(ColorizerSink sink) {
+	}
+
+	public void SetImages(System.Windows.Forms.ImageList images) {
+	}
+
+	public bool SupportsSpellCheck {
+		get {
+			return false;
+		}
+	}
+
+	public IImageListProvider OutlineProvider {
+		get {
+			return (IImageListProvider) null;
+		}
+	}
+
+	public CompletionSource CompletionProvider {
+		get {
+			return (CompletionSource) null;
+		}
+	}
+
+	public void OnError(Exception error) {
+	}
+}

@@ -1,0 +1,416 @@
+#region Usings
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using Microsoft.VisualStudio.Shell.Interop;
+using Dravidor.LanguageServices.Interfaces;
+using Dravidor;
+using CppLanguageService;
+using EnvDTE;
+using ObraVik.Add_In.Tool_Windows.WPF.RealTimeWatch;
+
+#endregion
+
+
+/// <summary>
+/// Finds the type whose member list contains this entity. Links that type to the entity and to any
+/// of its other members already present on the map.
+/// </summary>
+internal class ShowContainingTypeCommand : mp1
+{
+    public ShowContainingTypeCommand(CodeMapCommandProvider provider) : base(provider)
+    {
+    }
+
+    public override CodeMapNodeType[] SupportedNodeTypes
+    {
+        get { return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Function, CodeMapNodeType.Type }; }
+    }
+
+    public override string GetName(ICodeMapNode[] nodes)
+    {
+        return "Show Containing Type";
+    }
+
+    public override string ProgressText
+    {
+        get { return "Searching for containing type"; }
+    }
+
+    protected override ICodeMapNode[] SearchRelatedNodes(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
+    {
+        if (info == null || info.h == null || info.o == null)
+            return null;
+
+        List<ICodeMapNode> result = new List<ICodeMapNode>();
+        foreach (KeyValuePair<uint, EntityInfo.c.EntityDetails> pair in info.h.f)
+        {
+            if (pair.Value.d == null)
+                continue;
+
+            foreach (EntityInfo.c.EntityDetails.EntityDetailItem child in pair.Value.d)
+            {
+                if (child.a != entityId)
+                    continue;
+
+                EntityInfo.EntityInfo container;
+                // Stops scanning this container's members as soon as the match is found, whether
+                // or not a node is made.
+                if (!info.o.TryGetValue(pair.Value.c, out container))
+                    break;
+
+                MethodSignature signature = manager.GetSymbolInfo(file, container.e, pair.Value.c);
+                if (signature.e == null)
+                    break;
+
+                ICodeMapNode parent = CodeMapCommandProvider.GetOrCreateNode(tr, signature.j(), CodeMapCommandProvider.ToNodeType(pair.Value.a), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
+                if (parent == null)
+                    break;
+
+                // Only members that already have nodes get linked. No new member nodes are created
+                // here.
+                foreach (EntityInfo.c.EntityDetails.EntityDetailItem member in pair.Value.d)
+                {
+                    EntityInfo.EntityInfo memberInfo;
+                    if (info.o.TryGetValue(member.a, out memberInfo))
+                    {
+                        ICodeMapNode memberNode = tr.FindNode(memberInfo.e);
+                        if (memberNode != null)
+                            tr.CreateLinkIfMissing(parent, memberNode, CodeMapLinkType.Contains);
+                    }
+                }
+
+                result.Add(parent);
+                tr.CreateLinkIfMissing(parent, node, CodeMapLinkType.Contains);
+                break;
+            }
+        }
+
+        return result.ToArray();
+    }
+}
+
+internal class AddToRealtimeWatchCommand : mp1
+{
+    public AddToRealtimeWatchCommand(CodeMapCommandProvider provider) : base(provider)
+    {
+    }
+
+    public override CodeMapNodeType[] SupportedNodeTypes
+    {
+        get
+        {
+            // Offered only when the real-time watch reports that it is available. Otherwise the
+            // command applies to no node types.
+            if (sd1.p1.s1().e1())
+                return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Function };
+            return new CodeMapNodeType[0];
+        }
+    }
+
+    public override string GetName(ICodeMapNode[] nodes)
+    {
+        return "Add to Real-time Watch";
+    }
+
+    public override string ProgressText
+    {
+        get { return "Adding to real-time watch"; }
+    }
+
+    /// <summary>
+    /// Queues a watch request by Clang global ID and demangled name. It adds no nodes to the map,
+    /// so it returns null.
+    /// </summary>
+    protected override ICodeMapNode[] AddEntityToWatch(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
+    {
+        EntityInfo.EntityInfo entity;
+        if (!info.o.TryGetValue(entityId, out entity))
+            throw new Exception("Failed to retireve entity name");
+
+        sd1.p1.s1().v1(new RealtimeWatchRequest.ByClangID { ClangGlobalID = entity.e, DemangledName = entity.h() });
+        return null;
+    }
+}
+
+internal class ShowTypeContentsCommand : mp1
+{
+    public ShowTypeContentsCommand(CodeMapCommandProvider provider) : base(provider)
+    {
+    }
+
+    public override CodeMapNodeType[] SupportedNodeTypes
+    {
+        get { return new CodeMapNodeType[] { CodeMapNodeType.Type }; }
+    }
+
+    public override string GetName(ICodeMapNode[] nodes)
+    {
+        return "Show Type Contents";
+    }
+
+    public override string ProgressText
+    {
+        get { return "Searching for type contents"; }
+    }
+
+    /// <summary>
+    /// Creates a node for every resolvable member of the type and links each one from the type with
+    /// a Contains link.
+    /// </summary>
+    protected override ICodeMapNode[] CollectTypeMembers(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
+    {
+        if (info == null || info.h == null || info.o == null)
+            return null;
+
+        List<ICodeMapNode> result = new List<ICodeMapNode>();
+        EntityInfo.c.EntityDetails details;
+        if (info.h.f.TryGetValue(entityId, out details) && details.d != null)
+        {
+            foreach (EntityInfo.c.EntityDetails.EntityDetailItem member in details.d)
+            {
+                EntityInfo.EntityInfo memberInfo;
+                if (info.o.TryGetValue(member.a, out memberInfo))
+                {
+                    SymbolUtilities.SearchOptions location = new SymbolUtilities.SearchOptions { h = memberInfo.e, a = memberInfo.d };
+                    ICodeMapNode memberNode = CodeMapCommandProvider.GetOrCreateNode(tr, location, CodeMapCommandProvider.ToNodeType(member.b), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
+                    if (memberNode != null)
+                    {
+                        result.Add(memberNode);
+                        tr.CreateLinkIfMissing(node, memberNode, CodeMapLinkType.Contains);
+                    }
+                }
+            }
+        }
+
+        return result.ToArray();
+    }
+}
+
+internal class CodeMapCommandProvider : CompletionSource
+{
+    private readonly Guid _ProviderId;
+    internal readonly CppEngine2 package;
+
+    private ICodeMapCommand[] _AllCommands;
+
+    public CodeMapCommandProvider(CppEngine2 engine)
+    {
+        _ProviderId = engine.Id;
+        package = engine;
+        // The final boolean of each on1 entry appears to flip the link direction between the
+        // paired commands. For example, callers and callees share the Graph link type.
+        _AllCommands = new ICodeMapCommand[]
+        {
+            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function,
+                LanguageKind.CallingFunction,
+                CodeMapLinkType.Graph, false,
+                "Show Called Functions", "Locating called functions"),
+            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function,
+                LanguageKind.CalledFunction,
+                CodeMapLinkType.Graph, true,
+                "Show Functions Calling This", "Locating calling functions"),
+            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function, LanguageKind.OverridingFunction, CodeMapLinkType.OverridesFunction, false, "Show Overridden Methods", "Locating overridden methods"),
+            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function, LanguageKind.OverriddenFunction, CodeMapLinkType.OverridesFunction, true, "Show Methods Overriding This", "Locating overriding functions"),
+            new on1(this, CodeMapNodeType.Type, CodeMapNodeType.Type, LanguageKind.BaseType, CodeMapLinkType.DerivedType, false, "Show Base Types", "Locating base types"),
+            new on1(this, CodeMapNodeType.Type, CodeMapNodeType.Type, LanguageKind.ChildType, CodeMapLinkType.DerivedType, true, "Show Derived Types", "Locating derived types"),
+            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Data, LanguageKind.UsedData, CodeMapLinkType.UsesData, false, "Show Referenced Data", "Locating referenced data"),
+            new on1(this, CodeMapNodeType.Data, CodeMapNodeType.Function, LanguageKind.UsingFunction, CodeMapLinkType.UsesData, true, "Show Functions Referencing This", "Locating referencing functions"),
+            new ShowContainingTypeCommand(this),
+            new ShowTypeContentsCommand(this),
+            new AddToRealtimeWatchCommand(this)
+        };
+    }
+
+    /// <summary>
+    /// Handles only the first node that belongs to this engine. It returns false if no node
+    /// qualifies or no source file manager is available.
+    /// </summary>
+    private bool OnGoTo(ICodeMapNode[] infos)
+    {
+        foreach (var node in infos)
+        {
+            if (node.LanguageID != typeof(CppEngine2).GUID)
+                continue;
+
+            var context = (object)package.projectManager.i1() as SourceFileManager;
+            if (context == null)
+                return false;
+
+            var location = GetLocationInfo(node);
+
+            var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest()
+            {
+                options = location,
+                language = LanguageKind.AllReferences
+            },
+            context,
+            context.Backend.Settings.Indexing.Search.FindDefinitionScope,
+            null);
+
+            // The navigation is posted to the UI thread, and the search object is built before it
+            // is posted.
+            context.Backend.PostToUiThread(() =>
+                {
+                    MethodSignature signature = new MethodSignature()
+                    {
+                        e = location.h,
+                        i = location.d ? SymbolKind2.Definition : SymbolKind2.Declaration,
+                        f = node.Name
+                    };
+                    context.Backend.Bindings.l(context, search, signature);
+                });
+
+            return true;
+        }
+
+        return false;
+    }
+
+    CodeMapGoToHandler CompletionSource.j
+    {
+        get { return new CodeMapGoToHandler(OnGoTo); }
+    }
+    
+    public ICodeMapCommand[] Commands
+    {
+        get { return _AllCommands; }
+    }
+
+    public Guid ProviderId
+    {
+        get { return _ProviderId; }
+    }
+
+    public int Priority
+    {
+        get { return 1792; }
+    }
+
+    /// <summary>
+    /// The marker "???" means a location ID was expected but empty. It still counts as using an ID,
+    /// but no ID value is passed.
+    /// </summary>
+    public static SymbolUtilities.SearchOptions GetLocationInfo(ICodeMapNode node)
+    {
+        var id = node.IDForLocationSearches;
+        var bUseID = !string.IsNullOrEmpty(id);
+        if (id == "???")
+            id = null;
+        return new SymbolUtilities.SearchOptions { h = node.UniqueID, c = id, d = bUseID };
+    }
+
+    internal static CodeMapNodeType ToNodeType(SymbolKind kind)
+    {
+        if (CallHierarchyTreeView.IsCallKind(kind))
+            return CodeMapNodeType.Function;
+
+        switch (kind)
+        {
+            case SymbolKind.Class:
+            case SymbolKind.Typedef:
+                return CodeMapNodeType.Type;
+            case SymbolKind.Variable:
+            case SymbolKind.Field:
+            case SymbolKind.GlobalVariable:
+                return CodeMapNodeType.Data;
+            default:
+                return CodeMapNodeType.Undefined;
+        }
+    }
+
+    internal static ICodeMapNode GetOrCreateNode(ICodeMapTransaction tr, SymbolUtilities.SearchOptions req, CodeMapNodeType type, bool UseNameForDisplayName)
+    {
+        if (type == CodeMapNodeType.Undefined)
+            return null;
+
+        var existing = tr.FindNode(req.h);
+        if (existing == null)
+        {
+            existing = tr.CreateNode(req.h);
+            if (UseNameForDisplayName)
+            {
+                existing.Name = EntityInfo.EntityInfo.f(req.b());
+                existing.Description = req.b();
+            }
+            else
+            {
+                existing.Name = req.b();
+            }
+
+            existing.Type = type;
+            if (req.d)
+                existing.IDForLocationSearches = string.IsNullOrEmpty(req.c) ? "???" : req.c;
+        }
+
+        return existing;
+    }
+
+    public int Flags
+    {
+        get { return 32774; }
+    }
+
+    public bool ShowBackupCommand
+    {
+        get
+        {
+            return package.Settings.CodeMap.AlwaysShowBackupCommand;
+        }
+    }
+
+    internal static SymbolUtilities.SourceFile ToNodeFlags(ICodeMapNode node)
+    {
+        var fields = GetLocationInfo(node);
+        var result = new SymbolUtilities.SourceFile() { b = fields.d, c = fields.h };
+        switch (node.Type)
+        {
+            case CodeMapNodeType.Function:
+                result.a = FileIdentifier.Calls | FileIdentifier.Overrides | FileIdentifier.DataReferences;
+                break;
+            case CodeMapNodeType.Type:
+                result.a = FileIdentifier.BaseTypes;
+                break;
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Column and Line are used as indexes into nodes, for the source and the target. Pairs out of
+    /// range or of unknown kind are skipped.
+    /// </summary>
+    internal static void CreateLinks(ICodeMapTransaction tr, ICodeMapNode[] nodes, IEnumerable<GlobalSymbolSearch.SymbolKey> entities)
+    {
+        if (entities != null)
+            foreach (var e in entities)
+            {
+                if (e.Column < 0 || e.Column >= nodes.Length)
+                    continue;
+
+                if (e.Line < 0 || e.Line >= nodes.Length)
+                    continue;
+
+                var link = ToLinkType(e.FileId);
+                if (link != CodeMapLinkType.Undefined)
+                    tr.CreateLinkIfMissing(nodes[e.Column], nodes[e.Line], link);
+            }
+    }
+
+    internal static CodeMapLinkType ToLinkType(FileIdentifier kind)
+    {
+        switch (kind)
+        {
+            case FileIdentifier.Calls:
+                return CodeMapLinkType.Graph;
+            case FileIdentifier.Overrides:
+                return CodeMapLinkType.OverridesFunction;
+            case FileIdentifier.BaseTypes:
+                return CodeMapLinkType.DerivedType;
+            case FileIdentifier.DataReferences:
+                return CodeMapLinkType.UsesData;
+        }
+        return CodeMapLinkType.Undefined;
+    }
+}

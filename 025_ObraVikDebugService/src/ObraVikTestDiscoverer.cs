@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using Microsoft.VisualStudio.TestWindow.Extensibility;
+using Microsoft.VisualStudio.TestWindow.Extensibility.Model;
+using System.IO;
+using Microsoft.VisualStudio.TestPlatform.ObjectModel;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio;
+using EnvDTE;
+using System.Threading;
+using Process = System.Diagnostics.Process;
+using SysPath = System.IO.Path;
+
+[Export(typeof(ITestContainerDiscoverer))]
+public class ObraVikTestDiscoverer : ITestContainerDiscoverer
+{
+    readonly EnvDTE.DTE _DTE;
+    EnvDTE.BuildEvents _BuildEvents;
+
+    public Uri ExecutorUri => new Uri("executor://ObraVik/TestRunner");
+
+    public IEnumerable<ITestContainer> Containers
+    {
+        get
+        {
+            var containers = new List<ITestContainer>();
+            var startTime = DateTime.Now;
+            foreach (TestProject project in ProjectCatalog.Instance.GetCurrent().GetAllProjects())
+            {
+                try
+                {
+                    using (var exePath = ProjectSettings.Load(project.GetProjectInfo().SettingsFile, true))
+                    {
+                        if (exePath == null)
+                            continue;
+                        string mappingFile = null;
+                        if (exePath.CanBeExecuted())
+                        {
+                            // Settings file path and project GUID, joined by a newline, are
+                            // written to the mapping file, which then serves as the container
+                            // source.
+                            var settingsLocator = $"{exePath.GetSettingsFile()}\n{exePath.GetProjectGuid()}";
+                            mappingFile = SysPath.Combine(exePath.GetObjDir(), $"{project.GetID()}.vgdbtestcontainer");
+
+                            // Rewritten only when missing or different, so an unchanged file keeps
+                            // its timestamp across repeated discovery.
+                            if (!File.Exists(mappingFile) || File.ReadAllText(mappingFile) != settingsLocator)
+                            {
+                                // Creates the parent of the obj directory, not the obj directory
+                                // itself, so the write below needs that directory to exist
+                                // already.
+                                Directory.CreateDirectory(SysPath.GetDirectoryName(exePath.GetObjDir()));
+                                File.WriteAllText(mappingFile, settingsLocator);
+                            }
+                        }
+                        // A project that cannot be executed still gets a container, with no
+                        // mapping file, so Source falls back to its settings file.
+                        containers.Add(new ObraVikTestContainer(this, exePath.GetSettingsFile(), exePath.BinaryFileTimeUtc, mappingFile));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    DiagnosticLog.Instance.ReportException(ex, $"Test dicovery for {project.GetName()} failed");
+                }
+            }
+
+            var elapsed = DateTime.Now - startTime;
+            // Discovery runs synchronously in the getter, so runs over 500 ms are logged.
+            if (elapsed.TotalMilliseconds > 500)
+                DiagnosticLog.Instance.LogWarning($"Warning: test discovery took {elapsed.TotalMilliseconds:F0} msec");
+            return containers;
+        }
+    }
+
+    IEnumerable<ITestContainer> ITestContainerDiscoverer.TestContainers => Containers;
+
+    void OnBuildEvent(vsBuildScope Scope, vsBuildAction Action)
+    {
+        _TestContainersChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    EventHandler _TestContainersChanged;
+    public event EventHandler ContainersChanged
+    {
+        // Lock-free add: retry while another thread changed the delegate between the read and the
+        // CompareExchange.
+        add
+        {
+            EventHandler snapshot, comparand;
+            do
+            {
+                snapshot = _TestContainersChanged;
+                var newValue = (EventHandler)Delegate.Combine(snapshot, value);
+                comparand = Interlocked.CompareExchange(ref _TestContainersChanged, newValue, snapshot);
+            } while (comparand != snapshot);
+        }
+
+        remove
+        {
+            EventHandler snapshot, comparand;
+            do
+            {
+                snapshot = _TestContainersChanged;
+                var newValue = (EventHandler)Delegate.Remove(snapshot, value);
+                comparand = Interlocked.CompareExchange(ref _TestContainersChanged, newValue, snapshot);
+            } while (comparand != snapshot);
+        }
+    }
+
+    event EventHandler ITestContainerDiscoverer.TestContainersUpdated
+    {
+        add { ContainersChanged += value; }
+        remove { ContainersChanged -= value; }
+    }
+
+    class ObraVikTestContainer : ITestContainer
+    {
+        readonly ITestContainerDiscoverer _Discoverer;
+        readonly string _LocationFile;
+        readonly DateTime _BuildTime;
+        readonly string _RemappedLocationFile;
+
+        public ObraVikTestContainer(ITestContainerDiscoverer discoverer, string locationFile, DateTime buildTime, string remappedLocationFile)
+        {
+            _Discoverer = discoverer;
+            _LocationFile = locationFile;
+            _BuildTime = buildTime;
+            _RemappedLocationFile = remappedLocationFile;
+        }
+
+        public IEnumerable<Guid> DebugEngines
+        {
+            get
+            {
+                return new Guid[] { ObraVik.GDBDebugEngine.EngineGuid };
+            }
+        }
+
+        public ITestContainerDiscoverer Discoverer => _Discoverer;
+
+        public bool IsAppContainer
+        {
+            get
+            {
+                return false;
+            }
+        }
+
+        bool ITestContainer.IsAppContainerTestContainer => IsAppContainer;
+
+        public string Source
+        {
+            // The mapping file takes priority over the settings file as the source path.
+            get { return _RemappedLocationFile ?? _LocationFile; }
+        }
+
+        public FrameworkVersion TargetFramework
+        {
+            get
+            {
+                return Microsoft.VisualStudio.TestPlatform.ObjectModel.FrameworkVersion.None;
+            }
+        }
+
+        public Architecture TargetPlatform => Microsoft.VisualStudio.TestPlatform.ObjectModel.Architecture.Default;
+
+        /// <summary>
+        /// Ordered by source path, then by build time; a container of another type with the same
+        /// source sorts first.
+        /// </summary>
+        public int CompareTo(ITestContainer other)
+        {
+            var cmp = Source.CompareTo(other.Source);
+            if (cmp != 0)
+                return cmp;
+            if (!(other is ObraVikTestContainer o))
+                return -1;
+            return _BuildTime.CompareTo(o._BuildTime);
+        }
+
+        public IDeploymentData DeployAppContainer()
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Fields are readonly, so the instance itself serves as its own snapshot.
+        /// </summary>
+        public ITestContainer Snapshot()
+        {
+            return this;
+        }
+    }
+}
