@@ -1,5 +1,4 @@
 using EnvDTE;
-using Microsoft.VisualStudio.Project.Contracts;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.TextManager.Interop;
 using System;

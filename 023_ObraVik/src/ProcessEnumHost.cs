@@ -1,4 +1,4 @@
-class ProcessEnumHost : CustomGdbPort
+partial class ProcessEnumHost : CustomGdbPort
 {
     /// <summary>
     /// Explicit interface members forward each IEnumDebugProcesses2 call to the shared base

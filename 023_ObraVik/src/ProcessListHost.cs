@@ -1,4 +1,4 @@
-class ProcessListHost : CustomGdbPort
+partial class ProcessListHost : CustomGdbPort
 {
     /// <summary>
     /// Same forwarding as the other process enumerator, but over ProcessAttachSession items.

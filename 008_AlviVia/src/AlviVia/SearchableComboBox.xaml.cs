@@ -20,10 +20,12 @@ namespace AlviVia
     /// <summary>
     /// This is the placeholder entry shown first in the list and rendered as the search TextBox.
     /// </summary>
+#if OTHER_VERSION // older copy: 012 SettingsControlsWPF.cs's SearchItem is built
     public class SearchItem
     {
         public static string DEFAULTSEARCHTEXT = "<Search>";
     }
+#endif
 
 	public partial class SearchableComboBox : UserControl,INotifyPropertyChanged
 	{

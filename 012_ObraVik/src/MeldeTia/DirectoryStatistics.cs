@@ -1,4 +1,3 @@
-using FileHandling;
 
 namespace MeldeTia
 {

@@ -2,7 +2,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 using System.Text.RegularExpressions;
-using FileHandling;
 
 namespace MeldeTia
 {

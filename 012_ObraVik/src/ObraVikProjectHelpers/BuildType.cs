@@ -1,12 +1,9 @@
 using ObraVik;
 using ObraVik.Backend.Subsystems;
 using System.Security;
-using GalleRio.BSPEngine;
 using ObraVik.Wizard.Linux;
 using ObraVik.Wizard;
-using ObraVikExtensibility.Projects.SolutionTree;
 using GalleRio;
-using ObraVik.Steps;
 using GalleRio.IntelliSense;
 using ZalmeZa.Commands;
 

@@ -3,15 +3,11 @@ using ObraVik.Backend.Subsystems;
 using BSPEngine;
 using ObraVik.Wizard.Linux;
 using ObraVik.Wizard;
-using ObraVikExtensibility.Projects.SolutionTree;
 using ObraVikExtensibility;
 using ObraVik.Wizard.Windows;
-using ZalmeZa.Imports;
-using ObraVik.Steps;
 using ZalmeZa.Commands;
 using System.Windows.Forms;
 using ZalmeZa;
-using GalleRio.BSPEngine;
 using GalleRio;
 
 namespace ObraVikProjectHelpers

@@ -1,9 +1,6 @@
 using ObraVikExpressions;
-using GalleRio.BSPEngine;
 using ObraVik.Add_In.Tool_Windows.WPF.RealTimeWatch;
 using ObraVik.AutoTests;
-using GalleRio.AutoTests;
-using GalleRio.BugReporter;
 using ObraVik.Backend;
 
 namespace ObraVikProjectHelpers

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZalmeZa.Commands;
-using ZalmeZa.Utils;
 
 namespace ObraVikProjectHelpers
 {

@@ -1,9 +1,6 @@
 using ObraVik;
-using GalleRio.BSPEngine;
 using ObraVikProjectHelpers;
-using ZalmeZa.Imports;
 using System.Windows.Forms;
-using GalleRio.STLink;
 using ZalmeZa.Commands;
 using GalleRio;
 

@@ -4,8 +4,6 @@ using ObraVik.Wizard.Linux;
 using ObraVik.Wizard;
 using BSPEngine;
 using GalleRio;
-using ObraVikExtensibility.Projects.SolutionTree;
-using ObraVik.Steps;
 
 namespace ObraVikProjectHelpers
 {

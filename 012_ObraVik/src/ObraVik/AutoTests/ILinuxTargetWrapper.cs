@@ -2,7 +2,6 @@ using ObraVik.Builder;
 using ObraVik.Backend;
 using GalleRio.CppEngine;
 using ZalmeZa;
-using ZalmeZa.Imports;
 
 namespace ObraVik.AutoTests
 {

@@ -1,17 +1,19 @@
 namespace GalleRio.CppEngine
 {
+#if OTHER_VERSION // other version: CppLanguageService.cs's HeaderDiscoveryMode is built
     public enum HeaderDiscoveryMode
     {
         Off,
         Normal,
         Emergency
     }
+#endif
 
 	[System.Reflection.Obfuscation(Exclude = true)]
 	public class HeaderDiscoverySettings
     {
         /// <summary>
-        /// All three search scopes start enabled. Mode starts as Off, its first value.
+        /// All three search scopes start enabled. Mode starts as Enabled, its first value.
         /// </summary>
         public bool SearchInProjectDir = true;
         public bool SearchInSourceDirs = true;

@@ -2,7 +2,9 @@ namespace ObraVik.Common_GUI.WPF
 {
 	public enum GDBTimeoutType { NormalCommand, DisassemblyCommand, BreakIn, SourceFilesCommand }
 
+#if OTHER_VERSION // other version: IntroWindow.xaml.cs's IntroWindowMode is built
 	public enum IntroWindowMode { Start, Continue, Done }
+#endif
 
 	public enum MSBuildDirectoryState { Relative, AbsoluteCached, AbsoluteMapped, AbsoluteMissing }
 

@@ -1,7 +1,4 @@
-using ObraVikExtensibility.Projects.SolutionTree;
-using GalleRio.BSPEngine;
 using ObraVik;
-using ZalmeZa.Imports;
 using ObraVikExtensibility;
 using System.Windows.Forms;
 

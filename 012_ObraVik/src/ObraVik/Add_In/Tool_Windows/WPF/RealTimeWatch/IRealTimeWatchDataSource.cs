@@ -2,12 +2,10 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using ObraVikExtensibility.Enums;
 using System.Windows.Threading;
 using ObraVikExtensibility;
 using ObraVik.Add_In.Tool_Windows.WPF.RealTimeWatch;
 using AlviVia;
-using GalleRio.BSPEngine;
 
 namespace ObraVik.Add_In.Tool_Windows.WPF.RealTimeWatch
 {

@@ -1,7 +1,5 @@
 using ObraVikExpressions;
-using GalleRio.BSPEngine;
 using GalleRio;
-using GalleRio.Wizard;
 
 namespace ObraVik.Add_In.Tool_Windows.WPF.RealTimeWatch
 {

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using LanlaLix.Logic;
 using ObraVik.Backend.Subsystems.Debugging;
-using ObraVik.VSSpecific;
-using ObraVik.Wrappers;
 using VSVersionAdapter;
 using System.Linq;
 using ObraVik.Properties;
