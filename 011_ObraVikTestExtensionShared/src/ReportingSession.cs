@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using ObraVik;
 using ObraVik.TestEngine;
-using ObraVik.TestEngine.TestReportingProtocolReader;
+using static ObraVik.TestEngine.TestReportingProtocolReader;
 
 /// <summary>
 /// Installed as the current logger for its lifetime; Dispose restores the previous logger only if

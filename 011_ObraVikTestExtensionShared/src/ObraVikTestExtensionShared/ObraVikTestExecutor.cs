@@ -7,7 +7,7 @@ using Microsoft.VisualStudio.TestPlatform.ObjectModel;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Adapter;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Logging;
 using ObraVik.TestEngine;
-using ObraVik.TestEngine.TestReportingProtocolReader;
+using static ObraVik.TestEngine.TestReportingProtocolReader;
 using System.Threading;
 using TestOutcome = ObraVik.TestEngine.TestReportingProtocolReader.TestOutcome;
 

@@ -6,7 +6,7 @@ using Microsoft.VisualStudio.TestPlatform.ObjectModel.Adapter;
 using ObraVik;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Logging;
 using ObraVik.TestEngine;
-using ObraVik.TestEngine.TestReportingProtocolReader;
+using static ObraVik.TestEngine.TestReportingProtocolReader;
 
 namespace TestTestDiscoverer
 {

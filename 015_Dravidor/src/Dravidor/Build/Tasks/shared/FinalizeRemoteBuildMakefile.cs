@@ -2,7 +2,6 @@ using System;
 using Microsoft.Build.Framework;
 using System.IO;
 using Microsoft.Build.Utilities;
-using ObraVik.WinUtils;
 using ObraVik.MSBuild;
 using Dravidor.Build.Tasks;
 

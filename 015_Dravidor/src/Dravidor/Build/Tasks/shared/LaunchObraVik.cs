@@ -2,7 +2,6 @@ using System;
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
 using ObraVik.MSBuild;
-using ObraVik.WinUtils;
 using Dravidor.Build.Tasks;
 using System.Threading;
 using ObraVik.Builder;

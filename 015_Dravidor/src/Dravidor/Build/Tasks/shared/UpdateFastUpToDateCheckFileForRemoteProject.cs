@@ -6,7 +6,6 @@ using System;
 using System.IO;
 using System.Linq;
 using ObraVik.MSBuild;
-using ObraVik.WinUtils;
 
 namespace Dravidor.build.tasks.shared
 {
