@@ -48,7 +48,7 @@ internal class BuildInitializerListForm: DialogFormBase
 		{
 			// Scales the 16-pixel icon by the factor from CompletionWindowBase; at 1.5 it becomes
 			// 24 by 24.
-			Size iconSize = new Size((int) (16f * CompletionWindowBase.i().Width), (int) (16f * CompletionWindowBase.i().Height));
+			Size iconSize = new Size((int) (16f * CompletionWindowBase.GetDeviceDpi().Width), (int) (16f * CompletionWindowBase.GetDeviceDpi().Height));
 			grpBaseClasses.Visible = true;
 			SelectedIndexes = new int[source.c.Length];
 			// Both loops run in reverse because DockStyle.Top stacks each newly added control
@@ -273,7 +273,7 @@ internal class BuildInitializerListForm: DialogFormBase
 		try
 		{
 			// This call only refreshes the status icons, so a conflict error is dropped here;
-			// OnAccept repeats the build and reports it.
+			// OnOkClicked repeats the build and reports it.
 			BuildLayout(false);
 		}
 		catch (Exception)
@@ -289,7 +289,7 @@ internal class BuildInitializerListForm: DialogFormBase
 		}
 	}
 
-	protected override void OnAccept(object sender, EventArgs e)
+	protected override void OnOkClicked(object sender, EventArgs e)
 	{
 		// The naming preferences are saved before validation, so they persist even when a conflict
 		// keeps the dialog open.
@@ -309,7 +309,7 @@ internal class BuildInitializerListForm: DialogFormBase
 			base.DialogResult = DialogResult.None;
 			return;
 		}
-		base.OnAccept(sender, e);
+		base.OnOkClicked(sender, e);
 	}
 
 	private string FormatFieldName(string name)

@@ -176,7 +176,7 @@ internal class CreateStubForm : DialogFormBase
 		return base.ProcessDialogKey(keyData);
 	}
 
-	protected override void OnOk(object sender, EventArgs e)
+	protected override void OnOkClicked(object sender, EventArgs e)
 	{
 		// The commit-key choice is saved even if the insert below fails.
 		globalSettings.Engine.Settings.Refactoring.CommitWithEnter = CommitWithEnter;
@@ -228,7 +228,7 @@ internal class CreateStubForm : DialogFormBase
 			return;
 		}
 
-		base.OnOk(sender, e);
+		base.OnOkClicked(sender, e);
 	}
 
 	ScopeChain InsertionPoint

@@ -731,7 +731,7 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 		}
 	}
 
-	protected override CreateParams g2
+	protected override CreateParams CreateParams
 	{
 		get
 		{
