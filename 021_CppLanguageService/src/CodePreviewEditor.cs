@@ -152,7 +152,7 @@ public class CodePreviewEditor : CodeEditor
 	protected override EngineLogBoxBase.TextMarker[] GetLineMarkers(int i)
 	{
 		if (i < m_insertionStrart || i >= m_insertionStrart + m_insertionCount)
-			return new EngineLogBoxBase.TextMarker[] { new EngineLogBoxBase.TextMarker() { Background = Brushes.Gray, StartCharacter=0, EndCharacter=int.MaxValue } };
+			return new EngineLogBoxBase.TextMarker[] { new EngineLogBoxBase.TextMarker() { Background = Brushes.Gray, Start=0, End=int.MaxValue } };
 		else
 			return base.GetLineMarkers(i);
 	}
