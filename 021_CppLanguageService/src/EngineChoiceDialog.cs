@@ -27,6 +27,7 @@ public class EngineChoiceDialog : DialogBase {
 		// Both options start cleared each time the dialog is shown, discarding any UseClang value
 		// set before showing.
 		rbClang.Checked = rbVax.Checked = false;
+		radioButton_CheckedChanged(this, EventArgs.Empty);
 	}
 
 	public bool UseClang {
@@ -110,6 +111,7 @@ public class EngineChoiceDialog : DialogBase {
 		this.rbVax.TabStop = true;
 		this.rbVax.Text = "Use Visual Assist X + native VS engine. GCC-specific code may produce error messages.";
 		this.rbVax.UseVisualStyleBackColor = true;
+		this.rbVax.CheckedChanged += new System.EventHandler(this.radioButton_CheckedChanged);
 		// 
 		// label3
 		// 
