@@ -40,6 +40,27 @@ public abstract class EngineLogBoxBase : UserControl, ILogBoxSettings, ILogBoxBe
 		Mouse,
 	}
 
+	static readonly StringFormat TextFormat = CreateTextFormat();
+	static readonly Graphics MeasureGraphics = Graphics.FromImage(new Bitmap(1, 1));
+
+	static StringFormat CreateTextFormat()
+	{
+		StringFormat format = (StringFormat)StringFormat.GenericTypographic.Clone();
+		format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap;
+		return format;
+	}
+
+	/// <summary>Width of text as the view draws it, spaces included.</summary>
+	protected int MeasureText(Graphics g, string text, Font font)
+	{
+		if (text.Length == 0)
+			return 0;
+		if (g != null)
+			return (int)Math.Ceiling(g.MeasureString(text, font, PointF.Empty, TextFormat).Width);
+		lock (MeasureGraphics)
+			return (int)Math.Ceiling(MeasureGraphics.MeasureString(text, font, PointF.Empty, TextFormat).Width);
+	}
+
 	static readonly Regex UrlPattern = new Regex(@"\b(https?|ftp|file)://[^\s""'<>]+", RegexOptions.IgnoreCase);
 
 	ControlLayout m_Layout = new ControlLayout();
@@ -262,7 +283,7 @@ public abstract class EngineLogBoxBase : UserControl, ILogBoxSettings, ILogBoxBe
 		// The widest of the first lines sets the horizontal extent; measuring every line of a long
 		// log would be too slow.
 		for (int i = 0; i < count && i < 2000; i++)
-			width = Math.Max(width, TextRenderer.MeasureText(ExpandTabs(GetLineText(i) ?? ""), Font, Size.Empty, TextFormatFlags.NoPadding).Width);
+			width = Math.Max(width, MeasureText(null, ExpandTabs(GetLineText(i) ?? ""), Font));
 		AutoScrollMinSize = new Size(WordWrap ? 0 : width + GutterWidth + m_ContentBounds.Left + m_ContentBounds.Width + 4,
 			count * LineHeight + m_ContentBounds.Top + m_ContentBounds.Height);
 		Invalidate();
@@ -393,7 +414,7 @@ public abstract class EngineLogBoxBase : UserControl, ILogBoxSettings, ILogBoxBe
 	/// Draws the text in runs: a run ends wherever a marker starts or ends, so each run has one
 	/// foreground and one background. The last marker covering a character wins.
 	/// </summary>
-	void DrawLine(Graphics g, string text, int x, int y, int lineHeight, Brush defaultFore, TextMarker[] markers, Font urlFont)
+	void DrawLine(Graphics g, string text, float x, int y, int lineHeight, Brush defaultFore, TextMarker[] markers, Font urlFont)
 	{
 		int length = text.Length;
 		Brush[] fore = new Brush[length];
@@ -416,7 +437,7 @@ public abstract class EngineLogBoxBase : UserControl, ILogBoxSettings, ILogBoxBe
 				// A full-row marker also paints the row past the end of the text.
 				if (FullRowHighlight && marker.Background != null && marker.End == int.MaxValue)
 				{
-					int textWidth = length == 0 ? 0 : TextRenderer.MeasureText(g, text, Font, Size.Empty, TextFormatFlags.NoPadding).Width;
+					int textWidth = MeasureText(g, text, Font);
 					g.FillRectangle(marker.Background, x + textWidth, y, Math.Max(0, ClientSize.Width - x - textWidth), lineHeight);
 				}
 			}
@@ -436,12 +457,10 @@ public abstract class EngineLogBoxBase : UserControl, ILogBoxSettings, ILogBoxBe
 				end++;
 			string run = text.Substring(start, end - start);
 			Font font = url[start] ? urlFont : Font;
-			int width = TextRenderer.MeasureText(g, run, font, Size.Empty, TextFormatFlags.NoPadding).Width;
+			float width = g.MeasureString(run, font, PointF.Empty, TextFormat).Width;
 			if (back[start] != null)
 				g.FillRectangle(back[start], x, y, width, lineHeight);
-			Brush brush = fore[start] ?? (url[start] ? Brushes.Blue : defaultFore);
-			Color color = brush is SolidBrush ? ((SolidBrush)brush).Color : ForeColor;
-			TextRenderer.DrawText(g, run, font, new Point(x, y), color, TextFormatFlags.NoPadding);
+			g.DrawString(run, font, fore[start] ?? (url[start] ? Brushes.Blue : defaultFore), x, y, TextFormat);
 			x += width;
 			start = end;
 		}
