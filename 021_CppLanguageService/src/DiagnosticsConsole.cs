@@ -118,7 +118,7 @@ public class DiagnosticsConsole : UserControl
     {
         // Arms the red light for the next three timer ticks; m_UpdateMemoryUsageOnTimer counts
         // this down (3 to 2, 1, 0), so at 500 ms per tick an error shows red for about 1.5 s.
-        if (type == Logger.EntryType.Fatal || type == Logger.EntryType.Error)
+        if (type == Logger.EntryType.Exception || type == Logger.EntryType.Error)
             s_ActiveCount = 3;
 
         TimeSpan elapsed = TimeSpan.Zero;
