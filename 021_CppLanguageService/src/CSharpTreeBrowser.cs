@@ -176,7 +176,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 			m_cancelEvent.Set();
 		}
 
-		public double ProgressValue
+		public double Progress
 		{
 			get
 			{
@@ -283,7 +283,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 				return new ContextMenuStrip()
 				{
 					Items = {
-						{ "Go to definition of " + DisplayName, null, OnGoToDefinition }
+						{ "Go to definition of " + Name, null, OnGoToDefinition }
 					}
 				};
 			}
@@ -294,7 +294,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 			return new ChildrenLoader(m_options, uint.MaxValue, direction, m_owner, m_owner.GetNodeFlags(direction, this));
 		}
 
-		public int ChildCount
+		public int ImageIndex
 		{
 			get
 			{
@@ -316,7 +316,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 			OnGoToDefinition(null, null);
 		}
 
-		public string DisplayName
+		public string Name
 		{
 			get
 			{
@@ -360,7 +360,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 		/// </summary>
 		public string FormatText(TreeModel.ITreeNode node)
 		{
-			return string.Format(m_format, node.GetText());
+			return string.Format(m_format, node.Name);
 		}
 	}
 }
@@ -669,7 +669,7 @@ internal class NavigationTreeProvider : TreeModel.ITreeProvider
 		m_completionContext = cc;
 	}
 
-	public TreeModel.ITreeAction[] Actions
+	public TreeModel.ITreeAction[] Categories
 	{
 		get
 		{
@@ -677,12 +677,12 @@ internal class NavigationTreeProvider : TreeModel.ITreeProvider
 		}
 	}
 
-	public TreeModel.IChildLoader CreateRoot()
+	public TreeModel.IChildLoader GetRootNode()
 	{
 		return new ParsingNode(this);
 	}
 
-	public ImageList Icons
+	public ImageList ImageList
 	{
 		get
 		{
@@ -722,7 +722,7 @@ internal class NavigationTreeProvider : TreeModel.ITreeProvider
 			return new LoadingNode(m_owner, m_node);
 		}
 
-		public int ChildCount
+		public int ImageIndex
 		{
 			get
 			{
@@ -730,7 +730,7 @@ internal class NavigationTreeProvider : TreeModel.ITreeProvider
 			}
 		}
 
-		public string Label
+		public string Name
 		{
 			get
 			{
@@ -745,7 +745,7 @@ internal class NavigationTreeProvider : TreeModel.ITreeProvider
 				return new ContextMenuStrip()
 				{
 					Items = {
-						{ "Navigate to " + Label, null, OnNavigate }
+						{ "Navigate to " + Name, null, OnNavigate }
 					}
 				};
 			}
@@ -771,7 +771,7 @@ internal class NavigationTreeProvider : TreeModel.ITreeProvider
 			m_owner = owner;
 		}
 
-		public void Reset()
+		public void Cancel()
 		{
 		}
 
@@ -840,7 +840,7 @@ internal class NavigationTreeProvider : TreeModel.ITreeProvider
 			m_node = node;
 		}
 
-		public void Reset()
+		public void Cancel()
 		{
 		}
 
@@ -872,7 +872,7 @@ internal class NavigationTreeProvider : TreeModel.ITreeProvider
 				(IEnumerable<OutlineTree.OutlineNode>) list, node => new NavigateItem(m_owner, node)));
 		}
 
-		public bool IsComplete
+		public bool IsPartial
 		{
 			get
 			{

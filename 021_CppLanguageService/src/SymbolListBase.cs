@@ -8,18 +8,18 @@ using EntityDetailItem = EntityInfo.Tables.EntityDetails.EntityDetailItem;
 /// Base class for a symbol browser source. The root shows a placeholder until LoadSymbols fills the
 /// symbol table, and child lists are filled on demand per category.
 /// </summary>
-internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
+internal abstract class SymbolListBase : TreeModel.ITreeProvider
 {
 	protected readonly ParseContext host;
 	protected EntityInfo symbolTable;
 	private ParsingPlaceholderList m_RootNode;
 
-	public abstract SymbolBrowser.SymbolCategory[] Categories
+	public abstract TreeModel.ITreeAction[] Categories
 	{
 		get;
 	}
 
-	protected abstract void LoadSymbols(out EntityInfo symbols, out EntityDetailItem[] items, out SymbolBrowser.ISymbolNode[] extraNodes);
+	protected abstract void LoadSymbols(out EntityInfo symbols, out EntityDetailItem[] items, out TreeModel.ITreeNode[] extraNodes);
 
 	protected abstract EntityDetailItem[] GetSymbolsFor(uint id, int category);
 
@@ -29,7 +29,7 @@ internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
 		m_RootNode = new ParsingPlaceholderList(this);
 	}
 
-	public SymbolBrowser.ISymbolList GetRootNode()
+	public TreeModel.IChildLoader GetRootNode()
 	{
 		return m_RootNode;
 	}
@@ -53,7 +53,7 @@ internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
 		return entity.GetName();
 	}
 
-	protected virtual SymbolBrowser.ISymbolList CreateChildList(uint id, int category, SymbolEntry parent)
+	protected virtual TreeModel.IChildLoader CreateChildList(uint id, int category, SymbolEntry parent)
 	{
 		return new SymbolGroupNode(id, category, this);
 	}
@@ -81,18 +81,18 @@ internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
 		}
 	}
 
-	private class ParsingPlaceholderList : SymbolBrowser.ISymbolList
+	private class ParsingPlaceholderList : TreeModel.IChildLoader
 	{
 		private readonly SymbolListBase m_Owner;
 		private EntityDetailItem[] m_Items;
-		private SymbolBrowser.ISymbolNode[] m_ExtraNodes;
+		private TreeModel.ITreeNode[] m_ExtraNodes;
 
 		public ParsingPlaceholderList(SymbolListBase owner)
 		{
 			m_Owner = owner;
 		}
 
-		public void Refresh()
+		public void Cancel()
 		{
 		}
 
@@ -101,12 +101,12 @@ internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
 			get { return -1d; }
 		}
 
-		public string DisplayText
+		public string Label
 		{
 			get { return "Parsing..."; }
 		}
 
-		public SymbolBrowser.ISymbolNode[] GetChildren(bool force)
+		public TreeModel.ITreeNode[] GetChildren(bool force)
 		{
 			// Symbols are loaded once; the force flag does not reload them. A null result leaves
 			// m_Items null, so the next call tries again.
@@ -115,22 +115,22 @@ internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
 			if (m_Items == null)
 				return null;
 
-			SymbolBrowser.ISymbolNode[] nodes = m_Items.Select(CreateNode).ToArray();
-			return FunctionalHelpers.Concat(new IEnumerable<SymbolBrowser.ISymbolNode>[] { nodes, m_ExtraNodes }).ToArray();
+			TreeModel.ITreeNode[] nodes = m_Items.Select(CreateNode).ToArray();
+			return FunctionalHelpers.Concat(new IEnumerable<TreeModel.ITreeNode>[] { nodes, m_ExtraNodes }).ToArray();
 		}
 
-		public bool HasChildren
+		public bool IsPartial
 		{
 			get { return false; }
 		}
 
-		private SymbolBrowser.ISymbolNode CreateNode(EntityDetailItem item)
+		private TreeModel.ITreeNode CreateNode(EntityDetailItem item)
 		{
 			return new SymbolEntry(item, m_Owner.GetSymbolName(item.Id), m_Owner);
 		}
 	}
 
-	protected class SymbolEntry : SymbolBrowser.ISymbolNode
+	protected class SymbolEntry : TreeModel.ITreeNode
 	{
 		private readonly string m_Name;
 		private SymbolListBase m_Owner;
@@ -143,7 +143,7 @@ internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
 			m_Owner = owner;
 		}
 
-		public SymbolBrowser.ISymbolList GetChildNodes(int category)
+		public TreeModel.IChildLoader GetChildNodes(int category)
 		{
 			return m_Owner.CreateChildList(m_Symbol.Id, category, this);
 		}
@@ -201,7 +201,7 @@ internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
 		}
 	}
 
-	private class SymbolGroupNode : SymbolBrowser.ISymbolList
+	private class SymbolGroupNode : TreeModel.IChildLoader
 	{
 		private uint m_Id;
 		private int m_Category;
@@ -214,7 +214,7 @@ internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
 			m_Owner = owner;
 		}
 
-		public void Refresh()
+		public void Cancel()
 		{
 		}
 
@@ -223,17 +223,17 @@ internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
 			get { return -1d; }
 		}
 
-		public string Text
+		public string Label
 		{
 			get { return null; }
 		}
 
-		public SymbolBrowser.ISymbolNode[] GetChildren(bool force)
+		public TreeModel.ITreeNode[] GetChildren(bool force)
 		{
 			return m_Owner.GetSymbolsFor(m_Id, m_Category).Select(CreateEntry).ToArray();
 		}
 
-		public bool IsExpandable
+		public bool IsPartial
 		{
 			get { return true; }
 		}
