@@ -4,41 +4,50 @@ using System.Windows.Forms;
 
 /// <summary>
 /// Base of the refactoring dialogs (create stub, initializer list, clipboard history): a sizable
-/// dialog with OK and Cancel in its lower right corner. The derived form adds its controls above
-/// them. Return commits through OnOkClicked, Escape cancels; an override of OnOkClicked that
-/// sets DialogResult to None and does not call the base keeps the dialog open.
+/// dialog with OK and Cancel in a strip along its bottom edge. The derived form adds its controls
+/// above it (anchored, or docked in front of it). Return commits through OnOkClicked, Escape
+/// cancels; an override of OnOkClicked that sets DialogResult to None and does not call the base
+/// keeps the dialog open.
 /// </summary>
 public class DialogFormBase : Form
 {
+	private Panel pnlButtons;
 	private Button btnOK;
 	private Button btnCancel;
 
 	public DialogFormBase()
 	{
+		pnlButtons = new Panel();
 		btnOK = new Button();
 		btnCancel = new Button();
+		pnlButtons.SuspendLayout();
 		SuspendLayout();
-		btnOK.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-		btnOK.Location = new Point(363, 238);
+		pnlButtons.Dock = DockStyle.Bottom;
+		pnlButtons.Name = "pnlButtons";
+		pnlButtons.Size = new Size(531, 40);
+		pnlButtons.TabIndex = 900;
+		btnOK.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+		btnOK.Location = new Point(363, 8);
 		btnOK.Name = "btnOK";
 		btnOK.Size = new Size(75, 23);
-		btnOK.TabIndex = 900;
+		btnOK.TabIndex = 0;
 		btnOK.Text = "OK";
 		btnOK.UseVisualStyleBackColor = true;
 		btnOK.Click += OnOkButtonClick;
-		btnCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+		btnCancel.Anchor = AnchorStyles.Top | AnchorStyles.Right;
 		btnCancel.DialogResult = DialogResult.Cancel;
-		btnCancel.Location = new Point(444, 238);
+		btnCancel.Location = new Point(444, 8);
 		btnCancel.Name = "btnCancel";
 		btnCancel.Size = new Size(75, 23);
-		btnCancel.TabIndex = 901;
+		btnCancel.TabIndex = 1;
 		btnCancel.Text = "Cancel";
 		btnCancel.UseVisualStyleBackColor = true;
 		AutoScaleMode = AutoScaleMode.Font;
 		AutoScaleDimensions = new SizeF(6F, 13F);
 		ClientSize = new Size(531, 273);
-		Controls.Add(btnOK);
-		Controls.Add(btnCancel);
+		pnlButtons.Controls.Add(btnOK);
+		pnlButtons.Controls.Add(btnCancel);
+		Controls.Add(pnlButtons);
 		AcceptButton = btnOK;
 		CancelButton = btnCancel;
 		StartPosition = FormStartPosition.CenterParent;
@@ -46,6 +55,7 @@ public class DialogFormBase : Form
 		MaximizeBox = false;
 		ShowInTaskbar = false;
 		ShowIcon = false;
+		pnlButtons.ResumeLayout(false);
 		ResumeLayout(false);
 	}
 
