@@ -193,7 +193,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         try
         {
             RegistryKey llr = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Dravidor\\ObraVik\\Settings\\CppEngine");
-            RegistrySerializer.a(Settings, llr, typeof(CppEngine.Statements.StatementFormattingSettings).Assembly);
+            RegistrySerializer.LoadFromRegistry(Settings, llr, typeof(CppEngine.Statements.StatementFormattingSettings).Assembly);
             // From major version 14 on, the settings live under ApplicationPrivateSettings; older
             // versions use the Languages\Language Services key.
             if (VsMajorVersion >= 14)

@@ -7,8 +7,8 @@ using GalleRio;
 using Microsoft.Win32;
 using System.Windows.Media;
 using ObraVikExtensibility;
+using ObraVik.VSPackage;
 using System.Text.RegularExpressions;
-using ObraVikExpressions.UI.FixedValues;
 
 namespace ObraVik
 {

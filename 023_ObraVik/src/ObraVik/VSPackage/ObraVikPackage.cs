@@ -99,10 +99,11 @@ namespace ObraVik.VSPackage
 	[ProvideToolWindow(typeof(RealTimeWatchToolWindow), Style = VsDockStyle.Tabbed, Orientation = ToolWindowOrientation.Left, Window = "{0504FF91-9D61-11D0-A794-00A0C9110051}")]
     [ProvideToolWindow(typeof(SSHChannelToolWindow), Style = VsDockStyle.Tabbed, Orientation = ToolWindowOrientation.Left, Window = EnvDTE.Constants.vsWindowKindOutput)]
     [ProvideToolWindow(typeof(GDBServerConsoleToolWindow), Style = VsDockStyle.Tabbed, Orientation = ToolWindowOrientation.Left, Window = EnvDTE.Constants.vsWindowKindOutput)]
-    public sealed class ObraVikPackage : ObraVikPackageCommon
+    public sealed partial class ObraVikPackage : ObraVikPackageCommon
     {
         public ObraVikPackage()
         {
+            Instance = this;
         }
     }
 }

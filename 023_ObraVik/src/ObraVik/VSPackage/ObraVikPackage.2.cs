@@ -1,0 +1,15 @@
+using System;
+
+namespace ObraVik.VSPackage
+{
+    public sealed partial class ObraVikPackage
+    {
+        /// <summary>The package instance Visual Studio created; null until then</summary>
+        public static ObraVikPackage Instance { get; private set; }
+
+        public void LogException(Exception ex)
+        {
+            DiagnosticsLog.ReportException(ex, "ObraVik");
+        }
+    }
+}
