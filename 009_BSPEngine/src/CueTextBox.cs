@@ -34,7 +34,8 @@ namespace BSPEngine
     {
       // Nothing is sent until the handle exists; OnHandleCreated sends it then, so Cue may be set
       // earlier. A null or empty Cue sends nothing, which leaves any earlier cue on a live handle.
-      if (!IsHandleCreated || String.IsNullOrEmpty(_Cue))
+      // Only the Windows edit control has a cue banner (and user32); elsewhere the box shows none.
+      if (!IsHandleCreated || String.IsNullOrEmpty(_Cue) || Environment.OSVersion.Platform != PlatformID.Win32NT)
         return;
 
       // SendMessage is synchronous, so the unmanaged copy is freed only after the control has read
