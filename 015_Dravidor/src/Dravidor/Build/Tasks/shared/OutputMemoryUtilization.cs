@@ -2,6 +2,7 @@ using System;
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
 using ObraVik.MSBuild;
+using Dravidor.Build.Tasks;
 
 namespace Dravidor.build.tasks.shared
 {

@@ -1,0 +1,7 @@
+#include <string.h>
+#include "greeting.h"
+
+int greeting_length(const char *name)
+{
+    return (int)strlen("Hello, ") + (int)strlen(name);
+}

@@ -1,0 +1,2 @@
+#pragma once
+int greeting_length(const char *name);
