@@ -97,9 +97,9 @@ namespace ObraVik.Tests
             return output;
         }
 
-        static int XBuild(string dir, string toolchainDir, out string output)
+        static int XBuild(string dir, string toolchainDir, out string output, string extraArguments = "")
         {
-            return Run("xbuild", $"/nologo /v:n /p:ToolchainBinDir=\"{toolchainDir}\" HelloGCC.proj", dir, out output);
+            return Run("xbuild", $"/nologo /v:n /p:ToolchainBinDir=\"{toolchainDir}\" {extraArguments} HelloGCC.proj", dir, out output);
         }
 
         [Fact]
@@ -131,6 +131,25 @@ namespace ObraVik.Tests
                 Assert.True(XBuild(dir, toolchainDir, out output) == 0, output);
                 foreach (var obj in objects)
                     Assert.True(File.GetLastWriteTime(obj) > DateTime.Now.AddMinutes(-30), obj);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void RemoteMakefileModeWritesAMakefileThatMakeBuilds()
+        {
+            string dir = CopyTestProject(out string toolchainDir);
+            try
+            {
+                Assert.True(XBuild(dir, toolchainDir, out string output, "/p:RemoteBuildMode=true") == 0, output);
+                string makefile = File.ReadAllText(Path.Combine(dir, "obj/Debug/HelloGCC.msbuild-mak"));
+                Assert.Contains("CLCOMPILE_TARGETS += obj/Debug/main.o obj/Debug/greeting.o", makefile);
+                Assert.Contains("build: $(PREPARE_TARGETS) $(FINAL_TARGETS)", makefile);
+                Assert.Contains("make -f", output);
+                Assert.Equal("Hello, ObraVik (14)\n", Run(Path.Combine(dir, "bin/Debug/HelloGCC"), "", dir));
             }
             finally
             {
