@@ -173,5 +173,36 @@ namespace ObraVik.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void EntryPointRunsABuildActionAndReportsAFailedBuild()
+        {
+            string dir = CopyTestProject(out string _);
+            var console = Console.Out;
+            var error = Console.Error;
+            try
+            {
+                var output = new StringWriter();
+                Console.SetOut(output);
+                Console.SetError(output);
+                string settings = Path.Combine(dir, "HelloGCC-Debug.vgdbsettings"), makefile = Path.Combine(dir, "Makefile");
+                Assert.True(EntryPoint.Main(new[] { "MSBuild", settings, makefile }) == 0, output.ToString());
+                Assert.Contains("gcc -Wall", output.ToString());
+                Assert.Equal("Hello, ObraVik (14)\n", Run(Path.Combine(dir, "bin/HelloGCC"), "", dir));
+
+                File.WriteAllText(Path.Combine(dir, "greeting.c"), "#include \"greeting.h\"\nint greeting_length(const char *name)\n{\n    return undefined_thing;\n}\n");
+                Assert.Equal(2, EntryPoint.Main(new[] { "MSBuild", settings, makefile }));
+                Assert.Contains("greeting.c:4:12: error", output.ToString());
+                Assert.Equal(1, EntryPoint.Main(new[] { "Compile", settings }));
+                Assert.Contains("Usage:", output.ToString());
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Console.SetError(error);
+                Environment.ExitCode = 0;
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
