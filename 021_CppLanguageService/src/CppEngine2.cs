@@ -383,7 +383,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
                         {
                             // Severity 0 is logged as Error and 1 as Warning; any other value, or
                             // an entry without details, is logged as Info.
-                            switch ((int)detailed.b)
+                            switch ((int)detailed.Severity)
                             {
                                 case 0:
                                     type = Logger.EntryType.Error;
