@@ -303,7 +303,7 @@ internal class CreateStubForm : DialogFormBase
 
 				// The boundary offsets are UTF-8 byte offsets; they are converted in place to
 				// character offsets before being used against buffer.Text.
-				Utf8Offsets.ToCharOffsets(buffer.Utf8Bytes, range);
+				Utf8OffsetConverter.ConvertByteOffsets(buffer.Utf8Bytes, range);
 
 				bool indentContents;
 				if (currentInsertionPoint.Source.Name == null)

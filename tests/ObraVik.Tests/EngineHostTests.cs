@@ -79,3 +79,68 @@ namespace ObraVik.Tests
         }
     }
 }
+
+namespace ObraVik.Tests
+{
+    public class EngineDataTests
+    {
+        class Slots : OffsetTranslator.IMapper<int>
+        {
+            public int MemberCount { get { return 1; } }
+            public int GetOffset(ref int item, int member) { return item; }
+            public void SetOffset(ref int item, int member, int offset) { item = offset; }
+        }
+
+        // "aé€𝄞b": 1, 2, 3 and 4 bytes a character; the 4-byte one is a surrogate pair.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ByteAndCharacterOffsetsMapBothWays(bool byteOrderMark)
+        {
+            byte[] text = System.Text.Encoding.UTF8.GetBytes("a\u00e9\u20ac\U0001D11Eb");
+            byte[] bytes = byteOrderMark ? new byte[] { 0xEF, 0xBB, 0xBF }.Concat(text).ToArray() : text;
+            int bom = byteOrderMark ? 3 : 0;
+            int[] byteOffsets = new[] { 11, 0, 1, 3, 6, 10 }.Select(x => x + bom).ToArray();
+            int[] chars = (int[])byteOffsets.Clone();
+            Utf8OffsetConverter.ConvertByteOffsets(bytes, chars);
+            Assert.Equal(new[] { 6, 0, 1, 2, 3, 5 }, chars);
+            OffsetTranslator.Translate(bytes, chars, new Slots());
+            Assert.Equal(byteOffsets, chars);
+        }
+
+        [Fact]
+        public void ProjectEngineGivesEachFileItsArgumentsAndDiscoveredIncludeDirectories()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "inc", "sub"));
+            Directory.CreateDirectory(Path.Combine(root, "inc", "skip"));
+            try
+            {
+                SymbolUtilities project = new MemoryMonitor().CreateBackend("gcc", new[] { "-std=c99" }, new[] { "-std=c++17" }, "demo", false);
+                project.AddSourceFile("/src/a.c", null);
+                project.AddSourceFile("/src/b.cpp", null);
+                project.AddSourceFile("/src/c.cpp", new[] { "-O2" });
+                Assert.False(project.UpdateFileArguments("/src/other.cpp", new[] { "-g" }));
+                project.SetIgnoredHeadersAndDirs(false, new[] { Path.Combine(root, "inc", "skip") }, false);
+                project.SetExtraIncludeDirectories(true, new[] { Path.Combine(root, "inc") }, false, true);
+
+                Func<string, SourceFile, string[]> args = (file, last) =>
+                {
+                    SourceFile unit; bool dirty;
+                    project.RequestTranslationUnit(file, true, false, false, last, true).TryGetResult(100, out unit, out dirty);
+                    return project.GetFileArguments(unit);
+                };
+                string[] includes = { "-I" + Path.Combine(root, "inc"), "-I" + Path.Combine(root, "inc", "sub") };
+                Assert.Equal(new[] { "-std=c99" }.Concat(includes), args("/src/a.c", default(SourceFile)));
+                Assert.Equal(new[] { "-O2" }.Concat(includes), args("/src/c.cpp", default(SourceFile)));
+                // A header is parsed with the arguments of the unit the user was last in.
+                Assert.Equal(new[] { "-std=c99" }.Concat(includes), args("/src/a.h", project.FindTranslationUnit("/src/a.c")));
+                Assert.Equal(new[] { "-std=c++17" }.Concat(includes), args("/src/b.h", default(SourceFile)));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+    }
+}
