@@ -1,0 +1,37 @@
+/// <summary>
+/// What a symbol or a reference to it is.
+/// </summary>
+public enum SymbolKind
+{
+	Type,
+	Class,
+	Struct,
+	BaseClass,
+	ClassReference,
+	Typedef,
+	Namespace,
+	EnumValue,
+	Function,
+	FunctionDeclaration,
+	FunctionTemplate,
+	FunctionCall,
+	Lambda,
+	Method,
+	StaticMethod,
+	VirtualMethod,
+	OverridingMethod,
+	Constructor,
+	Destructor,
+	Operator,
+	ConversionOperator,
+	Variable,
+	GlobalVariable,
+	LocalVariable,
+	VariableReference,
+	Parameter,
+	Field,
+	StaticField,
+	TemplateParameter,
+	TemplateNonTypeParameter,
+	Macro,
+}
