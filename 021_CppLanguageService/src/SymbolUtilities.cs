@@ -32,11 +32,19 @@ public class SymbolUtilities : MarshalByRefObject, IDisposable
 	private string[] _IncludeDirectories = new string[0];
 	private volatile bool _DiscoveryCancelled;
 
+	// Text of open documents as the editor holds it, parsed in place of the files on disk.
+	private readonly Dictionary<string, string> _UnsavedFiles = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+	private ParserConfiguration _Configuration;
+	private bool _HeaderFileOptimization, _DiagnoseLookups;
+	private SourceFile _ActiveUnit;
+
 	private class Unit
 	{
 		public SourceFile Handle;
 		public string[] Arguments;
 		public bool Parsed;
+		// Set when the file changed since the unit was parsed; the next request parses it again.
+		public bool Dirty;
 	}
 
 	internal SymbolUtilities(MemoryMonitor owner, string compiler, string[] cArguments, string[] cppArguments, string projectName)
@@ -143,12 +151,14 @@ public class SymbolUtilities : MarshalByRefObject, IDisposable
 	{
 		KeyValuePair<string, string[]>[] files;
 		string[] ignoredHeaders;
+		KeyValuePair<string, string>[] unsavedFiles;
 		lock (_Lock)
 		{
 			files = _SourceFiles.Keys.Select(path => new KeyValuePair<string, string[]>(path, ComputeArguments(path))).ToArray();
 			ignoredHeaders = _IgnoredHeaders;
+			unsavedFiles = _UnsavedFiles.ToArray();
 		}
-		int parsed = files.Count(file => FrontEnd.ParseTranslationUnit(file.Key, _Compiler, file.Value, ignoredHeaders));
+		int parsed = files.Count(file => FrontEnd.ParseTranslationUnit(file.Key, _Compiler, file.Value, ignoredHeaders, unsavedFiles));
 		_Owner.Report(new i41.b(string.Format("{0}: {1} of {2} source files parsed", _ProjectName, parsed, files.Length), parsed == files.Length ? i41.Level.Info : i41.Level.Warning));
 	}
 	#endregion
@@ -165,33 +175,101 @@ public class SymbolUtilities : MarshalByRefObject, IDisposable
 	}
 
 	/// <summary>
-	/// Gives the unit of a file, making and parsing it unless cachedOnly is set or reparse asks for
-	/// a new one. A file that is not one of the project's source files (a header) is parsed with
-	/// the arguments of the unit the user was last in, when there is one.
+	/// Gives the unit of a file, making it unless cachedOnly is set, and parsing it when it is new,
+	/// changed since it was parsed, or reparse asks for it (dirty then tells the caller so). A file
+	/// that is not one of the project's source files (a header) is parsed with the arguments of the
+	/// unit the user was last in, when there is one.
 	/// </summary>
 	public TranslationUnitRequest RequestTranslationUnit(string file, bool parse, bool cachedOnly, bool reparse, SourceFile lastUnit, bool wait)
 	{
 		Unit unit;
 		string[] ignoredHeaders;
+		KeyValuePair<string, string>[] unsavedFiles;
 		lock (_Lock)
 		{
-			if (_Units.TryGetValue(file, out unit) && !reparse)
-				return new TranslationUnitRequest(unit.Handle, false);
-			if (cachedOnly)
-				return new TranslationUnitRequest(default(SourceFile), false);
-
-			Unit context = _SourceFiles.ContainsKey(file) ? null : FindUnit(lastUnit);
-			unit = new Unit
+			if (_Units.TryGetValue(file, out unit))
 			{
-				Handle = new SourceFile(file, _ProjectName, ++_LastUnitId),
-				Arguments = context != null ? context.Arguments : ComputeArguments(file),
-			};
-			_Units[file] = unit;
+				if (!reparse && !unit.Dirty)
+					return new TranslationUnitRequest(unit.Handle, false);
+			}
+			else
+			{
+				if (cachedOnly)
+					return new TranslationUnitRequest(default(SourceFile), false);
+				Unit context = _SourceFiles.ContainsKey(file) ? null : FindUnit(lastUnit);
+				unit = new Unit
+				{
+					Handle = new SourceFile(file, _ProjectName, ++_LastUnitId),
+					Arguments = context != null ? context.Arguments : ComputeArguments(file),
+				};
+				_Units[file] = unit;
+				if (_DiagnoseLookups)
+					_Owner.Report(new i41.b(string.Format("{0}: new unit for {1} with {2}", _ProjectName, file, context != null ? "the arguments of " + context.Handle : "its own arguments"), i41.Level.Info));
+			}
+			unit.Dirty = false;
 			ignoredHeaders = _IgnoredHeaders;
+			unsavedFiles = _UnsavedFiles.ToArray();
 		}
 		if (parse)
-			unit.Parsed = FrontEnd.ParseTranslationUnit(file, _Compiler, unit.Arguments, ignoredHeaders);
+			unit.Parsed = FrontEnd.ParseTranslationUnit(file, _Compiler, unit.Arguments, ignoredHeaders, unsavedFiles);
 		return new TranslationUnitRequest(unit.Handle, true);
+	}
+
+	/// <summary>
+	/// A unit whose file changed (open true) is parsed again on its next request; the unit of a
+	/// closed file (open false) is dropped.
+	/// </summary>
+	public void UpdateFileState(SourceFile unit, string path, bool open)
+	{
+		lock (_Lock)
+		{
+			Unit found = FindUnit(unit);
+			if (found == null)
+				return;
+			if (open)
+				found.Dirty = true;
+			else
+				_Units.Remove(found.Handle.ToString());
+		}
+	}
+
+	public void OnFileOpened(SourceFile unit, string path)
+	{
+		UpdateFileState(unit, path, true);
+	}
+
+	public void ActivateTranslationUnit(SourceFile unit)
+	{
+		lock (_Lock)
+			_ActiveUnit = unit;
+	}
+
+	/// <summary>
+	/// Keeps the editor's text of an open file; units are parsed from it rather than from disk.
+	/// </summary>
+	public void StoreFileContents(string path, string text)
+	{
+		lock (_Lock)
+			_UnsavedFiles[path] = text;
+	}
+
+	/// <summary>
+	/// The file's buffer is gone: its text on disk counts again.
+	/// </summary>
+	public void DiscardParsedStructure(string path)
+	{
+		lock (_Lock)
+			_UnsavedFiles.Remove(path);
+	}
+
+	public void ApplyConfiguration(ParserConfiguration configuration, bool headerFileOptimization, bool diagnoseLookups)
+	{
+		lock (_Lock)
+		{
+			_Configuration = configuration;
+			_HeaderFileOptimization = headerFileOptimization;
+			_DiagnoseLookups = diagnoseLookups;
+		}
 	}
 
 	public SourceFile FindTranslationUnit(string file)

@@ -3,6 +3,8 @@
 // semantic completion, the keyword table and the symbol databases (RDBs). That is a whole compiler
 // engine and is not rebuilt. This stand-in PARSES NOTHING: no translation unit is ever parsed, the
 // keyword table is empty and no symbol database is ever loaded.
+using System.Collections.Generic;
+
 namespace ClangFrontEnd
 {
     public static class FrontEnd
@@ -20,7 +22,7 @@ namespace ClangFrontEnd
         }
 
         /// <summary>Parses nothing; always reports the unit as not parsed.</summary>
-        public static bool ParseTranslationUnit(string file, string compiler, string[] arguments, string[] ignoredHeaders)
+        public static bool ParseTranslationUnit(string file, string compiler, string[] arguments, string[] ignoredHeaders, KeyValuePair<string, string>[] unsavedFiles)
         {
             return false;
         }

@@ -109,6 +109,27 @@ namespace ObraVik.Tests
         }
 
         [Fact]
+        public void ProjectEngineReusesUnitsUntilTheirFileChangesAndDropsThemOnClose()
+        {
+            SymbolUtilities project = new MemoryMonitor().CreateBackend("gcc", null, null, "demo", false);
+            Func<bool, Tuple<SourceFile, bool>> request = cachedOnly =>
+            {
+                SourceFile unit; bool dirty;
+                project.RequestTranslationUnit("/src/a.cpp", true, cachedOnly, false, default(SourceFile), true).TryGetResult(100, out unit, out dirty);
+                return Tuple.Create(unit, dirty);
+            };
+            Assert.False(request(true).Item1.IsValid());
+            var first = request(false);
+            Assert.True(first.Item2);
+            Assert.Equal(Tuple.Create(first.Item1, false), request(false));
+            project.UpdateFileState(first.Item1, "/src/a.cpp", true);
+            Assert.Equal(Tuple.Create(first.Item1, true), request(true));
+            project.UpdateFileState(first.Item1, "/src/a.cpp", false);
+            Assert.False(project.HasTranslationUnit(first.Item1));
+            Assert.NotEqual(first.Item1, request(false).Item1);
+        }
+
+        [Fact]
         public void ProjectEngineGivesEachFileItsArgumentsAndDiscoveredIncludeDirectories()
         {
             string root = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
