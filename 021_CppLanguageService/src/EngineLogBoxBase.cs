@@ -73,6 +73,8 @@ public abstract class EngineLogBoxBase : UserControl, ILogBoxSettings, ILogBoxBe
 	int m_HotLine = -1;
 	int m_LastLineCount;
 	Rectangle m_ContentBounds;
+	int m_MeasuredLines;
+	int m_MaxLineWidth;
 
 	public bool DetectUrls { get; set; }
 	public bool DrawFocusRectangle { get; set; }
@@ -151,7 +153,7 @@ public abstract class EngineLogBoxBase : UserControl, ILogBoxSettings, ILogBoxBe
 	public int TabWidth
 	{
 		get { return m_TabWidth; }
-		set { m_TabWidth = Math.Max(1, value); Invalidate(); }
+		set { m_TabWidth = Math.Max(1, value); InvalidateLineWidths(); UpdateScrollSize(); }
 	}
 
 	public bool ShowLineNumbers
@@ -271,6 +273,13 @@ public abstract class EngineLogBoxBase : UserControl, ILogBoxSettings, ILogBoxBe
 			ClearContents();
 	}
 
+	/// <summary>Makes the next UpdateScrollSize measure every line again (after lines were edited).</summary>
+	protected void InvalidateLineWidths()
+	{
+		m_MeasuredLines = 0;
+		m_MaxLineWidth = 0;
+	}
+
 	protected void UpdateScrollSize()
 	{
 		if (!AutoScroll)
@@ -279,12 +288,13 @@ public abstract class EngineLogBoxBase : UserControl, ILogBoxSettings, ILogBoxBe
 			return;
 		}
 		int count = GetLineCount();
-		int width = 0;
-		// The widest of the first lines sets the horizontal extent; measuring every line of a long
-		// log would be too slow.
-		for (int i = 0; i < count && i < 2000; i++)
-			width = Math.Max(width, MeasureText(null, ExpandTabs(GetLineText(i) ?? ""), Font));
-		AutoScrollMinSize = new Size(WordWrap ? 0 : width + GutterWidth + m_ContentBounds.Left + m_ContentBounds.Width + 4,
+		// Lines are measured once as they are added; fewer lines than measured means the text was
+		// replaced, and everything is measured again.
+		if (count < m_MeasuredLines)
+			InvalidateLineWidths();
+		for (; m_MeasuredLines < count; m_MeasuredLines++)
+			m_MaxLineWidth = Math.Max(m_MaxLineWidth, MeasureText(null, ExpandTabs(GetLineText(m_MeasuredLines) ?? ""), Font));
+		AutoScrollMinSize = new Size(WordWrap ? 0 : m_MaxLineWidth + GutterWidth + m_ContentBounds.Left + m_ContentBounds.Width + 4,
 			count * LineHeight + m_ContentBounds.Top + m_ContentBounds.Height);
 		Invalidate();
 	}
@@ -344,6 +354,7 @@ public abstract class EngineLogBoxBase : UserControl, ILogBoxSettings, ILogBoxBe
 	protected override void OnFontChanged(EventArgs e)
 	{
 		base.OnFontChanged(e);
+		InvalidateLineWidths();
 		if (m_ShowLineNumbers)
 			AutoResizeRowHeadersWidth();
 		else

@@ -46,6 +46,25 @@ namespace ObraVik.Tests
             }
         }
 
+        [Fact]
+        public void SuggestionListSizesToItsVisibleRowsAndClampsTheSelection()
+        {
+            using (var list = new SuggestionListControl())
+            {
+                var few = list.ComputeSize(new Size(100, 13), 3, 10, null);
+                var many = list.ComputeSize(new Size(100, 13), 20, 10, null);
+                // Rows are the taller of text (13) and icon (16) plus 4: 20 px.
+                Assert.Equal(60, few.Height);
+                Assert.Equal(200, many.Height);
+                Assert.True(many.Width > few.Width);
+                int changes = 0;
+                list.SelectionChanged += (s, e) => changes++;
+                list.SelectItem(25);
+                Assert.Equal(19, list.SelectedIndex);
+                Assert.Equal(1, changes);
+            }
+        }
+
         class TestDialog : DialogFormBase
         {
             public bool Valid = true;
