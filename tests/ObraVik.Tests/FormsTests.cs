@@ -65,6 +65,18 @@ namespace ObraVik.Tests
             }
         }
 
+        // The screens read their images from the program's resources (pre-serialized; read back
+        // through System.Resources.Extensions).
+        [Theory]
+        [InlineData("CppLanguageService.Properties.Resources", "led_red", typeof(Bitmap))]
+        [InlineData("WelcomeDialog", "pictureBox1.Image", typeof(Bitmap))]
+        [InlineData("CreateStubForm", "$this.Icon", typeof(Icon))]
+        public void ScreenImagesLoadFromTheProgram(string set, string name, Type type)
+        {
+            var images = new System.Resources.ResourceManager(set, typeof(EngineChoiceDialog).Assembly);
+            Assert.IsType(type, images.GetObject(name));
+        }
+
         class TestDialog : DialogFormBase
         {
             public bool Valid = true;
