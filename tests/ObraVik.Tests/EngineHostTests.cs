@@ -45,7 +45,10 @@ namespace ObraVik.Tests
             });
             try
             {
-                Assert.True(Run(engine, e => e.j()).totalMemoryUsed > 0);
+                // Bounded: a host that never serves would leave MemoryMonitor.r waiting.
+                var status = System.Threading.Tasks.Task.Run(() => Run(engine, e => e.j()));
+                Assert.True(status.Wait(60000));
+                Assert.True(status.Result.totalMemoryUsed > 0);
                 Assert.Null(Run(engine, e => e.c()));
                 Run(engine, e => { e.CreateBackend("gcc", null, null, "demo", false).AddSourceFile("/src/a.c", null); return 0; });
                 eg state = MemoryMonitor.a(Run(engine, e => e.c()));
@@ -64,7 +67,7 @@ namespace ObraVik.Tests
         [Fact]
         public void EngineHostExitsWhenItsClientProcessEnds()
         {
-            using (Process client = Process.Start(new ProcessStartInfo("sleep", "3") { UseShellExecute = false }))
+            using (Process client = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
             using (Process host = Process.Start(new ProcessStartInfo("mono", "CppEngineHost.exe CppEngineHostTest-" + Guid.NewGuid().ToString("N") + " " + client.Id)
             {
                 UseShellExecute = false,
@@ -72,8 +75,11 @@ namespace ObraVik.Tests
                 WorkingDirectory = Path.GetDirectoryName(Engine.Location),
             }))
             {
-                Assert.StartsWith("ipc://", host.StandardOutput.ReadLine());
+                var ready = host.StandardOutput.ReadLineAsync();
+                Assert.True(ready.Wait(60000));
+                Assert.StartsWith("ipc://", ready.Result);
                 Assert.False(host.WaitForExit(1000));
+                client.Kill();
                 Assert.True(host.WaitForExit(15000));
             }
         }
