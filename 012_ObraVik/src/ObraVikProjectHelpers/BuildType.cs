@@ -1,7 +1,6 @@
 using ObraVik;
 using ObraVik.Backend.Subsystems;
 using System.Security;
-using ObraVik.Wizard.Linux;
 using ObraVik.Wizard;
 using GalleRio;
 using GalleRio.IntelliSense;

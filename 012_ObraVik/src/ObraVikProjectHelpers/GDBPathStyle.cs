@@ -1,7 +1,6 @@
 using ObraVik;
 using ObraVik.Backend.Subsystems;
 using BSPEngine;
-using ObraVik.Wizard.Linux;
 using ObraVik.Wizard;
 using ObraVikExtensibility;
 using ObraVik.Wizard.Windows;
@@ -41,5 +40,9 @@ namespace ObraVikProjectHelpers
 		/// Win10LXSS is 0x2004 and so also carries the MinGW flag bit.
 		/// </summary>
 		Win10LXSS,
+		/// <summary>
+		/// Passes only the bare file name; 0x4000 carries neither flag bit.
+		/// </summary>
+		AsIs = 0x4000,
 	}
 }

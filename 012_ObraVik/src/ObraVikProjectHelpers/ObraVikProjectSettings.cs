@@ -145,9 +145,9 @@ namespace ObraVikProjectHelpers
 					else gdbEXE = rest;
 				}
 
-				// The conversion happens only for Normal start mode. Without a parsed program name
+				// The conversion happens only for the UsingRun start mode. Without a parsed program name
 				// the custom settings stay as they are.
-				if (!string.IsNullOrEmpty(gdbEXE) && custom.SessionStartMode == SessionStartMode.Normal)
+				if (!string.IsNullOrEmpty(gdbEXE) && custom.SessionStartMode == SessionStartMode.UsingRun)
 				{
 					settings.Settings.LaunchGDBSettings = new GDBLaunchParametersNewInstance()
 					{

@@ -21,20 +21,20 @@ namespace ObraVikProjectHelpers
     /// Trailing slashes of either kind are removed before variables are expanded. A slash produced
     /// by expansion stays, and a null manager returns the raw value.
     /// </summary>
-    public string GetRemoteDirNoTrailingSlash(IVariableManager varMgr)
+    public string GetRemoteDirNoTrailingSlash(BSPEngine.IVarStringExpander varMgr)
     {
       if (string.IsNullOrEmpty(RemoteDir) || varMgr == null)
         return RemoteDir;
 
-      return varMgr.ExpandUserVariables(RemoteDir.TrimEnd(new char[] { '\\', '/' }));
+      return varMgr.ExpandString(RemoteDir.TrimEnd(new char[] { '\\', '/' }));
     }
 
-    public string GetLocalDirNoTrailingSlash(IVariableManager varMgr)
+    public string GetLocalDirNoTrailingSlash(BSPEngine.IVarStringExpander varMgr)
     {
       if (string.IsNullOrEmpty(LocalDir) || varMgr == null)
         return LocalDir;
 
-      return varMgr.ExpandUserVariables(LocalDir.TrimEnd(new char[] { '\\', '/' }));
+      return varMgr.ExpandString(LocalDir.TrimEnd(new char[] { '\\', '/' }));
     }
 
     public enum MappingSource { User, SourceCache, TransferCommand, Toolchain };

@@ -1,6 +1,5 @@
 using ObraVik;
 using System.Xml.Serialization;
-using ObraVik.Wizard.Linux;
 using ObraVik.Wizard;
 using BSPEngine;
 using GalleRio;

@@ -2,18 +2,13 @@ using System;
 using System.Collections.Generic;
 using MeldeTia;
 using System.Xml.Serialization;
-using GalleRio.ProjectAbstraction;
 using ObraVik.Wizard;
 using BSPEngine;
-using sd1.p1.e;
 using System.Windows.Forms;
 using ObraVik.Backend.Subsystems.Debugging;
 using ZalmeZa.Commands;
-using ObraVik.Connectivity;
-using ObraVik.Backend.Subsystems.Distribute;
 using ObraVik.Wizard.Toolchains;
 using ObraVik.Backend.Subsystems.Build;
-using ObraVik.Backend.Subsystems.Build.GCC;
 
 namespace ObraVik.Add_In
 {
@@ -50,9 +45,9 @@ namespace ObraVik.Add_In
             }
             catch (Exception ex)
             {
-                // Errors are handed to zi.n and turned into a false return instead of being
-                // thrown.
-                zi.n(ex);
+                // Errors are handed to ExceptionForwarding and turned into a false return instead
+                // of being thrown.
+                ExceptionForwarding.ForwardException(ex);
                 return false;
             }
         }

@@ -6,7 +6,6 @@ using ObraVik.Wizard.Toolchains;
 using System.Reflection;
 using ZalmeZa.Commands;
 using System.Windows.Controls;
-using ObraVik.GUI.WPF;
 using System.Xml;
 using static BSPEngine.XmlTools;
 

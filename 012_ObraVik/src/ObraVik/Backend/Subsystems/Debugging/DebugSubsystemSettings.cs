@@ -1,0 +1,33 @@
+using System.Xml.Serialization;
+using ObraVikProjectHelpers;
+
+namespace ObraVik.Backend.Subsystems.Debugging
+{
+    [XmlType("com.obravik.debug.remote")]
+    public class RemoteDebugSubsystemSettings : DirectDebugSubsystemSettingsBase
+    {
+        public bool RunGDBUnderSudo;
+        public string DeploymentTargetPath;
+    }
+
+    [XmlType("com.obravik.debug.embedded")]
+    public class EmbeddedDebugSubsystemSettings : DebugSubsystemSettingsBase
+    {
+        public string DebugMethodID;
+        public PropertyDictionary DebugMethodProperties;
+    }
+
+    [XmlType("com.obravik.debug.android")]
+    public class AndroidDebugSubsystemSettings : DebugSubsystemSettingsBase
+    {
+        /// <summary>
+        /// Whether to work around the breakpoint that the Android dynamic linker hits when it
+        /// loads libraries.
+        /// </summary>
+        public enum LinkerWorkaroundMode
+        {
+            Disabled,
+            Enabled,
+        }
+    }
+}
