@@ -7,6 +7,9 @@ namespace ObraVik.VSPackage
         /// <summary>The package instance Visual Studio created; null until then</summary>
         public static ObraVikPackage Instance { get; private set; }
 
+        /// <summary>The global settings, loaded from the registry when the package is created</summary>
+        public readonly ObraVikSettings Config = new ObraVikSettings();
+
         public void LogException(Exception ex)
         {
             DiagnosticsLog.ReportException(ex, "ObraVik");

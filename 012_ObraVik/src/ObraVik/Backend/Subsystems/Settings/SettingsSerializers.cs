@@ -4,6 +4,7 @@ using ObraVik.Backend.Subsystems.Build;
 using ObraVik.Backend.Subsystems.Build.CMake;
 using ObraVik.Backend.Subsystems.Build.Make;
 using ObraVik.Backend.Subsystems.Build.MSBuild;
+using ObraVik.Backend.Subsystems.Build.QMake;
 using ObraVik.Backend.Subsystems.Debugging;
 using ObraVik.Backend.Subsystems.Project;
 
@@ -25,6 +26,7 @@ namespace ObraVik.Backend.Subsystems.Settings
             typeof(MakeBuildSubsystemSettings),
             typeof(CMakeBuildSubsystemSettings),
             typeof(MSBuildSubsystemSettings),
+            typeof(QMakeBuildSubsystemSettings),
             typeof(RemoteDebugSubsystemSettings),
             typeof(EmbeddedDebugSubsystemSettings),
             typeof(AndroidDebugSubsystemSettings),

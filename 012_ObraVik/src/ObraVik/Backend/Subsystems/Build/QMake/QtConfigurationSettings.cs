@@ -1,5 +1,5 @@
 using System;
-using sd1.p1.e;
+using ObraVik.VSPackage;
 using System.Xml.Serialization;
 using ZalmeZa.Commands;
 using BSPEngine;
@@ -95,7 +95,7 @@ namespace ObraVik.Backend.Subsystems.Build.QMake
         }
 
         [XmlIgnore]
-        public string FileTransferMasks { get { return sd1.p1.e.Common.Files.QtSourceTransferDefaultFileMasks; } }
+        public string FileTransferMasks { get { return ObraVikPackage.Instance.Config.Common.Files.QtSourceTransferDefaultFileMasks; } }
 
         /// <summary>
         /// XmlIgnore keeps this computed list out of the saved settings; it is rebuilt from
