@@ -1,10 +1,38 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Windows.Media;
 
 namespace ObraVik
 {
+    /// <summary>
+    /// The lines shown by the ObraVik diagnostics window, each with its colour.
+    /// </summary>
     public class DiagnosticsLog
     {
+        public struct Line
+        {
+            public string Text;
+            public Color Color;
+        }
+
+        public ObservableCollection<Line> Lines { get; } = new ObservableCollection<Line>();
+
+        public void AddLine(string text)
+        {
+            AddLine(text, Colors.Black);
+        }
+
+        public void AddLine(string text, Color color)
+        {
+            Lines.Add(new Line { Text = text, Color = color });
+        }
+
+        public void ClearContents()
+        {
+            Lines.Clear();
+        }
+
         /// <summary>
         /// Reports an exception that the caller recovers from, with a line saying what failed.
         /// </summary>
