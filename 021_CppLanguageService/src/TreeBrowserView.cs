@@ -127,6 +127,16 @@ public class TreeBrowserView : UserControl
 		m_Tree.Nodes.Clear();
 		m_Tree.ImageList = node.Provider.ImageList;
 
+		// The buttons of the previous tree leave the host's toolbar before the new ones go in.
+		if (m_CategoryButtons != null)
+		{
+			foreach (ToolStripButton button in m_CategoryButtons)
+			{
+				if (button.Owner != null)
+					button.Owner.Items.Remove(button);
+				button.Dispose();
+			}
+		}
 		m_CategoryButtons = null;
 		if (m_Categories != null)
 		{

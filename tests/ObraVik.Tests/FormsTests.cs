@@ -240,6 +240,10 @@ namespace ObraVik.Tests
                 // Hiding a category drops its group from the expanded nodes.
                 buttons[0].PerformClick();
                 Assert.Equal(new[] { "[calls from main]" }, tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+                // Showing another tree replaces the category buttons on the toolbar.
+                view.NavigateTo(new TreeBrowserView.TreeBrowserNode(provider));
+                Assert.Equal(2, strip.Items.Count);
                 form.Close();
             }
         }
