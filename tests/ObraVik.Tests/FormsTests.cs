@@ -33,8 +33,10 @@ namespace ObraVik.Tests
             using (var dialog = new EngineChoiceDialog("ObraVik"))
             {
                 dialog.UseClang = true;
+                bool shown = false;
+                dialog.Shown += (s, e) => shown = true;
                 dialog.Show();
-                Application.DoEvents();
+                PumpUntil(() => shown);
                 var cont = Find<Button>(dialog, "button1");
                 Assert.Contains("ObraVik has detected", Find<Label>(dialog, "label2").Text);
                 Assert.False(dialog.UseClang);
