@@ -8,7 +8,15 @@ using Xunit;
 
 namespace ObraVik.Tests
 {
+    // WinForms is driven from one thread in the program; libgdiplus (pango) crashes when two test
+    // threads measure text at once, so the tests that make controls run alone, not in parallel.
+    [CollectionDefinition("WinForms screens", DisableParallelization = true)]
+    public class WinFormsScreens
+    {
+    }
+
     // The WinForms screens of the C/C++ editor and the bases they derive from; run under Xvfb.
+    [Collection("WinForms screens")]
     public class FormsTests
     {
         static void PumpUntil(Func<bool> done)
