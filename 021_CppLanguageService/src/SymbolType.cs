@@ -1,0 +1,9 @@
+/// <summary>
+/// Whether a completion entry names a value or a type.
+/// </summary>
+public enum SymbolType
+{
+	Other,
+	Variable,
+	Type,
+}
