@@ -326,7 +326,7 @@ internal class BuildInitializerListForm: DialogFormBase
 		// flags both rows, and the last conflict found is thrown after the loop.
 		var usedTargets = new Dictionary<MappingKey, int>();
 		Exception ex = null;
-		var names = FunctionalHelpers.u<TextBox, string>(this.nameBoxes, (TextBox box) => box.Text);
+		var names = FunctionalHelpers.ConvertAll<TextBox, string>(this.nameBoxes, (TextBox box) => box.Text);
 		var newFields = new List<FunctionWriter.Layout.ArgumentSlot>();
 		var assignedFields = new List<KeyValuePair<int, FunctionWriter.Layout.ArgumentSlot>>();
 
@@ -453,7 +453,7 @@ internal class BuildInitializerListForm: DialogFormBase
 		return new FunctionWriter.Layout
 		{
 			ParameterNames = names,
-			FieldInitializers = FunctionalHelpers.u<KeyValuePair<int, FunctionWriter.Layout.ArgumentSlot>, FunctionWriter.Layout.ArgumentSlot>(assignedFields.ToArray(), (KeyValuePair<int, FunctionWriter.Layout.ArgumentSlot> pair) => pair.Value),
+			FieldInitializers = FunctionalHelpers.ConvertAll<KeyValuePair<int, FunctionWriter.Layout.ArgumentSlot>, FunctionWriter.Layout.ArgumentSlot>(assignedFields.ToArray(), (KeyValuePair<int, FunctionWriter.Layout.ArgumentSlot> pair) => pair.Value),
 			Assignments = newFields.ToArray(),
 			BaseInitializers = baseInitializers.ToArray()
 		};

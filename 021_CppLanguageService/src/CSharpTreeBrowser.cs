@@ -70,7 +70,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 	/// </summary>
 	protected override TreeModel.IChildLoader CreateChildList(uint id, int direction, SymbolListBase.SymbolEntry entry)
 	{
-		EntityInfo.EntityInfo info;
+		EntityInfo.Entity info;
 
 		if (symbolTable == null || symbolTable.Entities == null || !symbolTable.Entities.TryGetValue(id, out info)) {
 			return base.CreateChildList(id, direction, entry);
@@ -90,7 +90,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 	/// become detail items carrying that id. The rest become standalone result nodes returned
 	/// through extraNodes.
 	/// </summary>
-	protected EntityInfo.Hierarchy.EntityDetails.EntityDetailItem[] BuildHierarchy(EntityInfo info, out TreeModel.ITreeNode[] extraNodes)
+	protected EntityDetails.EntityDetailItem[] BuildHierarchy(EntityInfo info, out TreeModel.ITreeNode[] extraNodes)
 	{
 		SourceFileManager.SymbolEntry[] symbols = host.FindSymbols(m_caretPos, m_tokenKind, m_wordText, false, ScanMode.Global, ScanOptions.None, false, ParseContext.Defaults.WaitMode);
 		extraNodes = null;
@@ -103,11 +103,11 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 		Dictionary<string, uint> idsByName = new Dictionary<string, uint>();
 
 		// Names are not unique keys. When two entities share a name, the last one enumerated wins.
-		foreach (KeyValuePair<uint, EntityInfo.EntityInfo> kv in info.Entities) {
+		foreach (KeyValuePair<uint, EntityInfo.Entity> kv in info.Entities) {
 			idsByName[kv.Value.Name] = kv.Key;
 		}
 
-		List<EntityInfo.Hierarchy.EntityDetails.EntityDetailItem> items = new List<EntityInfo.Hierarchy.EntityDetails.EntityDetailItem>();
+		List<EntityDetails.EntityDetailItem> items = new List<EntityDetails.EntityDetailItem>();
 		List<TreeModel.ITreeNode> nodes = new List<TreeModel.ITreeNode>();
 
 		foreach (SourceFileManager.SymbolEntry symbol in symbols) {
@@ -117,7 +117,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 				if (!idsByName.TryGetValue(symbol.Info.Name, out id)) {
 					nodes.Add(CreateResultItem(symbol.Info));
 				} else {
-					items.Add(new EntityInfo.Hierarchy.EntityDetails.EntityDetailItem((int) id, (int) symbol.Info.Kind));
+					items.Add(new EntityDetails.EntityDetailItem((int) id, (int) symbol.Info.Kind));
 				}
 			}
 		}
@@ -199,7 +199,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 			// uint.MaxValue marks a node with no local entity, such as a DefinitionItem, so it
 			// always goes to the global search.
 			if (m_entityId != uint.MaxValue) {
-				result = FunctionalHelpers.ConvertAll<EntityInfo.Hierarchy.EntityDetails.EntityDetailItem, SymbolListBase.SymbolEntry>(
+				result = FunctionalHelpers.ConvertAll<EntityDetails.EntityDetailItem, SymbolListBase.SymbolEntry>(
 					m_owner.GetSymbolsFor(m_entityId, m_direction),
 					item => new SymbolListBase.SymbolEntry(item, m_owner.GetSymbolName(item.Id), m_owner));
 			}
@@ -269,7 +269,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 		public DefinitionItem(SymbolUtilities.SearchOptions options, SymbolKind kind, SearchTreeViewBase owner, LanguageKind flags)
 		{
 			m_options = options;
-			m_displayName = EntityInfo.EntityInfo.FormatName(options.Name, options.Signature);
+			m_displayName = EntityInfo.Entity.FormatName(options.Name, options.Signature);
 			m_kind = kind;
 			m_owner = owner;
 			this.flags = flags;
@@ -383,7 +383,7 @@ internal class ClassHierarchyTreeView : SearchTreeViewBase
 		}
 	}
 
-	protected override void LoadSymbols(out EntityInfo info, out EntityInfo.Hierarchy.EntityDetails.EntityDetailItem[] items, out TreeModel.ITreeNode[] extraNodes)
+	protected override void LoadSymbols(out EntityInfo info, out EntityDetails.EntityDetailItem[] items, out TreeModel.ITreeNode[] extraNodes)
 	{
 		info = host.QueryRdb(RdbKind.ClassHierarchy, true);
 
@@ -397,7 +397,7 @@ internal class ClassHierarchyTreeView : SearchTreeViewBase
 	/// Direction 0 has no local data unless local-only mode is on. Returning null then sends
 	/// expansion to the global search.
 	/// </summary>
-	protected override EntityInfo.Hierarchy.EntityDetails.EntityDetailItem[] GetSymbolsFor(uint id, int direction)
+	protected override EntityDetails.EntityDetailItem[] GetSymbolsFor(uint id, int direction)
 	{
 		if (direction != 0)
 			return symbolTable.ClassHierarchy.GetDirect(id);
@@ -445,7 +445,7 @@ internal class CallHierarchyTreeView : SearchTreeViewBase
 		}
 	}
 
-	protected override void LoadSymbols(out EntityInfo info, out EntityInfo.Hierarchy.EntityDetails.EntityDetailItem[] items, out TreeModel.ITreeNode[] extraNodes)
+	protected override void LoadSymbols(out EntityInfo info, out EntityDetails.EntityDetailItem[] items, out TreeModel.ITreeNode[] extraNodes)
 	{
 		info = host.QueryRdb(RdbKind.CallHierarchy, true);
 
@@ -455,7 +455,7 @@ internal class CallHierarchyTreeView : SearchTreeViewBase
 		items = BuildHierarchy(info, out extraNodes);
 	}
 
-	protected override EntityInfo.Hierarchy.EntityDetails.EntityDetailItem[] GetSymbolsFor(uint id, int direction)
+	protected override EntityDetails.EntityDetailItem[] GetSymbolsFor(uint id, int direction)
 	{
 		if (direction != 0)
 			return symbolTable.CallHierarchy.GetDirect(id);
@@ -519,7 +519,7 @@ internal class UseTreeView : SearchTreeViewBase
 		}
 	}
 
-	protected override void LoadSymbols(out EntityInfo info, out EntityInfo.Hierarchy.EntityDetails.EntityDetailItem[] items, out TreeModel.ITreeNode[] extraNodes)
+	protected override void LoadSymbols(out EntityInfo info, out EntityDetails.EntityDetailItem[] items, out TreeModel.ITreeNode[] extraNodes)
 	{
 		info = host.QueryRdb(RdbKind.UseTree, true);
 
@@ -533,12 +533,12 @@ internal class UseTreeView : SearchTreeViewBase
 	/// Forward children come from the local use tree whatever the direction. The inverse is used
 	/// only in local-only mode, and otherwise null leads to a global search.
 	/// </summary>
-	protected override EntityInfo.Hierarchy.EntityDetails.EntityDetailItem[] GetSymbolsFor(uint id, int direction)
+	protected override EntityDetails.EntityDetailItem[] GetSymbolsFor(uint id, int direction)
 	{
-		EntityInfo.Hierarchy.EntityDetails details;
+		EntityDetails details;
 
 		if (symbolTable.UseTree.Entries.TryGetValue(id, out details))
-			return details.Children;
+			return details.Items;
 
 		if (host.Package.Settings.Indexing.Search.TreeBrowserLocalOnlyMode)
 			return symbolTable.UseTree.GetInverse(id);
@@ -609,7 +609,7 @@ internal class OverrideTreeView : SearchTreeViewBase
 		}
 	}
 
-	protected override void LoadSymbols(out EntityInfo info, out EntityInfo.Hierarchy.EntityDetails.EntityDetailItem[] items, out TreeModel.ITreeNode[] extraNodes)
+	protected override void LoadSymbols(out EntityInfo info, out EntityDetails.EntityDetailItem[] items, out TreeModel.ITreeNode[] extraNodes)
 	{
 		info = host.QueryRdb(RdbKind.OverrideTree, true);
 
@@ -619,7 +619,7 @@ internal class OverrideTreeView : SearchTreeViewBase
 		items = BuildHierarchy(info, out extraNodes);
 	}
 
-	protected override EntityInfo.Hierarchy.EntityDetails.EntityDetailItem[] GetSymbolsFor(uint id, int direction)
+	protected override EntityDetails.EntityDetailItem[] GetSymbolsFor(uint id, int direction)
 	{
 		if (direction != 0)
 			return symbolTable.OverrideTree.GetDirect(id);

@@ -465,7 +465,7 @@ internal partial class CppParseController : IParseService
 						// The open document is taken from the in-memory buffer so unsaved edits
 						// are honoured; other files are read from disk. A read failure leaves
 						// Lines null and the file's spans are skipped.
-						if (SymbolUtilities.o2(state.FileName, fileName))
+						if (SymbolUtilities.PathsEqual(state.FileName, fileName))
 							state.Lines = buffer.Text.Split(new[] { '\n' });
 						else
 							state.Lines = File.ReadAllLines(state.FileName);
@@ -822,7 +822,7 @@ internal partial class CppParseController : IParseService
 							// same-named members elsewhere are not highlighted.
 							foreach (var symbol in symbols)
 							{
-								if (symbol.Info.a == SymbolKind.LocalVariable)
+								if (symbol.Info.Kind == SymbolKind.LocalVariable)
 								{
 									symbols = new[] { symbol };
 									break;
@@ -1355,7 +1355,7 @@ internal partial class CppParseController : IParseService
 				{
 					// Declaration search holds only when every symbol has a location or is a
 					// macro; then several symbols are listed together.
-					if (occurrence.Info.l == null && occurrence.Info.a != SymbolKind.Macro)
+					if (occurrence.Info.l == null && occurrence.Info.Kind != SymbolKind.Macro)
 					{
 						isDeclarationSearch = false;
 						break;
@@ -1369,24 +1369,24 @@ internal partial class CppParseController : IParseService
 				}
 
 				var selected = SelectSymbol();
-				if (selected.Info.l != null && selected.Info.a != SymbolKind.Macro)
+				if (selected.Info.l != null && selected.Info.Kind != SymbolKind.Macro)
 				{
 					var pair = context.f1.GetLineInfo(selected.Info.l, selected.Info.c);
 
 					// When the caret is already on the definition, jumping to the single other
 					// declaration alternates between the two.
-					if (SymbolUtilities.o2(selected.Info.l, context.b1) && position.m == pair.c && position.p == pair.e && selected.Overloads != null)
+					if (SymbolUtilities.PathsEqual(selected.Info.l, context.b1) && position.m == pair.c && position.p == pair.e && selected.Overloads != null)
 					{ //We're already in the definition. Jump to declaration.
 						// Bit 4 of the kind flags picks the entries accepted here; the entry at
 						// the current position itself is excluded.
-						var locations = (from x in selected.Overloads where ((int)x.a & 4) == 4 && (!SymbolUtilities.o2(x.b, context.b1) || x.d != selected.Info.c) select x).ToArray();
+						var locations = (from x in selected.Overloads where ((int)x.a & 4) == 4 && (!SymbolUtilities.PathsEqual(x.b, context.b1) || x.d != selected.Info.c) select x).ToArray();
 						if (locations.Length == 1)
 							return new KeyValuePair<string, SourceSpan>(locations[0].b, context.f1.GetLineInfo(locations[0].b, locations[0].d));
 					}
 					return new KeyValuePair<string, SourceSpan>(selected.Info.l, pair);
 				}
 
-				if (selected.Info.a == SymbolKind.Macro)
+				if (selected.Info.Kind == SymbolKind.Macro)
 				{
 					var referenceSearch = ReferenceSearch.CreateForSymbol(context, selected);
 					referenceSearch.Start(false);
@@ -1434,11 +1434,11 @@ internal partial class CppParseController : IParseService
 								// uint.MaxValue marks "not found"; name type 0 is then used and a
 								// warning logged.
 								uint nameType = uint.MaxValue;
-								if (names.o != null)
+								if (names.Entities != null)
 								{
-									foreach (var entry in names.o)
+									foreach (var entry in names.Entities)
 									{
-										if (entry.Value.e == selected.Info.e)
+										if (entry.Value.Id == selected.Info.Id)
 										{
 											nameType = entry.Key;
 											break;
@@ -1461,7 +1461,7 @@ internal partial class CppParseController : IParseService
 										context.e3.WarningFormat("{0} in {1} is not a TU...", new object[] { source.Key, source.Value.FilePath });
 									else
 									{
-										var definition = source.Value.GetSymbolInfo(unit, selected.Info.e, nameType);
+										var definition = source.Value.GetSymbolInfo(unit, selected.Info.Id, nameType);
 										if (definition.l != null)
 										{
 											context.e3.InfoFormat("Found definition in {0}.", new object[] { source.Key });
@@ -1479,13 +1479,13 @@ internal partial class CppParseController : IParseService
 						}
 					}
 
-					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.j(), language = LanguageKind.Definition }, context.f1, context.f1.Backend.Settings.Indexing.Search.FindDefinitionScope, selected.Overloads);
+					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = LanguageKind.Definition }, context.f1, context.f1.Backend.Settings.Indexing.Search.FindDefinitionScope, selected.Overloads);
 
 					var progress = search.PollProgress(context.f1.Backend.Settings.Indexing.Search.GoToDefinitionTimeout);
 					// A single result found within the timeout is jumped to directly; otherwise
 					// the search is shown in a results window.
 					if (progress.IsComplete && progress.Items != null && progress.Items.Count == 1)
-						return new KeyValuePair<string, SourceSpan>(progress.Items[0].c, context.f1.GetLineInfo(progress.Items[0].c, progress.Items[0].b));
+						return new KeyValuePair<string, SourceSpan>(progress.Items[0].FileName, context.f1.GetLineInfo(progress.Items[0].FileName, progress.Items[0].b));
 
 					context.y4.Bindings.l(context.f1, search, selected.Info);
 					throw new OperationCanceledException();
@@ -1496,7 +1496,7 @@ internal partial class CppParseController : IParseService
 				var selected = SelectSymbol();
 				if (selected.Info.g())
 				{
-					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.j(), language = selected.IsFunctionKind ? LanguageKind.FunctionReferences : LanguageKind.References }, context.f1, context.f1.Backend.Settings.Indexing.Search.FindReferencesScope, selected.Overloads);
+					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = selected.IsFunctionKind ? LanguageKind.FunctionReferences : LanguageKind.References }, context.f1, context.f1.Backend.Settings.Indexing.Search.FindReferencesScope, selected.Overloads);
 					context.y4.Bindings.l(context.f1, search, selected.Info);
 					throw new OperationCanceledException();
 				}

@@ -254,7 +254,7 @@ internal class CreateStubForm : DialogFormBase
 			if (value.Source.Name == null)
 				label4.Text = "(global scope)";
 			else
-				label4.Text = EntityInfo.EntityInfo.FormatName(value.Source.Name, null);
+				label4.Text = EntityInfo.Entity.FormatName(value.Source.Name, null);
 
 			// The image list appears to hold six images per glyph kind, so the kind is scaled by
 			// 6; an index outside the list clears the picture instead of throwing.
@@ -295,7 +295,7 @@ internal class CreateStubForm : DialogFormBase
 			try
 			{
 				SourceFileManager.SourceBuffer buffer = globalSettings.FileManager.GetFileContent(currentInsertionPoint.Source.File);
-				int[] range = new int[] { boundaries[currentInsertionIndex].Offset, bounds.Value.EndOffset };
+				int[] range = new int[] { boundaries[currentInsertionIndex].Offset, bounds.Value.End };
 				// An end offset before the start is replaced with int.MaxValue, so the range runs
 				// to the end of the text.
 				if (range[1] < range[0])

@@ -124,19 +124,19 @@ internal class DiagnosticsFile : IDisposable
 
 	int[] lineOffsets;
 
-	public DiagnosticsFile(SourceFileManager manager, string fileName, SourceFileManager.SourceBuffer contents, FileTracker.h result, bool collectBraces, Logger.ILogContext log)
+	public DiagnosticsFile(SourceFileManager manager, string fileName, SourceFileManager.SourceBuffer contents, FileTracker.Diagnostics result, bool collectBraces, Logger.ILogContext log)
 	{
 		buffer = contents;
 		this.fileName = fileName;
-		SetDiagnostics(result.d);
-		AnalyzeStructure(contents, result.b, collectBraces);
-		FixIts = BuildFixIts(contents, result.a, fileName);
-		IncludePaths = result.c;
-		if (result.f != null)
+		SetDiagnostics(result.Errors);
+		AnalyzeStructure(contents, result.Structure, collectBraces);
+		FixIts = BuildFixIts(contents, result.FixIts, fileName);
+		IncludePaths = result.IncludePaths;
+		if (result.RdbData != null)
 		{
 			try
 			{
-				RdbInfo = EntityInfo.q(result.f);
+				RdbInfo = EntityInfo.Parse(result.RdbData);
 				if (RdbInfo.e != null)
 					TagProvider = new z3(contents, RdbInfo, this);
 			}
@@ -145,11 +145,11 @@ internal class DiagnosticsFile : IDisposable
 				log.LogException(ex, "while trying to parse advanced RDB info block");
 			}
 		}
-		if (result.e != null)
+		if (result.QuoteData != null)
 		{
 			try
 			{
-				var diag = FileTracker.m(result.e);
+				var diag = FileTracker.m(result.QuoteData);
 				if (diag?.a != null)
 				{
 					var list = new List<GalleRio.GUI.CodeQuote>();
@@ -159,7 +159,7 @@ internal class DiagnosticsFile : IDisposable
 					foreach (var q in diag.a)
 					{
 						SourceFileManager.SourceBuffer x;
-						if (SymbolUtilities.o2(q.a, fileName))
+						if (SymbolUtilities.PathsEqual(q.a, fileName))
 							x = contents;
 						else
 							x = manager.GetFileContent(q.a);
@@ -205,7 +205,7 @@ internal class DiagnosticsFile : IDisposable
 			return null;
 		List<OffsetPair<int, PendingEdge>> edges = new List<OffsetPair<int, PendingEdge>>();
 		List<PendingFixIt> pending = new List<PendingFixIt>();
-		FixItEntry[] ret = FunctionalHelpers.u(diagnostics, q => new FixItEntry() { Diagnostic = q.a });
+		FixItEntry[] ret = FunctionalHelpers.ConvertAll(diagnostics, q => new FixItEntry() { Diagnostic = q.a });
 		for (int i = 0; i < diagnostics.Length; i++)
 		{
 			var rawFixIts = diagnostics[i].b;
@@ -216,7 +216,7 @@ internal class DiagnosticsFile : IDisposable
 				{
 					foreach (var fixIt in parsed)
 					{
-						if (!SymbolUtilities.o2(fixIt.c, fileName))
+						if (!SymbolUtilities.PathsEqual(fixIt.c, fileName))
 							continue;
 
 						var item = new PendingFixIt() { Index = i, Range = fixIt };
@@ -230,7 +230,7 @@ internal class DiagnosticsFile : IDisposable
 							// A move whose source is in another file is dropped: it is never added
 							// to pending. The two edges already added only write into an item
 							// nobody reads.
-							if (!SymbolUtilities.o2(fixIt.f, fileName))
+							if (!SymbolUtilities.PathsEqual(fixIt.f, fileName))
 								continue;
 							edges.Add(new OffsetPair<int, PendingEdge>(fixIt.j, new PendingEdge() { Pending = item, IsActive = true }));
 							edges.Add(new OffsetPair<int, PendingEdge>(fixIt.j + fixIt.b, new PendingEdge() { Pending = item }));
@@ -668,7 +668,7 @@ internal class DiagnosticsFile : IDisposable
 					var tags = new List<Dravidor.LanguageServices.Interfaces.IStaticSmartTag>();
 					for (int i = 0; i < r.Length; i++)
 					{
-						if (!SymbolUtilities.o2(r[i].c, fileName))
+						if (!SymbolUtilities.PathsEqual(r[i].c, fileName))
 							continue;
 						TextPoint rangeStart = new TextPoint(r[i].d.iStartLine, r[i].d.iStartIndex);
 						TextPoint rangeEnd = new TextPoint(r[i].d.iEndLine, r[i].d.iEndIndex);
@@ -885,7 +885,7 @@ internal class DiagnosticsFile : IDisposable
 
 	public bool TryTranslateOffset(string file, ref int offset, SourceFileManager.SourceBuffer target)
 	{
-		if (!SymbolUtilities.o2(file, fileName))
+		if (!SymbolUtilities.PathsEqual(file, fileName))
 			return false;
 		// Goes through a line/column position, so the offset holds even if the two buffers encode
 		// the text differently.

@@ -28,6 +28,8 @@ public class EntityInfo
 	public Hierarchy Relations;
 	/// <summary>The byte ranges of the class and function bodies.</summary>
 	public LayoutInfo ClassLayout;
+	/// <summary>Where the file names interfaces (base classes) whose methods it may implement.</summary>
+	public u e;
 
 	public static EntityInfo Parse(byte[] data)
 	{
@@ -42,6 +44,17 @@ public class EntityInfo
 	/// <summary>
 	/// The innermost body that holds the byte offset (a zero-length range when none does).
 	/// </summary>
+	/// <summary>
+	/// The symbol of an index (an empty one when there is none).
+	/// </summary>
+	public Entity p(uint id)
+	{
+		Entity entity;
+		if (Entities == null || !Entities.TryGetValue(id, out entity))
+			return default(Entity);
+		return entity;
+	}
+
 	public LayoutInfo.ClassBounds FindBoundsAt(int offset)
 	{
 		LayoutInfo.ClassBounds best = new LayoutInfo.ClassBounds(uint.MaxValue, 0, 0);
@@ -181,6 +194,8 @@ public class EntityInfo
 	public class Hierarchy
 	{
 		public Dictionary<uint, EntityDetails> Entries = new Dictionary<uint, EntityDetails>();
+		/// <summary>The entry of the file itself (its top-level symbols).</summary>
+		public EntityDetails b;
 
 		public EntityDetails.EntityDetailItem[] GetDirect(uint id)
 		{
@@ -217,6 +232,8 @@ public class EntityInfo
 	public class LayoutInfo
 	{
 		public Dictionary<uint, ClassBounds> Classes = new Dictionary<uint, ClassBounds>();
+		/// <summary>All the bodies in file order.</summary>
+		public ClassBounds[] c;
 
 		/// <summary>The byte range of a body in the file.</summary>
 		[Serializable]
@@ -232,6 +249,33 @@ public class EntityInfo
 				Start = start;
 				End = end;
 			}
+
+			/// <summary>
+			/// True when the bounds hold a body (a zero-length range stands for none).
+			/// </summary>
+			public bool b()
+			{
+				return End != Start;
+			}
+		}
+	}
+
+	/// <summary>
+	/// The places the file refers to interfaces: a, those places.
+	/// </summary>
+	[Serializable]
+	public class u
+	{
+		public InterfaceMember[] a;
+
+		/// <summary>
+		/// A reference to an interface: a, the methods to implement; b, its byte offset.
+		/// </summary>
+		[Serializable]
+		public struct InterfaceMember
+		{
+			public uint[] a;
+			public int b;
 		}
 	}
 

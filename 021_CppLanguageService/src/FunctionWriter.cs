@@ -64,7 +64,7 @@ internal class FunctionWriter
 		List<SourceText.i> result = new List<SourceText.i>();
 		// The types are computed once so that the assignment lines and the parameter list use the
 		// same formatted text.
-		string[] parameterTypes = FunctionalHelpers.u<s11.c, string>(parameters, GetParameterType);
+		string[] parameterTypes = FunctionalHelpers.ConvertAll<s11.c, string>(parameters, GetParameterType);
 		SourceText.i item = new SourceText.i(0);
 		if (layout != null && layout.Assignments != null)
 		{
@@ -205,7 +205,7 @@ internal class FunctionWriter
 					}
 				}
 				// Field initializers come first, then assignments, each written as Text(param).
-				foreach (Layout.ArgumentSlot item3 in FunctionalHelpers.t<Layout.ArgumentSlot>(new IEnumerable<Layout.ArgumentSlot>[] { layout.FieldInitializers, layout.Assignments }))
+				foreach (Layout.ArgumentSlot item3 in FunctionalHelpers.Concat<Layout.ArgumentSlot>(new IEnumerable<Layout.ArgumentSlot>[] { layout.FieldInitializers, layout.Assignments }))
 				{
 					string value3 = flag2 ? ":" : ",";
 					if (!flag)

@@ -41,42 +41,42 @@ internal class ShowContainingTypeCommand : mp1
 
     protected override ICodeMapNode[] SearchRelatedNodes(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
     {
-        if (info == null || info.h == null || info.o == null)
+        if (info == null || info.Relations == null || info.Entities == null)
             return null;
 
         List<ICodeMapNode> result = new List<ICodeMapNode>();
-        foreach (KeyValuePair<uint, EntityInfo.c.EntityDetails> pair in info.h.f)
+        foreach (KeyValuePair<uint, EntityDetails> pair in info.Relations.Entries)
         {
-            if (pair.Value.d == null)
+            if (pair.Value.Items == null)
                 continue;
 
-            foreach (EntityInfo.c.EntityDetails.EntityDetailItem child in pair.Value.d)
+            foreach (EntityDetails.EntityDetailItem child in pair.Value.Items)
             {
-                if (child.a != entityId)
+                if (child.Id != entityId)
                     continue;
 
-                EntityInfo.EntityInfo container;
+                EntityInfo.Entity container;
                 // Stops scanning this container's members as soon as the match is found, whether
                 // or not a node is made.
-                if (!info.o.TryGetValue(pair.Value.c, out container))
+                if (!info.Entities.TryGetValue(pair.Value.Id, out container))
                     break;
 
-                MethodSignature signature = manager.GetSymbolInfo(file, container.e, pair.Value.c);
-                if (signature.e == null)
+                MethodSignature signature = manager.GetSymbolInfo(file, container.Id, pair.Value.Id);
+                if (signature.Id == null)
                     break;
 
-                ICodeMapNode parent = CodeMapCommandProvider.GetOrCreateNode(tr, signature.j(), CodeMapCommandProvider.ToNodeType(pair.Value.a), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
+                ICodeMapNode parent = CodeMapCommandProvider.GetOrCreateNode(tr, signature.ToSearchOptions(), CodeMapCommandProvider.ToNodeType(pair.Value.Kind), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
                 if (parent == null)
                     break;
 
                 // Only members that already have nodes get linked. No new member nodes are created
                 // here.
-                foreach (EntityInfo.c.EntityDetails.EntityDetailItem member in pair.Value.d)
+                foreach (EntityDetails.EntityDetailItem member in pair.Value.Items)
                 {
-                    EntityInfo.EntityInfo memberInfo;
-                    if (info.o.TryGetValue(member.a, out memberInfo))
+                    EntityInfo.Entity memberInfo;
+                    if (info.Entities.TryGetValue(member.Id, out memberInfo))
                     {
-                        ICodeMapNode memberNode = tr.FindNode(memberInfo.e);
+                        ICodeMapNode memberNode = tr.FindNode(memberInfo.Id);
                         if (memberNode != null)
                             tr.CreateLinkIfMissing(parent, memberNode, CodeMapLinkType.Contains);
                     }
@@ -126,11 +126,11 @@ internal class AddToRealtimeWatchCommand : mp1
     /// </summary>
     protected override ICodeMapNode[] AddEntityToWatch(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
     {
-        EntityInfo.EntityInfo entity;
-        if (!info.o.TryGetValue(entityId, out entity))
+        EntityInfo.Entity entity;
+        if (!info.Entities.TryGetValue(entityId, out entity))
             throw new Exception("Failed to retireve entity name");
 
-        sd1.p1.s1().v1(new RealtimeWatchRequest.ByClangID { ClangGlobalID = entity.e, DemangledName = entity.h() });
+        sd1.p1.s1().v1(new RealtimeWatchRequest.ByClangID { ClangGlobalID = entity.Id, DemangledName = entity.GetFullName() });
         return null;
     }
 }
@@ -162,20 +162,20 @@ internal class ShowTypeContentsCommand : mp1
     /// </summary>
     protected override ICodeMapNode[] CollectTypeMembers(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
     {
-        if (info == null || info.h == null || info.o == null)
+        if (info == null || info.Relations == null || info.Entities == null)
             return null;
 
         List<ICodeMapNode> result = new List<ICodeMapNode>();
-        EntityInfo.c.EntityDetails details;
-        if (info.h.f.TryGetValue(entityId, out details) && details.d != null)
+        EntityDetails details;
+        if (info.Relations.Entries.TryGetValue(entityId, out details) && details.Items != null)
         {
-            foreach (EntityInfo.c.EntityDetails.EntityDetailItem member in details.d)
+            foreach (EntityDetails.EntityDetailItem member in details.Items)
             {
-                EntityInfo.EntityInfo memberInfo;
-                if (info.o.TryGetValue(member.a, out memberInfo))
+                EntityInfo.Entity memberInfo;
+                if (info.Entities.TryGetValue(member.Id, out memberInfo))
                 {
-                    SymbolUtilities.SearchOptions location = new SymbolUtilities.SearchOptions { h = memberInfo.e, a = memberInfo.d };
-                    ICodeMapNode memberNode = CodeMapCommandProvider.GetOrCreateNode(tr, location, CodeMapCommandProvider.ToNodeType(member.b), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
+                    SymbolUtilities.SearchOptions location = new SymbolUtilities.SearchOptions { Id = memberInfo.Id, Scope = memberInfo.Scope };
+                    ICodeMapNode memberNode = CodeMapCommandProvider.GetOrCreateNode(tr, location, CodeMapCommandProvider.ToNodeType(member.Kind), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
                     if (memberNode != null)
                     {
                         result.Add(memberNode);
@@ -256,9 +256,9 @@ internal class CodeMapCommandProvider : CompletionSource
                 {
                     MethodSignature signature = new MethodSignature()
                     {
-                        e = location.h,
-                        i = location.d ? SymbolKind2.Definition : SymbolKind2.Declaration,
-                        f = node.Name
+                        Id = location.Id,
+                        ReferenceKind = location.IsDefinition ? SymbolKind2.Definition : SymbolKind2.Declaration,
+                        Name = node.Name
                     };
                     context.Backend.Bindings.l(context, search, signature);
                 });
@@ -299,7 +299,7 @@ internal class CodeMapCommandProvider : CompletionSource
         var bUseID = !string.IsNullOrEmpty(id);
         if (id == "???")
             id = null;
-        return new SymbolUtilities.SearchOptions { h = node.UniqueID, c = id, d = bUseID };
+        return new SymbolUtilities.SearchOptions { Id = node.UniqueID, c = id, IsDefinition = bUseID };
     }
 
     internal static CodeMapNodeType ToNodeType(SymbolKind kind)
@@ -326,22 +326,22 @@ internal class CodeMapCommandProvider : CompletionSource
         if (type == CodeMapNodeType.Undefined)
             return null;
 
-        var existing = tr.FindNode(req.h);
+        var existing = tr.FindNode(req.Id);
         if (existing == null)
         {
-            existing = tr.CreateNode(req.h);
+            existing = tr.CreateNode(req.Id);
             if (UseNameForDisplayName)
             {
-                existing.Name = EntityInfo.EntityInfo.f(req.b());
-                existing.Description = req.b();
+                existing.Name = EntityInfo.Entity.StripScope(req.GetName());
+                existing.Description = req.GetName();
             }
             else
             {
-                existing.Name = req.b();
+                existing.Name = req.GetName();
             }
 
             existing.Type = type;
-            if (req.d)
+            if (req.IsDefinition)
                 existing.IDForLocationSearches = string.IsNullOrEmpty(req.c) ? "???" : req.c;
         }
 
@@ -364,7 +364,7 @@ internal class CodeMapCommandProvider : CompletionSource
     internal static SymbolUtilities.SourceFile ToNodeFlags(ICodeMapNode node)
     {
         var fields = GetLocationInfo(node);
-        var result = new SymbolUtilities.SourceFile() { b = fields.d, c = fields.h };
+        var result = new SymbolUtilities.SourceFile() { b = fields.IsDefinition, c = fields.Id };
         switch (node.Type)
         {
             case CodeMapNodeType.Function:

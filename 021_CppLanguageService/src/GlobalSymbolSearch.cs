@@ -40,16 +40,16 @@ internal class GlobalSymbolSearch
 			this.Message = null;
 			switch (status.b)
 			{
-			case CppEngine.SymbolSearchPhase.STREAMING_ELEMENTS_FROM_CACHE:
+			case CppEngine.SymbolSearchPhase.sspAccessingCache:
 				this.Message = "Accessing cache...";
 				break;
-			case CppEngine.SymbolSearchPhase.PARSING_FILES:
+			case CppEngine.SymbolSearchPhase.sspBuildingFiles:
 				this.Message = (string.IsNullOrEmpty(status.c) ? "Building files..." : ("Building " + Path.GetFileName(status.c) + " ..."));
 				break;
-			case CppEngine.SymbolSearchPhase.SAVING_CACHE:
+			case CppEngine.SymbolSearchPhase.sspUpdatingCache:
 				this.Message = (string.IsNullOrEmpty(status.c) ? "Updating cache..." : ("Caching " + Path.GetFileName(status.c) + " ..."));
 				break;
-			case CppEngine.SymbolSearchPhase.POSTPROCESSING:
+			case CppEngine.SymbolSearchPhase.sspCheckingNonCachedFiles:
 				this.Message = (string.IsNullOrEmpty(status.c) ? "Finalizing..." : ("Checking " + Path.GetFileName(status.c) + " ..."));
 				break;
 			default:
@@ -252,7 +252,7 @@ internal class GlobalSymbolSearch
 			{
 				this.results.Add(new SymbolUtilities.SymbolResult
 				{
-					c = seed.b,
+					FileName = seed.b,
 					b = seed.d
 				});
 			}

@@ -12,7 +12,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 {
 	ReferenceQuery _Span;
 	private TextPoint _DeclarationEnd, _NameLocation;
-	private EntityInfo.EntityInfo _entity;
+	private EntityInfo.Entity _entity;
 	private IVsTextView _View;
 	private CompletionContext _LexerSet;
 	private ParseContext _Query;
@@ -27,7 +27,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 		Extended
 	}
 
-	private ImplementationSmartTag(ReferenceQuery span, TextPoint declarationEnd, TextPoint nameLocation, EntityInfo.EntityInfo entity, IVsTextView txtView, CompletionContext lexer, ParseContext query, string entityName, ImplementationKind mode)
+	private ImplementationSmartTag(ReferenceQuery span, TextPoint declarationEnd, TextPoint nameLocation, EntityInfo.Entity entity, IVsTextView txtView, CompletionContext lexer, ParseContext query, string entityName, ImplementationKind mode)
 	{
 		_Span = span;
 		_DeclarationEnd = declarationEnd;
@@ -64,7 +64,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 			ReferenceQuery _span = new ReferenceQuery(target.view.OffsetToPosition(target.scopeItem.StartOffset), declarationEnd);
 			if (!context.Implementations.CanImplement(_span))
 				return null;
-			if (context.Implementations.HasImplementation(target.leafSet.Key))
+			if (context.Implementations.HasImplementation(target.leafSet.Id))
 				return null;
 
 			string symbolInfoBlock;
@@ -92,7 +92,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 			if (!typeStartMarker.IsValid)
 				return null;
 
-			string lookupName = EntityInfo.EntityInfo.NormalizeName(target.leafSet.GetName());
+			string lookupName = EntityInfo.Entity.NormalizeName(target.leafSet.GetName());
 
 			bool prefixNeedsToBeRemoved = false;
 			// Destructor names carry a '~' that the signature parser is not given. For a
@@ -227,7 +227,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 		try
 		{
 			EntityInfo sourceEntityRange = _Query.GetEntityInfo(RdbKind.Definitions, true);
-			if (sourceEntityRange == null || sourceEntityRange.Ranges == null || sourceEntityRange.Details == null)
+			if (sourceEntityRange == null || sourceEntityRange.ClassLayout == null || sourceEntityRange.Relations == null)
 				throw new Exception("Cannot fetch entity range information block");
 
 			SourceFileManager.SourceBuffer sourceFile = _Query.FileManager.GetFileContent(_Query.FileName);
@@ -250,8 +250,8 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 			if (!CallHierarchyTreeView.IsCallKind(entityRangeLeaf.Kind))
 				throw new Exception("The specified entity is not a function/method");
 
-			EntityInfo.EntityInfo _internalName;
-			if (!sourceEntityRange.Names.TryGetValue(bounds.Id, out _internalName))
+			EntityInfo.Entity _internalName;
+			if (!sourceEntityRange.Entities.TryGetValue(bounds.Id, out _internalName))
 				throw new Exception("Cannot determine entity name");
 
 			int bodyStartOffset = sourceFile.MapOffset(bounds.Start);
@@ -272,7 +272,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 			string textStream;
 			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(_View.GetTextStream(startLine, startIndex, endLine, endIndex, out textStream));
 
-			string sourceEntityName = EntityInfo.EntityInfo.NormalizeName(_internalName.GetName());
+			string sourceEntityName = EntityInfo.Entity.NormalizeName(_internalName.GetName());
 			if (sourceEntityName.StartsWith("~"))
 				sourceEntityName = sourceEntityName.Substring(1);
 
@@ -283,7 +283,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 			string initp = _Query.GetImplementationFilePath(true);
 			// The generated definition needs the fully qualified name so it binds to the class
 			// member when placed in another file.
-			parser.ReplaceName(EntityInfo.EntityInfo.NormalizeName(_internalName.GetFullName()));
+			parser.ReplaceName(EntityInfo.Entity.NormalizeName(_internalName.GetFullName()));
 
 			// Qualifying nested type names is best effort. A failure is logged and the signature
 			// is still emitted with the names as written.
@@ -330,11 +330,11 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 				bool style = _Query.Engine.Settings.Formatting.NewLines.MemberInitializers == (CppEngine.Statements.StatementFormattingSettings.MemberInitializerLayout)3;
 				injectedDecl.IncreaseIndent();
 
-				if (sourceEntityRange.Details.Entries.TryGetValue(entityRangeLeaf.ParentId, out var baseClasses) && baseClasses.Members != null)
+				if (sourceEntityRange.Relations.Entries.TryGetValue(entityRangeLeaf.ParentId, out var baseClasses) && baseClasses.Items != null)
 				{
-					foreach (var b in baseClasses.Members)
+					foreach (var b in baseClasses.Items)
 					{
-						if (b.Kind == SymbolKind.BaseClass && sourceEntityRange.Names.TryGetValue(b.Id, out EntityInfo.EntityInfo name))
+						if (b.Kind == SymbolKind.BaseClass && sourceEntityRange.Entities.TryGetValue(b.Id, out EntityInfo.Entity name))
 						{
 							string nm = name.GetName();
 							if (!style)

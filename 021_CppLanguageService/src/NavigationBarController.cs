@@ -86,7 +86,7 @@ internal class NavigationBarController
 	internal void HandleContextChanged(IVsTextView pView, CompletionContext context, DiagnosticsFile location, string currentLineText)
 	{
 		IBaseNavigationBar bar = m_Bar;
-		if (bar != null && location.RdbInfo != null && location.RdbInfo.Project != null && location.RdbInfo.File != null && location.RdbInfo.Symbols != null)
+		if (bar != null && location.RdbInfo != null && location.RdbInfo.Project != null && location.RdbInfo.File != null && location.RdbInfo.Outline != null)
 		{
 			// The outline is rebuilt only when all of the symbol data is present; otherwise the
 			// last parsed scopes stay.
@@ -228,7 +228,7 @@ internal class NavigationBarController
 
 		if (retFuncPointer != null && scopes.Entities != null)
 		{
-			EntityInfo.EntityInfo entities;
+			EntityInfo.Entity entities;
 			if (scopes.Entities.TryGetValue(retFuncPointer.Id, out entities))
 			{
 				return new NavigationTarget() { scopeItem = retFuncPointer, leafSet = entities, view = loc };
@@ -310,7 +310,7 @@ internal class NavigationBarController
 	public class NavigationTarget
 	{
 		public FileOutline.Entity scopeItem;
-		public EntityInfo.EntityInfo leafSet;
+		public EntityInfo.Entity leafSet;
 		public DiagnosticsFile view;
 	}
 }

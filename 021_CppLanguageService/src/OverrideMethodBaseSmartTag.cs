@@ -25,10 +25,10 @@ class NameRegistry
 	/// <summary>
 	/// The lock guards the dictionary because registration and lookup may run on different threads.
 	/// </summary>
-	public void Register(EntityInfo.EntityInfo entity)
+	public void Register(EntityInfo.Entity entity)
 	{
 		lock(m_ProcessedClasses)
-			m_ProcessedClasses[entity.e] = true;
+			m_ProcessedClasses[entity.Id] = true;
 	}
 
 	public bool IsRegistered(string name)
@@ -44,13 +44,13 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 	IVsTextView m_vTextView;
 	TextPoint m_Position;
 	EntityInfo.u.InterfaceMember MethodRef;
-	EntityInfo.EntityInfo Class;
+	EntityInfo.Entity Class;
 	string MethodName;
-	EntityInfo.EntityInfo[] OverridableMethods;
+	EntityInfo.Entity[] OverridableMethods;
 	ParseContext Project;
 
 	public SmartTagImplementer(CompletionContext f, Microsoft.VisualStudio.TextManager.Interop.IVsTextView d, TextPoint g, EntityInfo.u.InterfaceMember e,
-		EntityInfo.EntityInfo a, string b, EntityInfo.EntityInfo[] c, ParseContext h)
+		EntityInfo.Entity a, string b, EntityInfo.Entity[] c, ParseContext h)
 	{
 		GlobalServices = f;
 		m_vTextView = d;
@@ -112,7 +112,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 		{
 			int character;
 			EntityInfo Class = Project.s4(RdbKind.IncludeBaseClassDeclToDeclLinks, true);
-			if (Class == null || Class.n == null || Class.h == null || Class.e == null)
+			if (Class == null || Class.ClassLayout == null || Class.Relations == null || Class.e == null)
 				throw new Exception("Cannot fetch entity range information block");
 
 			SourceFileManager.SourceBuffer FileContents = Project.f1.GetFileContent(Project.b1);
@@ -130,10 +130,10 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			if (Method.a == null)
 				throw new Exception("Interface reference no longer exists");
 
-			EntityInfo.d.ClassBounds bounds = Class.s(character);
+			EntityInfo.LayoutInfo.ClassBounds bounds = Class.FindBoundsAt(character);
 			if (!bounds.b())
 				throw new Exception("Cannot locate class bounds");
-			int classEnd = FileContents.MapOffset(bounds.a);
+			int classEnd = FileContents.MapOffset(bounds.End);
 			// The mapped end offset must fall inside the text and point at '}', otherwise the
 			// computed insertion point would not sit inside the class body.
 			if (classEnd >= FileContents.Text.Length)
@@ -141,8 +141,8 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			if (FileContents.Text[classEnd] != '}')
 				throw new Exception("Class declaration does not end with '}'");
 			
-			EntityInfo.EntityInfo cid = Class.p(bounds.c);
-			if (cid.e == null)
+			EntityInfo.Entity cid = Class.p(bounds.Id);
+			if (cid.Id == null)
 				throw new Exception("Cannot determine full class name");
 
 			//Find indentation of the closing brace
@@ -176,35 +176,35 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			foreach(uint id in Method.a)
 			{
 				EntityInfo.EntityKindInfo ei;
-				if (!Class.r().TryGetValue(id, out ei))
+				if (!Class.GetKinds().TryGetValue(id, out ei))
 					continue;
 
 				// Entries whose base id is uint.MaxValue have no base declaration to copy a
 				// signature from, so they are skipped.
-				if (ei.a == uint.MaxValue)
+				if (ei.ParentId == uint.MaxValue)
 					continue;
 
 				MemberGroup mg;
 				// Members are grouped by base entity id, and groups sharing the same declaring
 				// file share one ImplementedType, so each file's declaration data is loaded at
 				// most once.
-				if(!MethodGroups.TryGetValue(ei.a, out mg))
+				if(!MethodGroups.TryGetValue(ei.ParentId, out mg))
 				{
-					EntityInfo.EntityInfo Base = Class.p(ei.a);
-					if(Base.e == null)
+					EntityInfo.Entity Base = Class.p(ei.ParentId);
+					if(Base.Id == null)
 						continue;
-					MethodSignature bi = Project.p4(new EntityInfo.c.EntityDetails.EntityDetailItem((int)ei.a, 0), Base);
+					MethodSignature bi = Project.p4(new EntityDetails.EntityDetailItem((int)ei.ParentId, 0), Base);
 					if (bi.l == null)
 						continue;
 
 					ImplementedType vic;
 					if(!VirtualBases.TryGetValue(bi.l, out vic))
 						vic = VirtualBases[bi.l] = new ImplementedType(bi.l);
-					mg = MethodGroups[ei.a] = new MemberGroup(bi, vic);
+					mg = MethodGroups[ei.ParentId] = new MemberGroup(bi, vic);
 				}
 
-				EntityInfo.EntityInfo derived = Class.p(id);
-				if(derived.e != null)
+				EntityInfo.Entity derived = Class.p(id);
+				if(derived.Id != null)
 					mg.AddMember(derived);
 			}
 
@@ -214,7 +214,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 				// Load does its work only on the first call for a given ImplementedType and throws
 				// if the declaration data lacks the ranges needed to cut out stubs.
 				MethodGroup.group.Load(Project.j5, Project.f1);
-				foreach (EntityInfo.EntityInfo cls in MethodGroup.Members)
+				foreach (EntityInfo.Entity cls in MethodGroup.Members)
 				{
 					SignatureTemplate Function = MethodGroup.group.GetStub(cls);
 					// Members whose name or declaration range cannot be found in the declaring
@@ -248,7 +248,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 				// in-class declaration has been rendered, so the declaration keeps the plain name.
 				if (!inline)
 				{
-					f.PrefixName(cid.h() + "::");
+					f.PrefixName(cid.GetFullName() + "::");
 					SignatureTemplate.IndentedWriter npp = f.Render(Project.y4, f.IsMultiline, Project.l2, Project.p3, SignatureTemplate.RenderMode.Minimal, "");
 					InsertFunctionBodyBlock(npp);
 					NPPNewLines.AddRange(npp.Finish());
@@ -342,24 +342,24 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			{
 				m_Info = manager.FetchRdbDataBlock(file, TypeName, RdbKind.DeclarationRanges, true);
 				m_Contents = manager.GetFileContent(TypeName);
-				if (m_Info.o == null || m_Info.n == null)
+				if (m_Info.Entities == null || m_Info.ClassLayout == null)
 					throw new Exception("Cannot extract advanced RDB info for " + TypeName);
-				foreach (KeyValuePair<uint, EntityInfo.EntityInfo> entry in m_Info.o)
-					m_IdsByName[entry.Value.e] = entry.Key;
+				foreach (KeyValuePair<uint, EntityInfo.Entity> entry in m_Info.Entities)
+					m_IdsByName[entry.Value.Id] = entry.Key;
 			}
 		}
 
-		public SignatureTemplate GetStub(EntityInfo.EntityInfo entity)
+		public SignatureTemplate GetStub(EntityInfo.Entity entity)
 		{
 			uint id;
-			if (!m_IdsByName.TryGetValue(entity.e, out id))
+			if (!m_IdsByName.TryGetValue(entity.Id, out id))
 				return null;
-			EntityInfo.d.ClassBounds bounds;
-			if (!m_Info.n.e.TryGetValue(id, out bounds) || !bounds.b())
+			EntityInfo.LayoutInfo.ClassBounds bounds;
+			if (!m_Info.ClassLayout.Classes.TryGetValue(id, out bounds) || !bounds.b())
 				return null;
-			// The stub is parsed from the declaration's byte range, from bounds.d up to bounds.a,
+			// The stub is parsed from the declaration's byte range, from bounds.Start up to bounds.End,
 			// decoded as UTF-8 from the declaring file's contents.
-			return SignatureTemplate.Parse(Encoding.UTF8.GetString(m_Contents.Utf8Bytes, bounds.d, bounds.a - bounds.d), new TextPoint(0, 0), EntityInfo.EntityInfo.g(entity.c()), false, false);
+			return SignatureTemplate.Parse(Encoding.UTF8.GetString(m_Contents.Utf8Bytes, bounds.Start, bounds.End - bounds.Start), new TextPoint(0, 0), EntityInfo.Entity.NormalizeName(entity.GetName()), false, false);
 		}
 	}
 
@@ -368,7 +368,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 		public readonly MethodSignature signature;
 		bool m_bSorted;
 		public readonly ImplementedType group;
-		readonly List<EntityInfo.EntityInfo> m_Members = new List<EntityInfo.EntityInfo>();
+		readonly List<EntityInfo.Entity> m_Members = new List<EntityInfo.Entity>();
 
 		public MemberGroup(MethodSignature signature, ImplementedType group)
 		{
@@ -376,20 +376,20 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			this.group = group;
 		}
 
-		public void AddMember(EntityInfo.EntityInfo member)
+		public void AddMember(EntityInfo.Entity member)
 		{
 			m_Members.Add(member);
 			m_bSorted = false;
 		}
 
-		public IEnumerable<EntityInfo.EntityInfo> Members
+		public IEnumerable<EntityInfo.Entity> Members
 		{
 			get
 			{
 				// Sorting happens lazily on read, and any later AddMember marks the list unsorted
 				// again.
 				if (!m_bSorted)
-					m_Members.Sort((x, y) => x.h().CompareTo(y.h()));
+					m_Members.Sort((x, y) => x.GetFullName().CompareTo(y.GetFullName()));
 				m_bSorted = true;
 				return m_Members;
 			}

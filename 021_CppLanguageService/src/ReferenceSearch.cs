@@ -83,7 +83,7 @@ internal abstract class ReferenceSearch
 
 	public static ReferenceSearch CreateForSymbol(ParseContext context, SourceFileManager.SymbolEntry entry)
 	{
-		ShortParsedExpression expression = new ShortParsedExpression(new SymbolReference(0, (uint)entry.Info.Index, 0u), default(ReferenceQuery), "", new EntityInfo(entry.Info.Id, (string)null));
+		ShortParsedExpression expression = new ShortParsedExpression(new SymbolReference(0, (uint)entry.Info.Index, 0u), default(ReferenceQuery), "", new EntityInfo.Entity(entry.Info.Id, (string)null));
 		return new TypeHierarchySearch(context, expression, true);
 	}
 
@@ -185,7 +185,7 @@ internal abstract class ReferenceSearch
 					if (!progress.IsComplete)
 						return null;
 
-					references.AddReferences(targets[i].name, context.Text, targets[i].kind, FunctionalHelpers.Map<SymbolUtilities.SymbolResult, SymbolUtilities.SeedSymbol>(progress.Items, item => item.ToSeed()), this.SaveAllFiles);
+					references.AddReferences(targets[i].name, context.Text, targets[i].kind, FunctionalHelpers.Select<SymbolUtilities.SymbolResult, SymbolUtilities.SeedSymbol>(progress.Items, item => item.ToSeed()), this.SaveAllFiles);
 				}
 			}
 			return references;
@@ -225,7 +225,7 @@ internal abstract class ReferenceSearch
 			public SymbolKind kind;
 			public string name;
 
-			public ReferenceTarget(EntityDetails.EntityDetailItem item, EntityInfo entity)
+			public ReferenceTarget(EntityDetails.EntityDetailItem item, EntityInfo.Entity entity)
 			{
 				this.query = new GlobalSymbolSearch.SearchRequest { options = new SymbolUtilities.SearchOptions { Id = entity.Id }, language = LanguageKind.References };
 				this.kind = item.Kind;
@@ -302,7 +302,7 @@ internal abstract class ReferenceSearch
 			foreach (SymbolUtilities.SearchOptions options in visited.Values)
 				unique[options.GetKey()] = options;
 
-			return FunctionalHelpers.ToArray<ReferenceTarget>(FunctionalHelpers.Map<SymbolUtilities.SearchOptions, ReferenceTarget>(unique.Values, CreateTarget));
+			return FunctionalHelpers.ToArray<ReferenceTarget>(FunctionalHelpers.Select<SymbolUtilities.SearchOptions, ReferenceTarget>(unique.Values, CreateTarget));
 		}
 
 		private ReferenceTarget CreateTarget(SymbolUtilities.SearchOptions options)
@@ -334,14 +334,14 @@ internal abstract class ReferenceSearch
 			using (SearchContext.SearchContextHandle handle = host.AcquireSearchContext(null, null, false))
 			{
 				DiagnosticsFile file = handle?.Owner?.Owner;
-				if (file != null && file.RdbInfo != null && file.RdbInfo.EntitiesById != null && file.RdbInfo.Relations != null)
+				if (file != null && file.RdbInfo != null && file.RdbInfo.Entities != null && file.RdbInfo.Relations != null)
 				{
 					uint id = FindSymbolId(file);
 					// The value uint.MaxValue means FindSymbolId found no matching entry.
 					if (id != uint.MaxValue)
 					{
-						EntityInfo entity;
-						if (file.RdbInfo.EntitiesById.TryGetValue(id, out entity))
+						EntityInfo.Entity entity;
+						if (file.RdbInfo.Entities.TryGetValue(id, out entity))
 						{
 							targets.Clear();
 							targets.Add(new ReferenceTarget
@@ -353,13 +353,13 @@ internal abstract class ReferenceSearch
 						}
 
 						EntityDetails details;
-						if (file.RdbInfo.Relations.DetailsById.TryGetValue(id, out details) && details.Items != null)
+						if (file.RdbInfo.Relations.Entries.TryGetValue(id, out details) && details.Items != null)
 						{
 							foreach (EntityDetails.EntityDetailItem item in details.Items)
 							{
 								if (item.Kind == SymbolKind.Constructor || item.Kind == SymbolKind.Destructor)
 								{
-									if (file.RdbInfo.EntitiesById.TryGetValue(item.EntityIndex, out entity))
+									if (file.RdbInfo.Entities.TryGetValue(item.Id, out entity))
 										targets.Add(new ReferenceTarget(item, entity));
 								}
 							}
@@ -380,7 +380,7 @@ internal abstract class ReferenceSearch
 		protected virtual uint FindSymbolId(DiagnosticsFile file)
 		{
 			uint id = uint.MaxValue;
-			foreach (KeyValuePair<uint, EntityInfo> pair in file.RdbInfo.EntitiesById)
+			foreach (KeyValuePair<uint, EntityInfo.Entity> pair in file.RdbInfo.Entities)
 			{
 				if (pair.Value.Id == context.Entity.Id)
 				{
@@ -410,7 +410,7 @@ internal abstract class ReferenceSearch
 			if (id == uint.MaxValue)
 				return id;
 
-			foreach (KeyValuePair<uint, EntityDetails> pair in file.RdbInfo.Relations.DetailsById)
+			foreach (KeyValuePair<uint, EntityDetails> pair in file.RdbInfo.Relations.Entries)
 			{
 				if (pair.Value.Items == null)
 					continue;
@@ -418,7 +418,7 @@ internal abstract class ReferenceSearch
 				EntityDetails.EntityDetailItem[] items = pair.Value.Items;
 				for (int i = 0; i < items.Length; i++)
 				{
-					if (items[i].EntityIndex == id)
+					if (items[i].Id == id)
 						return pair.Key;
 				}
 			}

@@ -15,7 +15,7 @@ class ScopeChain
 
 	public readonly s11.j Source;
 
-	private EntityInfo.d.ClassBounds bounds = new EntityInfo.d.ClassBounds(uint.MaxValue, 0, 0);
+	private EntityInfo.LayoutInfo.ClassBounds bounds = new EntityInfo.LayoutInfo.ClassBounds(uint.MaxValue, 0, 0);
 
 	public ScopeChain(s11.j scope)
 	{
@@ -36,10 +36,10 @@ class ScopeChain
 	/// The result is cached on first call; later calls return it regardless of context or
 	/// restOfTheLineOffset.
 	/// </summary>
-	public KeyValuePair<List<ScopeBoundary>, EntityInfo.d.ClassBounds> GetBoundaries(ParseContext context, int restOfTheLineOffset)
+	public KeyValuePair<List<ScopeBoundary>, EntityInfo.LayoutInfo.ClassBounds> GetBoundaries(ParseContext context, int restOfTheLineOffset)
 	{
 		if (this.boundaries != null)
-			return new KeyValuePair<List<ScopeBoundary>, EntityInfo.d.ClassBounds>(this.boundaries, bounds);
+			return new KeyValuePair<List<ScopeBoundary>, EntityInfo.LayoutInfo.ClassBounds>(this.boundaries, bounds);
 
 		string sourcePath = Source.a;
 
@@ -51,24 +51,24 @@ class ScopeChain
 		{
 			var file = search?.Owner;
 			// Each of these tables is used below, so a missing one is treated as a failed parse.
-			if (file == null || file.RdbInfo == null || file.RdbInfo.h == null || file.RdbInfo.n == null || file.RdbInfo.o == null)
+			if (file == null || file.RdbInfo == null || file.RdbInfo.h == null || file.RdbInfo.n == null || file.RdbInfo.Entities == null)
 				throw new Exception("Failed to parse " + context.b1);
 
 			this.boundaries = new List<ScopeBoundary>();
 
 			var visitedTokens = new Dictionary<uint, bool>();
-			EntityInfo.c.EntityDetails ast_root;
+			EntityDetails ast_root;
 
 			if (Source.e == null)
 			{
-				ast_root = file.RdbInfo.h.b;
+				ast_root = file.RdbInfo.Relations.b;
 			}
 			else
 			{
 				uint node = uint.MaxValue;
-				foreach (var entry in file.RdbInfo.o)
+				foreach (var entry in file.RdbInfo.Entities)
 				{
-					if (entry.Value.e == Source.e)
+					if (entry.Value.Id == Source.e)
 					{
 						node = entry.Key;
 						break;
@@ -77,20 +77,20 @@ class ScopeChain
 				if (node == uint.MaxValue)
 					throw new Exception("Failed to locate '" + Source.e + "' in " + context.b1);
 
-				file.RdbInfo.h.f.TryGetValue(node, out ast_root);
+				file.RdbInfo.Relations.Entries.TryGetValue(node, out ast_root);
 			}
 
-			if (ast_root.d != null)
-				foreach (var child in ast_root.d)
-					visitedTokens[child.a] = true;
+			if (ast_root.Items != null)
+				foreach (var child in ast_root.Items)
+					visitedTokens[child.Id] = true;
 
 			if (Source.e != null)
 			{
-				foreach (var range in file.RdbInfo.n.c)
+				foreach (var range in file.RdbInfo.ClassLayout.c)
 				{
 					// Picks the first range of the matching kind that encloses the scope's offset
 					// Source.d.
-					if (range.c == ast_root.c && range.d <= Source.d && range.a >= Source.d)
+					if (range.Id == ast_root.Id && range.Start <= Source.d && range.End >= Source.d)
 					{
 						bounds = range;
 						break;
@@ -98,26 +98,26 @@ class ScopeChain
 				}
 			}
 
-			bool sameFile = SymbolUtilities.o2(Source.a, context.b1);
+			bool sameFile = SymbolUtilities.PathsEqual(Source.a, context.b1);
 			int num = 0;
 			// num skips ranges that begin inside one already handled, so only outermost ranges are
 			// used.
-			foreach (var item in file.RdbInfo.n.c)
+			foreach (var item in file.RdbInfo.ClassLayout.c)
 			{
-				if (visitedTokens.ContainsKey(item.c) && item.d >= num)
+				if (visitedTokens.ContainsKey(item.Id) && item.Start >= num)
 				{
-					num = item.a;
-					if (Source.e == null || (item.d >= Source.d && (bounds.c == uint.MaxValue || (item.d >= bounds.d && item.a <= bounds.a))))
+					num = item.End;
+					if (Source.e == null || (item.Start >= Source.d && (bounds.Id == uint.MaxValue || (item.Start >= bounds.Start && item.End <= bounds.End))))
 					{
 						if (this.boundaries.Count == 0)
 						{
 							// In the edited file, offsets at or after restOfTheLineOffset are
 							// skipped; only the first kept range contributes a start boundary.
-							if (!sameFile || item.d < restOfTheLineOffset)
-								this.boundaries.Add(new ScopeBoundary { Offset = item.d, IsStart = true });
+							if (!sameFile || item.Start < restOfTheLineOffset)
+								this.boundaries.Add(new ScopeBoundary { Offset = item.Start, IsStart = true });
 						}
-						if (!sameFile || item.a < restOfTheLineOffset)
-							this.boundaries.Add(new ScopeBoundary { Offset = item.a, IsStart = false });
+						if (!sameFile || item.End < restOfTheLineOffset)
+							this.boundaries.Add(new ScopeBoundary { Offset = item.End, IsStart = false });
 					}
 				}
 			}
@@ -130,15 +130,15 @@ class ScopeChain
 					this.boundaries.Add(new ScopeBoundary { Offset = int.MaxValue, IsStart = false });
 				else
 				{
-					foreach (var item in file.RdbInfo.n.c)
+					foreach (var item in file.RdbInfo.ClassLayout.c)
 					{
-						if (item.c == ast_root.c)
-							this.boundaries.Add(new ScopeBoundary { Offset = item.a, IsStart = true });
+						if (item.Id == ast_root.Id)
+							this.boundaries.Add(new ScopeBoundary { Offset = item.End, IsStart = true });
 					}
 				}
 			}
 
-			return new KeyValuePair<List<ScopeBoundary>, EntityInfo.d.ClassBounds>(this.boundaries, bounds);
+			return new KeyValuePair<List<ScopeBoundary>, EntityInfo.LayoutInfo.ClassBounds>(this.boundaries, bounds);
 		}
 	}
 

@@ -45,7 +45,7 @@ internal class SearchContext : IDisposable
 
 		public SourceFileManager.SymbolEntry Lookup(MethodSignature signature, string name, bool strict, ScanOptions options)
 		{
-			SymbolUtilities.SymbolLookup lookup = this.context?.GetTracker()?.q(signature, name, strict, (int)options);
+			SymbolUtilities.SymbolLookup lookup = this.context?.GetTracker()?.LookupSymbol(signature, name, strict, (int)options);
 			if (lookup == null)
 			{
 				return null;
@@ -53,7 +53,7 @@ internal class SearchContext : IDisposable
 			return new SourceFileManager.SymbolEntry
 			{
 				Info = signature,
-				Overloads = lookup.b()
+				Overloads = lookup.GetSymbols()
 			};
 		}
 	}
@@ -127,7 +127,7 @@ internal class SearchContext : IDisposable
 			return true;
 		}
 		// Failure leaves the throttle state unchanged, so the next call rechecks.
-		if (!current.a())
+		if (!current.IsUpToDate())
 		{
 			return false;
 		}

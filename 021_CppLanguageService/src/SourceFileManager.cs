@@ -1386,7 +1386,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 					name = Info.QualifiedDeclaration;
 				else
 					name = Info.Declaration;
-				return EntityInfo.EntityInfo.FormatName(name, null);
+				return EntityInfo.Entity.FormatName(name, null);
 			}
 		}
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using EntityDetailItem = EntityInfo.Tables.EntityDetails.EntityDetailItem;
+using EntityDetailItem = EntityDetails.EntityDetailItem;
 
 /// <summary>
 /// Base class for a symbol browser source. The root shows a placeholder until LoadSymbols fills the
@@ -47,7 +47,7 @@ internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
 	{
 		if (symbolTable == null || symbolTable.Entities == null)
 			return "???";
-		EntityInfo.EntityInfo entity;
+		EntityInfo.Entity entity;
 		if (!symbolTable.Entities.TryGetValue(id, out entity))
 			return "???";
 		return entity.GetName();
@@ -66,11 +66,11 @@ internal abstract class SymbolListBase : SymbolBrowser.ISymbolSource
 	{
 		try
 		{
-			EntityInfo.EntityInfo entity;
+			EntityInfo.Entity entity;
 			if (!symbolTable.Entities.TryGetValue(item.Id, out entity))
 				return;
 			MethodSignature signature = host.ResolveEntity(item, entity);
-			if (signature.Entity == null)
+			if (signature.Id == null)
 				throw new Exception("Cannot find entity by name");
 			host.Navigate(signature, kind);
 		}
