@@ -52,20 +52,20 @@ class CMakeClassifier : IScanner
             {
                 case MakeTokenizer.TokenKind.Comment:
                     spans[i].Color = ColorType.Comment;
-                    spans[i].ColorableItem = 3;
+                    spans[i].TokenType = 3;
                     continue;
                 case MakeTokenizer.TokenKind.SingleQuote:
                 case MakeTokenizer.TokenKind.DoubleQuote:
                     spans[i].Color = ColorType.String;
-                    spans[i].ColorableItem = 4;
+                    spans[i].TokenType = 4;
                     continue;
                 case MakeTokenizer.TokenKind.Space:
                     // Plain words outside any parens are coloured as command names.
                     if (level == 0)
                     {
                         spans[i].Color = ColorType.Keyword;
-                        spans[i].ColorableItem = 2;
-                        spans[i].Category = ColorCategory.Highlight;
+                        spans[i].TokenType = 2;
+                        spans[i].Flags = ColorCategory.TriggerCompletion;
                         continue;
                     }
                     break;
@@ -73,26 +73,26 @@ class CMakeClassifier : IScanner
                     // The "(" after target_link_libraries gets extra highlighting on top of the
                     // brace category.
                     if (line[tokens[i].Start] == '(' && i > 0 && CMakeCompletionSource.IsTargetLinkCommand(line.Substring(tokens[i - 1].Start, tokens[i - 1].Length)))
-                        spans[i].Category = ColorCategory.Highlight;
-                    spans[i].Category |= ColorCategory.Brace;
+                        spans[i].Flags = ColorCategory.TriggerCompletion;
+                    spans[i].Flags |= ColorCategory.Brace;
                     break;
                 case MakeTokenizer.TokenKind.Reference:
                     spans[i].Color = ColorType.Text;
-                    spans[i].ColorableItem = 5;
+                    spans[i].TokenType = 5;
                     // A one-character reference token is highlighted.
                     if (tokens[i].Length == 1)
-                        spans[i].Category = ColorCategory.Highlight;
+                        spans[i].Flags = ColorCategory.TriggerCompletion;
                     continue;
                 case MakeTokenizer.TokenKind.QuotedReference:
                     if (tokens[i].Length == 1)
-                        spans[i].Category = ColorCategory.Highlight;
+                        spans[i].Flags = ColorCategory.TriggerCompletion;
                     spans[i].Color = ColorType.Text;
-                    spans[i].ColorableItem = 6;
+                    spans[i].TokenType = 6;
                     continue;
             }
 
             spans[i].Color = ColorType.Text;
-            spans[i].ColorableItem = 1;
+            spans[i].TokenType = 1;
         }
 
         // Kind shifted into the top byte; depths above 24 bits would spill into it.

@@ -131,7 +131,7 @@ class CMakeCompletionSource : ParseResult.ICompletionSource, ParseResult.IQuickI
         return tokID;
     }
 
-    public ICompletionProvider GetCompletionEntries(IVsTextView view, int line, int column, CompletionContext context)
+    public ICompletionProvider GetCompletions(IVsTextView view, int line, int column, CompletionContext context)
     {
         var entries = new List<CompletionItem>();
         int blockSearchIndex = -1;
@@ -277,7 +277,7 @@ class CMakeCompletionSource : ParseResult.ICompletionSource, ParseResult.IQuickI
         if (definitionBlock != null)
         {
             SourceSpan fs = new SourceSpan();
-            view.GetLineAndColumn(_tokens[definitionBlock.OpenParenIndex + 1].Start, out fs.line, out fs.column);
+            view.GetLineAndColumn(_tokens[definitionBlock.OpenParenIndex + 1].Start, out fs.StartLine, out fs.StartIndex);
             fs.SetEnd(_tokens[definitionBlock.OpenParenIndex + 1].Length);
             return new KeyValuePair<string, SourceSpan>(_path, fs);
         }
@@ -290,7 +290,7 @@ class CMakeCompletionSource : ParseResult.ICompletionSource, ParseResult.IQuickI
         if (definitionBlock != null)
         {
             SourceSpan fs = new SourceSpan();
-            view.GetLineAndColumn(_tokens[_currentIndex].Start, out fs.line, out fs.column);
+            view.GetLineAndColumn(_tokens[_currentIndex].Start, out fs.StartLine, out fs.StartIndex);
             fs.SetEnd(_tokens[_currentIndex].Length);
             // The returned text runs from the token before "(" through ")", i.e. the whole
             // set(...) call.

@@ -30,7 +30,7 @@ public class CMakeLanguage : LanguageBase, IDisposable {
 		}
 	}
 
-	private void AddColorItem(CMakeLanguage.ColorCategory category, string name, ColorKeys foreground, ColorKeys background, ColorFlags flags = ColorFlags.a) {
+	private void AddColorItem(CMakeLanguage.ColorCategory category, string name, ColorKeys foreground, ColorKeys background, ColorFlags flags = ColorFlags.FF_DEFAULT) {
 		// ColorCategory starts at 1, so entries are stored at category - 1.
 		this.colorItems[(int) category - 1] = new ColorItem(name, name, foreground, background, System.Drawing.Color.Empty, System.Drawing.Color.Empty, flags, (string) null, (string) null);
 	}
@@ -38,18 +38,18 @@ public class CMakeLanguage : LanguageBase, IDisposable {
 	public CMakeLanguage(int version) {
 		this.parser = new CMakeParser();
 		this.commentSettings = new CommentSettings() {
-			d = "#",
-			c = true
+			LineStart = "#",
+			UseLineComments = true
 		};
 		// The array length follows the enum count, so each new category also needs an AddColorItem
 		// call.
 		this.colorItems = new ColorItem[Enum.GetValues(typeof(CMakeLanguage.ColorCategory)).Length];
-		this.AddColorItem(CMakeLanguage.ColorCategory.Identifier, "Identifier", ColorKeys.x, ColorKeys.o, ColorFlags.a);
-		this.AddColorItem(CMakeLanguage.ColorCategory.Keyword, "Keyword", ColorKeys.e1, ColorKeys.o, ColorFlags.a);
-		this.AddColorItem(CMakeLanguage.ColorCategory.CommentStyle, "Comment", ColorKeys.g, ColorKeys.o, ColorFlags.a);
-		this.AddColorItem(CMakeLanguage.ColorCategory.String, "String", ColorKeys.b1, ColorKeys.o, ColorFlags.a);
-		this.AddColorItem(CMakeLanguage.ColorCategory.VariableReference, "CMake Variable Reference", ColorKeys.x, ColorKeys.j, ColorFlags.a);
-		this.AddColorItem(CMakeLanguage.ColorCategory.VariableInLiteral, "CMake Variable Reference in Literal", ColorKeys.b1, ColorKeys.j, ColorFlags.c);
+		this.AddColorItem(CMakeLanguage.ColorCategory.Identifier, "Identifier", ColorKeys.CI_SYSPLAINTEXT_FG, ColorKeys.CI_USERTEXT_BK, ColorFlags.FF_DEFAULT);
+		this.AddColorItem(CMakeLanguage.ColorCategory.Keyword, "Keyword", ColorKeys.CI_BLUE, ColorKeys.CI_USERTEXT_BK, ColorFlags.FF_DEFAULT);
+		this.AddColorItem(CMakeLanguage.ColorCategory.CommentStyle, "Comment", ColorKeys.CI_DARKGREEN, ColorKeys.CI_USERTEXT_BK, ColorFlags.FF_DEFAULT);
+		this.AddColorItem(CMakeLanguage.ColorCategory.String, "String", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, ColorFlags.FF_DEFAULT);
+		this.AddColorItem(CMakeLanguage.ColorCategory.VariableReference, "CMake Variable Reference", ColorKeys.CI_SYSPLAINTEXT_FG, ColorKeys.CI_YELLOW, ColorFlags.FF_DEFAULT);
+		this.AddColorItem(CMakeLanguage.ColorCategory.VariableInLiteral, "CMake Variable Reference in Literal", ColorKeys.CI_MAROON, ColorKeys.CI_YELLOW, ColorFlags.FF_BOLD);
 	}
 
 	public IParseService Parser {
@@ -74,7 +74,7 @@ public class CMakeLanguage : LanguageBase, IDisposable {
 		return (IScanner) new CMakeClassifier();
 	}
 
-	public string Name {
+	public string LanguageName {
 		get {
 			return "CMake";
 		}
@@ -86,7 +86,7 @@ public class CMakeLanguage : LanguageBase, IDisposable {
 		}
 	}
 
-	public ITextViewFilter CreateFileNode(string path) {
+	public ITextViewFilter GetParseContext(string path) {
 		return (ITextViewFilter) null;
 	}
 
@@ -108,10 +108,10 @@ public class CMakeLanguage : LanguageBase, IDisposable {
 		}
 	}
 
-	public void SetSink(ColorizerSink sink) {
+	public void SetSource(ColorizerSink sink) {
 	}
 
-	public void SetImages(System.Windows.Forms.ImageList images) {
+	public void SetImageList(System.Windows.Forms.ImageList images) {
 	}
 
 	public bool SupportsSpellCheck {
@@ -120,18 +120,18 @@ public class CMakeLanguage : LanguageBase, IDisposable {
 		}
 	}
 
-	public IImageListProvider OutlineProvider {
+	public IImageListProvider Checker {
 		get {
 			return (IImageListProvider) null;
 		}
 	}
 
-	public CompletionSource CompletionProvider {
+	public CompletionSource ProjectSettingsProvider {
 		get {
 			return (CompletionSource) null;
 		}
 	}
 
-	public void OnError(Exception error) {
+	public void ReportError(Exception error) {
 	}
 }

@@ -5,8 +5,8 @@ internal class CMakeParser : IParseService {
         /// Returns matched bracket pairs and comment folding regions in a single pass, each
         /// collected only when requested.
         /// </summary>
-        public ParseResult Parse(ParseRequest request, bool matchBraces, bool collectRegions) {
-            string p = request.p;
+        public ParseResult ParseSource(ParseRequest request, bool matchBraces, bool collectRegions) {
+            string p = request.Text;
             
             List<SourceSpan[]> braces = matchBraces ? new List<SourceSpan[]>() : null;
             List<ParseResult.OutlineRegion> regions = collectRegions ? new List<ParseResult.OutlineRegion>() : null;
@@ -34,11 +34,11 @@ internal class CMakeParser : IParseService {
                     {
                         ParseResult.OutlineRegion region = new ParseResult.OutlineRegion()
                         {
-                            b = new TextSpan(),
-                            a = "# ..."
+                            Span = new TextSpan(),
+                            Banner = "# ..."
                         };
-                        request.r.GetLineAndColumn(commentStart, out region.b.iStartLine, out region.b.iStartIndex);
-                        request.r.GetLineAndColumn(commentEnd, out region.b.iEndLine, out region.b.iEndIndex);
+                        request.View.GetLineAndColumn(commentStart, out region.Span.iStartLine, out region.Span.iStartIndex);
+                        request.View.GetLineAndColumn(commentEnd, out region.Span.iEndLine, out region.Span.iEndIndex);
                         regions.Add(region);
                     }
                     commentCount = 0;
@@ -65,10 +65,10 @@ internal class CMakeParser : IParseService {
                             {
                                 SourceSpan token_start = new SourceSpan();
                                 SourceSpan token_end = new SourceSpan();
-                                request.r.GetLineAndColumn(stack.Peek(), out token_start.c, out token_start.e);
-                                token_start.b(1);
-                                request.r.GetLineAndColumn(token.Start, out token_end.c, out token_end.e);
-                                token_end.b(1);
+                                request.View.GetLineAndColumn(stack.Peek(), out token_start.StartLine, out token_start.StartIndex);
+                                token_start.SetEnd(1);
+                                request.View.GetLineAndColumn(token.Start, out token_end.StartLine, out token_end.StartIndex);
+                                token_end.SetEnd(1);
                                 stack.Pop();
                                 braces.Add(new SourceSpan[2]
                                 {
@@ -84,11 +84,11 @@ internal class CMakeParser : IParseService {
             int charIndex;
             // The caret position is converted to a line and passed to the completion source along
             // with the tokens.
-            request.r.GetNearestPosition(request.e, request.q, out line, out charIndex);
-            return new ParseResult(new CMakeCompletionSource(p, tokens.ToArray(), line, request.s))
+            request.View.GetNearestPosition(request.Line, request.Column, out line, out charIndex);
+            return new ParseResult(new CMakeCompletionSource(p, tokens.ToArray(), line, request.FileName))
             {
-                e = braces,
-                l = regions
+                BraceMatches = braces,
+                CollapsibleRegions = regions
             };
         }
         private MakeTokenizer tokenizer = new MakeTokenizer();

@@ -21,14 +21,14 @@ public interface ICompletionProvider : System.IDisposable
 
     void ResetCompletion(IVsTextView view);
 
-    bool IsActive { get; }
+    bool IsHidden { get; }
 
     /// <summary>
     /// Index-based accessors share one index space; an index must be valid for every one of them.
     /// </summary>
     string GetItemText(int index);
 
-    int SortOrder { get; }
+    int ItemCount { get; }
 
     string GetItemDescription(int index);
 

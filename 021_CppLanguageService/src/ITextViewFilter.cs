@@ -26,7 +26,7 @@ public interface ITextViewFilter : IDisposable
 
     bool IsEnabled { get; }
 
-    bool ShouldSuppressCommand(ss tagPtr, IVsTextView view, CompletionContext ss);
+    bool ShouldSuppressCommand(HookedVSCommand tagPtr, IVsTextView view, CompletionContext ss);
 
     void DetachView(IVsTextView view, CompletionContext snapshot, TextPoint spans);
 
@@ -62,7 +62,7 @@ public interface ITextViewFilter : IDisposable
 
     void HandleTypedChar(IVsTextView view, char ch, CompletionContext snapshot);
 
-    void RegisterCodeMap(ss tagPtr, IVsTextView sender, CompletionContext snapshot, ICodeMapProvider map);
+    void RegisterCodeMap(HookedVSCommand tagPtr, IVsTextView sender, CompletionContext snapshot, ICodeMapProvider map);
 
     void CloseView(IVsTextView view);
 

@@ -34,16 +34,16 @@ public class MakefileLanguage : LanguageBase, IDisposable
 		languageVersion = version;
 		this.commentSettings = new CommentSettings
 		{
-			d = "#",
-			c = true
+			LineStart = "#",
+			UseLineComments = true
 		};
 		// Only the first five entries are filled; any other slot in the array stays null.
 		this.colorItems = new ColorItem[Enum.GetValues(typeof(c)).Length];
-		this.colorItems[0] = new ColorItem("Identifier", ColorKeys.x, ColorKeys.b, null);
-		this.colorItems[1] = new ColorItem("Keyword", ColorKeys.e1, ColorKeys.o, null);
-		this.colorItems[2] = new ColorItem("Comment", ColorKeys.g, ColorKeys.b, null);
-		this.colorItems[3] = new ColorItem("String", ColorKeys.b1, ColorKeys.o, null);
-		this.colorItems[4] = new ColorItem("User Types", ColorKeys.y, ColorKeys.o, null);
+		this.colorItems[0] = new ColorItem("Identifier", ColorKeys.CI_SYSPLAINTEXT_FG, ColorKeys.CI_SYSPLAINTEXT_BK, null);
+		this.colorItems[1] = new ColorItem("Keyword", ColorKeys.CI_BLUE, ColorKeys.CI_USERTEXT_BK, null);
+		this.colorItems[2] = new ColorItem("Comment", ColorKeys.CI_DARKGREEN, ColorKeys.CI_SYSPLAINTEXT_BK, null);
+		this.colorItems[3] = new ColorItem("String", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, null);
+		this.colorItems[4] = new ColorItem("User Types", ColorKeys.CI_AQUAMARINE, ColorKeys.CI_USERTEXT_BK, null);
 	}
 
     public IParseService Parser

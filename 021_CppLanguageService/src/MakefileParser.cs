@@ -118,15 +118,15 @@ public class MakefileParser : IParseService
         IncludeCompletionSource source = new IncludeCompletionSource();
         ParseResult result = new ParseResult(source);
         if (collectBraces)
-            result.e = new List<SourceSpan[]>();
+            result.BraceMatches = new List<SourceSpan[]>();
         if (collectRegions)
-            result.l = new List<ParseResult.OutlineRegion>();
+            result.CollapsibleRegions = new List<ParseResult.OutlineRegion>();
         // The editor line and column in the request index into this split, so the split has to
         // keep empty lines.
-        var lines = request.p.Split(new string[] { "\n" }, StringSplitOptions.None);
+        var lines = request.Text.Split(new string[] { "\n" }, StringSplitOptions.None);
         source.Prefix = this.ExtractDollarPrefix(
-            lines[request.e],
-            request.q,
+            lines[request.Line],
+            request.Column,
             out source.UseDollarPrefix
         );
         // The include tree is built only when the cursor is at a "$" reference, because it reads
@@ -136,7 +136,7 @@ public class MakefileParser : IParseService
             var visited = new Dictionary<string, bool>();
             // The document is parsed from its text in memory rather than from disk, so unsaved
             // edits are seen.
-            source.Root = this.CollectIncludes(request.s, lines, visited);
+            source.Root = this.CollectIncludes(request.FileName, lines, visited);
         }
         if (collectBraces)
         {
@@ -157,7 +157,7 @@ public class MakefileParser : IParseService
                         case '(':
                         case '[':
                         case '{':
-                            openBraces.Push(new SourceSpan { e = position, a = position + 1, c = lineIndex, d = lineIndex });
+                            openBraces.Push(new SourceSpan { StartIndex = position, EndIndex = position + 1, StartLine = lineIndex, EndLine = lineIndex });
                             break;
                         case ')':
                         case ']':
@@ -165,7 +165,7 @@ public class MakefileParser : IParseService
                             // A closing bracket with no opener left is ignored; a closer pairs
                             // with the most recent opener, whatever its kind.
                             if (openBraces.Count > 0)
-                                result.e.Add(new SourceSpan[] { openBraces.Pop(), new SourceSpan { e = position, a = position + 1, c = lineIndex, d = lineIndex } });
+                                result.BraceMatches.Add(new SourceSpan[] { openBraces.Pop(), new SourceSpan { StartIndex = position, EndIndex = position + 1, StartLine = lineIndex, EndLine = lineIndex } });
                             break;
                     }
                     ++position;
@@ -190,9 +190,9 @@ public class MakefileParser : IParseService
                     if (comment == null)
                     {
                         if (commentRegion != null)
-                            if (commentRegion.b.iEndLine > commentRegion.b.iStartLine)
+                            if (commentRegion.Span.iEndLine > commentRegion.Span.iStartLine)
                             {
-                                result.l.Add(commentRegion);
+                                result.CollapsibleRegions.Add(commentRegion);
                                 commentRegion = null;
                             }
                             else
@@ -201,19 +201,19 @@ public class MakefileParser : IParseService
                     else if (commentRegion == null)
                         commentRegion = new ParseResult.OutlineRegion
                         {
-                            b = new TextSpan
+                            Span = new TextSpan
                             {
                                 iStartIndex = 0,
                                 iStartLine = startLine,
                                 iEndIndex = lines[lineIndex].TrimEnd().Length,
                                 iEndLine = lineIndex
                             },
-                            a = lines[startLine] + " ..."
+                            Banner = lines[startLine] + " ..."
                         };
                     else
                     {
-                        commentRegion.b.iEndLine = lineIndex;
-                        commentRegion.b.iEndIndex = lines[lineIndex].TrimEnd().Length;
+                        commentRegion.Span.iEndLine = lineIndex;
+                        commentRegion.Span.iEndIndex = lines[lineIndex].TrimEnd().Length;
                     }
                 }
                 else
@@ -221,9 +221,9 @@ public class MakefileParser : IParseService
                     // Any non-comment line ends the open comment block, under the same rule that
                     // it must span more than one line.
                     if (commentRegion != null)
-                        if (commentRegion.b.iEndLine > commentRegion.b.iStartLine)
+                        if (commentRegion.Span.iEndLine > commentRegion.Span.iStartLine)
                         {
-                            result.l.Add(commentRegion);
+                            result.CollapsibleRegions.Add(commentRegion);
                             commentRegion = null;
                         }
                         else
@@ -231,14 +231,14 @@ public class MakefileParser : IParseService
                     // Tab-indented recipe lines lengthen the open rule region.
                     if (MakefileDocument.RecipeLine.IsRecipeLine(text, "\t") && ruleRegion != null)
                     {
-                        ruleRegion.b.iEndLine = lineIndex;
-                        ruleRegion.b.iEndIndex = lines[lineIndex].TrimEnd().Length;
+                        ruleRegion.Span.iEndLine = lineIndex;
+                        ruleRegion.Span.iEndIndex = lines[lineIndex].TrimEnd().Length;
                     }
                     else
                     {
                         if (ruleRegion != null)
                         {
-                            result.l.Add(ruleRegion);
+                            result.CollapsibleRegions.Add(ruleRegion);
                             ruleRegion = null;
                         }
                         if (MakefileDocument.DirectiveLine.IsDirectiveLine(text) || !MakefileDocument.RuleLine.IsRuleLine(text))
@@ -246,14 +246,14 @@ public class MakefileParser : IParseService
                         var rule = new MakefileDocument.RuleLine(text, startLine, lineIndex);
                         ruleRegion = new ParseResult.OutlineRegion
                         {
-                            b = new TextSpan
+                            Span = new TextSpan
                             {
                                 iStartIndex = rule.Indent.Length + rule.Target.Length + 1,
                                 iStartLine = startLine,
                                 iEndIndex = lines[lineIndex].TrimEnd().Length,
                                 iEndLine = lineIndex
                             },
-                            a = "..."
+                            Banner = "..."
                         };
                     }
                 }
@@ -261,9 +261,9 @@ public class MakefileParser : IParseService
             // Regions still open at the end of the file are closed here. A trailing comment block
             // is added even if it covers only one line.
             if (ruleRegion != null)
-                result.l.Add(ruleRegion);
+                result.CollapsibleRegions.Add(ruleRegion);
             if (commentRegion != null)
-                result.l.Add(commentRegion);
+                result.CollapsibleRegions.Add(commentRegion);
         }
         return result;
     }

@@ -41,13 +41,13 @@ public class IncludeCompletionSource : ParseResult.ICompletionSource
         foreach (string name in names.Keys)
             items.Add(new CompletionItem
             {
-                b = string.Format("{0}{1}{2})", 
+                DisplayText = string.Format("{0}{1}{2})", 
                     this.UseDollarPrefix || MakefileLanguage.LanguageVersion < 11 ? "" : "$", 
                     this.UseDollarPrefix ? "" : "(", 
                     name),
-                a = name,
-                c = "",
-                d = 42
+                FilterText = name,
+                Description = "",
+                ImageIndex = 42
             });
         return new CompletionResult(items);
     }
@@ -242,44 +242,44 @@ public class MakefileScanner : IScanner
 		{
 			return new TokenSpan
             {
-				f = column,
-				c = column
+				Start = column,
+				End = column
 			};
 		}
 		TokenSpan span;
 		span = default(TokenSpan);
-		span.f = info.StartIndex;
-		span.c = info.EndIndex;
-		span.b = (int)info.Kind;
-		span.d = ColorCategory.e;
-		span.e = ColorType.f;
-		span.a = 1u;
+		span.Start = info.StartIndex;
+		span.End = info.EndIndex;
+		span.State = (int)info.Kind;
+		span.Flags = ColorCategory.None;
+		span.Color = ColorType.Text;
+		span.TokenType = 1u;
 		switch (info.Kind)
 		{
             case TokenKind.Comment:
-				span.e = ColorType.k;
-				span.a = 3u;
+				span.Color = ColorType.Comment;
+				span.TokenType = 3u;
 				break;
             case TokenKind.VariableReference:
-                span.e = ColorType.l;
-				span.a = 2u;
+                span.Color = ColorType.Keyword;
+				span.TokenType = 2u;
 				break;
             case TokenKind.RuleName:
-                span.e = ColorType.e;
-				span.a = 4u;
+                span.Color = ColorType.String;
+				span.TokenType = 4u;
 				break;
             case TokenKind.Plain:
-                span.e = ColorType.f;
-				span.a = 1u;
+                span.Color = ColorType.Text;
+				span.TokenType = 1u;
 				break;
             case TokenKind.AssignmentName:
-                span.e = ColorType.f;
-				span.a = 5u;
+                span.Color = ColorType.Text;
+				span.TokenType = 5u;
 				break;
 			case MakefileScanner.TokenKind.DollarSign:
-				span.e = ColorType.b;
-				span.a = 1u;
-				span.d = ColorCategory.b;
+				span.Color = ColorType.Operator;
+				span.TokenType = 1u;
+				span.Flags = ColorCategory.TriggerCompletion;
 				break;
 			case MakefileScanner.TokenKind.OpenBracket:
 			case MakefileScanner.TokenKind.CloseBracket:
@@ -287,15 +287,15 @@ public class MakefileScanner : IScanner
 			case MakefileScanner.TokenKind.CloseParen:
 			case MakefileScanner.TokenKind.OpenBrace:
 			case MakefileScanner.TokenKind.CloseBrace:
-				span.e = ColorType.f;
-				span.a = 1u;
-				span.d = ColorCategory.g;
+				span.Color = ColorType.Text;
+				span.TokenType = 1u;
+				span.Flags = ColorCategory.Brace;
 				break;
 		}
-		// The last span is given the ColorCategory.b category when the line ends inside an open
+		// The last span is given the ColorCategory.TriggerCompletion category when the line ends inside an open
 		// "$" or "$(" name, for example "a $(FO".
-		bool isVariableStart = (text.EndsWith("$") || text.EndsWith("$(")) && span.c == text.Length - 1;
-		if (!isVariableStart && span.c == text.Length - 1)
+		bool isVariableStart = (text.EndsWith("$") || text.EndsWith("$(")) && span.End == text.Length - 1;
+		if (!isVariableStart && span.End == text.Length - 1)
 		{
 			int referenceStart = text.LastIndexOf("$(");
 			if (referenceStart >= 0)
@@ -310,11 +310,11 @@ public class MakefileScanner : IScanner
 				isVariableStart = !hasNonLetter;
 			}
 		}
-		span.d = isVariableStart ? ColorCategory.b : span.d;
+		span.Flags = isVariableStart ? ColorCategory.TriggerCompletion : span.Flags;
 		return span;
 	}
 
-    public IEnumerable<TokenSpan> GetClassifiedSpans(IVsTextLines buffer, string text, ref int state, ITextViewFilter filter)
+    public IEnumerable<TokenSpan> ClassifySpans(IVsTextLines buffer, string text, ref int state, ITextViewFilter filter)
     {
         return this.EnumerateSpans(buffer, text);
     }
@@ -326,9 +326,9 @@ public class MakefileScanner : IScanner
             TokenSpan span = this.GetSpan(buffer, text, position);
             // Each span is forced to cover at least the current position, so the loop always moves
             // forward.
-            if (span.c < position)
-                span.c = position;
-            position = span.c + 1;
+            if (span.End < position)
+                span.End = position;
+            position = span.End + 1;
             yield return span;
         }
     }

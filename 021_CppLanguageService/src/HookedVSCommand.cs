@@ -1,0 +1,6 @@
+/// <summary>
+/// An editor command that a view filter may take over from Visual Studio.
+/// </summary>
+public enum HookedVSCommand
+{
+}
