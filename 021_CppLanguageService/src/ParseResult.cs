@@ -56,6 +56,15 @@ public class ParseResult
 	{
 	}
 
+	/// <summary>
+	/// The brackets around a method's parameter list; a zero character means the default one.
+	/// </summary>
+	public struct DelimiterSet
+	{
+		public char Open;
+		public char Close;
+	}
+
 	public enum NavigationKind
 	{
 		None,

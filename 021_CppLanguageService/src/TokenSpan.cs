@@ -56,6 +56,12 @@ public enum ColorCategory
 	OpenBracket = 16,
 	ParameterSeparator = 32,
 	CloseBracket = 64,
+	Parameter = 128,
+	/// <summary>
+	/// OpenBracket, ParameterSeparator, CloseBracket and Parameter together: any of them shows the
+	/// method tip.
+	/// </summary>
+	MethodTip = 240,
 	/// <summary>
 	/// The token ends a word, for the completion list.
 	/// </summary>

@@ -12,8 +12,8 @@ class MethodOverloads : Microsoft.VisualStudio.Package.Methods
 	/// </summary>
 	private OverloadEntry[] _Methods;
 	public readonly int ActiveParameter;
-	public readonly NavigationHelper.DelimiterSet Delimiters;
-	public MethodOverloads(OverloadEntry[] methods, int activeParameter, NavigationHelper.DelimiterSet delimiters)
+	public readonly ParseResult.DelimiterSet Delimiters;
+	public MethodOverloads(OverloadEntry[] methods, int activeParameter, ParseResult.DelimiterSet delimiters)
 	{
 		ActiveParameter = activeParameter;
 		Delimiters = delimiters;
@@ -29,8 +29,8 @@ class MethodOverloads : Microsoft.VisualStudio.Package.Methods
 		{
 			// A zero character means no delimiter was set, so the base class default bracket is
 			// used.
-			if (Delimiters.b != 0)
-				return new string(Delimiters.b, 1);
+			if (Delimiters.Open != 0)
+				return new string(Delimiters.Open, 1);
 			return base.OpenBracket;
 		}
 	}
@@ -39,8 +39,8 @@ class MethodOverloads : Microsoft.VisualStudio.Package.Methods
 	{
 		get
 		{
-			if (Delimiters.c != 0)
-				return new string(Delimiters.c, 1);
+			if (Delimiters.Close != 0)
+				return new string(Delimiters.Close, 1);
 			return base.CloseBracket;
 		}
 	}
@@ -52,17 +52,17 @@ class MethodOverloads : Microsoft.VisualStudio.Package.Methods
 
 	public override string GetName(int index)
 	{
-		return _Methods[index].d;
+		return _Methods[index].Name;
 	}
 
 	public override string GetDescription(int index)
 	{
-		return _Methods[index].a;
+		return _Methods[index].Description;
 	}
 
 	public override string GetType(int index)
 	{
-		return _Methods[index].b;
+		return _Methods[index].Type;
 	}
 
 	/// <summary>
@@ -71,16 +71,16 @@ class MethodOverloads : Microsoft.VisualStudio.Package.Methods
 	/// </summary>
 	public override void GetParameterInfo(int method, int parameter, out string name, out string type, out string description)
 	{
-		var p = _Methods[method].e[parameter];
-		name = p.c;
-		type = p.a;
-		description = p.b;
+		var p = _Methods[method].Parameters[parameter];
+		name = p.Name;
+		type = p.Display;
+		description = p.Description;
 	}
 
 	public override int GetParameterCount(int index)
 	{
-		if(_Methods[index].e != null)
-			return _Methods[index].e.Length;
+		if(_Methods[index].Parameters != null)
+			return _Methods[index].Parameters.Length;
 		return 0;
 	}
 }

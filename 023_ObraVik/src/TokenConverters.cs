@@ -12,23 +12,23 @@ public class TokenConverters
 	/// Each flag is mapped by name, so the two enums may use different bit values. Flags with no
 	/// counterpart are dropped.
 	/// </summary>
-	public static TokenTriggers ToTokenTriggers(TokenTriggerFlags tt)
+	public static TokenTriggers ToTokenTriggers(ColorCategory tt)
 	{
 		TokenTriggers res = TokenTriggers.None;
 
-		if ((tt & TokenTriggerFlags.MatchBraces) != 0)
+		if ((tt & ColorCategory.Brace) != 0)
 			res |= TokenTriggers.MatchBraces;
-		if ((tt & TokenTriggerFlags.MemberSelect) != 0)
+		if ((tt & ColorCategory.TriggerCompletion) != 0)
 			res |= TokenTriggers.MemberSelect;
-		if ((tt & TokenTriggerFlags.MethodTip) != 0)
+		if ((tt & ColorCategory.MethodTip) != 0)
 			res |= TokenTriggers.MethodTip;
-		if ((tt & TokenTriggerFlags.Parameter) != 0)
+		if ((tt & ColorCategory.Parameter) != 0)
 			res |= TokenTriggers.Parameter;
-		if ((tt & TokenTriggerFlags.ParameterEnd) != 0)
+		if ((tt & ColorCategory.CloseBracket) != 0)
 			res |= TokenTriggers.ParameterEnd;
-		if ((tt & TokenTriggerFlags.ParameterNext) != 0)
+		if ((tt & ColorCategory.ParameterSeparator) != 0)
 			res |= TokenTriggers.ParameterNext;
-		if ((tt & TokenTriggerFlags.ParameterStart) != 0)
+		if ((tt & ColorCategory.OpenBracket) != 0)
 			res |= TokenTriggers.ParameterStart;
 
 		return res;
@@ -53,92 +53,92 @@ public class TokenConverters
 		return (Severity)ts;
 	}
 
-	public static TokenTriggerFlags ToTriggerFlags(TokenTriggers tt)
+	public static ColorCategory ToTriggerFlags(TokenTriggers tt)
 	{
-		TokenTriggerFlags res = 0;
+		ColorCategory res = 0;
 		if ((tt & TokenTriggers.MatchBraces) != 0)
-			res |= TokenTriggerFlags.MatchBraces;
+			res |= ColorCategory.Brace;
 		if ((tt & TokenTriggers.MemberSelect) != 0)
-			res |= TokenTriggerFlags.MemberSelect;
+			res |= ColorCategory.TriggerCompletion;
 		if ((tt & TokenTriggers.MethodTip) != 0)
-			res |= TokenTriggerFlags.MethodTip;
+			res |= ColorCategory.MethodTip;
 		if ((tt & TokenTriggers.Parameter) != 0)
-			res |= TokenTriggerFlags.Parameter;
+			res |= ColorCategory.Parameter;
 		if ((tt & TokenTriggers.ParameterEnd) != 0)
-			res |= TokenTriggerFlags.ParameterEnd;
+			res |= ColorCategory.CloseBracket;
 		if ((tt & TokenTriggers.ParameterNext) != 0)
-			res |= TokenTriggerFlags.ParameterNext;
+			res |= ColorCategory.ParameterSeparator;
 		if ((tt & TokenTriggers.ParameterStart) != 0)
-			res |= TokenTriggerFlags.ParameterStart;
+			res |= ColorCategory.OpenBracket;
 		return res;
 	}
 
 	/// <summary>
 	/// Both token enums map one to one by name. Any other value becomes Unknown.
 	/// </summary>
-	public static TokenType ToPackageTokenType(TokenKind t)
+	public static TokenType ToPackageTokenType(ColorType t)
 	{
 		switch (t)
 		{
-			case TokenKind.WhiteSpace: return TokenType.WhiteSpace;
-			case TokenKind.Delimiter: return TokenType.Delimiter;
-			case TokenKind.Identifier: return TokenType.Identifier;
-			case TokenKind.Keyword: return TokenType.Keyword;
-			case TokenKind.Comment: return TokenType.Comment;
-			case TokenKind.Literal: return TokenType.Literal;
-			case TokenKind.Operator: return TokenType.Operator;
-			case TokenKind.String: return TokenType.String;
-			case TokenKind.Text: return TokenType.Text;
-			case TokenKind.Unknown: return TokenType.Unknown;
-			case TokenKind.LineComment: return TokenType.LineComment;
+			case ColorType.WhiteSpace: return TokenType.WhiteSpace;
+			case ColorType.Delimiter: return TokenType.Delimiter;
+			case ColorType.Identifier: return TokenType.Identifier;
+			case ColorType.Keyword: return TokenType.Keyword;
+			case ColorType.Comment: return TokenType.Comment;
+			case ColorType.Literal: return TokenType.Literal;
+			case ColorType.Operator: return TokenType.Operator;
+			case ColorType.String: return TokenType.String;
+			case ColorType.Text: return TokenType.Text;
+			case ColorType.Unknown: return TokenType.Unknown;
+			case ColorType.LineComment: return TokenType.LineComment;
 		}
 
 		return TokenType.Unknown;
 	}
 
-	public static TokenKind ToTokenKind(TokenType t)
+	public static ColorType ToTokenKind(TokenType t)
 	{
 		switch (t)
 		{
-			case TokenType.WhiteSpace: return TokenKind.WhiteSpace;
-			case TokenType.Delimiter: return TokenKind.Delimiter;
-			case TokenType.Identifier: return TokenKind.Identifier;
-			case TokenType.Keyword: return TokenKind.Keyword;
-			case TokenType.Comment: return TokenKind.Comment;
-			case TokenType.Literal: return TokenKind.Literal;
-			case TokenType.Operator: return TokenKind.Operator;
-			case TokenType.String: return TokenKind.String;
-			case TokenType.Text: return TokenKind.Text;
-			case TokenType.Unknown: return TokenKind.Unknown;
-			case TokenType.LineComment: return TokenKind.LineComment;
+			case TokenType.WhiteSpace: return ColorType.WhiteSpace;
+			case TokenType.Delimiter: return ColorType.Delimiter;
+			case TokenType.Identifier: return ColorType.Identifier;
+			case TokenType.Keyword: return ColorType.Keyword;
+			case TokenType.Comment: return ColorType.Comment;
+			case TokenType.Literal: return ColorType.Literal;
+			case TokenType.Operator: return ColorType.Operator;
+			case TokenType.String: return ColorType.String;
+			case TokenType.Text: return ColorType.Text;
+			case TokenType.Unknown: return ColorType.Unknown;
+			case TokenType.LineComment: return ColorType.LineComment;
 		}
 
-		return TokenKind.Unknown;
+		return ColorType.Unknown;
 	}
 
-	public static TokenInfo ToTokenInfo(TokenItem info)
+	public static TokenInfo ToTokenInfo(TokenSpan info)
 	{
 		return new TokenInfo
 		{
-			Color = (TokenColor)info.Color,
-			EndIndex = info.EndIndex,
-			StartIndex = info.StartIndex,
-			Token = info.Token,
-			Trigger = ToTokenTriggers(info.Trigger),
-			Type = ToPackageTokenType(info.Type)
+			Color = (TokenColor)info.TokenType,
+			EndIndex = info.End,
+			StartIndex = info.Start,
+			Token = info.State,
+			Trigger = ToTokenTriggers(info.Flags),
+			Type = ToPackageTokenType(info.Color)
 		};
 	}
 
-	public static TokenItem ToTokenRecord(TokenInfo info)
+	public static TokenSpan ToTokenRecord(TokenInfo info)
 	{
-		return new TokenItem
+		return new TokenSpan
 		{
-			Color = (uint)info.Color,
-			EndIndex = info.EndIndex,
-			StartIndex = info.StartIndex,
-			Token = info.Token,
-			Trigger = ToTriggerFlags(info.Trigger),
-			Type = ToTokenKind(info.Type)
+			TokenType = (uint)info.Color,
+			End = info.EndIndex,
+			Start = info.StartIndex,
+			State = info.Token,
+			Flags = ToTriggerFlags(info.Trigger),
+			Color = ToTokenKind(info.Type)
 		};
 	}
 
@@ -146,17 +146,17 @@ public class TokenConverters
 	/// Fills in an existing TokenInfo instead of making a new one, so the caller's instance
 	/// receives the values.
 	/// </summary>
-	public static void CopyToTokenInfo(TokenItem res, TokenInfo info)
+	public static void CopyToTokenInfo(TokenSpan res, TokenInfo info)
 	{
-		info.Color = (TokenColor)res.Color;
-		info.EndIndex = res.EndIndex;
-		info.StartIndex = res.StartIndex;
-		info.Token = res.Token;
-		info.Trigger = ToTokenTriggers(res.Trigger);
-		info.Type = ToPackageTokenType(res.Type);
+		info.Color = (TokenColor)res.TokenType;
+		info.EndIndex = res.End;
+		info.StartIndex = res.Start;
+		info.Token = res.State;
+		info.Trigger = ToTokenTriggers(res.Flags);
+		info.Type = ToPackageTokenType(res.Color);
 	}
 
-	public static TextSpan ToTextSpan(CommentSpanState sp)
+	public static TextSpan ToTextSpan(SourceSpan sp)
 	{
 		// A null span gives an empty TextSpan with every field set to zero.
 		if (sp == null)
@@ -171,9 +171,9 @@ public class TokenConverters
 		};
 	}
 
-	public static CommentSpanState ToSpanData(TextSpan tp)
+	public static SourceSpan ToSpanData(TextSpan tp)
 	{
-		return new CommentSpanState
+		return new SourceSpan
 		{
 			EndIndex = tp.iEndIndex,
 			EndLine = tp.iEndLine,
@@ -182,7 +182,7 @@ public class TokenConverters
 		};
 	}
 
-	public static TextSpan[] ToTextSpans(CommentSpanState[] spans)
+	public static TextSpan[] ToTextSpans(SourceSpan[] spans)
 	{
 		// Null entries in the array become empty spans. A null array itself is not accepted.
 		var res = new TextSpan[spans.Length];
@@ -191,20 +191,20 @@ public class TokenConverters
 		return res;
 	}
 
-	public static NavigationHelper.NavigationKind ToNavigationKind(VSConstants.VSStd97CmdID cmd)
+	public static ParseResult.NavigationKind ToNavigationKind(VSConstants.VSStd97CmdID cmd)
 	{
 		switch (cmd)
 		{
 			case VSConstants.VSStd97CmdID.GotoDecl:
-				return NavigationHelper.NavigationKind.Declaration;
+				return ParseResult.NavigationKind.Declaration;
 			case VSConstants.VSStd97CmdID.GotoDefn:
-				return NavigationHelper.NavigationKind.Definition;
+				return ParseResult.NavigationKind.Definition;
 			case VSConstants.VSStd97CmdID.GotoRef:
 			// Go To Reference and Find References both map to References. Any other command gives
 			// None.
 			case VSConstants.VSStd97CmdID.FindReferences:
-				return NavigationHelper.NavigationKind.References;
+				return ParseResult.NavigationKind.References;
 		}
-		return NavigationHelper.NavigationKind.None;
+		return ParseResult.NavigationKind.None;
 	}
 }

@@ -11,15 +11,15 @@ using Microsoft.VisualStudio.TextManager.Interop;
 /// </summary>
 class TokenScanner : Microsoft.VisualStudio.Package.IScanner, IDisposable
 {
-	public readonly ScannerProvider provider;
+	public readonly IScanner provider;
 	internal readonly IVsTextLines textLines;
 	protected string sourceText;
 	protected int sourceOffset;
-	private IEnumerable<TokenItem> _BestCompletions;
-	private IEnumerator<TokenItem> _EnumeratedCompletions;
-	private readonly CodeAdornments Adornments;
+	private IEnumerable<TokenSpan> _BestCompletions;
+	private IEnumerator<TokenSpan> _EnumeratedCompletions;
+	private readonly ITextViewFilter Adornments;
 
-	public TokenScanner(IVsTextLines lines, ScannerProvider scannerProvider, CodeAdornments adornments)
+	public TokenScanner(IVsTextLines lines, IScanner scannerProvider, ITextViewFilter adornments)
 	{
 		Adornments = adornments;
 		textLines = lines;
@@ -41,7 +41,7 @@ class TokenScanner : Microsoft.VisualStudio.Package.IScanner, IDisposable
 
 			// The colorizer state is passed by reference so the provider can update it for the
 			// next line.
-			_BestCompletions = provider.e_2(textLines, sourceText, ref state, Adornments);
+			_BestCompletions = provider.ClassifySpans(textLines, sourceText, ref state, Adornments);
 			if (_BestCompletions == null)
 				return false;
 			_EnumeratedCompletions = enumerator = _BestCompletions.GetEnumerator();
