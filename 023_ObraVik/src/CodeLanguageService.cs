@@ -18,7 +18,7 @@ using ColorPair = GalleRio.CppEngine.ColorPair;
 
 internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageService, LanguageServiceBase, IVsImmediateStatementCompletion, IVsImmediateStatementCompletion2, GalleRio.CppEngine.ICodeVisualSettingsProvider
 {
-    private readonly AnalyzerFactory m_Language;
+    private readonly LanguageBase m_Language;
     private IVsRunningDocumentTable m_RunningDocTable;
     private RunningDocTableWatcher m_RdtEvents;
 
@@ -35,14 +35,14 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
     public static readonly Guid CodeFontCategoryGuid = new Guid("{58E96763-1D3B-4E05-B6BA-FF7115FD0B7B}");
     public static readonly Guid UrlFontCategoryGuid = new Guid("{A27B4E24-A735-4D1D-B8E7-9716E1E3D8E0}");
 
-    public override string Name { get => m_Language.GetVSName(); }
-    public AnalyzerFactory Host => m_Language;
+    public override string Name { get => m_Language.LanguageName; }
+    public LanguageBase Host => m_Language;
 
     private Dictionary<IVsTextLines, SourceBuffer> m_SourceDataFactories = new Dictionary<IVsTextLines, SourceBuffer>();
     private Dictionary<IVsTextView, StatementCompletionFilter> m_ImmediateCommandSources = new Dictionary<IVsTextView, StatementCompletionFilter>();
     private Dictionary<IVsTextView, StatementCompletionFilter.CompletionContext> m_CommandContexts = new Dictionary<IVsTextView, StatementCompletionFilter.CompletionContext>();
 
-    public CodeLanguageService(AnalyzerFactory l)
+    public CodeLanguageService(LanguageBase l)
     {
         m_Language = l;
         l.InitLanguageService(this);
@@ -167,7 +167,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         }
     }
 
-    public override AuthoringScope ParseSource(ParseRequest req)
+    public override AuthoringScope ParseSource(Microsoft.VisualStudio.Package.ParseRequest req)
     {
         return ParseWithScope(req, false);
     }
@@ -176,7 +176,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
     /// quickInfoMode is true only on the background queue path. In this method's shown body it is
     /// accepted but not consulted.
     /// </summary>
-    public AuthoringScope ParseWithScope(ParseRequest req, bool quickInfoMode)
+    public AuthoringScope ParseWithScope(Microsoft.VisualStudio.Package.ParseRequest req, bool quickInfoMode)
     {
         ParseRequestWrapper stateProxy = new ParseRequestWrapper(this, req);
 
@@ -208,7 +208,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
 
             if (srv == null)
             {
-                var svc = m_Language.GetParser().Parse(stateProxy, false, false);
+                var svc = m_Language.Parser.ParseSource(stateProxy, false, false);
                 lsSrc.providerHandle = srv = svc.CacheEntry;
             }
 
@@ -234,7 +234,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
             case ParseReason.DisplayMemberList:
             case ParseReason.QuickInfo:
             case ParseReason.Goto:
-                var svc = m_Language.GetParser().Parse(stateProxy, req.Sink.BraceMatching, req.Sink.HiddenRegions);
+                var svc = m_Language.Parser.ParseSource(stateProxy, req.Sink.BraceMatching, req.Sink.HiddenRegions);
                 if (svc.BraceMatches != null && req.Sink.BraceMatching)
                 {
                     foreach (var array in svc.BraceMatches)
@@ -309,14 +309,14 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         return m_Preferences;
     }
 
-    public override IScanner GetScanner(IVsTextLines buffer)
+    public override Microsoft.VisualStudio.Package.IScanner GetScanner(IVsTextLines buffer)
     {
         SourceBuffer factory = GetSourceDataFactory(buffer);
 
         if (factory == null)
             return null;
 
-        return new TokenScanner(buffer, m_Language.GetLexer(), factory.Analyzer);
+        return new TokenScanner(buffer, m_Language.CreateScanner(), factory.Analyzer);
     }
 
     public override void Dispose()
@@ -347,11 +347,11 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
             // Color tag indices are 1-based, so a service with 3 tags accepts indices 1 to 3.
             // Index 0, and anything above the count, returns E_INVALIDARG with a null item. With
             // no tags at all, the base class handles the call.
-            if (m_Language.GetColorTags() == null || m_Language.GetColorTags().Length == 0)
+            if (m_Language.ColorItems == null || m_Language.ColorItems.Length == 0)
                 return base.GetColorableItem(index, out item);
-            if (index > 0 && index <= m_Language.GetColorTags().Length)
+            if (index > 0 && index <= m_Language.ColorItems.Length)
             {
-                CacheItemInfo tag = m_Language.GetColorTags()[index - 1];
+                ColorItem tag = m_Language.ColorItems[index - 1];
                 item = new ColorableItemEntry(tag.Name, tag.DisplayName,
                     tag.ForegroundIndex, tag.BackgroundIndex, tag.ForegroundColor, tag.BackgroundColor,
                     tag.FontFlags, tag.ToolTip, tag.Description, m_UiShell);
@@ -371,9 +371,9 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
     {
         // The reported count must agree with GetColorableItem: the tag count when tags exist,
         // otherwise the base count.
-        if (m_Language.GetColorTags() == null || m_Language.GetColorTags().Length == 0)
+        if (m_Language.ColorItems == null || m_Language.ColorItems.Length == 0)
             return base.GetItemCount(out count);
-        count = m_Language.GetColorTags().Length;
+        count = m_Language.ColorItems.Length;
         return VSConstants.S_OK;
     }
 
@@ -425,10 +425,10 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         // map.
         if (IsPlainTextBuffer(buffer))
         {
-            TokenScanner scanner = new TokenScanner(buffer, m_Language.GetLexer(), null);
+            TokenScanner scanner = new TokenScanner(buffer, m_Language.CreateScanner(), null);
             return new CodeParser(this, buffer, scanner, null, null);
         }
-        else if (m_Language.GetColorTags() == null || m_Language.GetColorTags().Length == 0)
+        else if (m_Language.ColorItems == null || m_Language.ColorItems.Length == 0)
             return base.GetColorizer(buffer);
 
         var sdf = GetSourceDataFactory(buffer);
@@ -437,7 +437,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
 
     public override string GetFormatFilterList()
     {
-        return m_Language.GetFilterList();
+        return m_Language.FileFilter;
     }
 
     public override ViewFilter CreateViewFilter(CodeWindowManager mgr, IVsTextView view)
@@ -453,10 +453,10 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         // the analyzer reports that one is needed.
         if (m_SourceDataFactories.TryGetValue(tl, out SourceBuffer fct) && fct != null)
         {
-            CodeAdornments analyzer = fct.Analyzer;
+            ITextViewFilter analyzer = fct.Analyzer;
             bool needsReparse = false;
             if (analyzer != null)
-                analyzer.ReloadSource(out needsReparse);
+                analyzer.QueryEnabled(out needsReparse);
             if (needsReparse)
                 fct.RequestParse();
         }
@@ -474,7 +474,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         return false;
     }
 
-    public void AsyncGuiParse(ParseRequest r, Action<ParseRequest> callback)
+    public void AsyncGuiParse(Microsoft.VisualStudio.Package.ParseRequest r, Action<Microsoft.VisualStudio.Package.ParseRequest> callback)
     {
         if (m_GuiManager == null)
             m_GuiManager = new BackgroundParseQueue(this);
@@ -789,7 +789,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
     public override System.Windows.Forms.ImageList GetImageList()
     {
         var ret = base.GetImageList();
-        m_Language.PreprocessImageList(ret);
+        m_Language.SetImageList(ret);
         return ret;
     }
 
@@ -816,7 +816,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
 
                     if (fct.Analyzer != null)
                     {
-                        fct.Analyzer.EnsureSupportedContent(pView, out bool needsReparse);
+                        fct.Analyzer.IsSessionActive(pView, out bool needsReparse);
                         if (needsReparse)
                             fct.RequestParse();
                     }
@@ -840,7 +840,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         return true;
     }
 
-    public override ParseRequest CreateParseRequest(Microsoft.VisualStudio.Package.Source source, int line, int idx, Microsoft.VisualStudio.Package.TokenInfo info, string text, string str, ParseReason r, IVsTextView view)
+    public override Microsoft.VisualStudio.Package.ParseRequest CreateParseRequest(Microsoft.VisualStudio.Package.Source source, int line, int idx, Microsoft.VisualStudio.Package.TokenInfo info, string text, string str, ParseReason r, IVsTextView view)
     {
         var baseReq = base.CreateParseRequest(source, line, idx, info, text, str, r, view);
 
@@ -881,7 +881,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
             task.ApplyFilterOptions(options);
     }
 
-    public IVsTextView OpenDocumentAt(string fileName, CommentSpanState location, bool viaIntelliSense = true)
+    public IVsTextView OpenDocumentAt(string fileName, SourceSpan location, bool viaIntelliSense = true)
     {
         IVsUIHierarchy hierarchy;
         uint itemId;
@@ -891,7 +891,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         if (view != null && location != null)
         {
             ErrorHandler.ThrowOnFailure(view.EnsureSpanVisible(TokenConverters.ToTextSpan(location)));
-            ErrorHandler.ThrowOnFailure(view.SetSelection(location.StartLine, location.StartColumn, location.EndLine, location.EndColumn));
+            ErrorHandler.ThrowOnFailure(view.SetSelection(location.StartLine, location.StartIndex, location.EndLine, location.EndIndex));
         }
 
         if (view != null && viaIntelliSense)
@@ -990,7 +990,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         }
     }
 
-    public CodeAdornments GetActiveCodeMap()
+    public ITextViewFilter GetActiveCodeMap()
     {
         IVsTextView view = m_PrevActiveView;
         if (view != null && ErrorHandler.Succeeded(view.GetBuffer(out IVsTextLines vsTextLines)) && vsTextLines != null)
@@ -1116,7 +1116,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         return GetSourceDataFactory(vsTextLines, false);
     }
 
-    public CodeAdornments GetCodeMapForFile(string filePath)
+    public ITextViewFilter GetCodeMapForFile(string filePath)
     {
         var sdf = GetSourceDataFactoryByFilePath(filePath);
         if (sdf == null)
@@ -1249,8 +1249,8 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
     {
         private Thread m_Thread;
         private bool m_Finished;
-        private ParseRequest m_PendingRequest;
-        private Action<ParseRequest> m_PendingCallback;
+        private Microsoft.VisualStudio.Package.ParseRequest m_PendingRequest;
+        private Action<Microsoft.VisualStudio.Package.ParseRequest> m_PendingCallback;
         private readonly CodeLanguageService m_Service;
         private object m_Lock = new object();
         /// <summary>
@@ -1275,8 +1275,8 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
             {
                 try
                 {
-                    ParseRequest request;
-                    Action<ParseRequest> callback;
+                    Microsoft.VisualStudio.Package.ParseRequest request;
+                    Action<Microsoft.VisualStudio.Package.ParseRequest> callback;
                     lock (m_Lock)
                     {
                         request = m_PendingRequest;
@@ -1305,7 +1305,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
             }
         }
 
-        public void Enqueue(ParseRequest request, Action<ParseRequest> callback)
+        public void Enqueue(Microsoft.VisualStudio.Package.ParseRequest request, Action<Microsoft.VisualStudio.Package.ParseRequest> callback)
         {
             // A new request overwrites any request that has not started yet, so only the latest
             // one survives.
@@ -1606,9 +1606,9 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
             {
                 // The analyzer is told when a code window is attached or detached, before the base
                 // class adds or removes its adornments.
-                CodeAdornments adornments = src.host.Analyzer;
+                ITextViewFilter adornments = src.host.Analyzer;
                 if (adornments != null)
-                    adornments.SetCodeWindowAttached(CodeWindow, true);
+                    adornments.SetCodeWindowState(CodeWindow, true);
             }
             return base.AddAdornments();
         }
@@ -1618,9 +1618,9 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
             LanguageSource src = Source as LanguageSource;
             if (src != null)
             {
-                CodeAdornments adornments = src.host.Analyzer;
+                ITextViewFilter adornments = src.host.Analyzer;
                 if (adornments != null)
-                    adornments.SetCodeWindowAttached(CodeWindow, false);
+                    adornments.SetCodeWindowState(CodeWindow, false);
             }
             return base.RemoveAdornments();
         }

@@ -12,22 +12,22 @@ class SourceBuffer : IDisposable
 {
 	private readonly IVsTextLines _textLines;
 	private readonly CodeLanguageService _controller;
-	private readonly AnalyzerFactory _factory;
+	private readonly LanguageBase _factory;
 	private CodeParser _parser;
 	private LanguageSource _source;
-	private CodeAdornments _analyzer;
+	private ITextViewFilter _analyzer;
 	private readonly SourceChangedHandler _changedHandler;
 	public ErrorItem[] Segments;
 
 	public IVsTextLines TextLines => _textLines;
 
-	public SourceBuffer(IVsTextLines lines, CodeLanguageService serviceProvider, AnalyzerFactory factory, SourceChangedHandler changedHandler)
+	public SourceBuffer(IVsTextLines lines, CodeLanguageService serviceProvider, LanguageBase factory, SourceChangedHandler changedHandler)
 	{
 		_textLines = lines;
 		_controller = serviceProvider;
 		_factory = factory;
 		_changedHandler = changedHandler;
-		_analyzer = factory.CreateAdornments(FilePathUtilities.GetFilePath(lines));
+		_analyzer = factory.GetParseContext(FilePathUtilities.GetFilePath(lines));
 	}
 
 	/// <summary>
@@ -38,7 +38,7 @@ class SourceBuffer : IDisposable
 	{
 		if (_analyzer != null)
 			((IDisposable)_analyzer).Dispose();
-		_analyzer = _factory.CreateAdornments(filePath);
+		_analyzer = _factory.GetParseContext(filePath);
 	}
 
 	public CodeParser GetOrCreateParser()
@@ -47,7 +47,7 @@ class SourceBuffer : IDisposable
 		if (parser != null)
 			return parser;
 
-		var scanner = new TokenScanner(_textLines, _factory.GetScannerSettings(), _analyzer);
+		var scanner = new TokenScanner(_textLines, _factory.CreateScanner(), _analyzer);
 		// The disposed callback clears _parser, so the next GetOrCreateParser call builds a fresh
 		// scanner and parser.
 		parser = new CodeParser(_controller, _textLines, scanner, new CodeParser.ParserDisposedHandler(OnParserDisposed), _analyzer);
@@ -61,7 +61,7 @@ class SourceBuffer : IDisposable
 		if (_parser == null)
 			GetOrCreateParser();
 
-		var comments = _factory.GetCommentSettings();
+		var comments = _factory.CommentSettings;
 		var source = new LanguageSource(_controller, _textLines, _parser, new CommentInfo() {BlockEnd = comments.BlockEnd, BlockStart = comments.BlockStart,
 			LineStart = comments.LineStart, UseLineComments = comments.UseLineComments}, this);
 		_source = source;
@@ -107,7 +107,7 @@ class SourceBuffer : IDisposable
 		}
 	}
 
-	public CodeAdornments Analyzer => _analyzer;
+	public ITextViewFilter Analyzer => _analyzer;
 
 	public void RequestParse()
 	{
@@ -116,7 +116,7 @@ class SourceBuffer : IDisposable
 			source.BeginParse();
 	}
 
-	public void ShowCompletionOrTip(StatementCompletionFilter.CompletionContext context, TokenTriggerFlags triggers = 0)
+	public void ShowCompletionOrTip(StatementCompletionFilter.CompletionContext context, ColorCategory triggers = 0)
 	{
 		// Copied to locals so a disposal during the call cannot null them between the check and
 		// their use.
@@ -136,17 +136,17 @@ class SourceBuffer : IDisposable
 		if (text != null)
 			text = text.TrimEnd('\0');
 
-		var token = analyzer.GetTokenAtCaret(lines, text);
+		var token = analyzer.FindDeclaration(lines, text);
 		// Caller triggers are added to the ones the analyzer found. A member list takes precedence
 		// over a method tip.
-		token.Trigger |= triggers;
-		if ((token.Trigger & TokenTriggerFlags.MemberSelect) != 0)
+		token.Flags |= triggers;
+		if ((token.Flags & ColorCategory.TriggerCompletion) != 0)
 		{
 			_controller.StoreCompletionContext(context.View, context);
 			source.Completion(context.View, TokenConverters.ToTokenInfo(token), ParseReason.DisplayMemberList);
 			return;
 		}
-		if ((token.Trigger & TokenTriggerFlags.MethodTip) != 0)
+		if ((token.Flags & ColorCategory.MethodTip) != 0)
 		{
 			_controller.StoreCompletionContext(context.View, context);
 			source.MethodTip(context.View, line, column, TokenConverters.ToTokenInfo(token));
@@ -162,7 +162,7 @@ class SourceBuffer : IDisposable
 
 		try
 		{
-			return analyzer.GetIdentifierSuggestions(lines, source, line, start, end);
+			return analyzer.GetLineTexts(lines, source, line, start, end);
 		}
 		catch
 		{

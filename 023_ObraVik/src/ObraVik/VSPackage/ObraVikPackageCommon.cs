@@ -110,7 +110,7 @@ namespace ObraVik.VSPackage
 					// {"h"} give "c;cpp;h".
 					engineExtensions = string.Join(";", CppEditorLanguageService.SourceExtensions) + ";" + string.Join(";", CppEditorLanguageService.HeaderExtensions);
 				}
-				SetupLanguageServiceHooks((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)dte, typeof(MakefileLanguageService).GUID, typeof(CMakeLanguageService).GUID, grammarGuid, engineExtensions, _CppFilePathFilter);
+				SetupLanguageServiceHooks((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)dte, typeof(MakefileLanguage).GUID, typeof(CMakeLanguage).GUID, grammarGuid, engineExtensions, _CppFilePathFilter);
 			}
 			catch (Exception ex) { ErrorReporter.ReportException(ex); }
 		}
@@ -177,7 +177,7 @@ namespace ObraVik.VSPackage
 			return vsval;
 		}
 
-		private delegate AnalyzerFactory LanguageServiceCreator();
+		private delegate LanguageBase LanguageServiceCreator();
 		/// <summary>
 		/// Returns null in three cases: the service type is already registered, DTE is unavailable,
 		/// or registration throws. Callers treat null as "service absent".
@@ -259,8 +259,8 @@ namespace ObraVik.VSPackage
 			RegisterEditorFactory(new ProjectEditorFactory());
 			RegisterEditorFactory(new ResourceEditorFactory());
 			
-			_MakefileLanguageService = RegisterLanguageService(typeof(MakefileLanguageService), () => new MakefileLanguageService(ParseVSVersionToInt(dte.Version)));
-			_CMakeLanguageService = RegisterLanguageService(typeof(CMakeLanguageService), () => new CMakeLanguageService(ParseVSVersionToInt(dte.Version)));
+			_MakefileLanguageService = RegisterLanguageService(typeof(MakefileLanguage), () => new MakefileLanguage(ParseVSVersionToInt(dte.Version)));
+			_CMakeLanguageService = RegisterLanguageService(typeof(CMakeLanguage), () => new CMakeLanguage(ParseVSVersionToInt(dte.Version)));
 
 			// Tolerance rules for the engine assembly must be in place before the C++ service is
 			// constructed below.
