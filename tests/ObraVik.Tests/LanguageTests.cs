@@ -65,12 +65,11 @@ namespace ObraVik.Tests
         [Fact]
         public void ColouredTokensReachTheEditorAsItsOwnTokens()
         {
-            var spans = new CMakeLanguage(15).CreateScanner().ClassifySpans(null, "target_link_libraries($", ref state0, null).ToArray();
+            int state = 0;
+            var spans = new CMakeLanguage(15).CreateScanner().ClassifySpans(null, "target_link_libraries($", ref state, null).ToArray();
             var tokens = spans.Select(TokenConverters.ToTokenInfo).Select(t => string.Format("{0}-{1}:{2}:{3}:{4}", t.StartIndex, t.EndIndex, t.Type, (int)t.Color, t.Trigger));
             Assert.Equal(new[] { "0-20:Keyword:2:MemberSelect", "21-21:Text:1:MemberSelect, MatchBraces", "22-22:Text:5:MemberSelect" }, tokens);
         }
-
-        static int state0;
 
         [Fact]
         public void MakefileCompletionOffersVariablesOfTheFileAndItsIncludes()
