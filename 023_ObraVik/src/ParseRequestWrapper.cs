@@ -5,23 +5,23 @@ using Dravidor.LanguageServices.Interfaces;
 using GalleRio;
 
 /// <summary>
-/// Adapts an editor ParseRequest to IParseInput; most members read straight through to the wrapped
+/// Adapts an editor ParseRequest to the language's ParseRequest; most members read straight through to the wrapped
 /// request.
 /// </summary>
-public class ParseRequestWrapper : IParseInput
+public class ParseRequestWrapper : ParseRequest
 {
-    readonly ParseRequest request;
+    readonly Microsoft.VisualStudio.Package.ParseRequest request;
     string viewName;
-    CommentSpanState sourceFile;
+    SourceSpan sourceFile;
 
     public string FileName => request.FileName;
     public string Text => request.Text;
     public int Line => request.Line;
     public int Column => request.Col;
-    public CommentSpanState SourceFile => sourceFile;
+    public SourceSpan SourceFile => sourceFile;
     public string ViewName => viewName;
 
-    internal ParseRequestWrapper (CodeLanguageService service, ParseRequest req)
+    internal ParseRequestWrapper (CodeLanguageService service, Microsoft.VisualStudio.Package.ParseRequest req)
     {
         request = req;
         // View name and source span stay null when the request has no view or no stored completion
@@ -45,10 +45,10 @@ public class ParseRequestWrapper : IParseInput
     /// false.
     /// </summary>
     public bool IsBackground => request != null && (request.Sink is LanguageSource.ParseSink p && p.atWordStart);
-    public CodeAdornments ParseSource => (request.Sink as LanguageSource.ParseSink)?.owner.host.c;
+    public ITextViewFilter ParseSource => (request.Sink as LanguageSource.ParseSink)?.owner.host.c;
     public IVsTextView View => request.View;
     public ParseReasonWrapper Reason => request.Reason;
-    public TokenItem TokenInfo => TokenConverters.ToTokenRecord (request.TokenInfo);
+    public TokenSpan TokenInfo => TokenConverters.ToTokenRecord (request.TokenInfo);
 
     /// <summary>
     /// Moving the column also restamps the request with the owner's current change count, so it
@@ -62,10 +62,10 @@ public class ParseRequestWrapper : IParseInput
     }
 
     public int Timestamp => request.Timestamp;
-    public IParseSource TextBuffer => (request != null && request.Sink is LanguageSource.ParseSink p) ? p.owner : null;
+    public CompletionContext TextBuffer => (request != null && request.Sink is LanguageSource.ParseSink p) ? p.owner : null;
     /// <summary>
     /// Falls back to the default navigation kind when the parse source is not a LanguageSource.
     /// </summary>
-    public NavigationHelper.NavigationKind ScanState => (this.TextBuffer is LanguageSource source) ? TokenConverters.ToNavigationKind (source.commandId) : default (NavigationHelper.NavigationKind);
+    public ParseResult.NavigationKind ScanState => (this.TextBuffer is LanguageSource source) ? TokenConverters.ToNavigationKind (source.commandId) : default (ParseResult.NavigationKind);
     public bool HasName => viewName != null;
 }
