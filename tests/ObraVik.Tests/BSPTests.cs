@@ -175,5 +175,84 @@ namespace ObraVik.Tests
                 File.Delete(path);
             }
         }
+            static LoadedBSP.LoadedMCU Mcu(LoadedBSP bsp, string id, string name, string path)
+        {
+            return new LoadedBSP.LoadedMCU { BSP = bsp, ExpandedMCU = new MCU { ID = id, UserFriendlyName = name, HierarchicalPath = path, RAMSize = 20000, FLASHSize = 65536 } };
+        }
+
+        [Fact]
+        public void MCUSelectorListsDevicesByNameAndTree()
+        {
+            var bsp = new LoadedBSP();
+            bsp.MCUs = new[] { Mcu(bsp, "F407", "STM32F407VG", @"STM32\F4"), Mcu(bsp, "F103", "STM32F103C8", @"STM32\F1"), Mcu(bsp, "NRF", "nRF52832", null) };
+            using (var host = new Form())
+            {
+                var selector = new MCUSelector();
+                host.Controls.Add(selector);
+                host.Show();
+                int changes = 0;
+                selector.SelectedMCUChanged += (s, delayed) => changes++;
+
+                selector.AddBSP(bsp, bsp.MCUs[0]);
+                Assert.Same(bsp.MCUs[0], selector.SelectedMCU);
+                Assert.True(changes > 0);
+
+                var tabs = AllControls(selector).OfType<TabControl>().Single();
+                tabs.SelectedIndex = 1;
+                var tree = AllControls(selector).OfType<TreeView>().Single();
+                Assert.Equal(new[] { "Other devices", "STM32" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text).OrderBy(t => t));
+                Assert.Same(bsp.MCUs[0], tree.SelectedNode.Tag);
+                Assert.Same(bsp.MCUs[0], selector.SelectedMCU);
+            }
+        }
+
+        [Fact]
+        public void DebugSettingsControlSelectsBestMethodAndKeepsItsParameters()
+        {
+            PropertyList flags = LoadFlags();
+            var methods = new[]
+            {
+                new LoadedBSP.LoadedDebugMethod { Method = new DebugMethod { ID = "none", AutoSelectScore = 0 } },
+                new LoadedBSP.LoadedDebugMethod { Method = new DebugMethod { ID = "openocd", AutoSelectScore = 5, GDBServerArguments = new GDBServerArgumentList { Properties = flags } } },
+                new LoadedBSP.LoadedDebugMethod { Method = new DebugMethod { ID = "stlink", AutoSelectScore = 5 } },
+            };
+            using (var control = new EmbeddedDebugSettingsControl())
+            {
+                control.AddDebugMethods(methods);
+                control.AddDebugMethods(methods, true);
+                control.AutoselectDebugMethod();
+
+                ConfiguredDebugMethod configured = control.ConfiguredMethod;
+                Assert.Equal("openocd", configured.Method.ID);
+                Assert.Equal("4", configured.Parameters["com.pp.al"]);
+
+                configured.Parameters["com.pp.al"] = "16";
+                control.ConfiguredMethod = null;
+                Assert.Null(control.ConfiguredMethod);
+                control.ConfiguredMethod = configured;
+                Assert.Equal("16", control.ConfiguredMethod.Parameters["com.pp.al"]);
+            }
+        }
+
+        [Fact]
+        public void SampleSelectorBuildsConfiguredSample()
+        {
+            var samples = new[]
+            {
+                new LoadedBSP.LoadedSample { Sample = new EmbeddedProjectSample { Name = "Blink", Description = "Blinks an LED", ConfigurableProperties = LoadFlags() } },
+                new LoadedBSP.LoadedSample { Sample = new EmbeddedProjectSample { Name = "Empty" } },
+            };
+            using (var selector = new SampleProjectSelector())
+            {
+                Assert.Null(selector.BuildConfiguredSample());
+                selector.AddSamples(samples);
+                selector.SelectFirstAvailableSample();
+
+                ConfiguredSample configured = selector.BuildConfiguredSample();
+                Assert.Same(samples[0], configured.Sample);
+                Assert.Equal("4", configured.Parameters["com.pp.al"]);
+                Assert.Equal("0", configured.Parameters["com.opt.lvl"]);
+            }
+        }
     }
 }
