@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace BSPEngine
 {
     /// <summary>
@@ -44,26 +41,13 @@ namespace BSPEngine
         {
             public LoadedBSP BSP;
             public MCU ExpandedMCU;
-
-            public override string ToString()
-            {
-                return ExpandedMCU == null ? base.ToString() : (ExpandedMCU.UserFriendlyName ?? ExpandedMCU.ID);
-            }
         }
 
         /// <summary>
-        /// A device chosen for a project, with the values of its configurable properties.
+        /// A device chosen for a project; a BSP's configurator is made for it.
         /// </summary>
         public class ConfiguredMCU : LoadedMCU
         {
-            public Dictionary<string, string> Configuration;
-
-            public ConfiguredMCU(LoadedMCU mcu, Dictionary<string, string> configuration)
-            {
-                BSP = mcu.BSP;
-                ExpandedMCU = mcu.ExpandedMCU;
-                Configuration = configuration ?? new Dictionary<string, string>();
-            }
         }
 
         /// <summary>
