@@ -134,6 +134,7 @@ namespace ObraVik.Tests
         {
             string path = WriteFlagsFile();
             Form dialog = null;
+            Exception error = null;
             try
             {
                 using (var host = new Form())
@@ -150,23 +151,33 @@ namespace ObraVik.Tests
                         if (dialog == null)
                             return;
                         timer.Stop();
-                        if (mode == SelectedCommandLinePropertyListEditor.SelectedCommandLinePropertyListEditorMode.Default)
+                        try
                         {
-                            AllControls(dialog).OfType<BooleanPropertyEntryControl>().Single().Checked = false;
-                            AllControls(dialog).OfType<EnumeratedPropertyEntryControl>().Single().SelectedIndex = 2;
+                            if (mode == SelectedCommandLinePropertyListEditor.SelectedCommandLinePropertyListEditorMode.Default)
+                            {
+                                AllControls(dialog).OfType<BooleanPropertyEntryControl>().Single().Checked = false;
+                                AllControls(dialog).OfType<EnumeratedPropertyEntryControl>().Single().SelectedIndex = 2;
+                            }
+                            else
+                            {
+                                var tree = AllControls(dialog).OfType<TreeView>().Single();
+                                tree.Nodes[0].Nodes[0].Checked = false;
+                                tree.Nodes[0].Nodes[1].Checked = true;
+                            }
+                            AllControls(dialog).OfType<Button>().Single(b => b.Text == (ok ? "OK" : "Cancel")).PerformClick();
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            var tree = AllControls(dialog).OfType<TreeView>().Single();
-                            tree.Nodes[0].Nodes[0].Checked = false;
-                            tree.Nodes[0].Nodes[1].Checked = true;
+                            // The dialog is closed anyway, so a failure cannot leave the test waiting in ShowDialog.
+                            error = ex;
+                            dialog.Close();
                         }
-                        AllControls(dialog).OfType<Button>().Single(b => b.Text == (ok ? "OK" : "Cancel")).PerformClick();
                     };
                     timer.Start();
                     AllControls(editor).OfType<Button>().Single().PerformClick();
 
                     Assert.NotNull(dialog);
+                    Assert.Null(error);
                     Assert.Equal(expected, editor.Text);
                 }
             }
