@@ -176,7 +176,7 @@ internal class CreateStubForm : DialogFormBase
 		return base.ProcessDialogKey(keyData);
 	}
 
-	protected override void OnOk(object sender, EventArgs e)
+	protected override void OnOkClicked(object sender, EventArgs e)
 	{
 		// The commit-key choice is saved even if the insert below fails.
 		globalSettings.Engine.Settings.Refactoring.CommitWithEnter = CommitWithEnter;
@@ -228,7 +228,7 @@ internal class CreateStubForm : DialogFormBase
 			return;
 		}
 
-		base.OnOk(sender, e);
+		base.OnOkClicked(sender, e);
 	}
 
 	ScopeChain InsertionPoint
@@ -303,7 +303,7 @@ internal class CreateStubForm : DialogFormBase
 
 				// The boundary offsets are UTF-8 byte offsets; they are converted in place to
 				// character offsets before being used against buffer.Text.
-				Utf8Offsets.ToCharOffsets(buffer.Utf8Bytes, range);
+				Utf8OffsetConverter.ConvertByteOffsets(buffer.Utf8Bytes, range);
 
 				bool indentContents;
 				if (currentInsertionPoint.Source.Name == null)
