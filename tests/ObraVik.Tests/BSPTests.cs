@@ -6,6 +6,10 @@ using System.Windows.Forms;
 using BSPEngine;
 using Xunit;
 
+// Mono's WinForms and libgdiplus crash when windows are made on two threads at once, so the test classes (this one and
+// FormsTests both open windows) run one after the other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ObraVik.Tests
 {
     public class BSPTests
