@@ -458,7 +458,7 @@ public class DiagnosticsConsole : UserControl
 
             // One file per project, named after the project file with the extension replaced, in
             // the folder the user chose.
-            ProjectExporter.SaveToFile(data, Path.Combine(dir, Path.GetFileNameWithoutExtension(projectPath) + ".testxproj"), new Type[0]);
+            BSPEngine.XmlTools.SaveObject(data, Path.Combine(dir, Path.GetFileNameWithoutExtension(projectPath) + ".testxproj"), new Type[0]);
         }
     }
 

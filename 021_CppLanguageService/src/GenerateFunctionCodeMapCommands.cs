@@ -18,7 +18,7 @@ using ObraVik.Add_In.Tool_Windows.WPF.RealTimeWatch;
 /// Finds the type whose member list contains this entity. Links that type to the entity and to any
 /// of its other members already present on the map.
 /// </summary>
-internal class ShowContainingTypeCommand : mp1
+internal class ShowContainingTypeCommand : ReferenceCodeMapCommand
 {
     public ShowContainingTypeCommand(CodeMapCommandProvider provider) : base(provider)
     {
@@ -34,12 +34,12 @@ internal class ShowContainingTypeCommand : mp1
         return "Show Containing Type";
     }
 
-    public override string ProgressText
+    public override string ProgressOpName
     {
         get { return "Searching for containing type"; }
     }
 
-    protected override ICodeMapNode[] SearchRelatedNodes(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
+    protected override ICodeMapNode[] BuildNodes(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
     {
         if (info == null || info.Relations == null || info.Entities == null)
             return null;
@@ -92,7 +92,7 @@ internal class ShowContainingTypeCommand : mp1
     }
 }
 
-internal class AddToRealtimeWatchCommand : mp1
+internal class AddToRealtimeWatchCommand : ReferenceCodeMapCommand
 {
     public AddToRealtimeWatchCommand(CodeMapCommandProvider provider) : base(provider)
     {
@@ -115,7 +115,7 @@ internal class AddToRealtimeWatchCommand : mp1
         return "Add to Real-time Watch";
     }
 
-    public override string ProgressText
+    public override string ProgressOpName
     {
         get { return "Adding to real-time watch"; }
     }
@@ -124,7 +124,7 @@ internal class AddToRealtimeWatchCommand : mp1
     /// Queues a watch request by Clang global ID and demangled name. It adds no nodes to the map,
     /// so it returns null.
     /// </summary>
-    protected override ICodeMapNode[] AddEntityToWatch(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
+    protected override ICodeMapNode[] BuildNodes(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
     {
         EntityInfo.Entity entity;
         if (!info.Entities.TryGetValue(entityId, out entity))
@@ -135,7 +135,7 @@ internal class AddToRealtimeWatchCommand : mp1
     }
 }
 
-internal class ShowTypeContentsCommand : mp1
+internal class ShowTypeContentsCommand : ReferenceCodeMapCommand
 {
     public ShowTypeContentsCommand(CodeMapCommandProvider provider) : base(provider)
     {
@@ -151,7 +151,7 @@ internal class ShowTypeContentsCommand : mp1
         return "Show Type Contents";
     }
 
-    public override string ProgressText
+    public override string ProgressOpName
     {
         get { return "Searching for type contents"; }
     }
@@ -160,7 +160,7 @@ internal class ShowTypeContentsCommand : mp1
     /// Creates a node for every resolvable member of the type and links each one from the type with
     /// a Contains link.
     /// </summary>
-    protected override ICodeMapNode[] CollectTypeMembers(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
+    protected override ICodeMapNode[] BuildNodes(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
     {
         if (info == null || info.Relations == null || info.Entities == null)
             return null;

@@ -16,10 +16,10 @@ using CppLanguageService;
 
 internal abstract class ReferenceCodeMapCommand : QueuedCommand, ICodeMapCommand
 {
-    public abstract CodeMapNodeType[] SupportedTypes { get; }
+    public abstract CodeMapNodeType[] SupportedNodeTypes { get; }
     public abstract string GetName(ICodeMapNode[] nodes);
     protected abstract ICodeMapNode[] BuildNodes(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint key, EntityInfo entity, ICodeMapTransaction transaction, ICodeMapProgress progress);
-    public abstract string Description { get; }
+    public abstract string ProgressOpName { get; }
 
     protected readonly CodeMapCommandProvider Context;
 
@@ -35,7 +35,7 @@ internal abstract class ReferenceCodeMapCommand : QueuedCommand, ICodeMapCommand
             // Shared by all selected nodes: once any node yields map nodes, later nodes that find
             // nothing no longer set the info text.
             bool noResultsFound=true;
-            var requestedTypes = SupportedTypes;
+            var requestedTypes = SupportedNodeTypes;
 
             foreach (var node in transaction.SelectedNodes)
             {
