@@ -130,10 +130,10 @@ internal class BuildInitializerListForm: DialogFormBase
 			this.grpBaseClasses.Visible = false;
 		}
 		
-		this.nameBoxes = new TextBox[source.b.Length];
-		this.targetBoxes = new ComboBox[source.b.Length];
-		this.statusIcons = new PictureBox[source.b.Length];
-		for (int row = 0; row < source.b.Length; row++)
+		this.nameBoxes = new TextBox[source.Fields.Length];
+		this.targetBoxes = new ComboBox[source.Fields.Length];
+		this.statusIcons = new PictureBox[source.Fields.Length];
+		for (int row = 0; row < source.Fields.Length; row++)
 		{
 			// Rows beyond the designer's single row reuse the height of row 0.
 			if (tableLayoutPanel1.RowStyles.Count <= row)
@@ -144,7 +144,7 @@ internal class BuildInitializerListForm: DialogFormBase
 				Image = images.Images[138],
 			}, 0, row);
 
-			// parameterNames must hold at least source.b.Length entries.
+			// parameterNames must hold at least source.Fields.Length entries.
 			tableLayoutPanel1.Controls.Add(this.nameBoxes[row] = new TextBox
 			{
 				Dock = System.Windows.Forms.DockStyle.Fill,

@@ -13,11 +13,11 @@ class ScopeChain
 
 	public ScopeChain Previous;
 
-	public readonly s11.j Source;
+	public readonly StubDescription.Scope Source;
 
 	private EntityInfo.LayoutInfo.ClassBounds bounds = new EntityInfo.LayoutInfo.ClassBounds(uint.MaxValue, 0, 0);
 
-	public ScopeChain(s11.j scope)
+	public ScopeChain(StubDescription.Scope scope)
 	{
 		Source = scope;
 	}
@@ -28,8 +28,8 @@ class ScopeChain
 	/// </summary>
 	public ScopeChain(string sourceFilePath)
 	{
-		Source.b = "(global scope)";
-		Source.a = sourceFilePath;
+		Source.Name = "(global scope)";
+		Source.File = sourceFilePath;
 	}
 
 	/// <summary>
@@ -41,7 +41,7 @@ class ScopeChain
 		if (this.boundaries != null)
 			return new KeyValuePair<List<ScopeBoundary>, EntityInfo.LayoutInfo.ClassBounds>(this.boundaries, bounds);
 
-		string sourcePath = Source.a;
+		string sourcePath = Source.File;
 
 		if (string.IsNullOrEmpty(sourcePath))
 			sourcePath = context.b1;
@@ -59,7 +59,7 @@ class ScopeChain
 			var visitedTokens = new Dictionary<uint, bool>();
 			EntityDetails ast_root;
 
-			if (Source.e == null)
+			if (Source.Id == null)
 			{
 				ast_root = file.RdbInfo.Relations.b;
 			}
@@ -68,14 +68,14 @@ class ScopeChain
 				uint node = uint.MaxValue;
 				foreach (var entry in file.RdbInfo.Entities)
 				{
-					if (entry.Value.Id == Source.e)
+					if (entry.Value.Id == Source.Id)
 					{
 						node = entry.Key;
 						break;
 					}
 				}
 				if (node == uint.MaxValue)
-					throw new Exception("Failed to locate '" + Source.e + "' in " + context.b1);
+					throw new Exception("Failed to locate '" + Source.Id + "' in " + context.b1);
 
 				file.RdbInfo.Relations.Entries.TryGetValue(node, out ast_root);
 			}
@@ -84,13 +84,13 @@ class ScopeChain
 				foreach (var child in ast_root.Items)
 					visitedTokens[child.Id] = true;
 
-			if (Source.e != null)
+			if (Source.Id != null)
 			{
 				foreach (var range in file.RdbInfo.ClassLayout.c)
 				{
 					// Picks the first range of the matching kind that encloses the scope's offset
-					// Source.d.
-					if (range.Id == ast_root.Id && range.Start <= Source.d && range.End >= Source.d)
+					// Source.Offset.
+					if (range.Id == ast_root.Id && range.Start <= Source.Offset && range.End >= Source.Offset)
 					{
 						bounds = range;
 						break;
@@ -98,7 +98,7 @@ class ScopeChain
 				}
 			}
 
-			bool sameFile = SymbolUtilities.PathsEqual(Source.a, context.b1);
+			bool sameFile = SymbolUtilities.PathsEqual(Source.File, context.b1);
 			int num = 0;
 			// num skips ranges that begin inside one already handled, so only outermost ranges are
 			// used.
@@ -107,7 +107,7 @@ class ScopeChain
 				if (visitedTokens.ContainsKey(item.Id) && item.Start >= num)
 				{
 					num = item.End;
-					if (Source.e == null || (item.Start >= Source.d && (bounds.Id == uint.MaxValue || (item.Start >= bounds.Start && item.End <= bounds.End))))
+					if (Source.Id == null || (item.Start >= Source.Offset && (bounds.Id == uint.MaxValue || (item.Start >= bounds.Start && item.End <= bounds.End))))
 					{
 						if (this.boundaries.Count == 0)
 						{
@@ -126,7 +126,7 @@ class ScopeChain
 			{
 				// With nothing found, the global scope reaches to int.MaxValue, meaning the end of
 				// the file.
-				if (Source.e == null)
+				if (Source.Id == null)
 					this.boundaries.Add(new ScopeBoundary { Offset = int.MaxValue, IsStart = false });
 				else
 				{
@@ -145,12 +145,12 @@ class ScopeChain
 	/// <summary>
 	/// Builds a chain of nested scopes, optionally terminated by the global scope
 	/// </summary>
-	public static ScopeChain Build(s11.j[] scopes, bool insertGlobalScope, string editedFileName)
+	public static ScopeChain Build(StubDescription.Scope[] scopes, bool insertGlobalScope, string editedFileName)
 	{
 		ScopeChain last = null;
 		ScopeChain first = null;
 
-		foreach (s11.j scope in scopes)
+		foreach (StubDescription.Scope scope in scopes)
 		{
 			ScopeChain node = new ScopeChain(scope);
 

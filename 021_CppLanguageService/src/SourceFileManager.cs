@@ -1278,7 +1278,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 	{
 		return _CodeSenseManager.Run((x) => x.GetSymbolInfo(tu, path, token), false);
 	}
-	public FunctionStubData BuildFunctionStub(SourceFile tu, string path, int line, int column, int start, int end)
+	public StubDescription BuildFunctionStub(SourceFile tu, string path, int line, int column, int start, int end)
 	{
 		// Open editor text is sent to the backend first, so unsaved edits are included when the
 		// stub is built.
@@ -1286,7 +1286,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 		byte[] data = _CodeSenseManager.Run((x) => x.BuildFunctionStub(tu, path, line, column, start, end), false);
 		if (data == null)
 			throw new Exception("Failed to collect information required to build a function/method stub");
-		return BinarySerializer.Deserialize<FunctionStubData>(data);
+		return BinarySerializer.Deserialize<StubDescription>(data);
 	}
 	public InitializerSource BuildMethodStub(SourceFile tu, string path, int offset)
 	{
@@ -1296,13 +1296,13 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 			throw new Exception("Failed to collect information required to build a function/method stub");
 		return BinarySerializer.Deserialize<InitializerSource>(data);
 	}
-	internal StubTemplateData BuildStubTemplate(SourceFile tu, string path, int line, int column, int start, int end, int offset)
+	internal FieldStubDescription BuildStubTemplate(SourceFile tu, string path, int line, int column, int start, int end, int offset)
 	{
 		SnapshotTextBuffers();
 		byte[] data = _CodeSenseManager.Run((x) => x.BuildStubTemplate(tu, path, line, column, start, end, offset), false);
 		if (data == null)
 			throw new Exception("Failed to collect information required to build a function/method stub");
-		return BinarySerializer.Deserialize<StubTemplateData>(data);
+		return BinarySerializer.Deserialize<FieldStubDescription>(data);
 	}
 	public string FilePath
 	{
