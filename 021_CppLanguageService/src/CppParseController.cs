@@ -1457,7 +1457,7 @@ internal partial class CppParseController : IParseService
 								{
 									context.e3.InfoFormat("Searching in {0} from {1}...", new object[] { source.Key, source.Value.FilePath });
 									var unit = source.Value.ResolveUnit(source.Key, true, default(SourceFile), out bool created);
-									if (!unit.d())
+									if (!unit.IsValid())
 										context.e3.WarningFormat("{0} in {1} is not a TU...", new object[] { source.Key, source.Value.FilePath });
 									else
 									{

@@ -23,6 +23,17 @@ public struct SourceFile
 		return _Path != null;
 	}
 
+	/// <summary>
+	/// The name of the project the unit belongs to; shortName leaves out its directory and
+	/// extension.
+	/// </summary>
+	public string Name(bool shortName)
+	{
+		if (!shortName || ProjectFilePath == null)
+			return ProjectFilePath;
+		return System.IO.Path.GetFileNameWithoutExtension(ProjectFilePath);
+	}
+
 	public override string ToString()
 	{
 		return _Path;
