@@ -175,7 +175,7 @@ namespace ObraVik.Tests
         }
 
         [Fact]
-        public void EntryPointRunsABuildActionAndReportsAFailedBuild()
+        public void EntryPointBuildsAndCleansAMakeProjectAndReportsAFailedBuild()
         {
             string dir = CopyTestProject(out string _);
             var console = Console.Out;
@@ -185,13 +185,15 @@ namespace ObraVik.Tests
                 var output = new StringWriter();
                 Console.SetOut(output);
                 Console.SetError(output);
-                string settings = Path.Combine(dir, "HelloGCC-Debug.vgdbsettings"), makefile = Path.Combine(dir, "Makefile");
-                Assert.True(EntryPoint.Main(new[] { "MSBuild", settings, makefile }) == 0, output.ToString());
+                string settings = Path.Combine(dir, "HelloGCC-Debug.vgdbsettings");
+                Assert.True(EntryPoint.Main(new[] { "Build", settings }) == 0, output.ToString());
                 Assert.Contains("gcc -Wall", output.ToString());
                 Assert.Equal("Hello, ObraVik (14)\n", Run(Path.Combine(dir, "bin/HelloGCC"), "", dir));
+                Assert.Equal(0, EntryPoint.Main(new[] { "Clean", settings }));
+                Assert.False(Directory.Exists(Path.Combine(dir, "bin")));
 
                 File.WriteAllText(Path.Combine(dir, "greeting.c"), "#include \"greeting.h\"\nint greeting_length(const char *name)\n{\n    return undefined_thing;\n}\n");
-                Assert.Equal(2, EntryPoint.Main(new[] { "MSBuild", settings, makefile }));
+                Assert.Equal(2, EntryPoint.Main(new[] { "Build", settings }));
                 Assert.Contains("greeting.c:4:12: error", output.ToString());
                 Assert.Equal(1, EntryPoint.Main(new[] { "Compile", settings }));
                 Assert.Contains("Usage:", output.ToString());
@@ -203,6 +205,33 @@ namespace ObraVik.Tests
                 Environment.ExitCode = 0;
                 Directory.Delete(dir, true);
             }
+        }
+    
+        [Fact]
+        public void AProjectBuiltOnARemoteHostIsNotBuiltHere()
+        {
+            string dir = CopyTestProject(out string _);
+            try
+            {
+                string settings = Path.Combine(dir, "HelloGCC-Debug.vgdbsettings");
+                File.WriteAllText(settings, File.ReadAllText(settings)
+                    .Replace("<Project xsi:type=\"com.obravik.project.linux\" />", "<Project xsi:type=\"com.obravik.project.linux\"><BuildHost><HostName>buildbox</HostName><Transport>SSH</Transport></BuildHost></Project>")
+                    .Replace("<Command>make</Command>", "<Command>make</Command><RemoteHost><HostName>BuildMachine</HostName><Transport>BuiltinShortcut</Transport></RemoteHost>"));
+                var callbacks = new Lines();
+                var ex = Assert.Throws<NotSupportedException>(() => BuildHelper.LaunchBuildAction("Build", settings, null, null, null, callbacks, false));
+                Assert.Contains("buildbox", ex.Message);
+                Assert.Empty(callbacks.Received);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        class Lines : ObraVik.Builder.IBuildCallbacks
+        {
+            public readonly System.Collections.Generic.List<string> Received = new System.Collections.Generic.List<string>();
+            public void LineReceived(string line) { Received.Add(line); }
         }
     }
 }
