@@ -9,6 +9,7 @@ namespace ObraVik.Tests
     public class BuildTests
     {
         static readonly string OutputDir = Path.GetDirectoryName(typeof(BuildHelper).Assembly.Location);
+        static readonly string SettingsFile = Path.Combine(OutputDir, "BuildData", "HelloGCC", "HelloGCC-Debug.vgdbsettings");
 
         [Theory]
         [InlineData("main.c:4:12: error: 'x' undeclared (first use in this function)", BuildHelper.BuildMessageType.Error, "main.c", 4, 12)]
@@ -22,7 +23,7 @@ namespace ObraVik.Tests
         [InlineData("Linking bin/Debug/HelloGCC...", BuildHelper.BuildMessageType.None, null, 0, 0)]
         public void OutputLinesAreParsedIntoMessages(string line, BuildHelper.BuildMessageType type, string file, int lineNumber, int column)
         {
-            using (var helper = new BuildHelper("HelloGCC-Debug.vgdbsettings"))
+            using (var helper = new BuildHelper(SettingsFile))
             {
                 var msg = helper.TryParseOutputLine(ref line);
                 Assert.Equal(type, msg.Type);
@@ -35,7 +36,7 @@ namespace ObraVik.Tests
         [Fact]
         public void MessagesAfterMakeEntersADirectoryNameFilesInIt()
         {
-            using (var helper = new BuildHelper("HelloGCC-Debug.vgdbsettings"))
+            using (var helper = new BuildHelper(SettingsFile))
             {
                 string line = "make[1]: Entering directory '/src/lib'";
                 Assert.Equal(BuildHelper.BuildMessageType.None, helper.TryParseOutputLine(ref line).Type);
