@@ -109,7 +109,8 @@ namespace ObraVik.Tests
             string dir = CopyTestProject(out string toolchainDir);
             try
             {
-                Assert.True(XBuild(dir, toolchainDir, out string output) == 0, output);
+                Assert.True(XBuild(dir, toolchainDir, out string output, "/p:OutputMemoryUtilization=true") == 0, output);
+                Assert.Matches("Memory utilization of HelloGCC: FLASH [1-9][0-9]* bytes, RAM [1-9][0-9]* bytes", output);
                 foreach (var name in new[] { "main", "greeting" })
                     foreach (var ext in new[] { ".o", ".dep", ".gcc.rsp" })
                         Assert.True(File.Exists(Path.Combine(dir, "obj/Debug", name + ext)), name + ext);
