@@ -1,6 +1,15 @@
+using System;
+using Dravidor.LanguageServices.Interfaces;
+
 /// <summary>
-/// Base of the providers a language offers beside its parser (LanguageBase.ProjectSettingsProvider).
+/// The Code Map provider a language offers beside its parser (LanguageBase.ProjectSettingsProvider,
+/// CppEngine2.ResolverFactory): the commands it adds to the map, the handler that goes to a node's
+/// definition (j), its id and its priority among the providers.
 /// </summary>
-public abstract class CompletionSource
+public interface CompletionSource
 {
+	CodeMapGoToHandler j { get; }
+	ICodeMapCommand[] Commands { get; }
+	Guid ProviderId { get; }
+	int Priority { get; }
 }

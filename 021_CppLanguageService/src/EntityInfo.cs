@@ -104,8 +104,8 @@ public class EntityInfo
 		}
 
 		/// <summary>
-		/// The name as the user reads it: the engine's spelling of anonymous scopes shortened, runs
-		/// of blanks made one, and the signature (argument list) after it when there is one.
+		/// The name as the user reads it: runs of blanks made one, and the signature (argument list)
+		/// after it when there is one.
 		/// </summary>
 		public static string FormatName(string name, string signature)
 		{
@@ -113,7 +113,7 @@ public class EntityInfo
 				return signature ?? "";
 			StringBuilder result = new StringBuilder();
 			bool blank = false;
-			foreach (char c in name.Replace("(anonymous namespace)", "`anonymous'"))
+			foreach (char c in name)
 			{
 				if (char.IsWhiteSpace(c))
 				{

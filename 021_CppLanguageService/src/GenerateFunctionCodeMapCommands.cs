@@ -26,7 +26,7 @@ internal class ShowContainingTypeCommand : ReferenceCodeMapCommand
 
     public override CodeMapNodeType[] SupportedNodeTypes
     {
-        get { return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Function, CodeMapNodeType.Type }; }
+        get { return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Method, CodeMapNodeType.Type }; }
     }
 
     public override string GetName(ICodeMapNode[] nodes)
@@ -105,7 +105,7 @@ internal class AddToRealtimeWatchCommand : ReferenceCodeMapCommand
             // Offered only when the real-time watch reports that it is available. Otherwise the
             // command applies to no node types.
             if (sd1.p1.s1().e1())
-                return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Function };
+                return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Method };
             return new CodeMapNodeType[0];
         }
     }
@@ -204,20 +204,20 @@ internal class CodeMapCommandProvider : CompletionSource
         // paired commands. For example, callers and callees share the Graph link type.
         _AllCommands = new ICodeMapCommand[]
         {
-            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function,
+            new on1(this, CodeMapNodeType.Method, CodeMapNodeType.Method,
                 LanguageKind.CallingFunction,
-                CodeMapLinkType.Graph, false,
+                CodeMapLinkType.Calls, false,
                 "Show Called Functions", "Locating called functions"),
-            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function,
+            new on1(this, CodeMapNodeType.Method, CodeMapNodeType.Method,
                 LanguageKind.CalledFunction,
-                CodeMapLinkType.Graph, true,
+                CodeMapLinkType.Calls, true,
                 "Show Functions Calling This", "Locating calling functions"),
-            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function, LanguageKind.OverridingFunction, CodeMapLinkType.OverridesFunction, false, "Show Overridden Methods", "Locating overridden methods"),
-            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function, LanguageKind.OverriddenFunction, CodeMapLinkType.OverridesFunction, true, "Show Methods Overriding This", "Locating overriding functions"),
-            new on1(this, CodeMapNodeType.Type, CodeMapNodeType.Type, LanguageKind.BaseType, CodeMapLinkType.DerivedType, false, "Show Base Types", "Locating base types"),
-            new on1(this, CodeMapNodeType.Type, CodeMapNodeType.Type, LanguageKind.ChildType, CodeMapLinkType.DerivedType, true, "Show Derived Types", "Locating derived types"),
-            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Data, LanguageKind.UsedData, CodeMapLinkType.UsesData, false, "Show Referenced Data", "Locating referenced data"),
-            new on1(this, CodeMapNodeType.Data, CodeMapNodeType.Function, LanguageKind.UsingFunction, CodeMapLinkType.UsesData, true, "Show Functions Referencing This", "Locating referencing functions"),
+            new on1(this, CodeMapNodeType.Method, CodeMapNodeType.Method, LanguageKind.OverridingFunction, CodeMapLinkType.Overrides, false, "Show Overridden Methods", "Locating overridden methods"),
+            new on1(this, CodeMapNodeType.Method, CodeMapNodeType.Method, LanguageKind.OverriddenFunction, CodeMapLinkType.Overrides, true, "Show Methods Overriding This", "Locating overriding functions"),
+            new on1(this, CodeMapNodeType.Type, CodeMapNodeType.Type, LanguageKind.BaseType, CodeMapLinkType.InheritsFrom, false, "Show Base Types", "Locating base types"),
+            new on1(this, CodeMapNodeType.Type, CodeMapNodeType.Type, LanguageKind.ChildType, CodeMapLinkType.InheritsFrom, true, "Show Derived Types", "Locating derived types"),
+            new on1(this, CodeMapNodeType.Method, CodeMapNodeType.Data, LanguageKind.UsedData, CodeMapLinkType.ReferencesData, false, "Show Referenced Data", "Locating referenced data"),
+            new on1(this, CodeMapNodeType.Data, CodeMapNodeType.Method, LanguageKind.UsingFunction, CodeMapLinkType.ReferencesData, true, "Show Functions Referencing This", "Locating referencing functions"),
             new ShowContainingTypeCommand(this),
             new ShowTypeContentsCommand(this),
             new AddToRealtimeWatchCommand(this)
@@ -305,7 +305,7 @@ internal class CodeMapCommandProvider : CompletionSource
     internal static CodeMapNodeType ToNodeType(SymbolKind kind)
     {
         if (CallHierarchyTreeView.IsCallKind(kind))
-            return CodeMapNodeType.Function;
+            return CodeMapNodeType.Method;
 
         switch (kind)
         {
@@ -317,13 +317,13 @@ internal class CodeMapCommandProvider : CompletionSource
             case SymbolKind.GlobalVariable:
                 return CodeMapNodeType.Data;
             default:
-                return CodeMapNodeType.Undefined;
+                return CodeMapNodeType.Unknown;
         }
     }
 
     internal static ICodeMapNode GetOrCreateNode(ICodeMapTransaction tr, SymbolUtilities.SearchOptions req, CodeMapNodeType type, bool UseNameForDisplayName)
     {
-        if (type == CodeMapNodeType.Undefined)
+        if (type == CodeMapNodeType.Unknown)
             return null;
 
         var existing = tr.FindNode(req.Id);
@@ -367,7 +367,7 @@ internal class CodeMapCommandProvider : CompletionSource
         var result = new SymbolUtilities.SourceFile() { b = fields.IsDefinition, c = fields.Id };
         switch (node.Type)
         {
-            case CodeMapNodeType.Function:
+            case CodeMapNodeType.Method:
                 result.a = FileIdentifier.Calls | FileIdentifier.Overrides | FileIdentifier.DataReferences;
                 break;
             case CodeMapNodeType.Type:
@@ -393,7 +393,7 @@ internal class CodeMapCommandProvider : CompletionSource
                     continue;
 
                 var link = ToLinkType(e.FileId);
-                if (link != CodeMapLinkType.Undefined)
+                if (link != CodeMapLinkType.Unknown)
                     tr.CreateLinkIfMissing(nodes[e.Column], nodes[e.Line], link);
             }
     }
@@ -403,14 +403,14 @@ internal class CodeMapCommandProvider : CompletionSource
         switch (kind)
         {
             case FileIdentifier.Calls:
-                return CodeMapLinkType.Graph;
+                return CodeMapLinkType.Calls;
             case FileIdentifier.Overrides:
-                return CodeMapLinkType.OverridesFunction;
+                return CodeMapLinkType.Overrides;
             case FileIdentifier.BaseTypes:
-                return CodeMapLinkType.DerivedType;
+                return CodeMapLinkType.InheritsFrom;
             case FileIdentifier.DataReferences:
-                return CodeMapLinkType.UsesData;
+                return CodeMapLinkType.ReferencesData;
         }
-        return CodeMapLinkType.Undefined;
+        return CodeMapLinkType.Unknown;
     }
 }

@@ -8,7 +8,6 @@ using System;
 [Serializable]
 public class RawCompletionList
 {
-	[NonSerialized]
 	public byte[] RawData;
 	public Entry[] Symbols;
 
