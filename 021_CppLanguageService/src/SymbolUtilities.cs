@@ -458,7 +458,7 @@ public class SymbolUtilities : MarshalByRefObject, IDisposable
 		KeyValuePair<string, string>[] unsavedFiles;
 		if (PrepareQuery(tu, file, text, out unsavedFiles) == null)
 			return null;
-		byte[] data = FrontEnd.CodeComplete(tu.ToString(), line, column, flags, unsavedFiles);
+		byte[] data = FrontEnd.CodeComplete(tu.ToString(), file, line, column, flags, unsavedFiles);
 		RawCompletionList list = BinarySerializer.Deserialize<RawCompletionList>(data);
 		if (list != null)
 			list.RawData = data;
@@ -470,7 +470,7 @@ public class SymbolUtilities : MarshalByRefObject, IDisposable
 		KeyValuePair<string, string>[] unsavedFiles;
 		if (PrepareQuery(tu, file, text, out unsavedFiles) == null)
 			return default(ArgumentHintInfo);
-		return BinarySerializer.Deserialize<ArgumentHintInfo>(FrontEnd.GetArgumentHints(tu.ToString(), line, column, resolveTemplates, qualifyTypedefs, unsavedFiles));
+		return BinarySerializer.Deserialize<ArgumentHintInfo>(FrontEnd.GetArgumentHints(tu.ToString(), file, line, column, resolveTemplates, qualifyTypedefs, unsavedFiles));
 	}
 
 	/// <summary>
@@ -484,7 +484,7 @@ public class SymbolUtilities : MarshalByRefObject, IDisposable
 		if (PrepareQuery(tu, file, null, out unsavedFiles) == null)
 			return null;
 		int at = tracker != null && tracker.IsUpToDate() ? offset : fileOffset;
-		return BinarySerializer.Deserialize<MethodSignature[]>(FrontEnd.FindSymbols(tu.ToString(), at, prefix, mode));
+		return BinarySerializer.Deserialize<MethodSignature[]>(FrontEnd.FindSymbols(tu.ToString(), file, at, prefix, mode));
 	}
 
 	public MethodSignature GetSymbolInfo(global::SourceFile tu, string path, uint token)
@@ -669,6 +669,7 @@ public class SymbolUtilities : MarshalByRefObject, IDisposable
 		private readonly ManualResetEvent _Done = new ManualResetEvent(false);
 		private readonly object _Lock = new object();
 		private readonly List<SymbolResult> _Found = new List<SymbolResult>();
+		private readonly List<SymbolResult> _All = new List<SymbolResult>();
 		private SearchStatus _Status;
 		private volatile bool _Cancelled;
 
@@ -725,7 +726,10 @@ public class SymbolUtilities : MarshalByRefObject, IDisposable
 					SymbolResult[] found = _Owner.SearchIndex(query.Id, query.Scope, query.Name, query.Kind);
 					if (found != null)
 						lock (_Lock)
+						{
 							_Found.AddRange(found);
+							_All.AddRange(found);
+						}
 				}
 				SetStatus(CppEngine.SymbolSearchPhase.sspDone, null, files.Length, files.Length);
 			}
@@ -765,14 +769,15 @@ public class SymbolUtilities : MarshalByRefObject, IDisposable
 		}
 
 		/// <summary>
-		/// The results' keys, packed as records of three Int32 values (file id, line, column).
+		/// The keys of all the results found so far, packed as records of three Int32 values (file
+		/// id, line, column).
 		/// </summary>
 		public byte[] a()
 		{
 			List<byte> keys = new List<byte>();
 			lock (_Lock)
 			{
-				foreach (SymbolResult result in _Found)
+				foreach (SymbolResult result in _All)
 				{
 					keys.AddRange(BitConverter.GetBytes(result.FileId));
 					keys.AddRange(BitConverter.GetBytes(result.Line));

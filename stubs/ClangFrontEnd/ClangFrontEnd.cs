@@ -29,20 +29,20 @@ namespace ClangFrontEnd
             return false;
         }
 
-        /// <summary>Completion entries at a position of a unit: none.</summary>
-        public static byte[] CodeComplete(string file, int line, int column, int flags, KeyValuePair<string, string>[] unsavedFiles)
+        /// <summary>Completion entries at a position (in file, a file of the unit): none.</summary>
+        public static byte[] CodeComplete(string unit, string file, int line, int column, int flags, KeyValuePair<string, string>[] unsavedFiles)
         {
             return null;
         }
 
         /// <summary>The argument hints of the call around a position: none.</summary>
-        public static byte[] GetArgumentHints(string file, int line, int column, bool resolveTemplates, bool qualifyTypedefs, KeyValuePair<string, string>[] unsavedFiles)
+        public static byte[] GetArgumentHints(string unit, string file, int line, int column, bool resolveTemplates, bool qualifyTypedefs, KeyValuePair<string, string>[] unsavedFiles)
         {
             return null;
         }
 
-        /// <summary>The symbols at a byte offset of a unit: none.</summary>
-        public static byte[] FindSymbols(string file, int offset, string prefix, int mode)
+        /// <summary>The symbols at a byte offset of a file of a unit: none.</summary>
+        public static byte[] FindSymbols(string unit, string file, int offset, string prefix, int mode)
         {
             return null;
         }
