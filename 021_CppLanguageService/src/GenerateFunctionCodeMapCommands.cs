@@ -18,7 +18,7 @@ using ObraVik.Add_In.Tool_Windows.WPF.RealTimeWatch;
 /// Finds the type whose member list contains this entity. Links that type to the entity and to any
 /// of its other members already present on the map.
 /// </summary>
-internal class ShowContainingTypeCommand : mp1
+internal class ShowContainingTypeCommand : ReferenceCodeMapCommand
 {
     public ShowContainingTypeCommand(CodeMapCommandProvider provider) : base(provider)
     {
@@ -26,7 +26,7 @@ internal class ShowContainingTypeCommand : mp1
 
     public override CodeMapNodeType[] SupportedNodeTypes
     {
-        get { return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Function, CodeMapNodeType.Type }; }
+        get { return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Method, CodeMapNodeType.Type }; }
     }
 
     public override string GetName(ICodeMapNode[] nodes)
@@ -34,49 +34,49 @@ internal class ShowContainingTypeCommand : mp1
         return "Show Containing Type";
     }
 
-    public override string ProgressText
+    public override string ProgressOpName
     {
         get { return "Searching for containing type"; }
     }
 
-    protected override ICodeMapNode[] SearchRelatedNodes(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
+    protected override ICodeMapNode[] BuildNodes(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
     {
-        if (info == null || info.h == null || info.o == null)
+        if (info == null || info.Relations == null || info.Entities == null)
             return null;
 
         List<ICodeMapNode> result = new List<ICodeMapNode>();
-        foreach (KeyValuePair<uint, EntityInfo.c.EntityDetails> pair in info.h.f)
+        foreach (KeyValuePair<uint, EntityDetails> pair in info.Relations.Entries)
         {
-            if (pair.Value.d == null)
+            if (pair.Value.Items == null)
                 continue;
 
-            foreach (EntityInfo.c.EntityDetails.EntityDetailItem child in pair.Value.d)
+            foreach (EntityDetails.EntityDetailItem child in pair.Value.Items)
             {
-                if (child.a != entityId)
+                if (child.Id != entityId)
                     continue;
 
-                EntityInfo.EntityInfo container;
+                EntityInfo.Entity container;
                 // Stops scanning this container's members as soon as the match is found, whether
                 // or not a node is made.
-                if (!info.o.TryGetValue(pair.Value.c, out container))
+                if (!info.Entities.TryGetValue(pair.Value.Id, out container))
                     break;
 
-                MethodSignature signature = manager.GetSymbolInfo(file, container.e, pair.Value.c);
-                if (signature.e == null)
+                MethodSignature signature = manager.GetSymbolInfo(file, container.Id, pair.Value.Id);
+                if (signature.Id == null)
                     break;
 
-                ICodeMapNode parent = CodeMapCommandProvider.GetOrCreateNode(tr, signature.j(), CodeMapCommandProvider.ToNodeType(pair.Value.a), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
+                ICodeMapNode parent = CodeMapCommandProvider.GetOrCreateNode(tr, signature.ToSearchOptions(), CodeMapCommandProvider.ToNodeType(pair.Value.Kind), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
                 if (parent == null)
                     break;
 
                 // Only members that already have nodes get linked. No new member nodes are created
                 // here.
-                foreach (EntityInfo.c.EntityDetails.EntityDetailItem member in pair.Value.d)
+                foreach (EntityDetails.EntityDetailItem member in pair.Value.Items)
                 {
-                    EntityInfo.EntityInfo memberInfo;
-                    if (info.o.TryGetValue(member.a, out memberInfo))
+                    EntityInfo.Entity memberInfo;
+                    if (info.Entities.TryGetValue(member.Id, out memberInfo))
                     {
-                        ICodeMapNode memberNode = tr.FindNode(memberInfo.e);
+                        ICodeMapNode memberNode = tr.FindNode(memberInfo.Id);
                         if (memberNode != null)
                             tr.CreateLinkIfMissing(parent, memberNode, CodeMapLinkType.Contains);
                     }
@@ -92,7 +92,7 @@ internal class ShowContainingTypeCommand : mp1
     }
 }
 
-internal class AddToRealtimeWatchCommand : mp1
+internal class AddToRealtimeWatchCommand : ReferenceCodeMapCommand
 {
     public AddToRealtimeWatchCommand(CodeMapCommandProvider provider) : base(provider)
     {
@@ -105,7 +105,7 @@ internal class AddToRealtimeWatchCommand : mp1
             // Offered only when the real-time watch reports that it is available. Otherwise the
             // command applies to no node types.
             if (sd1.p1.s1().e1())
-                return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Function };
+                return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Method };
             return new CodeMapNodeType[0];
         }
     }
@@ -115,7 +115,7 @@ internal class AddToRealtimeWatchCommand : mp1
         return "Add to Real-time Watch";
     }
 
-    public override string ProgressText
+    public override string ProgressOpName
     {
         get { return "Adding to real-time watch"; }
     }
@@ -124,18 +124,18 @@ internal class AddToRealtimeWatchCommand : mp1
     /// Queues a watch request by Clang global ID and demangled name. It adds no nodes to the map,
     /// so it returns null.
     /// </summary>
-    protected override ICodeMapNode[] AddEntityToWatch(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
+    protected override ICodeMapNode[] BuildNodes(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
     {
-        EntityInfo.EntityInfo entity;
-        if (!info.o.TryGetValue(entityId, out entity))
+        EntityInfo.Entity entity;
+        if (!info.Entities.TryGetValue(entityId, out entity))
             throw new Exception("Failed to retireve entity name");
 
-        sd1.p1.s1().v1(new RealtimeWatchRequest.ByClangID { ClangGlobalID = entity.e, DemangledName = entity.h() });
+        sd1.p1.s1().v1(new RealtimeWatchRequest.ByClangID { ClangGlobalID = entity.Id, DemangledName = entity.GetFullName() });
         return null;
     }
 }
 
-internal class ShowTypeContentsCommand : mp1
+internal class ShowTypeContentsCommand : ReferenceCodeMapCommand
 {
     public ShowTypeContentsCommand(CodeMapCommandProvider provider) : base(provider)
     {
@@ -151,7 +151,7 @@ internal class ShowTypeContentsCommand : mp1
         return "Show Type Contents";
     }
 
-    public override string ProgressText
+    public override string ProgressOpName
     {
         get { return "Searching for type contents"; }
     }
@@ -160,22 +160,22 @@ internal class ShowTypeContentsCommand : mp1
     /// Creates a node for every resolvable member of the type and links each one from the type with
     /// a Contains link.
     /// </summary>
-    protected override ICodeMapNode[] CollectTypeMembers(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
+    protected override ICodeMapNode[] BuildNodes(ICodeMapNode node, SourceFileManager manager, SourceFile file, uint entityId, EntityInfo info, ICodeMapTransaction tr, ICodeMapProgress progress)
     {
-        if (info == null || info.h == null || info.o == null)
+        if (info == null || info.Relations == null || info.Entities == null)
             return null;
 
         List<ICodeMapNode> result = new List<ICodeMapNode>();
-        EntityInfo.c.EntityDetails details;
-        if (info.h.f.TryGetValue(entityId, out details) && details.d != null)
+        EntityDetails details;
+        if (info.Relations.Entries.TryGetValue(entityId, out details) && details.Items != null)
         {
-            foreach (EntityInfo.c.EntityDetails.EntityDetailItem member in details.d)
+            foreach (EntityDetails.EntityDetailItem member in details.Items)
             {
-                EntityInfo.EntityInfo memberInfo;
-                if (info.o.TryGetValue(member.a, out memberInfo))
+                EntityInfo.Entity memberInfo;
+                if (info.Entities.TryGetValue(member.Id, out memberInfo))
                 {
-                    SymbolUtilities.SearchOptions location = new SymbolUtilities.SearchOptions { h = memberInfo.e, a = memberInfo.d };
-                    ICodeMapNode memberNode = CodeMapCommandProvider.GetOrCreateNode(tr, location, CodeMapCommandProvider.ToNodeType(member.b), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
+                    SymbolUtilities.SearchOptions location = new SymbolUtilities.SearchOptions { Id = memberInfo.Id, Scope = memberInfo.Scope };
+                    ICodeMapNode memberNode = CodeMapCommandProvider.GetOrCreateNode(tr, location, CodeMapCommandProvider.ToNodeType(member.Kind), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
                     if (memberNode != null)
                     {
                         result.Add(memberNode);
@@ -204,20 +204,20 @@ internal class CodeMapCommandProvider : CompletionSource
         // paired commands. For example, callers and callees share the Graph link type.
         _AllCommands = new ICodeMapCommand[]
         {
-            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function,
+            new on1(this, CodeMapNodeType.Method, CodeMapNodeType.Method,
                 LanguageKind.CallingFunction,
-                CodeMapLinkType.Graph, false,
+                CodeMapLinkType.Calls, false,
                 "Show Called Functions", "Locating called functions"),
-            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function,
+            new on1(this, CodeMapNodeType.Method, CodeMapNodeType.Method,
                 LanguageKind.CalledFunction,
-                CodeMapLinkType.Graph, true,
+                CodeMapLinkType.Calls, true,
                 "Show Functions Calling This", "Locating calling functions"),
-            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function, LanguageKind.OverridingFunction, CodeMapLinkType.OverridesFunction, false, "Show Overridden Methods", "Locating overridden methods"),
-            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Function, LanguageKind.OverriddenFunction, CodeMapLinkType.OverridesFunction, true, "Show Methods Overriding This", "Locating overriding functions"),
-            new on1(this, CodeMapNodeType.Type, CodeMapNodeType.Type, LanguageKind.BaseType, CodeMapLinkType.DerivedType, false, "Show Base Types", "Locating base types"),
-            new on1(this, CodeMapNodeType.Type, CodeMapNodeType.Type, LanguageKind.ChildType, CodeMapLinkType.DerivedType, true, "Show Derived Types", "Locating derived types"),
-            new on1(this, CodeMapNodeType.Function, CodeMapNodeType.Data, LanguageKind.UsedData, CodeMapLinkType.UsesData, false, "Show Referenced Data", "Locating referenced data"),
-            new on1(this, CodeMapNodeType.Data, CodeMapNodeType.Function, LanguageKind.UsingFunction, CodeMapLinkType.UsesData, true, "Show Functions Referencing This", "Locating referencing functions"),
+            new on1(this, CodeMapNodeType.Method, CodeMapNodeType.Method, LanguageKind.OverridingFunction, CodeMapLinkType.Overrides, false, "Show Overridden Methods", "Locating overridden methods"),
+            new on1(this, CodeMapNodeType.Method, CodeMapNodeType.Method, LanguageKind.OverriddenFunction, CodeMapLinkType.Overrides, true, "Show Methods Overriding This", "Locating overriding functions"),
+            new on1(this, CodeMapNodeType.Type, CodeMapNodeType.Type, LanguageKind.BaseType, CodeMapLinkType.InheritsFrom, false, "Show Base Types", "Locating base types"),
+            new on1(this, CodeMapNodeType.Type, CodeMapNodeType.Type, LanguageKind.ChildType, CodeMapLinkType.InheritsFrom, true, "Show Derived Types", "Locating derived types"),
+            new on1(this, CodeMapNodeType.Method, CodeMapNodeType.Data, LanguageKind.UsedData, CodeMapLinkType.ReferencesData, false, "Show Referenced Data", "Locating referenced data"),
+            new on1(this, CodeMapNodeType.Data, CodeMapNodeType.Method, LanguageKind.UsingFunction, CodeMapLinkType.ReferencesData, true, "Show Functions Referencing This", "Locating referencing functions"),
             new ShowContainingTypeCommand(this),
             new ShowTypeContentsCommand(this),
             new AddToRealtimeWatchCommand(this)
@@ -256,9 +256,9 @@ internal class CodeMapCommandProvider : CompletionSource
                 {
                     MethodSignature signature = new MethodSignature()
                     {
-                        e = location.h,
-                        i = location.d ? SymbolKind2.Definition : SymbolKind2.Declaration,
-                        f = node.Name
+                        Id = location.Id,
+                        ReferenceKind = location.IsDefinition ? SymbolKind2.Definition : SymbolKind2.Declaration,
+                        Name = node.Name
                     };
                     context.Backend.Bindings.l(context, search, signature);
                 });
@@ -299,13 +299,13 @@ internal class CodeMapCommandProvider : CompletionSource
         var bUseID = !string.IsNullOrEmpty(id);
         if (id == "???")
             id = null;
-        return new SymbolUtilities.SearchOptions { h = node.UniqueID, c = id, d = bUseID };
+        return new SymbolUtilities.SearchOptions { Id = node.UniqueID, c = id, IsDefinition = bUseID };
     }
 
     internal static CodeMapNodeType ToNodeType(SymbolKind kind)
     {
         if (CallHierarchyTreeView.IsCallKind(kind))
-            return CodeMapNodeType.Function;
+            return CodeMapNodeType.Method;
 
         switch (kind)
         {
@@ -317,31 +317,31 @@ internal class CodeMapCommandProvider : CompletionSource
             case SymbolKind.GlobalVariable:
                 return CodeMapNodeType.Data;
             default:
-                return CodeMapNodeType.Undefined;
+                return CodeMapNodeType.Unknown;
         }
     }
 
     internal static ICodeMapNode GetOrCreateNode(ICodeMapTransaction tr, SymbolUtilities.SearchOptions req, CodeMapNodeType type, bool UseNameForDisplayName)
     {
-        if (type == CodeMapNodeType.Undefined)
+        if (type == CodeMapNodeType.Unknown)
             return null;
 
-        var existing = tr.FindNode(req.h);
+        var existing = tr.FindNode(req.Id);
         if (existing == null)
         {
-            existing = tr.CreateNode(req.h);
+            existing = tr.CreateNode(req.Id);
             if (UseNameForDisplayName)
             {
-                existing.Name = EntityInfo.EntityInfo.f(req.b());
-                existing.Description = req.b();
+                existing.Name = EntityInfo.Entity.StripScope(req.GetName());
+                existing.Description = req.GetName();
             }
             else
             {
-                existing.Name = req.b();
+                existing.Name = req.GetName();
             }
 
             existing.Type = type;
-            if (req.d)
+            if (req.IsDefinition)
                 existing.IDForLocationSearches = string.IsNullOrEmpty(req.c) ? "???" : req.c;
         }
 
@@ -364,10 +364,10 @@ internal class CodeMapCommandProvider : CompletionSource
     internal static SymbolUtilities.SourceFile ToNodeFlags(ICodeMapNode node)
     {
         var fields = GetLocationInfo(node);
-        var result = new SymbolUtilities.SourceFile() { b = fields.d, c = fields.h };
+        var result = new SymbolUtilities.SourceFile() { b = fields.IsDefinition, c = fields.Id };
         switch (node.Type)
         {
-            case CodeMapNodeType.Function:
+            case CodeMapNodeType.Method:
                 result.a = FileIdentifier.Calls | FileIdentifier.Overrides | FileIdentifier.DataReferences;
                 break;
             case CodeMapNodeType.Type:
@@ -393,7 +393,7 @@ internal class CodeMapCommandProvider : CompletionSource
                     continue;
 
                 var link = ToLinkType(e.FileId);
-                if (link != CodeMapLinkType.Undefined)
+                if (link != CodeMapLinkType.Unknown)
                     tr.CreateLinkIfMissing(nodes[e.Column], nodes[e.Line], link);
             }
     }
@@ -403,14 +403,14 @@ internal class CodeMapCommandProvider : CompletionSource
         switch (kind)
         {
             case FileIdentifier.Calls:
-                return CodeMapLinkType.Graph;
+                return CodeMapLinkType.Calls;
             case FileIdentifier.Overrides:
-                return CodeMapLinkType.OverridesFunction;
+                return CodeMapLinkType.Overrides;
             case FileIdentifier.BaseTypes:
-                return CodeMapLinkType.DerivedType;
+                return CodeMapLinkType.InheritsFrom;
             case FileIdentifier.DataReferences:
-                return CodeMapLinkType.UsesData;
+                return CodeMapLinkType.ReferencesData;
         }
-        return CodeMapLinkType.Undefined;
+        return CodeMapLinkType.Unknown;
     }
 }
