@@ -32,7 +32,7 @@ public abstract partial class OptionsDialogPage : DialogPage
         }
         public override Type ComponentType => data.GetType();
         public override bool IsReadOnly => false;
-        public override Type PropertyType => field.FieldType;
+        public override Type PropertyType => this.field.FieldType;
         public override void ResetValue(object component)
         {
             throw new NotSupportedException();
