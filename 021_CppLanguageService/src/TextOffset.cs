@@ -2,7 +2,7 @@
 /// The distance between two text positions: the lines crossed and, on the last line, the column
 /// reached (within one line, the columns between the two).
 /// </summary>
-internal struct TextOffset
+public struct TextOffset
 {
 	public int Lines;
 	public int Columns;

@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace ObraVik.Tests
+{
+    /// <summary>
+    /// The C/C++ editor model of 021: position tracking across edits, signature re-rendering,
+    /// typing aids.
+    /// </summary>
+    public class CppEditorTests
+    {
+        static string Map(TextChangeTracker tracker, int line, int column)
+        {
+            var point = new TextPoint(line, column);
+            return tracker.TryTrackPosition(ref point) ? point.Line + ":" + point.Column : "inserted";
+        }
+
+        [Fact]
+        public void TextChangeTrackerMapsPositionsBackAcrossEdits()
+        {
+            var tracker = new TextChangeTracker();
+            // "abc" typed at the start of line 2, then a line break inserted in line 1 at column 5.
+            tracker.TrackEdit(new TextPoint(2, 0), new TextPoint(2, 0), new TextPoint(2, 3));
+            tracker.TrackEdit(new TextPoint(1, 5), new TextPoint(1, 5), new TextPoint(2, 0));
+            Assert.Equal(new[] { "0:7", "1:2", "1:5", "inserted", "2:1", "5:2" },
+                new[] { Map(tracker, 0, 7), Map(tracker, 1, 2), Map(tracker, 2, 0), Map(tracker, 3, 1), Map(tracker, 3, 4), Map(tracker, 6, 2) });
+        }
+    }
+}
