@@ -544,7 +544,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         return false;
     }
 
-    CodeSenseBackEnd BackEndFactory.a(string path, string name, string[] firstList, string[] secondList, CaseInsensitiveFlagMap flags, Dictionary<string, string[]> fileArguments, string[] files, PerProjectCodeSenseSettings codeSenseSettings, string[] extraArguments)
+    CodeSenseBackEnd BackEndFactory.CreateProjectBackend(string path, string name, string[] firstList, string[] secondList, CaseInsensitiveFlagMap flags, Dictionary<string, string[]> fileArguments, string[] files, PerProjectCodeSenseSettings codeSenseSettings, string[] extraArguments)
     {
         return new SourceFileManager(this, name, path, firstList, secondList, flags, fileArguments, files, codeSenseSettings, extraArguments);
     }
@@ -883,7 +883,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
             {
                 try
                 {
-                    return SolutionServices.d_2(Dte.Solution, prj).ReferencedProjectFullPaths;
+                    return SolutionServices.GetIVCProject(Dte.Solution, prj).ReferencedProjectFullPaths;
                 }
                 catch
                 {

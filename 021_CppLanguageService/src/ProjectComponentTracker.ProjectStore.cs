@@ -88,7 +88,7 @@ partial class SolutionTracker
 				HandleFileAdded(newName);
 
 			if (m_ProjectBackend != null)
-				m_ProjectBackend.HandleFileRenamed(oldName, newName);
+				m_ProjectBackend.ReplaceBackend(oldName, newName);
 		}
 
 		private void HandleFileAdded(string relPath)
@@ -107,7 +107,7 @@ partial class SolutionTracker
 			}
 
 			if (m_ProjectBackend != null)
-				m_ProjectBackend.NewFileAdded(relPath, true);
+				m_ProjectBackend.OnFileAttached(relPath, true);
 
 			m_Owner.TriggerActiveConfigurationChanged();
 		}
@@ -127,7 +127,7 @@ partial class SolutionTracker
 			}
 
 			if (m_ProjectBackend != null)
-				m_ProjectBackend.DidRemoveFile(relPath);
+				m_ProjectBackend.OnFileRemoved(relPath);
 
 			m_Owner.TriggerActiveConfigurationChanged();
 		}
@@ -227,7 +227,7 @@ partial class SolutionTracker
 							includedFiles[fileName] = compiled;
 
 							if (m_ProjectBackend != null)
-								m_ProjectBackend.NewBuildActionFor(fileName, compiled);
+								m_ProjectBackend.NotifyFileChanged(fileName, compiled);
 						}
 
 						m_Owner.m_CoreLogger.InfoFormat("{0} is now {1} in {2}", fileName, compiled ? "included in build" : "excluded from build", ProjectPath);
@@ -349,12 +349,12 @@ partial class SolutionTracker
 			if (!ArgumentsMatch(profile.DefaultCFLAGS, m_CompilerArguments.DefaultCFLAGS) ||
 				!ArgumentsMatch(profile.DefaultCXXFLAGS, m_CompilerArguments.DefaultCXXFLAGS))
 			{
-				m_ProjectBackend.UpdatedCommonFlags(ToArrayOrNull(profile.DefaultCFLAGS), ToArrayOrNull(profile.DefaultCXXFLAGS));
+				m_ProjectBackend.ReplaceArguments(ToArrayOrNull(profile.DefaultCFLAGS), ToArrayOrNull(profile.DefaultCXXFLAGS));
 				changed = true;
 				projectsChanged = true;
 			}
 
-			if (m_ProjectBackend.NewProjectSettingsProfile(profile.Settings))
+			if (m_ProjectBackend.UpdateCodeSenseSettings(profile.Settings))
 			{
 				changed = true;
 				projectsChanged = true;
@@ -401,7 +401,7 @@ partial class SolutionTracker
 				m_Owner.m_SynchronizationContext.Post(delegate (object unused)
 				{
 					foreach (var v in newPF)
-						m_ProjectBackend.NewFileCompilerArgumentsV2(v.Key, v.Value);
+						m_ProjectBackend.UpdateFileArguments(v.Key, v.Value);
 				}, null);
 
 			// Stored after comparison so the next pass diffs against this profile.
@@ -429,7 +429,7 @@ partial class SolutionTracker
 		public void ApplyFileList(List<string> proposedIgnoreFiles)
 		{
 			if (m_ProjectBackend != null)
-				m_ProjectBackend.NewCompileItemsList(proposedIgnoreFiles);
+				m_ProjectBackend.HookOpenFiles(proposedIgnoreFiles);
 		}
 
 		public void HandleRefreshRequest(object sender, EventArgs e)

@@ -481,7 +481,7 @@ partial class SolutionTracker : IVsSolutionEvents, IVsUpdateSolutionEvents, IDis
 					// The back-end is asked for discardable references before it is disposed;
 					// disposing first would lose them.
 					if (backEnd != null)
-						proposedIgnoreFiles = backEnd.CloseAndGetListOfDiscarableReferences();
+						proposedIgnoreFiles = backEnd.GetOpenFileNames();
 
 					store.Dispose();
 				}
