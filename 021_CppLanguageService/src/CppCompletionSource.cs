@@ -427,7 +427,7 @@ internal class CppCompletionSource : ISource, IScanner
 		}
 	}
 
-	public IEnumerable<TokenSpan> GetAllCompletionItems(IVsTextLines view, string text, ref int Kind, ITextViewFilter authentication)
+	public IEnumerable<TokenSpan> ClassifySpans(IVsTextLines view, string text, ref int Kind, ITextViewFilter authentication)
 	{
 		// Passing -1 as the line skips the inactive-line lookup.
 		return GetCompletionItems(view, -1, text, ref Kind, authentication);

@@ -873,6 +873,22 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         get { return hostServices.d; }
     }
 
+    /// <summary>
+    /// Creates the engine now (out of process: starts CppEngineHost.exe and connects to it) and
+    /// waits until it answers, instead of on the first request.
+    /// </summary>
+    public void WaitForOutOfProcServerConnection()
+    {
+        try
+        {
+            engineHost.Run<int>(engine => 0, false);
+        }
+        catch (Exception ex)
+        {
+            ReportException(ex, true);
+        }
+    }
+
     internal string[] GetReferencedProjects(string projectPath)
     {
         // Only projects whose FullName matches exactly are considered; a lookup failure gives

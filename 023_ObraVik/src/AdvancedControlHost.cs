@@ -39,7 +39,7 @@ internal class AdvancedControlHost : IAdvancedControlHost
 		}
 
 		ColorableItemInfo info = ObraVikAddIn.GetColorableItem(itemName);
-		CodeLanguageService service = CppEditorLanguageService.Instance?.GetLanguageService() as CodeLanguageService;
+		CodeLanguageService service = CppEngine2.Instance?.HostServices as CodeLanguageService;
 		if (service != null)
 		{
 			Guid fontCategory = service.GetFontCategoryGuid();
@@ -55,12 +55,12 @@ internal class AdvancedControlHost : IAdvancedControlHost
 	public IImageListHolder GetThemedImageList()
 	{
 		// Returns null when the language service or its instance is absent.
-		return CppEditorLanguageService.Instance?.GetLanguageService()?.CreateImageListHolder();
+		return CppEngine2.Instance?.HostServices?.CreateImageListHolder();
 	}
 
 	public MemoryVisualSettings GetMemoryVisualSettings()
 	{
-		MemoryVisualSettings? settings = CppEditorLanguageService.Instance?.GetLanguageService()?.GetMemoryVisualSettings();
+		MemoryVisualSettings? settings = CppEngine2.Instance?.HostServices?.GetMemoryVisualSettings();
 		// With no language service, callers get default settings instead of a null.
 		if (!settings.HasValue)
 			return default(MemoryVisualSettings);

@@ -46,7 +46,7 @@ public class CppEngineToolWindow : IRefreshable
 
     private bool TryCreateConsole ()
     {
-        CppEditorLanguageService service = ObraVikAddIn.k3 ();
+        CppEngine2 service = ObraVikAddIn.GetLanguageService();
         // The is-not check keeps an existing console from being rebuilt; only the placeholder
         // label is replaced.
         if (service != null && content is not oq)

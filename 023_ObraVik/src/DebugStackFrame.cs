@@ -348,7 +348,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
 
   private string PreprocessExpression(string expression)
   {
-    CppEditorLanguageService languageService = ObraVikAddIn.k3();
+    CppEngine2 languageService = ObraVikAddIn.GetLanguageService();
     if (languageService == null)
       return null;
 
@@ -369,7 +369,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
       }
     }
 
-    return languageService.n2(expression, this.sourceFile, this.sourceLine);
+    return languageService.PreprocessExpression(expression, this.sourceFile, this.sourceLine);
   }
   
   public int ParseText(string pszCode,  enum_PARSEFLAGS dwFlags, uint nRadix, out IDebugExpression2 ppExpr, out string pbstrError, out uint pichError)

@@ -940,7 +940,7 @@ internal partial class ObraVikAddIn : AddInBase
         }, null, false, null);
     }
 
-    internal static CppEditorLanguageService GetLanguageService()
+    internal static CppEngine2 GetLanguageService()
     {
         return Instance?.CommonPackage?.GetCppLanguageServiceInstance();
     }
@@ -1064,7 +1064,7 @@ internal partial class ObraVikAddIn : AddInBase
         Instance.AttachSession(session);
         Instance._GDBSessionTWFactory.ShowToolWindow(c => c.Control.OnSessionStarted(session), false);
 
-        CppEditorLanguageService languageService = Instance.CommonPackage.GetCppLanguageServiceInstance();
+        CppEngine2 languageService = Instance.CommonPackage.GetCppLanguageServiceInstance();
         if (languageService != null)
         {
             // The language service's active project is switched only when the session has a saved
@@ -1074,7 +1074,7 @@ internal partial class ObraVikAddIn : AddInBase
                 try
                 {
                     Project project = ProjectResolver.FindProjectBySettingsFile(Instance.DteObject, session.GetProjectSettings().SavedFileName);
-                    languageService.SetActiveProject(project == null ? null : project.FullName);
+                    languageService.RescanProject(project == null ? null : project.FullName);
                 }
                 catch
                 {
@@ -3630,7 +3630,7 @@ internal partial class ObraVikAddIn : AddInBase
 
         public GalleRio.CppEngine.ICppLanguageService GetCppLanguageService()
         {
-            return CppEditorLanguageService.Current;
+            return CppEngine2.Instance;
         }
 
         public void SelectStackFrame(int index)

@@ -217,18 +217,18 @@ namespace ObraVik.AutoTests
             {
                 VerifyAsm(typeof(DebugSession)),
                 VerifyAsm(typeof(ObraVikPackageCommon)),
-                VerifyAsm(typeof(CppEditorLanguageService))
+                VerifyAsm(typeof(CppEngine2))
             }.ToArray();
         }
 
         public HeaderDiscoveryState GetHeaderDiscoveryState()
         {
-            return CppEditorLanguageService.d3.p();
+            return CppEngine2.d3.p();
         }
 
         public void StartHeaderDiscoveryBarTesting()
         {
-            CppEditorLanguageService.d3.t2();
+            CppEngine2.d3.t2();
         }
 
         public bool AndroidStartupDebuggingEnabled

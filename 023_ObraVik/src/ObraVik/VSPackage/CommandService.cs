@@ -200,7 +200,7 @@ public class ComProjectWizard<_WizardClass> : SolutionWizardBase, EnvDTE.IDTWiza
 
 				if (vsProject != null)
 				{
-					CppEditorLanguageService languageService = ObraVikAddIn.GetCppLanguageService();
+					CppEngine2 languageService = ObraVikAddIn.GetLanguageService();
 					if (languageService != null)
 						languageService.CustomizeProject(vsProject.FullPath);
 				}

@@ -104,11 +104,11 @@ namespace ObraVik.VSPackage
 				// already holds, which may be null.
 				if (_CppLanguageServiceMode != CppLanguageServiceMode.Disabled && _CppLanguageService != null)
 				{
-					_CppFilePathFilter = fn => ((CppEditorLanguageService)_CppLanguageService.GetImplementation()).ManagesFilePath(fn);
-					grammarGuid = typeof(CppEditorLanguageService).GUID;
+					_CppFilePathFilter = fn => ((CppEngine2)_CppLanguageService.GetImplementation()).ShouldHandleFile(fn);
+					grammarGuid = typeof(CppEngine2).GUID;
 					// Sources first, then headers, all joined by ';'. For example {"c","cpp"} and
 					// {"h"} give "c;cpp;h".
-					engineExtensions = string.Join(";", CppEditorLanguageService.SourceExtensions) + ";" + string.Join(";", CppEditorLanguageService.HeaderExtensions);
+					engineExtensions = string.Join(";", CppEngine2.CodeExtensions) + ";" + string.Join(";", CppEngine2.HeaderExtensions);
 				}
 				SetupLanguageServiceHooks((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)dte, typeof(MakefileLanguage).GUID, typeof(CMakeLanguage).GUID, grammarGuid, engineExtensions, _CppFilePathFilter);
 			}
@@ -118,7 +118,7 @@ namespace ObraVik.VSPackage
 		internal void InvalidateLangaugeServiceSettingsForProject(string prjPath)
 		{
 			if (_CppLanguageServiceMode != CppLanguageServiceMode.Disabled && _CppLanguageService != null)
-				((CppEditorLanguageService)_CppLanguageService.GetImplementation()).InvalidateProjectDescriptor(prjPath);
+				((CppEngine2)_CppLanguageService.GetImplementation()).ResetProject(prjPath);
 		}
 		/// <summary>
 		/// If the shell is still in zombie state, full initialization is postponed.
@@ -276,14 +276,14 @@ namespace ObraVik.VSPackage
 					globalEngineLog.WriteLine("Creating CppEngine...");
 
 				var argumentExtractor = new CodeSenseProfileProvider();
-				_CppLanguageService = RegisterLanguageService(typeof(CppEditorLanguageService),
-					() => new CppEditorLanguageService(dte, new EngineHost(), argumentExtractor, ParseVSVersionToInt(dte.Version), _CppLanguageServiceMode == CppLanguageServiceMode.OutOfProc,
+				_CppLanguageService = RegisterLanguageService(typeof(CppEngine2),
+					() => new CppEngine2(dte, new EngineHost(), argumentExtractor, ParseVSVersionToInt(dte.Version), _CppLanguageServiceMode == CppLanguageServiceMode.OutOfProc,
 					new Guid(@"24892767-7D59-453F-81A3-8839FF9D3E7C"), globalEngineLog, EngineEnabledPropertyInstance));
 
 				if (globalEngineLog != null)
 					globalEngineLog.WriteLine("CppEngine created...");
 
-				(_CppLanguageService?.GetImplementation() as CppEditorLanguageService)?.WaitForOutOfProcServerConnection();
+				(_CppLanguageService?.GetImplementation() as CppEngine2)?.WaitForOutOfProcServerConnection();
 			}
 
 			// Hooking runs after all three services are registered, because it needs the C++
@@ -316,11 +316,11 @@ namespace ObraVik.VSPackage
 			catch { return false; }
 		}
 
-		internal CppEditorLanguageService GetCppLanguageServiceInstance()
+		internal CppEngine2 GetCppLanguageServiceInstance()
 		{
 			if (_CppLanguageService == null)
 				return null;
-			return (CppEditorLanguageService)_CppLanguageService.GetImplementation();
+			return (CppEngine2)_CppLanguageService.GetImplementation();
 		}
 
 		/// <summary>
@@ -656,7 +656,7 @@ namespace ObraVik.VSPackage
 
 				string enabledFeatures = "";
 				bool enableIntelliSense = PackageHost.SettingsManager.GetGlobalSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault;
-				((CppEditorLanguageService)_CppLanguageService.GetImplementation()).CheckOutCurrentUserMessages(ref enableIntelliSense, "ObraVik");
+				((CppEngine2)_CppLanguageService.GetImplementation()).ShowStartupDialogs(ref enableIntelliSense, "ObraVik");
 				if (enableIntelliSense)
 					enabledFeatures += "CppEngine;";
 				// EnabledFeatures is rewritten on every call. It is "CppEngine;" or empty.
@@ -710,7 +710,7 @@ namespace ObraVik.VSPackage
 			{
 				// The C++ engine's token is preferred. If the engine is absent, returns null or
 				// throws, the editor's word extent is used instead.
-				var engine = _CppLanguageService?.GetImplementation() as CppEditorLanguageService;
+				var engine = _CppLanguageService?.GetImplementation() as CppEngine2;
 				if (engine != null)
 				{
 					IVsTextLines buffer;
@@ -721,7 +721,7 @@ namespace ObraVik.VSPackage
 						buffer.GetLengthOfLine(line, out curLineLen);
 					if (buffer != null)
 						buffer.GetLineText(line, 0, line, curLineLen, out curLine);
-					text = engine.TokenUnderCursor(doc.get_FileNames(0), line, column, curLine);
+					text = engine.GetFullExpressionName(doc.get_FileNames(0), line, column, curLine);
 					if (text != null)
 						return text;
 				}
@@ -755,9 +755,9 @@ namespace ObraVik.VSPackage
 		/// Reads and writes the global IntelliSense setting directly, saving on every set.
 		/// ValueChanged fires only through an explicit call to OnValueChanged.
 		/// </summary>
-		internal class EngineEnabledProperty : CppEditorLanguageService.ObservableValue<bool>
+		internal class EngineEnabledProperty : CppEngine2.IObservableValue<bool>
 		{
-			#region CppEditorLanguageService.ObservableValue implementation
+			#region CppEngine2.IObservableValue implementation
 			public bool Value
 			{
 				get

@@ -11,9 +11,9 @@ public abstract class CppLanguageServiceOptionsPageBase : OptionsDialogPage
 	{
 		get
 		{
-			if (CppEditorLanguageService.Instance == null)
+			if (CppEngine2.Instance == null)
 				throw new Exception("CppLanguageService not active");
-			return CppEditorLanguageService.Instance.Settings;
+			return CppEngine2.Instance.Settings;
 		}
 	}
 }
