@@ -76,23 +76,23 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
     {
         // Stored at slot kind - 1 because TokenFormatKind starts at 1; Identifier (1) fills
         // formats[0] and ReferenceMacro (27) fills formats[26].
-        formats[(int)kind - 1] = new ColorItem(name, name, foreground, background, Color.Empty, Color.Empty, ColorFlags.a, null, null);
+        formats[(int)kind - 1] = new ColorItem(name, name, foreground, background, Color.Empty, Color.Empty, ColorFlags.FF_DEFAULT, null, null);
     }
 
     /// <summary>
     /// Unlike the classic formats, these pass the format name as the extra ColorItem name argument
     /// and baseFormat as the last argument.
     /// </summary>
-    private void DefineFormat(TokenFormatKind kind, string name, string displayName, ColorKeys foreground = ColorKeys.d1, ColorKeys background = ColorKeys.o, string baseFormat = null)
+    private void DefineFormat(TokenFormatKind kind, string name, string displayName, ColorKeys foreground = ColorKeys.CI_USERTEXT_FG, ColorKeys background = ColorKeys.CI_USERTEXT_BK, string baseFormat = null)
     {
-        formats[(int)kind - 1] = new ColorItem(name, displayName, foreground, background, Color.Empty, Color.Empty, ColorFlags.a, name, baseFormat);
+        formats[(int)kind - 1] = new ColorItem(name, displayName, foreground, background, Color.Empty, Color.Empty, ColorFlags.FF_DEFAULT, name, baseFormat);
     }
 
-    private void DefineCustomFormat(TokenFormatKind kind, string name, string displayName, ColorKeys foreground = ColorKeys.d1, ColorKeys background = ColorKeys.o, string baseFormat = null, Color defaultForeground = default(Color), Color defaultBackground = default(Color))
+    private void DefineCustomFormat(TokenFormatKind kind, string name, string displayName, ColorKeys foreground = ColorKeys.CI_USERTEXT_FG, ColorKeys background = ColorKeys.CI_USERTEXT_BK, string baseFormat = null, Color defaultForeground = default(Color), Color defaultBackground = default(Color))
     {
         // Passes baseFormat where DefineFormat passes the name, and carries explicit default
         // colors; Color.Empty/default(Color) means no default is given.
-        formats[(int)kind - 1] = new ColorItem(name, displayName, foreground, background, defaultForeground, defaultBackground, ColorFlags.a, baseFormat, null);
+        formats[(int)kind - 1] = new ColorItem(name, displayName, foreground, background, defaultForeground, defaultBackground, ColorFlags.FF_DEFAULT, baseFormat, null);
     }
 
     internal bool WelcomeMessageEnabled
@@ -218,45 +218,45 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         // PostToUiThread and SendToUiThread do nothing.
         uiContext = SynchronizationContext.Current;
         statusImageList = new StatusImageProvider();
-        commentStyle = new CommentSettings { d = "//", c = true, b = "/*", a = "*/" };
+        commentStyle = new CommentSettings { LineStart = "//", UseLineComments = true, BlockStart = "/*", BlockEnd = "*/" };
 
         // Sized from the enum's value count, so every TokenFormatKind member needs exactly one
         // Define call below or its slot stays null; values must stay contiguous from 1 for the
         // kind - 1 index to fit.
         formats = new ColorItem[Enum.GetValues(typeof(TokenFormatKind)).Length];
-        DefineClassicFormat(TokenFormatKind.Identifier, "Identifier", ColorKeys.x, ColorKeys.o);
-        DefineClassicFormat(TokenFormatKind.Keyword, "Keyword", ColorKeys.e1, ColorKeys.o);
-        DefineClassicFormat(TokenFormatKind.Comment, "Comment", ColorKeys.g, ColorKeys.o);
-        DefineClassicFormat(TokenFormatKind.StringLiteral, "String", ColorKeys.b1, ColorKeys.o);
-        DefineClassicFormat(TokenFormatKind.ExcludedCode, "Excluded Code", ColorKeys.m, ColorKeys.o);
-        DefineFormat(TokenFormatKind.ClassTemplate, "CppClassTemplateSemanticTokenFormat", "C++ Class Templates", ColorKeys.y, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.EnumConstant, "CppEnumSemanticTokenFormat", "C++ Enumerators", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.MemberField, "CppMemberFieldSemanticTokenFormat", "C++ Fields", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.FunctionTemplate, "CppFunctionTemplateSemanticTokenFormat", "C++ Function Templates", ColorKeys.b1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.Function, "CppFunctionSemanticTokenFormat", "C++ Functions", ColorKeys.b1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.Label, "CppLabelSemanticTokenFormat", "C++ Labels", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.LocalVariable, "CppLocalVariableSemanticTokenFormat", "C++ Local Variables", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.Macro, "CppMacroSemanticTokenFormat", "C++ Macros", ColorKeys.c, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.MemberFunction, "CppMemberFunctionSemanticTokenFormat", "C++ Member Functions", ColorKeys.b1, ColorKeys.o, null);
+        DefineClassicFormat(TokenFormatKind.Identifier, "Identifier", ColorKeys.CI_SYSPLAINTEXT_FG, ColorKeys.CI_USERTEXT_BK);
+        DefineClassicFormat(TokenFormatKind.Keyword, "Keyword", ColorKeys.CI_BLUE, ColorKeys.CI_USERTEXT_BK);
+        DefineClassicFormat(TokenFormatKind.Comment, "Comment", ColorKeys.CI_DARKGREEN, ColorKeys.CI_USERTEXT_BK);
+        DefineClassicFormat(TokenFormatKind.StringLiteral, "String", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK);
+        DefineClassicFormat(TokenFormatKind.ExcludedCode, "Excluded Code", ColorKeys.CI_LIGHTGRAY, ColorKeys.CI_USERTEXT_BK);
+        DefineFormat(TokenFormatKind.ClassTemplate, "CppClassTemplateSemanticTokenFormat", "C++ Class Templates", ColorKeys.CI_AQUAMARINE, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.EnumConstant, "CppEnumSemanticTokenFormat", "C++ Enumerators", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.MemberField, "CppMemberFieldSemanticTokenFormat", "C++ Fields", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.FunctionTemplate, "CppFunctionTemplateSemanticTokenFormat", "C++ Function Templates", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.Function, "CppFunctionSemanticTokenFormat", "C++ Functions", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.Label, "CppLabelSemanticTokenFormat", "C++ Labels", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.LocalVariable, "CppLocalVariableSemanticTokenFormat", "C++ Local Variables", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.Macro, "CppMacroSemanticTokenFormat", "C++ Macros", ColorKeys.CI_PURPLE, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.MemberFunction, "CppMemberFunctionSemanticTokenFormat", "C++ Member Functions", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, null);
         // Member operators name the user-type format as their base, so that format's name must
         // stay in step with the UserType entry.
-        DefineFormat(TokenFormatKind.MemberOperator, "CppMemberOperatorSemanticTokenFormat", "C++ Member Operator Functions", ColorKeys.y, ColorKeys.o, "CppTypeSemanticTokenFormat");
-        DefineFormat(TokenFormatKind.Namespace, "CppNamespaceSemanticTokenFormat", "C++ Namespaces", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.Parameter, "CppParameterSemanticTokenFormat", "C++ Parameters", ColorKeys.m, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.StaticField, "CppStaticMemberFieldSemanticTokenFormat", "C++ Static Fields", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.StaticFunction, "CppStaticMemberFunctionSemanticTokenFormat", "C++ Static Member Functions", ColorKeys.b1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.UserType, "CppTypeSemanticTokenFormat", "C++ User Types", ColorKeys.y, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.GlobalVariable, "CppGlobalVariableSemanticTokenFormat", "C++ Variables", ColorKeys.d1, ColorKeys.o, null);
+        DefineFormat(TokenFormatKind.MemberOperator, "CppMemberOperatorSemanticTokenFormat", "C++ Member Operator Functions", ColorKeys.CI_AQUAMARINE, ColorKeys.CI_USERTEXT_BK, "CppTypeSemanticTokenFormat");
+        DefineFormat(TokenFormatKind.Namespace, "CppNamespaceSemanticTokenFormat", "C++ Namespaces", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.Parameter, "CppParameterSemanticTokenFormat", "C++ Parameters", ColorKeys.CI_LIGHTGRAY, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.StaticField, "CppStaticMemberFieldSemanticTokenFormat", "C++ Static Fields", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.StaticFunction, "CppStaticMemberFunctionSemanticTokenFormat", "C++ Static Member Functions", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.UserType, "CppTypeSemanticTokenFormat", "C++ User Types", ColorKeys.CI_AQUAMARINE, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.GlobalVariable, "CppGlobalVariableSemanticTokenFormat", "C++ Variables", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
         // The base names given here must match names defined above, such as the function and
         // parameter formats.
-        DefineCustomFormat(TokenFormatKind.Structor, "DravidorCppStructors", "C++ Constructors and Destructors", ColorKeys.b1, ColorKeys.o, "CppFunctionSemanticTokenFormat", default(Color), default(Color));
-        DefineCustomFormat(TokenFormatKind.TemplateTypeParameter, "DravidorCppTypeParams", "C++ Template Type Parameters", ColorKeys.y, ColorKeys.o, "CppParameterSemanticTokenFormat", default(Color), default(Color));
-        DefineCustomFormat(TokenFormatKind.TemplateNonTypeParameter, "DravidorCppNonTypeParams", "C++ Template Non-Type Parameters", ColorKeys.m, ColorKeys.o, "CppParameterSemanticTokenFormat", default(Color), default(Color));
+        DefineCustomFormat(TokenFormatKind.Structor, "DravidorCppStructors", "C++ Constructors and Destructors", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, "CppFunctionSemanticTokenFormat", default(Color), default(Color));
+        DefineCustomFormat(TokenFormatKind.TemplateTypeParameter, "DravidorCppTypeParams", "C++ Template Type Parameters", ColorKeys.CI_AQUAMARINE, ColorKeys.CI_USERTEXT_BK, "CppParameterSemanticTokenFormat", default(Color), default(Color));
+        DefineCustomFormat(TokenFormatKind.TemplateNonTypeParameter, "DravidorCppNonTypeParams", "C++ Template Non-Type Parameters", ColorKeys.CI_LIGHTGRAY, ColorKeys.CI_USERTEXT_BK, "CppParameterSemanticTokenFormat", default(Color), default(Color));
         // Reference highlights get explicit default backgrounds, e.g. (253, 251, 172) for normal
         // references, (253, 174, 172) for writes and (212, 212, 212) for macros.
-        DefineCustomFormat(TokenFormatKind.ReferenceNormal, NormalReferenceFormatName, "Code reference", ColorKeys.x, ColorKeys.j, null, default(Color), Color.FromArgb(253, 251, 172));
-        DefineCustomFormat(TokenFormatKind.ReferenceWrite, WriteReferenceFormatName, "Code reference (write)", ColorKeys.x, ColorKeys.u, null, default(Color), Color.FromArgb(253, 174, 172));
-        DefineCustomFormat(TokenFormatKind.ReferenceMacro, MacroReferenceFormatName, "Code reference (C/C++ macro)", ColorKeys.x, ColorKeys.m, null, default(Color), Color.FromArgb(212, 212, 212));
+        DefineCustomFormat(TokenFormatKind.ReferenceNormal, NormalReferenceFormatName, "Code reference", ColorKeys.CI_SYSPLAINTEXT_FG, ColorKeys.CI_YELLOW, null, default(Color), Color.FromArgb(253, 251, 172));
+        DefineCustomFormat(TokenFormatKind.ReferenceWrite, WriteReferenceFormatName, "Code reference (write)", ColorKeys.CI_SYSPLAINTEXT_FG, ColorKeys.CI_RED, null, default(Color), Color.FromArgb(253, 174, 172));
+        DefineCustomFormat(TokenFormatKind.ReferenceMacro, MacroReferenceFormatName, "Code reference (C/C++ macro)", ColorKeys.CI_SYSPLAINTEXT_FG, ColorKeys.CI_LIGHTGRAY, null, default(Color), Color.FromArgb(212, 212, 212));
 
         if (runInSeparateProcess)
         {
@@ -455,22 +455,22 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         return fileExtensions.TryGetValue(ext, out isSource) & isSource;
     }
 
-    public IParseService Backend
+    public IParseService Parser
     {
         get { return parseService; }
     }
 
-    public CommentSettings CommentStyle
+    public CommentSettings CommentSettings
     {
         get { return commentStyle; }
     }
 
-    public ColorItem[] Formats
+    public ColorItem[] ColorItems
     {
         get { return formats; }
     }
 
-    public IScanner CreateCompletionSource()
+    public IScanner CreateScanner()
     {
         return new CppCompletionSource(this);
     }
@@ -480,7 +480,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         return new CppCompletionSource(this);
     }
 
-    public string LanguageDisplayName
+    string LanguageBase.LanguageName
     {
         get { return LanguageName; }
     }
@@ -494,7 +494,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
     /// Resolution order: the project that owns the file, then the first active solution project,
     /// then the active back end. If none is found, the error is logged and null is returned.
     /// </summary>
-    public ITextViewFilter GetProjectForFile(string fullPath)
+    public ITextViewFilter GetParseContext(string fullPath)
     {
         if (fullPath == null)
             return null;
@@ -606,7 +606,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         }
     }
 
-    public void SetHostServices(ColorizerSink sink)
+    public void SetSource(ColorizerSink sink)
     {
         hostServices = sink;
     }
@@ -627,7 +627,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         return hostServices.g_2();
     }
 
-    public void AddStatusImages(ImageList imageList)
+    public void SetImageList(ImageList imageList)
     {
         // Records where these images start in the shared list; GetImageIndex adds the ImageIndex
         // offset, so the Add order must match the ImageIndex enum.
@@ -717,7 +717,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         }
     }
 
-    public IImageListProvider StatusImages
+    public IImageListProvider Checker
     {
         get { return statusImageList; }
     }
@@ -932,7 +932,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         projectManager.LoadOpenProjects();
     }
 
-    public CompletionSource ResolverFactory
+    public CompletionSource ProjectSettingsProvider
     {
         get { return new CodeMapCommandProvider(this); }
     }

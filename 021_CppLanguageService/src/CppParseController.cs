@@ -62,7 +62,7 @@ internal partial class CppParseController : IParseService
 					// otherwise the request goes to the full completion set.
 					if (kind == CompletionMode.TokenKind.Directive && !request.n)
 					{
-						var source = (CppCompletionSource)context.y4.CreateCompletionSource();
+						var source = (CppCompletionSource)context.y4.CreateScanner();
 						return new ParseResult { j = new KeywordCompletionSource(context, request.e, token.f, source.Directives), e = highlights };
 					}
 					if (kind == CompletionMode.TokenKind.IncludePath && !request.n)
