@@ -41,22 +41,22 @@ internal class BracketPairer
             var range = new TextPoint(-1, -1);
             if (insertedParens_[i].Orphaned)
             {
-                // range.e is read as "the position is already known", so the caret is asked for
+                // range.IsValid is read as "the position is already known", so the caret is asked for
                 // once at most.
-                if (!range.e)
-                    ErrorHandler.ThrowOnFailure(iView.GetCaretPos(out range.m, out range.p));
+                if (!range.IsValid)
+                    ErrorHandler.ThrowOnFailure(iView.GetCaretPos(out range.Line, out range.Column));
 
                 var parenPos = insertedParens_[i].CloseAt;
 
                 // The caret after a backspace sits one column before the tracked closing char.
-                parenPos.p--;
+                parenPos.Column--;
 
                 // Orphaned pairs are always dropped. A backspace right before one also deletes the
                 // auto-added closing char.
                 insertedParens_.RemoveAt(i--);
 
-                if (ch == '\b' && TextPoint.a(range, parenPos))
-                    iView.ReplaceTextOnLine(range.m, range.p, 1, "", 0);
+                if (ch == '\b' && TextPoint.AreEqual(range, parenPos))
+                    iView.ReplaceTextOnLine(range.Line, range.Column, 1, "", 0);
             }
         }
 
@@ -74,7 +74,7 @@ internal class BracketPairer
             {
                 // Typing a closing char just before the one that was auto-added gives two of them
                 // side by side; the typed one is removed and the caret stays after the kept one.
-                if (TextPoint.a(insertedParens_[j].CloseAt, iPos) && c > 0)
+                if (TextPoint.AreEqual(insertedParens_[j].CloseAt, iPos) && c > 0)
                 {
                     var s = iDoc.GetText(l, c - 1, l, c + 1);
                     // Stops at the first tracked pair whose text doesn't match, without checking
@@ -119,7 +119,7 @@ internal class BracketPairer
                 {
                     var pos = new TextPoint(CaretLine, stri);
                     foreach (var p in insertedParens_)
-                        if (TextPoint.a(p.CloseAt, pos))
+                        if (TextPoint.AreEqual(p.CloseAt, pos))
                         {
                             isParen = true;
                             break;
@@ -204,25 +204,25 @@ internal class BracketPairer
         {
             // A pair moved with the opening char one column before its closing char is marked
             // orphaned; the next typed char then drops it.
-            if (TextPoint.a(openingPos, insertedParens_[i].OpenAt) && 
-                TextPoint.a(origClosingPos, insertedParens_[i].CloseAt) &&
-                TextPoint.a(closingPos, openingPos) && 
-                origClosingPos.m == openingPos.m && origClosingPos.p == openingPos.p + 1)
+            if (TextPoint.AreEqual(openingPos, insertedParens_[i].OpenAt) && 
+                TextPoint.AreEqual(origClosingPos, insertedParens_[i].CloseAt) &&
+                TextPoint.AreEqual(closingPos, openingPos) && 
+                origClosingPos.Line == openingPos.Line && origClosingPos.Column == openingPos.Column + 1)
             {
                 insertedParens_[i].Orphaned = true;
             }
-            else if (insertedParens_[i].Orphaned || (TextPoint.o(openingPos, insertedParens_[i].OpenAt) && !TextPoint.o(origClosingPos, insertedParens_[i].CloseAt)))
+            else if (insertedParens_[i].Orphaned || (TextPoint.IsAfter(openingPos, insertedParens_[i].OpenAt) && !TextPoint.IsAfter(origClosingPos, insertedParens_[i].CloseAt)))
             {
                 // On the same line the shift is counted in columns from the old closing point; on
                 // other lines only the line number moves.
-                if (origClosingPos.m == insertedParens_[i].CloseAt.m)
+                if (origClosingPos.Line == insertedParens_[i].CloseAt.Line)
                 {
-                    insertedParens_[i].CloseAt.m = closingPos.m;
-                    insertedParens_[i].CloseAt.p = closingPos.p + (insertedParens_[i].CloseAt.p - origClosingPos.p);
+                    insertedParens_[i].CloseAt.Line = closingPos.Line;
+                    insertedParens_[i].CloseAt.Column = closingPos.Column + (insertedParens_[i].CloseAt.Column - origClosingPos.Column);
                 }
                 else
                 {
-                    insertedParens_[i].CloseAt.m = closingPos.m + (insertedParens_[i].CloseAt.m - origClosingPos.m);
+                    insertedParens_[i].CloseAt.Line = closingPos.Line + (insertedParens_[i].CloseAt.Line - origClosingPos.Line);
                 }
             }
             else

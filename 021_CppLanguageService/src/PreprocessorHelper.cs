@@ -16,7 +16,7 @@ internal static class PreprocessorHelper
         if (token.e == null)
             return default(TextPoint);
 
-        return new TextPoint(token.e.a, atEnd ? token.c.a : token.c.c);
+        return new TextPoint(token.e.a, atEnd ? token.c.End : token.c.Start);
     }
 
     /// <summary>
@@ -31,7 +31,7 @@ internal static class PreprocessorHelper
 
         // The span starts and ends on the token's single line; columns are taken from the token's
         // start and end fields.
-        return new SourceSpan { c = token.e.a, d = token.e.a, e = token.c.c, a = token.c.a };
+        return new SourceSpan { StartLine = token.e.a, EndLine = token.e.a, StartIndex = token.c.Start, EndIndex = token.c.End };
     }
 
     /// <summary>
@@ -90,7 +90,7 @@ internal static class PreprocessorHelper
         /// <param name="request"></param>
         /// <param name="context"></param>
         public LineTokenizer(ParseRequest request, ParseContext context)
-            : this(context, request.p, request.e, request.q, request.k)
+            : this(context, request.Text, request.Line, request.Column, request.k)
         {
         }
 
@@ -176,10 +176,10 @@ internal static class PreprocessorHelper
             {
                 // A token that strictly contains the caret wins outright. Otherwise tokens
                 // touching the caret are collected, up to two (one ending and one starting there).
-                if (tokens_[i].c < pos_ && tokens_[i].a > pos_)
+                if (tokens_[i].Start < pos_ && tokens_[i].End > pos_)
                     return new TokenLocation[] { new TokenLocation { Line = line_, Token = tokens_[i] } };
 
-                if (tokens_[i].a == pos_ || tokens_[i].c == pos_)
+                if (tokens_[i].End == pos_ || tokens_[i].Start == pos_)
                     ret.Add(new TokenLocation { Line = line_, Token = tokens_[i] });
             }
 
@@ -194,7 +194,7 @@ internal static class PreprocessorHelper
         public string GetTokenText(TokenLocation t)
         {
             // Substring takes a length, so b() is the token's length in chars, not its end column.
-            return GetLineText(t.Line).Substring(t.Token.c, t.Token.b());
+            return GetLineText(t.Line).Substring(t.Token.Start, t.Token.GetLength());
         }
 
         private readonly CompletionContext doc_;
@@ -276,7 +276,7 @@ internal static class PreprocessorHelper
                 // Whole preprocessor lines are skipped, so a search doesn't step into directives.
                 if (skip_non_essential)
                 {
-                    if (tokens != null && tokens.Length > 0 && tokens[0].e == CompletionMode.TokenKind.Preprocessor)
+                    if (tokens != null && tokens.Length > 0 && tokens[0].Kind == CompletionMode.TokenKind.Preprocessor)
                         continue;
                 }
 
@@ -288,12 +288,12 @@ internal static class PreprocessorHelper
                     {
                         if (forward)
                         {
-                            if (tokens[i].c < startColumn)
+                            if (tokens[i].Start < startColumn)
                                 continue;
                         }
                         else
                         {
-                            if (tokens[i].c > startColumn)
+                            if (tokens[i].Start > startColumn)
                                 continue;
                         }
                     }
@@ -349,19 +349,19 @@ internal static class PreprocessorHelper
                 if (arr != null && arr.Length > 0)
                 {
                     if (macro_lines != null)
-                        if (arr[0].e == CompletionMode.TokenKind.Preprocessor)
+                        if (arr[0].Kind == CompletionMode.TokenKind.Preprocessor)
                         {
                             macro_lines.Add(v);
                         }
 
                     // A one-char last token that is a backslash marks a line continuation.
                     var lt = arr[arr.Length - 1];
-                    if (lt.b() == 1 && lt.c < str.Length && str[lt.c] == '\\')
+                    if (lt.GetLength() == 1 && lt.Start < str.Length && str[lt.Start] == '\\')
                         v.b = true;
 
-                    if (lt.e == CompletionMode.TokenKind.Comment && lt.b() >= 2 && lt.a <= str.Length && str[lt.c+1] != '/')
+                    if (lt.Kind == CompletionMode.TokenKind.Comment && lt.GetLength() >= 2 && lt.End <= str.Length && str[lt.Start+1] != '/')
                     {
-                        if (str[lt.a-2] != '*' || str[lt.a-1] != '/')
+                        if (str[lt.End-2] != '*' || str[lt.End-1] != '/')
                             v.b = true;
                     }
                 }
@@ -391,7 +391,7 @@ internal static class PreprocessorHelper
                 if (!regions[i].IsOpen)
                 {
                     var entry = regions[i];
-                    if (entry.Span == null || entry.Span.c != g.Line || entry.Span.a < g.Token.c || entry.Span.e >= g.Token.a)
+                    if (entry.Span == null || entry.Span.StartLine != g.Line || entry.Span.EndIndex < g.Token.Start || entry.Span.StartIndex >= g.Token.End)
                         continue;
                 }
 
@@ -450,17 +450,17 @@ internal static class PreprocessorHelper
 
         public SourceSpan ToSpan()
         {
-            return new SourceSpan { c = Line, d = Line, e = Token.c, a = Token.a };
+            return new SourceSpan { StartLine = Line, EndLine = Line, StartIndex = Token.Start, EndIndex = Token.End };
         }
 
         public TextPoint Start
         {
-            get { return new TextPoint(Line, Token.c); }
+            get { return new TextPoint(Line, Token.Start); }
         }
 
         public TextPoint End
         {
-            get { return new TextPoint(Line, Token.a); }
+            get { return new TextPoint(Line, Token.End); }
         }
     }    
 }

@@ -92,15 +92,15 @@ class SignatureTemplate
 					}
 					else
 					{
-						TextPoint location = TextPoint.g;
+						TextPoint location = TextPoint.Undefined;
 						if (token.e != null)
 						{
 							// Token columns on the first line are relative to start's column; on
 							// later lines they are absolute columns.
 							if (token.e.a == 0)
-								location = new TextPoint(start.m, start.p + token.c.c);
+								location = new TextPoint(start.Line, start.Column + token.c.Start);
 							else
-								location = new TextPoint(start.m + token.e.a, token.c.c);
+								location = new TextPoint(start.Line + token.e.a, token.c.Start);
 						}
 
 						if (token.b == functionName)
@@ -115,7 +115,7 @@ class SignatureTemplate
 						{
 							// An identifier counts as a reference only when the previous token was
 							// not a scope separator.
-							atoms.Add(new TypeToken { Text = token.b, IsReference = !lastTokenIsScopeSeparator && token.c.e == CompletionMode.TokenKind.Identifier, Location = location, Separator = token.f });
+							atoms.Add(new TypeToken { Text = token.b, IsReference = !lastTokenIsScopeSeparator && token.c.Kind == CompletionMode.TokenKind.Identifier, Location = location, Separator = token.f });
 						}
 
 						// This tests the whole input, not the token, so it holds only when the

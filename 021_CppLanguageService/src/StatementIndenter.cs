@@ -15,9 +15,9 @@ internal class StatementIndenter {
 	}
 	
 	public static List<tt1> CollectRelevantItems(PreprocessorHelper.LineTokenizer tokenizer, StatementIndenter.IndentationContext context, SourceTokens tokens, TextPoint start, TextPoint end, bool clip, List<SourceTokens.LineEntry> lines = null) {
-      IEnumerable<KeyValuePair<SourceTokens.LineEntry, CompletionMode.LexToken[]>> lineTokens = tokenizer.EnumerateLineTokens(context.Position.m, context.Position.p, lines);
+      IEnumerable<KeyValuePair<SourceTokens.LineEntry, CompletionMode.LexToken[]>> lineTokens = tokenizer.EnumerateLineTokens(context.Position.Line, context.Position.Column, lines);
       List<tt1> result = new List<tt1>();
-		using (lq parser = new lq(tokens.f(lineTokens, true, true), (lq.l)null, clip ? end.m : -1, clip ? end.p : -1))
+		using (lq parser = new lq(tokens.f(lineTokens, true, true), (lq.l)null, clip ? end.Line : -1, clip ? end.Column : -1))
 		{
 			parser.a = clip;
 			parser.i = clip;
@@ -41,17 +41,17 @@ internal class StatementIndenter {
 			foreach (tt1 item in items)
 			{
 				SourceTokens.SourceToken first = item.l_2();
-				TextPoint itemStart = new TextPoint(first.e.a, first.c.c);
+				TextPoint itemStart = new TextPoint(first.e.a, first.c.Start);
           // Items that start before the range are skipped, and the first item that ends past the
           // range stops the scan. Only statements wholly inside start..end are returned, and only
           // when each bound is set.
-          if (start.e && TextPoint.j(itemStart, start))
+          if (start.IsValid && TextPoint.IsBefore(itemStart, start))
           {
             continue;
           }
           SourceTokens.SourceToken last = item.g_2();
-          TextPoint itemEnd = new TextPoint(last.e.a, last.c.c);
-          if (end.e && TextPoint.o(itemEnd, end))
+          TextPoint itemEnd = new TextPoint(last.e.a, last.c.Start);
+          if (end.IsValid && TextPoint.IsAfter(itemEnd, end))
           {
             break;
           }
@@ -67,7 +67,7 @@ internal class StatementIndenter {
 		{
 			return new TextPoint(0, 0);
 		}
-		return new TextPoint(token.e.a, atStart ? token.c.a : token.c.c);
+		return new TextPoint(token.e.a, atStart ? token.c.End : token.c.Start);
 	}
 	
 	public static StatementIndenter.IndentationContext ReadContextAt(PreprocessorHelper.LineTokenizer tokenizer, int column, int line) {
@@ -85,10 +85,10 @@ internal class StatementIndenter {
 				StatementIndenter.IndentationContext ret = default(StatementIndenter.IndentationContext);
 				ret.Scope = IndentationScope.None2;
 				ret.Indentation = "";
-				ret.Position = new TextPoint(previous.Line, previous.Token.c);
+				ret.Position = new TextPoint(previous.Line, previous.Token.Start);
 				return ret;
 			}
-          if (tokens.Current.Token.e == CompletionMode.TokenKind.e) {
+          if (tokens.Current.Token.Kind == CompletionMode.TokenKind.Bracket) {
             text = tokenizer.GetTokenText(tokens.Current);
 				// The scan runs backwards. Each "}" seen means one more nested block to skip, and
 				// the first "{" met at depth 0 is the one that encloses the position.
@@ -106,9 +106,9 @@ internal class StatementIndenter {
         var indentation = IndentationHelper.GetIndentation(tokenizer.GetLineText(tokens.Current.Line));
         StatementIndenter.IndentationContext result = new StatementIndenter.IndentationContext {
             Scope = IndentationScope.Block,
-            Position = new TextPoint(tokens.Current.Line, tokens.Current.Token.c),
+            Position = new TextPoint(tokens.Current.Line, tokens.Current.Token.Start),
             Indentation = indentation,
-            BraceAfterText = tokens.Current.Token.c != indentation.Length
+            BraceAfterText = tokens.Current.Token.Start != indentation.Length
         };
         // Only a "{" preceded by ")" can belong to a switch statement. Anything else is reported
         // as a plain block.
@@ -122,7 +122,7 @@ internal class StatementIndenter {
 			{
 				return result;
 			}
-          if (tokens.Current.Token.e == CompletionMode.TokenKind.e) {
+          if (tokens.Current.Token.Kind == CompletionMode.TokenKind.Bracket) {
             string parenthesis = tokenizer.GetTokenText(tokens.Current);
 				// The matching "(" is found the same way, counting nested ")" while scanning
 				// backwards. The token before it is then tested for "switch".
@@ -297,15 +297,15 @@ internal class StatementIndenter {
 				{
 					tracker.Enter(segment.Line, segment.Original.Length, segment.Indent, ref replacement);
 				}
-				while (changeIndex < changes.Count && changes[changeIndex].Position.m == segment.Line)
+				while (changeIndex < changes.Count && changes[changeIndex].Position.Line == segment.Line)
 				{
 					StatementIndenter.IndentationEditor.IndentationChange change = changes[changeIndex];
 					int end;
 					int start;
 					if (change.IsRelative)
 					{
-						end = change.Position.p;
-						for (start = change.Position.p; start > 0; start--)
+						end = change.Position.Column;
+						for (start = change.Position.Column; start > 0; start--)
 						{
 							if (segment.Text[start - 1] != ' ' && segment.Text[start - 1] != '\t')
 							{
@@ -315,7 +315,7 @@ internal class StatementIndenter {
 					}
 					else
 					{
-						start = change.Position.p;
+						start = change.Position.Column;
 						end = start;
 						while (end < segment.Text.Length)
 						{
@@ -540,11 +540,11 @@ internal class StatementIndenter {
 			/// </summary>
 			public static int CompareChanges(StatementIndenter.IndentationEditor.IndentationChange first, StatementIndenter.IndentationEditor.IndentationChange second)
 			{
-				if (TextPoint.a(first.Position, second.Position))
+				if (TextPoint.AreEqual(first.Position, second.Position))
 				{
 					return 0;
 				}
-				if (TextPoint.j(first.Position, second.Position))
+				if (TextPoint.IsBefore(first.Position, second.Position))
 				{
 					return -1;
 				}
@@ -581,18 +581,18 @@ internal class StatementIndenter {
 				// Spans that end before the current point are closed first. Then every span that
 				// has started by now is opened and records the current line state. A span that
 				// already ended before the point is never pushed.
-				while (this.openSpans.Count > 0 && TextPoint.o(point, this.openSpans.Peek().End))
+				while (this.openSpans.Count > 0 && TextPoint.IsAfter(point, this.openSpans.Peek().End))
 				{
 					this.openSpans.Pop();
 				}
                 while (nextSpan < this.spans.Count)
 				{
                     StatementIndenter.IndentationEditor.IndentationSpan span = this.spans[nextSpan];
-                    if (TextPoint.o(span.Start, point))
+                    if (TextPoint.IsAfter(span.Start, point))
                     {
                         break;
                     }
-					if (!TextPoint.j(span.End, point))
+					if (!TextPoint.IsBefore(span.End, point))
 					{
 						span.Assign(this.indentLength, this.currentIndent, this.shift, this.currentDepth);
 						this.openSpans.Push(span);
@@ -696,8 +696,8 @@ internal class StatementIndenter {
 			
 			public IndentationSpan(SourceTokens.SourceToken start, SourceTokens.SourceToken end, bool isBlock)
 			{
-              this.Start = new TextPoint(start.e.a, start.c.a);
-              this.End = new TextPoint(end.e.a, end.c.c);
+              this.Start = new TextPoint(start.e.a, start.c.End);
+              this.End = new TextPoint(end.e.a, end.c.Start);
 				this.StartNode = start;
 				this.EndNode = end;
 				this.IsBlock = isBlock;
@@ -705,11 +705,11 @@ internal class StatementIndenter {
 			
 			public static int CompareByStart(StatementIndenter.IndentationEditor.IndentationSpan first, StatementIndenter.IndentationEditor.IndentationSpan second)
 			{
-				if (TextPoint.a(first.Start, second.Start))
+				if (TextPoint.AreEqual(first.Start, second.Start))
 				{
 					return 0;
 				}
-				if (TextPoint.j(first.Start, second.Start))
+				if (TextPoint.IsBefore(first.Start, second.Start))
 				{
 					return -1;
 				}
@@ -739,7 +739,7 @@ internal class StatementIndenter {
 					// The padding is the span's start column relative to the line's original
 					// indent, plus any shift from edits before it. For example, start 12, base
 					// column 4 and shift -2 give the base indent plus 6 spaces.
-					int padding = this.Start.p - this.baseColumn + this.shift;
+					int padding = this.Start.Column - this.baseColumn + this.shift;
 					// When the start does not fall past the base column, the base indent alone is
 					// used.
 					if (padding <= 0)

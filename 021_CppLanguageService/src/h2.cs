@@ -25,7 +25,7 @@ static class CodeFormatter
 		for (int lineNumber = 0; lineNumber < lines.Length; ++lineNumber)
 		{
 			var line = lines[lineNumber];
-			var tokens = tokenizer.b(line, ref state, flag);
+			var tokens = tokenizer.Tokenize(line, ref state, flag);
 			yield return new KeyValuePair<SourceTokens.LineEntry, CompletionMode.LexToken[]>(new SourceTokens.LineEntry { a = lineNumber, d = line }, tokens);
 		}
 	}
@@ -59,7 +59,7 @@ static class CodeFormatter
 				{
 					if (prev.b == functionName)
 						functionNameToken = prev;
-					if (firstIdentifier.b == null && prev.c.e == CompletionMode.TokenKind.Identifier)
+					if (firstIdentifier.b == null && prev.c.Kind == CompletionMode.TokenKind.Identifier)
 						firstIdentifier = prev;
 				}
 
@@ -90,13 +90,13 @@ static class CodeFormatter
 				{
 					int len;
 					if (prev.e == token.e)
-						len = token.c.c - prev.c.c;
+						len = token.c.Start - prev.c.Start;
 					else
-						len = prev.c.b();
+						len = prev.c.GetLength();
 
 					if (arrayOfItemsToInsert[prev.e.a] == null)
 						arrayOfItemsToInsert[prev.e.a] = new List<TextEdit>();
-					arrayOfItemsToInsert[prev.e.a].Add(new TextEdit { Offset = prev.c.c, Length = len });
+					arrayOfItemsToInsert[prev.e.a].Add(new TextEdit { Offset = prev.c.Start, Length = len });
 				}
 			}
 
@@ -112,7 +112,7 @@ static class CodeFormatter
 			if (arrayOfItemsToInsert[lineNumber] == null)
 				arrayOfItemsToInsert[lineNumber] = new List<TextEdit>();
 			// A zero-length edit inserts "Class::" before the name without removing text.
-			arrayOfItemsToInsert[lineNumber].Add(new TextEdit { Offset = functionNameToken.c.c, Replacement = className + "::", Length = 0 });
+			arrayOfItemsToInsert[lineNumber].Add(new TextEdit { Offset = functionNameToken.c.Start, Replacement = className + "::", Length = 0 });
 		}
 
 		if (!curlyBraceToken.g())
@@ -120,7 +120,7 @@ static class CodeFormatter
 
 		int headerLineNumber = curlyBraceToken.e.a;
 		// If the brace stands alone on its line, the header ends on the line above.
-		if (lines[headerLineNumber].Substring(0, curlyBraceToken.c.c).Trim() == "")
+		if (lines[headerLineNumber].Substring(0, curlyBraceToken.c.Start).Trim() == "")
 			headerLineNumber--;
 
 		string[] prevText = new string[headerLineNumber + 1];
