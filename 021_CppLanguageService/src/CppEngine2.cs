@@ -942,7 +942,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         get { return true; }
     }
 
-    public bool HeaderDiscoveryEnabled
+    public bool EnableHeaderDiscovery
     {
         get
         {
