@@ -56,11 +56,11 @@ internal class FunctionWriter
 	/// The prefix must not be null, because its Length is read unconditionally. Each Assignments
 	/// entry emits its own line before the signature, followed by one empty line.
 	/// </summary>
-	public SourceText BuildFunction(StubModifiers flags, string[] returnTypes, StubDescription.Argument[] parameters, bool withBody, string indent, string prefix, Layout layout = null)
+	public SourceText BuildFunction(ua1 flags, string[] returnTypes, s11.c[] parameters, bool withBody, string indent, string prefix, Layout layout = null)
 	{
-		bool isConst = (flags & StubModifiers.Const) != 0;
-		bool isVirtual = (flags & StubModifiers.Virtual) != 0;
-		bool isStatic = (flags & StubModifiers.Static) != 0;
+		bool isConst = (flags & ua1.b) != 0;
+		bool isVirtual = (flags & ua1.e) != 0;
+		bool isStatic = (flags & ua1.d) != 0;
 		List<SourceText.i> result = new List<SourceText.i>();
 		// The types are computed once so that the assignment lines and the parameter list use the
 		// same formatted text.
@@ -247,7 +247,7 @@ internal class FunctionWriter
 	/// Empty names become argN, which is 1-based. Duplicates get a numeric suffix starting at 2.
 	/// For example, x, x, x becomes x, x2, x3.
 	/// </summary>
-	public string[] GenerateParameterNames(StubDescription.Argument[] parameters)
+	public string[] GenerateParameterNames(s11.c[] parameters)
 	{
 		if (parameters == null)
 		{
@@ -428,7 +428,7 @@ internal class FunctionWriter
 		return new SourceText(new SourceText.i[] { item });
 	}
 
-	private string GetParameterType(StubDescription.Argument parameter)
+	private string GetParameterType(s11.c parameter)
 	{
 		return FormatType(SelectType(parameter.a, true), true);
 	}

@@ -9,16 +9,16 @@ internal interface ICodeMapSource
     /// </summary>
     KeyValuePair<string[], string[]> SplitQualifiedName(string[] beforeLinqOps, string lastToken, string lambdaExpression);
 
-    StubDescription.Scope[] TokenSpans { get; }
+    s11.j[] TokenSpans { get; }
 
-    StubDescription.Argument[] ChildSpans { get; }
+    s11.c[] ChildSpans { get; }
 
     bool HasErrors { get; }
 
-    StubModifiers Context { get; }
+    ua1 Context { get; }
 
     /// <summary>
     /// retryOnOutOfSync lets the build try again when the context no longer matches the text.
     /// </summary>
-    SourceText BuildResult(StubModifiers parameters, bool retryOnOutOfSync, string name, string signature);
+    SourceText BuildResult(ua1 parameters, bool retryOnOutOfSync, string name, string signature);
 }

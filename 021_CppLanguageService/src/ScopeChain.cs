@@ -13,11 +13,11 @@ class ScopeChain
 
 	public ScopeChain Previous;
 
-	public readonly StubDescription.Scope Source;
+	public readonly s11.j Source;
 
 	private EntityInfo.d.ClassBounds bounds = new EntityInfo.d.ClassBounds(uint.MaxValue, 0, 0);
 
-	public ScopeChain(StubDescription.Scope scope)
+	public ScopeChain(s11.j scope)
 	{
 		Source = scope;
 	}
@@ -145,12 +145,12 @@ class ScopeChain
 	/// <summary>
 	/// Builds a chain of nested scopes, optionally terminated by the global scope
 	/// </summary>
-	public static ScopeChain Build(StubDescription.Scope[] scopes, bool insertGlobalScope, string editedFileName)
+	public static ScopeChain Build(s11.j[] scopes, bool insertGlobalScope, string editedFileName)
 	{
 		ScopeChain last = null;
 		ScopeChain first = null;
 
-		foreach (StubDescription.Scope scope in scopes)
+		foreach (s11.j scope in scopes)
 		{
 			ScopeChain node = new ScopeChain(scope);
 
