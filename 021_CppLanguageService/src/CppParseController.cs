@@ -1035,7 +1035,7 @@ internal partial class CppParseController : IParseService
 			this.flag = flag;
 		}
 
-		public ICompletionProvider a_2(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
+		public ICompletionProvider GetCompletions(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
 		{
 			if (completionSet == null)
 				return null;
@@ -1093,7 +1093,7 @@ internal partial class CppParseController : IParseService
 			this.isQuoted = isQuoted;
 		}
 
-		public ICompletionProvider a_2(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
+		public ICompletionProvider GetCompletions(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
 		{
 			return new IncludeCompletionList(backend, entries, isQuoted, line, column);
 		}
@@ -1108,7 +1108,7 @@ internal partial class CppParseController : IParseService
 			this.overloads = overloads;
 		}
 
-		public ICompletionProvider a_2(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
+		public ICompletionProvider GetCompletions(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
 		{
 			return new OverrideCompletionList(backend, line, column, overloads);
 		}
@@ -1145,7 +1145,7 @@ internal partial class CppParseController : IParseService
 			return StringComparer.InvariantCultureIgnoreCase.Compare(left, right);
 		}
 
-		public ICompletionProvider a_2(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
+		public ICompletionProvider GetCompletions(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
 		{
 			var sortedKeywords = new List<string>(keywords);
 			sortedKeywords.Sort(CompareKeywords);
@@ -1310,7 +1310,7 @@ internal partial class CppParseController : IParseService
 	{
 		private readonly string fileName;
 		public FixedLocationTarget(string fileName) { this.fileName = fileName; }
-		public KeyValuePair<string, SourceSpan> a_4(ParseResult.NavigationKind kind, IVsTextView view, int line, int column)
+		public KeyValuePair<string, SourceSpan> GetVariableValueLocation(ParseResult.NavigationKind kind, IVsTextView view, int line, int column)
 		{
 			return new KeyValuePair<string, SourceSpan>(fileName, new SourceSpan());
 		}
@@ -1329,7 +1329,7 @@ internal partial class CppParseController : IParseService
 			this.position = position;
 		}
 
-		public KeyValuePair<string, SourceSpan> a_4(ParseResult.NavigationKind kind, IVsTextView view, int line, int column)
+		public KeyValuePair<string, SourceSpan> GetVariableValueLocation(ParseResult.NavigationKind kind, IVsTextView view, int line, int column)
 		{
 			try
 			{
@@ -1565,7 +1565,7 @@ internal partial class CppParseController : IParseService
 			this.span = span;
 		}
 
-		public KeyValuePair<string, SourceSpan> a_6(IVsTextView view, int line, int column)
+		public KeyValuePair<string, SourceSpan> GetVariableSpan(IVsTextView view, int line, int column)
 		{
 			return new KeyValuePair<string, SourceSpan>(text, span);
 		}
