@@ -27,5 +27,24 @@ namespace ObraVik.Tests
             Assert.Equal(new[] { "0:7", "1:2", "1:5", "inserted", "2:1", "5:2" },
                 new[] { Map(tracker, 0, 7), Map(tracker, 1, 2), Map(tracker, 2, 0), Map(tracker, 3, 1), Map(tracker, 3, 4), Map(tracker, 6, 2) });
         }
+
+        [Fact]
+        public void TextChangeTrackerMapsPositionsAfterADeletionToTheTextThatFollowedIt()
+        {
+            var tracker = new TextChangeTracker();
+            // Line 1 from column 2 through line 3 column 1 is deleted.
+            tracker.TrackEdit(new TextPoint(1, 2), new TextPoint(3, 1), new TextPoint(1, 2));
+            Assert.Equal(new[] { "1:1", "3:3", "4:0" }, new[] { Map(tracker, 1, 1), Map(tracker, 1, 4), Map(tracker, 2, 0) });
+        }
+
+        [Fact]
+        public void TextChangeTrackerRejectsAReversedEditAndAnswersNothingAfterwards()
+        {
+            var tracker = new TextChangeTracker();
+            Assert.Throws<InvalidOperationException>(() => tracker.TrackEdit(new TextPoint(2, 5), new TextPoint(2, 1), new TextPoint(2, 6)));
+            var point = new TextPoint(0, 0);
+            Assert.False(tracker.TryTrackPosition(ref point, false));
+            Assert.Throws<Exception>(() => tracker.TryTrackPosition(ref point));
+        }
     }
 }
