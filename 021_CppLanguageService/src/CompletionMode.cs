@@ -76,7 +76,7 @@ public class CompletionMode
 	};
 
 	static readonly string[] Operators = {
-		"<<=", ">>=", "->*", "...", "::", "->", "++", "--", "<<", ">>", "<=", ">=", "==", "!=", "&&", "||", "+=", "-=",
+		"->*", "...", "::", "->", "++", "--", "<=", ">=", "==", "!=", "&&", "||", "+=", "-=",
 		"*=", "/=", "%=", "&=", "|=", "^=", ".*", "##",
 	};
 
@@ -103,36 +103,36 @@ public class CompletionMode
 		return char.IsLetterOrDigit(ch) || ch == '_' || ch == '$';
 	}
 
+	/// <summary>
+	/// True for the brackets that open a pair, angle brackets included: a search for the partner
+	/// of such a bracket runs forward.
+	/// </summary>
 	public static bool IsOpeningBracket(char ch)
 	{
-		return ch == '(' || ch == '[' || ch == '{';
+		return ch == '(' || ch == '[' || ch == '{' || ch == '<';
 	}
 
 	/// <summary>
-	/// The opening bracket that a closing one closes (the bracket itself when it is none).
+	/// The other bracket of the pair (the character itself when it is no bracket).
 	/// </summary>
-	public static char GetOpeningBracket(char ch)
+	public static char GetMatchingBracket(char ch)
 	{
-		switch (ch)
-		{
-			case ')':
-				return '(';
-			case ']':
-				return '[';
-			case '}':
-				return '{';
-		}
+		int index = Brackets.IndexOf(ch);
+		if (index < 0)
+			return ch;
 
-		return ch;
+		return Brackets[index ^ 1];
 	}
 
 	/// <summary>
-	/// True when the two brackets form a pair, in either order.
+	/// True when the two characters are the two brackets of one pair, in either order.
 	/// </summary>
 	public static bool IsMatchingPair(char a, char b)
 	{
-		return GetOpeningBracket(a) == GetOpeningBracket(b) && IsOpeningBracket(GetOpeningBracket(a)) && a != b;
+		return a != b && GetMatchingBracket(a) == b;
 	}
+
+	const string Brackets = "()[]{}<>";
 
 	bool IsKeyword(string word, bool isCpp)
 	{
@@ -258,7 +258,9 @@ public class CompletionMode
 				continue;
 			}
 
-			if ("()[]{}".IndexOf(ch) >= 0)
+			// Angle brackets are brackets too, one character each ("<<" is two of them) unless they
+			// compare ("<=", ">=").
+			if (Brackets.IndexOf(ch) >= 0 && !((ch == '<' || ch == '>') && pos + 1 < length && text[pos + 1] == '='))
 			{
 				tokens.Add(new LexToken { Kind = TokenKind.Bracket, Start = start, End = pos + 1 });
 				pos++;
