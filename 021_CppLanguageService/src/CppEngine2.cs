@@ -846,7 +846,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
             // beyond the text is left as it is.
             if (lineText != null)
             {
-                while (column < lineText.Length && column > 0 && CompletionMode.h(lineText[column]))
+                while (column < lineText.Length && column > 0 && CompletionMode.IsIdentifierChar(lineText[column]))
                     column--;
             }
 

@@ -23,13 +23,13 @@ internal partial class CppParseController : IParseService
 	{
 		using (log.BeginOperation("Parse - {0}", new object[] { request.d1 }))
 		{
-			if (request.r == null)
+			if (request.View == null)
 				return null;
 			var started = DateTime.Now;
 			var context = request.y as ParseContext;
 			if (context == null)
 			{
-				engine.logger.LogAt(Logger.EntryType.Error, Logger.Component.CppParser, "Cannot retrieve source backend for " + request.s, DateTime.Now);
+				engine.logger.LogAt(Logger.EntryType.Error, Logger.Component.CppParser, "Cannot retrieve source backend for " + request.FileName, DateTime.Now);
 				return null;
 			}
 			context.u1();
@@ -55,7 +55,7 @@ internal partial class CppParseController : IParseService
 					// A zero token kind means no token was found at the caret, so the start column
 					// falls back to the request column.
 					if (token.b == 0)
-						token.f = request.q;
+						token.f = request.Column;
 					var kind = CppCompletionSource.GetTokenKind(token.b);
 					var atToken = false;
 					// Directive and include-path completion only apply when request.n is false;
@@ -63,17 +63,17 @@ internal partial class CppParseController : IParseService
 					if (kind == CompletionMode.TokenKind.Directive && !request.n)
 					{
 						var source = (CppCompletionSource)context.y4.CreateScanner();
-						return new ParseResult { j = new KeywordCompletionSource(context, request.e, token.f, source.Directives), e = highlights };
+						return new ParseResult { Completions = new KeywordCompletionSource(context, request.Line, token.f, source.Directives), BraceMatches = highlights };
 					}
 					if (kind == CompletionMode.TokenKind.IncludePath && !request.n)
-						return new ParseResult { e = highlights, j = CreateIncludeCompletionSource(request, context) };
+						return new ParseResult { BraceMatches = highlights, Completions = CreateIncludeCompletionSource(request, context) };
 					if (kind == CompletionMode.TokenKind.Keyword || kind == CompletionMode.TokenKind.Identifier || kind == CompletionMode.TokenKind.TypeName)
 						atToken = true;
 					else if (kind == CompletionMode.TokenKind.Comment || kind == CompletionMode.TokenKind.CharLiteral || kind == CompletionMode.TokenKind.StringLiteral)
 					{
 						// The message is logged only when log.IsEnabled is false, as written.
 						if (!log.IsEnabled)
-							log.InfoFormat("Ignoring code completion request inside comment/literal at {0}:({1},{2})", new object[] { Path.GetFileName(context.b1), request.e + 1, request.q + 1 });
+							log.InfoFormat("Ignoring code completion request inside comment/literal at {0}:({1},{2})", new object[] { Path.GetFileName(context.b1), request.Line + 1, request.Column + 1 });
 						return null;
 					}
 
@@ -86,7 +86,7 @@ internal partial class CppParseController : IParseService
 																	{
 																		try
 																		{
-																			request.r.GetTextStream(request.e, 0, request.e, request.q, out lineText);
+																			request.View.GetTextStream(request.Line, 0, request.Line, request.Column, out lineText);
 																		}
 																		catch
 																		{
@@ -96,9 +96,9 @@ internal partial class CppParseController : IParseService
 					{
 						// The line is re-read from the buffer and trailing NULs removed; the view
 						// read above only decides whether this step runs.
-						if (ErrorHandler.Succeeded(request.r.GetBuffer(out IVsTextLines buffer)) && buffer != null)
+						if (ErrorHandler.Succeeded(request.View.GetBuffer(out IVsTextLines buffer)) && buffer != null)
 						{
-							buffer.GetLineText(request.e, 0, request.e, request.q, out lineText);
+							buffer.GetLineText(request.Line, 0, request.Line, request.Column, out lineText);
 							if (lineText != null)
 								lineText = lineText.TrimEnd(new char[] { '\0' });
 						}
@@ -139,7 +139,7 @@ internal partial class CppParseController : IParseService
 						}
 						else if (kind == CompletionMode.TokenKind.None)
 						{
-							token.f = request.q;
+							token.f = request.Column;
 							try
 							{
 								lineText = lineText.TrimEnd();
@@ -175,7 +175,7 @@ internal partial class CppParseController : IParseService
 							{
 								var overrideSource = CreateOverrideCompletionSource(request, context);
 								if (overrideSource != null)
-									return new ParseResult { e = highlights, j = overrideSource };
+									return new ParseResult { BraceMatches = highlights, Completions = overrideSource };
 							}
 							catch (Exception ex)
 							{
@@ -183,12 +183,12 @@ internal partial class CppParseController : IParseService
 							}
 						}
 					}
-					var offsetForFastMemberAccess = atToken ? token.f : request.q;
+					var offsetForFastMemberAccess = atToken ? token.f : request.Column;
 					SourceFileManager.CompletionRequest completionRequest = null;
 					if (request.n && request.b1 != null)
 						completionRequest = CreateCompletionRequest(request, context, lineText);
 
-					var completionSet = context.t5(request.e, keywordStart != -1 ? keywordStart : offsetForFastMemberAccess, mode == CppCompletionSet.CompletionMode.Constructor, inConditional, inConditional, completionRequest, null);
+					var completionSet = context.t5(request.Line, keywordStart != -1 ? keywordStart : offsetForFastMemberAccess, mode == CppCompletionSet.CompletionMode.Constructor, inConditional, inConditional, completionRequest, null);
 					try
 					{
 						if (!request.n)
@@ -231,13 +231,13 @@ internal partial class CppParseController : IParseService
 						}
 					}
 
-					return new ParseResult { j = new CompletionListSource(context, completionSet, request.e, offsetForFastMemberAccess, mode, started, request.h), e = highlights };
+					return new ParseResult { Completions = new CompletionListSource(context, completionSet, request.Line, offsetForFastMemberAccess, mode, started, request.h), BraceMatches = highlights };
 				}
 				case ParseReasonWrapper.Check:
 					try
 					{
-						var result = new ParseResult { e = highlights };
-						using (var handle = context.k3(request.r, request.k, false))
+						var result = new ParseResult { BraceMatches = highlights };
+						using (var handle = context.k3(request.View, request.k, false))
 							if (handle?.Owner != null)
 								result.n = new ErrorCheckHandler(context);
 						return result;
@@ -248,41 +248,41 @@ internal partial class CppParseController : IParseService
 					}
 					break;
 				case ParseReasonWrapper.MethodTip:
-					return new ParseResult { h = GetMethodTip(request, context) };
+					return new ParseResult { MethodTip = GetMethodTip(request, context) };
 				case ParseReasonWrapper.Goto:
 				{
 					var token = request.w;
 					if (token.b == 0)
-						token.f = request.q;
+						token.f = request.Column;
 
 					if (CppCompletionSource.GetTokenKind(token.b) == CompletionMode.TokenKind.IncludePath)
 					{
 						var includedFile = ResolveIncludeTarget(context, request);
 						if (includedFile == null)
 							return null;
-						return new ParseResult { g = new FixedLocationTarget(includedFile) };
+						return new ParseResult { NavigationTarget = new FixedLocationTarget(includedFile) };
 					}
 					string txt = null;
 					// The token text is read only when a token exists; a failed read leaves txt
 					// null, which also rules out the fallback lookup below.
-					if (token.b != 0 && ErrorHandler.Failed(request.r.GetTextStream(request.e, token.f, request.e, token.c + 1, out txt)))
+					if (token.b != 0 && ErrorHandler.Failed(request.View.GetTextStream(request.Line, token.f, request.Line, token.c + 1, out txt)))
 						txt = null;
 					var flags = ScanMode.Navigation;
-					TextPoint position = new TextPoint(request.e, token.f);
+					TextPoint position = new TextPoint(request.Line, token.f);
 					if (engine.Settings.Indexing.Other.PreprocessorMacrosHideExpandedSymbols)
 						flags |= ScanMode.HideExpandedMacros;
-					var occurrences = context.i4(position, CppCompletionSource.GetTokenKind(token.b), txt, false, flags, request.x == ParseResult.NavigationKind.b ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
+					var occurrences = context.i4(position, CppCompletionSource.GetTokenKind(token.b), txt, false, flags, request.x == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
 					// If the first lookup finds nothing, it is retried once treating the token as
 					// a type name.
 					if (occurrences == null && txt != null && (flags & ScanMode.Fallback) != ScanMode.Fallback)
-						occurrences = context.i4(position, CompletionMode.TokenKind.TypeName, txt, false, flags | ScanMode.Fallback, request.x == ParseResult.NavigationKind.b ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
-					return new ParseResult { g = new GoToDefinitionTarget(occurrences, context, position) };
+						occurrences = context.i4(position, CompletionMode.TokenKind.TypeName, txt, false, flags | ScanMode.Fallback, request.x == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
+					return new ParseResult { NavigationTarget = new GoToDefinitionTarget(occurrences, context, position) };
 				}
 				case ParseReasonWrapper.QuickInfo:
-					return new ParseResult { k = GetQuickInfo(request, context) };
+					return new ParseResult { QuickInfo = GetQuickInfo(request, context) };
 			}
 
-			return new ParseResult { e = highlights };
+			return new ParseResult { BraceMatches = highlights };
 		}
 	}
 
@@ -293,8 +293,8 @@ internal partial class CppParseController : IParseService
 			Microsoft.VisualStudio.TextManager.Interop.TextSpan[] span = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
 			// If the word extent cannot be found, the quick-info span is a single character at the
 			// caret.
-			if (ErrorHandler.Failed(request.r.GetWordExtent(request.e, request.q, 0, span)))
-				span[0] = new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = request.e, iEndLine = request.e, iStartIndex = request.q, iEndIndex = request.q + 1 };
+			if (ErrorHandler.Failed(request.View.GetWordExtent(request.Line, request.Column, 0, span)))
+				span[0] = new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = request.Line, iEndLine = request.Line, iStartIndex = request.Column, iEndIndex = request.Column + 1 };
 
 			string txt = null;
 			// Symbol text is computed only while engine.IsReady is false; otherwise the tip
@@ -304,14 +304,14 @@ internal partial class CppParseController : IParseService
 				string line = null;
 				var token = request.w;
 				if (token.b == 0)
-					token = request.k.g(request.e, request.q);
+					token = request.k.g(request.Line, request.Column);
 				if (token.b == 0)
 					return null;
-				ErrorHandler.ThrowOnFailure(request.r.GetTextStream(request.e, token.f, request.e, token.c + 1, out line));
-				txt = context.h4(new TextPoint(request.e, token.f), CppCompletionSource.GetTokenKind(token.b), line, request.k);
+				ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, token.f, request.Line, token.c + 1, out line));
+				txt = context.h4(new TextPoint(request.Line, token.f), CppCompletionSource.GetTokenKind(token.b), line, request.k);
 			}
 
-			var area = new SourceSpan { c = span[0].iStartLine, d = span[0].iEndLine, e = span[0].iStartIndex, a = span[0].iEndIndex };
+			var area = new SourceSpan { StartLine = span[0].iStartLine, EndLine = span[0].iEndLine, StartIndex = span[0].iStartIndex, EndIndex = span[0].iEndIndex };
 			return new DataTipResult(txt, area);
 		}
 		catch (Exception ex)
@@ -325,7 +325,7 @@ internal partial class CppParseController : IParseService
 	{
 		try
 		{
-			return ResolveIncludeDirective(context, request.r, request.e, request.q);
+			return ResolveIncludeDirective(context, request.View, request.Line, request.Column);
 		}
 		catch (Exception ex)
 		{
@@ -489,27 +489,27 @@ internal partial class CppParseController : IParseService
 					continue;
 				foreach (var token in state.Tokens)
 				{
-					if (column >= token.c && column < token.a)
+					if (column >= token.Start && column < token.End)
 					{
 						var span = spans[j];
-						span.d.iStartIndex = token.c;
+						span.d.iStartIndex = token.Start;
 						// An include path may be split into several tokens; the span is widened to
 						// the last include-path token on the line so the whole file name is
 						// highlighted.
-						if (token.e == CompletionMode.TokenKind.IncludePath)
+						if (token.Kind == CompletionMode.TokenKind.IncludePath)
 						{
-							span.d.iEndIndex = token.a;
+							span.d.iEndIndex = token.End;
 							for (int q = state.Tokens.Length - 1; q >= 0; q--)
 							{
-								if (state.Tokens[q].e == CompletionMode.TokenKind.IncludePath)
+								if (state.Tokens[q].Kind == CompletionMode.TokenKind.IncludePath)
 								{
-									span.d.iEndIndex = state.Tokens[q].a;
+									span.d.iEndIndex = state.Tokens[q].End;
 									break;
 								}
 							}
 						}
 						else
-							span.d.iEndIndex = token.a;
+							span.d.iEndIndex = token.End;
 
 						// SourceSpan fields are edited on a copy, so the modified value has to be
 						// written back into the list.
@@ -525,7 +525,7 @@ internal partial class CppParseController : IParseService
 	{
 		try
 		{
-			using (var tokenizer = new PreprocessorHelper.LineTokenizer(context, request.p, request.b1.c, int.MaxValue, request.k))
+			using (var tokenizer = new PreprocessorHelper.LineTokenizer(context, request.Text, request.b1.c, int.MaxValue, request.k))
 			{
 				var statementStart = CppParseController.FindStatementStart(tokenizer, request.b1.c, int.MaxValue);
 				return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.b1.c, Position = statementStart };
@@ -557,9 +557,9 @@ internal partial class CppParseController : IParseService
 				// beginning; ';' and '{' end the previous statement, so the position is just after
 				// them.
 				if (text == "if" || text == "for" || text == "do" || text == "while")
-					return new TextPoint(token.Line, token.Token.c);
+					return new TextPoint(token.Line, token.Token.Start);
 				if (text == ";" || text == "{")
-					return new TextPoint(token.Line, token.Token.a);
+					return new TextPoint(token.Line, token.Token.End);
 			}
 		}
 
@@ -573,26 +573,26 @@ internal partial class CppParseController : IParseService
 		SourceFileManager.CompletionRequest completionRequest = null;
 		if (request.n && request.b1 != null)
 		{
-			ErrorHandler.ThrowOnFailure(request.r.GetTextStream(request.e, 0, request.e, request.q, out string lineText));
-			if (lineText == null && ErrorHandler.Succeeded(request.r.GetBuffer(out IVsTextLines lines)) && lines != null)
+			ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, 0, request.Line, request.Column, out string lineText));
+			if (lineText == null && ErrorHandler.Succeeded(request.View.GetBuffer(out IVsTextLines lines)) && lines != null)
 			{
-				lines.GetLineText(request.e, 0, request.e, request.q, out lineText);
+				lines.GetLineText(request.Line, 0, request.Line, request.Column, out lineText);
 				if (lineText != null)
 					lineText = lineText.TrimEnd(new[] { '\0' });
 			}
 			completionRequest = CreateCompletionRequest(request, context, lineText);
 		}
 		var token = request.w;
-		int column = request.q;
+		int column = request.Column;
 		var kind = CppCompletionSource.GetTokenKind(request.w.b);
 		if (kind == CompletionMode.TokenKind.StringLiteral || kind == CompletionMode.TokenKind.CharLiteral)
 			column = token.f;
 
-		w1 tip = context.g3(request.e, column, completionRequest);
+		w1 tip = context.g3(request.Line, column, completionRequest);
 		if (tip.i == null)
 			return null;
 
-		return new MethodTipSource(tip, request.p, request.e, column, context);
+		return new MethodTipSource(tip, request.Text, request.Line, column, context);
 	}
 
 	private List<SourceSpan[]> FindHighlightSpans(ParseRequest request, ParseContext context)
@@ -602,7 +602,7 @@ internal partial class CppParseController : IParseService
 		var highlightConditionals = context.y4.Settings.BracketHighlight.HighlightConditionals;
 		var highlightSwitches = context.y4.Settings.BracketHighlight.HighlightSwitches;
 		var maxDistance = context.y4.Settings.BracketHighlight.MaxUpwardScanDistance;
-		var caretLine = request.e;
+		var caretLine = request.Line;
 
 		// Zero or a negative setting means the upward scans below are unlimited.
 		if (maxDistance <= 0)
@@ -617,17 +617,17 @@ internal partial class CppParseController : IParseService
 			foreach (PreprocessorHelper.TokenLocation location in caretTokens)
 			{
 				var token = location;
-				if (token.Token.e == CompletionMode.TokenKind.Bracket)
+				if (token.Token.Kind == CompletionMode.TokenKind.Bracket)
 				{
 					var text = tokenizer.GetTokenText(token);
 					if (text.Length < 1)
 						continue;
 					var bracket = text[0];
-					var match = FindMatchingBrace(tokenizer, bracket, token.Token.c);
+					var match = FindMatchingBrace(tokenizer, bracket, token.Token.Start);
 					if (match != null)
 						result.Add(new[] { token.ToSpan(), match });
 				}
-				else if (token.Token.e == CompletionMode.TokenKind.Keyword)
+				else if (token.Token.Kind == CompletionMode.TokenKind.Keyword)
 				{
 					var text = tokenizer.GetTokenText(token);
 					var handled = false;
@@ -636,7 +636,7 @@ internal partial class CppParseController : IParseService
 					// at least two regions are found, so a lone keyword is not marked.
 					if ((highlightLoops && (text == "for" || text == "do" || text == "while")) || (highlightSwitches && text == "switch"))
 					{
-						var region = PreprocessorHelper.e(tokenizer, token.Line, token.Token.c);
+						var region = PreprocessorHelper.e(tokenizer, token.Line, token.Token.Start);
 						if (region != null && region.regions.Count >= 2)
 						{
 							result.Add(region.GetSpans());
@@ -652,22 +652,22 @@ internal partial class CppParseController : IParseService
 
 					if (!handled && highlightLoops && (isLoopJump || isSwitchJump))
 					{
-						var position = new TextPoint(token.Line, token.Token.c);
+						var position = new TextPoint(token.Line, token.Token.Start);
 
-						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.c - 1, -1, false))
+						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.Start - 1, -1, false))
 						{
 							var previous = previousLocation;
 							if (Math.Abs(previous.Line - caretLine) > maxDistance)
 								break;
-							if (previous.Token.e == CompletionMode.TokenKind.Keyword)
+							if (previous.Token.Kind == CompletionMode.TokenKind.Keyword)
 							{
 								var keyword = tokenizer.GetTokenText(previous);
 								// The keyword's region must enclose the jump position, otherwise a
 								// sibling loop earlier in the code would be picked.
 								if ((isLoopJump && (keyword == "for" || keyword == "while" || keyword == "do")) || (isSwitchJump && keyword == "switch"))
 								{
-									var region = PreprocessorHelper.e(tokenizer, previous.Line, previous.Token.c);
-									if (region != null && TextPoint.j(region.SpanStart, position) && TextPoint.o(region.SpanEnd, position))
+									var region = PreprocessorHelper.e(tokenizer, previous.Line, previous.Token.Start);
+									if (region != null && TextPoint.IsBefore(region.SpanStart, position) && TextPoint.IsAfter(region.SpanEnd, position))
 									{
 										// One setting shows the whole statement, the other only
 										// the parts around the token at the caret.
@@ -687,7 +687,7 @@ internal partial class CppParseController : IParseService
 
 					if (highlightConditionals && (text == "if" || text == "else"))
 					{
-						var position = new TextPoint(token.Line, token.Token.c);
+						var position = new TextPoint(token.Line, token.Token.Start);
 
 						var ifToken = token;
 						// Walks back along an else-if chain: after an "if" only an immediately
@@ -695,14 +695,14 @@ internal partial class CppParseController : IParseService
 						// "else if" at the caret the walk finds the leading if.
 						var expectElse = text == "if";
 						var foundIf = false;
-						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.c - 1, -1, false))
+						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.Start - 1, -1, false))
 						{
 							var previous = previousLocation;
 							if (Math.Abs(previous.Line - caretLine) > maxDistance)
 								break;
 							if (expectElse)
 							{
-								if (previous.Token.e != CompletionMode.TokenKind.Keyword)
+								if (previous.Token.Kind != CompletionMode.TokenKind.Keyword)
 									break;
 								if (tokenizer.GetTokenText(previous) != "else")
 									break;
@@ -710,7 +710,7 @@ internal partial class CppParseController : IParseService
 							}
 							else
 							{
-								if (previous.Token.e == CompletionMode.TokenKind.Keyword && tokenizer.GetTokenText(previous) == "if")
+								if (previous.Token.Kind == CompletionMode.TokenKind.Keyword && tokenizer.GetTokenText(previous) == "if")
 								{
 									expectElse = true;
 									ifToken = previous;
@@ -722,8 +722,8 @@ internal partial class CppParseController : IParseService
 						var added = false;
 						if (foundIf)
 						{
-							var chainRegion = PreprocessorHelper.e(tokenizer, ifToken.Line, ifToken.Token.c);
-							if (chainRegion != null && TextPoint.j(chainRegion.SpanStart, position) && TextPoint.o(chainRegion.SpanEnd, position))
+							var chainRegion = PreprocessorHelper.e(tokenizer, ifToken.Line, ifToken.Token.Start);
+							if (chainRegion != null && TextPoint.IsBefore(chainRegion.SpanStart, position) && TextPoint.IsAfter(chainRegion.SpanEnd, position))
 							{
 								result.Add(chainRegion.GetSpans());
 								added = true;
@@ -733,13 +733,13 @@ internal partial class CppParseController : IParseService
 						// If no enclosing chain is found, the keyword's own region is used.
 						if (!added)
 						{
-							var ownRegion = PreprocessorHelper.e(tokenizer, token.Line, token.Token.c);
+							var ownRegion = PreprocessorHelper.e(tokenizer, token.Line, token.Token.Start);
 							if (ownRegion != null)
 								result.Add(ownRegion.GetSpans());
 						}
 					}
 				}
-				else if (token.Token.e == CompletionMode.TokenKind.Directive && context.y4.Settings.BracketHighlight.HighlightPreprocessorDirectives)
+				else if (token.Token.Kind == CompletionMode.TokenKind.Directive && context.y4.Settings.BracketHighlight.HighlightPreprocessorDirectives)
 				{
 					var directiveKind = PreprocessorHelper.ClassifyDirective(tokenizer.GetTokenText(token));
 					if (directiveKind == 0)
@@ -753,12 +753,12 @@ internal partial class CppParseController : IParseService
 						// an #else at depth zero or the matching closing directive belong to this
 						// block.
 						var depth = 0;
-						foreach (var nextLocation in tokenizer.EnumerateTokens(true, token.Token.c + 1, -1, false))
+						foreach (var nextLocation in tokenizer.EnumerateTokens(true, token.Token.Start + 1, -1, false))
 						{
 							var next = nextLocation;
 							if (Math.Abs(next.Line - caretLine) > maxDistance)
 								break;
-							if (next.Token.e == CompletionMode.TokenKind.Directive)
+							if (next.Token.Kind == CompletionMode.TokenKind.Directive)
 							{
 								var nextKind = PreprocessorHelper.ClassifyDirective(tokenizer.GetTokenText(next));
 								if (nextKind == PreprocessorHelper.DirectiveKind.If)
@@ -782,12 +782,12 @@ internal partial class CppParseController : IParseService
 					if (directiveKind == PreprocessorHelper.DirectiveKind.c || directiveKind == PreprocessorHelper.DirectiveKind.Else)
 					{
 						var depth = 0;
-						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.c - 1, -1, false))
+						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.Start - 1, -1, false))
 						{
 							var previous = previousLocation;
 							if (Math.Abs(previous.Line - caretLine) > maxDistance)
 								break;
-							if (previous.Token.e == CompletionMode.TokenKind.Directive)
+							if (previous.Token.Kind == CompletionMode.TokenKind.Directive)
 							{
 								var previousKind = PreprocessorHelper.ClassifyDirective(tokenizer.GetTokenText(previous));
 								if (previousKind == PreprocessorHelper.DirectiveKind.c)
@@ -809,12 +809,12 @@ internal partial class CppParseController : IParseService
 					if (directiveSpans.Count >= 2)
 						result.Add(directiveSpans.ToArray());
 				}
-				else if (token.Token.e == CompletionMode.TokenKind.Identifier || token.Token.e == CompletionMode.TokenKind.TypeName)
+				else if (token.Token.Kind == CompletionMode.TokenKind.Identifier || token.Token.Kind == CompletionMode.TokenKind.TypeName)
 					if (context.y4.Settings.BracketHighlight.HighlightSameVariableReferences && context.r1 > engine.Settings.BracketHighlight.ReferenceHighlightDelay)
 					{
-						var fileContent = context.f1.GetFileContent(request.s);
+						var fileContent = context.f1.GetFileContent(request.FileName);
 						var name = tokenizer.GetTokenText(token);
-						var symbols = context.i4(token.Start, token.Token.e, name, true, 0, ScanOptions.References, true, ParseContext.i2.d);
+						var symbols = context.i4(token.Start, token.Token.Kind, name, true, 0, ScanOptions.References, true, ParseContext.i2.d);
 						if (symbols != null)
 						{
 							context.n4(symbols);
@@ -846,11 +846,11 @@ internal partial class CppParseController : IParseService
 
 									for (var i = 0; i < seeds.Count; i++)
 									{
-										if (!ErrorHandler.Failed(request.r.GetLineAndColumn(offsets[i], out int line, out int column)))
+										if (!ErrorHandler.Failed(request.View.GetLineAndColumn(offsets[i], out int line, out int column)))
 										{
 											var extent = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
-											if (!ErrorHandler.Failed(request.r.GetWordExtent(line, column, 0, extent)))
-												referenceSpans.Add(new SourceSpan { c = extent[0].iStartLine, e = extent[0].iStartIndex, d = extent[0].iEndLine, a = extent[0].iEndIndex });
+											if (!ErrorHandler.Failed(request.View.GetWordExtent(line, column, 0, extent)))
+												referenceSpans.Add(new SourceSpan { StartLine = extent[0].iStartLine, StartIndex = extent[0].iStartIndex, EndLine = extent[0].iEndLine, EndIndex = extent[0].iEndIndex });
 										}
 									}
 								}
@@ -867,14 +867,14 @@ internal partial class CppParseController : IParseService
 
 	private static SourceSpan FindMatchingBrace(PreprocessorHelper.LineTokenizer tokenizer, char bracket, int offset)
 	{
-		var forward = CompletionMode.f(bracket);
+		var forward = CompletionMode.IsOpeningBracket(bracket);
 		var stack = new Stack<char>();
 		// Scans away from the bracket in the direction it opens or closes; the stack holds nested
 		// brackets of the same direction that are still unmatched.
 		foreach (var location in tokenizer.EnumerateTokens(forward, offset + (forward ? 1 : -1), -1, false))
 		{
 			var token = location;
-			if (token.Token.e == CompletionMode.TokenKind.Bracket || token.Token.e == CompletionMode.TokenKind.Operator)
+			if (token.Token.Kind == CompletionMode.TokenKind.Bracket || token.Token.Kind == CompletionMode.TokenKind.Operator)
 			{
 				var text = tokenizer.GetTokenText(token);
 				if (text.Length < 1)
@@ -897,31 +897,31 @@ internal partial class CppParseController : IParseService
 					}
 				}
 
-				if (token.Token.e == CompletionMode.TokenKind.Bracket)
+				if (token.Token.Kind == CompletionMode.TokenKind.Bracket)
 				{
-					if (CompletionMode.f(ch) == forward)
+					if (CompletionMode.IsOpeningBracket(ch) == forward)
 						stack.Push(ch);
 					else
 					{
 						// Entered when nested brackets are pending or the bracket does not fit the
 						// one at the caret; a fitting bracket on an empty stack is the match.
-						if (stack.Count != 0 || !CompletionMode.m(ch, bracket))
+						if (stack.Count != 0 || !CompletionMode.IsMatchingPair(ch, bracket))
 						{
 							if (stack.Count == 0)
 								continue;
-							if (!CompletionMode.m(ch, stack.Peek()))
+							if (!CompletionMode.IsMatchingPair(ch, stack.Peek()))
 							{
-								var opening = CompletionMode.c(ch);
+								var opening = CompletionMode.GetMatchingBracket(ch);
 								// A mismatched bracket whose partner is deeper in the stack pops
 								// the unmatched entries above it, recovering from stray brackets.
 								if (stack.Contains(opening))
 								{
-									while (stack.Count > 0 && !CompletionMode.m(ch, stack.Peek()))
+									while (stack.Count > 0 && !CompletionMode.IsMatchingPair(ch, stack.Peek()))
 										stack.Pop();
 								}
 							}
 
-							if (stack.Count > 0 && CompletionMode.m(ch, stack.Peek()))
+							if (stack.Count > 0 && CompletionMode.IsMatchingPair(ch, stack.Peek()))
 							{
 								stack.Pop();
 								continue;
@@ -929,7 +929,7 @@ internal partial class CppParseController : IParseService
 
 							// An unmatched bracket that fits the caret bracket still ends the
 							// search; anything else is ignored.
-							if (!CompletionMode.m(ch, bracket))
+							if (!CompletionMode.IsMatchingPair(ch, bracket))
 								continue;
 						}
 						return token.ToSpan();
@@ -942,17 +942,17 @@ internal partial class CppParseController : IParseService
 
 	private static void ExtendRequestToCaret(ParseRequest request)
 	{
-		request.r.GetCaretPos(out int line, out int column);
+		request.View.GetCaretPos(out int line, out int column);
 		// Only when the caret moved right on the same line, and only across characters accepted by
 		// CompletionMode.h after leading blanks, is the request extended, so typed word characters
 		// stay in the filter span.
-		if (line == request.e && column > request.q)
+		if (line == request.Line && column > request.Column)
 		{
-			ErrorHandler.ThrowOnFailure(request.r.GetTextStream(line, request.q, line, column, out string text));
+			ErrorHandler.ThrowOnFailure(request.View.GetTextStream(line, request.Column, line, column, out string text));
 			text = text.TrimStart(new[] { ' ', '\t' });
 			var hasOtherChars = false;
 			foreach (var ch in text)
-				if (!CompletionMode.h(ch))
+				if (!CompletionMode.IsIdentifierChar(ch))
 				{
 					hasOtherChars = true;
 					break;
@@ -964,12 +964,12 @@ internal partial class CppParseController : IParseService
 
 	private static ParseResult.ICompletionSource CreateIncludeCompletionSource(ParseRequest request, ParseContext context)
 	{
-		ErrorHandler.ThrowOnFailure(request.r.GetTextStream(request.e, 0, request.e, request.q, out string text));
+		ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, 0, request.Line, request.Column, out string text));
 
 		// The last '<' or '"' on the line starts the path being typed; completion lists the
 		// directory part and replaces only the text after the last separator.
 		var quoteIndex = text.LastIndexOfAny(new[] { '<', '"' });
-		var column = request.q;
+		var column = request.Column;
 		var subdir = "";
 		string driveLetter = null;
 		var isQuoted = false;
@@ -1013,7 +1013,7 @@ internal partial class CppParseController : IParseService
 		}
 		// A ".." entry is always appended so the user can go up a level.
 		entries.Add(new IncludeCompletionList.IncludeEntry { FullPath = null, Name = "..", IsDirectory = true });
-		return new IncludeFileSource(context, entries, isQuoted, request.e, column);
+		return new IncludeFileSource(context, entries, isQuoted, request.Line, column);
 	}
 
 	internal static bool IsIdentifierChar(char ch) { return ch >= '0' && ch <= '9' || (ch >= 'a' && ch <= 'z') || (ch >= 'A' && ch <= 'Z') || ch == '_'; }
@@ -1234,7 +1234,7 @@ internal partial class CppParseController : IParseService
 
 			ErrorHandler.ThrowOnFailure(view.ReplaceTextOnLine(span.iStartLine, span.iStartIndex, span.iEndIndex - span.iStartIndex, insertedText, insertedText.Length));
 			var caret = new TextPoint(span.iStartLine, span.iStartIndex + insertedText.Length);
-			view.SetCaretPos(caret.m, caret.p);
+			view.SetCaretPos(caret.Line, caret.Column);
 
 			handled = true;
 
@@ -1247,7 +1247,7 @@ internal partial class CppParseController : IParseService
 					// shortcut text only.
 					if (commitChar == '\t' || commitChar == '\r')
 					{
-						completionContext.e_2(expansion, new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = caret.m, iEndLine = caret.m, iStartIndex = 0, iEndIndex = caret.p });
+						completionContext.e_2(expansion, new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = caret.Line, iEndLine = caret.Line, iStartIndex = 0, iEndIndex = caret.Column });
 						if (!backend.y4.Settings.CodeCompletion.RequireExtraTabForSnippets)
 							list.CommitWithTab(view);
 					}
@@ -1348,7 +1348,7 @@ internal partial class CppParseController : IParseService
 			if (symbols == null || symbols.Length < 1)
 				throw new Exception("The selected location does not refer to a C/C++ entity");
 
-			if (kind == ParseResult.NavigationKind.d)
+			if (kind == ParseResult.NavigationKind.Definition)
 			{
 				var isDeclarationSearch = true;
 				foreach (var occurrence in symbols)
@@ -1491,7 +1491,7 @@ internal partial class CppParseController : IParseService
 					throw new OperationCanceledException();
 				}
 			}
-			else if (kind == ParseResult.NavigationKind.b)
+			else if (kind == ParseResult.NavigationKind.References)
 			{
 				var selected = SelectSymbol();
 				if (selected.Info.g())
@@ -1504,7 +1504,7 @@ internal partial class CppParseController : IParseService
 
 			if (symbols.Length == 1 && symbols[0].Overloads != null && symbols[0].Overloads.Length == 1)
 			{
-				if (kind == ParseResult.NavigationKind.d)
+				if (kind == ParseResult.NavigationKind.Definition)
 					context.f1.GetService<SVsStatusbar, IVsStatusbar>().SetText("Found no definition for " + symbols[0].Info.k() + ". Navigating to the first declaration.");
 				var declaration = symbols[0].Overloads[0];
 				return new KeyValuePair<string, SourceSpan>(declaration.b, context.f1.GetLineInfo(declaration.b, declaration.d));
@@ -1512,7 +1512,7 @@ internal partial class CppParseController : IParseService
 
 			// With one located symbol, navigation goes to its only other location when exactly one
 			// exists.
-			if (kind == ParseResult.NavigationKind.a)
+			if (kind == ParseResult.NavigationKind.Declaration)
 			{
 				if (symbols.Length == 1 && symbols[0].Info.l != null)
 				{
@@ -1684,14 +1684,14 @@ internal partial class CppParseController : IParseService
 	{
 		private static ExpressionToken ReadToken(PreprocessorHelper.LineTokenizer tokenizer, IEnumerator<PreprocessorHelper.TokenLocation> tokens, out bool finished)
 		{
-			if (tokens.Current.Token.e == CompletionMode.TokenKind.Identifier)
+			if (tokens.Current.Token.Kind == CompletionMode.TokenKind.Identifier)
 			{
 				var token = new ExpressionToken() { Start = tokens.Current.Start, End = tokens.Current.End, Text = tokenizer.GetTokenText(tokens.Current), Kind = ExpressionTokenKind.Name };
 
 				finished = !tokens.MoveNext();
 				// Tokens are read backwards, so an operator after a name in enumeration order
 				// precedes it in the text: "a->b" yields "->b" as a Member part.
-				if (!finished && tokens.Current.Token.e == CompletionMode.TokenKind.Operator)
+				if (!finished && tokens.Current.Token.Kind == CompletionMode.TokenKind.Operator)
 				{
 					var op = tokenizer.GetTokenText(tokens.Current);
 					if (op == "." || op == "->" || op == "::")
@@ -1706,7 +1706,7 @@ internal partial class CppParseController : IParseService
 				return token;
 			}
 
-			if (tokens.Current.Token.e == CompletionMode.TokenKind.Bracket)
+			if (tokens.Current.Token.Kind == CompletionMode.TokenKind.Bracket)
 			{
 				var closing = tokenizer.GetTokenText(tokens.Current);
 				string opening;
@@ -1743,7 +1743,7 @@ internal partial class CppParseController : IParseService
 					}
 					// An identifier right after '(' marks a possible call or cast inside the
 					// group; JoinText rejects such text by default.
-					if (afterParenthesis && tokens.Current.Token.e == CompletionMode.TokenKind.Identifier)
+					if (afterParenthesis && tokens.Current.Token.Kind == CompletionMode.TokenKind.Identifier)
 						containsIdentifier = true;
 
 					var part = tokenizer.GetTokenText(tokens.Current);
@@ -1786,7 +1786,7 @@ internal partial class CppParseController : IParseService
 				finished = false;
 				while (enumerator.MoveNext())
 				{
-					if (enumerator.Current.Token.e != CompletionMode.TokenKind.Identifier)
+					if (enumerator.Current.Token.Kind != CompletionMode.TokenKind.Identifier)
 						continue;
 
 					var parts = new List<ExpressionToken>();
@@ -1841,7 +1841,7 @@ internal partial class CppParseController : IParseService
 			public ReferenceQuery GetSpan()
 			{
 				if (Tokens.Length == 0)
-					return new ReferenceQuery(TextPoint.g, TextPoint.g);
+					return new ReferenceQuery(TextPoint.Undefined, TextPoint.Undefined);
 
 				var start = Tokens[0].Start;
 				var end = Tokens[Tokens.Length - 1].End;

@@ -1084,7 +1084,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 
 			if (offset < nextLength)
 			{
-				return new SourceSpan() { StartLine = lineNumber, EndLine = lineNumber, StartColumn = offset - lineStart, EndColumn = offset - lineStart };
+				return new SourceSpan() { StartLine = lineNumber, EndLine = lineNumber, StartIndex = offset - lineStart, EndIndex = offset - lineStart };
 			}
 
 			lineStart = nextLength;
