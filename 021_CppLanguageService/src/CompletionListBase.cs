@@ -497,8 +497,8 @@ internal abstract class CompletionListBase : ICompletionProvider, IDisposable
 					default:
 						using (NativeVariantHolder variant = new NativeVariantHolder())
 						{
-							Marshal.GetNativeVariantForObject(ch, variant.Pointer);
-							filter.Exec(ref commandGroup, (uint)VSConstants.VSStd2KCmdID.TYPECHAR, 0u, variant.Pointer, IntPtr.Zero);
+							Marshal.GetNativeVariantForObject(ch, variant.VariantPointer);
+							filter.Exec(ref commandGroup, (uint)VSConstants.VSStd2KCmdID.TYPECHAR, 0u, variant.VariantPointer, IntPtr.Zero);
 							return;
 						}
 				}

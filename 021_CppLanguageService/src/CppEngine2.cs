@@ -205,7 +205,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         {
             // A failure here is only logged, so construction continues with whatever settings were
             // loaded.
-            logger.CreateContext(Logger.Component.CppEngine, null, false).c(E, "while trying to load settings");
+            logger.CreateContext(Logger.Component.CppEngine, null, false).LogException(E, "while trying to load settings");
         }
 
         documentCache = new DocumentCache(Settings);
@@ -581,7 +581,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         }
         catch (Exception E)
         {
-            logger.CreateContext(Logger.Component.CppEngine, null, false).c(E, "while trying to re-attach to project");
+            logger.CreateContext(Logger.Component.CppEngine, null, false).LogException(E, "while trying to re-attach to project");
         }
     }
 
@@ -680,7 +680,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
                 }
                 catch (Exception E)
                 {
-                    logger.CreateContext(Logger.Component.ProjectBackend, null, false).c(E, "while trying to query default Visual Studio font");
+                    logger.CreateContext(Logger.Component.ProjectBackend, null, false).LogException(E, "while trying to query default Visual Studio font");
                 }
                 completionList.ApplyTheme(colors);
             }
@@ -819,7 +819,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         }
         catch (Exception E)
         {
-            logger.CreateContext(Logger.Component.Preprocessor, null, false).c(E, "while trying to preprocess a debugger expression");
+            logger.CreateContext(Logger.Component.Preprocessor, null, false).LogException(E, "while trying to preprocess a debugger expression");
             return null;
         }
     }
@@ -858,7 +858,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         }
         catch (Exception E)
         {
-            logger.CreateContext(Logger.Component.Preprocessor, null, false).c(E, "while trying to extract full expression name");
+            logger.CreateContext(Logger.Component.Preprocessor, null, false).LogException(E, "while trying to extract full expression name");
             return null;
         }
     }

@@ -763,7 +763,7 @@ internal partial class CppParseController : IParseService
 								var nextKind = PreprocessorHelper.ClassifyDirective(tokenizer.GetTokenText(next));
 								if (nextKind == PreprocessorHelper.DirectiveKind.If)
 									depth++;
-								else if (nextKind == PreprocessorHelper.DirectiveKind.c)
+								else if (nextKind == PreprocessorHelper.DirectiveKind.EndIf)
 								{
 									// Post-decrement: a closing directive at depth 1 only closes a
 									// nested block; at depth 0 it is the match and ends the scan.
@@ -779,7 +779,7 @@ internal partial class CppParseController : IParseService
 					}
 					// #else runs both scans so that its opening #if and its closing directive are
 					// both added.
-					if (directiveKind == PreprocessorHelper.DirectiveKind.c || directiveKind == PreprocessorHelper.DirectiveKind.Else)
+					if (directiveKind == PreprocessorHelper.DirectiveKind.EndIf || directiveKind == PreprocessorHelper.DirectiveKind.Else)
 					{
 						var depth = 0;
 						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.Start - 1, -1, false))
@@ -790,7 +790,7 @@ internal partial class CppParseController : IParseService
 							if (previous.Token.Kind == CompletionMode.TokenKind.Directive)
 							{
 								var previousKind = PreprocessorHelper.ClassifyDirective(tokenizer.GetTokenText(previous));
-								if (previousKind == PreprocessorHelper.DirectiveKind.c)
+								if (previousKind == PreprocessorHelper.DirectiveKind.EndIf)
 									depth++;
 								else if (previousKind == PreprocessorHelper.DirectiveKind.If)
 								{

@@ -371,6 +371,217 @@ internal static class PreprocessorHelper
         }
     }
 
+    /// <summary>
+    /// Finds the statement that starts with the keyword (for, while, do, switch, if, else) at the
+    /// given position. SpanStart..SpanEnd is the statement; its regions are its own keywords (open:
+    /// the keyword, the while of a do-while, the else branches of an if) and the jump keywords that
+    /// belong to it (closed: break and continue of a loop; case, default and break of a switch).
+    /// Returns null when there is no such keyword there.
+    /// </summary>
+    internal static RegionTracker e(LineTokenizer tokenizer, int line, int column)
+    {
+        var scanner = new StatementScanner(tokenizer, tokenizer.EnumerateTokens(true, column, line));
+        if (!scanner.Next() || scanner.Current.Token.Kind != CompletionMode.TokenKind.Keyword)
+            return null;
+
+        string keyword = scanner.Text;
+        bool isLoop = keyword == "for" || keyword == "while" || keyword == "do";
+        bool isSwitch = keyword == "switch";
+        if (!isLoop && !isSwitch && keyword != "if" && keyword != "else")
+            return null;
+
+        scanner.Tracker.SpanStart = scanner.Current.Start;
+        scanner.Statement(isLoop || isSwitch, isLoop, isSwitch, true);
+        scanner.Tracker.SpanEnd = scanner.End;
+        return scanner.Tracker;
+    }
+
+    /// <summary>
+    /// Reads C/C++ statements token by token, recording into Tracker the keywords that belong to the
+    /// statement being followed.
+    /// </summary>
+    private class StatementScanner
+    {
+        private readonly LineTokenizer tokenizer_;
+        private readonly IEnumerator<TokenLocation> tokens_;
+        private bool done_;
+        private int steps_;
+        public TokenLocation Current;
+        public TextPoint End;
+        public readonly RegionTracker Tracker = new RegionTracker();
+
+        public StatementScanner(LineTokenizer tokenizer, IEnumerable<TokenLocation> tokens)
+        {
+            tokenizer_ = tokenizer;
+            tokens_ = tokens.GetEnumerator();
+        }
+
+        public string Text
+        {
+            get { return done_ ? null : tokenizer_.GetTokenText(Current); }
+        }
+
+        public bool Next()
+        {
+            steps_++;
+            if (!done_ && Current.Token.GetLength() > 0)
+                End = Current.End;
+            done_ = !tokens_.MoveNext();
+            if (!done_)
+                Current = tokens_.Current;
+            return !done_;
+        }
+
+        private void Record(bool isOpen)
+        {
+            Tracker.AddRegion(new SourceTokens.SourceToken { b = Text, c = Current.Token, e = new SourceTokens.LineEntry { a = Current.Line } }, isOpen);
+        }
+
+        /// <summary>
+        /// Skips a bracketed group that starts at the current token, if there is one.
+        /// </summary>
+        private void SkipGroup()
+        {
+            if (Text != "(")
+                return;
+
+            int depth = 0;
+            do
+            {
+                if (Text == "(")
+                    depth++;
+                else if (Text == ")")
+                    depth--;
+                Next();
+            } while (!done_ && depth > 0);
+        }
+
+        /// <summary>
+        /// Reads one statement from the current token. The flags tell whether the innermost loop or
+        /// switch around it is the statement being followed (so that its break, continue, case and
+        /// default belong to it); own marks the followed statement's own keywords.
+        /// </summary>
+        public void Statement(bool breakIsOurs, bool continueIsOurs, bool caseIsOurs, bool own = false)
+        {
+            if (done_)
+                return;
+
+            string text = Text;
+            if (text == "{")
+            {
+                Next();
+                while (!done_ && Text != "}")
+                {
+                    // A stray closing bracket ends no statement; it is stepped over.
+                    int before = steps_;
+                    Statement(breakIsOurs, continueIsOurs, caseIsOurs);
+                    if (steps_ == before)
+                        Next();
+                }
+                Next();
+                return;
+            }
+
+            if (Current.Token.Kind == CompletionMode.TokenKind.Keyword)
+            {
+                switch (text)
+                {
+                    case "for":
+                    case "while":
+                        if (own)
+                            Record(true);
+                        Next();
+                        SkipGroup();
+                        if (Text == ";")
+                            Next();
+                        else
+                            Statement(own, own, own ? false : caseIsOurs);
+                        return;
+                    case "do":
+                        if (own)
+                            Record(true);
+                        Next();
+                        Statement(own, own, own ? false : caseIsOurs);
+                        if (Text == "while")
+                        {
+                            if (own)
+                                Record(true);
+                            Next();
+                            SkipGroup();
+                        }
+                        if (Text == ";")
+                            Next();
+                        return;
+                    case "switch":
+                        if (own)
+                            Record(true);
+                        Next();
+                        SkipGroup();
+                        Statement(own, own ? false : continueIsOurs, own);
+                        return;
+                    case "if":
+                    case "else":
+                        if (own)
+                            Record(true);
+                        Next();
+                        if (text == "if")
+                        {
+                            SkipGroup();
+                            Statement(breakIsOurs, continueIsOurs, caseIsOurs);
+                        }
+                        else
+                        {
+                            // "else if" continues the chain: its if belongs to it as well.
+                            Statement(breakIsOurs, continueIsOurs, caseIsOurs, own && Text == "if");
+                            return;
+                        }
+                        if (Text == "else")
+                            Statement(breakIsOurs, continueIsOurs, caseIsOurs, own);
+                        return;
+                    case "break":
+                    case "continue":
+                        if (text == "break" ? breakIsOurs : continueIsOurs)
+                            Record(false);
+                        Next();
+                        if (Text == ";")
+                            Next();
+                        return;
+                    case "case":
+                    case "default":
+                        if (caseIsOurs)
+                            Record(false);
+                        while (!done_ && Text != ":" && Text != "}")
+                            Next();
+                        if (Text == ":")
+                            Next();
+                        return;
+                }
+            }
+
+            // Any other statement runs to its ';' outside brackets; a '}' that closes the block
+            // around it ends it as well and is left for the block.
+            int depth = 0;
+            while (!done_)
+            {
+                text = Text;
+                if (text == "(" || text == "[" || text == "{")
+                    depth++;
+                else if (text == ")" || text == "]" || text == "}")
+                {
+                    if (depth == 0)
+                        return;
+                    depth--;
+                }
+                else if (text == ";" && depth == 0)
+                {
+                    Next();
+                    return;
+                }
+                Next();
+            }
+        }
+    }
+
     public class RegionTracker
     {
         public TextPoint SpanStart, SpanEnd;

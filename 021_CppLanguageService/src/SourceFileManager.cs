@@ -1310,7 +1310,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 	}
 	public bool IsExcludedProject
 	{
-		get { return _ManagerConfiguration.projectManager.IsExcluded(_ProjectFile); }
+		get { return _ManagerConfiguration.projectManager.CanAccessSettings(_ProjectFile); }
 	}
 	public void ReplaceBackend(string oldPath, string newPath)
 	{
