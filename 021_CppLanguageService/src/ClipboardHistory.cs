@@ -384,7 +384,7 @@ internal class ClipboardHistory
         {
             if (e.Item.Selected)
             {
-                using (SolidBrush brush = new SolidBrush(desc_.g))
+                using (SolidBrush brush = new SolidBrush(desc_.WarningUnderlineColor))
                 {
                     e.Graphics.FillRectangle(brush, e.Item.ContentRectangle);
                 }
@@ -401,7 +401,7 @@ internal class ClipboardHistory
 
         protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)
         {
-            e.Item.ForeColor = (e.Item.Selected ? desc_.b : desc_.d);
+            e.Item.ForeColor = (e.Item.Selected ? desc_.ErrorUnderlineColor : desc_.ToolWindowText);
             base.OnRenderItemText(e);
         }
     }

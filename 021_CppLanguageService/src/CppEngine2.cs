@@ -135,10 +135,10 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         // GetModuleHandle returns IntPtr.Zero otherwise.
         if (showVaxWarning && GetModuleHandle("va_x.dll") != IntPtr.Zero)
         {
-            using (ya1 dlg = new ya1(details) { e = engineEnabled })
+            using (EngineChoiceDialog dlg = new EngineChoiceDialog(details) { UseClang = engineEnabled })
             {
                 dlg.ShowDialog();
-                engineEnabled = dlg.e;
+                engineEnabled = dlg.UseClang;
                 // Only the add-in warning is suppressed after one showing; the welcome flag
                 // changes only through WelcomeMessageEnabled.
                 if (key != null)
@@ -277,7 +277,9 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
             engineHost = new ManagedInstance<MemoryMonitor>(executionManager, new ExecutionManager.WorkFunc<MemoryMonitor>(() => new MemoryMonitor()), true);
         }
 
-        projectManager = new SolutionTracker(this, rootApp, argumentExtractor, this);
+        Microsoft.VisualStudio.Shell.ServiceProvider services = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)rootApp);
+        projectManager = new SolutionTracker(argumentExtractor, rootApp, solutionServices, this, logger.CreateContext(Logger.Component.ProjectLifetimeTracker, null, false), this,
+            (IVsSolution)services.GetService(typeof(SVsSolution)), (IVsSolutionBuildManager)services.GetService(typeof(SVsSolutionBuildManager)), ((EnvDTE80.Events2)rootApp.Events).ProjectItemsEvents, true);
         projectManager.SolutionClosed += new EventHandler(OnSolutionClosed);
 
         if (UseWorkerThread)
@@ -614,7 +616,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
     public void NavigateTo(string fileName, int line, int column)
     {
         // A line or column of -1 navigates to the file without a position.
-        hostServices.a_2(fileName, (line == -1 || column == -1) ? null : new SourceSpan(line, column), true);
+        hostServices.a_2(fileName, (line == -1 || column == -1) ? null : new SourceSpan { StartLine = line, StartIndex = column, EndLine = line, EndIndex = column }, true);
     }
 
     public bool IsWindowOwned(IntPtr handle)
@@ -805,7 +807,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
             SourceFileManager.SourceBuffer buffer = new SourceFileManager.SourceBuffer(expression);
             // A null handle means no search context is available, so the method gives up and
             // returns null instead of throwing.
-            using (SearchContextHandle handle = context.q4())
+            using (SearchContext.SearchContextHandle handle = context.q4())
             {
                 if (handle == null)
                     return null;

@@ -768,27 +768,27 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 
 	public void ApplyTheme(ThemeColors theme)
 	{
-		if (theme.c != null)
+		if (theme.Font != null)
 		{
-			this.Font = theme.c;
-			descriptionPopup.Font = theme.c;
+			this.Font = theme.Font;
+			descriptionPopup.Font = theme.Font;
 		}
-		if (theme.g != Color.Empty)
-			suggestionListControl1.k = theme.g;
-		if (theme.b != Color.Empty)
-			suggestionListControl1.l = theme.b;
-		if (theme.a != Color.Empty)
-			this.BackColor = tsNormalCodeBar.BackColor = theme.a;
-		if (theme.d != Color.Empty)
-			this.ForeColor = theme.d;
-		if (theme.i != Color.Empty)
-			descriptionPopup.BackColor = theme.i;
-		if (theme.e != Color.Empty)
-			descriptionPopup.ForeColor = theme.e;
-		if (theme.f != Color.Empty)
-			descriptionPopup.h = theme.f;
-		if (theme.h != Color.Empty)
-			descriptionPopup.b = theme.h;
+		if (theme.WarningUnderlineColor != Color.Empty)
+			suggestionListControl1.k = theme.WarningUnderlineColor;
+		if (theme.ErrorUnderlineColor != Color.Empty)
+			suggestionListControl1.l = theme.ErrorUnderlineColor;
+		if (theme.ToolWindowBackground != Color.Empty)
+			this.BackColor = tsNormalCodeBar.BackColor = theme.ToolWindowBackground;
+		if (theme.ToolWindowText != Color.Empty)
+			this.ForeColor = theme.ToolWindowText;
+		if (theme.ControlBackground != Color.Empty)
+			descriptionPopup.BackColor = theme.ControlBackground;
+		if (theme.WindowText != Color.Empty)
+			descriptionPopup.ForeColor = theme.WindowText;
+		if (theme.LinkTextForeground != Color.Empty)
+			descriptionPopup.h = theme.LinkTextForeground;
+		if (theme.InformationUnderlineColor != Color.Empty)
+			descriptionPopup.b = theme.InformationUnderlineColor;
 	}
 
 	public CompletionSessionBase ShowCompletion(IVsTextView view, IVsCompletionSet completionSet, Point location, int lineHeight, CompletionListBase completionList, ImageList images, CompletionListBase.CompletionResult result, int startLine, int startColumn)
