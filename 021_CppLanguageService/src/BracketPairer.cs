@@ -138,7 +138,7 @@ internal class BracketPairer
         if (validNextChar && !IsEnabled)
             return;
 
-        var tok = iDoc.g(CaretLine, CaretColumn);
+        var tok = iDoc.GetTokenAt(CaretLine, CaretColumn);
         var tt = CppCompletionSource.GetTokenKind(tok.b);
 
         // In an #include directive only '<' and '"' are paired, and only when typed right after

@@ -262,8 +262,8 @@ internal class ClipboardHistory
         var colors = iHostEnvironment_.GetDefaultFont();
 
         HistoryMenu menu = new HistoryMenu(view, onSelect);
-        menu.BackColor = colors.a;
-        menu.ForeColor = colors.d;
+        menu.BackColor = colors.ToolWindowBackground;
+        menu.ForeColor = colors.ToolWindowText;
 
         menu.Renderer = new HistoryMenuRenderer(colors);
 

@@ -1247,7 +1247,7 @@ internal partial class CppParseController : IParseService
 					// shortcut text only.
 					if (commitChar == '\t' || commitChar == '\r')
 					{
-						completionContext.e_2(expansion, new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = caret.Line, iEndLine = caret.Line, iStartIndex = 0, iEndIndex = caret.Column });
+						completionContext.InsertExpansion(expansion, new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = caret.Line, iEndLine = caret.Line, iStartIndex = 0, iEndIndex = caret.Column });
 						if (!backend.y4.Settings.CodeCompletion.RequireExtraTabForSnippets)
 							list.CommitWithTab(view);
 					}
@@ -1375,7 +1375,7 @@ internal partial class CppParseController : IParseService
 
 					// When the caret is already on the definition, jumping to the single other
 					// declaration alternates between the two.
-					if (SymbolUtilities.PathsEqual(selected.Info.l, context.b1) && position.m == pair.c && position.p == pair.e && selected.Overloads != null)
+					if (SymbolUtilities.PathsEqual(selected.Info.l, context.b1) && position.Line == pair.c && position.Column == pair.e && selected.Overloads != null)
 					{ //We're already in the definition. Jump to declaration.
 						// Bit 4 of the kind flags picks the entries accepted here; the entry at
 						// the current position itself is excluded.
@@ -1672,9 +1672,9 @@ internal partial class CppParseController : IParseService
 			{
 				return new ParseResult.ArgumentHint
 				{
-					a = new TextPoint(this.j.g - 1, this.j.a - 1),
-					b = this.g == r1.Template ? '<' : '(',
-					dv = this.g == r1.Template ? '>' : ')'
+					Start = new TextPoint(this.j.g - 1, this.j.a - 1),
+					Open = this.g == r1.Template ? '<' : '(',
+					Close = this.g == r1.Template ? '>' : ')'
 				};
 			}
 		}

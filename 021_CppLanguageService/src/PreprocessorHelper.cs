@@ -245,7 +245,7 @@ internal static class PreprocessorHelper
             {
                 try
                 {
-                    state = CppCompletionSource.GetTokenKind(this.doc_.g(startLine, 0).b);
+                    state = CppCompletionSource.GetTokenKind(this.doc_.GetTokenAt(startLine, 0).b);
                 }
                 catch
                 {
@@ -265,7 +265,7 @@ internal static class PreprocessorHelper
                     {
                         try
                         {
-                            state = CppCompletionSource.GetTokenKind(this.doc_.g(line, 0).b);
+                            state = CppCompletionSource.GetTokenKind(this.doc_.GetTokenAt(line, 0).b);
                         }
                         catch { }
                     }
