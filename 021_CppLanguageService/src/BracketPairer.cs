@@ -139,11 +139,11 @@ internal class BracketPairer
             return;
 
         var tok = iDoc.GetTokenAt(CaretLine, CaretColumn);
-        var tt = CppCompletionSource.GetTokenKind(tok.b);
+        var tt = CppCompletionSource.GetTokenKind(tok.State);
 
         // In an #include directive only '<' and '"' are paired, and only when typed right after
         // the directive token.
-        if (tt == CompletionMode.TokenKind.Include && tok.f == CaretColumn - 1)
+        if (tt == CompletionMode.TokenKind.Include && tok.Start == CaretColumn - 1)
         {
             if (ch == '<' || ch == '\"')
                 CloseQuote(iView, CaretLine, CaretColumn, startIndex);
@@ -160,7 +160,7 @@ internal class BracketPairer
         {
             // After an operator or identifier only quotes are paired, and only when they come
             // right after that token.
-            if (tok.f == CaretColumn - 1 && (ch == '\'' || ch == '\"'))
+            if (tok.Start == CaretColumn - 1 && (ch == '\'' || ch == '\"'))
                 CloseQuote(iView, CaretLine, CaretColumn, startIndex);
         }
     }

@@ -245,7 +245,7 @@ internal static class PreprocessorHelper
             {
                 try
                 {
-                    state = CppCompletionSource.GetTokenKind(this.doc_.GetTokenAt(startLine, 0).b);
+                    state = CppCompletionSource.GetTokenKind(this.doc_.GetTokenAt(startLine, 0).State);
                 }
                 catch
                 {
@@ -265,7 +265,7 @@ internal static class PreprocessorHelper
                     {
                         try
                         {
-                            state = CppCompletionSource.GetTokenKind(this.doc_.GetTokenAt(line, 0).b);
+                            state = CppCompletionSource.GetTokenKind(this.doc_.GetTokenAt(line, 0).State);
                         }
                         catch { }
                     }
