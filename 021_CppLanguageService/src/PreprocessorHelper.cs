@@ -139,7 +139,7 @@ internal static class PreprocessorHelper
             // code, which can misread a line inside a block comment.
             try
             {
-                startingState_ = CppCompletionSource.GetTokenKind(iDoc.c_2(line));
+                startingState_ = CppCompletionSource.GetTokenKind(iDoc.GetTokenAt(line, 0).State);
             }
             catch
             {
@@ -325,7 +325,7 @@ internal static class PreprocessorHelper
             {
                 try
                 {
-                    state = CppCompletionSource.GetTokenKind(doc_.c_2(iLine));
+                    state = CppCompletionSource.GetTokenKind(doc_.GetTokenAt(iLine, 0).State);
                 }
                 catch
                 {
