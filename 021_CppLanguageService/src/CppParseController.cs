@@ -21,12 +21,12 @@ internal partial class CppParseController : IParseService
 
 	public ParseResult ParseSource(ParseRequest request, bool highlightBraces, bool reserved)
 	{
-		using (log.BeginOperation("Parse - {0}", new object[] { request.d1 }))
+		using (log.BeginOperation("Parse - {0}", new object[] { request.Reason }))
 		{
 			if (request.View == null)
 				return null;
 			var started = DateTime.Now;
-			var context = request.y as ParseContext;
+			var context = request.ParseSource as ParseContext;
 			if (context == null)
 			{
 				engine.logger.LogAt(Logger.EntryType.Error, Logger.Component.CppParser, "Cannot retrieve source backend for " + request.FileName, DateTime.Now);
@@ -44,14 +44,14 @@ internal partial class CppParseController : IParseService
 					if (!(ex is ds))
 						context.e5.LogException(ex, "while trying to match braces");
 				}
-			switch (request.d1)
+			switch (request.Reason)
 			{
 				case ParseReasonWrapper.MemberSelect:
 				case ParseReasonWrapper.MemberSelectAndHighlightBraces:
 				case ParseReasonWrapper.CompleteWord:
 				case ParseReasonWrapper.DisplayMemberList:
 				{
-					var token = request.w;
+					var token = request.TokenInfo;
 					// A zero token kind means no token was found at the caret, so the start column
 					// falls back to the request column.
 					if (token.b == 0)
@@ -60,12 +60,12 @@ internal partial class CppParseController : IParseService
 					var atToken = false;
 					// Directive and include-path completion only apply when request.n is false;
 					// otherwise the request goes to the full completion set.
-					if (kind == CompletionMode.TokenKind.Directive && !request.n)
+					if (kind == CompletionMode.TokenKind.Directive && !request.HasName)
 					{
 						var source = (CppCompletionSource)context.y4.CreateScanner();
 						return new ParseResult { Completions = new KeywordCompletionSource(context, request.Line, token.f, source.Directives), BraceMatches = highlights };
 					}
-					if (kind == CompletionMode.TokenKind.IncludePath && !request.n)
+					if (kind == CompletionMode.TokenKind.IncludePath && !request.HasName)
 						return new ParseResult { BraceMatches = highlights, Completions = CreateIncludeCompletionSource(request, context) };
 					if (kind == CompletionMode.TokenKind.Keyword || kind == CompletionMode.TokenKind.Identifier || kind == CompletionMode.TokenKind.TypeName)
 						atToken = true;
@@ -185,13 +185,13 @@ internal partial class CppParseController : IParseService
 					}
 					var offsetForFastMemberAccess = atToken ? token.f : request.Column;
 					SourceFileManager.CompletionRequest completionRequest = null;
-					if (request.n && request.b1 != null)
+					if (request.HasName && request.SourceFile != null)
 						completionRequest = CreateCompletionRequest(request, context, lineText);
 
 					var completionSet = context.t5(request.Line, keywordStart != -1 ? keywordStart : offsetForFastMemberAccess, mode == CppCompletionSet.CompletionMode.Constructor, inConditional, inConditional, completionRequest, null);
 					try
 					{
-						if (!request.n)
+						if (!request.HasName)
 							ExtendRequestToCaret(request);
 					}
 					catch
@@ -199,7 +199,7 @@ internal partial class CppParseController : IParseService
 
 					// The suppressions below apply only to the automatic member-select-with-braces
 					// trigger, not to explicit completion requests.
-					if (request.d1 == ParseReasonWrapper.MemberSelectAndHighlightBraces)
+					if (request.Reason == ParseReasonWrapper.MemberSelectAndHighlightBraces)
 					{
 						if (completionSet.g.f)
 						{
@@ -231,13 +231,13 @@ internal partial class CppParseController : IParseService
 						}
 					}
 
-					return new ParseResult { Completions = new CompletionListSource(context, completionSet, request.Line, offsetForFastMemberAccess, mode, started, request.h), BraceMatches = highlights };
+					return new ParseResult { Completions = new CompletionListSource(context, completionSet, request.Line, offsetForFastMemberAccess, mode, started, request.IsBackground), BraceMatches = highlights };
 				}
 				case ParseReasonWrapper.Check:
 					try
 					{
 						var result = new ParseResult { BraceMatches = highlights };
-						using (var handle = context.k3(request.View, request.k, false))
+						using (var handle = context.k3(request.View, request.TextBuffer, false))
 							if (handle?.Owner != null)
 								result.n = new ErrorCheckHandler(context);
 						return result;
@@ -251,7 +251,7 @@ internal partial class CppParseController : IParseService
 					return new ParseResult { MethodTip = GetMethodTip(request, context) };
 				case ParseReasonWrapper.Goto:
 				{
-					var token = request.w;
+					var token = request.TokenInfo;
 					if (token.b == 0)
 						token.f = request.Column;
 
@@ -271,11 +271,11 @@ internal partial class CppParseController : IParseService
 					TextPoint position = new TextPoint(request.Line, token.f);
 					if (engine.Settings.Indexing.Other.PreprocessorMacrosHideExpandedSymbols)
 						flags |= ScanMode.HideExpandedMacros;
-					var occurrences = context.i4(position, CppCompletionSource.GetTokenKind(token.b), txt, false, flags, request.x == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
+					var occurrences = context.i4(position, CppCompletionSource.GetTokenKind(token.b), txt, false, flags, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
 					// If the first lookup finds nothing, it is retried once treating the token as
 					// a type name.
 					if (occurrences == null && txt != null && (flags & ScanMode.Fallback) != ScanMode.Fallback)
-						occurrences = context.i4(position, CompletionMode.TokenKind.TypeName, txt, false, flags | ScanMode.Fallback, request.x == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
+						occurrences = context.i4(position, CompletionMode.TokenKind.TypeName, txt, false, flags | ScanMode.Fallback, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
 					return new ParseResult { NavigationTarget = new GoToDefinitionTarget(occurrences, context, position) };
 				}
 				case ParseReasonWrapper.QuickInfo:
@@ -302,13 +302,13 @@ internal partial class CppParseController : IParseService
 			if (!engine.IsReady)
 			{
 				string line = null;
-				var token = request.w;
+				var token = request.TokenInfo;
 				if (token.b == 0)
-					token = request.k.g(request.Line, request.Column);
+					token = request.TextBuffer.g(request.Line, request.Column);
 				if (token.b == 0)
 					return null;
 				ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, token.f, request.Line, token.c + 1, out line));
-				txt = context.h4(new TextPoint(request.Line, token.f), CppCompletionSource.GetTokenKind(token.b), line, request.k);
+				txt = context.h4(new TextPoint(request.Line, token.f), CppCompletionSource.GetTokenKind(token.b), line, request.TextBuffer);
 			}
 
 			var area = new SourceSpan { StartLine = span[0].iStartLine, EndLine = span[0].iEndLine, StartIndex = span[0].iStartIndex, EndIndex = span[0].iEndIndex };
@@ -525,16 +525,16 @@ internal partial class CppParseController : IParseService
 	{
 		try
 		{
-			using (var tokenizer = new PreprocessorHelper.LineTokenizer(context, request.Text, request.b1.c, int.MaxValue, request.k))
+			using (var tokenizer = new PreprocessorHelper.LineTokenizer(context, request.Text, request.SourceFile.c, int.MaxValue, request.TextBuffer))
 			{
-				var statementStart = CppParseController.FindStatementStart(tokenizer, request.b1.c, int.MaxValue);
-				return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.b1.c, Position = statementStart };
+				var statementStart = CppParseController.FindStatementStart(tokenizer, request.SourceFile.c, int.MaxValue);
+				return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.SourceFile.c, Position = statementStart };
 			}
 		}
 		catch (Exception ex)
 		{
 			context.e5.LogException(ex, "while trying to determine the bounds of the current statement");
-			return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.b1.c, Position = new TextPoint(-1, -1) };
+			return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.SourceFile.c, Position = new TextPoint(-1, -1) };
 		}
 	}
 
@@ -571,7 +571,7 @@ internal partial class CppParseController : IParseService
 	private ParseResult.IMethodTipSource GetMethodTip(ParseRequest request, ParseContext context)
 	{
 		SourceFileManager.CompletionRequest completionRequest = null;
-		if (request.n && request.b1 != null)
+		if (request.HasName && request.SourceFile != null)
 		{
 			ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, 0, request.Line, request.Column, out string lineText));
 			if (lineText == null && ErrorHandler.Succeeded(request.View.GetBuffer(out IVsTextLines lines)) && lines != null)
@@ -582,9 +582,9 @@ internal partial class CppParseController : IParseService
 			}
 			completionRequest = CreateCompletionRequest(request, context, lineText);
 		}
-		var token = request.w;
+		var token = request.TokenInfo;
 		int column = request.Column;
-		var kind = CppCompletionSource.GetTokenKind(request.w.b);
+		var kind = CppCompletionSource.GetTokenKind(request.TokenInfo.b);
 		if (kind == CompletionMode.TokenKind.StringLiteral || kind == CompletionMode.TokenKind.CharLiteral)
 			column = token.f;
 
@@ -958,7 +958,7 @@ internal partial class CppParseController : IParseService
 					break;
 				}
 			if (!hasOtherChars)
-				request.u(column);
+				request.SetColumn(column);
 		}
 	}
 

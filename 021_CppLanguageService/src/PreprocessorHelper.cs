@@ -90,7 +90,7 @@ internal static class PreprocessorHelper
         /// <param name="request"></param>
         /// <param name="context"></param>
         public LineTokenizer(ParseRequest request, ParseContext context)
-            : this(context, request.Text, request.Line, request.Column, request.k)
+            : this(context, request.Text, request.Line, request.Column, request.TextBuffer)
         {
         }
 
