@@ -54,16 +54,16 @@ internal partial class CppParseController : IParseService
 					var token = request.TokenInfo;
 					// A zero token kind means no token was found at the caret, so the start column
 					// falls back to the request column.
-					if (token.b == 0)
-						token.f = request.Column;
-					var kind = CppCompletionSource.GetTokenKind(token.b);
+					if (token.State == 0)
+						token.Start = request.Column;
+					var kind = CppCompletionSource.GetTokenKind(token.State);
 					var atToken = false;
 					// Directive and include-path completion only apply when request.n is false;
 					// otherwise the request goes to the full completion set.
 					if (kind == CompletionMode.TokenKind.Directive && !request.HasName)
 					{
 						var source = (CppCompletionSource)context.y4.CreateScanner();
-						return new ParseResult { Completions = new KeywordCompletionSource(context, request.Line, token.f, source.Directives), BraceMatches = highlights };
+						return new ParseResult { Completions = new KeywordCompletionSource(context, request.Line, token.Start, source.Directives), BraceMatches = highlights };
 					}
 					if (kind == CompletionMode.TokenKind.IncludePath && !request.HasName)
 						return new ParseResult { BraceMatches = highlights, Completions = CreateIncludeCompletionSource(request, context) };
@@ -139,7 +139,7 @@ internal partial class CppParseController : IParseService
 						}
 						else if (kind == CompletionMode.TokenKind.None)
 						{
-							token.f = request.Column;
+							token.Start = request.Column;
 							try
 							{
 								lineText = lineText.TrimEnd();
@@ -183,7 +183,7 @@ internal partial class CppParseController : IParseService
 							}
 						}
 					}
-					var offsetForFastMemberAccess = atToken ? token.f : request.Column;
+					var offsetForFastMemberAccess = atToken ? token.Start : request.Column;
 					SourceFileManager.CompletionRequest completionRequest = null;
 					if (request.HasName && request.SourceFile != null)
 						completionRequest = CreateCompletionRequest(request, context, lineText);
@@ -252,10 +252,10 @@ internal partial class CppParseController : IParseService
 				case ParseReasonWrapper.Goto:
 				{
 					var token = request.TokenInfo;
-					if (token.b == 0)
-						token.f = request.Column;
+					if (token.State == 0)
+						token.Start = request.Column;
 
-					if (CppCompletionSource.GetTokenKind(token.b) == CompletionMode.TokenKind.IncludePath)
+					if (CppCompletionSource.GetTokenKind(token.State) == CompletionMode.TokenKind.IncludePath)
 					{
 						var includedFile = ResolveIncludeTarget(context, request);
 						if (includedFile == null)
@@ -265,13 +265,13 @@ internal partial class CppParseController : IParseService
 					string txt = null;
 					// The token text is read only when a token exists; a failed read leaves txt
 					// null, which also rules out the fallback lookup below.
-					if (token.b != 0 && ErrorHandler.Failed(request.View.GetTextStream(request.Line, token.f, request.Line, token.c + 1, out txt)))
+					if (token.State != 0 && ErrorHandler.Failed(request.View.GetTextStream(request.Line, token.Start, request.Line, token.End + 1, out txt)))
 						txt = null;
 					var flags = ScanMode.Navigation;
-					TextPoint position = new TextPoint(request.Line, token.f);
+					TextPoint position = new TextPoint(request.Line, token.Start);
 					if (engine.Settings.Indexing.Other.PreprocessorMacrosHideExpandedSymbols)
 						flags |= ScanMode.HideExpandedMacros;
-					var occurrences = context.i4(position, CppCompletionSource.GetTokenKind(token.b), txt, false, flags, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
+					var occurrences = context.i4(position, CppCompletionSource.GetTokenKind(token.State), txt, false, flags, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
 					// If the first lookup finds nothing, it is retried once treating the token as
 					// a type name.
 					if (occurrences == null && txt != null && (flags & ScanMode.Fallback) != ScanMode.Fallback)
@@ -303,12 +303,12 @@ internal partial class CppParseController : IParseService
 			{
 				string line = null;
 				var token = request.TokenInfo;
-				if (token.b == 0)
-					token = request.TextBuffer.g(request.Line, request.Column);
-				if (token.b == 0)
+				if (token.State == 0)
+					token = request.TextBuffer.GetTokenAt(request.Line, request.Column);
+				if (token.State == 0)
 					return null;
-				ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, token.f, request.Line, token.c + 1, out line));
-				txt = context.h4(new TextPoint(request.Line, token.f), CppCompletionSource.GetTokenKind(token.b), line, request.TextBuffer);
+				ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, token.Start, request.Line, token.End + 1, out line));
+				txt = context.h4(new TextPoint(request.Line, token.Start), CppCompletionSource.GetTokenKind(token.State), line, request.TextBuffer);
 			}
 
 			var area = new SourceSpan { StartLine = span[0].iStartLine, EndLine = span[0].iEndLine, StartIndex = span[0].iStartIndex, EndIndex = span[0].iEndIndex };
@@ -525,16 +525,16 @@ internal partial class CppParseController : IParseService
 	{
 		try
 		{
-			using (var tokenizer = new PreprocessorHelper.LineTokenizer(context, request.Text, request.SourceFile.c, int.MaxValue, request.TextBuffer))
+			using (var tokenizer = new PreprocessorHelper.LineTokenizer(context, request.Text, request.SourceFile.StartLine, int.MaxValue, request.TextBuffer))
 			{
-				var statementStart = CppParseController.FindStatementStart(tokenizer, request.SourceFile.c, int.MaxValue);
-				return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.SourceFile.c, Position = statementStart };
+				var statementStart = CppParseController.FindStatementStart(tokenizer, request.SourceFile.StartLine, int.MaxValue);
+				return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.SourceFile.StartLine, Position = statementStart };
 			}
 		}
 		catch (Exception ex)
 		{
 			context.e5.LogException(ex, "while trying to determine the bounds of the current statement");
-			return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.SourceFile.c, Position = new TextPoint(-1, -1) };
+			return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.SourceFile.StartLine, Position = new TextPoint(-1, -1) };
 		}
 	}
 
@@ -584,9 +584,9 @@ internal partial class CppParseController : IParseService
 		}
 		var token = request.TokenInfo;
 		int column = request.Column;
-		var kind = CppCompletionSource.GetTokenKind(request.TokenInfo.b);
+		var kind = CppCompletionSource.GetTokenKind(request.TokenInfo.State);
 		if (kind == CompletionMode.TokenKind.StringLiteral || kind == CompletionMode.TokenKind.CharLiteral)
-			column = token.f;
+			column = token.Start;
 
 		w1 tip = context.g3(request.Line, column, completionRequest);
 		if (tip.i == null)
