@@ -161,7 +161,7 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 				throw new ArgumentException("Unexpected index " + index + " for a sorted index collection of " + currentResult.Items.Count + " elements.");
 			// Maps a list position to the completion-list index through the sorted result; any
 			// other out-of-range position throws.
-			return currentResult.Items[index].a;
+			return currentResult.Items[index].ItemIndex;
 		}
 		public System.Drawing.Size ComputeItemSize(Font boldFont, Font normalFont)
 		{
@@ -295,8 +295,8 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 		/// <returns>The rectangle to show the suggestion form in.</returns>
 		public Rectangle ComputePlacement(Rectangle bounds, SuggestionListControl list, int minWidth, int toolbarHeight)
 		{
-			var itemSize = ComputeItemSize(list.s, list.Font);
-			Size listSize = list.u(itemSize, currentResult.Items == null ? completionList.ItemCount : currentResult.Items.Count, 10, images);
+			var itemSize = ComputeItemSize(list.BoldFont, list.Font);
+			Size listSize = list.ComputeSize(itemSize, currentResult.Items == null ? completionList.ItemCount : currentResult.Items.Count, 10, images);
 
 			//allocate for 'item list' borders and image and 'toolbar' height
 			Size size = new Size(Math.Max(listSize.Width, minWidth) + SystemInformation.BorderSize.Width * 2,
@@ -386,9 +386,9 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 				completionList.Logger.InfoFormat("Synthesized char event: {0} (0x{1:x})", new object[] { ch, (int)ch });
 				// TYPECHAR expects the character passed as a native VARIANT; the holder releases
 				// it after Exec.
-				Marshal.GetNativeVariantForObject(ch, variant.a);
+				Marshal.GetNativeVariantForObject(ch, variant.VariantPointer);
 				nextTarget.Exec(ref commandGroup, (uint)VSConstants.VSStd2KCmdID.TYPECHAR,
-						0, variant.a, IntPtr.Zero);
+						0, variant.VariantPointer, IntPtr.Zero);
 			}
 		}
 
@@ -774,9 +774,9 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 			descriptionPopup.Font = theme.Font;
 		}
 		if (theme.WarningUnderlineColor != Color.Empty)
-			suggestionListControl1.k = theme.WarningUnderlineColor;
+			suggestionListControl1.SelectionColor = theme.WarningUnderlineColor;
 		if (theme.ErrorUnderlineColor != Color.Empty)
-			suggestionListControl1.l = theme.ErrorUnderlineColor;
+			suggestionListControl1.SelectedTextColor = theme.ErrorUnderlineColor;
 		if (theme.ToolWindowBackground != Color.Empty)
 			this.BackColor = tsNormalCodeBar.BackColor = theme.ToolWindowBackground;
 		if (theme.ToolWindowText != Color.Empty)
@@ -786,9 +786,9 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 		if (theme.WindowText != Color.Empty)
 			descriptionPopup.ForeColor = theme.WindowText;
 		if (theme.LinkTextForeground != Color.Empty)
-			descriptionPopup.h = theme.LinkTextForeground;
+			descriptionPopup.LinkColor = theme.LinkTextForeground;
 		if (theme.InformationUnderlineColor != Color.Empty)
-			descriptionPopup.b = theme.InformationUnderlineColor;
+			descriptionPopup.BorderColor = theme.InformationUnderlineColor;
 	}
 
 	public CompletionSessionBase ShowCompletion(IVsTextView view, IVsCompletionSet completionSet, Point location, int lineHeight, CompletionListBase completionList, ImageList images, CompletionListBase.CompletionResult result, int startLine, int startColumn)
@@ -882,7 +882,7 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 		if (this.Height != placement.Height)
 			this.Height = placement.Height;
 		// Keeps the description popup beside the moved list at its current height.
-		descriptionPopup.o(this.Left, this.Right, descriptionPopup.Top, false);
+		descriptionPopup.PositionAndShow(this.Left, this.Right, descriptionPopup.Top, false);
 	}
 	List<ToolStripButton> kindButtons = new List<ToolStripButton>();
 
@@ -949,7 +949,7 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 			OnResize(null);
 		}
 
-		suggestionListControl1.o(selection, exactMatch);
+		suggestionListControl1.SelectItem(selection, exactMatch);
 		UpdateCaretMarker();
 
 		return typedText;
@@ -1018,19 +1018,19 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 		{
 			// The description is dropped if the selection changed while it was being built on the
 			// worker thread.
-			if (suggestionListControl1.m == -1 || index != (session?.MapIndex(suggestionListControl1.m) ?? -1))
+			if (suggestionListControl1.SelectedIndex == -1 || index != (session?.MapIndex(suggestionListControl1.SelectedIndex) ?? -1))
 				return;
 
 			if (string.IsNullOrEmpty(info.Description))
-				descriptionPopup.k();
+				descriptionPopup.HideHint();
 			else
 			{
-				var location = new Point(Right + 1, Top + suggestionListControl1.c1());
+				var location = new Point(Right + 1, Top + suggestionListControl1.GetSelectedOffset());
 				// Header and footer are used only when both are present.
 				if (info.Header == null || info.Footer == null)
-					descriptionPopup.m(location, Left, info.Description, null, null, null);
+					descriptionPopup.ShowHint(location, Left, info.Description, null, null, null);
 				else
-					descriptionPopup.m(location, Left, info.Description, info.Header, info.Footer, info.LinkHandler);
+					descriptionPopup.ShowHint(location, Left, info.Description, info.Header, info.Footer, info.LinkHandler);
 			}
 		}
 		catch { }
@@ -1064,12 +1064,12 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 					{
 						try
 						{
-							var selection = suggestionListControl1.m;
+							var selection = suggestionListControl1.SelectedIndex;
 							if (selection == -1)
 								index = -1;
 							else
 								index = currentSession.MapIndex(selection);
-							descriptionPopup.k();
+							descriptionPopup.HideHint();
 						}
 						catch { }
 					}));
@@ -1135,7 +1135,7 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 		if (currentSession == null)
 			return true;
 
-		currentSession.CommitChar(charCode, suggestionListControl1.m, suggestionListControl1.r1, out bool close, out bool appendNewline);
+		currentSession.CommitChar(charCode, suggestionListControl1.SelectedIndex, suggestionListControl1.IsKeyboardSelection, out bool close, out bool appendNewline);
 		if (close)
 		{
 			this.Hide();
@@ -1302,8 +1302,8 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 		this.suggestionListControl1.Size = new Size(395, 246);
 		this.suggestionListControl1.TabIndex = 0;
 		this.suggestionListControl1.TabStop = false;
-		this.suggestionListControl1.q += new SuggestionListControl.h(OnQueryItemInfo);
-		this.suggestionListControl1.p += new EventHandler(this.RequestDescriptionUpdate);
+		this.suggestionListControl1.ItemDataRequested += new SuggestionListControl.ItemDataRequestHandler(OnQueryItemInfo);
+		this.suggestionListControl1.SelectionChanged += new EventHandler(this.RequestDescriptionUpdate);
 		this.suggestionListControl1.DoubleClick += new EventHandler(this.OnListDoubleClick);
 		// 
 		// SmartSuggestionListForm
@@ -1414,7 +1414,7 @@ internal class SmartSuggestionListForm : CompletionWindowBase
 				currentSession.SavePreferences(PrioritizeNonInherited, PrioritizeTypeMatch, FilterByName, ShowInaccessibleEntries);
 
 			caretPositioner.Hide();
-			descriptionPopup.k();
+			descriptionPopup.HideHint();
 		}
 		else
 		{
