@@ -366,7 +366,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 			injectedDecl.NewLine();
 			injectedDecl.Write(null, "}");
 			// Offset -1 is passed to InsertText for the implementation file.
-			EditApplier.InsertText(_Query.Engine, initp, -1, injectedDecl.Finish(), 0);
+			EditApplier.InsertLines(_Query.Engine, initp, -1, injectedDecl.Finish(), 0);
 			_Query.Implementations.MarkImplemented(_internalName);
 			// The function now has a body, so the tag is removed and cannot insert a second copy.
 			_Query.SmartTagHost.RemoveDynamicTag(this);

@@ -172,12 +172,12 @@ internal class OverrideCompletionList : CompletionListBase
 			.Reverse()
 			.ToArray();
 		view.ReplaceTextOnLine(ImageOffset, 0, lineText.Length, "", 0);
-		EditApplier.g(base.Host.y4, base.Host.b1, ImageOffset, declarationLines, 0);
+		EditApplier.InsertLines(base.Host.y4, base.Host.b1, ImageOffset, declarationLines, 0);
 		if (definitionLines != null && sourceFile != null)
 		{
 			// Line -1 is passed for the source file, unlike the header edit, which uses the
 			// current line.
-			EditApplier.g(base.Host.y4, sourceFile, -1, definitionLines, 0);
+			EditApplier.InsertLines(base.Host.y4, sourceFile, -1, definitionLines, 0);
 		}
 		result = null;
 		return true;

@@ -258,13 +258,13 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			int NewLinePos, Column;
 			ErrorHandler.ThrowOnFailure(m_vTextView.GetLineAndColumn(nonSpace, out NewLinePos, out Column));
 
-			EditApplier.g(Project.y4, Project.b1, NewLinePos, NewLines.ToArray(), Column);
+			EditApplier.InsertLines(Project.y4, Project.b1, NewLinePos, NewLines.ToArray(), Column);
 			if (!inline)
 			{
 				string nppTarget = Project.a4(true);
 				// A line of -1 is passed for the separate definitions, unlike the class insertion
 				// which uses the line of nonSpace.
-				EditApplier.g(Project.y4, nppTarget, -1, NPPNewLines.ToArray(), 0);
+				EditApplier.InsertLines(Project.y4, nppTarget, -1, NPPNewLines.ToArray(), 0);
 			}
 			// The tag is removed only after both edits succeed; any exception is reported instead
 			// and leaves the tag in place.
