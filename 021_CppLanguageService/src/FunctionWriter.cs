@@ -158,7 +158,7 @@ internal class FunctionWriter
 		{
 			if (layout != null)
 			{
-				bool flag = engine.Settings.Formatting.NewLines.MemberInitializers == StatementFormattingSettings.MemberInitializerLayout.OnePerLine;
+				bool flag = engine.Settings.Formatting.NewLines.MemberInitializers == StatementFormattingSettings.MemberInitializerLayout.StartLinesWithCommas;
 				bool flag2 = true;
 				if (layout.BaseInitializers != null)
 				{
@@ -170,7 +170,7 @@ internal class FunctionWriter
 						// flag2 value carries over into the field loop, so ":" appears exactly
 						// once across both lists.
 						string value2 = flag2 ? ":" : ",";
-						// With OnePerLine, the separator leads the next line. Otherwise it trails
+						// With StartLinesWithCommas, the separator leads the next line. Otherwise it trails
 						// the current line.
 						if (!flag)
 						{
@@ -220,7 +220,7 @@ internal class FunctionWriter
 					item.b.Add(new SourceText.c(")"));
 				}
 			}
-			if (engine.Settings.Formatting.NewLines.Functions == StatementFormattingSettings.NewLineMode.Never)
+			if (engine.Settings.Formatting.NewLines.Functions == StatementFormattingSettings.NewLineMode.Remove)
 			{
 				item.b.Add(new SourceText.c(" {"));
 			}

@@ -146,7 +146,7 @@ internal class OverrideCompletionList : CompletionListBase
 		string[] definitionLines = null;
 		if (sourceFile == null)
 		{
-			if (base.Host.y4.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.FunctionFormat)
+			if (base.Host.y4.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
 			{
 				writer.NewLine();
 			}
@@ -159,7 +159,7 @@ internal class OverrideCompletionList : CompletionListBase
 			writer.Write("", ";");
 			template.PrefixName(this.className + "::");
 			SignatureTemplate.IndentedWriter definitionWriter = template.Render(base.Host.y4, template.IsMultiline, base.Host.l2, base.Host.p3, SignatureTemplate.RenderMode.Minimal, "");
-			if (base.Host.y4.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.FunctionFormat)
+			if (base.Host.y4.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
 			{
 				definitionWriter.NewLine();
 			}

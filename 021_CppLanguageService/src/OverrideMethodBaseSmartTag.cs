@@ -280,7 +280,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 	{
 		// Mode d keeps the opening brace on the signature line; every other mode moves it to a new
 		// line.
-		if(Project.y4.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.d)
+		if(Project.y4.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
 			sb.NewLine();
 		sb.Write(" ", "{");
 		sb.NewLine();
