@@ -85,8 +85,8 @@ public class DiagnosticsConsole : UserControl
         // Setting SelectedIndex raises cbEnabled_SelectedIndexChanged; m_Silent stops that from
         // writing the setting back and invalidating projects.
         m_Silent = true;
-        cbEnabled.SelectedIndex = (langService.enabledState.EnableClang ? 0 : 1);
-        langService.enabledState.OnSettingsChanged += EnableSettingChanged;
+        cbEnabled.SelectedIndex = (langService.enabledState.Value ? 0 : 1);
+        langService.enabledState.ValueChanged += EnableSettingChanged;
         m_Silent = false;
     }
 
@@ -118,7 +118,7 @@ public class DiagnosticsConsole : UserControl
     {
         // Arms the red light for the next three timer ticks; m_UpdateMemoryUsageOnTimer counts
         // this down (3 to 2, 1, 0), so at 500 ms per tick an error shows red for about 1.5 s.
-        if (type == Logger.EntryType.Fatal || type == Logger.EntryType.Error)
+        if (type == Logger.EntryType.Exception || type == Logger.EntryType.Error)
             s_ActiveCount = 3;
 
         TimeSpan elapsed = TimeSpan.Zero;
@@ -431,7 +431,7 @@ public class DiagnosticsConsole : UserControl
         if (m_Silent)
             return;
 
-        m_LanguageService.enabledState.EnableClang = (cbEnabled.SelectedIndex == 0);
+        m_LanguageService.enabledState.Value = (cbEnabled.SelectedIndex == 0);
         // Switching the default engine invalidates project state so it is rebuilt under the chosen
         // engine.
         m_LanguageService.projectManager.InvalidateProject(null);
