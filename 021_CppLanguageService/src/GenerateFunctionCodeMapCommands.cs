@@ -235,7 +235,7 @@ internal class CodeMapCommandProvider : CompletionSource
             if (node.LanguageID != typeof(CppEngine2).GUID)
                 continue;
 
-            var context = (object)package.projectManager.i1() as SourceFileManager;
+            var context = (object)package.projectManager.GetActiveBackEnd() as SourceFileManager;
             if (context == null)
                 return false;
 

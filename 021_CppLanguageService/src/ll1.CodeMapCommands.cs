@@ -45,7 +45,7 @@ internal abstract class ReferenceCodeMapCommand : QueuedCommand, ICodeMapCommand
                     continue;
                 if (!requestedTypes.Contains(node.Type))
                     continue;
-                var parser = Context.package.projectManager.GetSourceFileManager() as SourceFileManager;
+                var parser = Context.package.projectManager.GetActiveBackEnd() as SourceFileManager;
                 // Returning here ends the whole command, so the remaining selected nodes are not
                 // processed.
                 if (parser == null)
