@@ -616,17 +616,17 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
     public void NavigateTo(string fileName, int line, int column)
     {
         // A line or column of -1 navigates to the file without a position.
-        hostServices.a_2(fileName, (line == -1 || column == -1) ? null : new SourceSpan { StartLine = line, StartIndex = column, EndLine = line, EndIndex = column }, true);
+        hostServices.OpenDocumentAt(fileName, (line == -1 || column == -1) ? null : new SourceSpan { StartLine = line, StartIndex = column, EndLine = line, EndIndex = column }, true);
     }
 
     public bool IsWindowOwned(IntPtr handle)
     {
-        return hostServices.i_2(handle);
+        return hostServices.IsPreviewWindow(handle);
     }
 
     internal ThemeColors GetDefaultFont()
     {
-        return hostServices.g_2();
+        return hostServices.GetInfo();
     }
 
     public void SetImageList(ImageList imageList)
@@ -792,10 +792,10 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
 
             // The context is looked up in order: the host's current context, then the context for
             // the file, then the owning project's translation unit.
-            ParseContext context = hostServices.h_2() as ParseContext;
+            ParseContext context = hostServices.GetActiveCodeMap() as ParseContext;
             if (context == null)
             {
-                context = hostServices.l_2(fileName) as ParseContext;
+                context = hostServices.GetCodeMapForFile(fileName) as ParseContext;
                 if (context == null)
                     context = (projectManager.FindBackEndForFile(fileName) as SourceFileManager)?.GetTranslationUnit(fileName, false) as ParseContext;
             }
@@ -833,10 +833,10 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
             if (fileName == null)
                 return null;
 
-            ParseContext context = hostServices.h_2() as ParseContext;
+            ParseContext context = hostServices.GetActiveCodeMap() as ParseContext;
             if (context == null)
             {
-                context = hostServices.l_2(fileName) as ParseContext;
+                context = hostServices.GetCodeMapForFile(fileName) as ParseContext;
                 if (context == null)
                     context = (projectManager.FindBackEndForFile(fileName) as SourceFileManager)?.GetTranslationUnit(fileName, false) as ParseContext;
             }

@@ -15,7 +15,7 @@ internal static class EditApplier
 	/// </summary>
 	public static void InsertLines(CppEngine2 engine, string file, int line, string[] lines, int column)
 	{
-		IVsTextView view = engine.HostServices.OpenDocument(file, null, false);
+		IVsTextView view = engine.HostServices.OpenDocumentAt(file, null, false);
 		if (view == null)
 			throw new Exception("Cannot open " + file);
 

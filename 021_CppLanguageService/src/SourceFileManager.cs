@@ -490,7 +490,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 		TranslationUnitRequest request = null;
 		try
 		{
-			ParseContext context = Backend.HostServices.GetActiveDocumentContext() as ParseContext;
+			ParseContext context = Backend.HostServices.GetActiveCodeMap() as ParseContext;
 			request = _CodeSenseManager.Run(x => x.RequestTranslationUnit(file, true, !createIfMissing, false, context?.Unit ?? default(SourceFile), true), false);
 		}
 		catch (Exception exc)
@@ -1145,7 +1145,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 	}
 	public bool IsViewHandle(IntPtr handle)
 	{
-		return _ManagerConfiguration.HostServices.IsViewHandle(handle);
+		return _ManagerConfiguration.HostServices.IsPreviewWindow(handle);
 	}
 	public ThemeColors GetProjectSettings()
 	{
@@ -1158,7 +1158,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 			_ManagerConfiguration.Dte.ActiveDocument?.Activate();
 			return null;
 		}
-		return _ManagerConfiguration.HostServices.OpenDocument(file, span, true);
+		return _ManagerConfiguration.HostServices.OpenDocumentAt(file, span, true);
 	}
 	public ImageList Images
 	{
@@ -1316,7 +1316,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 	{
 		try
 		{
-			if (!_ManagerConfiguration.HostServices.ReplaceBackend(oldPath, newPath))
+			if (!_ManagerConfiguration.HostServices.UpdateFileText(oldPath, newPath))
 				ProjectBackendComponent.WarningFormat("Cannot replace backend for renamed {0}. Please reopen the file.", new object[] { oldPath });
 		}
 		catch (Exception exc)
