@@ -164,6 +164,14 @@ namespace ObraVik.Tests
             public int Column { get; private set; }
             public IVsTextView View { get; private set; }
             public ParseReasonWrapper Reason { get { return ParseReasonWrapper.Check; } }
+            public ITextViewFilter ParseSource { get { return null; } }
+            public CompletionContext TextBuffer { get { return null; } }
+            public TokenSpan TokenInfo { get { return default(TokenSpan); } }
+            public SourceSpan SourceFile { get { return null; } }
+            public bool HasName { get { return false; } }
+            public bool IsBackground { get { return false; } }
+            public ParseResult.NavigationKind ScanState { get { return ParseResult.NavigationKind.None; } }
+            public void SetColumn(int column) { Column = column; }
         }
 
         /// <summary>
