@@ -812,7 +812,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
                 if (handle == null)
                     return null;
 
-                SourceTokens.SourceToken[] tokens = context.f1.GetPreprocessorTokens(handle.Owner, null, buffer, ReferenceQuery.a, new SourceFileManager.NameOffset { Name = fileName, Index = line }, true);
+                SourceTokens.SourceToken[] tokens = context.FileManager.GetPreprocessorTokens(handle.Owner, null, buffer, ReferenceQuery.a, new SourceFileManager.NameOffset { Name = fileName, Index = line }, true);
                 if (tokens == null)
                     return null;
 

@@ -62,7 +62,7 @@ internal partial class CppParseController : IParseService
 					// otherwise the request goes to the full completion set.
 					if (kind == CompletionMode.TokenKind.Directive && !request.HasName)
 					{
-						var source = (CppCompletionSource)context.y4.CreateScanner();
+						var source = (CppCompletionSource)context.Engine.CreateScanner();
 						return new ParseResult { Completions = new KeywordCompletionSource(context, request.Line, token.Start, source.Directives), BraceMatches = highlights };
 					}
 					if (kind == CompletionMode.TokenKind.IncludePath && !request.HasName)
@@ -73,7 +73,7 @@ internal partial class CppParseController : IParseService
 					{
 						// The message is logged only when log.IsEnabled is false, as written.
 						if (!log.IsEnabled)
-							log.InfoFormat("Ignoring code completion request inside comment/literal at {0}:({1},{2})", new object[] { Path.GetFileName(context.b1), request.Line + 1, request.Column + 1 });
+							log.InfoFormat("Ignoring code completion request inside comment/literal at {0}:({1},{2})", new object[] { Path.GetFileName(context.FileName), request.Line + 1, request.Column + 1 });
 						return null;
 					}
 
@@ -383,7 +383,7 @@ internal partial class CppParseController : IParseService
 		{
 			try
 			{
-				dir = Path.Combine(Path.GetDirectoryName(context.b1), resultName);
+				dir = Path.Combine(Path.GetDirectoryName(context.FileName), resultName);
 
 				if (File.Exists(dir))
 					return dir;
@@ -395,7 +395,7 @@ internal partial class CppParseController : IParseService
 		// be built without it.
 		var includeDirs = context.t();
 		if (includeDirs == null)
-			throw new Exception(string.Format("Cannot query include path for {0} in {1}", context.b1, context.f1.FilePath));
+			throw new Exception(string.Format("Cannot query include path for {0} in {1}", context.FileName, context.FileManager.FilePath));
 
 		// The first directory that contains the file wins, so the order returned by the context
 		// decides which of several same-named headers is opened.
@@ -598,10 +598,10 @@ internal partial class CppParseController : IParseService
 	private List<SourceSpan[]> FindHighlightSpans(ParseRequest request, ParseContext context)
 	{
 		var result = new List<SourceSpan[]>();
-		var highlightLoops = context.y4.Settings.BracketHighlight.HighlightLoops;
-		var highlightConditionals = context.y4.Settings.BracketHighlight.HighlightConditionals;
-		var highlightSwitches = context.y4.Settings.BracketHighlight.HighlightSwitches;
-		var maxDistance = context.y4.Settings.BracketHighlight.MaxUpwardScanDistance;
+		var highlightLoops = context.Engine.Settings.BracketHighlight.HighlightLoops;
+		var highlightConditionals = context.Engine.Settings.BracketHighlight.HighlightConditionals;
+		var highlightSwitches = context.Engine.Settings.BracketHighlight.HighlightSwitches;
+		var maxDistance = context.Engine.Settings.BracketHighlight.MaxUpwardScanDistance;
 		var caretLine = request.Line;
 
 		// Zero or a negative setting means the upward scans below are unlimited.
@@ -739,7 +739,7 @@ internal partial class CppParseController : IParseService
 						}
 					}
 				}
-				else if (token.Token.Kind == CompletionMode.TokenKind.Directive && context.y4.Settings.BracketHighlight.HighlightPreprocessorDirectives)
+				else if (token.Token.Kind == CompletionMode.TokenKind.Directive && context.Engine.Settings.BracketHighlight.HighlightPreprocessorDirectives)
 				{
 					var directiveKind = PreprocessorHelper.ClassifyDirective(tokenizer.GetTokenText(token));
 					if (directiveKind == 0)
@@ -810,9 +810,9 @@ internal partial class CppParseController : IParseService
 						result.Add(directiveSpans.ToArray());
 				}
 				else if (token.Token.Kind == CompletionMode.TokenKind.Identifier || token.Token.Kind == CompletionMode.TokenKind.TypeName)
-					if (context.y4.Settings.BracketHighlight.HighlightSameVariableReferences && context.r1 > engine.Settings.BracketHighlight.ReferenceHighlightDelay)
+					if (context.Engine.Settings.BracketHighlight.HighlightSameVariableReferences && context.r1 > engine.Settings.BracketHighlight.ReferenceHighlightDelay)
 					{
-						var fileContent = context.f1.GetFileContent(request.FileName);
+						var fileContent = context.FileManager.GetFileContent(request.FileName);
 						var name = tokenizer.GetTokenText(token);
 						var symbols = context.i4(token.Start, token.Token.Kind, name, true, 0, ScanOptions.References, true, ParseContext.i2.d);
 						if (symbols != null)
@@ -999,15 +999,15 @@ internal partial class CppParseController : IParseService
 		var dirs = context.t();
 		if (dirs != null)
 		{
-			context.e5.InfoFormat("Found {0} include paths for {1}", new object[] { dirs.Length, context.b1 });
+			context.e5.InfoFormat("Found {0} include paths for {1}", new object[] { dirs.Length, context.FileName });
 		}
 		List<IncludeCompletionList.IncludeEntry> entries;
 		using (context.e5.BeginOperation("Searching for files in {0} include directories, subdir = {1}", new object[] { dirs == null ? 0 : dirs.Length, subdir }))
 		{
 			if (driveLetter != null)
-				entries = IncludeCompletionList.CollectIncludes(null, null, context.y4, driveLetter);
+				entries = IncludeCompletionList.CollectIncludes(null, null, context.Engine, driveLetter);
 			else
-				entries = IncludeCompletionList.CollectIncludes(dirs, subdir, context.y4, isQuoted ? Path.GetDirectoryName(context.b1) : null);
+				entries = IncludeCompletionList.CollectIncludes(dirs, subdir, context.Engine, isQuoted ? Path.GetDirectoryName(context.FileName) : null);
 			context.e5.InfoFormat("Found {0} include files", new object[] { entries.Count });
 
 		}
@@ -1043,7 +1043,7 @@ internal partial class CppParseController : IParseService
 			var sourceList = completionSet;
 			Dictionary<string, VsExpansion> snippetMap = new Dictionary<string, VsExpansion>();
 
-			if (backend.y4.Settings.CodeCompletion.EnableCodeSnippets)
+			if (backend.Engine.Settings.CodeCompletion.EnableCodeSnippets)
 			{
 				var snippetStore = completionSet.g;
 
@@ -1053,7 +1053,7 @@ internal partial class CppParseController : IParseService
 					{
 						using (backend.e5.BeginOperation("Merging code snippets into suggestion list", new object[0]))
 						{
-							var snippets = backend.y4.GetSnippets(backend);
+							var snippets = backend.Engine.GetSnippets(backend);
 
 							List<string> snippetsList = new List<string>();
 
@@ -1152,9 +1152,9 @@ internal partial class CppParseController : IParseService
 
 			var items = new List<object>();
 
-			if (backend.y4.Settings.CodeCompletion.EnableCodeSnippets)
+			if (backend.Engine.Settings.CodeCompletion.EnableCodeSnippets)
 			{
-				var snippets = new List<VsExpansion>(FunctionalHelpers.m<VsExpansion, VsExpansion>(backend.y4.GetSnippets(backend), x => x, x => x.shortcut != null && x.shortcut.StartsWith("#")));
+				var snippets = new List<VsExpansion>(FunctionalHelpers.m<VsExpansion, VsExpansion>(backend.Engine.GetSnippets(backend), x => x, x => x.shortcut != null && x.shortcut.StartsWith("#")));
 
 				snippets.Sort((x, y) => CompareKeywords(x.shortcut, y.shortcut));
 
@@ -1248,7 +1248,7 @@ internal partial class CppParseController : IParseService
 					if (commitChar == '\t' || commitChar == '\r')
 					{
 						completionContext.InsertExpansion(expansion, new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = caret.Line, iEndLine = caret.Line, iStartIndex = 0, iEndIndex = caret.Column });
-						if (!backend.y4.Settings.CodeCompletion.RequireExtraTabForSnippets)
+						if (!backend.Engine.Settings.CodeCompletion.RequireExtraTabForSnippets)
 							list.CommitWithTab(view);
 					}
 				}
@@ -1283,7 +1283,7 @@ internal partial class CppParseController : IParseService
 			public override int GetItemImageIndex(int index)
 			{
 				if (index < items.Count && items[index] is SnippetItem && (items[index] as SnippetItem).expansion.path != null)
-					return Host.y4.GetImageIndex(CppEngine2.ImageIndex.Snippet);
+					return Host.Engine.GetImageIndex(CppEngine2.ImageIndex.Snippet);
 				return base.GetItemImageIndex(index);
 			}
 
@@ -1297,7 +1297,7 @@ internal partial class CppParseController : IParseService
 						description = null;
 						tooltip = null;
 						handler = null;
-						return Host.y4.FormatSnippetTooltip(expansion);
+						return Host.Engine.FormatSnippetTooltip(expansion);
 					}
 				}
 
@@ -1337,7 +1337,7 @@ internal partial class CppParseController : IParseService
 			}
 			catch (Exception ex)
 			{
-				context.f1.ProjectBackendComponent.LogException(ex, "while trying to navigate to a specified location");
+				context.FileManager.ProjectBackendComponent.LogException(ex, "while trying to navigate to a specified location");
 				CppEngine2.ReportException(ex, false);
 				throw new OperationCanceledException();
 			}
@@ -1364,24 +1364,24 @@ internal partial class CppParseController : IParseService
 
 				if (symbols.Length > 1 && isDeclarationSearch)
 				{ //Show all declarations
-					context.y4.Bindings.n(symbols, context.f1);
+					context.Engine.Bindings.n(symbols, context.FileManager);
 					throw new OperationCanceledException();
 				}
 
 				var selected = SelectSymbol();
 				if (selected.Info.l != null && selected.Info.Kind != SymbolKind.Macro)
 				{
-					var pair = context.f1.GetLineInfo(selected.Info.l, selected.Info.c);
+					var pair = context.FileManager.GetLineInfo(selected.Info.l, selected.Info.c);
 
 					// When the caret is already on the definition, jumping to the single other
 					// declaration alternates between the two.
-					if (SymbolUtilities.PathsEqual(selected.Info.l, context.b1) && position.Line == pair.c && position.Column == pair.e && selected.Overloads != null)
+					if (SymbolUtilities.PathsEqual(selected.Info.l, context.FileName) && position.Line == pair.c && position.Column == pair.e && selected.Overloads != null)
 					{ //We're already in the definition. Jump to declaration.
 						// Bit 4 of the kind flags picks the entries accepted here; the entry at
 						// the current position itself is excluded.
-						var locations = (from x in selected.Overloads where ((int)x.a & 4) == 4 && (!SymbolUtilities.PathsEqual(x.b, context.b1) || x.d != selected.Info.c) select x).ToArray();
+						var locations = (from x in selected.Overloads where ((int)x.a & 4) == 4 && (!SymbolUtilities.PathsEqual(x.b, context.FileName) || x.d != selected.Info.c) select x).ToArray();
 						if (locations.Length == 1)
-							return new KeyValuePair<string, SourceSpan>(locations[0].b, context.f1.GetLineInfo(locations[0].b, locations[0].d));
+							return new KeyValuePair<string, SourceSpan>(locations[0].b, context.FileManager.GetLineInfo(locations[0].b, locations[0].d));
 					}
 					return new KeyValuePair<string, SourceSpan>(selected.Info.l, pair);
 				}
@@ -1390,13 +1390,13 @@ internal partial class CppParseController : IParseService
 				{
 					var referenceSearch = ReferenceSearch.CreateForSymbol(context, selected);
 					referenceSearch.Start(false);
-					context.y4.Bindings.q(context.f1, referenceSearch, selected);
+					context.Engine.Bindings.q(context.FileManager, referenceSearch, selected);
 					throw new OperationCanceledException();
 				}
 
 				if (selected.Info.b())
 				{
-					if (context.y4.Settings.Indexing.Search.SearchForDefinitionInMatchingFilesFirst)
+					if (context.Engine.Settings.Indexing.Search.SearchForDefinitionInMatchingFilesFirst)
 					{
 						try
 						{
@@ -1404,23 +1404,23 @@ internal partial class CppParseController : IParseService
 							if (selected.Overloads != null && selected.Overloads.Length > 0 && (selected.Overloads[0].b != null))
 							{
 								var baseName = Path.GetFileNameWithoutExtension(selected.Overloads[0].b);
-								foreach (var tu in context.f1.GetProjectFileNames())
+								foreach (var tu in context.FileManager.GetProjectFileNames())
 								{
-									if (StringComparer.InvariantCultureIgnoreCase.Compare(baseName, Path.GetFileNameWithoutExtension(tu)) == 0 && context.y4.IsSourceExtension(Path.GetExtension(tu)))
-										candidates[tu] = context.f1;
+									if (StringComparer.InvariantCultureIgnoreCase.Compare(baseName, Path.GetFileNameWithoutExtension(tu)) == 0 && context.Engine.IsSourceExtension(Path.GetExtension(tu)))
+										candidates[tu] = context.FileManager;
 								}
 
 								// Same-named sources in the current project are tried first; other
 								// projects only if none are found.
 								if (candidates.Count == 0)
 								{
-									foreach (var projectName in context.f1.Backend.projectManager.p1())
+									foreach (var projectName in context.FileManager.Backend.projectManager.p1())
 									{
-										if (context.f1.Backend.projectManager.j(projectName) is SourceFileManager project)
+										if (context.FileManager.Backend.projectManager.j(projectName) is SourceFileManager project)
 										{
 											foreach (var tu in project.GetProjectFileNames())
 											{
-												if (StringComparer.InvariantCultureIgnoreCase.Compare(baseName, Path.GetFileNameWithoutExtension(tu)) == 0 && context.y4.IsSourceExtension(Path.GetExtension(tu)))
+												if (StringComparer.InvariantCultureIgnoreCase.Compare(baseName, Path.GetFileNameWithoutExtension(tu)) == 0 && context.Engine.IsSourceExtension(Path.GetExtension(tu)))
 													candidates[tu] = project;
 											}
 										}
@@ -1465,7 +1465,7 @@ internal partial class CppParseController : IParseService
 										if (definition.l != null)
 										{
 											context.e3.InfoFormat("Found definition in {0}.", new object[] { source.Key });
-											return new KeyValuePair<string, SourceSpan>(definition.l, context.f1.GetLineInfo(definition.l, definition.c));
+											return new KeyValuePair<string, SourceSpan>(definition.l, context.FileManager.GetLineInfo(definition.l, definition.c));
 										}
 									}
 								}
@@ -1479,15 +1479,15 @@ internal partial class CppParseController : IParseService
 						}
 					}
 
-					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = LanguageKind.Definition }, context.f1, context.f1.Backend.Settings.Indexing.Search.FindDefinitionScope, selected.Overloads);
+					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = LanguageKind.Definition }, context.FileManager, context.FileManager.Backend.Settings.Indexing.Search.FindDefinitionScope, selected.Overloads);
 
-					var progress = search.PollProgress(context.f1.Backend.Settings.Indexing.Search.GoToDefinitionTimeout);
+					var progress = search.PollProgress(context.FileManager.Backend.Settings.Indexing.Search.GoToDefinitionTimeout);
 					// A single result found within the timeout is jumped to directly; otherwise
 					// the search is shown in a results window.
 					if (progress.IsComplete && progress.Items != null && progress.Items.Count == 1)
-						return new KeyValuePair<string, SourceSpan>(progress.Items[0].FileName, context.f1.GetLineInfo(progress.Items[0].FileName, progress.Items[0].b));
+						return new KeyValuePair<string, SourceSpan>(progress.Items[0].FileName, context.FileManager.GetLineInfo(progress.Items[0].FileName, progress.Items[0].b));
 
-					context.y4.Bindings.l(context.f1, search, selected.Info);
+					context.Engine.Bindings.l(context.FileManager, search, selected.Info);
 					throw new OperationCanceledException();
 				}
 			}
@@ -1496,8 +1496,8 @@ internal partial class CppParseController : IParseService
 				var selected = SelectSymbol();
 				if (selected.Info.g())
 				{
-					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = selected.IsFunctionKind ? LanguageKind.FunctionReferences : LanguageKind.References }, context.f1, context.f1.Backend.Settings.Indexing.Search.FindReferencesScope, selected.Overloads);
-					context.y4.Bindings.l(context.f1, search, selected.Info);
+					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = selected.IsFunctionKind ? LanguageKind.FunctionReferences : LanguageKind.References }, context.FileManager, context.FileManager.Backend.Settings.Indexing.Search.FindReferencesScope, selected.Overloads);
+					context.Engine.Bindings.l(context.FileManager, search, selected.Info);
 					throw new OperationCanceledException();
 				}
 			}
@@ -1505,9 +1505,9 @@ internal partial class CppParseController : IParseService
 			if (symbols.Length == 1 && symbols[0].Overloads != null && symbols[0].Overloads.Length == 1)
 			{
 				if (kind == ParseResult.NavigationKind.Definition)
-					context.f1.GetService<SVsStatusbar, IVsStatusbar>().SetText("Found no definition for " + symbols[0].Info.k() + ". Navigating to the first declaration.");
+					context.FileManager.GetService<SVsStatusbar, IVsStatusbar>().SetText("Found no definition for " + symbols[0].Info.k() + ". Navigating to the first declaration.");
 				var declaration = symbols[0].Overloads[0];
-				return new KeyValuePair<string, SourceSpan>(declaration.b, context.f1.GetLineInfo(declaration.b, declaration.d));
+				return new KeyValuePair<string, SourceSpan>(declaration.b, context.FileManager.GetLineInfo(declaration.b, declaration.d));
 			}
 
 			// With one located symbol, navigation goes to its only other location when exactly one
@@ -1521,12 +1521,12 @@ internal partial class CppParseController : IParseService
 					if (locations.Length == 1)
 					{
 						var location = locations[0];
-						return new KeyValuePair<string, SourceSpan>(location.b, context.f1.GetLineInfo(location.b, location.d));
+						return new KeyValuePair<string, SourceSpan>(location.b, context.FileManager.GetLineInfo(location.b, location.d));
 					}
 				}
 			}
 
-			context.y4.Bindings.m(symbols, context.f1);
+			context.Engine.Bindings.m(symbols, context.FileManager);
 			throw new OperationCanceledException();
 		}
 
@@ -1535,7 +1535,7 @@ internal partial class CppParseController : IParseService
 			if (symbols.Length == 1)
 				return symbols[0];
 
-			var index = SymbolPickerForm.ShowSymbolPicker(symbols, context.f1);
+			var index = SymbolPickerForm.ShowSymbolPicker(symbols, context.FileManager);
 			// -1 means the picker was cancelled, which aborts navigation.
 			if (index == -1)
 				throw new OperationCanceledException();
@@ -1603,7 +1603,7 @@ internal partial class CppParseController : IParseService
 					DocCommentParser.ParsedComment comment = null;
 					string description = null;
 
-					if (context.y4.Settings.ArgumentHints.CommentVerbosityLevel != 0)
+					if (context.Engine.Settings.ArgumentHints.CommentVerbosityLevel != 0)
 					{
 						try
 						{
@@ -1611,7 +1611,7 @@ internal partial class CppParseController : IParseService
 							{
 								comment = DocCommentParser.Parse(this.b[i].c);
 								if (comment != null)
-									switch (context.y4.Settings.ArgumentHints.CommentVerbosityLevel)
+									switch (context.Engine.Settings.ArgumentHints.CommentVerbosityLevel)
 									{
 										case CppLanguageService.CppLanguageServiceSettings.CommentVerbosityLevel.Brief: description = comment.Summary; break;
 										case CppLanguageService.CppLanguageServiceSettings.CommentVerbosityLevel.Extended:

@@ -169,7 +169,7 @@ internal class IncludeCompletionList : CompletionListBase
 			return -1;
 		}
 		bool isDirectory = this.items[index].IsDirectory;
-		return base.Host.y4.GetImageIndex(isDirectory ? CppEngine2.ImageIndex.Folder : CppEngine2.ImageIndex.File);
+		return base.Host.Engine.GetImageIndex(isDirectory ? CppEngine2.ImageIndex.Folder : CppEngine2.ImageIndex.File);
 	}
 
 	public override bool IsHidden => true;
@@ -239,7 +239,7 @@ internal class IncludeCompletionList : CompletionListBase
 			actionText = "Open in Visual Studio";
 			action = delegate
 			{
-				this.Host.y4.NavigateTo(path, -1, -1);
+				this.Host.Engine.NavigateTo(path, -1, -1);
 			};
 		}
 		return text;

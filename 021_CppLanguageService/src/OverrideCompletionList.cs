@@ -133,12 +133,12 @@ internal class OverrideCompletionList : CompletionListBase
 			'\n'
 		}).TrimEnd(new char[0]) ?? "";
 		string indent = IndentationHelper.GetIndentation(lineText);
-		SignatureTemplate.IndentedWriter writer = template.Render(base.Host.y4, template.IsMultiline, base.Host.l2, base.Host.p3, SignatureTemplate.RenderMode.Full, indent);
+		SignatureTemplate.IndentedWriter writer = template.Render(base.Host.Engine, template.IsMultiline, base.Host.l2, base.Host.p3, SignatureTemplate.RenderMode.Full, indent);
 		writer.Write(" ", "override");
 		string sourceFile = base.Host.a4(true);
 		// A source file equal to the current file is treated as none, so declaration and body are
 		// written inline.
-		if (sourceFile == base.Host.b1)
+		if (sourceFile == base.Host.FileName)
 		{
 			sourceFile = null;
 		}
@@ -146,7 +146,7 @@ internal class OverrideCompletionList : CompletionListBase
 		string[] definitionLines = null;
 		if (sourceFile == null)
 		{
-			if (base.Host.y4.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
+			if (base.Host.Engine.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
 			{
 				writer.NewLine();
 			}
@@ -158,8 +158,8 @@ internal class OverrideCompletionList : CompletionListBase
 			// definition goes to that file.
 			writer.Write("", ";");
 			template.PrefixName(this.className + "::");
-			SignatureTemplate.IndentedWriter definitionWriter = template.Render(base.Host.y4, template.IsMultiline, base.Host.l2, base.Host.p3, SignatureTemplate.RenderMode.Minimal, "");
-			if (base.Host.y4.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
+			SignatureTemplate.IndentedWriter definitionWriter = template.Render(base.Host.Engine, template.IsMultiline, base.Host.l2, base.Host.p3, SignatureTemplate.RenderMode.Minimal, "");
+			if (base.Host.Engine.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
 			{
 				definitionWriter.NewLine();
 			}
@@ -172,12 +172,12 @@ internal class OverrideCompletionList : CompletionListBase
 			.Reverse()
 			.ToArray();
 		view.ReplaceTextOnLine(ImageOffset, 0, lineText.Length, "", 0);
-		EditApplier.InsertLines(base.Host.y4, base.Host.b1, ImageOffset, declarationLines, 0);
+		EditApplier.InsertLines(base.Host.Engine, base.Host.FileName, ImageOffset, declarationLines, 0);
 		if (definitionLines != null && sourceFile != null)
 		{
 			// Line -1 is passed for the source file, unlike the header edit, which uses the
 			// current line.
-			EditApplier.InsertLines(base.Host.y4, sourceFile, -1, definitionLines, 0);
+			EditApplier.InsertLines(base.Host.Engine, sourceFile, -1, definitionLines, 0);
 		}
 		result = null;
 		return true;

@@ -133,7 +133,7 @@ internal static class PreprocessorHelper
                 column = lineText.Length;
 
             var preprocessor = context.a2;
-            var tk = (CppCompletionSource)context.y4.CreateScanner();
+            var tk = (CppCompletionSource)context.Engine.CreateScanner();
 
             // If the stored lexer state for the line can't be read, tokenizing starts as plain
             // code, which can misread a line inside a block comment.

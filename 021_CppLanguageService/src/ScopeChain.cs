@@ -44,15 +44,15 @@ class ScopeChain
 		string sourcePath = Source.File;
 
 		if (string.IsNullOrEmpty(sourcePath))
-			sourcePath = context.b1;
+			sourcePath = context.FileName;
 
-		SourceFileManager.SourceBuffer content = context.f1.GetFileContent(sourcePath);
-		using (var search = context.f1.CheckSourceErrors(context.j5, sourcePath, RdbKind.Full, content))
+		SourceFileManager.SourceBuffer content = context.FileManager.GetFileContent(sourcePath);
+		using (var search = context.FileManager.CheckSourceErrors(context.j5, sourcePath, RdbKind.Full, content))
 		{
 			var file = search?.Owner;
 			// Each of these tables is used below, so a missing one is treated as a failed parse.
 			if (file == null || file.RdbInfo == null || file.RdbInfo.h == null || file.RdbInfo.n == null || file.RdbInfo.Entities == null)
-				throw new Exception("Failed to parse " + context.b1);
+				throw new Exception("Failed to parse " + context.FileName);
 
 			this.boundaries = new List<ScopeBoundary>();
 
@@ -75,7 +75,7 @@ class ScopeChain
 					}
 				}
 				if (node == uint.MaxValue)
-					throw new Exception("Failed to locate '" + Source.Id + "' in " + context.b1);
+					throw new Exception("Failed to locate '" + Source.Id + "' in " + context.FileName);
 
 				file.RdbInfo.Relations.Entries.TryGetValue(node, out ast_root);
 			}
@@ -98,7 +98,7 @@ class ScopeChain
 				}
 			}
 
-			bool sameFile = SymbolUtilities.PathsEqual(Source.File, context.b1);
+			bool sameFile = SymbolUtilities.PathsEqual(Source.File, context.FileName);
 			int num = 0;
 			// num skips ranges that begin inside one already handled, so only outermost ranges are
 			// used.
