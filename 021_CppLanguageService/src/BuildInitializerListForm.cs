@@ -35,12 +35,12 @@ internal class BuildInitializerListForm: DialogFormBase
 	public BuildInitializerListForm(InitializerSource source, ParseContext context, string[] parameterNames)
 	{
 		this.InitializeComponent();
-		ImageList images = context.f1.i;
+		ImageList images = context.FileManager.i;
 		this.context = context;
 		this.source = source;
-		this.txtPrefix.Text = context.y4.Settings.Refactoring.FieldPrefix;
-		this.cbFirstLetter.SelectedIndex = (int)context.y4.Settings.Refactoring.FieldCase;
-		this.cbStripPrefix.Checked = context.y4.Settings.Refactoring.StripPrefixes;
+		this.txtPrefix.Text = context.Engine.Settings.Refactoring.FieldPrefix;
+		this.cbFirstLetter.SelectedIndex = (int)context.Engine.Settings.Refactoring.FieldCase;
+		this.cbStripPrefix.Checked = context.Engine.Settings.Refactoring.StripPrefixes;
 
 		SuspendLayout();
 		int constructorCount = 0;
@@ -293,10 +293,10 @@ internal class BuildInitializerListForm: DialogFormBase
 	{
 		// The naming preferences are saved before validation, so they persist even when a conflict
 		// keeps the dialog open.
-		this.context.y4.Settings.Refactoring.FieldPrefix = this.txtPrefix.Text;
-		this.context.y4.Settings.Refactoring.FieldCase = (CppLanguageService.CppLanguageServiceSettings.IdentifierCase) this.cbFirstLetter.SelectedIndex;
-		this.context.y4.Settings.Refactoring.StripPrefixes = this.cbStripPrefix.Checked;
-		this.context.y4.Settings.Save();
+		this.context.Engine.Settings.Refactoring.FieldPrefix = this.txtPrefix.Text;
+		this.context.Engine.Settings.Refactoring.FieldCase = (CppLanguageService.CppLanguageServiceSettings.IdentifierCase) this.cbFirstLetter.SelectedIndex;
+		this.context.Engine.Settings.Refactoring.StripPrefixes = this.cbStripPrefix.Checked;
+		this.context.Engine.Settings.Save();
 		try
 		{
 			this.result = this.BuildLayout(true);

@@ -649,7 +649,7 @@ internal class DiagnosticsFile : IDisposable
 		}
 		try
 		{
-			CppParseController.RemapHighlightSpans(ret, fileName, buffer, context.y4);
+			CppParseController.RemapHighlightSpans(ret, fileName, buffer, context.Engine);
 		}
 		catch (Exception e)
 		{
@@ -687,7 +687,7 @@ internal class DiagnosticsFile : IDisposable
 						var stagList = new List<Dravidor.LanguageServices.Interfaces.IStaticSmartTag>();
 						if (!string.IsNullOrEmpty(rj.Diagnostic.d))
 						{
-							var qq = new WarningSuppressionSmartTag(r[i], rj, textLines, ts, rj.Diagnostic.d, context.f1);
+							var qq = new WarningSuppressionSmartTag(r[i], rj, textLines, ts, rj.Diagnostic.d, context.FileManager);
 							stagList.Add(qq);
 						}
 						if (rj.Deletions != null || dt != null)

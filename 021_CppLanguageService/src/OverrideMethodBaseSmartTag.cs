@@ -115,9 +115,9 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			if (Class == null || Class.ClassLayout == null || Class.Relations == null || Class.e == null)
 				throw new Exception("Cannot fetch entity range information block");
 
-			SourceFileManager.SourceBuffer FileContents = Project.f1.GetFileContent(Project.b1);
+			SourceFileManager.SourceBuffer FileContents = Project.FileManager.GetFileContent(Project.FileName);
 			if (FileContents == null)
-				throw new Exception("Cannot fetch file contents for " + Project.b1);
+				throw new Exception("Cannot fetch file contents for " + Project.FileName);
 
 			int line;
 			ErrorHandler.ThrowOnFailure(m_vTextView.GetNearestPosition(m_Position.m, m_Position.p, out character, out line));
@@ -167,7 +167,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 
 			//Construct intra-line indent to be applied to new code 
 			string lineIndent = IndentationHelper.GetIndentation(FileContents.Text.Substring(space + 1));
-			if (Project.y4.Settings.Formatting.Indentation.IndentBlockContents && !Project.y4.Settings.Formatting.Indentation.IndentBraces)
+			if (Project.Engine.Settings.Formatting.Indentation.IndentBlockContents && !Project.Engine.Settings.Formatting.Indentation.IndentBraces)
 				IndentationHelper.ApplyIndent(ref lineIndent, Project.l2, Project.p3);
 
 			Dictionary<uint, MemberGroup> MethodGroups = new Dictionary<uint, MemberGroup>();
@@ -213,7 +213,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			{
 				// Load does its work only on the first call for a given ImplementedType and throws
 				// if the declaration data lacks the ranges needed to cut out stubs.
-				MethodGroup.group.Load(Project.j5, Project.f1);
+				MethodGroup.group.Load(Project.j5, Project.FileManager);
 				foreach (EntityInfo.Entity cls in MethodGroup.Members)
 				{
 					SignatureTemplate Function = MethodGroup.group.GetStub(cls);
@@ -236,7 +236,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 
 			foreach(SignatureTemplate f in Functions)
 			{
-				SignatureTemplate.IndentedWriter sb = f.Render(Project.y4, f.IsMultiline, Project.l2, Project.p3, SignatureTemplate.RenderMode.Full, lineIndent);
+				SignatureTemplate.IndentedWriter sb = f.Render(Project.Engine, f.IsMultiline, Project.l2, Project.p3, SignatureTemplate.RenderMode.Full, lineIndent);
 				sb.Write(" ", "override");
 				if (inline)
 					InsertFunctionBodyBlock(sb);
@@ -249,7 +249,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 				if (!inline)
 				{
 					f.PrefixName(cid.GetFullName() + "::");
-					SignatureTemplate.IndentedWriter npp = f.Render(Project.y4, f.IsMultiline, Project.l2, Project.p3, SignatureTemplate.RenderMode.Minimal, "");
+					SignatureTemplate.IndentedWriter npp = f.Render(Project.Engine, f.IsMultiline, Project.l2, Project.p3, SignatureTemplate.RenderMode.Minimal, "");
 					InsertFunctionBodyBlock(npp);
 					NPPNewLines.AddRange(npp.Finish());
 				}
@@ -258,13 +258,13 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			int NewLinePos, Column;
 			ErrorHandler.ThrowOnFailure(m_vTextView.GetLineAndColumn(nonSpace, out NewLinePos, out Column));
 
-			EditApplier.InsertLines(Project.y4, Project.b1, NewLinePos, NewLines.ToArray(), Column);
+			EditApplier.InsertLines(Project.Engine, Project.FileName, NewLinePos, NewLines.ToArray(), Column);
 			if (!inline)
 			{
 				string nppTarget = Project.a4(true);
 				// A line of -1 is passed for the separate definitions, unlike the class insertion
 				// which uses the line of nonSpace.
-				EditApplier.InsertLines(Project.y4, nppTarget, -1, NPPNewLines.ToArray(), 0);
+				EditApplier.InsertLines(Project.Engine, nppTarget, -1, NPPNewLines.ToArray(), 0);
 			}
 			// The tag is removed only after both edits succeed; any exception is reported instead
 			// and leaves the tag in place.
@@ -280,7 +280,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 	{
 		// Mode d keeps the opening brace on the signature line; every other mode moves it to a new
 		// line.
-		if(Project.y4.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
+		if(Project.Engine.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
 			sb.NewLine();
 		sb.Write(" ", "{");
 		sb.NewLine();
