@@ -852,7 +852,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
                     column--;
             }
 
-            SourceFileManager.SymbolEntry[] symbols = context.i4(new TextPoint(line, column), CompletionMode.TokenKind.Expression, null, true, ScanMode.Default, ScanOptions.None, true, ParseContext.i2.b);
+            SourceFileManager.SymbolEntry[] symbols = context.FindSymbolsAt(new TextPoint(line, column), CompletionMode.TokenKind.Expression, null, true, ScanMode.Default, ScanOptions.None, true, ParseContext.i2.b);
             if (symbols != null && symbols.Length != 0)
                 return symbols[0].Info.k();
 
@@ -1042,7 +1042,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
                 catch (Exception E)
                 {
                     // On failure the cache stays null, so the next call retries.
-                    context.e5.c(E, "while trying to enumerate C++ code snippets");
+                    context.e5.LogException(E, "while trying to enumerate C++ code snippets");
                     return result;
                 }
             }

@@ -271,11 +271,11 @@ internal partial class CppParseController : IParseService
 					TextPoint position = new TextPoint(request.Line, token.Start);
 					if (engine.Settings.Indexing.Other.PreprocessorMacrosHideExpandedSymbols)
 						flags |= ScanMode.HideExpandedMacros;
-					var occurrences = context.i4(position, CppCompletionSource.GetTokenKind(token.State), txt, false, flags, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
+					var occurrences = context.FindSymbolsAt(position, CppCompletionSource.GetTokenKind(token.State), txt, false, flags, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
 					// If the first lookup finds nothing, it is retried once treating the token as
 					// a type name.
 					if (occurrences == null && txt != null && (flags & ScanMode.Fallback) != ScanMode.Fallback)
-						occurrences = context.i4(position, CompletionMode.TokenKind.TypeName, txt, false, flags | ScanMode.Fallback, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
+						occurrences = context.FindSymbolsAt(position, CompletionMode.TokenKind.TypeName, txt, false, flags | ScanMode.Fallback, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
 					return new ParseResult { NavigationTarget = new GoToDefinitionTarget(occurrences, context, position) };
 				}
 				case ParseReasonWrapper.QuickInfo:
@@ -814,7 +814,7 @@ internal partial class CppParseController : IParseService
 					{
 						var fileContent = context.FileManager.GetFileContent(request.FileName);
 						var name = tokenizer.GetTokenText(token);
-						var symbols = context.i4(token.Start, token.Token.Kind, name, true, 0, ScanOptions.References, true, ParseContext.i2.d);
+						var symbols = context.FindSymbolsAt(token.Start, token.Token.Kind, name, true, 0, ScanOptions.References, true, ParseContext.i2.d);
 						if (symbols != null)
 						{
 							context.n4(symbols);

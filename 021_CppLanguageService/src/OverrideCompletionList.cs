@@ -133,7 +133,7 @@ internal class OverrideCompletionList : CompletionListBase
 			'\n'
 		}).TrimEnd(new char[0]) ?? "";
 		string indent = IndentationHelper.GetIndentation(lineText);
-		SignatureTemplate.IndentedWriter writer = template.Render(base.Host.Engine, template.IsMultiline, base.Host.l2, base.Host.p3, SignatureTemplate.RenderMode.Full, indent);
+		SignatureTemplate.IndentedWriter writer = template.Render(base.Host.Engine, template.IsMultiline, base.Host.IndentSize, base.Host.UseTabs, SignatureTemplate.RenderMode.Full, indent);
 		writer.Write(" ", "override");
 		string sourceFile = base.Host.a4(true);
 		// A source file equal to the current file is treated as none, so declaration and body are
@@ -158,7 +158,7 @@ internal class OverrideCompletionList : CompletionListBase
 			// definition goes to that file.
 			writer.Write("", ";");
 			template.PrefixName(this.className + "::");
-			SignatureTemplate.IndentedWriter definitionWriter = template.Render(base.Host.Engine, template.IsMultiline, base.Host.l2, base.Host.p3, SignatureTemplate.RenderMode.Minimal, "");
+			SignatureTemplate.IndentedWriter definitionWriter = template.Render(base.Host.Engine, template.IsMultiline, base.Host.IndentSize, base.Host.UseTabs, SignatureTemplate.RenderMode.Minimal, "");
 			if (base.Host.Engine.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
 			{
 				definitionWriter.NewLine();

@@ -168,7 +168,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			//Construct intra-line indent to be applied to new code 
 			string lineIndent = IndentationHelper.GetIndentation(FileContents.Text.Substring(space + 1));
 			if (Project.Engine.Settings.Formatting.Indentation.IndentBlockContents && !Project.Engine.Settings.Formatting.Indentation.IndentBraces)
-				IndentationHelper.ApplyIndent(ref lineIndent, Project.l2, Project.p3);
+				IndentationHelper.ApplyIndent(ref lineIndent, Project.IndentSize, Project.UseTabs);
 
 			Dictionary<uint, MemberGroup> MethodGroups = new Dictionary<uint, MemberGroup>();
 			Dictionary<string, ImplementedType> VirtualBases = new Dictionary<string, ImplementedType>();
@@ -236,7 +236,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 
 			foreach(SignatureTemplate f in Functions)
 			{
-				SignatureTemplate.IndentedWriter sb = f.Render(Project.Engine, f.IsMultiline, Project.l2, Project.p3, SignatureTemplate.RenderMode.Full, lineIndent);
+				SignatureTemplate.IndentedWriter sb = f.Render(Project.Engine, f.IsMultiline, Project.IndentSize, Project.UseTabs, SignatureTemplate.RenderMode.Full, lineIndent);
 				sb.Write(" ", "override");
 				if (inline)
 					InsertFunctionBodyBlock(sb);
@@ -249,7 +249,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 				if (!inline)
 				{
 					f.PrefixName(cid.GetFullName() + "::");
-					SignatureTemplate.IndentedWriter npp = f.Render(Project.Engine, f.IsMultiline, Project.l2, Project.p3, SignatureTemplate.RenderMode.Minimal, "");
+					SignatureTemplate.IndentedWriter npp = f.Render(Project.Engine, f.IsMultiline, Project.IndentSize, Project.UseTabs, SignatureTemplate.RenderMode.Minimal, "");
 					InsertFunctionBodyBlock(npp);
 					NPPNewLines.AddRange(npp.Finish());
 				}

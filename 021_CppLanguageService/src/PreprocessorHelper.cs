@@ -132,7 +132,7 @@ internal static class PreprocessorHelper
             if (column > lineText.Length)
                 column = lineText.Length;
 
-            var preprocessor = context.a2;
+            var preprocessor = context.IsCpp;
             var tk = (CppCompletionSource)context.Engine.CreateScanner();
 
             // If the stored lexer state for the line can't be read, tokenizing starts as plain
