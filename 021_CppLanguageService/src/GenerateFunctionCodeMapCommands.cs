@@ -65,7 +65,7 @@ internal class ShowContainingTypeCommand : ReferenceCodeMapCommand
                 if (signature.Id == null)
                     break;
 
-                ICodeMapNode parent = CodeMapCommandProvider.GetOrCreateNode(tr, signature.ToSearchOptions(), CodeMapCommandProvider.ToNodeType(pair.Value.Kind), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
+                ICodeMapNode parent = CodeMapCommandProvider.GetOrCreateNode(tr, signature.ToSearchOptions(), CodeMapCommandProvider.ToNodeType(pair.Value.Kind), CppEngine2.Instance.Settings.CodeMap.StripScopeFromNodeNames);
                 if (parent == null)
                     break;
 
@@ -175,7 +175,7 @@ internal class ShowTypeContentsCommand : ReferenceCodeMapCommand
                 if (info.Entities.TryGetValue(member.Id, out memberInfo))
                 {
                     SymbolUtilities.SearchOptions location = new SymbolUtilities.SearchOptions { Id = memberInfo.Id, Scope = memberInfo.Scope };
-                    ICodeMapNode memberNode = CodeMapCommandProvider.GetOrCreateNode(tr, location, CodeMapCommandProvider.ToNodeType(member.Kind), bl.k.Settings.CodeMap.StripScopeFromNodeNames);
+                    ICodeMapNode memberNode = CodeMapCommandProvider.GetOrCreateNode(tr, location, CodeMapCommandProvider.ToNodeType(member.Kind), CppEngine2.Instance.Settings.CodeMap.StripScopeFromNodeNames);
                     if (memberNode != null)
                     {
                         result.Add(memberNode);
