@@ -126,7 +126,7 @@ namespace ObraVikTestExtensionShared
 		{
 			DiscoveredTest currentTest = default(DiscoveredTest);
 			TestResult currentResult = null;
-			// Outcomes are ordered so a larger value is worse; a test start resets this to Passed
+			// Outcomes are ordered so a larger value is worse; a test start resets this to Succeeded
 			// and messages can only raise it.
 			TestOutcome maxOutcome = TestOutcome.Failed;
 			List <TestFailedPacket.TestObject> failureDetails = null;
@@ -165,7 +165,7 @@ namespace ObraVikTestExtensionShared
 					currentResult = new TestResult(vtc);
 					currentResult.StartTime = DateTime.Now;
 					currentTest = test;
-					maxOutcome = TestOutcome.Passed;
+					maxOutcome = TestOutcome.Succeeded;
 					failureDetails = null;
 				}
 
@@ -177,15 +177,15 @@ namespace ObraVikTestExtensionShared
 
 					switch (msg.Severity)
 					{
-						// Trace messages never worsen the outcome, expected warnings count as
-						// None, and any other severity fails the test.
-						case TestMessageSeverity.DebugTrace:
-							messageOutcome = TestOutcome.Passed;
+						// Info messages never worsen the outcome, warnings count as
+						// SuccededWithWarnings, and any other severity fails the test.
+						case TestMessageSeverity.tmsInfo:
+							messageOutcome = TestOutcome.Succeeded;
 							framewordMessageLevel = TestMessageLevel.Informational;
 							break;
 
-						case TestMessageSeverity.ExpectedWarning:
-							messageOutcome = TestOutcome.None;
+						case TestMessageSeverity.tmsWarning:
+							messageOutcome = TestOutcome.SuccededWithWarnings;
 							framewordMessageLevel = TestMessageLevel.Warning;
 							break;
 
@@ -232,8 +232,8 @@ namespace ObraVikTestExtensionShared
 			if (failureDetails != null)
 				outcome = TestOutcome.Failed;
 
-			// None counts as a pass, so a test with only expected warnings passes.
-			if (outcome == TestOutcome.Passed || outcome == TestOutcome.None)
+			// SuccededWithWarnings counts as a pass, so a test with only expected warnings passes.
+			if (outcome == TestOutcome.Succeeded || outcome == TestOutcome.SuccededWithWarnings)
 				result.Outcome = Microsoft.VisualStudio.TestPlatform.ObjectModel.TestOutcome.Passed;
 			else
 				result.Outcome = Microsoft.VisualStudio.TestPlatform.ObjectModel.TestOutcome.Failed;

@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using ObraVik.Backend;
 using MeldeTia;
 using BSPEngine;
-using ObraVik.ExternalBSP;
 
 namespace ObraVik.TestEngine
 {

@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using BSPEngine;
+using Microsoft.VisualStudio.TestPlatform.ObjectModel;
+using Microsoft.VisualStudio.TestPlatform.ObjectModel.Adapter;
+using Microsoft.VisualStudio.TestPlatform.ObjectModel.Logging;
+using ObraVik;
+using ObraVikTestExtensionShared;
+using TestTestDiscoverer;
+using Xunit;
+
+namespace ObraVik.Tests
+{
+    /// <summary>
+    /// The test platform adapter on a small C test program (TestAdapterData/SampleTests.c, built here
+    /// with gcc) that a .vgdbsettings describes, its test framework in the project's TestFramework folder.
+    /// </summary>
+    public class TestAdapterTests : IDisposable
+    {
+        readonly string _Dir = Path.Combine(Path.GetTempPath(), "ObraVikTestAdapter-" + Guid.NewGuid().ToString("N"));
+        readonly string _Settings;
+
+        public TestAdapterTests()
+        {
+            string data = Path.Combine(Path.GetDirectoryName(typeof(TestAdapterTests).Assembly.Location), "TestAdapterData");
+            foreach (var file in Directory.GetFiles(data, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(_Dir, file.Substring(data.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+
+            using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o SampleTests SampleTests.c") { WorkingDirectory = _Dir, UseShellExecute = false }))
+            {
+                gcc.WaitForExit();
+                Assert.Equal(0, gcc.ExitCode);
+            }
+            _Settings = Path.Combine(_Dir, "SampleTests-Debug.vgdbsettings");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_Dir, true);
+        }
+
+        class Recorder : IFrameworkHandle, ITestCaseDiscoverySink
+        {
+            public readonly List<TestCase> Discovered = new List<TestCase>();
+            public readonly List<TestResult> Results = new List<TestResult>();
+            public readonly List<string> Messages = new List<string>();
+
+            public void SendTestCase(TestCase discoveredTest) => Discovered.Add(discoveredTest);
+            public void RecordResult(TestResult testResult) => Results.Add(testResult);
+            public void RecordStart(TestCase testCase) { }
+            public void RecordEnd(TestCase testCase, TestOutcome outcome) { }
+            public void RecordAttachments(IList<AttachmentSet> attachmentSets) { }
+            public void SendMessage(TestMessageLevel testMessageLevel, string message) => Messages.Add($"{testMessageLevel}: {message}");
+            public bool EnableShutdownAfterTestRun { get; set; }
+            public int LaunchProcessWithDebuggerAttached(string filePath, string workingDirectory, string arguments, IDictionary<string, string> environmentVariables) => throw new NotSupportedException();
+        }
+
+        List<TestCase> Discover(string source)
+        {
+            var recorder = new Recorder();
+            new ObraVikTestDiscoverer().DiscoverTests(new[] { source }, null, recorder, recorder);
+            return recorder.Discovered;
+        }
+
+        [Theory]
+        [InlineData("TestFramework")]
+        [InlineData("OutputTestFramework")]
+        public void DiscoversTestsFromSymbolsOrOutput(string framework)
+        {
+            XmlTools.SaveObject(new ObraVikCommonSettings { TestFrameworkID = "com.obravik.tests.sample", TestFrameworkSubdirectory = framework }, Path.Combine(_Dir, "SampleTests.vgdbsettings"));
+
+            var tests = Discover(_Settings).OrderBy(t => t.LineNumber).ToList();
+
+            Assert.Equal(new[] { "Addition", "Subtraction", "Warning", "Crash" }, tests.Select(t => t.FullyQualifiedName));
+            Assert.Equal("Sample.Subtraction", tests[1].DisplayName);
+            Assert.Equal(Path.Combine(_Dir, "SampleTests.c"), tests[1].CodeFilePath);
+            Assert.Equal(File.ReadAllLines(Path.Combine(_Dir, "SampleTests.c")).ToList().IndexOf("void test_Subtraction(void)") + 1, tests[1].LineNumber);
+            Assert.Equal(new Uri("executor://ObraVik/TestRunner"), tests[1].ExecutorUri);
+            // A .vgdbtestcontainer points at the same settings, and its tests keep their IDs.
+            File.WriteAllText(Path.Combine(_Dir, "p.vgdbtestcontainer"), _Settings + "\n{00000000-0000-0000-0000-000000000000}");
+            Assert.Equal(tests.Select(t => t.Id).OrderBy(i => i), Discover(Path.Combine(_Dir, "p.vgdbtestcontainer")).Select(t => t.Id).OrderBy(i => i));
+        }
+
+        [Fact]
+        public void RunsAllTestsAndReportsOutcomesWithMessages()
+        {
+            var recorder = new Recorder();
+            new ObraVikTestExecutor().RunTests(new[] { _Settings }, null, recorder);
+
+            var results = recorder.Results.ToDictionary(r => r.TestCase.FullyQualifiedName);
+            Assert.Equal(new[] { "Addition", "Crash", "Subtraction", "Warning" }, results.Keys.OrderBy(k => k));
+            Assert.Equal(TestOutcome.Passed, results["Addition"].Outcome);
+            Assert.Equal(TestOutcome.Passed, results["Warning"].Outcome);
+            Assert.Equal(TestOutcome.Failed, results["Subtraction"].Outcome);
+            Assert.Equal("expected 1, got 2", results["Subtraction"].ErrorMessage.Trim());
+            Assert.StartsWith("at test_Subtraction in SampleTests.c:line ", results["Subtraction"].ErrorStackTrace);
+            // The program exits in the middle of Crash: the engine's message fails it.
+            Assert.Equal(TestOutcome.Failed, results["Crash"].Outcome);
+            Assert.Contains(recorder.Messages, m => m.StartsWith("Error: SampleTests exited with code 3"));
+            Assert.Contains(recorder.Messages, m => m.StartsWith("Warning: only a warning"));
+        }
+
+        [Fact]
+        public void RunsOnlySelectedTests()
+        {
+            var selected = Discover(_Settings).Where(t => t.FullyQualifiedName == "Subtraction" || t.FullyQualifiedName == "Warning").ToList();
+            var recorder = new Recorder();
+            new ObraVikTestExecutor().RunTests(selected, null, recorder);
+
+            Assert.Equal(new[] { "Subtraction", "Warning" }, recorder.Results.Select(r => r.TestCase.FullyQualifiedName).OrderBy(n => n));
+            Assert.Same(selected[0], recorder.Results.Single(r => r.TestCase.FullyQualifiedName == selected[0].FullyQualifiedName).TestCase);
+        }
+    }
+}
