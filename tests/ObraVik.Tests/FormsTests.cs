@@ -8,7 +8,15 @@ using Xunit;
 
 namespace ObraVik.Tests
 {
+    // WinForms is driven from one thread in the program; libgdiplus (pango) crashes when two test
+    // threads measure text at once, so the tests that make controls run alone, not in parallel.
+    [CollectionDefinition("WinForms screens", DisableParallelization = true)]
+    public class WinFormsScreens
+    {
+    }
+
     // The WinForms screens of the C/C++ editor and the bases they derive from; run under Xvfb.
+    [Collection("WinForms screens")]
     public class FormsTests
     {
         static void PumpUntil(Func<bool> done)
@@ -33,8 +41,10 @@ namespace ObraVik.Tests
             using (var dialog = new EngineChoiceDialog("ObraVik"))
             {
                 dialog.UseClang = true;
+                bool shown = false;
+                dialog.Shown += (s, e) => shown = true;
                 dialog.Show();
-                Application.DoEvents();
+                PumpUntil(() => shown);
                 var cont = Find<Button>(dialog, "button1");
                 Assert.Contains("ObraVik has detected", Find<Label>(dialog, "label2").Text);
                 Assert.False(dialog.UseClang);
@@ -44,6 +54,37 @@ namespace ObraVik.Tests
                 Assert.False(dialog.UseClang);
                 dialog.Close();
             }
+        }
+
+        [Fact]
+        public void SuggestionListSizesToItsVisibleRowsAndClampsTheSelection()
+        {
+            using (var list = new SuggestionListControl())
+            {
+                var few = list.ComputeSize(new Size(100, 13), 3, 10, null);
+                var many = list.ComputeSize(new Size(100, 13), 20, 10, null);
+                // Rows are the taller of text (13) and icon (16) plus 4: 20 px.
+                Assert.Equal(60, few.Height);
+                Assert.Equal(200, many.Height);
+                Assert.True(many.Width > few.Width);
+                int changes = 0;
+                list.SelectionChanged += (s, e) => changes++;
+                list.SelectItem(25);
+                Assert.Equal(19, list.SelectedIndex);
+                Assert.Equal(1, changes);
+            }
+        }
+
+        // The screens read their images from the program's resources (pre-serialized; read back
+        // through System.Resources.Extensions).
+        [Theory]
+        [InlineData("CppLanguageService.Properties.Resources", "led_red", typeof(Bitmap))]
+        [InlineData("WelcomeDialog", "pictureBox1.Image", typeof(Bitmap))]
+        [InlineData("CreateStubForm", "$this.Icon", typeof(Icon))]
+        public void ScreenImagesLoadFromTheProgram(string set, string name, Type type)
+        {
+            var images = new System.Resources.ResourceManager(set, typeof(EngineChoiceDialog).Assembly);
+            Assert.IsType(type, images.GetObject(name));
         }
 
         class TestDialog : DialogFormBase
@@ -209,6 +250,10 @@ namespace ObraVik.Tests
                 // Hiding a category drops its group from the expanded nodes.
                 buttons[0].PerformClick();
                 Assert.Equal(new[] { "[calls from main]" }, tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+                // Showing another tree replaces the category buttons on the toolbar.
+                view.NavigateTo(new TreeBrowserView.TreeBrowserNode(provider));
+                Assert.Equal(2, strip.Items.Count);
                 form.Close();
             }
         }
