@@ -2,12 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
 using BSPEngine;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Adapter;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Logging;
 using ObraVik;
+using ObraVik.TestEngine;
 using ObraVikTestExtensionShared;
 using TestTestDiscoverer;
 using Xunit;
@@ -116,6 +120,51 @@ namespace ObraVik.Tests
 
             Assert.Equal(new[] { "Subtraction", "Warning" }, recorder.Results.Select(r => r.TestCase.FullyQualifiedName).OrderBy(n => n));
             Assert.Same(selected[0], recorder.Results.Single(r => r.TestCase.FullyQualifiedName == selected[0].FullyQualifiedName).TestCase);
+        }
+
+        [Fact]
+        public void TakesResultsFromTheDebugSessionPipe()
+        {
+            string pipeID = Guid.NewGuid().ToString();
+            using (var server = new NamedPipeServerStream(pipeID, PipeDirection.InOut))
+            {
+                // Plays the debug session: reads the request up to its zero byte, answers with the packets.
+                var session = Task.Run(() =>
+                {
+                    server.WaitForConnection();
+                    var request = new List<byte>();
+                    for (int b; (b = server.ReadByte()) > 0;)
+                        request.Add((byte)b);
+                    var start = new byte[] { 2 }.Concat(Encoding.UTF8.GetBytes("Addition")).ToArray();
+                    server.Write(new[] { (byte)start.Length }.Concat(start).ToArray(), 0, start.Length + 1);
+                    var failure = new TestReportingProtocolReader.TestFailedPacket(new[] { new TestReportingProtocolReader.TestFailedPacket.TestObject.ErrorSummary("failed under the debugger") }).Synthesize();
+                    server.Write(failure, 0, failure.Length);
+                    server.Write(new byte[] { 1, 3 }, 0, 2);
+                    server.Flush();
+                    server.Disconnect();
+                    return Encoding.UTF8.GetString(request.ToArray());
+                });
+
+                ObraVikTestExecutor executor;
+                Environment.SetEnvironmentVariable("OBRAVIK_TEST_REPORTING_PIPE_ID", pipeID);
+                try
+                {
+                    executor = new ObraVikTestExecutor();
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("OBRAVIK_TEST_REPORTING_PIPE_ID", null);
+                }
+
+                var recorder = new Recorder();
+                executor.RunTests(new[] { _Settings }, null, recorder);
+
+                Assert.Equal(_Settings + Environment.NewLine + "*", session.Result);
+                var result = recorder.Results.Single();
+                Assert.Equal("Addition", result.TestCase.FullyQualifiedName);
+                Assert.Equal(TestOutcome.Failed, result.Outcome);
+                Assert.Equal("failed under the debugger", result.ErrorMessage.Trim());
+            }
         }
     }
 }
