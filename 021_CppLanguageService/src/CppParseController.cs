@@ -442,24 +442,24 @@ internal partial class CppParseController : IParseService
 		// strictly forward, line by line, with the lexer state carried between lines.
 		order.Sort((x, y) =>
 		{
-			if (spans[x].c != spans[y].c)
-				return spans[x].c.CompareTo(spans[y].c);
-			if (spans[x].d.iStartLine != spans[y].d.iStartLine)
-				return spans[x].d.iStartLine.CompareTo(spans[y].d.iStartLine);
-			return spans[x].d.iStartIndex.CompareTo(spans[y].d.iStartIndex);
+			if (spans[x].FileName != spans[y].FileName)
+				return spans[x].FileName.CompareTo(spans[y].FileName);
+			if (spans[x].Span.iStartLine != spans[y].Span.iStartLine)
+				return spans[x].Span.iStartLine.CompareTo(spans[y].Span.iStartLine);
+			return spans[x].Span.iStartIndex.CompareTo(spans[y].Span.iStartIndex);
 		});
 
 		CppCompletionSource tokenizer = engine.CreateCompletionHelper();
 		BraceScanState state = null;
 		foreach (int j in order)
 		{
-			if (!string.IsNullOrEmpty(spans[j].c))
+			if (!string.IsNullOrEmpty(spans[j].FileName))
 			{
 				// A new file name resets the scan state, so spans for the same file must stay
 				// adjacent, which the sort above guarantees.
-				if (state == null || spans[j].c != state.FileName)
+				if (state == null || spans[j].FileName != state.FileName)
 				{
-					state = new BraceScanState { FileName = spans[j].c };
+					state = new BraceScanState { FileName = spans[j].FileName };
 					try
 					{
 						// The open document is taken from the in-memory buffer so unsaved edits
@@ -476,7 +476,7 @@ internal partial class CppParseController : IParseService
 				if (state.Lines == null)
 					continue;
 
-				int line = spans[j].d.iStartLine;
+				int line = spans[j].Span.iStartLine;
 				if (line >= state.Lines.Length)
 					continue;
 				// Tokenizes every line up to the target one, not just the target, because Kind
@@ -484,7 +484,7 @@ internal partial class CppParseController : IParseService
 				while (state.LastLine < line)
 					state.Tokens = tokenizer.TokenizeWithState(state.Lines[++state.LastLine], ref state.Kind, true);
 
-				int column = spans[j].d.iStartIndex;
+				int column = spans[j].Span.iStartIndex;
 				if (state.Tokens == null)
 					continue;
 				foreach (var token in state.Tokens)
@@ -492,24 +492,24 @@ internal partial class CppParseController : IParseService
 					if (column >= token.Start && column < token.End)
 					{
 						var span = spans[j];
-						span.d.iStartIndex = token.Start;
+						span.Span.iStartIndex = token.Start;
 						// An include path may be split into several tokens; the span is widened to
 						// the last include-path token on the line so the whole file name is
 						// highlighted.
 						if (token.Kind == CompletionMode.TokenKind.IncludePath)
 						{
-							span.d.iEndIndex = token.End;
+							span.Span.iEndIndex = token.End;
 							for (int q = state.Tokens.Length - 1; q >= 0; q--)
 							{
 								if (state.Tokens[q].Kind == CompletionMode.TokenKind.IncludePath)
 								{
-									span.d.iEndIndex = state.Tokens[q].End;
+									span.Span.iEndIndex = state.Tokens[q].End;
 									break;
 								}
 							}
 						}
 						else
-							span.d.iEndIndex = token.End;
+							span.Span.iEndIndex = token.End;
 
 						// SourceSpan fields are edited on a copy, so the modified value has to be
 						// written back into the list.

@@ -118,7 +118,7 @@ internal abstract class CreateFromUseAction
     {
         try
         {
-            switch ((UnresolvedSymbolKind)span.Kind)
+            switch ((UnresolvedSymbolKind)span.UnresolvedKind)
             {
                 case UnresolvedSymbolKind.UnrecognizedCall:
                 case UnresolvedSymbolKind.UnrecognizedIdentifier:
@@ -133,7 +133,7 @@ internal abstract class CreateFromUseAction
                         // then gets a constructor stub, anything else a function stub.
                         if (ctx.HasInsertPosition)
                         {
-                            if (span.Kind == (int)UnresolvedSymbolKind.UnrecognizedStructure) return new CreateConstructorStubAction(ctx, newctx, true);
+                            if (span.UnresolvedKind == (int)UnresolvedSymbolKind.UnrecognizedStructure) return new CreateConstructorStubAction(ctx, newctx, true);
                             return new CreateFunctionStubAction(ctx, newctx, string.Format("Create function/method stub for '{0}'", ctx.Name));
                         }
                         else if (ctx.HasInitializerSpan) return new CreateFieldStubAction(ctx, newctx);

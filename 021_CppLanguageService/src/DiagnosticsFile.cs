@@ -620,31 +620,31 @@ internal class DiagnosticsFile : IDisposable
 					span = ri.e();
 				}
 				string prefix = "";
-				q41 lc;
+				ErrorKind lc;
 				switch (x.c)
 				{
 					case l4.z:
-						lc = q41.e;
+						lc = ErrorKind.Fatal;
 						prefix = "Error: ";
 						break;
 					case l4.m:
-						lc = q41.b;
+						lc = ErrorKind.Error;
 						prefix = "Error: ";
 						break;
 					case l4.o:
-						lc = q41.d;
+						lc = ErrorKind.Warning;
 						prefix = "Warning: ";
 						break;
 					case l4.c:
-						lc = q41.c;
+						lc = ErrorKind.Information;
 						break;
 					// Severities not listed get no error-list entry.
 					default:
 						continue;
 				}
-				// h packs two values: the low 24 bits go to f and the top 8 bits to b. For
+				// h packs two values: the low 24 bits go to UnresolvedKind and the top 8 bits to b. For
 				// example, 0x0300002A gives f = 42 and b = 3.
-				ret.Add(new FileSpan() { c = n, a = "[Clang IntelliSense] " + prefix + x.b, d = span, g = lc, e = s, f = x.h & 0xffffff, b = x.h >> 24 });
+				ret.Add(new FileSpan() { FileName = n, Text = "[Clang IntelliSense] " + prefix + x.b, Span = span, Kind = lc, e = s, UnresolvedKind = x.h & 0xffffff, b = x.h >> 24 });
 			}
 		}
 		try
@@ -668,14 +668,14 @@ internal class DiagnosticsFile : IDisposable
 					var tags = new List<Dravidor.LanguageServices.Interfaces.IStaticSmartTag>();
 					for (int i = 0; i < r.Length; i++)
 					{
-						if (!SymbolUtilities.PathsEqual(r[i].c, fileName))
+						if (!SymbolUtilities.PathsEqual(r[i].FileName, fileName))
 							continue;
-						TextPoint rangeStart = new TextPoint(r[i].d.iStartLine, r[i].d.iStartIndex);
-						TextPoint rangeEnd = new TextPoint(r[i].d.iEndLine, r[i].d.iEndIndex);
+						TextPoint rangeStart = new TextPoint(r[i].Span.iStartLine, r[i].Span.iStartIndex);
+						TextPoint rangeEnd = new TextPoint(r[i].Span.iEndLine, r[i].Span.iEndIndex);
 						// Spans are moved through the edits tracked since parsing. If either end
 						// cannot be followed, the span is left as it was.
 						if (this.TryNormalize(ref rangeStart, TextChangeTracker.MatchMode.Any) && this.TryNormalize(ref rangeEnd, TextChangeTracker.MatchMode.Any))
-							r[i].d = new ReferenceQuery(rangeStart, rangeEnd).e();
+							r[i].Span = new ReferenceQuery(rangeStart, rangeEnd).e();
 
 						CreateFromUseAction dt = CreateFromUseAction.Create(r[i], context, completion, buffer.Text);
 
