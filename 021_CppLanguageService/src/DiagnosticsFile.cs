@@ -643,7 +643,7 @@ internal class DiagnosticsFile : IDisposable
 						continue;
 				}
 				// h packs two values: the low 24 bits go to UnresolvedKind and the top 8 bits to b. For
-				// example, 0x0300002A gives f = 42 and b = 3.
+				// example, 0x0300002A gives UnresolvedKind = 42 and b = 3.
 				ret.Add(new FileSpan() { FileName = n, Text = "[Clang IntelliSense] " + prefix + x.b, Span = span, Kind = lc, e = s, UnresolvedKind = x.h & 0xffffff, b = x.h >> 24 });
 			}
 		}
