@@ -490,7 +490,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 		TranslationUnitRequest request = null;
 		try
 		{
-			ParseContext context = Backend.HostServices.GetActiveDocumentContext() as ParseContext;
+			ParseContext context = Backend.HostServices.GetActiveCodeMap() as ParseContext;
 			request = _CodeSenseManager.Run(x => x.RequestTranslationUnit(file, true, !createIfMissing, false, context?.Unit ?? default(SourceFile), true), false);
 		}
 		catch (Exception exc)
@@ -1084,7 +1084,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 
 			if (offset < nextLength)
 			{
-				return new SourceSpan() { StartLine = lineNumber, EndLine = lineNumber, StartColumn = offset - lineStart, EndColumn = offset - lineStart };
+				return new SourceSpan() { StartLine = lineNumber, EndLine = lineNumber, StartIndex = offset - lineStart, EndIndex = offset - lineStart };
 			}
 
 			lineStart = nextLength;
@@ -1145,7 +1145,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 	}
 	public bool IsViewHandle(IntPtr handle)
 	{
-		return _ManagerConfiguration.HostServices.IsViewHandle(handle);
+		return _ManagerConfiguration.HostServices.IsPreviewWindow(handle);
 	}
 	public ThemeColors GetProjectSettings()
 	{
@@ -1158,7 +1158,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 			_ManagerConfiguration.Dte.ActiveDocument?.Activate();
 			return null;
 		}
-		return _ManagerConfiguration.HostServices.OpenDocument(file, span, true);
+		return _ManagerConfiguration.HostServices.OpenDocumentAt(file, span, true);
 	}
 	public ImageList Images
 	{
@@ -1310,13 +1310,13 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 	}
 	public bool IsExcludedProject
 	{
-		get { return _ManagerConfiguration.projectManager.IsExcluded(_ProjectFile); }
+		get { return _ManagerConfiguration.projectManager.CanAccessSettings(_ProjectFile); }
 	}
 	public void ReplaceBackend(string oldPath, string newPath)
 	{
 		try
 		{
-			if (!_ManagerConfiguration.HostServices.ReplaceBackend(oldPath, newPath))
+			if (!_ManagerConfiguration.HostServices.UpdateFileText(oldPath, newPath))
 				ProjectBackendComponent.WarningFormat("Cannot replace backend for renamed {0}. Please reopen the file.", new object[] { oldPath });
 		}
 		catch (Exception exc)
