@@ -16,7 +16,7 @@ internal static class PreprocessorHelper
         if (token.e == null)
             return default(TextPoint);
 
-        return new TextPoint(token.e.a, atEnd ? token.c.a : token.c.c);
+        return new TextPoint(token.e.a, atEnd ? token.c.End : token.c.Start);
     }
 
     /// <summary>
@@ -31,7 +31,7 @@ internal static class PreprocessorHelper
 
         // The span starts and ends on the token's single line; columns are taken from the token's
         // start and end fields.
-        return new SourceSpan { c = token.e.a, d = token.e.a, e = token.c.c, a = token.c.a };
+        return new SourceSpan { StartLine = token.e.a, EndLine = token.e.a, StartIndex = token.c.Start, EndIndex = token.c.End };
     }
 
     /// <summary>
@@ -90,7 +90,7 @@ internal static class PreprocessorHelper
         /// <param name="request"></param>
         /// <param name="context"></param>
         public LineTokenizer(ParseRequest request, ParseContext context)
-            : this(context, request.p, request.e, request.q, request.k)
+            : this(context, request.Text, request.Line, request.Column, request.TextBuffer)
         {
         }
 
@@ -132,14 +132,14 @@ internal static class PreprocessorHelper
             if (column > lineText.Length)
                 column = lineText.Length;
 
-            var preprocessor = context.a2;
-            var tk = (CppCompletionSource)context.y4.CreateCompletionSource();
+            var preprocessor = context.IsCpp;
+            var tk = (CppCompletionSource)context.Engine.CreateScanner();
 
             // If the stored lexer state for the line can't be read, tokenizing starts as plain
             // code, which can misread a line inside a block comment.
             try
             {
-                startingState_ = CppCompletionSource.GetTokenKind(iDoc.c_2(line));
+                startingState_ = CppCompletionSource.GetTokenKind(iDoc.GetTokenAt(line, 0).State);
             }
             catch
             {
@@ -176,10 +176,10 @@ internal static class PreprocessorHelper
             {
                 // A token that strictly contains the caret wins outright. Otherwise tokens
                 // touching the caret are collected, up to two (one ending and one starting there).
-                if (tokens_[i].c < pos_ && tokens_[i].a > pos_)
+                if (tokens_[i].Start < pos_ && tokens_[i].End > pos_)
                     return new TokenLocation[] { new TokenLocation { Line = line_, Token = tokens_[i] } };
 
-                if (tokens_[i].a == pos_ || tokens_[i].c == pos_)
+                if (tokens_[i].End == pos_ || tokens_[i].Start == pos_)
                     ret.Add(new TokenLocation { Line = line_, Token = tokens_[i] });
             }
 
@@ -194,7 +194,7 @@ internal static class PreprocessorHelper
         public string GetTokenText(TokenLocation t)
         {
             // Substring takes a length, so b() is the token's length in chars, not its end column.
-            return GetLineText(t.Line).Substring(t.Token.c, t.Token.b());
+            return GetLineText(t.Line).Substring(t.Token.Start, t.Token.GetLength());
         }
 
         private readonly CompletionContext doc_;
@@ -245,7 +245,7 @@ internal static class PreprocessorHelper
             {
                 try
                 {
-                    state = CppCompletionSource.GetTokenKind(this.doc_.g(startLine, 0).b);
+                    state = CppCompletionSource.GetTokenKind(this.doc_.GetTokenAt(startLine, 0).State);
                 }
                 catch
                 {
@@ -265,7 +265,7 @@ internal static class PreprocessorHelper
                     {
                         try
                         {
-                            state = CppCompletionSource.GetTokenKind(this.doc_.g(line, 0).b);
+                            state = CppCompletionSource.GetTokenKind(this.doc_.GetTokenAt(line, 0).State);
                         }
                         catch { }
                     }
@@ -276,7 +276,7 @@ internal static class PreprocessorHelper
                 // Whole preprocessor lines are skipped, so a search doesn't step into directives.
                 if (skip_non_essential)
                 {
-                    if (tokens != null && tokens.Length > 0 && tokens[0].e == CompletionMode.TokenKind.Preprocessor)
+                    if (tokens != null && tokens.Length > 0 && tokens[0].Kind == CompletionMode.TokenKind.Preprocessor)
                         continue;
                 }
 
@@ -288,12 +288,12 @@ internal static class PreprocessorHelper
                     {
                         if (forward)
                         {
-                            if (tokens[i].c < startColumn)
+                            if (tokens[i].Start < startColumn)
                                 continue;
                         }
                         else
                         {
-                            if (tokens[i].c > startColumn)
+                            if (tokens[i].Start > startColumn)
                                 continue;
                         }
                     }
@@ -325,7 +325,7 @@ internal static class PreprocessorHelper
             {
                 try
                 {
-                    state = CppCompletionSource.GetTokenKind(doc_.c_2(iLine));
+                    state = CppCompletionSource.GetTokenKind(doc_.GetTokenAt(iLine, 0).State);
                 }
                 catch
                 {
@@ -349,24 +349,235 @@ internal static class PreprocessorHelper
                 if (arr != null && arr.Length > 0)
                 {
                     if (macro_lines != null)
-                        if (arr[0].e == CompletionMode.TokenKind.Preprocessor)
+                        if (arr[0].Kind == CompletionMode.TokenKind.Preprocessor)
                         {
                             macro_lines.Add(v);
                         }
 
                     // A one-char last token that is a backslash marks a line continuation.
                     var lt = arr[arr.Length - 1];
-                    if (lt.b() == 1 && lt.c < str.Length && str[lt.c] == '\\')
+                    if (lt.GetLength() == 1 && lt.Start < str.Length && str[lt.Start] == '\\')
                         v.b = true;
 
-                    if (lt.e == CompletionMode.TokenKind.Comment && lt.b() >= 2 && lt.a <= str.Length && str[lt.c+1] != '/')
+                    if (lt.Kind == CompletionMode.TokenKind.Comment && lt.GetLength() >= 2 && lt.End <= str.Length && str[lt.Start+1] != '/')
                     {
-                        if (str[lt.a-2] != '*' || str[lt.a-1] != '/')
+                        if (str[lt.End-2] != '*' || str[lt.End-1] != '/')
                             v.b = true;
                     }
                 }
 
                 yield return new KeyValuePair<SourceTokens.LineEntry, CompletionMode.LexToken[]>(v,  arr);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Finds the statement that starts with the keyword (for, while, do, switch, if, else) at the
+    /// given position. SpanStart..SpanEnd is the statement; its regions are its own keywords (open:
+    /// the keyword, the while of a do-while, the else branches of an if) and the jump keywords that
+    /// belong to it (closed: break and continue of a loop; case, default and break of a switch).
+    /// Returns null when there is no such keyword there.
+    /// </summary>
+    internal static RegionTracker e(LineTokenizer tokenizer, int line, int column)
+    {
+        var scanner = new StatementScanner(tokenizer, tokenizer.EnumerateTokens(true, column, line));
+        if (!scanner.Next() || scanner.Current.Token.Kind != CompletionMode.TokenKind.Keyword)
+            return null;
+
+        string keyword = scanner.Text;
+        bool isLoop = keyword == "for" || keyword == "while" || keyword == "do";
+        bool isSwitch = keyword == "switch";
+        if (!isLoop && !isSwitch && keyword != "if" && keyword != "else")
+            return null;
+
+        scanner.Tracker.SpanStart = scanner.Current.Start;
+        scanner.Statement(isLoop || isSwitch, isLoop, isSwitch, true);
+        scanner.Tracker.SpanEnd = scanner.End;
+        return scanner.Tracker;
+    }
+
+    /// <summary>
+    /// Reads C/C++ statements token by token, recording into Tracker the keywords that belong to the
+    /// statement being followed.
+    /// </summary>
+    private class StatementScanner
+    {
+        private readonly LineTokenizer tokenizer_;
+        private readonly IEnumerator<TokenLocation> tokens_;
+        private bool done_;
+        private int steps_;
+        public TokenLocation Current;
+        public TextPoint End;
+        public readonly RegionTracker Tracker = new RegionTracker();
+
+        public StatementScanner(LineTokenizer tokenizer, IEnumerable<TokenLocation> tokens)
+        {
+            tokenizer_ = tokenizer;
+            tokens_ = tokens.GetEnumerator();
+        }
+
+        public string Text
+        {
+            get { return done_ ? null : tokenizer_.GetTokenText(Current); }
+        }
+
+        public bool Next()
+        {
+            steps_++;
+            if (!done_ && Current.Token.GetLength() > 0)
+                End = Current.End;
+            done_ = !tokens_.MoveNext();
+            if (!done_)
+                Current = tokens_.Current;
+            return !done_;
+        }
+
+        private void Record(bool isOpen)
+        {
+            Tracker.AddRegion(new SourceTokens.SourceToken { b = Text, c = Current.Token, e = new SourceTokens.LineEntry { a = Current.Line } }, isOpen);
+        }
+
+        /// <summary>
+        /// Skips a bracketed group that starts at the current token, if there is one.
+        /// </summary>
+        private void SkipGroup()
+        {
+            if (Text != "(")
+                return;
+
+            int depth = 0;
+            do
+            {
+                if (Text == "(")
+                    depth++;
+                else if (Text == ")")
+                    depth--;
+                Next();
+            } while (!done_ && depth > 0);
+        }
+
+        /// <summary>
+        /// Reads one statement from the current token. The flags tell whether the innermost loop or
+        /// switch around it is the statement being followed (so that its break, continue, case and
+        /// default belong to it); own marks the followed statement's own keywords.
+        /// </summary>
+        public void Statement(bool breakIsOurs, bool continueIsOurs, bool caseIsOurs, bool own = false)
+        {
+            if (done_)
+                return;
+
+            string text = Text;
+            if (text == "{")
+            {
+                Next();
+                while (!done_ && Text != "}")
+                {
+                    // A stray closing bracket ends no statement; it is stepped over.
+                    int before = steps_;
+                    Statement(breakIsOurs, continueIsOurs, caseIsOurs);
+                    if (steps_ == before)
+                        Next();
+                }
+                Next();
+                return;
+            }
+
+            if (Current.Token.Kind == CompletionMode.TokenKind.Keyword)
+            {
+                switch (text)
+                {
+                    case "for":
+                    case "while":
+                        if (own)
+                            Record(true);
+                        Next();
+                        SkipGroup();
+                        if (Text == ";")
+                            Next();
+                        else
+                            Statement(own, own, own ? false : caseIsOurs);
+                        return;
+                    case "do":
+                        if (own)
+                            Record(true);
+                        Next();
+                        Statement(own, own, own ? false : caseIsOurs);
+                        if (Text == "while")
+                        {
+                            if (own)
+                                Record(true);
+                            Next();
+                            SkipGroup();
+                        }
+                        if (Text == ";")
+                            Next();
+                        return;
+                    case "switch":
+                        if (own)
+                            Record(true);
+                        Next();
+                        SkipGroup();
+                        Statement(own, own ? false : continueIsOurs, own);
+                        return;
+                    case "if":
+                    case "else":
+                        if (own)
+                            Record(true);
+                        Next();
+                        if (text == "if")
+                        {
+                            SkipGroup();
+                            Statement(breakIsOurs, continueIsOurs, caseIsOurs);
+                        }
+                        else
+                        {
+                            // "else if" continues the chain: its if belongs to it as well.
+                            Statement(breakIsOurs, continueIsOurs, caseIsOurs, own && Text == "if");
+                            return;
+                        }
+                        if (Text == "else")
+                            Statement(breakIsOurs, continueIsOurs, caseIsOurs, own);
+                        return;
+                    case "break":
+                    case "continue":
+                        if (text == "break" ? breakIsOurs : continueIsOurs)
+                            Record(false);
+                        Next();
+                        if (Text == ";")
+                            Next();
+                        return;
+                    case "case":
+                    case "default":
+                        if (caseIsOurs)
+                            Record(false);
+                        while (!done_ && Text != ":" && Text != "}")
+                            Next();
+                        if (Text == ":")
+                            Next();
+                        return;
+                }
+            }
+
+            // Any other statement runs to its ';' outside brackets; a '}' that closes the block
+            // around it ends it as well and is left for the block.
+            int depth = 0;
+            while (!done_)
+            {
+                text = Text;
+                if (text == "(" || text == "[" || text == "{")
+                    depth++;
+                else if (text == ")" || text == "]" || text == "}")
+                {
+                    if (depth == 0)
+                        return;
+                    depth--;
+                }
+                else if (text == ";" && depth == 0)
+                {
+                    Next();
+                    return;
+                }
+                Next();
             }
         }
     }
@@ -391,7 +602,7 @@ internal static class PreprocessorHelper
                 if (!regions[i].IsOpen)
                 {
                     var entry = regions[i];
-                    if (entry.Span == null || entry.Span.c != g.Line || entry.Span.a < g.Token.c || entry.Span.e >= g.Token.a)
+                    if (entry.Span == null || entry.Span.StartLine != g.Line || entry.Span.EndIndex < g.Token.Start || entry.Span.StartIndex >= g.Token.End)
                         continue;
                 }
 
@@ -450,17 +661,17 @@ internal static class PreprocessorHelper
 
         public SourceSpan ToSpan()
         {
-            return new SourceSpan { c = Line, d = Line, e = Token.c, a = Token.a };
+            return new SourceSpan { StartLine = Line, EndLine = Line, StartIndex = Token.Start, EndIndex = Token.End };
         }
 
         public TextPoint Start
         {
-            get { return new TextPoint(Line, Token.c); }
+            get { return new TextPoint(Line, Token.Start); }
         }
 
         public TextPoint End
         {
-            get { return new TextPoint(Line, Token.a); }
+            get { return new TextPoint(Line, Token.End); }
         }
     }    
 }
