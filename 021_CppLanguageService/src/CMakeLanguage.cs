@@ -24,7 +24,7 @@ public class CMakeLanguage : LanguageBase, IDisposable {
 	private readonly CommentSettings commentSettings;
 	private readonly ColorItem[] colorItems;
 
-	public bool AutoOutlining {
+	public bool SupportsCodeNavigation {
 		get {
 			return false;
 		}
@@ -93,16 +93,16 @@ public class CMakeLanguage : LanguageBase, IDisposable {
 	public void Dispose() {
 	}
 
-	public bool SupportsCompletion {
+	public bool IsEnabled {
 		get {
 			return false;
 		}
 	}
 
-	public void OnLoad(string path) {
+	public void LogInfo(string text) {
 	}
 
-	public bool SupportsFolding {
+	public bool IsAvailable {
 		get {
 			return true;
 		}
@@ -114,7 +114,7 @@ public class CMakeLanguage : LanguageBase, IDisposable {
 	public void SetImageList(System.Windows.Forms.ImageList images) {
 	}
 
-	public bool SupportsSpellCheck {
+	public bool AutoBracesEnabled {
 		get {
 			return false;
 		}

@@ -15,4 +15,18 @@ public interface CompletionContext
 	/// The line break that ends the given line.
 	/// </summary>
 	string GetNewLine(int line);
+
+	string GetText();
+
+	string GetText(int startLine, int startIndex, int endLine, int endIndex);
+
+	/// <summary>
+	/// Counts the edits of the document, so a result can be matched to the text it was computed on.
+	/// </summary>
+	int ChangeCount { get; }
+
+	/// <summary>
+	/// The token at a line and column, as the editor's colourizer sees it.
+	/// </summary>
+	TokenSpan GetTokenAt(int line, int column);
 }

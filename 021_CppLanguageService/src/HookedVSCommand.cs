@@ -3,4 +3,7 @@
 /// </summary>
 public enum HookedVSCommand
 {
+	CodeMap,
+	SymbolSearch,
+	Reformat
 }

@@ -6,16 +6,13 @@ using System.Windows.Forms;
 public interface IImageListProvider
 {
     /// <summary>
-    /// Every icon in the list is expected to share this width and the height below.
+    /// Index of the error icon; WarningIconIndex and InfoIconIndex give the other two.
     /// </summary>
     int IconWidth { get; }
 
     ImageList GetImageList();
 
-    int IconHeight { get; }
+    int WarningIconIndex { get; }
 
-    /// <summary>
-    /// Valid icon indexes run from 0 to IconCount - 1.
-    /// </summary>
-    int IconCount { get; }
+    int InfoIconIndex { get; }
 }

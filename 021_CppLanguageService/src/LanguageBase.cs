@@ -40,4 +40,26 @@ public interface LanguageBase : IDisposable
 	CompletionSource ProjectSettingsProvider { get; }
 
 	void ReportError(Exception exception);
+
+	/// <summary>
+	/// The language brings its own completion list (the host creates a ListCompletionSet for it).
+	/// </summary>
+	bool IsEnabled { get; }
+
+	/// <summary>
+	/// The host watches saves in the running document table for this language.
+	/// </summary>
+	bool IsAvailable { get; }
+
+	/// <summary>
+	/// Typing a bracket around a selection wraps the selection in the bracket pair.
+	/// </summary>
+	bool AutoBracesEnabled { get; }
+
+	/// <summary>
+	/// Background checks of the document run on the host's parse thread.
+	/// </summary>
+	bool SupportsCodeNavigation { get; }
+
+	void LogInfo(string text);
 }

@@ -23,7 +23,7 @@ public class MakefileLanguage : LanguageBase, IDisposable
         get { return languageVersion; }
     }
 
-    public bool IsCaseSensitive
+    public bool SupportsCodeNavigation
     {
 	    get { return false; }
     }
@@ -89,16 +89,16 @@ public class MakefileLanguage : LanguageBase, IDisposable
 	{
 	}
 
-	public bool SupportsCodeSense
+	public bool IsEnabled
 	{
 		get { return false; }
     }
 
-	public void SetFileName(string fileName)
+	public void LogInfo(string text)
 	{
 	}
 
-	public bool IsEnabled
+	public bool IsAvailable
 	{
 		get { return true; }
 	}
@@ -107,7 +107,7 @@ public class MakefileLanguage : LanguageBase, IDisposable
     {
     }
 
-	public bool SupportsOutlining { get { return false; } }
+	public bool AutoBracesEnabled { get { return false; } }
     public IImageListProvider Checker { get { return null; } }
 	public CompletionSource ProjectSettingsProvider { get { return null; } }
 	public void ReportError(Exception exception)

@@ -16,6 +16,11 @@ public class ParseResult
 	public ParseResult.INavigationTarget NavigationTarget;
 	public ParseResult.IMethodTipSource MethodTip;
 	public ParseResult.IQuickInfoSource QuickInfo;
+	/// <summary>
+	/// Set when the language shows the results of a check itself; the host then leaves the
+	/// outline and the error list to it.
+	/// </summary>
+	public RegionTracker ParserOutput;
 
 	public ParseResult()
 	{
@@ -52,15 +57,31 @@ public class ParseResult
 		KeyValuePair<string, SourceSpan> GetVariableValueLocation(ParseResult.NavigationKind kind, IVsTextView view, int line, int column);
 	}
 
+	/// <summary>
+	/// The overloads shown in a method tip. The host keeps it between requests while the caret stays
+	/// in the same argument list, and disposes it when it is replaced.
+	/// </summary>
 	public interface IMethodTipSource
 	{
+		DeclarationInfo[] Overloads { get; }
+
+		int OverloadCount { get; }
+
+		/// <summary>
+		/// False when the position or text no longer belongs to this tip's argument list.
+		/// </summary>
+		bool TrySetCurrentParameter(int line, int column, string text);
+
+		ParseResult.ArgumentHint ArgumentSpan { get; }
 	}
 
 	/// <summary>
-	/// The brackets around a method's parameter list; a zero character means the default one.
+	/// Where a method's argument list starts and the brackets around it; a zero character means the
+	/// default one.
 	/// </summary>
-	public struct DelimiterSet
+	public struct ArgumentHint
 	{
+		public TextPoint Start;
 		public char Open;
 		public char Close;
 	}

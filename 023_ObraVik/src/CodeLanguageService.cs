@@ -45,7 +45,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
     public CodeLanguageService(LanguageBase l)
     {
         m_Language = l;
-        l.InitLanguageService(this);
+        l.SetSource(this);
     }
 
     private class RunningDocTableWatcher : IDisposable, IVsRunningDocTableEvents
@@ -112,7 +112,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
 
         // Save notifications from the running document table are subscribed to only when the
         // language asks for them. Without that subscription OnDocSaved never runs.
-        if (m_Language.NeedsEndOfFileTrimmedHack())
+        if (m_Language.IsAvailable)
             m_RdtEvents = new RunningDocTableWatcher(this);
 
         m_UiShell = GetService(typeof(SVsUIShell)) as IVsUIShell;
@@ -181,7 +181,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         ParseRequestWrapper stateProxy = new ParseRequestWrapper(this, req);
 
         if (req.Reason == ParseReason.Goto)
-            m_Language.WriteLineToLog("Starting GoTo parsing");
+            m_Language.LogInfo("Starting GoTo parsing");
 
         LanguageSource lsSrc = stateProxy.TextBuffer as LanguageSource;
 
@@ -192,12 +192,12 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
             if (ErrorHandler.Succeeded(req.View.GetCaretPos(out int line, out int col)) && line == req.Line && col == req.Col + 1)
                 req.Col = col;
 
-            NavigationHelper.ParseCacheEntry srv = null;
+            ParseResult.IMethodTipSource srv = null;
             if (lsSrc != null && lsSrc.providerHandle != null)
             {
                 // The cached entry is reused only when line, column and text all match. Otherwise
                 // it is disposed and cleared before a new parse replaces it.
-                if (lsSrc.providerHandle.IsMatch(req.Line, req.Col, req.Text))
+                if (lsSrc.providerHandle.TrySetCurrentParameter(req.Line, req.Col, req.Text))
                     srv = lsSrc.providerHandle;
                 else
                 {
@@ -209,17 +209,17 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
             if (srv == null)
             {
                 var svc = m_Language.Parser.ParseSource(stateProxy, false, false);
-                lsSrc.providerHandle = srv = svc.CacheEntry;
+                lsSrc.providerHandle = srv = svc.MethodTip;
             }
 
             // A method-tip request with a usable cache entry returns here. The other reasons fall
             // through to the switch below.
             if (srv != null)
-                return new CppAuthoringScope(default(NavigationHelper), req.View, this, lsSrc)
+                return new CppAuthoringScope(default(ParseResult), req.View, this, lsSrc)
                 {
-                    m_listIM = srv.GetImportedModules(),
-                    m_listQm = srv.GetQuickInfoMembers(),
-                    m_listMembers = srv.GetMembers()
+                    m_listIM = srv.OverloadCount,
+                    m_listQm = srv.ArgumentSpan,
+                    m_listMembers = srv.Overloads
                 };
         }
 
@@ -268,7 +268,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
 
                 return new CppAuthoringScope(svc, req.View, this, lsSrc);
             default:
-                return new CppAuthoringScope(default(NavigationHelper), req.View, this, lsSrc);
+                return new CppAuthoringScope(default(ParseResult), req.View, this, lsSrc);
         }
     }
 
@@ -442,7 +442,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
 
     public override ViewFilter CreateViewFilter(CodeWindowManager mgr, IVsTextView view)
     {
-        var ret = new SnippetViewFilter(mgr, view, this.Host.GetCodeMap());
+        var ret = new SnippetViewFilter(mgr, view, this.Host.AutoBracesEnabled);
         ret.OnSetFocus(view);
         return ret;
     }
@@ -481,10 +481,10 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         m_GuiManager.Enqueue(r, callback);
     }
 
-    public ColorScheme GetInfo()
+    public ThemeColors GetInfo()
     {
         IVsFontAndColorStorage i = GetService(typeof(IVsFontAndColorStorage)) as IVsFontAndColorStorage;
-        ColorScheme r = default(ColorScheme);
+        ThemeColors r = default(ThemeColors);
         IVsUIShell2 ii = (IVsUIShell2)GetService(typeof(SVsUIShell));
         r.ToolWindowText = GetSysColor(ii, unchecked((__VSSYSCOLOREX)(-127)));
         r.ToolWindowBackground = GetSysColor(ii, unchecked((__VSSYSCOLOREX)(-128)));
@@ -1141,7 +1141,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         return new CodeWindowAdornments(window, source);
     }
 
-    public IParseSource GetSourceForView(IVsTextView view)
+    public CompletionContext GetSourceForView(IVsTextView view)
     {
         return GetSource(view) as LanguageSource;
     }
@@ -1156,12 +1156,12 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         get { return codeMapProvider; }
     }
 
-    bool LanguageServiceBase.IsDebugging
+    bool ColorizerSink.IsDebugging
     {
         get { return base.IsDebugging; }
     }
 
-    object LanguageServiceBase.GetService(Type serviceType)
+    object ColorizerSink.GetService(Type serviceType)
     {
         return base.GetService(serviceType);
     }
@@ -1328,7 +1328,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
     public class ErrorTaskProvider : ErrorListProvider
     {
         private readonly CodeLanguageService m_Service;
-        private readonly ErrorIconSet m_Icons;
+        private readonly IImageListProvider m_Icons;
         private ErrorSnapshot m_Snapshot;
         /// <summary>
         /// All three kinds are shown until ApplyFilterOptions replaces the filter.
@@ -1339,18 +1339,18 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
             : base(service.Site)
         {
             m_Service = service;
-            m_Icons = service.Host.GetErrorIconSet();
+            m_Icons = service.Host.Checker;
             ProviderGuid = service.GetLanguageServiceGuid();
             ProviderName = service.Name;
             // The error list keeps tasks in the order they are added, which is the order of the
             // error array.
             MaintainInitialTaskOrder = true;
-            ErrorIconSet icons = service.Host.GetErrorIconSet();
+            IImageListProvider icons = service.Host.Checker;
             if (icons != null)
                 ImageList = icons.GetImageList();
         }
 
-        private DocumentTask CreateTask(ErrorItem error, IVsTextLines buffer, bool inThisFile)
+        private DocumentTask CreateTask(FileSpan error, IVsTextLines buffer, bool inThisFile)
         {
             DocumentTask task;
             MARKERTYPE marker;
@@ -1382,13 +1382,13 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
                 switch (error.Kind)
                 {
                     case ErrorKind.Information:
-                        task.ImageIndex = m_Icons.GetMessageIcon();
+                        task.ImageIndex = m_Icons.InfoIconIndex;
                         break;
                     case ErrorKind.Warning:
-                        task.ImageIndex = m_Icons.GetWarningIcon();
+                        task.ImageIndex = m_Icons.WarningIconIndex;
                         break;
                     default:
-                        task.ImageIndex = m_Icons.GetErrorIcon();
+                        task.ImageIndex = m_Icons.IconWidth;
                         break;
                 }
             }
@@ -1405,7 +1405,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
             return task;
         }
 
-        public void SetErrors(ErrorItem[] errors, IVsTextLines buffer)
+        public void SetErrors(FileSpan[] errors, IVsTextLines buffer)
         {
             // The snapshot is kept so that a later filter change can rebuild the list without
             // fresh errors.
@@ -1434,7 +1434,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
                         bufferPath = bufferPath.Replace('/', '\\').ToLower();
 
                     RunningDocumentTable rdt = new RunningDocumentTable(m_Service.Site);
-                    foreach (ErrorItem error in snapshot.errors)
+                    foreach (FileSpan error in snapshot.errors)
                     {
                         switch (error.Kind)
                         {
@@ -1533,7 +1533,7 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
         private class ErrorSnapshot
         {
             public IVsTextLines buffer;
-            public ErrorItem[] errors;
+            public FileSpan[] errors;
         }
     }
 

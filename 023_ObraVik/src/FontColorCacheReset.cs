@@ -79,7 +79,7 @@ class FontColorCacheReset
     /// from the storage. A null list, a missing service or a failure to open the category all count
     /// as consistent and return false.
     /// </summary>
-    static bool CheckThemeKeys(DTE dte, ObraVikPackageCommon package, IEnumerable<CacheItemInfo> a, StringBuilder log, out string failedItem)
+    static bool CheckThemeKeys(DTE dte, ObraVikPackageCommon package, IEnumerable<ColorItem> a, StringBuilder log, out string failedItem)
     {
         if (a != null) {
             Guid ColorCategory = GetTextEditorFontCategory(dte);
@@ -93,12 +93,12 @@ class FontColorCacheReset
                 try {
                     ColorableItemInfo[] items = new ColorableItemInfo[1];
 
-                    foreach (CacheItemInfo fc in a) {
-                        int ret = fontAndColorStorage.GetItem(fc.inheritFrom, items);
+                    foreach (ColorItem fc in a) {
+                        int ret = fontAndColorStorage.GetItem(fc.Name, items);
                         if (log != null)
-                            log.AppendLine(string.Format("Checking {0}: code 0x{1:x}", fc.inheritFrom, ret));
+                            log.AppendLine(string.Format("Checking {0}: code 0x{1:x}", fc.Name, ret));
                         if (ErrorHandler.Failed(ret)) {
-                            failedItem = fc.inheritFrom;
+                            failedItem = fc.Name;
                             return true;
                         }
                     }
@@ -145,13 +145,13 @@ class FontColorCacheReset
     {
         try {
             StringBuilder sb = new StringBuilder();
-            List<CacheItemInfo> items = new List<CacheItemInfo>();
+            List<ColorItem> items = new List<ColorItem>();
             LanguageServiceBase keywordLang = null;
             sb.AppendLine("Building a list of language services...");
             foreach (LanguageServiceBase lang in langs) {
-                if (lang != null && lang.FontSettings != null && lang.FontSettings.GetCacheItems() != null) {
-                    sb.AppendLine("    Found language service: " + lang.FontSettings.UIName());
-                    items.AddRange(lang.FontSettings.GetCacheItems());
+                if (lang != null && lang.Host != null && lang.Host.ColorItems != null) {
+                    sb.AppendLine("    Found language service: " + lang.Host.LanguageName);
+                    items.AddRange(lang.Host.ColorItems);
                     // The last non-null service with cache items is the one whose keyword colour
                     // is compared.
                     keywordLang = lang;
@@ -166,7 +166,7 @@ class FontColorCacheReset
                     var lastKnownKeywordColorARGB = settings == null ? null : settings.GetValue("LastKnownThemedKeywordColor");
                     // The keyword colour is read from the fixed text editor category GUID,
                     // whatever the running version.
-                    var row = keywordLang.GetColorForItemCategory(new Guid("{e0187991-b458-4f7e-8ca9-42c9a573b56c}"), "Keyword", false);
+                    var row = keywordLang.GetThemeColor(new Guid("{e0187991-b458-4f7e-8ca9-42c9a573b56c}"), "Keyword", false);
                     if (!(lastKnownKeywordColorARGB is int) || ((int)lastKnownKeywordColorARGB) != row.ToArgb()) {
                         sb.AppendLine("Keyword color changed since last start. Resetting fonts/colors cache...");
                         ResetFontAndColorsCacheForCategory(dte, package, sb);

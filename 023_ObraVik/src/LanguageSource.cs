@@ -11,7 +11,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using Dravidor.LanguageServices.Interfaces;
 using VSOLE = Microsoft.VisualStudio.OLE.Interop;
 
-class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Dravidor.LanguageServices.Interfaces.IUniversalSmartTagBackendClient
+class LanguageSource : Microsoft.VisualStudio.Package.Source, CompletionContext, Dravidor.LanguageServices.Interfaces.IUniversalSmartTagBackendClient
 {
 	protected CommentInfo commentInfo;
 
@@ -21,7 +21,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 
 	public readonly SourceBuffer host;
 
-	public NavigationHelper.ParseCacheEntry providerHandle;
+	public ParseResult.IMethodTipSource providerHandle;
 
 	public readonly uint hiddenRegionCookie;
 
@@ -37,7 +37,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 
 	int _LastParseLine = -1;
 	int _LastParseColumn = -1;
-	TextPosition _LastCaretPosition = new TextPosition(-1, -1);
+	TextPoint _LastCaretPosition = new TextPoint(-1, -1);
 
 	public LanguageSource(Microsoft.VisualStudio.Package.LanguageService service, IVsTextLines textLines, Microsoft.VisualStudio.Package.Colorizer colorizer, CommentInfo commentInfo, SourceBuffer host) : base(service, textLines, colorizer)
 	{
@@ -64,7 +64,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 			return;
 
 		var analyzer = host.Analyzer;
-		IUniversalSmartTagManager manager = analyzer?.t4();
+		IUniversalSmartTagManager manager = analyzer?.SmartTagManager;
 		var userData = GetTextLines() as IVsUserData;
 		if (userData != null && manager != null)
 		{
@@ -146,7 +146,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 
 	public override TextSpan CommentSpan(TextSpan span)
 	{
-		if (host?.Analyzer?.q2(this, ref span, true) == true)
+		if (host?.Analyzer?.TryAdjustSpan(this, ref span, true) == true)
 			return span;
 		FixUpTextSpan(ref span);
 		return base.CommentSpan(span);
@@ -157,7 +157,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 		// The original span is saved so that when the analyzer uncomments the text itself, the
 		// caller gets back the span it passed in.
 		var oldValue = TokenConverters.ToSpanData(span);
-		if (host?.Analyzer?.q2(this, ref span, false) == true)
+		if (host?.Analyzer?.TryAdjustSpan(this, ref span, false) == true)
 			return TokenConverters.ToTextSpan(oldValue);
 
 		FixUpTextSpan(ref span);
@@ -174,9 +174,9 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 		var analyzer = host.Analyzer;
 
 		if (reason == ParseReason.Goto && LanguageService is CodeLanguageService)
-			(LanguageService as CodeLanguageService).Host.r_2("Preparing for GoTo parsing");
+			(LanguageService as CodeLanguageService).Host.LogInfo("Preparing for GoTo parsing");
 
-		analyzer?.t1(reason, ChangeCount, line, col, this);
+		analyzer?.RequestParse((ParseReasonWrapper)reason, ChangeCount, line, col, this);
 
 		bool addChange = false;
 
@@ -265,10 +265,10 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 		{
 			// Only the first change record is forwarded; the last argument tells whether more
 			// changes follow in this batch.
-			host.Analyzer?.f2(this,
-				new TextPosition(lineChange[0].iStartLine, lineChange[0].iStartIndex),
-				new TextPosition(lineChange[0].iOldEndLine, lineChange[0].iOldEndIndex),
-				new TextPosition(lineChange[0].iNewEndLine, lineChange[0].iNewEndIndex),
+			host.Analyzer?.HandleKeyDown(this,
+				new TextPoint(lineChange[0].iStartLine, lineChange[0].iStartIndex),
+				new TextPoint(lineChange[0].iOldEndLine, lineChange[0].iOldEndIndex),
+				new TextPoint(lineChange[0].iNewEndLine, lineChange[0].iNewEndIndex),
 				last != 0);
 		}
 	}
@@ -276,7 +276,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 	public override CompletionSet CreateCompletionSet()
 	{
 		var service = LanguageService as CodeLanguageService;
-		if (service != null && service.Host.i1_2())
+		if (service != null && service.Host.IsEnabled)
 			return _CompletionSet = new ListCompletionSet(LanguageService.GetImageList(), this);
 		return _CompletionSet = base.CreateCompletionSet();
 	}
@@ -285,15 +285,15 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 	{
 		var analyzer = host.Analyzer;
 		if (command == VSConstants.VSStd2KCmdID.TYPECHAR || command == VSConstants.VSStd2KCmdID.BACKSPACE)
-			analyzer?.g5(textView, command == VSConstants.VSStd2KCmdID.BACKSPACE ? '\b' : ch, this);
+			analyzer?.HandleTypedChar(textView, command == VSConstants.VSStd2KCmdID.BACKSPACE ? '\b' : ch, this);
 
-		TextPosition caret = default(TextPosition);
+		TextPoint caret = default(TextPoint);
 		// The analyzer is told about caret moves only when the position differs from the last one
 		// seen, and any snippet expansion state is cleared.
-		if (analyzer != null && ErrorHandler.Succeeded(textView.GetCaretPos(out caret.m, out caret.p)) && TextPosition.f(caret, _LastCaretPosition))
+		if (analyzer != null && ErrorHandler.Succeeded(textView.GetCaretPos(out caret.Line, out caret.Column)) && !caret.Equals(_LastCaretPosition))
 		{
 			_LastCaretPosition = caret;
-			analyzer.w2(textView, this, caret);
+			analyzer.DetachView(textView, this, caret);
 			expansion = default(VsExpansion);
 		}
 
@@ -326,7 +326,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 		base.Completion(textView, info, reason);
 	}
 
-	TokenItem IParseSource.g(int line, int col) => TokenConverters.ToTokenRecord(GetTokenInfo(line, col));
+	TokenSpan CompletionContext.GetTokenAt(int line, int col) => TokenConverters.ToTokenRecord(GetTokenInfo(line, col));
 
 	public int GetColorState(int line)
 	{
@@ -343,7 +343,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 		return _MethodData = base.CreateMethodData();
 	}
 
-	void OnMethodTipParsed(ParseRequest req)
+	void OnMethodTipParsed(Microsoft.VisualStudio.Package.ParseRequest req)
 	{
 		try
 		{
@@ -354,7 +354,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 				var methods = req.Scope.GetMethods(req.Line, req.Col, null) as MethodOverloads;
 				if (methods != null && methods.GetCount() > 0)
 				{
-					_MethodData.Refresh(req.View, methods, methods.ActiveParameter, methods.Delimiters.a.h());
+					_MethodData.Refresh(req.View, methods, methods.ActiveParameter, new ReferenceQuery(methods.Delimiters.Start, methods.Delimiters.Start).GetSpan());
 					return;
 				}
 				DismissCompletor();
@@ -377,7 +377,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 
 	public override void MatchBraces(IVsTextView textView, int line, int index, TokenInfo info)
 	{
-		if (host.Analyzer != null && host.Analyzer.h1())
+		if (host.Analyzer != null && host.Analyzer.IsEnabled)
 		{
 			var match = _LastBraceMatch;
 			// Cached spans from the last parse are shown at once for the same token, and a fresh
@@ -391,7 +391,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 		base.MatchBraces(textView, line, index, info);
 	}
 
-	void OnBraceMatchParsed(ParseRequest req)
+	void OnBraceMatchParsed(Microsoft.VisualStudio.Package.ParseRequest req)
 	{
 		try
 		{
@@ -407,7 +407,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 		}
 	}
 
-	void OnBackgroundParseComplete(ParseRequest req)
+	void OnBackgroundParseComplete(Microsoft.VisualStudio.Package.ParseRequest req)
 	{
 		try
 		{
@@ -462,11 +462,11 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 			return;
 
 		IsDirty = false;
-		if ((LanguageService as CodeLanguageService)?.Host?.e_2() == true)
+		if ((LanguageService as CodeLanguageService)?.Host?.SupportsCodeNavigation == true)
 		{
 			var req = LanguageService.CreateParseRequest(this, 0, 0, new TokenInfo(), GetText(), GetFilePath(), ParseReason.Check, view);
 			req.Timestamp = ChangeCount;
-			(LanguageService as CodeLanguageService).f1(req, OnBackgroundParseComplete);
+			(LanguageService as CodeLanguageService).AsyncGuiParse(req, OnBackgroundParseComplete);
 		}
 		else
 			BeginParse(0, 0, new TokenInfo(), ParseReason.Check, view, OnBackgroundParseComplete);
@@ -477,7 +477,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 		var analyzer = host.Analyzer;
 		if (analyzer != null)
 		{
-			var result = analyzer.z1(mgr.TextView, this, span, false);
+			var result = analyzer.GetTaggedSpans(mgr.TextView, this, span, false);
 			if (result != null)
 			{
 				foreach (var r in result)
@@ -533,7 +533,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 		if (analyzer == null)
 			return false;
 
-		var indent = analyzer.e4(textView, this, row, tabSize, useTabs, out additionalEnterString);
+		var indent = analyzer.GetCompletionText(textView, this, row, tabSize, useTabs, out additionalEnterString);
 		if (indent == null)
 			return false;
 
@@ -583,15 +583,15 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 		AttachSmartTagBackend();
 	}
 
-	public void SetOutlineRegions(ErrorItem[] regions)
+	public void SetOutlineRegions(FileSpan[] regions)
 	{
 		if (regions == null)
-			regions = new ErrorItem[0];
+			regions = new FileSpan[0];
 		host.Segments = regions;
-		(LanguageService as CodeLanguageService)?.errorProvider?.k(regions, GetTextLines());
+		(LanguageService as CodeLanguageService)?.errorProvider?.SetErrors(regions, GetTextLines());
 	}
 
-	public void AddHiddenRegions(List<NavigationHelper.HiddenRegionData> hiddenRegions)
+	public void AddHiddenRegions(List<ParseResult.OutlineRegion> hiddenRegions)
 	{
 		var sink = new Microsoft.VisualStudio.Package.AuthoringSink(ParseReason.Check, 0, 0, 0);
 		sink.ProcessHiddenRegions = true;
@@ -600,7 +600,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 			{
 				// h.c chooses expanded (0) or collapsed (1) as the initial state; the shared
 				// cookie marks these regions as belonging to this source.
-				sink.AddHiddenRegion(new NewHiddenRegion() { dwBehavior = 0, dwState = (uint)(h.c ? 0 : 1), iType = 1, pszBanner = h.a, tsHiddenText = h.b, dwClient = hiddenRegionCookie });
+				sink.AddHiddenRegion(new NewHiddenRegion() { dwBehavior = 0, dwState = (uint)(h.IsCollapsed ? 0 : 1), iType = 1, pszBanner = h.Banner, tsHiddenText = h.Span, dwClient = (IntPtr)hiddenRegionCookie });
 			}
 
 		var fi = typeof(Microsoft.VisualStudio.Package.AuthoringSink).GetField("hiddenRegions", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -622,18 +622,18 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 		MatchBraces(view, line, col, GetTokenInfo(line, col));
 	}
 
-	string IParseSource.GetText() => base.GetText();
-	string IParseSource.GetLine(int lineNumber) => base.GetLine(lineNumber);
-	string IParseSource.GetText(int startLine, int startIndex, int endLine, int endIndex) => base.GetText(startLine, startIndex, endLine, endIndex);
-	IVsTextLines IParseSource.GetTextLines() => base.GetTextLines();
-	int IParseSource.ChangeCount => base.ChangeCount;
-	int IParseSource.GetLineCount() => base.GetLineCount();
-	string IParseSource.GetNewLine(int line) => base.GetNewLine(line);
+	string CompletionContext.GetText() => base.GetText();
+	string CompletionContext.GetLine(int lineNumber) => base.GetLine(lineNumber);
+	string CompletionContext.GetText(int startLine, int startIndex, int endLine, int endIndex) => base.GetText(startLine, startIndex, endLine, endIndex);
+	IVsTextLines CompletionContext.GetTextLines() => base.GetTextLines();
+	int CompletionContext.ChangeCount => base.ChangeCount;
+	int CompletionContext.GetLineCount() => base.GetLineCount();
+	string CompletionContext.GetNewLine(int line) => base.GetNewLine(line);
 
 	public class ParseSink : AuthoringSink
 	{
 		public readonly LanguageSource owner;
-		internal ErrorItem[] outlineRegions;
+		internal FileSpan[] outlineRegions;
 		internal List<TextSpan> validSpans;
 		public readonly bool atWordStart;
 		internal RegionTracker regionTracker;
@@ -662,12 +662,12 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 			}
 		}
 
-		internal void SetRegions(ErrorItem[] regions)
+		internal void SetRegions(FileSpan[] regions)
 		{
 			this.outlineRegions = regions;
 		}
 
-		public void AddRegions(List<NavigationHelper.HiddenRegionData> hiddenRegions)
+		public void AddRegions(List<ParseResult.OutlineRegion> hiddenRegions)
 		{
 			try
 			{
@@ -676,7 +676,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, IParseSource, Drav
 				foreach (var h in hiddenRegions)
 				{
 					ProcessHiddenRegions = true;
-					AddHiddenRegion(new NewHiddenRegion() { dwBehavior = 0, dwState = (uint)(h.c ? 0 : 1), iType = 1, pszBanner = h.a, tsHiddenText = h.b, dwClient = owner.hiddenRegionCookie });
+					AddHiddenRegion(new NewHiddenRegion() { dwBehavior = 0, dwState = (uint)(h.IsCollapsed ? 0 : 1), iType = 1, pszBanner = h.Banner, tsHiddenText = h.Span, dwClient = (IntPtr)owner.hiddenRegionCookie });
 				}
 			}
 			catch

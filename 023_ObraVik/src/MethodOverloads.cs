@@ -12,8 +12,8 @@ class MethodOverloads : Microsoft.VisualStudio.Package.Methods
 	/// </summary>
 	private OverloadEntry[] _Methods;
 	public readonly int ActiveParameter;
-	public readonly ParseResult.DelimiterSet Delimiters;
-	public MethodOverloads(OverloadEntry[] methods, int activeParameter, ParseResult.DelimiterSet delimiters)
+	public readonly ParseResult.ArgumentHint Delimiters;
+	public MethodOverloads(OverloadEntry[] methods, int activeParameter, ParseResult.ArgumentHint delimiters)
 	{
 		ActiveParameter = activeParameter;
 		Delimiters = delimiters;

@@ -45,9 +45,9 @@ public class ParseRequestWrapper : ParseRequest
     /// false.
     /// </summary>
     public bool IsBackground => request != null && (request.Sink is LanguageSource.ParseSink p && p.atWordStart);
-    public ITextViewFilter ParseSource => (request.Sink as LanguageSource.ParseSink)?.owner.host.c;
+    public ITextViewFilter ParseSource => (request.Sink as LanguageSource.ParseSink)?.owner.host.Analyzer;
     public IVsTextView View => request.View;
-    public ParseReasonWrapper Reason => request.Reason;
+    public ParseReasonWrapper Reason => (ParseReasonWrapper)request.Reason;
     public TokenSpan TokenInfo => TokenConverters.ToTokenRecord (request.TokenInfo);
 
     /// <summary>

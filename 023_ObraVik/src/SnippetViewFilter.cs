@@ -41,7 +41,7 @@ internal class SnippetViewFilter : ViewFilter
         // If there is no analyzer, _intelliSenseCommandSet stays Guid.Empty.
         var s = _source.host.Analyzer;
         if (s != null)
-            _intelliSenseCommandSet = s.GetCommandSetGuid();
+            _intelliSenseCommandSet = s.CommandGroupId;
     }
     #endregion
 
@@ -68,7 +68,7 @@ internal class SnippetViewFilter : ViewFilter
     public override void OnSetFocus(IVsTextView pView)
     {
         base.OnSetFocus(pView);
-        _source.host.Analyzer?.UIContextConfigure(pView);
+        _source.host.Analyzer?.CloseView(pView);
     }
 
     /// <summary>
@@ -93,7 +93,7 @@ internal class SnippetViewFilter : ViewFilter
                 if (_currentExpansionSession?.CancelExpansion() == true)
                     return true;
 
-                prov?.InjectAutoIndentChar(TextView, '\n', _source, ref refreshTextAfterwards);
+                prov?.QueryTypedChar(TextView, '\n', _source, ref refreshTextAfterwards);
             }
 
             if (_currentExpansionSession != null)
@@ -120,7 +120,7 @@ internal class SnippetViewFilter : ViewFilter
                     if (lines is IVsExpansion)
                     {
                         var exp = _source.expansion;
-                        var newSession = new SnippetExpansionClient(_source, TextView, lines as IVsExpansion, prov.GetNestedParserID(), _source.expansionSpan, false);
+                        var newSession = new SnippetExpansionClient(_source, TextView, lines as IVsExpansion, prov.ServiceId, _source.expansionSpan, false);
                         _currentExpansionSession = newSession;
                         newSession.OnItemChosen(exp.title, exp.path);
 
@@ -134,7 +134,7 @@ internal class SnippetViewFilter : ViewFilter
         {
             // The analyzer gets ExecutePaste as a callback and may handle the paste itself. If it
             // returns false, normal handling continues.
-            if (prov != null && prov.HandleQuickCommand(TextView, _source, new ThreadStart(ExecutePaste)))
+            if (prov != null && prov.TryInvokeOnUiThread(TextView, _source, new ThreadStart(ExecutePaste)))
                 return true;
         }
 
@@ -142,8 +142,8 @@ internal class SnippetViewFilter : ViewFilter
         {
             if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.TYPECHAR)
             {
-                char ch = Variant.ToVariant(pvaIn).ToChar();
-                prov?.InjectAutoIndentChar(TextView, ch, _source, ref refreshTextAfterwards);
+                char ch = (char)(ushort)Marshal.GetObjectForNativeVariant(pvaIn);
+                prov?.QueryTypedChar(TextView, ch, _source, ref refreshTextAfterwards);
                 // Bracket wrapping runs only when it is enabled and something is selected. If it
                 // happens, the typed character is not inserted.
                 if (_callParameterSelectionEnabled && TryModifySelectionWithBracketChar(ch))
@@ -166,19 +166,19 @@ internal class SnippetViewFilter : ViewFilter
         var prov = _source.host.Analyzer;
 
         if (guidCmdGroup == s_CodeMapCommandSet && nCmdID == CodeMapCommandId
-            && prov != null && prov.IsSenseWindowSupported(CommandKind.CodeMap, TextView, _source))
+            && prov != null && prov.ShouldSuppressCommand(HookedVSCommand.CodeMap, TextView, _source))
             return CommandSupportedAndEnabled;
 
         if (guidCmdGroup == VSConstants.VSStd2K)
         {
-            if(nCmdID == SymbolSearchCommandId && prov != null && prov.IsSenseWindowSupported(CommandKind.SymbolSearch, TextView, _source))
+            if(nCmdID == SymbolSearchCommandId && prov != null && prov.ShouldSuppressCommand(HookedVSCommand.SymbolSearch, TextView, _source))
                 return CommandSupportedAndEnabled;
 
             if (nCmdID == ForwardedEditorCommandId)
                 return CommandSupportedAndEnabled;
 
             if ((nCmdID == InsertSnippetCommandId || nCmdID == SurroundWithCommandId) &&
-                    prov != null && prov.GetNestedParserID() != Guid.Empty)
+                    prov != null && prov.ServiceId != Guid.Empty)
                 return CommandSupportedAndEnabled;
         }
         else if (guidCmdGroup == _intelliSenseCommandSet)
@@ -193,13 +193,13 @@ internal class SnippetViewFilter : ViewFilter
                 if (_keyBindingEnabled && !(Source.LanguageService as CodeLanguageService).isInitialized)
                     return VSConstants.S_OK;
 
-                if(prov != null && prov.IsSenseWindowSupported(CommandKind.Reformat, TextView, _source))
+                if(prov != null && prov.ShouldSuppressCommand(HookedVSCommand.Reformat, TextView, _source))
                     return CommandSupportedAndEnabled;
 
                 return VSConstants.S_OK;
             }
             else if (prov != null)
-                return prov.QueryCommandStatus(TextView, _source, nCmdID);
+                return prov.GetCommandState(TextView, _source, nCmdID);
         }
 
         if (guidCmdGroup == s_IntelliSenseCommandSet && nCmdID == SuppressNullReferenceExceptionSettings)
@@ -207,7 +207,7 @@ internal class SnippetViewFilter : ViewFilter
             // Set when this query arrives. It changes how the reformat command above reports its
             // status.
             _keyBindingEnabled = true;
-            if (prov != null && prov.IsSenseWindowSupported(CommandKind.Reformat, TextView, _source))
+            if (prov != null && prov.ShouldSuppressCommand(HookedVSCommand.Reformat, TextView, _source))
             {
                 return CommandSupportedAndEnabled;
             }
@@ -265,17 +265,17 @@ internal class SnippetViewFilter : ViewFilter
 
         if(prov != null && guidCmdGroup == s_CodeMapCommandSet && nCmdID == CodeMapCommandId)
         {
-            prov.OpenSymbolBrowser(CommandKind.CodeMap, TextView, _source, (ICodeMapProvider)null);
+            prov.RegisterCodeMap(HookedVSCommand.CodeMap, TextView, _source, (ICodeMapProvider)null);
             return VSConstants.S_OK;
         }
         else if(guidCmdGroup == VSConstants.VSStd2K && nCmdID == SymbolSearchCommandId && prov != null)
         {
-            prov.OpenSymbolBrowser(CommandKind.SymbolSearch, TextView, _source, (ICodeMapProvider)null);
+            prov.RegisterCodeMap(HookedVSCommand.SymbolSearch, TextView, _source, (ICodeMapProvider)null);
             return VSConstants.S_OK;
         }
         else if (guidCmdGroup == VSConstants.VSStd2K && (nCmdID == InsertSnippetCommandId || nCmdID == SurroundWithCommandId) && prov != null)
         {
-            var guid = prov.GetNestedParserID();
+            var guid = prov.ServiceId;
             if(guid != Guid.Empty)
 		    {
                 IVsTextLines lines;
@@ -325,12 +325,12 @@ internal class SnippetViewFilter : ViewFilter
                     // The analyzer brackets copy and cut so it can attach its own data. The ctx
                     // value connects Begin with End.
                     if (prov != null)
-                        prov.BeginClipboardOperation(TextView, Source as IParseSource, out ctx);
+                        prov.GetPropertyValue(TextView, Source as CompletionContext, out ctx);
 
                     int startResult = base.ExecCommand(ref guidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
 
                     if (prov != null)
-                        prov.EndClipboardOperation(TextView, Source as IParseSource, ctx);
+                        prov.SetPropertyValue(TextView, Source as CompletionContext, ctx);
 
                     return startResult;
                 }
@@ -352,7 +352,7 @@ internal class SnippetViewFilter : ViewFilter
         // The auto indent newline is replayed after Return has gone into the buffer.
         if (guidCmdGroup == VSConstants.VSStd2K && nCmdID == (uint)VSConstants.VSStd2KCmdID.RETURN)
         {
-            _source.host.Analyzer?.ReplayAutoIndentChar(TextView, '\n', _source);
+            _source.host.Analyzer?.HandleTypedChar(TextView, '\n', _source);
         }
         else if((guidCmdGroup == VSConstants.VSStd2K && nCmdID == (uint)VSConstants.VSStd2KCmdID.PASTE)
                 || (guidCmdGroup == VSConstants.GUID_VSStandardCommandSet97 && nCmdID == (uint)VSConstants.VSStd97CmdID.Paste))
@@ -366,7 +366,7 @@ internal class SnippetViewFilter : ViewFilter
             var prov = _source.host.Analyzer;
             if (prov != null)
             {
-                var edits = prov.GetChangeDependentRefactorings(TextView, _source, new TextSpan
+                var edits = prov.GetTaggedSpans(TextView, _source, new TextSpan
                 {
                     iStartLine = buf[0].iStartLine,
                     iStartIndex = buf[0].iStartIndex,
@@ -492,7 +492,7 @@ internal class SnippetViewFilter : ViewFilter
             (Source as LanguageSource).commandId = typeOfGoto;
 
         if (Source.LanguageService is CodeLanguageService)
-            (Source.LanguageService as CodeLanguageService).Host.Log("GoTo request: " + typeOfGoto.ToString());
+            (Source.LanguageService as CodeLanguageService).Host.LogInfo("GoTo request: " + typeOfGoto.ToString());
 
         base.HandleGoto(typeOfGoto);
     }
@@ -500,7 +500,7 @@ internal class SnippetViewFilter : ViewFilter
     public override void OnChangeCaretLine(IVsTextView iVsTextView, int iNewLine, int iOldLine)
     {
         base.OnChangeCaretLine(iVsTextView, iNewLine, iOldLine);
-        _source.host.Analyzer?.InvalidateMethodTip(iVsTextView, _source, iNewLine, iOldLine);
+        _source.host.Analyzer?.MoveCaret(iVsTextView, _source, iNewLine, iOldLine);
     }
 
 
@@ -513,8 +513,8 @@ internal class SnippetViewFilter : ViewFilter
             var prov = _source.host.Analyzer;
             if (prov != null)
             {
-                var req = new TextPosition(iLine, iIndex);
-                var res = prov.GetWordExtent(TextView, _source, req);
+                var req = new TextPoint(iLine, iIndex);
+                var res = prov.CreateSession(TextView, _source, req);
                 if (res.IsFound() && res.Contains(req))
                 {
                     aWordExtent[0] = res.GetSpan();
@@ -586,7 +586,7 @@ internal class SnippetViewFilter : ViewFilter
             var provider = m_source.host.Analyzer;
             if (provider != null)
             {
-                var edits = provider.GetChangeDependentRefactorings(m_view, m_source, ts[0], true);
+                var edits = provider.GetTaggedSpans(m_view, m_source, ts[0], true);
                 if (edits != null)
                     m_source.ApplyTextEdits(edits, m_view);
             }

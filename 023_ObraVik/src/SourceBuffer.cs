@@ -17,7 +17,7 @@ class SourceBuffer : IDisposable
 	private LanguageSource _source;
 	private ITextViewFilter _analyzer;
 	private readonly SourceChangedHandler _changedHandler;
-	public ErrorItem[] Segments;
+	public FileSpan[] Segments;
 
 	public IVsTextLines TextLines => _textLines;
 

@@ -110,12 +110,12 @@ class ComponentHost
 
     public void RegisterService(LanguageServiceBase viaService)
     {
-        // Keyed by the FontSettings type, so registering a second service with the same settings
+        // Keyed by the language's type, so registering a second service with the same language
         // type replaces the first in the idle list; AddService with that type again may throw.
-        m_ServiceContainer.AddService(viaService.FontSettings.GetType(), viaService, true);
+        m_ServiceContainer.AddService(viaService.Host.GetType(), viaService, true);
         lock (m_Tasks)
         {
-            m_Tasks[viaService.FontSettings.GetType()] = viaService;
+            m_Tasks[viaService.Host.GetType()] = viaService;
         }
     }
 

@@ -167,9 +167,10 @@ namespace ObraVik.Tests
         }
 
         /// <summary>
-        /// A view of a text: only the conversions between offsets and line/column are answered.
+        /// A view of a text: only the conversions between offsets and line/column are answered (it has
+        /// no buffer).
         /// </summary>
-        class TextView : IVsTextView
+        internal class TextView : IVsTextView
         {
             readonly string[] lines;
 
@@ -200,7 +201,7 @@ namespace ObraVik.Tests
             public int ClearSelection(int fMoveToAnchor) { throw new NotImplementedException(); }
             public int CloseView() { throw new NotImplementedException(); }
             public int EnsureSpanVisible(TextSpan span) { throw new NotImplementedException(); }
-            public int GetBuffer(out IVsTextLines ppBuffer) { throw new NotImplementedException(); }
+            public int GetBuffer(out IVsTextLines ppBuffer) { ppBuffer = null; return 0; }
             public int GetCaretPos(out int piLine, out int piColumn) { throw new NotImplementedException(); }
             public int GetLineHeight(out int piLineHeight) { throw new NotImplementedException(); }
             public int GetPointOfLineColumn(int iLine, int iCol, POINT[] ppt) { throw new NotImplementedException(); }
