@@ -6,7 +6,7 @@ using System.Windows.Forms;
 public interface IImageListProvider
 {
     /// <summary>
-    /// Index of the error icon; WarningIconIndex and InfoIconIndex give the other two.
+    /// Index of the error icon in the list; the warning and info icons have their own indexes.
     /// </summary>
     int IconWidth { get; }
 
