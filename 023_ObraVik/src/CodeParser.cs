@@ -26,6 +26,15 @@ class CodeParser : Colorizer, IDisposable
 	}
 
 	/// <summary>
+	/// The editor closes the colorizer when it is done with the buffer.
+	/// </summary>
+	public override void CloseColorizer()
+	{
+		base.CloseColorizer();
+		Dispose();
+	}
+
+	/// <summary>
 	/// Colorizer.Dispose is not virtual: this class implements IDisposable again, so disposing it
 	/// through the interface runs this method too.
 	/// </summary>
