@@ -130,10 +130,10 @@ internal class BuildInitializerListForm: DialogFormBase
 			this.grpBaseClasses.Visible = false;
 		}
 		
-		this.nameBoxes = new TextBox[source.b.Length];
-		this.targetBoxes = new ComboBox[source.b.Length];
-		this.statusIcons = new PictureBox[source.b.Length];
-		for (int row = 0; row < source.b.Length; row++)
+		this.nameBoxes = new TextBox[source.Fields.Length];
+		this.targetBoxes = new ComboBox[source.Fields.Length];
+		this.statusIcons = new PictureBox[source.Fields.Length];
+		for (int row = 0; row < source.Fields.Length; row++)
 		{
 			// Rows beyond the designer's single row reuse the height of row 0.
 			if (tableLayoutPanel1.RowStyles.Count <= row)
@@ -144,7 +144,7 @@ internal class BuildInitializerListForm: DialogFormBase
 				Image = images.Images[138],
 			}, 0, row);
 
-			// parameterNames must hold at least source.b.Length entries.
+			// parameterNames must hold at least source.Fields.Length entries.
 			tableLayoutPanel1.Controls.Add(this.nameBoxes[row] = new TextBox
 			{
 				Dock = System.Windows.Forms.DockStyle.Fill,
@@ -326,7 +326,7 @@ internal class BuildInitializerListForm: DialogFormBase
 		// flags both rows, and the last conflict found is thrown after the loop.
 		var usedTargets = new Dictionary<MappingKey, int>();
 		Exception ex = null;
-		var names = FunctionalHelpers.u<TextBox, string>(this.nameBoxes, (TextBox box) => box.Text);
+		var names = FunctionalHelpers.ConvertAll<TextBox, string>(this.nameBoxes, (TextBox box) => box.Text);
 		var newFields = new List<FunctionWriter.Layout.ArgumentSlot>();
 		var assignedFields = new List<KeyValuePair<int, FunctionWriter.Layout.ArgumentSlot>>();
 
@@ -453,7 +453,7 @@ internal class BuildInitializerListForm: DialogFormBase
 		return new FunctionWriter.Layout
 		{
 			ParameterNames = names,
-			FieldInitializers = FunctionalHelpers.u<KeyValuePair<int, FunctionWriter.Layout.ArgumentSlot>, FunctionWriter.Layout.ArgumentSlot>(assignedFields.ToArray(), (KeyValuePair<int, FunctionWriter.Layout.ArgumentSlot> pair) => pair.Value),
+			FieldInitializers = FunctionalHelpers.ConvertAll<KeyValuePair<int, FunctionWriter.Layout.ArgumentSlot>, FunctionWriter.Layout.ArgumentSlot>(assignedFields.ToArray(), (KeyValuePair<int, FunctionWriter.Layout.ArgumentSlot> pair) => pair.Value),
 			Assignments = newFields.ToArray(),
 			BaseInitializers = baseInitializers.ToArray()
 		};
