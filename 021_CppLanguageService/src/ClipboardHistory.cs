@@ -262,8 +262,8 @@ internal class ClipboardHistory
         var colors = iHostEnvironment_.GetDefaultFont();
 
         HistoryMenu menu = new HistoryMenu(view, onSelect);
-        menu.BackColor = colors.a;
-        menu.ForeColor = colors.d;
+        menu.BackColor = colors.ToolWindowBackground;
+        menu.ForeColor = colors.ToolWindowText;
 
         menu.Renderer = new HistoryMenuRenderer(colors);
 
@@ -384,7 +384,7 @@ internal class ClipboardHistory
         {
             if (e.Item.Selected)
             {
-                using (SolidBrush brush = new SolidBrush(desc_.g))
+                using (SolidBrush brush = new SolidBrush(desc_.WarningUnderlineColor))
                 {
                     e.Graphics.FillRectangle(brush, e.Item.ContentRectangle);
                 }
@@ -401,7 +401,7 @@ internal class ClipboardHistory
 
         protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)
         {
-            e.Item.ForeColor = (e.Item.Selected ? desc_.b : desc_.d);
+            e.Item.ForeColor = (e.Item.Selected ? desc_.ErrorUnderlineColor : desc_.ToolWindowText);
             base.OnRenderItemText(e);
         }
     }

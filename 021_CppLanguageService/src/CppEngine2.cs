@@ -76,23 +76,23 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
     {
         // Stored at slot kind - 1 because TokenFormatKind starts at 1; Identifier (1) fills
         // formats[0] and ReferenceMacro (27) fills formats[26].
-        formats[(int)kind - 1] = new ColorItem(name, name, foreground, background, Color.Empty, Color.Empty, ColorFlags.a, null, null);
+        formats[(int)kind - 1] = new ColorItem(name, name, foreground, background, Color.Empty, Color.Empty, ColorFlags.FF_DEFAULT, null, null);
     }
 
     /// <summary>
     /// Unlike the classic formats, these pass the format name as the extra ColorItem name argument
     /// and baseFormat as the last argument.
     /// </summary>
-    private void DefineFormat(TokenFormatKind kind, string name, string displayName, ColorKeys foreground = ColorKeys.d1, ColorKeys background = ColorKeys.o, string baseFormat = null)
+    private void DefineFormat(TokenFormatKind kind, string name, string displayName, ColorKeys foreground = ColorKeys.CI_USERTEXT_FG, ColorKeys background = ColorKeys.CI_USERTEXT_BK, string baseFormat = null)
     {
-        formats[(int)kind - 1] = new ColorItem(name, displayName, foreground, background, Color.Empty, Color.Empty, ColorFlags.a, name, baseFormat);
+        formats[(int)kind - 1] = new ColorItem(name, displayName, foreground, background, Color.Empty, Color.Empty, ColorFlags.FF_DEFAULT, name, baseFormat);
     }
 
-    private void DefineCustomFormat(TokenFormatKind kind, string name, string displayName, ColorKeys foreground = ColorKeys.d1, ColorKeys background = ColorKeys.o, string baseFormat = null, Color defaultForeground = default(Color), Color defaultBackground = default(Color))
+    private void DefineCustomFormat(TokenFormatKind kind, string name, string displayName, ColorKeys foreground = ColorKeys.CI_USERTEXT_FG, ColorKeys background = ColorKeys.CI_USERTEXT_BK, string baseFormat = null, Color defaultForeground = default(Color), Color defaultBackground = default(Color))
     {
         // Passes baseFormat where DefineFormat passes the name, and carries explicit default
         // colors; Color.Empty/default(Color) means no default is given.
-        formats[(int)kind - 1] = new ColorItem(name, displayName, foreground, background, defaultForeground, defaultBackground, ColorFlags.a, baseFormat, null);
+        formats[(int)kind - 1] = new ColorItem(name, displayName, foreground, background, defaultForeground, defaultBackground, ColorFlags.FF_DEFAULT, baseFormat, null);
     }
 
     internal bool WelcomeMessageEnabled
@@ -135,10 +135,10 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         // GetModuleHandle returns IntPtr.Zero otherwise.
         if (showVaxWarning && GetModuleHandle("va_x.dll") != IntPtr.Zero)
         {
-            using (ya1 dlg = new ya1(details) { e = engineEnabled })
+            using (EngineChoiceDialog dlg = new EngineChoiceDialog(details) { UseClang = engineEnabled })
             {
                 dlg.ShowDialog();
-                engineEnabled = dlg.e;
+                engineEnabled = dlg.UseClang;
                 // Only the add-in warning is suppressed after one showing; the welcome flag
                 // changes only through WelcomeMessageEnabled.
                 if (key != null)
@@ -205,7 +205,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         {
             // A failure here is only logged, so construction continues with whatever settings were
             // loaded.
-            logger.CreateContext(Logger.Component.CppEngine, null, false).c(E, "while trying to load settings");
+            logger.CreateContext(Logger.Component.CppEngine, null, false).LogException(E, "while trying to load settings");
         }
 
         documentCache = new DocumentCache(Settings);
@@ -218,45 +218,45 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         // PostToUiThread and SendToUiThread do nothing.
         uiContext = SynchronizationContext.Current;
         statusImageList = new StatusImageProvider();
-        commentStyle = new CommentSettings { d = "//", c = true, b = "/*", a = "*/" };
+        commentStyle = new CommentSettings { LineStart = "//", UseLineComments = true, BlockStart = "/*", BlockEnd = "*/" };
 
         // Sized from the enum's value count, so every TokenFormatKind member needs exactly one
         // Define call below or its slot stays null; values must stay contiguous from 1 for the
         // kind - 1 index to fit.
         formats = new ColorItem[Enum.GetValues(typeof(TokenFormatKind)).Length];
-        DefineClassicFormat(TokenFormatKind.Identifier, "Identifier", ColorKeys.x, ColorKeys.o);
-        DefineClassicFormat(TokenFormatKind.Keyword, "Keyword", ColorKeys.e1, ColorKeys.o);
-        DefineClassicFormat(TokenFormatKind.Comment, "Comment", ColorKeys.g, ColorKeys.o);
-        DefineClassicFormat(TokenFormatKind.StringLiteral, "String", ColorKeys.b1, ColorKeys.o);
-        DefineClassicFormat(TokenFormatKind.ExcludedCode, "Excluded Code", ColorKeys.m, ColorKeys.o);
-        DefineFormat(TokenFormatKind.ClassTemplate, "CppClassTemplateSemanticTokenFormat", "C++ Class Templates", ColorKeys.y, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.EnumConstant, "CppEnumSemanticTokenFormat", "C++ Enumerators", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.MemberField, "CppMemberFieldSemanticTokenFormat", "C++ Fields", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.FunctionTemplate, "CppFunctionTemplateSemanticTokenFormat", "C++ Function Templates", ColorKeys.b1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.Function, "CppFunctionSemanticTokenFormat", "C++ Functions", ColorKeys.b1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.Label, "CppLabelSemanticTokenFormat", "C++ Labels", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.LocalVariable, "CppLocalVariableSemanticTokenFormat", "C++ Local Variables", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.Macro, "CppMacroSemanticTokenFormat", "C++ Macros", ColorKeys.c, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.MemberFunction, "CppMemberFunctionSemanticTokenFormat", "C++ Member Functions", ColorKeys.b1, ColorKeys.o, null);
+        DefineClassicFormat(TokenFormatKind.Identifier, "Identifier", ColorKeys.CI_SYSPLAINTEXT_FG, ColorKeys.CI_USERTEXT_BK);
+        DefineClassicFormat(TokenFormatKind.Keyword, "Keyword", ColorKeys.CI_BLUE, ColorKeys.CI_USERTEXT_BK);
+        DefineClassicFormat(TokenFormatKind.Comment, "Comment", ColorKeys.CI_DARKGREEN, ColorKeys.CI_USERTEXT_BK);
+        DefineClassicFormat(TokenFormatKind.StringLiteral, "String", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK);
+        DefineClassicFormat(TokenFormatKind.ExcludedCode, "Excluded Code", ColorKeys.CI_LIGHTGRAY, ColorKeys.CI_USERTEXT_BK);
+        DefineFormat(TokenFormatKind.ClassTemplate, "CppClassTemplateSemanticTokenFormat", "C++ Class Templates", ColorKeys.CI_AQUAMARINE, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.EnumConstant, "CppEnumSemanticTokenFormat", "C++ Enumerators", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.MemberField, "CppMemberFieldSemanticTokenFormat", "C++ Fields", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.FunctionTemplate, "CppFunctionTemplateSemanticTokenFormat", "C++ Function Templates", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.Function, "CppFunctionSemanticTokenFormat", "C++ Functions", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.Label, "CppLabelSemanticTokenFormat", "C++ Labels", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.LocalVariable, "CppLocalVariableSemanticTokenFormat", "C++ Local Variables", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.Macro, "CppMacroSemanticTokenFormat", "C++ Macros", ColorKeys.CI_PURPLE, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.MemberFunction, "CppMemberFunctionSemanticTokenFormat", "C++ Member Functions", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, null);
         // Member operators name the user-type format as their base, so that format's name must
         // stay in step with the UserType entry.
-        DefineFormat(TokenFormatKind.MemberOperator, "CppMemberOperatorSemanticTokenFormat", "C++ Member Operator Functions", ColorKeys.y, ColorKeys.o, "CppTypeSemanticTokenFormat");
-        DefineFormat(TokenFormatKind.Namespace, "CppNamespaceSemanticTokenFormat", "C++ Namespaces", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.Parameter, "CppParameterSemanticTokenFormat", "C++ Parameters", ColorKeys.m, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.StaticField, "CppStaticMemberFieldSemanticTokenFormat", "C++ Static Fields", ColorKeys.d1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.StaticFunction, "CppStaticMemberFunctionSemanticTokenFormat", "C++ Static Member Functions", ColorKeys.b1, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.UserType, "CppTypeSemanticTokenFormat", "C++ User Types", ColorKeys.y, ColorKeys.o, null);
-        DefineFormat(TokenFormatKind.GlobalVariable, "CppGlobalVariableSemanticTokenFormat", "C++ Variables", ColorKeys.d1, ColorKeys.o, null);
+        DefineFormat(TokenFormatKind.MemberOperator, "CppMemberOperatorSemanticTokenFormat", "C++ Member Operator Functions", ColorKeys.CI_AQUAMARINE, ColorKeys.CI_USERTEXT_BK, "CppTypeSemanticTokenFormat");
+        DefineFormat(TokenFormatKind.Namespace, "CppNamespaceSemanticTokenFormat", "C++ Namespaces", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.Parameter, "CppParameterSemanticTokenFormat", "C++ Parameters", ColorKeys.CI_LIGHTGRAY, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.StaticField, "CppStaticMemberFieldSemanticTokenFormat", "C++ Static Fields", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.StaticFunction, "CppStaticMemberFunctionSemanticTokenFormat", "C++ Static Member Functions", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.UserType, "CppTypeSemanticTokenFormat", "C++ User Types", ColorKeys.CI_AQUAMARINE, ColorKeys.CI_USERTEXT_BK, null);
+        DefineFormat(TokenFormatKind.GlobalVariable, "CppGlobalVariableSemanticTokenFormat", "C++ Variables", ColorKeys.CI_USERTEXT_FG, ColorKeys.CI_USERTEXT_BK, null);
         // The base names given here must match names defined above, such as the function and
         // parameter formats.
-        DefineCustomFormat(TokenFormatKind.Structor, "DravidorCppStructors", "C++ Constructors and Destructors", ColorKeys.b1, ColorKeys.o, "CppFunctionSemanticTokenFormat", default(Color), default(Color));
-        DefineCustomFormat(TokenFormatKind.TemplateTypeParameter, "DravidorCppTypeParams", "C++ Template Type Parameters", ColorKeys.y, ColorKeys.o, "CppParameterSemanticTokenFormat", default(Color), default(Color));
-        DefineCustomFormat(TokenFormatKind.TemplateNonTypeParameter, "DravidorCppNonTypeParams", "C++ Template Non-Type Parameters", ColorKeys.m, ColorKeys.o, "CppParameterSemanticTokenFormat", default(Color), default(Color));
+        DefineCustomFormat(TokenFormatKind.Structor, "DravidorCppStructors", "C++ Constructors and Destructors", ColorKeys.CI_MAROON, ColorKeys.CI_USERTEXT_BK, "CppFunctionSemanticTokenFormat", default(Color), default(Color));
+        DefineCustomFormat(TokenFormatKind.TemplateTypeParameter, "DravidorCppTypeParams", "C++ Template Type Parameters", ColorKeys.CI_AQUAMARINE, ColorKeys.CI_USERTEXT_BK, "CppParameterSemanticTokenFormat", default(Color), default(Color));
+        DefineCustomFormat(TokenFormatKind.TemplateNonTypeParameter, "DravidorCppNonTypeParams", "C++ Template Non-Type Parameters", ColorKeys.CI_LIGHTGRAY, ColorKeys.CI_USERTEXT_BK, "CppParameterSemanticTokenFormat", default(Color), default(Color));
         // Reference highlights get explicit default backgrounds, e.g. (253, 251, 172) for normal
         // references, (253, 174, 172) for writes and (212, 212, 212) for macros.
-        DefineCustomFormat(TokenFormatKind.ReferenceNormal, NormalReferenceFormatName, "Code reference", ColorKeys.x, ColorKeys.j, null, default(Color), Color.FromArgb(253, 251, 172));
-        DefineCustomFormat(TokenFormatKind.ReferenceWrite, WriteReferenceFormatName, "Code reference (write)", ColorKeys.x, ColorKeys.u, null, default(Color), Color.FromArgb(253, 174, 172));
-        DefineCustomFormat(TokenFormatKind.ReferenceMacro, MacroReferenceFormatName, "Code reference (C/C++ macro)", ColorKeys.x, ColorKeys.m, null, default(Color), Color.FromArgb(212, 212, 212));
+        DefineCustomFormat(TokenFormatKind.ReferenceNormal, NormalReferenceFormatName, "Code reference", ColorKeys.CI_SYSPLAINTEXT_FG, ColorKeys.CI_YELLOW, null, default(Color), Color.FromArgb(253, 251, 172));
+        DefineCustomFormat(TokenFormatKind.ReferenceWrite, WriteReferenceFormatName, "Code reference (write)", ColorKeys.CI_SYSPLAINTEXT_FG, ColorKeys.CI_RED, null, default(Color), Color.FromArgb(253, 174, 172));
+        DefineCustomFormat(TokenFormatKind.ReferenceMacro, MacroReferenceFormatName, "Code reference (C/C++ macro)", ColorKeys.CI_SYSPLAINTEXT_FG, ColorKeys.CI_LIGHTGRAY, null, default(Color), Color.FromArgb(212, 212, 212));
 
         if (runInSeparateProcess)
         {
@@ -277,7 +277,9 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
             engineHost = new ManagedInstance<MemoryMonitor>(executionManager, new ExecutionManager.WorkFunc<MemoryMonitor>(() => new MemoryMonitor()), true);
         }
 
-        projectManager = new SolutionTracker(this, rootApp, argumentExtractor, this);
+        Microsoft.VisualStudio.Shell.ServiceProvider services = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)rootApp);
+        projectManager = new SolutionTracker(argumentExtractor, rootApp, solutionServices, this, logger.CreateContext(Logger.Component.ProjectLifetimeTracker, null, false), this,
+            (IVsSolution)services.GetService(typeof(SVsSolution)), (IVsSolutionBuildManager)services.GetService(typeof(SVsSolutionBuildManager)), ((EnvDTE80.Events2)rootApp.Events).ProjectItemsEvents, true);
         projectManager.SolutionClosed += new EventHandler(OnSolutionClosed);
 
         if (UseWorkerThread)
@@ -455,22 +457,22 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         return fileExtensions.TryGetValue(ext, out isSource) & isSource;
     }
 
-    public IParseService Backend
+    public IParseService Parser
     {
         get { return parseService; }
     }
 
-    public CommentSettings CommentStyle
+    public CommentSettings CommentSettings
     {
         get { return commentStyle; }
     }
 
-    public ColorItem[] Formats
+    public ColorItem[] ColorItems
     {
         get { return formats; }
     }
 
-    public IScanner CreateCompletionSource()
+    public IScanner CreateScanner()
     {
         return new CppCompletionSource(this);
     }
@@ -480,7 +482,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         return new CppCompletionSource(this);
     }
 
-    public string LanguageDisplayName
+    string LanguageBase.LanguageName
     {
         get { return LanguageName; }
     }
@@ -494,7 +496,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
     /// Resolution order: the project that owns the file, then the first active solution project,
     /// then the active back end. If none is found, the error is logged and null is returned.
     /// </summary>
-    public ITextViewFilter GetProjectForFile(string fullPath)
+    public ITextViewFilter GetParseContext(string fullPath)
     {
         if (fullPath == null)
             return null;
@@ -544,7 +546,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         return false;
     }
 
-    CodeSenseBackEnd BackEndFactory.a(string path, string name, string[] firstList, string[] secondList, CaseInsensitiveFlagMap flags, Dictionary<string, string[]> fileArguments, string[] files, PerProjectCodeSenseSettings codeSenseSettings, string[] extraArguments)
+    CodeSenseBackEnd BackEndFactory.CreateProjectBackend(string path, string name, string[] firstList, string[] secondList, CaseInsensitiveFlagMap flags, Dictionary<string, string[]> fileArguments, string[] files, PerProjectCodeSenseSettings codeSenseSettings, string[] extraArguments)
     {
         return new SourceFileManager(this, name, path, firstList, secondList, flags, fileArguments, files, codeSenseSettings, extraArguments);
     }
@@ -581,7 +583,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         }
         catch (Exception E)
         {
-            logger.CreateContext(Logger.Component.CppEngine, null, false).c(E, "while trying to re-attach to project");
+            logger.CreateContext(Logger.Component.CppEngine, null, false).LogException(E, "while trying to re-attach to project");
         }
     }
 
@@ -606,7 +608,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         }
     }
 
-    public void SetHostServices(ColorizerSink sink)
+    public void SetSource(ColorizerSink sink)
     {
         hostServices = sink;
     }
@@ -614,20 +616,20 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
     public void NavigateTo(string fileName, int line, int column)
     {
         // A line or column of -1 navigates to the file without a position.
-        hostServices.a_2(fileName, (line == -1 || column == -1) ? null : new SourceSpan(line, column), true);
+        hostServices.OpenDocumentAt(fileName, (line == -1 || column == -1) ? null : new SourceSpan { StartLine = line, StartIndex = column, EndLine = line, EndIndex = column }, true);
     }
 
     public bool IsWindowOwned(IntPtr handle)
     {
-        return hostServices.i_2(handle);
+        return hostServices.IsPreviewWindow(handle);
     }
 
     internal ThemeColors GetDefaultFont()
     {
-        return hostServices.g_2();
+        return hostServices.GetInfo();
     }
 
-    public void AddStatusImages(ImageList imageList)
+    public void SetImageList(ImageList imageList)
     {
         // Records where these images start in the shared list; GetImageIndex adds the ImageIndex
         // offset, so the Add order must match the ImageIndex enum.
@@ -680,7 +682,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
                 }
                 catch (Exception E)
                 {
-                    logger.CreateContext(Logger.Component.ProjectBackend, null, false).c(E, "while trying to query default Visual Studio font");
+                    logger.CreateContext(Logger.Component.ProjectBackend, null, false).LogException(E, "while trying to query default Visual Studio font");
                 }
                 completionList.ApplyTheme(colors);
             }
@@ -717,7 +719,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         }
     }
 
-    public IImageListProvider StatusImages
+    public IImageListProvider Checker
     {
         get { return statusImageList; }
     }
@@ -790,10 +792,10 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
 
             // The context is looked up in order: the host's current context, then the context for
             // the file, then the owning project's translation unit.
-            ParseContext context = hostServices.h_2() as ParseContext;
+            ParseContext context = hostServices.GetActiveCodeMap() as ParseContext;
             if (context == null)
             {
-                context = hostServices.l_2(fileName) as ParseContext;
+                context = hostServices.GetCodeMapForFile(fileName) as ParseContext;
                 if (context == null)
                     context = (projectManager.FindBackEndForFile(fileName) as SourceFileManager)?.GetTranslationUnit(fileName, false) as ParseContext;
             }
@@ -805,12 +807,12 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
             SourceFileManager.SourceBuffer buffer = new SourceFileManager.SourceBuffer(expression);
             // A null handle means no search context is available, so the method gives up and
             // returns null instead of throwing.
-            using (SearchContextHandle handle = context.q4())
+            using (SearchContext.SearchContextHandle handle = context.q4())
             {
                 if (handle == null)
                     return null;
 
-                SourceTokens.SourceToken[] tokens = context.f1.GetPreprocessorTokens(handle.Owner, null, buffer, ReferenceQuery.a, new SourceFileManager.NameOffset { Name = fileName, Index = line }, true);
+                SourceTokens.SourceToken[] tokens = context.FileManager.GetPreprocessorTokens(handle.Owner, null, buffer, ReferenceQuery.a, new SourceFileManager.NameOffset { Name = fileName, Index = line }, true);
                 if (tokens == null)
                     return null;
 
@@ -819,7 +821,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         }
         catch (Exception E)
         {
-            logger.CreateContext(Logger.Component.Preprocessor, null, false).c(E, "while trying to preprocess a debugger expression");
+            logger.CreateContext(Logger.Component.Preprocessor, null, false).LogException(E, "while trying to preprocess a debugger expression");
             return null;
         }
     }
@@ -831,10 +833,10 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
             if (fileName == null)
                 return null;
 
-            ParseContext context = hostServices.h_2() as ParseContext;
+            ParseContext context = hostServices.GetActiveCodeMap() as ParseContext;
             if (context == null)
             {
-                context = hostServices.l_2(fileName) as ParseContext;
+                context = hostServices.GetCodeMapForFile(fileName) as ParseContext;
                 if (context == null)
                     context = (projectManager.FindBackEndForFile(fileName) as SourceFileManager)?.GetTranslationUnit(fileName, false) as ParseContext;
             }
@@ -846,11 +848,11 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
             // beyond the text is left as it is.
             if (lineText != null)
             {
-                while (column < lineText.Length && column > 0 && CompletionMode.h(lineText[column]))
+                while (column < lineText.Length && column > 0 && CompletionMode.IsIdentifierChar(lineText[column]))
                     column--;
             }
 
-            SourceFileManager.SymbolEntry[] symbols = context.i4(new TextPoint(line, column), CompletionMode.TokenKind.Expression, null, true, ScanMode.Default, ScanOptions.None, true, ParseContext.i2.b);
+            SourceFileManager.SymbolEntry[] symbols = context.FindSymbolsAt(new TextPoint(line, column), CompletionMode.TokenKind.Expression, null, true, ScanMode.Default, ScanOptions.None, true, ParseContext.i2.b);
             if (symbols != null && symbols.Length != 0)
                 return symbols[0].Info.k();
 
@@ -858,7 +860,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         }
         catch (Exception E)
         {
-            logger.CreateContext(Logger.Component.Preprocessor, null, false).c(E, "while trying to extract full expression name");
+            logger.CreateContext(Logger.Component.Preprocessor, null, false).LogException(E, "while trying to extract full expression name");
             return null;
         }
     }
@@ -873,6 +875,22 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         get { return hostServices.d; }
     }
 
+    /// <summary>
+    /// Creates the engine now (out of process: starts CppEngineHost.exe and connects to it) and
+    /// waits until it answers, instead of on the first request.
+    /// </summary>
+    public void WaitForOutOfProcServerConnection()
+    {
+        try
+        {
+            engineHost.Run<int>(engine => 0, false);
+        }
+        catch (Exception ex)
+        {
+            ReportException(ex, true);
+        }
+    }
+
     internal string[] GetReferencedProjects(string projectPath)
     {
         // Only projects whose FullName matches exactly are considered; a lookup failure gives
@@ -883,7 +901,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
             {
                 try
                 {
-                    return SolutionServices.d_2(Dte.Solution, prj).ReferencedProjectFullPaths;
+                    return SolutionServices.GetIVCProject(Dte.Solution, prj).ReferencedProjectFullPaths;
                 }
                 catch
                 {
@@ -916,7 +934,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         projectManager.LoadOpenProjects();
     }
 
-    public CompletionSource ResolverFactory
+    public CompletionSource ProjectSettingsProvider
     {
         get { return new CodeMapCommandProvider(this); }
     }
@@ -926,7 +944,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         get { return true; }
     }
 
-    public bool HeaderDiscoveryEnabled
+    public bool EnableHeaderDiscovery
     {
         get
         {
@@ -1024,7 +1042,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
                 catch (Exception E)
                 {
                     // On failure the cache stays null, so the next call retries.
-                    context.e5.c(E, "while trying to enumerate C++ code snippets");
+                    context.e5.LogException(E, "while trying to enumerate C++ code snippets");
                     return result;
                 }
             }

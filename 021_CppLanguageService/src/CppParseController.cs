@@ -21,15 +21,15 @@ internal partial class CppParseController : IParseService
 
 	public ParseResult ParseSource(ParseRequest request, bool highlightBraces, bool reserved)
 	{
-		using (log.BeginOperation("Parse - {0}", new object[] { request.d1 }))
+		using (log.BeginOperation("Parse - {0}", new object[] { request.Reason }))
 		{
-			if (request.r == null)
+			if (request.View == null)
 				return null;
 			var started = DateTime.Now;
-			var context = request.y as ParseContext;
+			var context = request.ParseSource as ParseContext;
 			if (context == null)
 			{
-				engine.logger.LogAt(Logger.EntryType.Error, Logger.Component.CppParser, "Cannot retrieve source backend for " + request.s, DateTime.Now);
+				engine.logger.LogAt(Logger.EntryType.Error, Logger.Component.CppParser, "Cannot retrieve source backend for " + request.FileName, DateTime.Now);
 				return null;
 			}
 			context.u1();
@@ -44,36 +44,36 @@ internal partial class CppParseController : IParseService
 					if (!(ex is ds))
 						context.e5.LogException(ex, "while trying to match braces");
 				}
-			switch (request.d1)
+			switch (request.Reason)
 			{
 				case ParseReasonWrapper.MemberSelect:
 				case ParseReasonWrapper.MemberSelectAndHighlightBraces:
 				case ParseReasonWrapper.CompleteWord:
 				case ParseReasonWrapper.DisplayMemberList:
 				{
-					var token = request.w;
+					var token = request.TokenInfo;
 					// A zero token kind means no token was found at the caret, so the start column
 					// falls back to the request column.
-					if (token.b == 0)
-						token.f = request.q;
-					var kind = CppCompletionSource.GetTokenKind(token.b);
+					if (token.State == 0)
+						token.Start = request.Column;
+					var kind = CppCompletionSource.GetTokenKind(token.State);
 					var atToken = false;
 					// Directive and include-path completion only apply when request.n is false;
 					// otherwise the request goes to the full completion set.
-					if (kind == CompletionMode.TokenKind.Directive && !request.n)
+					if (kind == CompletionMode.TokenKind.Directive && !request.HasName)
 					{
-						var source = (CppCompletionSource)context.y4.CreateCompletionSource();
-						return new ParseResult { j = new KeywordCompletionSource(context, request.e, token.f, source.Directives), e = highlights };
+						var source = (CppCompletionSource)context.Engine.CreateScanner();
+						return new ParseResult { Completions = new KeywordCompletionSource(context, request.Line, token.Start, source.Directives), BraceMatches = highlights };
 					}
-					if (kind == CompletionMode.TokenKind.IncludePath && !request.n)
-						return new ParseResult { e = highlights, j = CreateIncludeCompletionSource(request, context) };
+					if (kind == CompletionMode.TokenKind.IncludePath && !request.HasName)
+						return new ParseResult { BraceMatches = highlights, Completions = CreateIncludeCompletionSource(request, context) };
 					if (kind == CompletionMode.TokenKind.Keyword || kind == CompletionMode.TokenKind.Identifier || kind == CompletionMode.TokenKind.TypeName)
 						atToken = true;
 					else if (kind == CompletionMode.TokenKind.Comment || kind == CompletionMode.TokenKind.CharLiteral || kind == CompletionMode.TokenKind.StringLiteral)
 					{
 						// The message is logged only when log.IsEnabled is false, as written.
 						if (!log.IsEnabled)
-							log.InfoFormat("Ignoring code completion request inside comment/literal at {0}:({1},{2})", new object[] { Path.GetFileName(context.b1), request.e + 1, request.q + 1 });
+							log.InfoFormat("Ignoring code completion request inside comment/literal at {0}:({1},{2})", new object[] { Path.GetFileName(context.FileName), request.Line + 1, request.Column + 1 });
 						return null;
 					}
 
@@ -86,7 +86,7 @@ internal partial class CppParseController : IParseService
 																	{
 																		try
 																		{
-																			request.r.GetTextStream(request.e, 0, request.e, request.q, out lineText);
+																			request.View.GetTextStream(request.Line, 0, request.Line, request.Column, out lineText);
 																		}
 																		catch
 																		{
@@ -96,9 +96,9 @@ internal partial class CppParseController : IParseService
 					{
 						// The line is re-read from the buffer and trailing NULs removed; the view
 						// read above only decides whether this step runs.
-						if (ErrorHandler.Succeeded(request.r.GetBuffer(out IVsTextLines buffer)) && buffer != null)
+						if (ErrorHandler.Succeeded(request.View.GetBuffer(out IVsTextLines buffer)) && buffer != null)
 						{
-							buffer.GetLineText(request.e, 0, request.e, request.q, out lineText);
+							buffer.GetLineText(request.Line, 0, request.Line, request.Column, out lineText);
 							if (lineText != null)
 								lineText = lineText.TrimEnd(new char[] { '\0' });
 						}
@@ -139,7 +139,7 @@ internal partial class CppParseController : IParseService
 						}
 						else if (kind == CompletionMode.TokenKind.None)
 						{
-							token.f = request.q;
+							token.Start = request.Column;
 							try
 							{
 								lineText = lineText.TrimEnd();
@@ -175,7 +175,7 @@ internal partial class CppParseController : IParseService
 							{
 								var overrideSource = CreateOverrideCompletionSource(request, context);
 								if (overrideSource != null)
-									return new ParseResult { e = highlights, j = overrideSource };
+									return new ParseResult { BraceMatches = highlights, Completions = overrideSource };
 							}
 							catch (Exception ex)
 							{
@@ -183,15 +183,15 @@ internal partial class CppParseController : IParseService
 							}
 						}
 					}
-					var offsetForFastMemberAccess = atToken ? token.f : request.q;
+					var offsetForFastMemberAccess = atToken ? token.Start : request.Column;
 					SourceFileManager.CompletionRequest completionRequest = null;
-					if (request.n && request.b1 != null)
+					if (request.HasName && request.SourceFile != null)
 						completionRequest = CreateCompletionRequest(request, context, lineText);
 
-					var completionSet = context.t5(request.e, keywordStart != -1 ? keywordStart : offsetForFastMemberAccess, mode == CppCompletionSet.CompletionMode.Constructor, inConditional, inConditional, completionRequest, null);
+					var completionSet = context.t5(request.Line, keywordStart != -1 ? keywordStart : offsetForFastMemberAccess, mode == CppCompletionSet.CompletionMode.Constructor, inConditional, inConditional, completionRequest, null);
 					try
 					{
-						if (!request.n)
+						if (!request.HasName)
 							ExtendRequestToCaret(request);
 					}
 					catch
@@ -199,7 +199,7 @@ internal partial class CppParseController : IParseService
 
 					// The suppressions below apply only to the automatic member-select-with-braces
 					// trigger, not to explicit completion requests.
-					if (request.d1 == ParseReasonWrapper.MemberSelectAndHighlightBraces)
+					if (request.Reason == ParseReasonWrapper.MemberSelectAndHighlightBraces)
 					{
 						if (completionSet.g.f)
 						{
@@ -231,13 +231,13 @@ internal partial class CppParseController : IParseService
 						}
 					}
 
-					return new ParseResult { j = new CompletionListSource(context, completionSet, request.e, offsetForFastMemberAccess, mode, started, request.h), e = highlights };
+					return new ParseResult { Completions = new CompletionListSource(context, completionSet, request.Line, offsetForFastMemberAccess, mode, started, request.IsBackground), BraceMatches = highlights };
 				}
 				case ParseReasonWrapper.Check:
 					try
 					{
-						var result = new ParseResult { e = highlights };
-						using (var handle = context.k3(request.r, request.k, false))
+						var result = new ParseResult { BraceMatches = highlights };
+						using (var handle = context.k3(request.View, request.TextBuffer, false))
 							if (handle?.Owner != null)
 								result.n = new ErrorCheckHandler(context);
 						return result;
@@ -248,41 +248,41 @@ internal partial class CppParseController : IParseService
 					}
 					break;
 				case ParseReasonWrapper.MethodTip:
-					return new ParseResult { h = GetMethodTip(request, context) };
+					return new ParseResult { MethodTip = GetMethodTip(request, context) };
 				case ParseReasonWrapper.Goto:
 				{
-					var token = request.w;
-					if (token.b == 0)
-						token.f = request.q;
+					var token = request.TokenInfo;
+					if (token.State == 0)
+						token.Start = request.Column;
 
-					if (CppCompletionSource.GetTokenKind(token.b) == CompletionMode.TokenKind.IncludePath)
+					if (CppCompletionSource.GetTokenKind(token.State) == CompletionMode.TokenKind.IncludePath)
 					{
 						var includedFile = ResolveIncludeTarget(context, request);
 						if (includedFile == null)
 							return null;
-						return new ParseResult { g = new FixedLocationTarget(includedFile) };
+						return new ParseResult { NavigationTarget = new FixedLocationTarget(includedFile) };
 					}
 					string txt = null;
 					// The token text is read only when a token exists; a failed read leaves txt
 					// null, which also rules out the fallback lookup below.
-					if (token.b != 0 && ErrorHandler.Failed(request.r.GetTextStream(request.e, token.f, request.e, token.c + 1, out txt)))
+					if (token.State != 0 && ErrorHandler.Failed(request.View.GetTextStream(request.Line, token.Start, request.Line, token.End + 1, out txt)))
 						txt = null;
 					var flags = ScanMode.Navigation;
-					TextPoint position = new TextPoint(request.e, token.f);
+					TextPoint position = new TextPoint(request.Line, token.Start);
 					if (engine.Settings.Indexing.Other.PreprocessorMacrosHideExpandedSymbols)
 						flags |= ScanMode.HideExpandedMacros;
-					var occurrences = context.i4(position, CppCompletionSource.GetTokenKind(token.b), txt, false, flags, request.x == ParseResult.NavigationKind.b ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
+					var occurrences = context.FindSymbolsAt(position, CppCompletionSource.GetTokenKind(token.State), txt, false, flags, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
 					// If the first lookup finds nothing, it is retried once treating the token as
 					// a type name.
 					if (occurrences == null && txt != null && (flags & ScanMode.Fallback) != ScanMode.Fallback)
-						occurrences = context.i4(position, CompletionMode.TokenKind.TypeName, txt, false, flags | ScanMode.Fallback, request.x == ParseResult.NavigationKind.b ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
-					return new ParseResult { g = new GoToDefinitionTarget(occurrences, context, position) };
+						occurrences = context.FindSymbolsAt(position, CompletionMode.TokenKind.TypeName, txt, false, flags | ScanMode.Fallback, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
+					return new ParseResult { NavigationTarget = new GoToDefinitionTarget(occurrences, context, position) };
 				}
 				case ParseReasonWrapper.QuickInfo:
-					return new ParseResult { k = GetQuickInfo(request, context) };
+					return new ParseResult { QuickInfo = GetQuickInfo(request, context) };
 			}
 
-			return new ParseResult { e = highlights };
+			return new ParseResult { BraceMatches = highlights };
 		}
 	}
 
@@ -293,8 +293,8 @@ internal partial class CppParseController : IParseService
 			Microsoft.VisualStudio.TextManager.Interop.TextSpan[] span = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
 			// If the word extent cannot be found, the quick-info span is a single character at the
 			// caret.
-			if (ErrorHandler.Failed(request.r.GetWordExtent(request.e, request.q, 0, span)))
-				span[0] = new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = request.e, iEndLine = request.e, iStartIndex = request.q, iEndIndex = request.q + 1 };
+			if (ErrorHandler.Failed(request.View.GetWordExtent(request.Line, request.Column, 0, span)))
+				span[0] = new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = request.Line, iEndLine = request.Line, iStartIndex = request.Column, iEndIndex = request.Column + 1 };
 
 			string txt = null;
 			// Symbol text is computed only while engine.IsReady is false; otherwise the tip
@@ -302,16 +302,16 @@ internal partial class CppParseController : IParseService
 			if (!engine.IsReady)
 			{
 				string line = null;
-				var token = request.w;
-				if (token.b == 0)
-					token = request.k.g(request.e, request.q);
-				if (token.b == 0)
+				var token = request.TokenInfo;
+				if (token.State == 0)
+					token = request.TextBuffer.GetTokenAt(request.Line, request.Column);
+				if (token.State == 0)
 					return null;
-				ErrorHandler.ThrowOnFailure(request.r.GetTextStream(request.e, token.f, request.e, token.c + 1, out line));
-				txt = context.h4(new TextPoint(request.e, token.f), CppCompletionSource.GetTokenKind(token.b), line, request.k);
+				ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, token.Start, request.Line, token.End + 1, out line));
+				txt = context.h4(new TextPoint(request.Line, token.Start), CppCompletionSource.GetTokenKind(token.State), line, request.TextBuffer);
 			}
 
-			var area = new SourceSpan { c = span[0].iStartLine, d = span[0].iEndLine, e = span[0].iStartIndex, a = span[0].iEndIndex };
+			var area = new SourceSpan { StartLine = span[0].iStartLine, EndLine = span[0].iEndLine, StartIndex = span[0].iStartIndex, EndIndex = span[0].iEndIndex };
 			return new DataTipResult(txt, area);
 		}
 		catch (Exception ex)
@@ -325,7 +325,7 @@ internal partial class CppParseController : IParseService
 	{
 		try
 		{
-			return ResolveIncludeDirective(context, request.r, request.e, request.q);
+			return ResolveIncludeDirective(context, request.View, request.Line, request.Column);
 		}
 		catch (Exception ex)
 		{
@@ -383,7 +383,7 @@ internal partial class CppParseController : IParseService
 		{
 			try
 			{
-				dir = Path.Combine(Path.GetDirectoryName(context.b1), resultName);
+				dir = Path.Combine(Path.GetDirectoryName(context.FileName), resultName);
 
 				if (File.Exists(dir))
 					return dir;
@@ -395,7 +395,7 @@ internal partial class CppParseController : IParseService
 		// be built without it.
 		var includeDirs = context.t();
 		if (includeDirs == null)
-			throw new Exception(string.Format("Cannot query include path for {0} in {1}", context.b1, context.f1.FilePath));
+			throw new Exception(string.Format("Cannot query include path for {0} in {1}", context.FileName, context.FileManager.FilePath));
 
 		// The first directory that contains the file wins, so the order returned by the context
 		// decides which of several same-named headers is opened.
@@ -442,24 +442,24 @@ internal partial class CppParseController : IParseService
 		// strictly forward, line by line, with the lexer state carried between lines.
 		order.Sort((x, y) =>
 		{
-			if (spans[x].c != spans[y].c)
-				return spans[x].c.CompareTo(spans[y].c);
-			if (spans[x].d.iStartLine != spans[y].d.iStartLine)
-				return spans[x].d.iStartLine.CompareTo(spans[y].d.iStartLine);
-			return spans[x].d.iStartIndex.CompareTo(spans[y].d.iStartIndex);
+			if (spans[x].FileName != spans[y].FileName)
+				return spans[x].FileName.CompareTo(spans[y].FileName);
+			if (spans[x].Span.iStartLine != spans[y].Span.iStartLine)
+				return spans[x].Span.iStartLine.CompareTo(spans[y].Span.iStartLine);
+			return spans[x].Span.iStartIndex.CompareTo(spans[y].Span.iStartIndex);
 		});
 
 		CppCompletionSource tokenizer = engine.CreateCompletionHelper();
 		BraceScanState state = null;
 		foreach (int j in order)
 		{
-			if (!string.IsNullOrEmpty(spans[j].c))
+			if (!string.IsNullOrEmpty(spans[j].FileName))
 			{
 				// A new file name resets the scan state, so spans for the same file must stay
 				// adjacent, which the sort above guarantees.
-				if (state == null || spans[j].c != state.FileName)
+				if (state == null || spans[j].FileName != state.FileName)
 				{
-					state = new BraceScanState { FileName = spans[j].c };
+					state = new BraceScanState { FileName = spans[j].FileName };
 					try
 					{
 						// The open document is taken from the in-memory buffer so unsaved edits
@@ -476,7 +476,7 @@ internal partial class CppParseController : IParseService
 				if (state.Lines == null)
 					continue;
 
-				int line = spans[j].d.iStartLine;
+				int line = spans[j].Span.iStartLine;
 				if (line >= state.Lines.Length)
 					continue;
 				// Tokenizes every line up to the target one, not just the target, because Kind
@@ -484,32 +484,32 @@ internal partial class CppParseController : IParseService
 				while (state.LastLine < line)
 					state.Tokens = tokenizer.TokenizeWithState(state.Lines[++state.LastLine], ref state.Kind, true);
 
-				int column = spans[j].d.iStartIndex;
+				int column = spans[j].Span.iStartIndex;
 				if (state.Tokens == null)
 					continue;
 				foreach (var token in state.Tokens)
 				{
-					if (column >= token.c && column < token.a)
+					if (column >= token.Start && column < token.End)
 					{
 						var span = spans[j];
-						span.d.iStartIndex = token.c;
+						span.Span.iStartIndex = token.Start;
 						// An include path may be split into several tokens; the span is widened to
 						// the last include-path token on the line so the whole file name is
 						// highlighted.
-						if (token.e == CompletionMode.TokenKind.IncludePath)
+						if (token.Kind == CompletionMode.TokenKind.IncludePath)
 						{
-							span.d.iEndIndex = token.a;
+							span.Span.iEndIndex = token.End;
 							for (int q = state.Tokens.Length - 1; q >= 0; q--)
 							{
-								if (state.Tokens[q].e == CompletionMode.TokenKind.IncludePath)
+								if (state.Tokens[q].Kind == CompletionMode.TokenKind.IncludePath)
 								{
-									span.d.iEndIndex = state.Tokens[q].a;
+									span.Span.iEndIndex = state.Tokens[q].End;
 									break;
 								}
 							}
 						}
 						else
-							span.d.iEndIndex = token.a;
+							span.Span.iEndIndex = token.End;
 
 						// SourceSpan fields are edited on a copy, so the modified value has to be
 						// written back into the list.
@@ -525,16 +525,16 @@ internal partial class CppParseController : IParseService
 	{
 		try
 		{
-			using (var tokenizer = new PreprocessorHelper.LineTokenizer(context, request.p, request.b1.c, int.MaxValue, request.k))
+			using (var tokenizer = new PreprocessorHelper.LineTokenizer(context, request.Text, request.SourceFile.StartLine, int.MaxValue, request.TextBuffer))
 			{
-				var statementStart = CppParseController.FindStatementStart(tokenizer, request.b1.c, int.MaxValue);
-				return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.b1.c, Position = statementStart };
+				var statementStart = CppParseController.FindStatementStart(tokenizer, request.SourceFile.StartLine, int.MaxValue);
+				return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.SourceFile.StartLine, Position = statementStart };
 			}
 		}
 		catch (Exception ex)
 		{
 			context.e5.LogException(ex, "while trying to determine the bounds of the current statement");
-			return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.b1.c, Position = new TextPoint(-1, -1) };
+			return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.SourceFile.StartLine, Position = new TextPoint(-1, -1) };
 		}
 	}
 
@@ -557,9 +557,9 @@ internal partial class CppParseController : IParseService
 				// beginning; ';' and '{' end the previous statement, so the position is just after
 				// them.
 				if (text == "if" || text == "for" || text == "do" || text == "while")
-					return new TextPoint(token.Line, token.Token.c);
+					return new TextPoint(token.Line, token.Token.Start);
 				if (text == ";" || text == "{")
-					return new TextPoint(token.Line, token.Token.a);
+					return new TextPoint(token.Line, token.Token.End);
 			}
 		}
 
@@ -571,38 +571,38 @@ internal partial class CppParseController : IParseService
 	private ParseResult.IMethodTipSource GetMethodTip(ParseRequest request, ParseContext context)
 	{
 		SourceFileManager.CompletionRequest completionRequest = null;
-		if (request.n && request.b1 != null)
+		if (request.HasName && request.SourceFile != null)
 		{
-			ErrorHandler.ThrowOnFailure(request.r.GetTextStream(request.e, 0, request.e, request.q, out string lineText));
-			if (lineText == null && ErrorHandler.Succeeded(request.r.GetBuffer(out IVsTextLines lines)) && lines != null)
+			ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, 0, request.Line, request.Column, out string lineText));
+			if (lineText == null && ErrorHandler.Succeeded(request.View.GetBuffer(out IVsTextLines lines)) && lines != null)
 			{
-				lines.GetLineText(request.e, 0, request.e, request.q, out lineText);
+				lines.GetLineText(request.Line, 0, request.Line, request.Column, out lineText);
 				if (lineText != null)
 					lineText = lineText.TrimEnd(new[] { '\0' });
 			}
 			completionRequest = CreateCompletionRequest(request, context, lineText);
 		}
-		var token = request.w;
-		int column = request.q;
-		var kind = CppCompletionSource.GetTokenKind(request.w.b);
+		var token = request.TokenInfo;
+		int column = request.Column;
+		var kind = CppCompletionSource.GetTokenKind(request.TokenInfo.State);
 		if (kind == CompletionMode.TokenKind.StringLiteral || kind == CompletionMode.TokenKind.CharLiteral)
-			column = token.f;
+			column = token.Start;
 
-		w1 tip = context.g3(request.e, column, completionRequest);
+		w1 tip = context.g3(request.Line, column, completionRequest);
 		if (tip.i == null)
 			return null;
 
-		return new MethodTipSource(tip, request.p, request.e, column, context);
+		return new MethodTipSource(tip, request.Text, request.Line, column, context);
 	}
 
 	private List<SourceSpan[]> FindHighlightSpans(ParseRequest request, ParseContext context)
 	{
 		var result = new List<SourceSpan[]>();
-		var highlightLoops = context.y4.Settings.BracketHighlight.HighlightLoops;
-		var highlightConditionals = context.y4.Settings.BracketHighlight.HighlightConditionals;
-		var highlightSwitches = context.y4.Settings.BracketHighlight.HighlightSwitches;
-		var maxDistance = context.y4.Settings.BracketHighlight.MaxUpwardScanDistance;
-		var caretLine = request.e;
+		var highlightLoops = context.Engine.Settings.BracketHighlight.HighlightLoops;
+		var highlightConditionals = context.Engine.Settings.BracketHighlight.HighlightConditionals;
+		var highlightSwitches = context.Engine.Settings.BracketHighlight.HighlightSwitches;
+		var maxDistance = context.Engine.Settings.BracketHighlight.MaxUpwardScanDistance;
+		var caretLine = request.Line;
 
 		// Zero or a negative setting means the upward scans below are unlimited.
 		if (maxDistance <= 0)
@@ -617,17 +617,17 @@ internal partial class CppParseController : IParseService
 			foreach (PreprocessorHelper.TokenLocation location in caretTokens)
 			{
 				var token = location;
-				if (token.Token.e == CompletionMode.TokenKind.Bracket)
+				if (token.Token.Kind == CompletionMode.TokenKind.Bracket)
 				{
 					var text = tokenizer.GetTokenText(token);
 					if (text.Length < 1)
 						continue;
 					var bracket = text[0];
-					var match = FindMatchingBrace(tokenizer, bracket, token.Token.c);
+					var match = FindMatchingBrace(tokenizer, bracket, token.Token.Start);
 					if (match != null)
 						result.Add(new[] { token.ToSpan(), match });
 				}
-				else if (token.Token.e == CompletionMode.TokenKind.Keyword)
+				else if (token.Token.Kind == CompletionMode.TokenKind.Keyword)
 				{
 					var text = tokenizer.GetTokenText(token);
 					var handled = false;
@@ -636,7 +636,7 @@ internal partial class CppParseController : IParseService
 					// at least two regions are found, so a lone keyword is not marked.
 					if ((highlightLoops && (text == "for" || text == "do" || text == "while")) || (highlightSwitches && text == "switch"))
 					{
-						var region = PreprocessorHelper.e(tokenizer, token.Line, token.Token.c);
+						var region = PreprocessorHelper.e(tokenizer, token.Line, token.Token.Start);
 						if (region != null && region.regions.Count >= 2)
 						{
 							result.Add(region.GetSpans());
@@ -652,22 +652,22 @@ internal partial class CppParseController : IParseService
 
 					if (!handled && highlightLoops && (isLoopJump || isSwitchJump))
 					{
-						var position = new TextPoint(token.Line, token.Token.c);
+						var position = new TextPoint(token.Line, token.Token.Start);
 
-						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.c - 1, -1, false))
+						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.Start - 1, -1, false))
 						{
 							var previous = previousLocation;
 							if (Math.Abs(previous.Line - caretLine) > maxDistance)
 								break;
-							if (previous.Token.e == CompletionMode.TokenKind.Keyword)
+							if (previous.Token.Kind == CompletionMode.TokenKind.Keyword)
 							{
 								var keyword = tokenizer.GetTokenText(previous);
 								// The keyword's region must enclose the jump position, otherwise a
 								// sibling loop earlier in the code would be picked.
 								if ((isLoopJump && (keyword == "for" || keyword == "while" || keyword == "do")) || (isSwitchJump && keyword == "switch"))
 								{
-									var region = PreprocessorHelper.e(tokenizer, previous.Line, previous.Token.c);
-									if (region != null && TextPoint.j(region.SpanStart, position) && TextPoint.o(region.SpanEnd, position))
+									var region = PreprocessorHelper.e(tokenizer, previous.Line, previous.Token.Start);
+									if (region != null && TextPoint.IsBefore(region.SpanStart, position) && TextPoint.IsAfter(region.SpanEnd, position))
 									{
 										// One setting shows the whole statement, the other only
 										// the parts around the token at the caret.
@@ -687,7 +687,7 @@ internal partial class CppParseController : IParseService
 
 					if (highlightConditionals && (text == "if" || text == "else"))
 					{
-						var position = new TextPoint(token.Line, token.Token.c);
+						var position = new TextPoint(token.Line, token.Token.Start);
 
 						var ifToken = token;
 						// Walks back along an else-if chain: after an "if" only an immediately
@@ -695,14 +695,14 @@ internal partial class CppParseController : IParseService
 						// "else if" at the caret the walk finds the leading if.
 						var expectElse = text == "if";
 						var foundIf = false;
-						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.c - 1, -1, false))
+						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.Start - 1, -1, false))
 						{
 							var previous = previousLocation;
 							if (Math.Abs(previous.Line - caretLine) > maxDistance)
 								break;
 							if (expectElse)
 							{
-								if (previous.Token.e != CompletionMode.TokenKind.Keyword)
+								if (previous.Token.Kind != CompletionMode.TokenKind.Keyword)
 									break;
 								if (tokenizer.GetTokenText(previous) != "else")
 									break;
@@ -710,7 +710,7 @@ internal partial class CppParseController : IParseService
 							}
 							else
 							{
-								if (previous.Token.e == CompletionMode.TokenKind.Keyword && tokenizer.GetTokenText(previous) == "if")
+								if (previous.Token.Kind == CompletionMode.TokenKind.Keyword && tokenizer.GetTokenText(previous) == "if")
 								{
 									expectElse = true;
 									ifToken = previous;
@@ -722,8 +722,8 @@ internal partial class CppParseController : IParseService
 						var added = false;
 						if (foundIf)
 						{
-							var chainRegion = PreprocessorHelper.e(tokenizer, ifToken.Line, ifToken.Token.c);
-							if (chainRegion != null && TextPoint.j(chainRegion.SpanStart, position) && TextPoint.o(chainRegion.SpanEnd, position))
+							var chainRegion = PreprocessorHelper.e(tokenizer, ifToken.Line, ifToken.Token.Start);
+							if (chainRegion != null && TextPoint.IsBefore(chainRegion.SpanStart, position) && TextPoint.IsAfter(chainRegion.SpanEnd, position))
 							{
 								result.Add(chainRegion.GetSpans());
 								added = true;
@@ -733,13 +733,13 @@ internal partial class CppParseController : IParseService
 						// If no enclosing chain is found, the keyword's own region is used.
 						if (!added)
 						{
-							var ownRegion = PreprocessorHelper.e(tokenizer, token.Line, token.Token.c);
+							var ownRegion = PreprocessorHelper.e(tokenizer, token.Line, token.Token.Start);
 							if (ownRegion != null)
 								result.Add(ownRegion.GetSpans());
 						}
 					}
 				}
-				else if (token.Token.e == CompletionMode.TokenKind.Directive && context.y4.Settings.BracketHighlight.HighlightPreprocessorDirectives)
+				else if (token.Token.Kind == CompletionMode.TokenKind.Directive && context.Engine.Settings.BracketHighlight.HighlightPreprocessorDirectives)
 				{
 					var directiveKind = PreprocessorHelper.ClassifyDirective(tokenizer.GetTokenText(token));
 					if (directiveKind == 0)
@@ -753,17 +753,17 @@ internal partial class CppParseController : IParseService
 						// an #else at depth zero or the matching closing directive belong to this
 						// block.
 						var depth = 0;
-						foreach (var nextLocation in tokenizer.EnumerateTokens(true, token.Token.c + 1, -1, false))
+						foreach (var nextLocation in tokenizer.EnumerateTokens(true, token.Token.Start + 1, -1, false))
 						{
 							var next = nextLocation;
 							if (Math.Abs(next.Line - caretLine) > maxDistance)
 								break;
-							if (next.Token.e == CompletionMode.TokenKind.Directive)
+							if (next.Token.Kind == CompletionMode.TokenKind.Directive)
 							{
 								var nextKind = PreprocessorHelper.ClassifyDirective(tokenizer.GetTokenText(next));
 								if (nextKind == PreprocessorHelper.DirectiveKind.If)
 									depth++;
-								else if (nextKind == PreprocessorHelper.DirectiveKind.c)
+								else if (nextKind == PreprocessorHelper.DirectiveKind.EndIf)
 								{
 									// Post-decrement: a closing directive at depth 1 only closes a
 									// nested block; at depth 0 it is the match and ends the scan.
@@ -779,18 +779,18 @@ internal partial class CppParseController : IParseService
 					}
 					// #else runs both scans so that its opening #if and its closing directive are
 					// both added.
-					if (directiveKind == PreprocessorHelper.DirectiveKind.c || directiveKind == PreprocessorHelper.DirectiveKind.Else)
+					if (directiveKind == PreprocessorHelper.DirectiveKind.EndIf || directiveKind == PreprocessorHelper.DirectiveKind.Else)
 					{
 						var depth = 0;
-						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.c - 1, -1, false))
+						foreach (var previousLocation in tokenizer.EnumerateTokens(false, token.Token.Start - 1, -1, false))
 						{
 							var previous = previousLocation;
 							if (Math.Abs(previous.Line - caretLine) > maxDistance)
 								break;
-							if (previous.Token.e == CompletionMode.TokenKind.Directive)
+							if (previous.Token.Kind == CompletionMode.TokenKind.Directive)
 							{
 								var previousKind = PreprocessorHelper.ClassifyDirective(tokenizer.GetTokenText(previous));
-								if (previousKind == PreprocessorHelper.DirectiveKind.c)
+								if (previousKind == PreprocessorHelper.DirectiveKind.EndIf)
 									depth++;
 								else if (previousKind == PreprocessorHelper.DirectiveKind.If)
 								{
@@ -809,12 +809,12 @@ internal partial class CppParseController : IParseService
 					if (directiveSpans.Count >= 2)
 						result.Add(directiveSpans.ToArray());
 				}
-				else if (token.Token.e == CompletionMode.TokenKind.Identifier || token.Token.e == CompletionMode.TokenKind.TypeName)
-					if (context.y4.Settings.BracketHighlight.HighlightSameVariableReferences && context.r1 > engine.Settings.BracketHighlight.ReferenceHighlightDelay)
+				else if (token.Token.Kind == CompletionMode.TokenKind.Identifier || token.Token.Kind == CompletionMode.TokenKind.TypeName)
+					if (context.Engine.Settings.BracketHighlight.HighlightSameVariableReferences && context.r1 > engine.Settings.BracketHighlight.ReferenceHighlightDelay)
 					{
-						var fileContent = context.f1.GetFileContent(request.s);
+						var fileContent = context.FileManager.GetFileContent(request.FileName);
 						var name = tokenizer.GetTokenText(token);
-						var symbols = context.i4(token.Start, token.Token.e, name, true, 0, ScanOptions.References, true, ParseContext.i2.d);
+						var symbols = context.FindSymbolsAt(token.Start, token.Token.Kind, name, true, 0, ScanOptions.References, true, ParseContext.i2.d);
 						if (symbols != null)
 						{
 							context.n4(symbols);
@@ -846,11 +846,11 @@ internal partial class CppParseController : IParseService
 
 									for (var i = 0; i < seeds.Count; i++)
 									{
-										if (!ErrorHandler.Failed(request.r.GetLineAndColumn(offsets[i], out int line, out int column)))
+										if (!ErrorHandler.Failed(request.View.GetLineAndColumn(offsets[i], out int line, out int column)))
 										{
 											var extent = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
-											if (!ErrorHandler.Failed(request.r.GetWordExtent(line, column, 0, extent)))
-												referenceSpans.Add(new SourceSpan { c = extent[0].iStartLine, e = extent[0].iStartIndex, d = extent[0].iEndLine, a = extent[0].iEndIndex });
+											if (!ErrorHandler.Failed(request.View.GetWordExtent(line, column, 0, extent)))
+												referenceSpans.Add(new SourceSpan { StartLine = extent[0].iStartLine, StartIndex = extent[0].iStartIndex, EndLine = extent[0].iEndLine, EndIndex = extent[0].iEndIndex });
 										}
 									}
 								}
@@ -867,14 +867,14 @@ internal partial class CppParseController : IParseService
 
 	private static SourceSpan FindMatchingBrace(PreprocessorHelper.LineTokenizer tokenizer, char bracket, int offset)
 	{
-		var forward = CompletionMode.f(bracket);
+		var forward = CompletionMode.IsOpeningBracket(bracket);
 		var stack = new Stack<char>();
 		// Scans away from the bracket in the direction it opens or closes; the stack holds nested
 		// brackets of the same direction that are still unmatched.
 		foreach (var location in tokenizer.EnumerateTokens(forward, offset + (forward ? 1 : -1), -1, false))
 		{
 			var token = location;
-			if (token.Token.e == CompletionMode.TokenKind.Bracket || token.Token.e == CompletionMode.TokenKind.Operator)
+			if (token.Token.Kind == CompletionMode.TokenKind.Bracket || token.Token.Kind == CompletionMode.TokenKind.Operator)
 			{
 				var text = tokenizer.GetTokenText(token);
 				if (text.Length < 1)
@@ -897,31 +897,31 @@ internal partial class CppParseController : IParseService
 					}
 				}
 
-				if (token.Token.e == CompletionMode.TokenKind.Bracket)
+				if (token.Token.Kind == CompletionMode.TokenKind.Bracket)
 				{
-					if (CompletionMode.f(ch) == forward)
+					if (CompletionMode.IsOpeningBracket(ch) == forward)
 						stack.Push(ch);
 					else
 					{
 						// Entered when nested brackets are pending or the bracket does not fit the
 						// one at the caret; a fitting bracket on an empty stack is the match.
-						if (stack.Count != 0 || !CompletionMode.m(ch, bracket))
+						if (stack.Count != 0 || !CompletionMode.IsMatchingPair(ch, bracket))
 						{
 							if (stack.Count == 0)
 								continue;
-							if (!CompletionMode.m(ch, stack.Peek()))
+							if (!CompletionMode.IsMatchingPair(ch, stack.Peek()))
 							{
-								var opening = CompletionMode.c(ch);
+								var opening = CompletionMode.GetMatchingBracket(ch);
 								// A mismatched bracket whose partner is deeper in the stack pops
 								// the unmatched entries above it, recovering from stray brackets.
 								if (stack.Contains(opening))
 								{
-									while (stack.Count > 0 && !CompletionMode.m(ch, stack.Peek()))
+									while (stack.Count > 0 && !CompletionMode.IsMatchingPair(ch, stack.Peek()))
 										stack.Pop();
 								}
 							}
 
-							if (stack.Count > 0 && CompletionMode.m(ch, stack.Peek()))
+							if (stack.Count > 0 && CompletionMode.IsMatchingPair(ch, stack.Peek()))
 							{
 								stack.Pop();
 								continue;
@@ -929,7 +929,7 @@ internal partial class CppParseController : IParseService
 
 							// An unmatched bracket that fits the caret bracket still ends the
 							// search; anything else is ignored.
-							if (!CompletionMode.m(ch, bracket))
+							if (!CompletionMode.IsMatchingPair(ch, bracket))
 								continue;
 						}
 						return token.ToSpan();
@@ -942,34 +942,34 @@ internal partial class CppParseController : IParseService
 
 	private static void ExtendRequestToCaret(ParseRequest request)
 	{
-		request.r.GetCaretPos(out int line, out int column);
+		request.View.GetCaretPos(out int line, out int column);
 		// Only when the caret moved right on the same line, and only across characters accepted by
 		// CompletionMode.h after leading blanks, is the request extended, so typed word characters
 		// stay in the filter span.
-		if (line == request.e && column > request.q)
+		if (line == request.Line && column > request.Column)
 		{
-			ErrorHandler.ThrowOnFailure(request.r.GetTextStream(line, request.q, line, column, out string text));
+			ErrorHandler.ThrowOnFailure(request.View.GetTextStream(line, request.Column, line, column, out string text));
 			text = text.TrimStart(new[] { ' ', '\t' });
 			var hasOtherChars = false;
 			foreach (var ch in text)
-				if (!CompletionMode.h(ch))
+				if (!CompletionMode.IsIdentifierChar(ch))
 				{
 					hasOtherChars = true;
 					break;
 				}
 			if (!hasOtherChars)
-				request.u(column);
+				request.SetColumn(column);
 		}
 	}
 
 	private static ParseResult.ICompletionSource CreateIncludeCompletionSource(ParseRequest request, ParseContext context)
 	{
-		ErrorHandler.ThrowOnFailure(request.r.GetTextStream(request.e, 0, request.e, request.q, out string text));
+		ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, 0, request.Line, request.Column, out string text));
 
 		// The last '<' or '"' on the line starts the path being typed; completion lists the
 		// directory part and replaces only the text after the last separator.
 		var quoteIndex = text.LastIndexOfAny(new[] { '<', '"' });
-		var column = request.q;
+		var column = request.Column;
 		var subdir = "";
 		string driveLetter = null;
 		var isQuoted = false;
@@ -999,21 +999,21 @@ internal partial class CppParseController : IParseService
 		var dirs = context.t();
 		if (dirs != null)
 		{
-			context.e5.InfoFormat("Found {0} include paths for {1}", new object[] { dirs.Length, context.b1 });
+			context.e5.InfoFormat("Found {0} include paths for {1}", new object[] { dirs.Length, context.FileName });
 		}
 		List<IncludeCompletionList.IncludeEntry> entries;
 		using (context.e5.BeginOperation("Searching for files in {0} include directories, subdir = {1}", new object[] { dirs == null ? 0 : dirs.Length, subdir }))
 		{
 			if (driveLetter != null)
-				entries = IncludeCompletionList.CollectIncludes(null, null, context.y4, driveLetter);
+				entries = IncludeCompletionList.CollectIncludes(null, null, context.Engine, driveLetter);
 			else
-				entries = IncludeCompletionList.CollectIncludes(dirs, subdir, context.y4, isQuoted ? Path.GetDirectoryName(context.b1) : null);
+				entries = IncludeCompletionList.CollectIncludes(dirs, subdir, context.Engine, isQuoted ? Path.GetDirectoryName(context.FileName) : null);
 			context.e5.InfoFormat("Found {0} include files", new object[] { entries.Count });
 
 		}
 		// A ".." entry is always appended so the user can go up a level.
 		entries.Add(new IncludeCompletionList.IncludeEntry { FullPath = null, Name = "..", IsDirectory = true });
-		return new IncludeFileSource(context, entries, isQuoted, request.e, column);
+		return new IncludeFileSource(context, entries, isQuoted, request.Line, column);
 	}
 
 	internal static bool IsIdentifierChar(char ch) { return ch >= '0' && ch <= '9' || (ch >= 'a' && ch <= 'z') || (ch >= 'A' && ch <= 'Z') || ch == '_'; }
@@ -1035,7 +1035,7 @@ internal partial class CppParseController : IParseService
 			this.flag = flag;
 		}
 
-		public ICompletionProvider a_2(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
+		public ICompletionProvider GetCompletions(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
 		{
 			if (completionSet == null)
 				return null;
@@ -1043,7 +1043,7 @@ internal partial class CppParseController : IParseService
 			var sourceList = completionSet;
 			Dictionary<string, VsExpansion> snippetMap = new Dictionary<string, VsExpansion>();
 
-			if (backend.y4.Settings.CodeCompletion.EnableCodeSnippets)
+			if (backend.Engine.Settings.CodeCompletion.EnableCodeSnippets)
 			{
 				var snippetStore = completionSet.g;
 
@@ -1053,7 +1053,7 @@ internal partial class CppParseController : IParseService
 					{
 						using (backend.e5.BeginOperation("Merging code snippets into suggestion list", new object[0]))
 						{
-							var snippets = backend.y4.GetSnippets(backend);
+							var snippets = backend.Engine.GetSnippets(backend);
 
 							List<string> snippetsList = new List<string>();
 
@@ -1093,7 +1093,7 @@ internal partial class CppParseController : IParseService
 			this.isQuoted = isQuoted;
 		}
 
-		public ICompletionProvider a_2(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
+		public ICompletionProvider GetCompletions(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
 		{
 			return new IncludeCompletionList(backend, entries, isQuoted, line, column);
 		}
@@ -1108,7 +1108,7 @@ internal partial class CppParseController : IParseService
 			this.overloads = overloads;
 		}
 
-		public ICompletionProvider a_2(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
+		public ICompletionProvider GetCompletions(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
 		{
 			return new OverrideCompletionList(backend, line, column, overloads);
 		}
@@ -1145,16 +1145,16 @@ internal partial class CppParseController : IParseService
 			return StringComparer.InvariantCultureIgnoreCase.Compare(left, right);
 		}
 
-		public ICompletionProvider a_2(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
+		public ICompletionProvider GetCompletions(IVsTextView view, int caretLine, int caretColumn, CompletionContext completionContext)
 		{
 			var sortedKeywords = new List<string>(keywords);
 			sortedKeywords.Sort(CompareKeywords);
 
 			var items = new List<object>();
 
-			if (backend.y4.Settings.CodeCompletion.EnableCodeSnippets)
+			if (backend.Engine.Settings.CodeCompletion.EnableCodeSnippets)
 			{
-				var snippets = new List<VsExpansion>(FunctionalHelpers.m<VsExpansion, VsExpansion>(backend.y4.GetSnippets(backend), x => x, x => x.shortcut != null && x.shortcut.StartsWith("#")));
+				var snippets = new List<VsExpansion>(FunctionalHelpers.m<VsExpansion, VsExpansion>(backend.Engine.GetSnippets(backend), x => x, x => x.shortcut != null && x.shortcut.StartsWith("#")));
 
 				snippets.Sort((x, y) => CompareKeywords(x.shortcut, y.shortcut));
 
@@ -1234,7 +1234,7 @@ internal partial class CppParseController : IParseService
 
 			ErrorHandler.ThrowOnFailure(view.ReplaceTextOnLine(span.iStartLine, span.iStartIndex, span.iEndIndex - span.iStartIndex, insertedText, insertedText.Length));
 			var caret = new TextPoint(span.iStartLine, span.iStartIndex + insertedText.Length);
-			view.SetCaretPos(caret.m, caret.p);
+			view.SetCaretPos(caret.Line, caret.Column);
 
 			handled = true;
 
@@ -1247,8 +1247,8 @@ internal partial class CppParseController : IParseService
 					// shortcut text only.
 					if (commitChar == '\t' || commitChar == '\r')
 					{
-						completionContext.e_2(expansion, new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = caret.m, iEndLine = caret.m, iStartIndex = 0, iEndIndex = caret.p });
-						if (!backend.y4.Settings.CodeCompletion.RequireExtraTabForSnippets)
+						completionContext.InsertExpansion(expansion, new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = caret.Line, iEndLine = caret.Line, iStartIndex = 0, iEndIndex = caret.Column });
+						if (!backend.Engine.Settings.CodeCompletion.RequireExtraTabForSnippets)
 							list.CommitWithTab(view);
 					}
 				}
@@ -1283,7 +1283,7 @@ internal partial class CppParseController : IParseService
 			public override int GetItemImageIndex(int index)
 			{
 				if (index < items.Count && items[index] is SnippetItem && (items[index] as SnippetItem).expansion.path != null)
-					return Host.y4.GetImageIndex(CppEngine2.ImageIndex.Snippet);
+					return Host.Engine.GetImageIndex(CppEngine2.ImageIndex.Snippet);
 				return base.GetItemImageIndex(index);
 			}
 
@@ -1297,7 +1297,7 @@ internal partial class CppParseController : IParseService
 						description = null;
 						tooltip = null;
 						handler = null;
-						return Host.y4.FormatSnippetTooltip(expansion);
+						return Host.Engine.FormatSnippetTooltip(expansion);
 					}
 				}
 
@@ -1310,7 +1310,7 @@ internal partial class CppParseController : IParseService
 	{
 		private readonly string fileName;
 		public FixedLocationTarget(string fileName) { this.fileName = fileName; }
-		public KeyValuePair<string, SourceSpan> a_4(ParseResult.NavigationKind kind, IVsTextView view, int line, int column)
+		public KeyValuePair<string, SourceSpan> GetVariableValueLocation(ParseResult.NavigationKind kind, IVsTextView view, int line, int column)
 		{
 			return new KeyValuePair<string, SourceSpan>(fileName, new SourceSpan());
 		}
@@ -1329,7 +1329,7 @@ internal partial class CppParseController : IParseService
 			this.position = position;
 		}
 
-		public KeyValuePair<string, SourceSpan> a_4(ParseResult.NavigationKind kind, IVsTextView view, int line, int column)
+		public KeyValuePair<string, SourceSpan> GetVariableValueLocation(ParseResult.NavigationKind kind, IVsTextView view, int line, int column)
 		{
 			try
 			{
@@ -1337,7 +1337,7 @@ internal partial class CppParseController : IParseService
 			}
 			catch (Exception ex)
 			{
-				context.f1.ProjectBackendComponent.LogException(ex, "while trying to navigate to a specified location");
+				context.FileManager.ProjectBackendComponent.LogException(ex, "while trying to navigate to a specified location");
 				CppEngine2.ReportException(ex, false);
 				throw new OperationCanceledException();
 			}
@@ -1348,7 +1348,7 @@ internal partial class CppParseController : IParseService
 			if (symbols == null || symbols.Length < 1)
 				throw new Exception("The selected location does not refer to a C/C++ entity");
 
-			if (kind == ParseResult.NavigationKind.d)
+			if (kind == ParseResult.NavigationKind.Definition)
 			{
 				var isDeclarationSearch = true;
 				foreach (var occurrence in symbols)
@@ -1364,24 +1364,24 @@ internal partial class CppParseController : IParseService
 
 				if (symbols.Length > 1 && isDeclarationSearch)
 				{ //Show all declarations
-					context.y4.Bindings.n(symbols, context.f1);
+					context.Engine.Bindings.n(symbols, context.FileManager);
 					throw new OperationCanceledException();
 				}
 
 				var selected = SelectSymbol();
 				if (selected.Info.l != null && selected.Info.Kind != SymbolKind.Macro)
 				{
-					var pair = context.f1.GetLineInfo(selected.Info.l, selected.Info.c);
+					var pair = context.FileManager.GetLineInfo(selected.Info.l, selected.Info.c);
 
 					// When the caret is already on the definition, jumping to the single other
 					// declaration alternates between the two.
-					if (SymbolUtilities.PathsEqual(selected.Info.l, context.b1) && position.m == pair.c && position.p == pair.e && selected.Overloads != null)
+					if (SymbolUtilities.PathsEqual(selected.Info.l, context.FileName) && position.Line == pair.c && position.Column == pair.e && selected.Overloads != null)
 					{ //We're already in the definition. Jump to declaration.
 						// Bit 4 of the kind flags picks the entries accepted here; the entry at
 						// the current position itself is excluded.
-						var locations = (from x in selected.Overloads where ((int)x.a & 4) == 4 && (!SymbolUtilities.PathsEqual(x.b, context.b1) || x.d != selected.Info.c) select x).ToArray();
+						var locations = (from x in selected.Overloads where ((int)x.a & 4) == 4 && (!SymbolUtilities.PathsEqual(x.b, context.FileName) || x.d != selected.Info.c) select x).ToArray();
 						if (locations.Length == 1)
-							return new KeyValuePair<string, SourceSpan>(locations[0].b, context.f1.GetLineInfo(locations[0].b, locations[0].d));
+							return new KeyValuePair<string, SourceSpan>(locations[0].b, context.FileManager.GetLineInfo(locations[0].b, locations[0].d));
 					}
 					return new KeyValuePair<string, SourceSpan>(selected.Info.l, pair);
 				}
@@ -1390,13 +1390,13 @@ internal partial class CppParseController : IParseService
 				{
 					var referenceSearch = ReferenceSearch.CreateForSymbol(context, selected);
 					referenceSearch.Start(false);
-					context.y4.Bindings.q(context.f1, referenceSearch, selected);
+					context.Engine.Bindings.q(context.FileManager, referenceSearch, selected);
 					throw new OperationCanceledException();
 				}
 
 				if (selected.Info.b())
 				{
-					if (context.y4.Settings.Indexing.Search.SearchForDefinitionInMatchingFilesFirst)
+					if (context.Engine.Settings.Indexing.Search.SearchForDefinitionInMatchingFilesFirst)
 					{
 						try
 						{
@@ -1404,23 +1404,23 @@ internal partial class CppParseController : IParseService
 							if (selected.Overloads != null && selected.Overloads.Length > 0 && (selected.Overloads[0].b != null))
 							{
 								var baseName = Path.GetFileNameWithoutExtension(selected.Overloads[0].b);
-								foreach (var tu in context.f1.GetProjectFileNames())
+								foreach (var tu in context.FileManager.GetProjectFileNames())
 								{
-									if (StringComparer.InvariantCultureIgnoreCase.Compare(baseName, Path.GetFileNameWithoutExtension(tu)) == 0 && context.y4.IsSourceExtension(Path.GetExtension(tu)))
-										candidates[tu] = context.f1;
+									if (StringComparer.InvariantCultureIgnoreCase.Compare(baseName, Path.GetFileNameWithoutExtension(tu)) == 0 && context.Engine.IsSourceExtension(Path.GetExtension(tu)))
+										candidates[tu] = context.FileManager;
 								}
 
 								// Same-named sources in the current project are tried first; other
 								// projects only if none are found.
 								if (candidates.Count == 0)
 								{
-									foreach (var projectName in context.f1.Backend.projectManager.p1())
+									foreach (var projectName in context.FileManager.Backend.projectManager.p1())
 									{
-										if (context.f1.Backend.projectManager.j(projectName) is SourceFileManager project)
+										if (context.FileManager.Backend.projectManager.j(projectName) is SourceFileManager project)
 										{
 											foreach (var tu in project.GetProjectFileNames())
 											{
-												if (StringComparer.InvariantCultureIgnoreCase.Compare(baseName, Path.GetFileNameWithoutExtension(tu)) == 0 && context.y4.IsSourceExtension(Path.GetExtension(tu)))
+												if (StringComparer.InvariantCultureIgnoreCase.Compare(baseName, Path.GetFileNameWithoutExtension(tu)) == 0 && context.Engine.IsSourceExtension(Path.GetExtension(tu)))
 													candidates[tu] = project;
 											}
 										}
@@ -1465,7 +1465,7 @@ internal partial class CppParseController : IParseService
 										if (definition.l != null)
 										{
 											context.e3.InfoFormat("Found definition in {0}.", new object[] { source.Key });
-											return new KeyValuePair<string, SourceSpan>(definition.l, context.f1.GetLineInfo(definition.l, definition.c));
+											return new KeyValuePair<string, SourceSpan>(definition.l, context.FileManager.GetLineInfo(definition.l, definition.c));
 										}
 									}
 								}
@@ -1479,40 +1479,40 @@ internal partial class CppParseController : IParseService
 						}
 					}
 
-					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = LanguageKind.Definition }, context.f1, context.f1.Backend.Settings.Indexing.Search.FindDefinitionScope, selected.Overloads);
+					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = LanguageKind.Definition }, context.FileManager, context.FileManager.Backend.Settings.Indexing.Search.FindDefinitionScope, selected.Overloads);
 
-					var progress = search.PollProgress(context.f1.Backend.Settings.Indexing.Search.GoToDefinitionTimeout);
+					var progress = search.PollProgress(context.FileManager.Backend.Settings.Indexing.Search.GoToDefinitionTimeout);
 					// A single result found within the timeout is jumped to directly; otherwise
 					// the search is shown in a results window.
 					if (progress.IsComplete && progress.Items != null && progress.Items.Count == 1)
-						return new KeyValuePair<string, SourceSpan>(progress.Items[0].FileName, context.f1.GetLineInfo(progress.Items[0].FileName, progress.Items[0].b));
+						return new KeyValuePair<string, SourceSpan>(progress.Items[0].FileName, context.FileManager.GetLineInfo(progress.Items[0].FileName, progress.Items[0].b));
 
-					context.y4.Bindings.l(context.f1, search, selected.Info);
+					context.Engine.Bindings.l(context.FileManager, search, selected.Info);
 					throw new OperationCanceledException();
 				}
 			}
-			else if (kind == ParseResult.NavigationKind.b)
+			else if (kind == ParseResult.NavigationKind.References)
 			{
 				var selected = SelectSymbol();
 				if (selected.Info.g())
 				{
-					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = selected.IsFunctionKind ? LanguageKind.FunctionReferences : LanguageKind.References }, context.f1, context.f1.Backend.Settings.Indexing.Search.FindReferencesScope, selected.Overloads);
-					context.y4.Bindings.l(context.f1, search, selected.Info);
+					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = selected.IsFunctionKind ? LanguageKind.FunctionReferences : LanguageKind.References }, context.FileManager, context.FileManager.Backend.Settings.Indexing.Search.FindReferencesScope, selected.Overloads);
+					context.Engine.Bindings.l(context.FileManager, search, selected.Info);
 					throw new OperationCanceledException();
 				}
 			}
 
 			if (symbols.Length == 1 && symbols[0].Overloads != null && symbols[0].Overloads.Length == 1)
 			{
-				if (kind == ParseResult.NavigationKind.d)
-					context.f1.GetService<SVsStatusbar, IVsStatusbar>().SetText("Found no definition for " + symbols[0].Info.k() + ". Navigating to the first declaration.");
+				if (kind == ParseResult.NavigationKind.Definition)
+					context.FileManager.GetService<SVsStatusbar, IVsStatusbar>().SetText("Found no definition for " + symbols[0].Info.k() + ". Navigating to the first declaration.");
 				var declaration = symbols[0].Overloads[0];
-				return new KeyValuePair<string, SourceSpan>(declaration.b, context.f1.GetLineInfo(declaration.b, declaration.d));
+				return new KeyValuePair<string, SourceSpan>(declaration.b, context.FileManager.GetLineInfo(declaration.b, declaration.d));
 			}
 
 			// With one located symbol, navigation goes to its only other location when exactly one
 			// exists.
-			if (kind == ParseResult.NavigationKind.a)
+			if (kind == ParseResult.NavigationKind.Declaration)
 			{
 				if (symbols.Length == 1 && symbols[0].Info.l != null)
 				{
@@ -1521,12 +1521,12 @@ internal partial class CppParseController : IParseService
 					if (locations.Length == 1)
 					{
 						var location = locations[0];
-						return new KeyValuePair<string, SourceSpan>(location.b, context.f1.GetLineInfo(location.b, location.d));
+						return new KeyValuePair<string, SourceSpan>(location.b, context.FileManager.GetLineInfo(location.b, location.d));
 					}
 				}
 			}
 
-			context.y4.Bindings.m(symbols, context.f1);
+			context.Engine.Bindings.m(symbols, context.FileManager);
 			throw new OperationCanceledException();
 		}
 
@@ -1535,7 +1535,7 @@ internal partial class CppParseController : IParseService
 			if (symbols.Length == 1)
 				return symbols[0];
 
-			var index = SymbolPickerForm.ShowSymbolPicker(symbols, context.f1);
+			var index = SymbolPickerForm.ShowSymbolPicker(symbols, context.FileManager);
 			// -1 means the picker was cancelled, which aborts navigation.
 			if (index == -1)
 				throw new OperationCanceledException();
@@ -1565,7 +1565,7 @@ internal partial class CppParseController : IParseService
 			this.span = span;
 		}
 
-		public KeyValuePair<string, SourceSpan> a_6(IVsTextView view, int line, int column)
+		public KeyValuePair<string, SourceSpan> GetVariableSpan(IVsTextView view, int line, int column)
 		{
 			return new KeyValuePair<string, SourceSpan>(text, span);
 		}
@@ -1603,7 +1603,7 @@ internal partial class CppParseController : IParseService
 					DocCommentParser.ParsedComment comment = null;
 					string description = null;
 
-					if (context.y4.Settings.ArgumentHints.CommentVerbosityLevel != 0)
+					if (context.Engine.Settings.ArgumentHints.CommentVerbosityLevel != 0)
 					{
 						try
 						{
@@ -1611,7 +1611,7 @@ internal partial class CppParseController : IParseService
 							{
 								comment = DocCommentParser.Parse(this.b[i].c);
 								if (comment != null)
-									switch (context.y4.Settings.ArgumentHints.CommentVerbosityLevel)
+									switch (context.Engine.Settings.ArgumentHints.CommentVerbosityLevel)
 									{
 										case CppLanguageService.CppLanguageServiceSettings.CommentVerbosityLevel.Brief: description = comment.Summary; break;
 										case CppLanguageService.CppLanguageServiceSettings.CommentVerbosityLevel.Extended:
@@ -1672,9 +1672,9 @@ internal partial class CppParseController : IParseService
 			{
 				return new ParseResult.ArgumentHint
 				{
-					a = new TextPoint(this.j.g - 1, this.j.a - 1),
-					b = this.g == r1.Template ? '<' : '(',
-					dv = this.g == r1.Template ? '>' : ')'
+					Start = new TextPoint(this.j.g - 1, this.j.a - 1),
+					Open = this.g == r1.Template ? '<' : '(',
+					Close = this.g == r1.Template ? '>' : ')'
 				};
 			}
 		}
@@ -1684,14 +1684,14 @@ internal partial class CppParseController : IParseService
 	{
 		private static ExpressionToken ReadToken(PreprocessorHelper.LineTokenizer tokenizer, IEnumerator<PreprocessorHelper.TokenLocation> tokens, out bool finished)
 		{
-			if (tokens.Current.Token.e == CompletionMode.TokenKind.Identifier)
+			if (tokens.Current.Token.Kind == CompletionMode.TokenKind.Identifier)
 			{
 				var token = new ExpressionToken() { Start = tokens.Current.Start, End = tokens.Current.End, Text = tokenizer.GetTokenText(tokens.Current), Kind = ExpressionTokenKind.Name };
 
 				finished = !tokens.MoveNext();
 				// Tokens are read backwards, so an operator after a name in enumeration order
 				// precedes it in the text: "a->b" yields "->b" as a Member part.
-				if (!finished && tokens.Current.Token.e == CompletionMode.TokenKind.Operator)
+				if (!finished && tokens.Current.Token.Kind == CompletionMode.TokenKind.Operator)
 				{
 					var op = tokenizer.GetTokenText(tokens.Current);
 					if (op == "." || op == "->" || op == "::")
@@ -1706,7 +1706,7 @@ internal partial class CppParseController : IParseService
 				return token;
 			}
 
-			if (tokens.Current.Token.e == CompletionMode.TokenKind.Bracket)
+			if (tokens.Current.Token.Kind == CompletionMode.TokenKind.Bracket)
 			{
 				var closing = tokenizer.GetTokenText(tokens.Current);
 				string opening;
@@ -1743,7 +1743,7 @@ internal partial class CppParseController : IParseService
 					}
 					// An identifier right after '(' marks a possible call or cast inside the
 					// group; JoinText rejects such text by default.
-					if (afterParenthesis && tokens.Current.Token.e == CompletionMode.TokenKind.Identifier)
+					if (afterParenthesis && tokens.Current.Token.Kind == CompletionMode.TokenKind.Identifier)
 						containsIdentifier = true;
 
 					var part = tokenizer.GetTokenText(tokens.Current);
@@ -1786,7 +1786,7 @@ internal partial class CppParseController : IParseService
 				finished = false;
 				while (enumerator.MoveNext())
 				{
-					if (enumerator.Current.Token.e != CompletionMode.TokenKind.Identifier)
+					if (enumerator.Current.Token.Kind != CompletionMode.TokenKind.Identifier)
 						continue;
 
 					var parts = new List<ExpressionToken>();
@@ -1841,7 +1841,7 @@ internal partial class CppParseController : IParseService
 			public ReferenceQuery GetSpan()
 			{
 				if (Tokens.Length == 0)
-					return new ReferenceQuery(TextPoint.g, TextPoint.g);
+					return new ReferenceQuery(TextPoint.Undefined, TextPoint.Undefined);
 
 				var start = Tokens[0].Start;
 				var end = Tokens[Tokens.Length - 1].End;
