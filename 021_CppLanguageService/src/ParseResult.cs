@@ -21,6 +21,10 @@ public class ParseResult
 	/// outline and the error list to it.
 	/// </summary>
 	public RegionTracker ParserOutput;
+	/// <summary>
+	/// The errors found, for the error list.
+	/// </summary>
+	public FileSpan[] TaskList;
 
 	public ParseResult()
 	{
