@@ -11,7 +11,8 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using VSVersionAdapter.WpfGui;
+using GalleRio.GUI;
+using LanguageServiceInterfaces;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
 
@@ -20,12 +21,10 @@ namespace AlviVia
     /// <summary>
     /// This is the placeholder entry shown first in the list and rendered as the search TextBox.
     /// </summary>
-#if OTHER_VERSION // older copy: 012 SettingsControlsWPF.cs's SearchItem is built
     public class SearchItem
     {
         public static string DEFAULTSEARCHTEXT = "<Search>";
     }
-#endif
 
 	public partial class SearchableComboBox : UserControl,INotifyPropertyChanged
 	{
@@ -218,13 +217,13 @@ namespace AlviVia
 
 
 		public static readonly DependencyProperty IconListProperty =
-		DependencyProperty.Register("IconList", typeof(SmartNavigationBar.NativeImageListWrapper), typeof(SearchableComboBox), new PropertyMetadata(null, OnIconListPropertyChanged));
+		DependencyProperty.Register("IconList", typeof(IImageListHolder), typeof(SearchableComboBox), new PropertyMetadata(null, OnIconListPropertyChanged));
 
-		public SmartNavigationBar.NativeImageListWrapper IconList
+		public IImageListHolder IconList
 		{
 			get
 			{
-				return (SmartNavigationBar.NativeImageListWrapper)GetValue(IconListProperty);
+				return (IImageListHolder)GetValue(IconListProperty);
 			}
 			set
 			{
@@ -434,29 +433,6 @@ namespace AlviVia
 
 	public class IconConverter : System.Windows.Data.IMultiValueConverter
 	{
-		/// <summary>
-		/// Field order and sizes must match the native IMAGEINFO: two bitmap handles, two reserved
-		/// ints, then a RECT. It is a class so the native call fills this instance.
-		/// </summary>
-		[StructLayout(LayoutKind.Sequential)]
-		public class IMAGEINFO
-		{
-			public IntPtr hbmImage = IntPtr.Zero;
-			public IntPtr hbmMask = IntPtr.Zero;
-			public int Unused1;
-			public int Unused2;
-			public int rcImage_left;
-			public int rcImage_top;
-			public int rcImage_right;
-			public int rcImage_bottom;
-		}
-
-		/// <summary>
-		/// Returns false when the index is outside the list. In that case no icon is built.
-		/// </summary>
-		[DllImport("comctl32.dll")]
-		public static extern bool ImageList_GetImageInfo(HandleRef himl, int i, IconConverter.IMAGEINFO pImageInfo);
-
 		public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
             // Any failure yields null, so the binding shows no image instead of raising an error.
@@ -465,49 +441,19 @@ namespace AlviVia
                 // Binding order is control, image list, then an int index. A missing or
                 // wrong-typed value throws, and the catch turns that into null.
                 var control = (SearchableComboBox)values[0];
-                var handle = (SmartNavigationBar.NativeImageListWrapper)values[1];
+                var handle = (IImageListHolder)values[1];
                 var iconIndex = (int)values[2];
 
                 if (control == null || handle == null)
                     return null;
-
-                var imageListHandle = handle.Handle;
 
                 BitmapImage finalIcon;
 
                 // The cache belongs to the control and is keyed by index alone.
                 if (!control.CachedIcons.TryGetValue(iconIndex, out finalIcon))
                 {
-                    IMAGEINFO info = new IMAGEINFO();
-                    if (ImageList_GetImageInfo(new HandleRef(this, imageListHandle), iconIndex, info))
-                    {
-                        Bitmap bitmap = null;
-                        bitmap = Bitmap.FromHbitmap(info.hbmImage);
-                        // This only gives a 16x16 32-bit ARGB canvas. The drawing below replaces
-                        // its content with the wanted cell.
-                        Bitmap bm2 = bitmap.Clone(new Rectangle(0, 0, 16, 16), System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                        using (Graphics graphics = Graphics.FromImage(bm2))
-                        {
-                            // Takes cell iconIndex from a vertical strip of 16-pixel cells. Index
-                            // 3 reads rows 48 to 63 of the strip bitmap.
-                            graphics.DrawImage(bitmap, new Rectangle(0, 0, 16, 16), new Rectangle(0, iconIndex * 16, 16, 16), GraphicsUnit.Pixel);
-                        }
-                        // The colour of pixel (0, width - 1) becomes transparent. With a
-                        // 16-pixel-wide image that is pixel (0, 15), the bottom-left corner.
-                        bm2.MakeTransparent(bm2.GetPixel(0, info.rcImage_right - info.rcImage_left - 1));
-                        var ms = new MemoryStream();
-                        bm2.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                        // The stream is rewound so the decoder reads the PNG from its first byte.
-                        // It stays open because the BitmapImage reads from it.
-                        ms.Position = 0;                       
-
-
-
-                        finalIcon = new BitmapImage();
-                        finalIcon.BeginInit();
-                        finalIcon.StreamSource = ms;
-                        finalIcon.EndInit();
-                    }
+                    // The image list holder cuts the icon out of the native list.
+                    finalIcon = handle.GetImage(iconIndex);
 
                     // A failed lookup also stores null here, so that index is not queried again
                     // for this control.

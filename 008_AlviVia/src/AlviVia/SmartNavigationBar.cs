@@ -4,9 +4,9 @@ using System.Linq;
 using System.Windows;
 using System.ComponentModel;
 using System.Windows.Controls;
-using Dravidor.LanguageServices.Interfaces;
+using LanguageServiceInterfaces;
 using System.Runtime.InteropServices;
-using VSVersionAdapter.WpfGui;
+using GalleRio.GUI;
 using System.Windows.Media.Imaging;
 using System.Reflection;
 using System.Windows.Media;
@@ -15,32 +15,12 @@ namespace AlviVia
 {
 	public partial class SmartNavigationBar : UserControl, ISmartNavigationBar, INotifyPropertyChanged
 	{
-		ILanguageServiceWrapper _Service;
+		GalleRio.CppEngine.ICodeVisualSettingsProvider _Service;
 		List<ScopeItem> _AllScopes;
 		bool _ScopeUpdateInProgress;
 		Control _HostControl;
 
-		public class NativeImageListWrapper
-		{
-			public IntPtr Handle { get; internal set; }
-
-			/// <summary>
-			/// The finalizer destroys the native image list passed to the constructor, so this
-			/// wrapper takes ownership of that handle; the caller must not destroy it as well.
-			/// </summary>
-			~NativeImageListWrapper()
-			{
-				if (Handle != IntPtr.Zero)
-				{
-					SmartNavigationBar.ImageList_Destroy(Handle);
-					Handle = IntPtr.Zero;
-				}
-			}
-		}
-
-		[DllImport("comctl32.dll")]
-		public static extern bool ImageList_Destroy(IntPtr himl);
-		public NativeImageListWrapper IconList { get; set; }
+		public IImageListHolder IconList { get; set; }
 
 
 		#region Visual settings
@@ -64,7 +44,7 @@ namespace AlviVia
 		public event PropertyChangedEventHandler PropertyChanged = new PropertyChangedEventHandler(delegate { });
 		#endregion
 
-		public SmartNavigationBar(Dravidor.LanguageServices.Interfaces.ILanguageServiceWrapper service, IntPtr imageListHandle, Control hostControl)
+		public SmartNavigationBar(GalleRio.CppEngine.ICodeVisualSettingsProvider service, IImageListHolder imageList, Control hostControl)
 		{
 			this.InitializeComponent();
 			// Binding to itself lets the XAML pick up the brush properties and GoImage.
@@ -72,7 +52,7 @@ namespace AlviVia
 
 			_HostControl = hostControl;
 			_Service = service;
-			IconList = new NativeImageListWrapper { Handle = imageListHandle };
+			IconList = imageList;
 
 			ApplyVisualSettings();
 			DockPanel.SetDock(this, Dock.Top);
@@ -210,14 +190,14 @@ namespace AlviVia
 		public event LeafChangedEventHandler SelectedLeafChanged;
 
 		/// <summary>
-		/// Dispose only detaches the bar from its parent panel; the image list is released by the
-		/// wrapper's finalizer.
+		/// Dispose detaches the bar from its parent panel and releases the image list it was given.
 		/// </summary>
 		public void Dispose()
 		{
 			var panel = this.Parent as Panel;
 			if(panel != null)
 				panel.Children.Remove(this);
+			IconList.Dispose();
 		}
 
 		public void UpdateActiveScope(int scope, int leaf)
@@ -334,6 +314,26 @@ namespace AlviVia
 			// Selecting the first target after each refill lets the go button act without a prior
 			// pick.
 			cmbTargets.SelectFirstItem();
+		}
+
+		public event GoToLineRequestedHandler GoToLineRequested;
+
+		/// <summary>
+		/// Lists the files and lines through which mainSourceFile includes the current file; the
+		/// list is hidden when there is no such chain. Picking an entry raises GoToLineRequested.
+		/// </summary>
+		public void SetInclusionStack(string mainSourceFile, CodeQuote[] inclusionStack)
+		{
+			cmbInclusions.AllItems = inclusionStack?.Select(q => new LeafItem { Text = $"{System.IO.Path.GetFileName(q.FileName)}({q.LineNumber + 1}): {q.LineContent?.Trim()}", Tag = q });
+			cmbInclusions.ToolTip = mainSourceFile;
+			cmbInclusions.Visibility = (inclusionStack?.Length ?? 0) == 0 ? Visibility.Collapsed : Visibility.Visible;
+		}
+
+		private void cmbInclusions_SelectedIndexChanged(object sender, EventArgs e)
+		{
+			var quote = cmbInclusions.SelectedItem?.Tag as CodeQuote?;
+			if (quote != null && GoToLineRequested != null)
+				GoToLineRequested(this, quote.Value.FileName, quote.Value.LineNumber, 0);
 		}
 	}
 }
