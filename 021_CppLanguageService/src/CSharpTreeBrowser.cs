@@ -28,7 +28,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 		// is the start of the word even when the caret sits mid-word.
 		TokenSpan span = cc.GetTokenAt(line, col);
 
-		m_tokenKind = CppCompletionSource.GetTokenKind(span.Type);
+		m_tokenKind = CppCompletionSource.GetTokenKind(span.State);
 		m_caretPos = new TextPoint(line, span.Start);
 		tv.GetTextStream(line, span.Start, line, span.End, out m_wordText);
 	}
@@ -39,7 +39,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 	/// </summary>
 	protected virtual SymbolUtilities.SearchOptions[] WaitForReferences(SymbolUtilities.SearchOptions options, EventWaitHandle cancellationEvent, LanguageKind kind, NodeProgress progressState)
 	{
-		GlobalSymbolSearch search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest() { options = options, language = kind }, host.FileManager, host.Package.Settings.Indexing.Search.FindReferencesScope, null);
+		GlobalSymbolSearch search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest() { options = options, language = kind }, host.FileManager, host.Engine.Settings.Indexing.Search.FindReferencesScope, null);
 
 		// The cancel event is checked only between polls. A cancel can therefore take up to one
 		// 500 ms poll before the search is stopped.
@@ -78,7 +78,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 
 		MethodSignature signature = host.CreateSignature(entry.Symbol, info);
 
-		if (signature.Name == null || host.Package.Settings.Indexing.Search.TreeBrowserLocalOnlyMode) {
+		if (signature.Name == null || host.Engine.Settings.Indexing.Search.TreeBrowserLocalOnlyMode) {
 			return base.CreateChildList(id, direction, entry);
 		}
 
@@ -92,7 +92,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 	/// </summary>
 	protected EntityDetails.EntityDetailItem[] BuildHierarchy(EntityInfo info, out TreeModel.ITreeNode[] extraNodes)
 	{
-		SourceFileManager.SymbolEntry[] symbols = host.FindSymbols(m_caretPos, m_tokenKind, m_wordText, false, ScanMode.Global, ScanOptions.None, false, ParseContext.Defaults.WaitMode);
+		SourceFileManager.SymbolEntry[] symbols = host.FindSymbolsAt(m_caretPos, m_tokenKind, m_wordText, false, ScanMode.Global, ScanOptions.None, false, ParseContext.SymbolLookupMode.WaitMode);
 		extraNodes = null;
 
 		// extraNodes is already null here, so a failed lookup leaves both outputs null.
@@ -306,7 +306,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 		{
 			// A definitions-only search is built here and handed to the navigator together with a
 			// signature rebuilt from the stored options.
-			GlobalSymbolSearch search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest() { options = m_options, language = LanguageKind.Definitions }, m_owner.host.FileManager, m_owner.host.Package.Settings.Indexing.Search.FindReferencesScope, null);
+			GlobalSymbolSearch search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest() { options = m_options, language = LanguageKind.Definitions }, m_owner.host.FileManager, m_owner.host.Engine.Settings.Indexing.Search.FindReferencesScope, null);
 			MethodSignature signature = new MethodSignature() { Name = m_options.Name, ReferenceKind = m_options.IsDefinition ? SymbolKind2.Definition : SymbolKind2.Declaration, Signature = m_options.Signature, Kind = m_kind };
 			m_owner.host.Package.Navigator.GoToDefinition(m_owner.host.FileManager, search, signature);
 		}
@@ -402,7 +402,7 @@ internal class ClassHierarchyTreeView : SearchTreeViewBase
 		if (direction != 0)
 			return symbolTable.ClassHierarchy.GetDirect(id);
 
-		if (host.Package.Settings.Indexing.Search.TreeBrowserLocalOnlyMode)
+		if (host.Engine.Settings.Indexing.Search.TreeBrowserLocalOnlyMode)
 			return symbolTable.ClassHierarchy.GetInverse(id);
 
 		return null;
@@ -460,7 +460,7 @@ internal class CallHierarchyTreeView : SearchTreeViewBase
 		if (direction != 0)
 			return symbolTable.CallHierarchy.GetDirect(id);
 
-		if (host.Package.Settings.Indexing.Search.TreeBrowserLocalOnlyMode)
+		if (host.Engine.Settings.Indexing.Search.TreeBrowserLocalOnlyMode)
 			return symbolTable.CallHierarchy.GetInverse(id);
 
 		return null;
@@ -540,7 +540,7 @@ internal class UseTreeView : SearchTreeViewBase
 		if (symbolTable.UseTree.Entries.TryGetValue(id, out details))
 			return details.Items;
 
-		if (host.Package.Settings.Indexing.Search.TreeBrowserLocalOnlyMode)
+		if (host.Engine.Settings.Indexing.Search.TreeBrowserLocalOnlyMode)
 			return symbolTable.UseTree.GetInverse(id);
 
 		return null;
@@ -624,7 +624,7 @@ internal class OverrideTreeView : SearchTreeViewBase
 		if (direction != 0)
 			return symbolTable.OverrideTree.GetDirect(id);
 
-		if (host.Package.Settings.Indexing.Search.TreeBrowserLocalOnlyMode)
+		if (host.Engine.Settings.Indexing.Search.TreeBrowserLocalOnlyMode)
 			return symbolTable.OverrideTree.GetInverse(id);
 
 		return null;

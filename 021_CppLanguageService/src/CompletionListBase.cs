@@ -147,7 +147,7 @@ internal abstract class CompletionListBase : ICompletionProvider, IDisposable
 		}
 		catch (Exception ex)
 		{
-			Host.ErrorLogger.LogException(ex, "while trying to pre-sort suggestion list indicies");
+			Host.Logger.LogException(ex, "while trying to pre-sort suggestion list indicies");
 			return CreateRange(0, count);
 		}
 	}
@@ -338,7 +338,7 @@ internal abstract class CompletionListBase : ICompletionProvider, IDisposable
 	{
 		ClientToScreen(view.GetWindowHandle(), ref location);
 		CompletionResult result = default(CompletionResult);
-		CppLanguageService.CppLanguageServiceSettings.CodeCompletionPreferences preferences = Host.LanguageService.Settings.CodeCompletion.Preferences;
+		CppLanguageService.CppLanguageServiceSettings.CodeCompletionPreferences preferences = Host.Engine.Settings.CodeCompletion.Preferences;
 		try
 		{
 			int line, col;
@@ -373,7 +373,7 @@ internal abstract class CompletionListBase : ICompletionProvider, IDisposable
 		}
 
 		Host.Logger.Info2("Showing custom completion form");
-		return Host.LanguageService.GetCompletionEngine().ShowCompletionWindow(view, completionSet, location, completionFlags, this, images, result, ImageOffset, DisplayFlags);
+		return Host.Engine.GetCompletionEngine().ShowCompletionWindow(view, completionSet, location, completionFlags, this, images, result, ImageOffset, DisplayFlags);
 	}
 
 	public static TextSpan GetWordSpanAtCaret(IVsTextView view, int line = -1, int col = -1)
@@ -518,7 +518,7 @@ internal abstract class CompletionListBase : ICompletionProvider, IDisposable
 
 	public CppEngine2 LanguageService
 	{
-		get { return Host.LanguageService; }
+		get { return Host.Engine; }
 	}
 
 	public virtual int GetTextLength(int index)

@@ -134,7 +134,7 @@ internal class CppCompletionSet : CompletionListBase
 		if (index < m_SpecialItems.Length)
 			return CompletionKind.SmartSuggestions;
 
-		CompletionItem item = m_Completion.Symbols[index - m_SpecialItems.Length];
+		CompletionSet.Symbol item = m_Completion.Symbols[index - m_SpecialItems.Length];
 		switch (item.Glyph)
 		{
 		case SymbolGlyph.Class:
@@ -247,16 +247,16 @@ internal class CppCompletionSet : CompletionListBase
 			return Host.Engine.FormatSnippetTooltip(exp);
 		}
 
-		using (Host.Log.LogSection("Building declaration description for {0}", expName))
+		using (Host.Logger.BeginOperation("Building declaration description for {0}", expName))
 		{
 			SourceLocation declaration;
 			string tip = Host.GenerateSymbolDescription(ImageOffset, DisplayFlags, m_Mode == CompletionMode.Constructor, m_Completion, index, quickInfo, out declaration);
-			if (!Host.Log.LogSilently)
+			if (Host.Logger.IsEnabled)
 			{
 				if (string.IsNullOrEmpty(tip))
-					Host.Log.LogLine("Description for {0}: empty", expName);
+					Host.Logger.InfoFormat("Description for {0}: empty", expName);
 				else
-					Host.Log.LogLine("Description for {0}: {1} characters, {2} lines", expName, tip.Length, tip.Split('\n').Length);
+					Host.Logger.InfoFormat("Description for {0}: {1} characters, {2} lines", expName, tip.Length, tip.Split('\n').Length);
 			}
 
 			hoverText = "Declared: ";
@@ -343,7 +343,7 @@ internal class CppCompletionSet : CompletionListBase
 		if (index < m_SpecialItems.Length)
 			return base.GetUnderscoreCount(index);
 
-		CompletionItem symbol = m_Completion.Symbols[index - m_SpecialItems.Length];
+		CompletionSet.Symbol symbol = m_Completion.Symbols[index - m_SpecialItems.Length];
 		int n;
 		// Counts leading underscores, bounded by the symbol's length so a name made only of
 		// underscores stops at its end.
@@ -540,7 +540,7 @@ internal class CppCompletionSet : CompletionListBase
 		}
 		catch (Exception ex)
 		{
-			Host.Log.LogException(ex, "while trying to suggest a function/method call");
+			Host.Logger.LogException(ex, "while trying to suggest a function/method call");
 		}
 
 		return true;
@@ -563,7 +563,7 @@ internal class CppCompletionSet : CompletionListBase
 		return null;
 	}
 
-	protected override int DefaultPriority
+	protected override int MaxGroup
 	{
 		get { return 2; }
 	}

@@ -807,7 +807,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
             SourceFileManager.SourceBuffer buffer = new SourceFileManager.SourceBuffer(expression);
             // A null handle means no search context is available, so the method gives up and
             // returns null instead of throwing.
-            using (SearchContext.SearchContextHandle handle = context.q4())
+            using (SearchContext.SearchContextHandle handle = context.AcquireSearchContext(ParseContext.AccessMode.Read))
             {
                 if (handle == null)
                     return null;
@@ -852,7 +852,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
                     column--;
             }
 
-            SourceFileManager.SymbolEntry[] symbols = context.FindSymbolsAt(new TextPoint(line, column), CompletionMode.TokenKind.Expression, null, true, ScanMode.Default, ScanOptions.None, true, ParseContext.i2.b);
+            SourceFileManager.SymbolEntry[] symbols = context.FindSymbolsAt(new TextPoint(line, column), CompletionMode.TokenKind.Expression, null, true, ScanMode.Default, ScanOptions.None, true, ParseContext.SymbolLookupMode.Normal);
             if (symbols != null && symbols.Length != 0)
                 return symbols[0].Info.k();
 
@@ -979,7 +979,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
         // callbacks clear the cache so the next call enumerates again.
         if (snippets == null)
         {
-            using (context.e5.m("Retrieving snippet list", new object[0]))
+            using (context.Logger.BeginOperation("Retrieving snippet list", new object[0]))
             {
                 try
                 {
@@ -1042,7 +1042,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
                 catch (Exception E)
                 {
                     // On failure the cache stays null, so the next call retries.
-                    context.e5.LogException(E, "while trying to enumerate C++ code snippets");
+                    context.Logger.LogException(E, "while trying to enumerate C++ code snippets");
                     return result;
                 }
             }
@@ -1181,7 +1181,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
                 {
                     try
                     {
-                        context.v2();
+                        context.Unload();
                     }
                     catch
                     {

@@ -42,7 +42,7 @@ internal partial class CppParseController : IParseService
 				catch (Exception ex)
 				{
 					if (!(ex is ds))
-						context.e5.LogException(ex, "while trying to match braces");
+						context.Logger.LogException(ex, "while trying to match braces");
 				}
 			switch (request.Reason)
 			{
@@ -237,14 +237,14 @@ internal partial class CppParseController : IParseService
 					try
 					{
 						var result = new ParseResult { BraceMatches = highlights };
-						using (var handle = context.k3(request.View, request.TextBuffer, false))
+						using (var handle = context.AcquireSearchContext(request.View, request.TextBuffer, false))
 							if (handle?.Owner != null)
 								result.n = new ErrorCheckHandler(context);
 						return result;
 					}
 					catch (Exception ex)
 					{
-						context.e3.LogException(ex, "while trying to check source for errors");
+						context.Logger.LogException(ex, "while trying to check source for errors");
 					}
 					break;
 				case ParseReasonWrapper.MethodTip:
@@ -271,11 +271,11 @@ internal partial class CppParseController : IParseService
 					TextPoint position = new TextPoint(request.Line, token.Start);
 					if (engine.Settings.Indexing.Other.PreprocessorMacrosHideExpandedSymbols)
 						flags |= ScanMode.HideExpandedMacros;
-					var occurrences = context.FindSymbolsAt(position, CppCompletionSource.GetTokenKind(token.State), txt, false, flags, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
+					var occurrences = context.FindSymbolsAt(position, CppCompletionSource.GetTokenKind(token.State), txt, false, flags, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.SymbolLookupMode.Normal);
 					// If the first lookup finds nothing, it is retried once treating the token as
 					// a type name.
 					if (occurrences == null && txt != null && (flags & ScanMode.Fallback) != ScanMode.Fallback)
-						occurrences = context.FindSymbolsAt(position, CompletionMode.TokenKind.TypeName, txt, false, flags | ScanMode.Fallback, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.i2.b);
+						occurrences = context.FindSymbolsAt(position, CompletionMode.TokenKind.TypeName, txt, false, flags | ScanMode.Fallback, request.ScanState == ParseResult.NavigationKind.References ? ScanOptions.References : ScanOptions.Definition, false, ParseContext.SymbolLookupMode.Normal);
 					return new ParseResult { NavigationTarget = new GoToDefinitionTarget(occurrences, context, position) };
 				}
 				case ParseReasonWrapper.QuickInfo:
@@ -393,7 +393,7 @@ internal partial class CppParseController : IParseService
 
 		// A null include list is treated as a hard failure because the error message below cannot
 		// be built without it.
-		var includeDirs = context.t();
+		var includeDirs = context.GetIncludeDirectories();
 		if (includeDirs == null)
 			throw new Exception(string.Format("Cannot query include path for {0} in {1}", context.FileName, context.FileManager.FilePath));
 
@@ -533,7 +533,7 @@ internal partial class CppParseController : IParseService
 		}
 		catch (Exception ex)
 		{
-			context.e5.LogException(ex, "while trying to determine the bounds of the current statement");
+			context.Logger.LogException(ex, "while trying to determine the bounds of the current statement");
 			return new SourceFileManager.CompletionRequest { Text = lineText, Offset = request.SourceFile.StartLine, Position = new TextPoint(-1, -1) };
 		}
 	}
@@ -814,7 +814,7 @@ internal partial class CppParseController : IParseService
 					{
 						var fileContent = context.FileManager.GetFileContent(request.FileName);
 						var name = tokenizer.GetTokenText(token);
-						var symbols = context.FindSymbolsAt(token.Start, token.Token.Kind, name, true, 0, ScanOptions.References, true, ParseContext.i2.d);
+						var symbols = context.FindSymbolsAt(token.Start, token.Token.Kind, name, true, 0, ScanOptions.References, true, ParseContext.SymbolLookupMode.Background);
 						if (symbols != null)
 						{
 							context.n4(symbols);
@@ -996,19 +996,19 @@ internal partial class CppParseController : IParseService
 				driveLetter = text.Substring(quoteIndex + 1, column - quoteIndex - 1);
 		}
 
-		var dirs = context.t();
+		var dirs = context.GetIncludeDirectories();
 		if (dirs != null)
 		{
-			context.e5.InfoFormat("Found {0} include paths for {1}", new object[] { dirs.Length, context.FileName });
+			context.Logger.InfoFormat("Found {0} include paths for {1}", new object[] { dirs.Length, context.FileName });
 		}
 		List<IncludeCompletionList.IncludeEntry> entries;
-		using (context.e5.BeginOperation("Searching for files in {0} include directories, subdir = {1}", new object[] { dirs == null ? 0 : dirs.Length, subdir }))
+		using (context.Logger.BeginOperation("Searching for files in {0} include directories, subdir = {1}", new object[] { dirs == null ? 0 : dirs.Length, subdir }))
 		{
 			if (driveLetter != null)
 				entries = IncludeCompletionList.CollectIncludes(null, null, context.Engine, driveLetter);
 			else
 				entries = IncludeCompletionList.CollectIncludes(dirs, subdir, context.Engine, isQuoted ? Path.GetDirectoryName(context.FileName) : null);
-			context.e5.InfoFormat("Found {0} include files", new object[] { entries.Count });
+			context.Logger.InfoFormat("Found {0} include files", new object[] { entries.Count });
 
 		}
 		// A ".." entry is always appended so the user can go up a level.
@@ -1051,7 +1051,7 @@ internal partial class CppParseController : IParseService
 				{
 					try
 					{
-						using (backend.e5.BeginOperation("Merging code snippets into suggestion list", new object[0]))
+						using (backend.Logger.BeginOperation("Merging code snippets into suggestion list", new object[0]))
 						{
 							var snippets = backend.Engine.GetSnippets(backend);
 
@@ -1073,7 +1073,7 @@ internal partial class CppParseController : IParseService
 					}
 					catch (Exception ex)
 					{
-						backend.e5.LogException(ex, "while trying to merge code snippets with code suggestions");
+						backend.Logger.LogException(ex, "while trying to merge code snippets with code suggestions");
 					}
 				}
 			}
@@ -1430,7 +1430,7 @@ internal partial class CppParseController : IParseService
 
 							if (candidates.Count > 0)
 							{ //Some files with matching names were found
-								var names = context.s4(RdbKind.NameTypes, true);
+								var names = context.QueryRdb(RdbKind.NameTypes, true);
 								// uint.MaxValue marks "not found"; name type 0 is then used and a
 								// warning logged.
 								uint nameType = uint.MaxValue;
@@ -1448,34 +1448,34 @@ internal partial class CppParseController : IParseService
 
 								if (nameType == uint.MaxValue)
 								{
-									context.e3.WarningFormat("Could not determine name type for {0}. Search results may be inaccurate.", new object[] { selected.DisplayName });
+									context.Logger.WarningFormat("Could not determine name type for {0}. Search results may be inaccurate.", new object[] { selected.DisplayName });
 									nameType = 0;
 								}
 
-								context.e3.InfoFormat("Found {0} TUs with matching names to search for {1}", new object[] { candidates.Count, selected.DisplayName });
+								context.Logger.InfoFormat("Found {0} TUs with matching names to search for {1}", new object[] { candidates.Count, selected.DisplayName });
 								foreach (var source in candidates)
 								{
-									context.e3.InfoFormat("Searching in {0} from {1}...", new object[] { source.Key, source.Value.FilePath });
+									context.Logger.InfoFormat("Searching in {0} from {1}...", new object[] { source.Key, source.Value.FilePath });
 									var unit = source.Value.ResolveUnit(source.Key, true, default(SourceFile), out bool created);
 									if (!unit.IsValid())
-										context.e3.WarningFormat("{0} in {1} is not a TU...", new object[] { source.Key, source.Value.FilePath });
+										context.Logger.WarningFormat("{0} in {1} is not a TU...", new object[] { source.Key, source.Value.FilePath });
 									else
 									{
 										var definition = source.Value.GetSymbolInfo(unit, selected.Info.Id, nameType);
 										if (definition.l != null)
 										{
-											context.e3.InfoFormat("Found definition in {0}.", new object[] { source.Key });
+											context.Logger.InfoFormat("Found definition in {0}.", new object[] { source.Key });
 											return new KeyValuePair<string, SourceSpan>(definition.l, context.FileManager.GetLineInfo(definition.l, definition.c));
 										}
 									}
 								}
 
-								context.e3.InfoFormat("No definition of {0} in files with matching names. Performing a full search...", new object[] { selected.DisplayName });
+								context.Logger.InfoFormat("No definition of {0} in files with matching names. Performing a full search...", new object[] { selected.DisplayName });
 							}
 						}
 						catch (Exception ex)
 						{
-							context.e3.LogException(ex, "while trying to do a smart go-to-definition");
+							context.Logger.LogException(ex, "while trying to do a smart go-to-definition");
 						}
 					}
 
@@ -1607,7 +1607,7 @@ internal partial class CppParseController : IParseService
 					{
 						try
 						{
-							using (context.e5.BeginOperation("Parsing function comments for " + this.b[i].d, new object[0]))
+							using (context.Logger.BeginOperation("Parsing function comments for " + this.b[i].d, new object[0]))
 							{
 								comment = DocCommentParser.Parse(this.b[i].c);
 								if (comment != null)
@@ -1623,7 +1623,7 @@ internal partial class CppParseController : IParseService
 						}
 						catch (Exception ex)
 						{
-							context.e5.LogException(ex, "while trying to parse function comments for " + this.b[i].d);
+							context.Logger.LogException(ex, "while trying to parse function comments for " + this.b[i].d);
 						}
 					}
 
@@ -1666,11 +1666,11 @@ internal partial class CppParseController : IParseService
 		public void Dispose() { }
 
 
-		public ParseResult.ArgumentHint ArgumentSpan
+		public ParseResult.DelimiterSet ArgumentSpan
 		{
 			get
 			{
-				return new ParseResult.ArgumentHint
+				return new ParseResult.DelimiterSet
 				{
 					Start = new TextPoint(this.j.g - 1, this.j.a - 1),
 					Open = this.g == r1.Template ? '<' : '(',

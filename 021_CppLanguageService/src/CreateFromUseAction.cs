@@ -144,7 +144,7 @@ internal abstract class CreateFromUseAction
         }
         catch (Exception ex)
         {
-            context.Log.Report(ex, "while trying to build a create-from-use action");
+            context.Logger.LogException(ex, "while trying to build a create-from-use action");
             return null;
         }
     }

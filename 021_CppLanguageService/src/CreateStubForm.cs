@@ -220,7 +220,7 @@ internal class CreateStubForm : DialogFormBase
 		}
 		catch (Exception ex)
 		{
-			globalSettings.FileManager.CodeGenerationComponent.ReportError(ex, "while trying to generate declaration/definition");
+			globalSettings.FileManager.CodeGenerationComponent.LogException(ex, "while trying to generate declaration/definition");
 			CppEngine2.ReportException(ex, false);
 			// DialogResult None keeps the dialog open after a failed insert, so the user can
 			// change options and retry.
@@ -361,7 +361,7 @@ internal class CreateStubForm : DialogFormBase
 			}
 			catch (Exception ex)
 			{
-				globalSettings.FileManager.CodeGenerationComponent.ReportError(ex, null);
+				globalSettings.FileManager.CodeGenerationComponent.LogException(ex, null);
 				CppEngine2.ReportException(ex, false);
 			}
 		}

@@ -653,7 +653,7 @@ internal class DiagnosticsFile : IDisposable
 		}
 		catch (Exception e)
 		{
-			context.e3.LogException(e, "while trying to extend error record ranges");
+			context.Logger.LogException(e, "while trying to extend error record ranges");
 		}
 
 		var r = ret.ToArray();
@@ -705,7 +705,7 @@ internal class DiagnosticsFile : IDisposable
 				}
 				catch (Exception e)
 				{
-					context.e3.LogException(e, "while trying to build smart tags for FixIt-s");
+					context.Logger.LogException(e, "while trying to build smart tags for FixIt-s");
 				}
 			}
 		}

@@ -64,7 +64,7 @@ internal class DropdownBarClient : IVsDropdownBarClient, IBaseNavigationBar, IDi
 	}
 	public int GetComboAttributes(int iCombo, out uint pcEntries, out uint puEntryType, out IntPtr phImageList)
 	{
-		puEntryType = (uint)(DROPDOWNENTRYTYPE.DROPDOWNENTRY_TEXT | DROPDOWNENTRYTYPE.DROPDOWNENTRY_IMAGE);
+		puEntryType = (uint)(DROPDOWNENTRYTYPE.ENTRY_TEXT | DROPDOWNENTRYTYPE.ENTRY_IMAGE);
 		pcEntries = 0;
 
 		// Fields are read once into locals so a scope list replaced during this call cannot change
@@ -89,7 +89,7 @@ internal class DropdownBarClient : IVsDropdownBarClient, IBaseNavigationBar, IDi
 			break;
 		case ComboKind.FileScope:
 			// File scope entries carry text only, with no image.
-			puEntryType = (uint)DROPDOWNENTRYTYPE.DROPDOWNENTRY_TEXT;
+			puEntryType = (uint)DROPDOWNENTRYTYPE.ENTRY_TEXT;
 			if (m_FileScopeList != null)
 				pcEntries = (uint)m_FileScopeList.Length;
 			break;

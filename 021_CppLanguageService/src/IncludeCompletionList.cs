@@ -321,7 +321,7 @@ internal class IncludeCompletionList : CompletionListBase
 		}
 		catch (Exception ex)
 		{
-			base.Host.e5.LogException(ex, "while trying to insert an include file name/dir");
+			base.Host.Logger.LogException(ex, "while trying to insert an include file name/dir");
 			result = null;
 			return false;
 		}

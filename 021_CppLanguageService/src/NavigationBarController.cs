@@ -130,7 +130,7 @@ internal class NavigationBarController
 		{
 			if (m_Bar is ISmartNavigationBar)
 				(m_Bar as ISmartNavigationBar).SetTargetList(null);
-			if (CppCompletionSource.GetTokenKind(context.GetTokenAt(position.Line, position.Column).Type) == CompletionMode.TokenKind.IncludeFile)
+			if (CppCompletionSource.GetTokenKind(context.GetTokenAt(position.Line, position.Column).State) == CompletionMode.TokenKind.IncludeFile)
 			{
 				string expandedText = CppParseController.ResolveIncludeDirective(m_Plugin, view, position.Line, position.Column);
 				if (m_Bar is ISmartNavigationBar)
@@ -223,7 +223,7 @@ internal class NavigationBarController
 			if (setImmediately)
 				bar.UpdateActiveScope(bestScope2, bestScope2Proc);
 			else
-				m_Plugin.FileManager.Backend.RunOnUIThread(() => bar.UpdateActiveScope(bestScope2, bestScope2Proc));
+				m_Plugin.FileManager.Backend.PostToUiThread(() => bar.UpdateActiveScope(bestScope2, bestScope2Proc));
 		}
 
 		if (retFuncPointer != null && scopes.Entities != null)

@@ -47,7 +47,7 @@ class ScopeChain
 			sourcePath = context.FileName;
 
 		SourceFileManager.SourceBuffer content = context.FileManager.GetFileContent(sourcePath);
-		using (var search = context.FileManager.CheckSourceErrors(context.j5, sourcePath, RdbKind.Full, content))
+		using (var search = context.FileManager.CheckSourceErrors(context.Unit, sourcePath, RdbKind.Full, content))
 		{
 			var file = search?.Owner;
 			// Each of these tables is used below, so a missing one is treated as a failed parse.

@@ -76,7 +76,7 @@ internal abstract class SymbolListBase : TreeModel.ITreeProvider
 		}
 		catch (Exception ex)
 		{
-			host.Log.LogException(ex, "while trying to find an entity by name");
+			host.Logger.LogException(ex, "while trying to find an entity by name");
 			CppEngine2.ReportException(ex, false);
 		}
 	}

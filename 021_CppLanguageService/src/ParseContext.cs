@@ -1,0 +1,241 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.TextManager.Interop;
+
+/// <summary>
+/// The C/C++ service's context for one open document (SourceFileManager.GetTranslationUnit): the
+/// engine and the project back end that own it, its translation unit, and the last parse of its
+/// text (a SearchContext) that symbol lookups run against.
+/// </summary>
+internal partial class ParseContext
+{
+	public readonly CppEngine2 Engine;
+	public readonly SourceFileManager FileManager;
+	public readonly string FileName;
+	public readonly string ProjectFile;
+	public readonly Logger.ILogContext Logger;
+
+	readonly TranslationUnitRequest _Request;
+	readonly object _Lock = new object();
+	SourceFile _Unit;
+	bool _UnitResolved;
+	SearchContext.SearchContextHandle _LastParse;
+
+	/// <summary>
+	/// How a search context is obtained: Read takes the last parse as it is (none if the file was
+	/// never parsed), Update parses the current text first.
+	/// </summary>
+	public enum AccessMode
+	{
+		Read,
+		Update,
+	}
+
+	/// <summary>
+	/// Normal parses when there is no usable parse yet; WaitMode also waits for the translation
+	/// unit the engine is still building; Background (reference highlighting while typing) only
+	/// uses a parse that is already there.
+	/// </summary>
+	public enum SymbolLookupMode
+	{
+		Normal,
+		WaitMode,
+		Background,
+	}
+
+	public ParseContext(CppEngine2 engine, string projectFile, SourceFileManager fileManager, string fileName, TranslationUnitRequest request)
+	{
+		Engine = engine;
+		ProjectFile = projectFile;
+		FileManager = fileManager;
+		FileName = fileName;
+		_Request = request;
+		Logger = engine.logger.CreateContext(global::Logger.Component.CppParser, Path.GetFileName(fileName), false);
+	}
+
+	/// <summary>
+	/// The translation unit of the file, once the engine has it; the default value while it is
+	/// still being built.
+	/// </summary>
+	public SourceFile Unit
+	{
+		get { return ResolveUnit(0); }
+	}
+
+	SourceFile ResolveUnit(int timeout)
+	{
+		lock (_Lock)
+		{
+			if (!_UnitResolved)
+			{
+				SourceFile unit;
+				bool dirty;
+				if (_Request.TryGetResult(timeout, out unit, out dirty))
+				{
+					_Unit = unit;
+					_UnitResolved = true;
+				}
+			}
+			return _Unit;
+		}
+	}
+
+	/// <summary>
+	/// False for plain C files (.c), whose completion lists leave out the C++ keywords.
+	/// </summary>
+	public bool IsCpp
+	{
+		get { return !string.Equals(Path.GetExtension(FileName), ".c", StringComparison.OrdinalIgnoreCase); }
+	}
+
+	public bool IsSourceFile
+	{
+		get { return Engine.IsSourceExtension(Path.GetExtension(FileName)); }
+	}
+
+	public int IndentSize
+	{
+		get { return (int)GetLanguagePreferences().uIndentSize; }
+	}
+
+	public bool UseTabs
+	{
+		get { return GetLanguagePreferences().fInsertTabs != 0; }
+	}
+
+	/// <summary>
+	/// The editor's tab settings for C/C++ (Tools - Options - Text Editor - C/C++ - Tabs).
+	/// </summary>
+	LANGPREFERENCES GetLanguagePreferences()
+	{
+		LANGPREFERENCES[] prefs = new LANGPREFERENCES[] { new LANGPREFERENCES { guidLang = CppEngine2.CppLanguageGuid } };
+		IVsTextManager textManager = Engine.GetTypedService<SVsTextManager, IVsTextManager>();
+		if (textManager == null || ErrorHandler.Failed(textManager.GetUserPreferences(null, null, prefs, null)))
+			return new LANGPREFERENCES { uIndentSize = 4 };
+		return prefs[0];
+	}
+
+	public EntityInfo QueryRdb(RdbKind kind, bool force)
+	{
+		return FileManager.FetchRdbDataBlock(Unit, FileName, kind, force);
+	}
+
+	/// <summary>
+	/// The include directories the file is compiled with, in search order; null when the engine
+	/// cannot give the file's arguments.
+	/// </summary>
+	public string[] GetIncludeDirectories()
+	{
+		string[] args = FileManager.GetFileArguments(Unit);
+		if (args == null)
+			return null;
+		List<string> dirs = new List<string>();
+		foreach (string arg in args)
+			if (arg.StartsWith("-I") && arg.Length > 2)
+				dirs.Add(arg.Substring(2));
+		return dirs.ToArray();
+	}
+
+	/// <summary>
+	/// A handle to the last parse of the file (Read) or to a fresh parse of its text (Update);
+	/// null when there is none. The caller disposes the handle.
+	/// </summary>
+	public SearchContext.SearchContextHandle AcquireSearchContext(AccessMode mode)
+	{
+		if (mode == AccessMode.Update)
+			return AcquireSearchContext(null, null, false);
+		lock (_Lock)
+			return _LastParse?.Owner == null ? null : _LastParse.Clone();
+	}
+
+	/// <summary>
+	/// Parses the file (the text of the open buffer when one is given, else the file as the
+	/// back end sees it) unless the last parse may be reused and there is one.
+	/// </summary>
+	public SearchContext.SearchContextHandle AcquireSearchContext(IVsTextView view, CompletionContext buffer, bool useLastParse)
+	{
+		if (useLastParse)
+		{
+			SearchContext.SearchContextHandle last = AcquireSearchContext(AccessMode.Read);
+			if (last != null)
+				return last;
+		}
+
+		SourceFileManager.SourceBuffer content = buffer != null ? new SourceFileManager.SourceBuffer(GetText(buffer)) : FileManager.GetFileContent(FileName);
+		SearchContext search = FileManager.CheckSourceErrors(Unit, FileName, RdbKind.Full, content);
+		if (search == null)
+			return null;
+		SearchContext.SearchContextHandle handle = SearchContext.Acquire(search);
+		lock (_Lock)
+		{
+			_LastParse?.Dispose();
+			_LastParse = handle.Clone();
+		}
+		return handle;
+	}
+
+	static string GetText(CompletionContext buffer)
+	{
+		int count = buffer.GetLineCount();
+		System.Text.StringBuilder text = new System.Text.StringBuilder();
+		for (int i = 0; i < count; i++)
+		{
+			text.Append(buffer.GetLine(i));
+			if (i < count - 1)
+				text.Append(buffer.GetNewLine(i));
+		}
+		return text.ToString();
+	}
+
+	/// <summary>
+	/// The symbols the engine finds at a position of the file. With useLastParse the last parse is
+	/// used when there is one; otherwise (and when there is none) the file is parsed first, except
+	/// in Background mode, which then gives null.
+	/// </summary>
+	public SourceFileManager.SymbolEntry[] FindSymbolsAt(TextPoint position, CompletionMode.TokenKind kind, string prefix, bool includeAll, ScanMode mode, ScanOptions options, bool useLastParse, SymbolLookupMode lookupMode)
+	{
+		if (lookupMode == SymbolLookupMode.WaitMode)
+			ResolveUnit(Timeout.Infinite);
+
+		SearchContext.SearchContextHandle handle = useLastParse ? AcquireSearchContext(AccessMode.Read) : null;
+		if (handle == null && lookupMode != SymbolLookupMode.Background)
+			handle = AcquireSearchContext(AccessMode.Update);
+		if (handle == null)
+			return null;
+		using (handle)
+			return FileManager.GetSymbolInfos(Unit, FileName, handle.Owner, position, kind, prefix, includeAll, mode, options);
+	}
+
+	/// <summary>
+	/// Opens the file at a line (counted from 0) of its last parse.
+	/// </summary>
+	public void NavigateToLine(int line, DiagnosticsFile parsed)
+	{
+		FileManager.ShowDocument(FileName, new SourceSpan { StartLine = line, EndLine = line });
+	}
+
+	/// <summary>
+	/// Opens this file at a character offset of its last parse.
+	/// </summary>
+	public void NavigateToOffset(int offset, DiagnosticsFile parsed)
+	{
+		SourceSpan span = FileManager.GetLineInfo(FileName, offset);
+		if (span != null)
+			FileManager.ShowDocument(FileName, span);
+	}
+
+	/// <summary>
+	/// Drops the last parse; the engine evicts contexts of files that are no longer open.
+	/// </summary>
+	public void Unload()
+	{
+		lock (_Lock)
+		{
+			_LastParse?.Dispose();
+			_LastParse = null;
+		}
+	}
+}
