@@ -35,7 +35,7 @@ internal class BuildInitializerListForm: DialogFormBase
 	public BuildInitializerListForm(InitializerSource source, ParseContext context, string[] parameterNames)
 	{
 		this.InitializeComponent();
-		ImageList images = context.FileManager.i;
+		ImageList images = context.FileManager.Images;
 		this.context = context;
 		this.source = source;
 		this.txtPrefix.Text = context.Engine.Settings.Refactoring.FieldPrefix;

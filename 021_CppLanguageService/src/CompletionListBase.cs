@@ -373,7 +373,7 @@ internal abstract class CompletionListBase : ICompletionProvider, IDisposable
 		}
 
 		Host.Logger.Info2("Showing custom completion form");
-		return Host.Engine.GetCompletionEngine().ShowCompletionWindow(view, completionSet, location, completionFlags, this, images, result, ImageOffset, DisplayFlags);
+		return Host.Engine.GetCompletionEngine().ShowCompletion(view, completionSet, location, completionFlags, this, images, result, ImageOffset, DisplayFlags);
 	}
 
 	public static TextSpan GetWordSpanAtCaret(IVsTextView view, int line = -1, int col = -1)

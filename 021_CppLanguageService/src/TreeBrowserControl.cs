@@ -64,7 +64,7 @@ public class TreeBrowserControl : UserControl {
 		// The colour is best effort; on failure the view keeps its default.
 		try {
 			var syntaxColors = parameters.GetProjectSettings();
-			dynamicTreeBrowser.ForeColor = syntaxColors.foregroundColor;
+			dynamicTreeBrowser.ForeColor = syntaxColors.ToolWindowText;
 		} catch {
 		}
 
