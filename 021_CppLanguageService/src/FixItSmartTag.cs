@@ -13,12 +13,12 @@ class FixItSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposable
 
 	int _StartPosition, _Size;
 
-	public int Start
+	public int InitialOffset
 	{
 		get { return _StartPosition; }
 	}
 
-	public int Length
+	public int InitialLength
 	{
 		get { return _Size; }
 	}
@@ -31,7 +31,7 @@ class FixItSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposable
 	private IVsTextLines _lines;
 	private DiagnosticsFile _lexerSet;
 
-	public event EventHandler Changed;
+	public event EventHandler TagRemoved;
 
 	#endregion
 
@@ -57,7 +57,7 @@ class FixItSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposable
 		_lines = lines;
 	}
 
-	public bool RequiresPreview
+	public bool IsEphemeral
 	{
 		get { return false; }
 	}
@@ -125,8 +125,8 @@ class FixItSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposable
 
 	internal void RaiseChanged()
 	{
-		if (Changed != null)
-			Changed(this, EventArgs.Empty);
+		if (TagRemoved != null)
+			TagRemoved(this, EventArgs.Empty);
 	}
 
 	class FixItAction : IUniversalSmartTagAction
@@ -153,9 +153,9 @@ class FixItSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposable
 			}
 		}
 
-		public bool IsEnabled { get { return true; } }
+		public bool Enabled { get { return true; } }
 
-		public string Description
+		public string Text
 		{
 			get
 			{
@@ -163,7 +163,7 @@ class FixItSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposable
 			}
 		}
 
-		public System.Drawing.Image Icon => CppLanguageService.Properties.Resources.bulb16;
+		public System.Drawing.Image Image => CppLanguageService.Properties.Resources.bulb16;
 	}
 
 	class FixItChainAction : IUniversalSmartTagAction
@@ -181,7 +181,7 @@ class FixItSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposable
 		{
 			try
 			{
-				// Changed is raised only when the action reports that it edited something.
+				// TagRemoved is raised only when the action reports that it edited something.
 				if (action.Execute(owner._lexerSet))
 					owner.RaiseChanged();
 			}
@@ -191,9 +191,9 @@ class FixItSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposable
 			}
 		}
 
-		public bool IsEnabled { get { return true; } }
+		public bool Enabled { get { return true; } }
 
-		public string Description
+		public string Text
 		{
 			get
 			{
@@ -201,6 +201,6 @@ class FixItSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposable
 			}
 		}
 
-		public System.Drawing.Image Icon => CppLanguageService.Properties.Resources.bulb16;
+		public System.Drawing.Image Image => CppLanguageService.Properties.Resources.bulb16;
 	}
 }

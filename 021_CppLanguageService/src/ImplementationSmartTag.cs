@@ -134,21 +134,21 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 	/// </summary>
 	public ApplyResult CreateSmartTags(CompletionContext context, EditContext edit, out ApplyOutcome outcome)
 	{
-		switch (EditApplier.Classify(new ReferenceQuery(_Span.Start, _DeclarationEnd), edit))
+		switch (EditApplier.Remap(new ReferenceQuery(_Span.Start, _DeclarationEnd), edit))
 		{
-			case EditApplier.RemapResult.NotAffected:
+			case EditApplier.RemapResult.EditAfter:
 				outcome = default(ApplyOutcome);
-				return ApplyResult.Unchanged;
-			case EditApplier.RemapResult.Shifted:
+				return ApplyResult.Unaffected;
+			case EditApplier.RemapResult.EditBefore:
 				_Span = new ReferenceQuery(EditApplier.Remap(_Span.Start, edit), EditApplier.Remap(_Span.End, edit));
 				_DeclarationEnd = EditApplier.Remap(_DeclarationEnd, edit);
 				_NameLocation = EditApplier.Remap(_NameLocation, edit);
-				outcome = new ApplyOutcome { Span = EditApplier.CreateFlatSpan(_NameLocation, _DeclarationEnd, context) };
-				return ApplyResult.Updated;
-			case EditApplier.RemapResult.Modified:
+				outcome = new ApplyOutcome { NewSpan = EditApplier.CreateFlatSpan(_NameLocation, _DeclarationEnd, context) };
+				return ApplyResult.Keep;
+			case EditApplier.RemapResult.EditInside:
 				if (!edit.Range.Contains(_Span.Start) &&
-					!edit.Range.Contains(TextPoint.Offset(_Span.End, new TextDelta(0, -1))) &&
-					!edit.Range.Contains(TextPoint.Offset(_DeclarationEnd, new TextDelta(0, -1))))
+					!edit.Range.Contains(_Span.End + new TextOffset { Columns = -1 }) &&
+					!edit.Range.Contains(_DeclarationEnd + new TextOffset { Columns = -1 }))
 				{
 					_Span = new ReferenceQuery(EditApplier.Remap(_Span.Start, edit), EditApplier.Remap(_Span.End, edit));
 					_DeclarationEnd = EditApplier.Remap(_DeclarationEnd, edit);
@@ -160,8 +160,8 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 						SignatureTemplate parser = SignatureTemplate.Parse(text, _Span.Start, _EntityName, true, true);
 						if (parser != null && parser.Elements != null)
 						{
-							outcome = new ApplyOutcome { Span = EditApplier.CreateFlatSpan(_NameLocation, _DeclarationEnd, context) };
-							return ApplyResult.Updated;
+							outcome = new ApplyOutcome { NewSpan = EditApplier.CreateFlatSpan(_NameLocation, _DeclarationEnd, context) };
+							return ApplyResult.Keep;
 						}
 					}
 				}
@@ -169,7 +169,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 		}
 
 		outcome = default(ApplyOutcome);
-		return ApplyResult.Discard;
+		return ApplyResult.Remove;
 	}
 
 	/// <summary>
@@ -183,7 +183,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 		return true;
 	}
 
-	public bool SuppressPreview
+	public bool IsEphemeral
 	{
 		get { return false; }
 	}
@@ -200,13 +200,13 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 					// A Parameterized signature gets both argument layouts; a Constructor gets a
 					// plain body and a body with an initializer list. Extended and Plain fall to
 					// the single default action.
-					return new IUniversalSmartTagAction[] { new ImplementationAction(this, true) { Description = "Create implementation for '" + _EntityName + "' (one argument per line)" },
-															new ImplementationAction(this, false) { Description = "Create implementation for '" + _EntityName + "' (all arguments on one line)" } };
+					return new IUniversalSmartTagAction[] { new ImplementationAction(this, true) { Text = "Create implementation for '" + _EntityName + "' (one argument per line)" },
+															new ImplementationAction(this, false) { Text = "Create implementation for '" + _EntityName + "' (all arguments on one line)" } };
 				case ImplementationKind.Constructor:
-					return new IUniversalSmartTagAction[] { new ImplementationAction(this, true) { Description = "Create implementation for '" + _EntityName + "'" },
-															new ImplementationAction(this, true, true) { Description = "Create implementation and initialization list for '" + _EntityName + "'" } };
+					return new IUniversalSmartTagAction[] { new ImplementationAction(this, true) { Text = "Create implementation for '" + _EntityName + "'" },
+															new ImplementationAction(this, true, true) { Text = "Create implementation and initialization list for '" + _EntityName + "'" } };
 				default:
-					return new IUniversalSmartTagAction[] { new ImplementationAction(this, false) { Description = "Create implementation for '" + _EntityName + "'" } };
+					return new IUniversalSmartTagAction[] { new ImplementationAction(this, false) { Text = "Create implementation for '" + _EntityName + "'" } };
 			}
 		}
 	}
@@ -299,7 +299,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 					if (_Query.GetSymbolAt(location).Kind != SymbolKind.Type)
 						continue;
 
-					SourceFileManager.SymbolEntry[] symbols = _Query.FindSymbols(location, CompletionMode.TokenKind.Identifier, null, true, ScanMode.Full, ScanOptions.None, true, ParseContext.SearchScope.Global);
+					SourceFileManager.SymbolEntry[] symbols = _Query.FindSymbolsAt(location, CompletionMode.TokenKind.Identifier, null, true, ScanMode.Full, ScanOptions.None, true, ParseContext.SymbolLookupMode.Normal);
 					// Only a single unambiguous type match is used. The name is replaced only when
 					// its last '::' component equals the written text, so an unrelated symbol is
 					// never substituted.
@@ -314,10 +314,10 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 			}
 			catch (Exception ex)
 			{
-				_Query.ErrorLogger.LogError(ex, "while trying to resolve nested type names");
+				_Query.Logger.LogException(ex, "while trying to resolve nested type names");
 			}
 
-			SignatureTemplate.IndentedWriter injectedDecl = parser.Render(_Query.Engine, argsOnPerLineMode, _Query.IndentWidth, _Query.InsertTabs, SignatureTemplate.RenderMode.Minimal, "");
+			SignatureTemplate.IndentedWriter injectedDecl = parser.Render(_Query.Engine, argsOnPerLineMode, _Query.IndentSize, _Query.UseTabs, SignatureTemplate.RenderMode.Minimal, "");
 
 			// uint.MaxValue as ParentId marks a constructor with no enclosing class, so no base
 			// classes can be listed.
@@ -373,7 +373,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 		}
 		catch (Exception ex)
 		{
-			_Query.ErrorLogger.LogError(ex, "while trying to create implementation for '" + _EntityName + "'");
+			_Query.Logger.LogException(ex, "while trying to create implementation for '" + _EntityName + "'");
 			CppEngine2.ReportException(ex, false);
 		}
 	}
@@ -396,8 +396,8 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 			tag.Implement(m_ArgsOnOnePerLineMode, m_initializationList);
 		}
 
-		public bool IsEnabled => true;
-		public string Description { get; internal set; }
-		public System.Drawing.Image Icon => CppLanguageService.Properties.Resources.bulb16;
+		public bool Enabled => true;
+		public string Text { get; internal set; }
+		public System.Drawing.Image Image => CppLanguageService.Properties.Resources.bulb16;
 	}
 }

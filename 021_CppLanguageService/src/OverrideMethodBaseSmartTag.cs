@@ -65,32 +65,32 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 	public ApplyResult CreateSmartTags(CompletionContext context, EditContext oldLine, out ApplyOutcome newLine)
 	{
 		// A default result means the tracked range survived the edit, so the position is moved to
-		// follow the text; result b drops the tag, any other result keeps it unchanged.
-		EditApplier.RemapResult result = EditApplier.c(new ReferenceQuery(m_Position, m_Position.b(MethodName.Length)), oldLine);
+		// follow the text; an edit inside it drops the tag, any other edit leaves it unchanged.
+		EditApplier.RemapResult result = EditApplier.Remap(new ReferenceQuery(m_Position, m_Position + new TextOffset { Columns = MethodName.Length }), oldLine);
 		if (result == default(EditApplier.RemapResult))
 		{
-			m_Position = EditApplier.a(m_Position, oldLine);
-			newLine = new ApplyOutcome { a = EditApplier.d(m_Position, MethodName.Length, context) };
-			return ApplyResult.a;
+			m_Position = EditApplier.Remap(m_Position, oldLine);
+			newLine = new ApplyOutcome { NewSpan = EditApplier.GetFlatSpan(m_Position, MethodName.Length, context) };
+			return ApplyResult.Keep;
 		}
-		if (result == EditApplier.RemapResult.b)
+		if (result == EditApplier.RemapResult.EditInside)
 		{
 			newLine = default(ApplyOutcome);
-			return ApplyResult.e;
+			return ApplyResult.Remove;
 		}
 		newLine = default(ApplyOutcome);
-		return ApplyResult.b;
+		return ApplyResult.Unaffected;
 	}
 
 	public bool IsSupported(TextPoint point)
 	{
 		// The point is supported only when it lies between the start and end of the method name.
-		if (TextPoint.j(point, m_Position) || TextPoint.o(point, m_Position.b(MethodName.Length)))
+		if (TextPoint.IsBefore(point, m_Position) || TextPoint.IsAfter(point, m_Position + new TextOffset { Columns = MethodName.Length }))
 			return false;
 		return true;
 	}
 
-	public bool HasPreview
+	public bool IsEphemeral
 	{
 		get { return false; }
 	}
@@ -111,7 +111,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 		try
 		{
 			int character;
-			EntityInfo Class = Project.s4(RdbKind.IncludeBaseClassDeclToDeclLinks, true);
+			EntityInfo Class = Project.QueryRdb(RdbKind.IncludeBaseClassDeclToDeclLinks, true);
 			if (Class == null || Class.ClassLayout == null || Class.Relations == null || Class.e == null)
 				throw new Exception("Cannot fetch entity range information block");
 
@@ -213,7 +213,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			{
 				// Load does its work only on the first call for a given ImplementedType and throws
 				// if the declaration data lacks the ranges needed to cut out stubs.
-				MethodGroup.group.Load(Project.j5, Project.FileManager);
+				MethodGroup.group.Load(Project.Unit, Project.FileManager);
 				foreach (EntityInfo.Entity cls in MethodGroup.Members)
 				{
 					SignatureTemplate Function = MethodGroup.group.GetStub(cls);
@@ -303,17 +303,17 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			m_Parent.ImplementInterface(m_bInline);
 		}
 
-		public bool IsEnabled
+		public bool Enabled
 		{
 			get { return true; }
 		}
 
-		public string DisplayText
+		public string Text
 		{
 			get { return "Implement '" + m_Parent.MethodName + "'" + (m_bInline ? " inline" : ""); }
 		}
 
-		public Image Icon
+		public Image Image
 		{
 			get { return CppLanguageService.Properties.Resources.bulb16; }
 		}

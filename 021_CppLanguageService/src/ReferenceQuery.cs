@@ -11,4 +11,12 @@ public struct ReferenceQuery
 		this.Start = start;
 		this.End = end;
 	}
+
+	/// <summary>
+	/// Whether the character at the point lies in the range (End excluded).
+	/// </summary>
+	public bool Contains(TextPoint point)
+	{
+		return TextPoint.IsAtOrAfter(point, Start) && TextPoint.IsBefore(point, End);
+	}
 }

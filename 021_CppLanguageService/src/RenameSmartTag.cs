@@ -91,7 +91,7 @@ internal class RenameSmartTag : ISmartTagResolver, ISmartTagSource, IUniversalSm
 
 	public ApplyResult ResolveSmartTags(EditContext edit, out ApplyOutcome outcome, out bool spanChanged)
 	{
-		ReferenceQuery range = new ReferenceQuery(_CurrentCoordinates, TextPoint.Advance(_CurrentCoordinates, new PositionDelta { ColumnCount = _CurrentLength }));
+		ReferenceQuery range = new ReferenceQuery(_CurrentCoordinates, _CurrentCoordinates + new TextOffset { Columns = _CurrentLength });
 		EditApplier.RemapResult remap = EditApplier.Remap(range, edit);
 		int cutoff = 0;
 		bool editTouchesName = false;
@@ -116,7 +116,7 @@ internal class RenameSmartTag : ISmartTagResolver, ISmartTagSource, IUniversalSm
 					break;
 				}
 
-				_CurrentCoordinates = EditApplier.ShiftPoint(_CurrentCoordinates, edit);
+				_CurrentCoordinates = EditApplier.Remap(_CurrentCoordinates, edit);
 				outcome = new ApplyOutcome { NewSpan = EditApplier.GetFlatSpan(_CurrentCoordinates, _CurrentLength, _Document) };
 				spanChanged = false;
 				if (IsNameUnchanged)
@@ -164,7 +164,7 @@ internal class RenameSmartTag : ISmartTagResolver, ISmartTagSource, IUniversalSm
 		return ApplyResult.Remove;
 	}
 
-	public bool IsVisible
+	public bool IsEphemeral
 	{
 		get { return true; }
 	}
@@ -210,14 +210,14 @@ internal class RenameSmartTag : ISmartTagResolver, ISmartTagSource, IUniversalSm
 
 		// The original name is restored before searching so the index sees the code unchanged. The
 		// new name is applied afterwards by the rename itself.
-		EditApplier.ReplaceText(lines, _CurrentCoordinates, TextPoint.Advance(_CurrentCoordinates, new PositionDelta { LineCount = 0, ColumnCount = _CurrentLength }), OriginalName);
+		EditApplier.ReplaceText(lines, _CurrentCoordinates, _CurrentCoordinates + new TextOffset { Lines = 0, Columns = _CurrentLength }, OriginalName);
 
 		try
 		{
 			// If the buffer now matches the file on disk, the in-memory buffer is dropped so the
 			// search reads the file. Any failure here is ignored.
-			if (File.ReadAllText(_Context.FilePath) == _Document.GetText())
-				_Context.FileManager.RemoveTextBuffer(_Context.FilePath);
+			if (File.ReadAllText(_Context.FileName) == _Document.GetText())
+				_Context.FileManager.RemoveTextBuffer(_Context.FileName);
 		}
 		catch
 		{
@@ -267,7 +267,7 @@ internal class RenameSmartTag : ISmartTagResolver, ISmartTagSource, IUniversalSm
 
 				foreach (string s in entity.References.Keys)
 				{
-					if (!SymbolUtilities.PathsEqual(s, _Context.FilePath))
+					if (!SymbolUtilities.PathsEqual(s, _Context.FileName))
 					{
 						SearchSpanMatches = true;
 						break;
@@ -279,7 +279,7 @@ internal class RenameSmartTag : ISmartTagResolver, ISmartTagSource, IUniversalSm
 			if (!SearchSpanMatches)
 				break;
 
-			_Context.Log.Info2(string.Format("Found references for static {0} outside {1}. Will look for references in all source files.", _OriginalExpression.Entity.GetDisplayName(), _Context.FilePath));
+			_Context.Logger.Info2(string.Format("Found references for static {0} outside {1}. Will look for references in all source files.", _OriginalExpression.Entity.GetDisplayName(), _Context.FileName));
 		}
 
 		ReferenceSet references = data.result;
@@ -344,7 +344,7 @@ internal class RenameSmartTag : ISmartTagResolver, ISmartTagSource, IUniversalSm
 			}
 		}
 
-		public bool IsEnabled
+		public bool Enabled
 		{
 			get
 			{
@@ -352,7 +352,7 @@ internal class RenameSmartTag : ISmartTagResolver, ISmartTagSource, IUniversalSm
 			}
 		}
 
-		public string DisplayName
+		public string Text
 		{
 			get
 			{
@@ -362,7 +362,7 @@ internal class RenameSmartTag : ISmartTagResolver, ISmartTagSource, IUniversalSm
 			}
 		}
 
-		public System.Drawing.Image Icon
+		public System.Drawing.Image Image
 		{
 			get { return CppLanguageService.Properties.Resources.bulb16; }
 		}

@@ -24,17 +24,17 @@ class WarningSuppressionSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposa
 
 	int _StartPosition, _Size;
 
-	public int StartOffset
+	public int InitialOffset
 	{
 		get { return _StartPosition; }
 	}
 
-	public int Length
+	public int InitialLength
 	{
 		get { return _Size; }
 	}
 
-	public event EventHandler Changed;
+	public event EventHandler TagRemoved;
 
 	#endregion
 
@@ -63,7 +63,7 @@ class WarningSuppressionSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposa
 
 	#region IUniversalSmartTag Members
 
-	public bool IsPreviewable => false;
+	public bool IsEphemeral => false;
 
 	public IEnumerable<IUniversalSmartTagAction> Actions
 	{
@@ -129,8 +129,8 @@ class WarningSuppressionSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposa
 			}
 		}
 
-		if (Changed != null)
-			Changed(this, EventArgs.Empty);
+		if (TagRemoved != null)
+			TagRemoved(this, EventArgs.Empty);
 	}
 
 	class WarningSuppressionAction : IUniversalSmartTagAction
@@ -149,9 +149,9 @@ class WarningSuppressionSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposa
 			owner.ApplySuppression(globalFlag);
 		}
 
-		public bool IsEnabled => true;
+		public bool Enabled => true;
 
-		public string DisplayText
+		public string Text
 		{
 			get
 			{
@@ -161,6 +161,6 @@ class WarningSuppressionSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposa
 			}
 		}
 
-		public System.Drawing.Image Icon => CppLanguageService.Properties.Resources.bulb16;
+		public System.Drawing.Image Image => CppLanguageService.Properties.Resources.bulb16;
 	}
 }
