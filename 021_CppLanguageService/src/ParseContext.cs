@@ -210,6 +210,18 @@ internal partial class ParseContext
 	}
 
 	/// <summary>
+	/// What the last parse knows of the symbol at a position (nothing when the file has not been
+	/// parsed yet): colouring and quick actions ask this as the user types, so it never parses.
+	/// </summary>
+	public SymbolInfo GetSymbolAt(TextPoint position)
+	{
+		SourceFileManager.SymbolEntry[] symbols = FindSymbolsAt(position, CompletionMode.TokenKind.Identifier, null, false, ScanMode.Exact, ScanOptions.None, true, SymbolLookupMode.Background);
+		if (symbols == null || symbols.Length == 0)
+			return default(SymbolInfo);
+		return new SymbolInfo { Kind = symbols[0].Info.Kind };
+	}
+
+	/// <summary>
 	/// Opens the file at a line (counted from 0) of its last parse.
 	/// </summary>
 	public void NavigateToLine(int line, DiagnosticsFile parsed)
