@@ -1414,9 +1414,9 @@ internal partial class CppParseController : IParseService
 								// projects only if none are found.
 								if (candidates.Count == 0)
 								{
-									foreach (var projectName in context.FileManager.Backend.projectManager.p1())
+									foreach (var projectName in context.FileManager.Backend.projectManager.GetProjectPaths())
 									{
-										if (context.FileManager.Backend.projectManager.j(projectName) is SourceFileManager project)
+										if (context.FileManager.Backend.projectManager.GetBackEndForProject(projectName) is SourceFileManager project)
 										{
 											foreach (var tu in project.GetProjectFileNames())
 											{

@@ -120,7 +120,7 @@ class WarningSuppressionSmartTag : IStaticSmartTag, IUniversalSmartTag, IDisposa
 						else if (!e.CXXFLAGS.Contains(disable))
 							e.CXXFLAGS += " " + disable;
 					});
-					_FileManager.Backend.projectManager.ReloadSettings(_FileManager.FilePath);
+					_FileManager.Backend.projectManager.RefreshProjectByPath(_FileManager.FilePath);
 				}
 			}
 			catch (Exception ex)
