@@ -173,8 +173,8 @@ internal abstract class CreateFromUseAction
                     if (tok.Token.Kind != CompletionMode.TokenKind.Identifier) return ret;
                     // The first token must start exactly at the reported position; otherwise
                     // positions would be stale, so analysis stops with an error.
-                    if (tok.Line != line || tok.Token.Column != column) throw new Exception("Error location is not pointing at start of token");
-                    ret.StartPosition = new TextPoint(tok.Line, tok.Token.Column);
+                    if (tok.Line != line || tok.Token.Start != column) throw new Exception("Error location is not pointing at start of token");
+                    ret.StartPosition = new TextPoint(tok.Line, tok.Token.Start);
                     ret.Name = helper.GetTokenText(tok);
                     firstToken = false;
                 }
@@ -183,7 +183,7 @@ internal abstract class CreateFromUseAction
                     string tokstr = helper.GetTokenText(tok);
                     // Only a '(' or '=' directly after the name is examined further; any other
                     // token ends the scan.
-                    if (tokstr == "(") { parenthesisLocation = new TextPoint(tok.Line, tok.Token.Column); insideParamteres = true; }
+                    if (tokstr == "(") { parenthesisLocation = new TextPoint(tok.Line, tok.Token.Start); insideParamteres = true; }
                     else if (tokstr == "=") inFieldAssignment = true;
                     else break;
                 }
@@ -191,7 +191,7 @@ internal abstract class CreateFromUseAction
                 {
                     string tokstr = helper.GetTokenText(tok);
                     if (tokstr == "(") depth++;
-                    else if (tokstr == ")") { if (--depth < 0) { if (parameterCount == 0) { ret.InsertPosition = parenthesisLocation; break; } ret.InsertPosition = new TextPoint(tok.Line, tok.Token.Column); break; } }
+                    else if (tokstr == ")") { if (--depth < 0) { if (parameterCount == 0) { ret.InsertPosition = parenthesisLocation; break; } ret.InsertPosition = new TextPoint(tok.Line, tok.Token.Start); break; } }
                     // Counts every token inside the parentheses, including nested brackets and
                     // commas, so it only separates empty argument lists from non-empty ones.
                     ++parameterCount;
@@ -200,8 +200,8 @@ internal abstract class CreateFromUseAction
                 {
                     // The first token after '=' opens the initializer span, and the next ';'
                     // closes it. Without a ';' the span stays undefined.
-                    if (!assignPos.IsValid) assignPos = new TextPoint(tok.Line, tok.Token.Column);
-                    if (helper.GetTokenText(tok) == ";") { ret.InitializerSpan = new ReferenceQuery(assignPos, new TextPoint(tok.Line, tok.Token.Column)); break; }
+                    if (!assignPos.IsValid) assignPos = new TextPoint(tok.Line, tok.Token.Start);
+                    if (helper.GetTokenText(tok) == ";") { ret.InitializerSpan = new ReferenceQuery(assignPos, new TextPoint(tok.Line, tok.Token.Start)); break; }
                 }
             }
 
@@ -218,7 +218,7 @@ internal abstract class CreateFromUseAction
             foreach (var word in helper.EnumerateTokens(false, ret.ExpressionSpan.Start.Column, ret.ExpressionSpan.Start.Line, false))
             {
                 if (helper.GetTokenText(word) == "=") eq = true;
-                else if (eq) { ret.InitializerStart = new TextPoint(word.Line, word.Token.Column); break; }
+                else if (eq) { ret.InitializerStart = new TextPoint(word.Line, word.Token.Start); break; }
                 else break;
             }
         }

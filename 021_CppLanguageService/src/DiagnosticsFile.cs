@@ -254,7 +254,7 @@ internal class DiagnosticsFile : IDisposable
 		{
 			// An offset past the end of the buffer never gets a position. Only fix-its whose range
 			// ends both mapped (e set) become actions. The rest are skipped.
-			if (item.Ends[0].e && item.Ends[1].e)
+			if (item.Ends[0].IsValid && item.Ends[1].IsValid)
 			{
 				ReferenceQuery range = new ReferenceQuery(item.Ends[0], item.Ends[1]);
 
@@ -262,7 +262,7 @@ internal class DiagnosticsFile : IDisposable
 
 				if (item.Range.f != null)
 				{
-					if (!item.Starts[0].e || !item.Starts[1].e)
+					if (!item.Starts[0].IsValid || !item.Starts[1].IsValid)
 						continue;
 
 					// Move text comes from the j/b range and target text from the g/e range. Both
@@ -306,7 +306,7 @@ internal class DiagnosticsFile : IDisposable
 		foreach (var q in items)
 			l.Add(new OffsetPair<int, cl1>(q.a, q));
 		var r = MapOffsetsToPositions(buffer, l);
-		var lastPosition = TextPoint.g;
+		var lastPosition = TextPoint.Invalid;
 		int lastPriority = 0;
 		// Kinds left unset in this table count as 0. Kinds outside 0..24 skip the check and always
 		// overwrite the entry for their position.
@@ -322,8 +322,8 @@ internal class DiagnosticsFile : IDisposable
 			foreach (var x in r)
 			{
 				var f = x.Key;
-				// When TextPoint.f reports a new position, priority tracking starts again at 0.
-				if (TextPoint.f(f.Key, lastPosition))
+				// When the position differs from the last one, priority tracking starts again at 0.
+				if (!TextPoint.AreEqual(f.Key, lastPosition))
 				{
 					f = x.Key;
 					lastPosition = f.Key;
@@ -354,7 +354,7 @@ internal class DiagnosticsFile : IDisposable
 		lock (syncRoot)
 		{
 			var x = tracker.TrackPosition(position, mode, false);
-			if (!x.e)
+			if (!x.IsValid)
 				return false;
 			position = x;
 			return true;
@@ -761,8 +761,8 @@ internal class DiagnosticsFile : IDisposable
 		{
 			// Only edits that change the line count shift the runs. Column-only edits are left to
 			// the tracker.
-			if (oldEnd.m != newEnd.m)
-				ShiftRuns(start.m, oldEnd.m, newEnd.m - oldEnd.m);
+			if (oldEnd.Line != newEnd.Line)
+				ShiftRuns(start.Line, oldEnd.Line, newEnd.Line - oldEnd.Line);
 			tracker.TrackEdit(start, oldEnd, newEnd);
 		}
 	}
@@ -847,7 +847,7 @@ internal class DiagnosticsFile : IDisposable
 		l.Add(new OffsetPair<int, int>(offset, 0));
 		var r = MapOffsetsToPositions(buffer, l);
 		if (r == null || r.Count == 0)
-			return TextPoint.g;
+			return TextPoint.Invalid;
 		var f = r[0].Key;
 		return ResolvePosition(f.Key, TextChangeTracker.MatchMode.Exact);
 	}
@@ -866,10 +866,10 @@ internal class DiagnosticsFile : IDisposable
 			return -1;
 		if (lineOffsets == null)
 			lineOffsets = zo.f(buffer.Utf8Bytes);
-		if (lineOffsets == null || position.m >= lineOffsets.Length)
+		if (lineOffsets == null || position.Line >= lineOffsets.Length)
 			return -1;
-		int r = lineOffsets[position.m];
-		for (int i = 0; i < position.p; i++)
+		int r = lineOffsets[position.Line];
+		for (int i = 0; i < position.Column; i++)
 		{
 			if (r >= buffer.Utf8Bytes.Length)
 				break;
@@ -890,7 +890,7 @@ internal class DiagnosticsFile : IDisposable
 		// Goes through a line/column position, so the offset holds even if the two buffers encode
 		// the text differently.
 		var r = OffsetToPosition(offset);
-		if (!r.e)
+		if (!r.IsValid)
 			return false;
 		offset = target.GetOffset(r);
 		return true;
@@ -922,9 +922,9 @@ internal class DiagnosticsFile : IDisposable
 
 		public l41 Range;
 
-		public TextPoint[] Starts = { TextPoint.g, TextPoint.g };
+		public TextPoint[] Starts = { TextPoint.Invalid, TextPoint.Invalid };
 
-		public TextPoint[] Ends = { TextPoint.g, TextPoint.g };
+		public TextPoint[] Ends = { TextPoint.Invalid, TextPoint.Invalid };
 	}
 
 

@@ -120,7 +120,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 				throw new Exception("Cannot fetch file contents for " + Project.FileName);
 
 			int line;
-			ErrorHandler.ThrowOnFailure(m_vTextView.GetNearestPosition(m_Position.m, m_Position.p, out character, out line));
+			ErrorHandler.ThrowOnFailure(m_vTextView.GetNearestPosition(m_Position.Line, m_Position.Column, out character, out line));
 			// The view reports a character column, but entity positions are byte offsets, so the
 			// caret is converted before it is matched against interface references.
 			character = FileContents.ToByteOffset(character);
