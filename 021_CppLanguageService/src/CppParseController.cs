@@ -1375,7 +1375,7 @@ internal partial class CppParseController : IParseService
 
 					// When the caret is already on the definition, jumping to the single other
 					// declaration alternates between the two.
-					if (SymbolUtilities.PathsEqual(selected.Info.l, context.FileName) && position.Line == pair.c && position.Column == pair.e && selected.Overloads != null)
+					if (SymbolUtilities.PathsEqual(selected.Info.l, context.FileName) && position.Line == pair.StartLine && position.Column == pair.StartIndex && selected.Overloads != null)
 					{ //We're already in the definition. Jump to declaration.
 						// Bit 4 of the kind flags picks the entries accepted here; the entry at
 						// the current position itself is excluded.

@@ -417,10 +417,10 @@ internal class DiagnosticsFile : IDisposable
 			else
 				lineEndNCOfs = lineEndNC - lineStart;
 			string line = contents.Text.Substring(lineStart, lineEnd - lineStart);
-			var tokens = lexer.b(line, ref state, true);
-			if (tokens != null && tokens.Length > 0 && tokens[0].e == CompletionMode.TokenKind.k)
+			var tokens = lexer.Tokenize(line, ref state, true);
+			if (tokens != null && tokens.Length > 0 && tokens[0].Kind == CompletionMode.TokenKind.Directive)
 			{
-				string directive = line.Substring(tokens[0].c + 1, tokens[0].b() - 1).Trim();
+				string directive = line.Substring(tokens[0].Start + 1, tokens[0].GetLength() - 1).Trim();
 				if (directive == "ifdef" || directive == "ifndef" || directive == "if")
 					stack.Push(new FoldingRegion() { Kind = FoldingRegion.FoldingKind.Conditional, StartLine = i + 1, StartColumn = 0 });
 				else if (directive == "endif" || directive == "elif" || directive == "else")
@@ -473,15 +473,15 @@ internal class DiagnosticsFile : IDisposable
 			{
 				foreach (var t in tokens)
 				{
-					if (t.e == CompletionMode.TokenKind.j && t.c < line.Length)
+					if (t.Kind == CompletionMode.TokenKind.Bracket && t.Start < line.Length)
 					{
-						if (line[t.c] == '{')
-							stack.Push(new FoldingRegion() { Kind = FoldingRegion.FoldingKind.Brace, StartLine = i, StartColumn = t.c + 1 });
-						else if (line[t.c] == '}' && stack.Count > 0 && stack.Peek().Kind == FoldingRegion.FoldingKind.Brace)
+						if (line[t.Start] == '{')
+							stack.Push(new FoldingRegion() { Kind = FoldingRegion.FoldingKind.Brace, StartLine = i, StartColumn = t.Start + 1 });
+						else if (line[t.Start] == '}' && stack.Count > 0 && stack.Peek().Kind == FoldingRegion.FoldingKind.Brace)
 						{
 							var x = stack.Pop();
 							x.EndLine = i;
-							x.EndColumn = t.c;
+							x.EndColumn = t.Start;
 							if (x.EndLine >= x.StartLine + 1)
 								regions.Add(x);
 						}
@@ -579,17 +579,17 @@ internal class DiagnosticsFile : IDisposable
 				switch (x.Kind)
 				{
 					case FoldingRegion.FoldingKind.Region:
-						m.a = x.Title;
+						m.Banner = x.Title;
 						break;
 					case FoldingRegion.FoldingKind.Conditional:
 					case FoldingRegion.FoldingKind.Brace:
-						m.a = "...";
+						m.Banner = "...";
 						break;
 				}
 				TextPoint start = new TextPoint(x.StartLine, x.StartColumn), end = new TextPoint(x.EndLine, x.EndColumn);
 				if (this.TryNormalize(ref start, TextChangeTracker.MatchMode.Any) && this.TryNormalize(ref end, TextChangeTracker.MatchMode.Any))
 				{
-					m.b = new ReferenceQuery(start, end).e();
+					m.Span = new ReferenceQuery(start, end).ToTextSpan();
 					l.Add(m);
 				}
 			}
@@ -617,7 +617,7 @@ internal class DiagnosticsFile : IDisposable
 				if (!string.IsNullOrEmpty(n))
 				{
 					var ri = new ReferenceQuery(start, start);
-					span = ri.e();
+					span = ri.ToTextSpan();
 				}
 				string prefix = "";
 				ErrorKind lc;
@@ -675,7 +675,7 @@ internal class DiagnosticsFile : IDisposable
 						// Spans are moved through the edits tracked since parsing. If either end
 						// cannot be followed, the span is left as it was.
 						if (this.TryNormalize(ref rangeStart, TextChangeTracker.MatchMode.Any) && this.TryNormalize(ref rangeEnd, TextChangeTracker.MatchMode.Any))
-							r[i].Span = new ReferenceQuery(rangeStart, rangeEnd).e();
+							r[i].Span = new ReferenceQuery(rangeStart, rangeEnd).ToTextSpan();
 
 						CreateFromUseAction dt = CreateFromUseAction.Create(r[i], context, completion, buffer.Text);
 

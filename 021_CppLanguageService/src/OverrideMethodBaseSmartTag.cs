@@ -14,12 +14,12 @@ class NameRegistry
 
 	public void Apply(CompletionContext context, EditContext edit)
 	{
-		m_Mapping.TrackEdit(edit.f, edit.e, edit.d);
+		m_Mapping.TrackEdit(edit.Start, edit.OldEnd, edit.NewEnd);
 	}
 
 	public bool Check(ReferenceQuery query)
 	{
-		return m_Mapping.ContainsRange(query.d, query.g);
+		return m_Mapping.ContainsRange(query.Start, query.End);
 	}
 
 	/// <summary>

@@ -19,4 +19,17 @@ public struct ReferenceQuery
 	{
 		return TextPoint.IsAtOrAfter(point, Start) && TextPoint.IsBefore(point, End);
 	}
+
+	public bool IsValid
+	{
+		get { return Start.IsValid && End.IsValid; }
+	}
+
+	/// <summary>
+	/// The range as the editor takes a span (outlining regions, error-list entries).
+	/// </summary>
+	public Microsoft.VisualStudio.TextManager.Interop.TextSpan ToTextSpan()
+	{
+		return new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = Start.Line, iStartIndex = Start.Column, iEndLine = End.Line, iEndIndex = End.Column };
+	}
 }

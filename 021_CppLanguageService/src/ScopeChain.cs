@@ -51,7 +51,7 @@ class ScopeChain
 		{
 			var file = search?.Owner;
 			// Each of these tables is used below, so a missing one is treated as a failed parse.
-			if (file == null || file.RdbInfo == null || file.RdbInfo.h == null || file.RdbInfo.n == null || file.RdbInfo.Entities == null)
+			if (file == null || file.RdbInfo == null || file.RdbInfo.Relations == null || file.RdbInfo.ClassLayout == null || file.RdbInfo.Entities == null)
 				throw new Exception("Failed to parse " + context.FileName);
 
 			this.boundaries = new List<ScopeBoundary>();
