@@ -1666,11 +1666,11 @@ internal partial class CppParseController : IParseService
 		public void Dispose() { }
 
 
-		public ParseResult.DelimiterSet ArgumentSpan
+		public ParseResult.ArgumentHint ArgumentSpan
 		{
 			get
 			{
-				return new ParseResult.DelimiterSet
+				return new ParseResult.ArgumentHint
 				{
 					Start = new TextPoint(this.j.g - 1, this.j.a - 1),
 					Open = this.g == r1.Template ? '<' : '(',

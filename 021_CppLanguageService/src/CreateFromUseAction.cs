@@ -34,7 +34,7 @@ internal abstract class CreateFromUseAction
 
         public bool HasInsertPosition { get { return InsertPosition.IsValid; } }
         public bool HasInitializerStart { get { return InitializerStart.IsValid; } }
-        public bool HasInitializerSpan { get { return InitializerSpan.IsValid; } }
+        public bool HasInitializerSpan { get { return InitializerSpan.IsFound(); } }
         /// <summary>
         /// A usable result needs both the start of the identifier and its name; without them no
         /// stub action is offered.
@@ -210,7 +210,7 @@ internal abstract class CreateFromUseAction
             var expanded = CppParseController.ExpressionScanner.ReadExpression(helper, helper.EnumerateTokens(false, column, -1, false));
             if (expanded == null) throw new Exception(string.Format("Cannot determine the span of the expression at ({0},{1})", line, column));
             ret.ExpressionSpan = expanded.GetSpan();
-            if (!ret.ExpressionSpan.IsValid) throw new Exception(string.Format("Cannot determine the span of the expression at ({0},{1})", line, column));
+            if (!ret.ExpressionSpan.IsFound()) throw new Exception(string.Format("Cannot determine the span of the expression at ({0},{1})", line, column));
 
             bool eq = false;
             // Checks whether the expression is the right-hand side of an assignment by scanning

@@ -589,7 +589,7 @@ internal class DiagnosticsFile : IDisposable
 				TextPoint start = new TextPoint(x.StartLine, x.StartColumn), end = new TextPoint(x.EndLine, x.EndColumn);
 				if (this.TryNormalize(ref start, TextChangeTracker.MatchMode.Any) && this.TryNormalize(ref end, TextChangeTracker.MatchMode.Any))
 				{
-					m.Span = new ReferenceQuery(start, end).ToTextSpan();
+					m.Span = new ReferenceQuery(start, end).GetSpan();
 					l.Add(m);
 				}
 			}
@@ -617,7 +617,7 @@ internal class DiagnosticsFile : IDisposable
 				if (!string.IsNullOrEmpty(n))
 				{
 					var ri = new ReferenceQuery(start, start);
-					span = ri.ToTextSpan();
+					span = ri.GetSpan();
 				}
 				string prefix = "";
 				ErrorKind lc;
@@ -675,7 +675,7 @@ internal class DiagnosticsFile : IDisposable
 						// Spans are moved through the edits tracked since parsing. If either end
 						// cannot be followed, the span is left as it was.
 						if (this.TryNormalize(ref rangeStart, TextChangeTracker.MatchMode.Any) && this.TryNormalize(ref rangeEnd, TextChangeTracker.MatchMode.Any))
-							r[i].Span = new ReferenceQuery(rangeStart, rangeEnd).ToTextSpan();
+							r[i].Span = new ReferenceQuery(rangeStart, rangeEnd).GetSpan();
 
 						CreateFromUseAction dt = CreateFromUseAction.Create(r[i], context, completion, buffer.Text);
 

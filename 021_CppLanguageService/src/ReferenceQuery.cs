@@ -13,22 +13,26 @@ public struct ReferenceQuery
 	}
 
 	/// <summary>
-	/// Whether the character at the point lies in the range (End excluded).
+	/// False for the range that marks "nothing found", whose start is no position.
 	/// </summary>
-	public bool Contains(TextPoint point)
+	public bool IsFound()
 	{
-		return TextPoint.IsAtOrAfter(point, Start) && TextPoint.IsBefore(point, End);
-	}
-
-	public bool IsValid
-	{
-		get { return Start.IsValid && End.IsValid; }
+		return Start.Line >= 0 && Start.Column >= 0;
 	}
 
 	/// <summary>
-	/// The range as the editor takes a span (outlining regions, error-list entries).
+	/// Both ends count as inside the range.
 	/// </summary>
-	public Microsoft.VisualStudio.TextManager.Interop.TextSpan ToTextSpan()
+	public bool Contains(TextPoint point)
+	{
+		if (point.Line < Start.Line || (point.Line == Start.Line && point.Column < Start.Column))
+			return false;
+		if (point.Line > End.Line || (point.Line == End.Line && point.Column > End.Column))
+			return false;
+		return true;
+	}
+
+	public Microsoft.VisualStudio.TextManager.Interop.TextSpan GetSpan()
 	{
 		return new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = Start.Line, iStartIndex = Start.Column, iEndLine = End.Line, iEndIndex = End.Column };
 	}
