@@ -43,4 +43,21 @@ public interface ColorizerSink
 	ITextViewFilter GetCodeMapForFile(string filePath);
 
 	ITextViewFilter GetActiveCodeMap();
+
+	/// <summary>
+	/// Runs the action on every open file the language serves whose path the predicate accepts,
+	/// and has those files parsed again.
+	/// </summary>
+	void ApplyToMatchingFiles(FilePredicate predicate, FileAction action);
+
+	/// <summary>
+	/// Moves the open documents served by one language service, whose paths the predicate accepts,
+	/// to another; the action runs on each before it moves.
+	/// </summary>
+	void ReassignLanguageService(Guid oldServiceId, Guid newServiceId, FilePredicate predicate, FileAction action);
+
+	/// <summary>
+	/// The navigation bar of the editor the view is in; null when the editor has no place for one.
+	/// </summary>
+	GalleRio.GUI.ISmartNavigationBar CreateNavigationBar(IVsTextView view);
 }

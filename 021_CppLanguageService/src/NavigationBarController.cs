@@ -248,7 +248,7 @@ internal class NavigationBarController
 
 		try
 		{
-			ISmartNavigationBar bar = m_Plugin.Engine.HostServices.SmartNavigationBarFromVsView(view);
+			ISmartNavigationBar bar = m_Plugin.Engine.HostServices.CreateNavigationBar(view);
 			if (bar != null)
 			{
 				m_UseSmartNavigationBar = true;

@@ -357,7 +357,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 	{
 		try
 		{
-			_ManagerConfiguration.HostServices.BatchRequest(IsFileManagedInternallyAndOpenBecauseOfThisManagerInstance, (x) => ProjectBackendComponent.InfoFormat("Reparsing {0} due to updated flags", new object[] { x }));
+			_ManagerConfiguration.HostServices.ApplyToMatchingFiles(IsFileManagedInternallyAndOpenBecauseOfThisManagerInstance, (x) => ProjectBackendComponent.InfoFormat("Reparsing {0} due to updated flags", new object[] { x }));
 		}
 		catch (Exception exc)
 		{
@@ -385,7 +385,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 			if (!_CodeSenseManager.Run((x) => x.UpdateFileArguments(path, args), false))
 				ProjectBackendComponent.WarningFormat("Cannot update arguments for {0}: file not in project", new object[] { path });
 
-			_ManagerConfiguration.HostServices.BatchRequest(
+			_ManagerConfiguration.HostServices.ApplyToMatchingFiles(
 				(x) => StringComparer.InvariantCultureIgnoreCase.Compare(x, path) == 0,
 				(x) => ProjectBackendComponent.InfoFormat("Reparsing {0} due to updated flags", new object[] { x }));
 		}
@@ -431,7 +431,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 				foreach (var f in files)
 					_AllOpenManagedFiles[f] = true;
 
-			_ManagerConfiguration.HostServices.ForEachOpenFile(CppEngine2.CppLanguageGuid, typeof(CppEngine2).GUID,
+			_ManagerConfiguration.HostServices.ReassignLanguageService(CppEngine2.CppLanguageGuid, typeof(CppEngine2).GUID,
 				IsFileManagedInternallyAndOpenBecauseOfThisManagerInstance,
 				(x) => ProjectBackendComponent.InfoFormat("Replacing VC++ language service for {0}", new object[] { x }));
 		}
@@ -460,7 +460,7 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 	{
 		try
 		{
-			_ManagerConfiguration.HostServices.ForEachOpenFile(typeof(CppEngine2).GUID, CppEngine2.CppLanguageGuid,
+			_ManagerConfiguration.HostServices.ReassignLanguageService(typeof(CppEngine2).GUID, CppEngine2.CppLanguageGuid,
 				IsFileManagedInternallyAndOpenBecauseOfThisManagerInstance,
 				(x) => ProjectBackendComponent.InfoFormat("Restoring VC++ language service for {0}", new object[] { x }));
 		}
