@@ -29,4 +29,9 @@ public interface CompletionContext
 	/// The token at a line and column, as the editor's colourizer sees it.
 	/// </summary>
 	TokenSpan GetTokenAt(int line, int column);
+
+	/// <summary>
+	/// Keeps a code snippet (a VsExpansion) to replace the span; it is expanded at the next Tab.
+	/// </summary>
+	void SetExpansion(object expansion, TextSpan span);
 }

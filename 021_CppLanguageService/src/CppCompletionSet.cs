@@ -480,7 +480,7 @@ internal class CppCompletionSet : CompletionListBase
 			VsExpansion exp;
 			if(m_Expansions.TryGetValue(text, out exp))
 			{
-				m_Context.InsertExpansion(exp, new TextSpan()
+				m_Context.SetExpansion(exp, new TextSpan()
 				{ 
 					iStartLine = coords.Line, iEndLine = coords.Line, 
 					iStartIndex = coords.Column - text.Length, iEndIndex = coords.Column

@@ -1247,7 +1247,7 @@ internal partial class CppParseController : IParseService
 					// shortcut text only.
 					if (commitChar == '\t' || commitChar == '\r')
 					{
-						completionContext.InsertExpansion(expansion, new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = caret.Line, iEndLine = caret.Line, iStartIndex = 0, iEndIndex = caret.Column });
+						completionContext.SetExpansion(expansion, new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = caret.Line, iEndLine = caret.Line, iStartIndex = 0, iEndIndex = caret.Column });
 						if (!backend.Engine.Settings.CodeCompletion.RequireExtraTabForSnippets)
 							list.CommitWithTab(view);
 					}
