@@ -444,12 +444,12 @@ internal class DiagnosticsFile : IDisposable
 				}
 				else if (directive == "pragma" && tokens.Length > 1)
 				{
-					string pragma = line.Substring(tokens[1].c, tokens[1].b());
+					string pragma = line.Substring(tokens[1].Start, tokens[1].GetLength());
 					if (pragma == "region")
 					{
 						// The text after "region" becomes the title. A missing title shows as
 						// "...".
-						string x = tokens[1].a > line.Length ? "" : line.Substring(tokens[1].a).Trim();
+						string x = tokens[1].End > line.Length ? "" : line.Substring(tokens[1].End).Trim();
 						if (string.IsNullOrEmpty(x))
 							x = "...";
 						stack.Push(new FoldingRegion() { Kind = FoldingRegion.FoldingKind.Region, StartLine = i, StartColumn = 0, Title = x });
