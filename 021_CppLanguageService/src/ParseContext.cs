@@ -10,7 +10,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 /// engine and the project back end that own it, its translation unit, and the last parse of its
 /// text (a SearchContext) that symbol lookups run against.
 /// </summary>
-internal partial class ParseContext
+internal class ParseContext
 {
 	public readonly CppEngine2 Engine;
 	public readonly SourceFileManager FileManager;
