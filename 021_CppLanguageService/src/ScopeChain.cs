@@ -47,11 +47,11 @@ class ScopeChain
 			sourcePath = context.FileName;
 
 		SourceFileManager.SourceBuffer content = context.FileManager.GetFileContent(sourcePath);
-		using (var search = context.FileManager.CheckSourceErrors(context.j5, sourcePath, RdbKind.Full, content))
+		using (var search = context.FileManager.CheckSourceErrors(context.Unit, sourcePath, RdbKind.Full, content))
 		{
 			var file = search?.Owner;
 			// Each of these tables is used below, so a missing one is treated as a failed parse.
-			if (file == null || file.RdbInfo == null || file.RdbInfo.h == null || file.RdbInfo.n == null || file.RdbInfo.Entities == null)
+			if (file == null || file.RdbInfo == null || file.RdbInfo.Relations == null || file.RdbInfo.ClassLayout == null || file.RdbInfo.Entities == null)
 				throw new Exception("Failed to parse " + context.FileName);
 
 			this.boundaries = new List<ScopeBoundary>();

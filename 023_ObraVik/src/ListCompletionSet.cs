@@ -7,7 +7,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 /// remembers how it was opened: d is set while a Complete Word list is shown, which lets a
 /// brace-highlight trigger through to the source while it is displayed.
 /// </summary>
-class ListCompletionSet : CompletionSet
+class ListCompletionSet : Microsoft.VisualStudio.Package.CompletionSet
 {
 	public bool d;
 
