@@ -254,7 +254,7 @@ internal class DiagnosticsFile : IDisposable
 		{
 			// An offset past the end of the buffer never gets a position. Only fix-its whose range
 			// ends both mapped (e set) become actions. The rest are skipped.
-			if (item.Ends[0].e && item.Ends[1].e)
+			if (item.Ends[0].IsValid && item.Ends[1].IsValid)
 			{
 				ReferenceQuery range = new ReferenceQuery(item.Ends[0], item.Ends[1]);
 
@@ -262,7 +262,7 @@ internal class DiagnosticsFile : IDisposable
 
 				if (item.Range.f != null)
 				{
-					if (!item.Starts[0].e || !item.Starts[1].e)
+					if (!item.Starts[0].IsValid || !item.Starts[1].IsValid)
 						continue;
 
 					// Move text comes from the j/b range and target text from the g/e range. Both
@@ -306,7 +306,7 @@ internal class DiagnosticsFile : IDisposable
 		foreach (var q in items)
 			l.Add(new OffsetPair<int, cl1>(q.a, q));
 		var r = MapOffsetsToPositions(buffer, l);
-		var lastPosition = TextPoint.g;
+		var lastPosition = TextPoint.Invalid;
 		int lastPriority = 0;
 		// Kinds left unset in this table count as 0. Kinds outside 0..24 skip the check and always
 		// overwrite the entry for their position.
@@ -322,8 +322,8 @@ internal class DiagnosticsFile : IDisposable
 			foreach (var x in r)
 			{
 				var f = x.Key;
-				// When TextPoint.f reports a new position, priority tracking starts again at 0.
-				if (TextPoint.f(f.Key, lastPosition))
+				// When the position differs from the last one, priority tracking starts again at 0.
+				if (!TextPoint.AreEqual(f.Key, lastPosition))
 				{
 					f = x.Key;
 					lastPosition = f.Key;
@@ -354,7 +354,7 @@ internal class DiagnosticsFile : IDisposable
 		lock (syncRoot)
 		{
 			var x = tracker.TrackPosition(position, mode, false);
-			if (!x.e)
+			if (!x.IsValid)
 				return false;
 			position = x;
 			return true;
@@ -417,10 +417,10 @@ internal class DiagnosticsFile : IDisposable
 			else
 				lineEndNCOfs = lineEndNC - lineStart;
 			string line = contents.Text.Substring(lineStart, lineEnd - lineStart);
-			var tokens = lexer.b(line, ref state, true);
-			if (tokens != null && tokens.Length > 0 && tokens[0].e == CompletionMode.TokenKind.k)
+			var tokens = lexer.Tokenize(line, ref state, true);
+			if (tokens != null && tokens.Length > 0 && tokens[0].Kind == CompletionMode.TokenKind.Directive)
 			{
-				string directive = line.Substring(tokens[0].c + 1, tokens[0].b() - 1).Trim();
+				string directive = line.Substring(tokens[0].Start + 1, tokens[0].GetLength() - 1).Trim();
 				if (directive == "ifdef" || directive == "ifndef" || directive == "if")
 					stack.Push(new FoldingRegion() { Kind = FoldingRegion.FoldingKind.Conditional, StartLine = i + 1, StartColumn = 0 });
 				else if (directive == "endif" || directive == "elif" || directive == "else")
@@ -444,12 +444,12 @@ internal class DiagnosticsFile : IDisposable
 				}
 				else if (directive == "pragma" && tokens.Length > 1)
 				{
-					string pragma = line.Substring(tokens[1].c, tokens[1].b());
+					string pragma = line.Substring(tokens[1].Start, tokens[1].GetLength());
 					if (pragma == "region")
 					{
 						// The text after "region" becomes the title. A missing title shows as
 						// "...".
-						string x = tokens[1].a > line.Length ? "" : line.Substring(tokens[1].a).Trim();
+						string x = tokens[1].End > line.Length ? "" : line.Substring(tokens[1].End).Trim();
 						if (string.IsNullOrEmpty(x))
 							x = "...";
 						stack.Push(new FoldingRegion() { Kind = FoldingRegion.FoldingKind.Region, StartLine = i, StartColumn = 0, Title = x });
@@ -473,15 +473,15 @@ internal class DiagnosticsFile : IDisposable
 			{
 				foreach (var t in tokens)
 				{
-					if (t.e == CompletionMode.TokenKind.j && t.c < line.Length)
+					if (t.Kind == CompletionMode.TokenKind.Bracket && t.Start < line.Length)
 					{
-						if (line[t.c] == '{')
-							stack.Push(new FoldingRegion() { Kind = FoldingRegion.FoldingKind.Brace, StartLine = i, StartColumn = t.c + 1 });
-						else if (line[t.c] == '}' && stack.Count > 0 && stack.Peek().Kind == FoldingRegion.FoldingKind.Brace)
+						if (line[t.Start] == '{')
+							stack.Push(new FoldingRegion() { Kind = FoldingRegion.FoldingKind.Brace, StartLine = i, StartColumn = t.Start + 1 });
+						else if (line[t.Start] == '}' && stack.Count > 0 && stack.Peek().Kind == FoldingRegion.FoldingKind.Brace)
 						{
 							var x = stack.Pop();
 							x.EndLine = i;
-							x.EndColumn = t.c;
+							x.EndColumn = t.Start;
 							if (x.EndLine >= x.StartLine + 1)
 								regions.Add(x);
 						}
@@ -579,17 +579,17 @@ internal class DiagnosticsFile : IDisposable
 				switch (x.Kind)
 				{
 					case FoldingRegion.FoldingKind.Region:
-						m.a = x.Title;
+						m.Banner = x.Title;
 						break;
 					case FoldingRegion.FoldingKind.Conditional:
 					case FoldingRegion.FoldingKind.Brace:
-						m.a = "...";
+						m.Banner = "...";
 						break;
 				}
 				TextPoint start = new TextPoint(x.StartLine, x.StartColumn), end = new TextPoint(x.EndLine, x.EndColumn);
 				if (this.TryNormalize(ref start, TextChangeTracker.MatchMode.Any) && this.TryNormalize(ref end, TextChangeTracker.MatchMode.Any))
 				{
-					m.b = new ReferenceQuery(start, end).e();
+					m.Span = new ReferenceQuery(start, end).GetSpan();
 					l.Add(m);
 				}
 			}
@@ -617,7 +617,7 @@ internal class DiagnosticsFile : IDisposable
 				if (!string.IsNullOrEmpty(n))
 				{
 					var ri = new ReferenceQuery(start, start);
-					span = ri.e();
+					span = ri.GetSpan();
 				}
 				string prefix = "";
 				ErrorKind lc;
@@ -653,7 +653,7 @@ internal class DiagnosticsFile : IDisposable
 		}
 		catch (Exception e)
 		{
-			context.e3.LogException(e, "while trying to extend error record ranges");
+			context.Logger.LogException(e, "while trying to extend error record ranges");
 		}
 
 		var r = ret.ToArray();
@@ -675,7 +675,7 @@ internal class DiagnosticsFile : IDisposable
 						// Spans are moved through the edits tracked since parsing. If either end
 						// cannot be followed, the span is left as it was.
 						if (this.TryNormalize(ref rangeStart, TextChangeTracker.MatchMode.Any) && this.TryNormalize(ref rangeEnd, TextChangeTracker.MatchMode.Any))
-							r[i].Span = new ReferenceQuery(rangeStart, rangeEnd).e();
+							r[i].Span = new ReferenceQuery(rangeStart, rangeEnd).GetSpan();
 
 						CreateFromUseAction dt = CreateFromUseAction.Create(r[i], context, completion, buffer.Text);
 
@@ -705,7 +705,7 @@ internal class DiagnosticsFile : IDisposable
 				}
 				catch (Exception e)
 				{
-					context.e3.LogException(e, "while trying to build smart tags for FixIt-s");
+					context.Logger.LogException(e, "while trying to build smart tags for FixIt-s");
 				}
 			}
 		}
@@ -761,8 +761,8 @@ internal class DiagnosticsFile : IDisposable
 		{
 			// Only edits that change the line count shift the runs. Column-only edits are left to
 			// the tracker.
-			if (oldEnd.m != newEnd.m)
-				ShiftRuns(start.m, oldEnd.m, newEnd.m - oldEnd.m);
+			if (oldEnd.Line != newEnd.Line)
+				ShiftRuns(start.Line, oldEnd.Line, newEnd.Line - oldEnd.Line);
 			tracker.TrackEdit(start, oldEnd, newEnd);
 		}
 	}
@@ -847,7 +847,7 @@ internal class DiagnosticsFile : IDisposable
 		l.Add(new OffsetPair<int, int>(offset, 0));
 		var r = MapOffsetsToPositions(buffer, l);
 		if (r == null || r.Count == 0)
-			return TextPoint.g;
+			return TextPoint.Invalid;
 		var f = r[0].Key;
 		return ResolvePosition(f.Key, TextChangeTracker.MatchMode.Exact);
 	}
@@ -866,10 +866,10 @@ internal class DiagnosticsFile : IDisposable
 			return -1;
 		if (lineOffsets == null)
 			lineOffsets = zo.f(buffer.Utf8Bytes);
-		if (lineOffsets == null || position.m >= lineOffsets.Length)
+		if (lineOffsets == null || position.Line >= lineOffsets.Length)
 			return -1;
-		int r = lineOffsets[position.m];
-		for (int i = 0; i < position.p; i++)
+		int r = lineOffsets[position.Line];
+		for (int i = 0; i < position.Column; i++)
 		{
 			if (r >= buffer.Utf8Bytes.Length)
 				break;
@@ -890,7 +890,7 @@ internal class DiagnosticsFile : IDisposable
 		// Goes through a line/column position, so the offset holds even if the two buffers encode
 		// the text differently.
 		var r = OffsetToPosition(offset);
-		if (!r.e)
+		if (!r.IsValid)
 			return false;
 		offset = target.GetOffset(r);
 		return true;
@@ -922,9 +922,9 @@ internal class DiagnosticsFile : IDisposable
 
 		public l41 Range;
 
-		public TextPoint[] Starts = { TextPoint.g, TextPoint.g };
+		public TextPoint[] Starts = { TextPoint.Invalid, TextPoint.Invalid };
 
-		public TextPoint[] Ends = { TextPoint.g, TextPoint.g };
+		public TextPoint[] Ends = { TextPoint.Invalid, TextPoint.Invalid };
 	}
 
 

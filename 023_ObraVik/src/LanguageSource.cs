@@ -26,7 +26,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, CompletionContext,
 	public readonly uint hiddenRegionCookie;
 
 	TextLineChange[] _LineChanges;
-	CompletionSet _CompletionSet;
+	Microsoft.VisualStudio.Package.CompletionSet _CompletionSet;
 	char LastChar;
 	MethodData _MethodData;
 	BraceMatchInfo _LastBraceMatch;
@@ -273,7 +273,7 @@ class LanguageSource : Microsoft.VisualStudio.Package.Source, CompletionContext,
 		}
 	}
 
-	public override CompletionSet CreateCompletionSet()
+	public override Microsoft.VisualStudio.Package.CompletionSet CreateCompletionSet()
 	{
 		var service = LanguageService as CodeLanguageService;
 		if (service != null && service.Host.IsEnabled)
