@@ -1,6 +1,5 @@
 using ZalmeZa.Commands;
 using System;
-using ObraVik.ToolchainInterfaces;
 
 namespace ObraVik.Wizard
 {
