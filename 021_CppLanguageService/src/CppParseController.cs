@@ -842,7 +842,7 @@ internal partial class CppParseController : IParseService
 										offsets[i] = seeds[i].d;
 
 									if (fileContent.IsMultibyte)
-										zo.b(fileContent.Utf8Bytes, offsets);
+										Utf8OffsetConverter.ConvertByteOffsets(fileContent.Utf8Bytes, offsets);
 
 									for (var i = 0; i < seeds.Count; i++)
 									{

@@ -86,19 +86,19 @@ internal class CreateConstructorStubAction : CreateFromUseAction
             get { return source.Fields; }
         }
 
-        public bool Context
+        public bool HasErrors
         {
             get { return false; }
         }
 
-        public StubOptions HasErrors
+        public StubModifiers Context
         {
             // The signature is fixed for constructors, so the dialog offers no scope or access
             // choice.
-            get { return StubOptions.FixedSignature; }
+            get { return (StubModifiers)(StubOptions.FixedSignature); }
         }
 
-        public SourceText BuildResult(StubOptions options, bool preview, string prefix, string suffix)
+        public SourceText BuildResult(StubModifiers options, bool preview, string prefix, string suffix)
         {
             // A null declaration is passed, so the function is built from the class name given to
             // the writer and from the field list.

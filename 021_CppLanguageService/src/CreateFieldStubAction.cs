@@ -52,7 +52,7 @@ internal class CreateFieldStubAction : CreateFromUseAction
             get { return description.Scopes; }
         }
 
-        public bool Context
+        public bool HasErrors
         {
             // False for virtual stubs and true otherwise; the same rule is used by the function
             // stub model.
@@ -64,12 +64,12 @@ internal class CreateFieldStubAction : CreateFromUseAction
             get { return new StubDescription.Argument[0]; }
         }
 
-        public StubOptions HasErrors
+        public StubModifiers Context
         {
-            get { return StubOptions.FixedSignature; }
+            get { return (StubModifiers)(StubOptions.FixedSignature); }
         }
 
-        public SourceText BuildResult(StubOptions options, bool preview, string prefix, string suffix)
+        public SourceText BuildResult(StubModifiers options, bool preview, string prefix, string suffix)
         {
             // Options and prefix are ignored; only the declaration text plus the suffix is
             // written.

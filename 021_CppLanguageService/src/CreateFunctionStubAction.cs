@@ -44,26 +44,26 @@ internal class CreateFunctionStubAction : CreateFromUseAction
 
         public StubDescription.Scope[] TokenSpans { get { return stub.Scopes; } }
         public StubDescription.Argument[] ChildSpans { get { return stub.Arguments; } }
-        public bool Context { get { return (stub.Flags & StubDescription.StubFlags.Virtual) == 0; } }
+        public bool HasErrors { get { return (stub.Flags & StubDescription.StubFlags.Virtual) == 0; } }
 
-        public StubOptions HasErrors
+        public StubModifiers Context
         {
             get
             {
                 // Exact equality means only a stub flagged Virtual and Pure, with no other flag
                 // set, is limited to a declaration with scope choice.
                 if (stub.Flags == (StubDescription.StubFlags.Virtual | StubDescription.StubFlags.Pure))
-                    return StubOptions.ScopeChoice | StubOptions.DeclarationOnly;
+                    return (StubModifiers)(StubOptions.ScopeChoice | StubOptions.DeclarationOnly);
                 // Other virtual stubs keep their scope; the access level and body can still be
                 // chosen.
                 if ((stub.Flags & StubDescription.StubFlags.Virtual) != 0)
-                    return StubOptions.AccessChoice | StubOptions.WithBody;
+                    return (StubModifiers)(StubOptions.AccessChoice | StubOptions.WithBody);
                 // Non-virtual stubs allow scope, access and a body.
-                return StubOptions.ScopeChoice | StubOptions.AccessChoice | StubOptions.WithBody;
+                return (StubModifiers)(StubOptions.ScopeChoice | StubOptions.AccessChoice | StubOptions.WithBody);
             }
         }
 
-        public SourceText BuildResult(StubOptions options, bool preview, string prefix, string suffix)
+        public SourceText BuildResult(StubModifiers options, bool preview, string prefix, string suffix)
         {
             return writer.BuildFunction(options, stub.Declaration, stub.Arguments, true, prefix, suffix, null);
         }

@@ -149,7 +149,7 @@ internal class DiagnosticsFile : IDisposable
 		{
 			try
 			{
-				var diag = FileTracker.m(result.QuoteData);
+				var diag = FileTracker.ReadQuotes(result.QuoteData);
 				if (diag?.a != null)
 				{
 					var list = new List<GalleRio.GUI.CodeQuote>();
@@ -389,8 +389,8 @@ internal class DiagnosticsFile : IDisposable
 		// offsets in Text before they are compared with line bounds.
 		if (contents.IsMultibyte)
 		{
-			zo.b(contents.Utf8Bytes, s);
-			zo.b(contents.Utf8Bytes, e);
+			Utf8OffsetConverter.ConvertByteOffsets(contents.Utf8Bytes, s);
+			Utf8OffsetConverter.ConvertByteOffsets(contents.Utf8Bytes, e);
 		}
 		int q = 0;
 		CompletionMode.TokenKind state = CompletionMode.TokenKind.Normal;
@@ -542,7 +542,7 @@ internal class DiagnosticsFile : IDisposable
 		for (int i = 0; i < items.Count; i++)
 			offsets[i] = items[i].Key;
 		if (contents.IsMultibyte)
-			zo.b(contents.Utf8Bytes, offsets);
+			Utf8OffsetConverter.ConvertByteOffsets(contents.Utf8Bytes, offsets);
 		int ci = 0;
 		int r = 0;
 		int i2 = 0;
@@ -660,7 +660,7 @@ internal class DiagnosticsFile : IDisposable
 		var ts = textLines as Microsoft.VisualStudio.TextManager.Interop.IVsTextStream;
 		if (ts != null)
 		{
-			var ss = context.w as dn;
+			var ss = context.TagHost;
 			if (ss != null)
 			{
 				try
@@ -701,7 +701,7 @@ internal class DiagnosticsFile : IDisposable
 						else if (stagList.Count > 1)
 							tags.Add(new cr1(stagList.ToArray()));
 					}
-					ss.j(tags);
+					ss.SetStaticTags(tags);
 				}
 				catch (Exception e)
 				{
@@ -865,7 +865,7 @@ internal class DiagnosticsFile : IDisposable
 		if (!tracker.TryTrackPosition(ref position, false, mode))
 			return -1;
 		if (lineOffsets == null)
-			lineOffsets = zo.f(buffer.Utf8Bytes);
+			lineOffsets = Utf8OffsetConverter.LineStartOffsets(buffer.Utf8Bytes);
 		if (lineOffsets == null || position.Line >= lineOffsets.Length)
 			return -1;
 		int r = lineOffsets[position.Line];
@@ -873,7 +873,7 @@ internal class DiagnosticsFile : IDisposable
 		{
 			if (r >= buffer.Utf8Bytes.Length)
 				break;
-			int len = zo.e(buffer.Utf8Bytes[r]);
+			int len = Utf8OffsetConverter.SequenceLength(buffer.Utf8Bytes[r]);
 			r += len;
 		}
 		return r;

@@ -16,17 +16,41 @@ public class FileTracker : MarshalByRefObject, IDisposable
 	private bool _Disposed;
 
 	/// <summary>
-	/// What the parse gave: the fix-its of the diagnostics, the files the unit includes, the
-	/// file's symbol database and the code quotes of the diagnostics, packed. (The diagnostics
-	/// and the file's structure are of types not yet written.)
+	/// What the parse gave: the items at places in the file, the ranges of its structure, the
+	/// fix-its of the diagnostics, the files the unit includes, the file's symbol database and the
+	/// code quotes of the diagnostics, packed.
 	/// </summary>
 	[Serializable]
 	public class Diagnostics
 	{
+		public cl1[] Errors;
+		public ll[] Structure;
 		public SymbolUtilities.s1[] FixIts;
 		public string[] IncludePaths;
 		public byte[] RdbData;
 		public byte[] QuoteData;
+	}
+
+	/// <summary>
+	/// The places a diagnostic quotes (Diagnostics.QuoteData unpacked): a, the file; b, the byte
+	/// offset in it.
+	/// </summary>
+	[Serializable]
+	public class QuoteList
+	{
+		public Place[] a;
+
+		[Serializable]
+		public struct Place
+		{
+			public string a;
+			public int b;
+		}
+	}
+
+	public static QuoteList ReadQuotes(byte[] data)
+	{
+		return BinarySerializer.Deserialize<QuoteList>(data);
 	}
 
 	internal FileTracker(SymbolUtilities owner, SourceFile unit, string path, RdbKind kind, int generation)

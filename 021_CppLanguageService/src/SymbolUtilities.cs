@@ -914,12 +914,13 @@ public class SymbolUtilities : MarshalByRefObject, IDisposable
 	}
 
 	/// <summary>
-	/// A diagnostic with the fix-its the engine offers for it: b, its fix-its, packed. (The
-	/// diagnostic itself, a, is of a type not yet written.)
+	/// A diagnostic with the fix-its the engine offers for it: a, the diagnostic; b, its fix-its,
+	/// packed.
 	/// </summary>
 	[Serializable]
 	public struct s1
 	{
+		public t01 a;
 		public byte[] b;
 	}
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 
 /// <summary>
@@ -47,6 +48,35 @@ public static class Utf8OffsetConverter
 		if ((b & 0xC0) == 0x80)
 			return 0;
 		return (b & 0xF8) == 0xF0 ? 2 : 1;
+	}
+
+	/// <summary>
+	/// The number of bytes of the sequence this lead byte starts (one for a plain or stray byte).
+	/// </summary>
+	public static int SequenceLength(byte lead)
+	{
+		if ((lead & 0xE0) == 0xC0)
+			return 2;
+		if ((lead & 0xF0) == 0xE0)
+			return 3;
+		if ((lead & 0xF8) == 0xF0)
+			return 4;
+		return 1;
+	}
+
+	/// <summary>
+	/// The byte offset at which each line starts (the first line after the byte order mark).
+	/// </summary>
+	public static int[] LineStartOffsets(byte[] utf8)
+	{
+		if (utf8 == null)
+			return null;
+		List<int> starts = new List<int>();
+		starts.Add(HasByteOrderMark(utf8) ? 3 : 0);
+		for (int i = 0; i < utf8.Length; i++)
+			if (utf8[i] == (byte)'\n')
+				starts.Add(i + 1);
+		return starts.ToArray();
 	}
 
 	public static void ConvertByteOffsets(byte[] utf8, int[] offsets)
