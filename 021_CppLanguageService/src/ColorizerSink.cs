@@ -57,6 +57,13 @@ public interface ColorizerSink
 	void ReassignLanguageService(Guid oldServiceId, Guid newServiceId, FilePredicate predicate, FileAction action);
 
 	/// <summary>
+	/// Which kinds of engine diagnostics the error list shows.
+	/// </summary>
+	void UpdateErrorFilter(ErrorFilterOptions options);
+
+	bool IsCompletionEnabled { get; }
+
+	/// <summary>
 	/// The navigation bar of the editor the view is in; null when the editor has no place for one.
 	/// </summary>
 	GalleRio.GUI.ISmartNavigationBar CreateNavigationBar(IVsTextView view);

@@ -714,8 +714,8 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
     {
         set
         {
-            o11 overrides = new o11 { c = value, b = value, a = value };
-            hostServices.j_2(overrides);
+            ErrorFilterOptions overrides = new ErrorFilterOptions { ShowMessages = value, ShowWarnings = value, ShowErrors = value };
+            hostServices.UpdateErrorFilter(overrides);
         }
     }
 
@@ -812,11 +812,11 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
                 if (handle == null)
                     return null;
 
-                SourceTokens.SourceToken[] tokens = context.FileManager.GetPreprocessorTokens(handle.Owner, null, buffer, ReferenceQuery.a, new SourceFileManager.NameOffset { Name = fileName, Index = line }, true);
+                SourceTokens.SourceToken[] tokens = context.FileManager.GetPreprocessorTokens(handle.Owner, null, buffer, new ReferenceQuery(TextPoint.Invalid, TextPoint.Invalid), new SourceFileManager.NameOffset { Name = fileName, Index = line }, true);
                 if (tokens == null)
                     return null;
 
-                return SourceTextBuilder.c(tokens, true);
+                return SourceTextBuilder.Build(tokens, true);
             }
         }
         catch (Exception E)
@@ -872,7 +872,7 @@ public class CppEngine2 : LanguageBase, IDisposable, BackEndFactory, IVsExpansio
 
     public bool IsReady
     {
-        get { return hostServices.d; }
+        get { return hostServices.IsCompletionEnabled; }
     }
 
     /// <summary>

@@ -34,7 +34,7 @@ internal class CreateConstructorStubAction : CreateFromUseAction
 
     protected override bool ExecuteAction(DiagnosticsFile file, TextPoint position, ResolvedOffsets offsets)
     {
-        InitializerSource source = editState.Editor.FileManager.BuildMethodStub(editState.Editor.Project, editState.Editor.FileName, offsets.InsertOffset);
+        InitializerSource source = editState.Editor.FileManager.BuildMethodStub(editState.Editor.Unit, editState.Editor.FileName, offsets.InsertOffset);
         // An empty class name means the insert offset did not resolve to a constructible class, so
         // there is nothing to generate.
         if (string.IsNullOrEmpty(source.TargetClass.FullName)) throw new Exception("Cannot determine the constructed class");

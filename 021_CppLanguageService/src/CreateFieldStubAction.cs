@@ -21,7 +21,7 @@ internal class CreateFieldStubAction : CreateFromUseAction
     {
         // Lengths are end minus start offsets. With ExpressionStart 10 and ExpressionEnd 25 the
         // length is 15. If both ends are -1, the length is 0.
-        using (var dlg = new CreateStubForm(new FieldStubModel(editState.Editor.FileManager.BuildStubTemplate(editState.Editor.Project, editState.Editor.FileName, offsets.ExpressionStart, offsets.ExpressionEnd - offsets.ExpressionStart, offsets.StartOffset, offsets.InitializerSpanStart, offsets.InitializerSpanEnd - offsets.InitializerSpanStart), offsets, editState.Editor), editState.Editor, offsets.StartOffset))
+        using (var dlg = new CreateStubForm(new FieldStubModel(editState.Editor.FileManager.BuildStubTemplate(editState.Editor.Unit, editState.Editor.FileName, offsets.ExpressionStart, offsets.ExpressionEnd - offsets.ExpressionStart, offsets.StartOffset, offsets.InitializerSpanStart, offsets.InitializerSpanEnd - offsets.InitializerSpanStart), offsets, editState.Editor), editState.Editor, offsets.StartOffset))
         {
             if (dlg.ShowDialog() != DialogResult.OK) return false;
         }

@@ -20,7 +20,7 @@ internal class CreateFunctionStubAction : CreateFromUseAction
     {
         // The expression length is end minus start. InsertOffset marks the '(' or the closing ')'
         // found by the analysis.
-        using (var dlg = new CreateStubForm(new FunctionStubModel(editState.Editor.FileManager.BuildFunctionStub(editState.Editor.Project, editState.Editor.FileName, offsets.ExpressionStart, offsets.ExpressionEnd - offsets.ExpressionStart, offsets.InsertOffset, offsets.StartOffset), offsets, editState.Editor), editState.Editor, offsets.StartOffset))
+        using (var dlg = new CreateStubForm(new FunctionStubModel(editState.Editor.FileManager.BuildFunctionStub(editState.Editor.Unit, editState.Editor.FileName, offsets.ExpressionStart, offsets.ExpressionEnd - offsets.ExpressionStart, offsets.InsertOffset, offsets.StartOffset), offsets, editState.Editor), editState.Editor, offsets.StartOffset))
             if (dlg.ShowDialog() != DialogResult.OK)
                 return false;
 

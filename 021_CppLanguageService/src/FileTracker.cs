@@ -71,6 +71,16 @@ public class FileTracker : MarshalByRefObject, IDisposable
 		return !_Disposed && _Owner.IsCurrent(_Unit, _Generation);
 	}
 
+	/// <summary>
+	/// The preprocessed text of a range (or of the given text) in the unit these results are of.
+	/// </summary>
+	public string Preprocess(string path, string text, int start, int end, string locationFile, int locationLine, bool expression)
+	{
+		if (_Disposed)
+			throw new ObjectDisposedException("FileTracker");
+		return _Owner.Preprocess(_Unit, path, text, start, end, locationFile, locationLine, expression);
+	}
+
 	public Diagnostics GetDiagnostics()
 	{
 		if (_Disposed)

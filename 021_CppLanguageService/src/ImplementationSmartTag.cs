@@ -369,7 +369,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 			EditApplier.InsertLines(_Query.Engine, initp, -1, injectedDecl.Finish(), 0);
 			_Query.Implementations.MarkImplemented(_internalName);
 			// The function now has a body, so the tag is removed and cannot insert a second copy.
-			_Query.SmartTagHost.RemoveDynamicTag(this);
+			_Query.TagHost.RemoveDynamicTag(this);
 		}
 		catch (Exception ex)
 		{

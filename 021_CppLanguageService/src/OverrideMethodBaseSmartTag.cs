@@ -268,7 +268,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			}
 			// The tag is removed only after both edits succeed; any exception is reported instead
 			// and leaves the tag in place.
-			Project.w.RemoveDynamicTag(this);
+			Project.TagHost.RemoveDynamicTag(this);
 		}
 		catch(Exception ex)
 		{

@@ -4,13 +4,14 @@ using System.IO;
 using System.Threading;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.TextManager.Interop;
+using Dravidor.LanguageServices.Interfaces;
 
 /// <summary>
 /// The C/C++ service's context for one open document (SourceFileManager.GetTranslationUnit): the
 /// engine and the project back end that own it, its translation unit, and the last parse of its
 /// text (a SearchContext) that symbol lookups run against.
 /// </summary>
-internal class ParseContext
+internal class ParseContext : IUniversalSmartTagManager
 {
 	public readonly CppEngine2 Engine;
 	public readonly SourceFileManager FileManager;
@@ -237,6 +238,32 @@ internal class ParseContext
 		SourceSpan span = FileManager.GetLineInfo(FileName, offset);
 		if (span != null)
 			FileManager.ShowDocument(FileName, span);
+	}
+
+	/// <summary>
+	/// The editor's smart-tag back end of the document while one is attached (null otherwise): the
+	/// fix-it tags of a parse go to it, and a tag that has done its work removes itself through it.
+	/// </summary>
+	public IUniversalSmartTagBackend TagHost { get; private set; }
+
+	public void OnBackendAttached(IUniversalSmartTagBackend backend)
+	{
+		TagHost = backend;
+	}
+
+	public void OnBackendDetached()
+	{
+		TagHost = null;
+	}
+
+	public void OnBackendException(Exception ex)
+	{
+		Logger.LogException(ex, "in the smart tag back end");
+	}
+
+	public void RemoveDynamicTag(IUniversalSmartTag tag)
+	{
+		TagHost?.RemoveDynamicTag(tag);
 	}
 
 	/// <summary>

@@ -1171,6 +1171,29 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 	{
 		return _ManagerConfiguration.GetTypedService<TService, TInterface>();
 	}
+	/// <summary>
+	/// The tokens of a range of the parsed file (the whole text when the range is not set) once the
+	/// engine has preprocessed it; with a location, the text is read as if it stood at that line of
+	/// that file (a debugger expression). Null when the engine gives nothing.
+	/// </summary>
+	internal SourceTokens.SourceToken[] GetPreprocessorTokens(SearchContext context, string path, SourceBuffer contents, ReferenceQuery range, NameOffset location, bool expression)
+	{
+		if (context == null)
+			return null;
+		int start = -1, end = -1;
+		if (range.IsFound())
+		{
+			start = contents.GetOffset(range.Start);
+			end = contents.GetOffset(range.End);
+		}
+		string text = path == null ? contents.Text : null;
+		string result = _CodeSenseManager.Run(x => context.GetTracker().Preprocess(path, text, start, end, location?.Name, location == null ? -1 : location.Index, expression), false);
+		if (result == null)
+			return null;
+		SourceTokens tokenizer = new SourceTokens(null);
+		return new List<SourceTokens.SourceToken>(tokenizer.f(tokenizer.j(result, null, 0, int.MaxValue), true, false)).ToArray();
+	}
+
 	public void PreprocessSelection(SourceFile tu, string path, ParseContext context, ReferenceQuery query, NameOffset nameOffset = null)
 	{
 		using (PreprocessorComponent.BeginOperation("Preprocessing selection", new object[0]))

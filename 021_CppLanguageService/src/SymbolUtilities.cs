@@ -557,6 +557,20 @@ public class SymbolUtilities : MarshalByRefObject, IDisposable
 	}
 
 	/// <summary>
+	/// The preprocessed text of a byte range of a file of the unit, or of the given text read as if
+	/// at a line of a file of the unit; null when the front end gives none.
+	/// </summary>
+	internal string Preprocess(global::SourceFile tu, string path, string text, int start, int end, string locationFile, int locationLine, bool expression)
+	{
+		Unit unit;
+		lock (_Lock)
+			unit = FindUnit(tu);
+		if (unit == null)
+			return null;
+		return FrontEnd.Preprocess(tu.ToString(), path, text, start, end, locationFile, locationLine, expression);
+	}
+
+	/// <summary>
 	/// Stubs are built from the editor's current text: a unit whose file changed is parsed again
 	/// first.
 	/// </summary>

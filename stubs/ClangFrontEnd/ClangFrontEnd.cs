@@ -59,6 +59,15 @@ namespace ClangFrontEnd
             return null;
         }
 
+        /// <summary>
+        /// The text of a range of a file (or of the given text, read as if at a line of the file)
+        /// once preprocessed in the unit: none.
+        /// </summary>
+        public static string Preprocess(string file, string path, string text, int start, int end, string locationFile, int locationLine, bool expression)
+        {
+            return null;
+        }
+
         /// <summary>What a stub at a position would need (kind 0 function, 1 method, 2 template): nothing.</summary>
         public static byte[] BuildStub(string file, string path, int kind, int line, int column, int start, int end, int offset)
         {
