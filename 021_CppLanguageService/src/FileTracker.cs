@@ -16,7 +16,7 @@ public class FileTracker : MarshalByRefObject, IDisposable
 	private bool _Disposed;
 
 	/// <summary>
-	/// What the parse gave: the items at places in the file, the ranges of its structure, the
+	/// What the parse gave: the items at places in the file, the blocks the preprocessor skipped, the
 	/// fix-its of the diagnostics, the files the unit includes, the file's symbol database and the
 	/// code quotes of the diagnostics, packed.
 	/// </summary>

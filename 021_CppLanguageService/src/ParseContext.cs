@@ -223,6 +223,48 @@ internal class ParseContext : IUniversalSmartTagManager
 	}
 
 	/// <summary>
+	/// True when the line lies in a block the preprocessor skipped in the last parse (between an
+	/// inactive #if and its #endif); false when the file has not been parsed.
+	/// </summary>
+	public bool IsLineInactive(int line)
+	{
+		using (SearchContext.SearchContextHandle handle = AcquireSearchContext(AccessMode.Read))
+			return handle?.Owner != null && handle.Owner.Owner.IsOffsetInRun(line);
+	}
+
+	/// <summary>
+	/// The engine's signature of a symbol of the file's symbol database (a symbol browser's item),
+	/// found by its index in the unit; a signature with no Id when the engine does not know it.
+	/// </summary>
+	public MethodSignature ResolveEntity(EntityDetails.EntityDetailItem item, EntityInfo.Entity entity)
+	{
+		return FileManager.GetSymbolInfo(Unit, FileName, item.Id) ?? new MethodSignature { Name = entity.Name, Scope = entity.Scope };
+	}
+
+	/// <summary>
+	/// Goes to the place of a symbol that the kind asks for, as go-to-definition does
+	/// (CppParseController.GoToDefinitionTarget): the places are looked up in the last parse; where
+	/// there is no single place, the target shows the choice or the search in the results window.
+	/// </summary>
+	public void Navigate(MethodSignature signature, ParseResult.NavigationKind kind)
+	{
+		SourceFileManager.SymbolEntry entry = null;
+		using (SearchContext.SearchContextHandle handle = AcquireSearchContext(AccessMode.Read))
+			if (handle != null)
+				entry = handle.Lookup(signature, FileName, true, ScanOptions.None);
+		if (entry == null)
+			entry = new SourceFileManager.SymbolEntry { Info = signature };
+		try
+		{
+			KeyValuePair<string, SourceSpan> target = new CppParseController.GoToDefinitionTarget(new SourceFileManager.SymbolEntry[] { entry }, this, TextPoint.Invalid).ResolveTarget(kind);
+			FileManager.ShowDocument(target.Key, target.Value);
+		}
+		catch (OperationCanceledException)
+		{
+		}
+	}
+
+	/// <summary>
 	/// Opens the file at a line (counted from 0) of its last parse.
 	/// </summary>
 	public void NavigateToLine(int line, DiagnosticsFile parsed)
