@@ -76,7 +76,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 			return base.CreateChildList(id, direction, entry);
 		}
 
-		MethodSignature signature = host.CreateSignature(entry.Symbol, info);
+		MethodSignature signature = host.ResolveEntity(entry.Symbol, info);
 
 		if (signature.Name == null || host.Engine.Settings.Indexing.Search.TreeBrowserLocalOnlyMode) {
 			return base.CreateChildList(id, direction, entry);
@@ -308,7 +308,7 @@ internal abstract class SearchTreeViewBase : SymbolListBase
 			// signature rebuilt from the stored options.
 			GlobalSymbolSearch search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest() { options = m_options, language = LanguageKind.Definitions }, m_owner.host.FileManager, m_owner.host.Engine.Settings.Indexing.Search.FindReferencesScope, null);
 			MethodSignature signature = new MethodSignature() { Name = m_options.Name, ReferenceKind = m_options.IsDefinition ? SymbolKind2.Definition : SymbolKind2.Declaration, Signature = m_options.Signature, Kind = m_kind };
-			m_owner.host.Package.Navigator.GoToDefinition(m_owner.host.FileManager, search, signature);
+			m_owner.host.Engine.Bindings.GoToDefinition(m_owner.host.FileManager, search, signature);
 		}
 
 		public void Activate()

@@ -1364,7 +1364,7 @@ internal partial class CppParseController : IParseService
 
 				if (symbols.Length > 1 && isDeclarationSearch)
 				{ //Show all declarations
-					context.Engine.Bindings.n(symbols, context.FileManager);
+					context.Engine.Bindings.ShowSymbols(symbols, context.FileManager);
 					throw new OperationCanceledException();
 				}
 
@@ -1390,7 +1390,7 @@ internal partial class CppParseController : IParseService
 				{
 					var referenceSearch = ReferenceSearch.CreateForSymbol(context, selected);
 					referenceSearch.Start(false);
-					context.Engine.Bindings.q(context.FileManager, referenceSearch, selected);
+					context.Engine.Bindings.ShowReferences(context.FileManager, referenceSearch, selected);
 					throw new OperationCanceledException();
 				}
 
@@ -1487,7 +1487,7 @@ internal partial class CppParseController : IParseService
 					if (progress.IsComplete && progress.Items != null && progress.Items.Count == 1)
 						return new KeyValuePair<string, SourceSpan>(progress.Items[0].FileName, context.FileManager.GetLineInfo(progress.Items[0].FileName, progress.Items[0].b));
 
-					context.Engine.Bindings.l(context.FileManager, search, selected.Info);
+					context.Engine.Bindings.GoToDefinition(context.FileManager, search, selected.Info);
 					throw new OperationCanceledException();
 				}
 			}
@@ -1497,7 +1497,7 @@ internal partial class CppParseController : IParseService
 				if (selected.Info.g())
 				{
 					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = selected.IsFunctionKind ? LanguageKind.FunctionReferences : LanguageKind.References }, context.FileManager, context.FileManager.Backend.Settings.Indexing.Search.FindReferencesScope, selected.Overloads);
-					context.Engine.Bindings.l(context.FileManager, search, selected.Info);
+					context.Engine.Bindings.GoToDefinition(context.FileManager, search, selected.Info);
 					throw new OperationCanceledException();
 				}
 			}
@@ -1526,7 +1526,7 @@ internal partial class CppParseController : IParseService
 				}
 			}
 
-			context.Engine.Bindings.m(symbols, context.FileManager);
+			context.Engine.Bindings.ShowSymbols(symbols, context.FileManager);
 			throw new OperationCanceledException();
 		}
 

@@ -260,7 +260,7 @@ internal class CodeMapCommandProvider : CompletionSource
                         ReferenceKind = location.IsDefinition ? SymbolKind2.Definition : SymbolKind2.Declaration,
                         Name = node.Name
                     };
-                    context.Backend.Bindings.l(context, search, signature);
+                    context.Backend.Bindings.GoToDefinition(context, search, signature);
                 });
 
             return true;

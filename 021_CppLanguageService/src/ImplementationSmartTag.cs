@@ -226,7 +226,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 	{
 		try
 		{
-			EntityInfo sourceEntityRange = _Query.GetEntityInfo(RdbKind.Definitions, true);
+			EntityInfo sourceEntityRange = _Query.QueryRdb(RdbKind.Definitions, true);
 			if (sourceEntityRange == null || sourceEntityRange.ClassLayout == null || sourceEntityRange.Relations == null)
 				throw new Exception("Cannot fetch entity range information block");
 

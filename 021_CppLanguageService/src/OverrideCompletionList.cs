@@ -135,7 +135,7 @@ internal class OverrideCompletionList : CompletionListBase
 		string indent = IndentationHelper.GetIndentation(lineText);
 		SignatureTemplate.IndentedWriter writer = template.Render(base.Host.Engine, template.IsMultiline, base.Host.IndentSize, base.Host.UseTabs, SignatureTemplate.RenderMode.Full, indent);
 		writer.Write(" ", "override");
-		string sourceFile = base.Host.a4(true);
+		string sourceFile = base.Host.GetImplementationFilePath(true);
 		// A source file equal to the current file is treated as none, so declaration and body are
 		// written inline.
 		if (sourceFile == base.Host.FileName)

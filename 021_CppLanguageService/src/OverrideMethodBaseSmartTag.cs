@@ -193,7 +193,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 					EntityInfo.Entity Base = Class.p(ei.ParentId);
 					if(Base.Id == null)
 						continue;
-					MethodSignature bi = Project.p4(new EntityDetails.EntityDetailItem((int)ei.ParentId, 0), Base);
+					MethodSignature bi = Project.ResolveEntity(new EntityDetails.EntityDetailItem((int)ei.ParentId, 0), Base);
 					if (bi.l == null)
 						continue;
 
@@ -261,7 +261,7 @@ class SmartTagImplementer : ISmartTagFactory, ISmartTagSource, IUniversalSmartTa
 			EditApplier.InsertLines(Project.Engine, Project.FileName, NewLinePos, NewLines.ToArray(), Column);
 			if (!inline)
 			{
-				string nppTarget = Project.a4(true);
+				string nppTarget = Project.GetImplementationFilePath(true);
 				// A line of -1 is passed for the separate definitions, unlike the class insertion
 				// which uses the line of nonSpace.
 				EditApplier.InsertLines(Project.Engine, nppTarget, -1, NPPNewLines.ToArray(), 0);

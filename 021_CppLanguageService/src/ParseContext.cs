@@ -242,6 +242,29 @@ internal class ParseContext : IUniversalSmartTagManager
 	}
 
 	/// <summary>
+	/// The file a definition of something declared here goes to: this file when it is a source
+	/// file; for a header, the source file of the same name beside it or, with lookInProject, in
+	/// the project; the header itself when there is none (the definition is then written inline).
+	/// </summary>
+	public string GetImplementationFilePath(bool lookInProject)
+	{
+		if (IsSourceFile)
+			return FileName;
+		string baseName = Path.GetFileNameWithoutExtension(FileName);
+		foreach (string ext in CppEngine2.CodeExtensions)
+		{
+			string candidate = Path.Combine(Path.GetDirectoryName(FileName), baseName + "." + ext);
+			if (File.Exists(candidate))
+				return candidate;
+		}
+		if (lookInProject)
+			foreach (string file in FileManager.GetProjectFileNames())
+				if (StringComparer.InvariantCultureIgnoreCase.Compare(baseName, Path.GetFileNameWithoutExtension(file)) == 0 && Engine.IsSourceExtension(Path.GetExtension(file)))
+					return file;
+		return FileName;
+	}
+
+	/// <summary>
 	/// Goes to the place of a symbol that the kind asks for, as go-to-definition does
 	/// (CppParseController.GoToDefinitionTarget): the places are looked up in the last parse; where
 	/// there is no single place, the target shows the choice or the search in the results window.
