@@ -239,7 +239,7 @@ internal partial class CppParseController : IParseService
 						var result = new ParseResult { BraceMatches = highlights };
 						using (var handle = context.AcquireSearchContext(request.View, request.TextBuffer, false))
 							if (handle?.Owner != null)
-								result.n = new ErrorCheckHandler(context);
+								result.ParserOutput = new ErrorCheckHandler(context);
 						return result;
 					}
 					catch (Exception ex)
@@ -1543,7 +1543,7 @@ internal partial class CppParseController : IParseService
 		}
 	}
 
-	private class ErrorCheckHandler : ao1
+	private class ErrorCheckHandler : RegionTracker
 	{
 		private ParseContext context;
 		public ErrorCheckHandler(ParseContext context) { this.context = context; }
