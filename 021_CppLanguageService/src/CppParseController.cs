@@ -188,7 +188,7 @@ internal partial class CppParseController : IParseService
 					if (request.HasName && request.SourceFile != null)
 						completionRequest = CreateCompletionRequest(request, context, lineText);
 
-					var completionSet = context.t5(request.Line, keywordStart != -1 ? keywordStart : offsetForFastMemberAccess, mode == CppCompletionSet.CompletionMode.Constructor, inConditional, inConditional, completionRequest, null);
+					var completionSet = context.GetCompletionData(request.Line, keywordStart != -1 ? keywordStart : offsetForFastMemberAccess, mode == CppCompletionSet.CompletionMode.Constructor, inConditional, inConditional, completionRequest, null);
 					try
 					{
 						if (!request.HasName)
@@ -220,7 +220,7 @@ internal partial class CppParseController : IParseService
 						}
 					}
 
-					if (completionSet.i() == 0 && lineText != null)
+					if (completionSet.GetCount() == 0 && lineText != null)
 					{
 						// An empty list right after '.', '::' or '->' most likely comes from a
 						// syntax error, so no snippet-only list is shown.
@@ -308,7 +308,7 @@ internal partial class CppParseController : IParseService
 				if (token.State == 0)
 					return null;
 				ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, token.Start, request.Line, token.End + 1, out line));
-				txt = context.h4(new TextPoint(request.Line, token.Start), CppCompletionSource.GetTokenKind(token.State), line, request.TextBuffer);
+				txt = context.GetSymbolTipText(new TextPoint(request.Line, token.Start), CppCompletionSource.GetTokenKind(token.State), line, request.TextBuffer);
 			}
 
 			var area = new SourceSpan { StartLine = span[0].iStartLine, EndLine = span[0].iEndLine, StartIndex = span[0].iStartIndex, EndIndex = span[0].iEndIndex };

@@ -211,6 +211,30 @@ internal class ParseContext : IUniversalSmartTagManager
 	}
 
 	/// <summary>
+	/// The completion list at a position of the file (SourceFileManager.GetCompletionData for the
+	/// file's unit).
+	/// </summary>
+	internal CompletionSet GetCompletionData(int line, int column, bool allowBroken, bool ignoreCache, bool retrieveForDefinitionAtPoint, SourceFileManager.CompletionRequest details, string altCodeContext)
+	{
+		return FileManager.GetCompletionData(Unit, FileName, line, column, allowBroken, ignoreCache, retrieveForDefinitionAtPoint, details, altCodeContext);
+	}
+
+	/// <summary>
+	/// The quick-info text of the symbol at a position: its declarations as the engine gives them,
+	/// found in the last parse or, when there is none, in a parse of the buffer's text; null when
+	/// nothing is known.
+	/// </summary>
+	public string GetSymbolTipText(TextPoint position, CompletionMode.TokenKind kind, string text, CompletionContext buffer)
+	{
+		using (SearchContext.SearchContextHandle handle = AcquireSearchContext(null, buffer, true))
+		{
+			if (handle == null)
+				return null;
+			return FileManager.GetFunctionOverloadText(Unit, FileName, handle.Owner, position, kind, text);
+		}
+	}
+
+	/// <summary>
 	/// What the last parse knows of the symbol at a position (nothing when the file has not been
 	/// parsed yet): colouring and quick actions ask this as the user types, so it never parses.
 	/// </summary>
