@@ -188,7 +188,7 @@ internal partial class CppParseController : IParseService
 					if (request.HasName && request.SourceFile != null)
 						completionRequest = CreateCompletionRequest(request, context, lineText);
 
-					var completionSet = context.t5(request.Line, keywordStart != -1 ? keywordStart : offsetForFastMemberAccess, mode == CppCompletionSet.CompletionMode.Constructor, inConditional, inConditional, completionRequest, null);
+					var completionSet = context.GetCompletionData(request.Line, keywordStart != -1 ? keywordStart : offsetForFastMemberAccess, mode == CppCompletionSet.CompletionMode.Constructor, inConditional, inConditional, completionRequest, null);
 					try
 					{
 						if (!request.HasName)
@@ -220,7 +220,7 @@ internal partial class CppParseController : IParseService
 						}
 					}
 
-					if (completionSet.i() == 0 && lineText != null)
+					if (completionSet.GetCount() == 0 && lineText != null)
 					{
 						// An empty list right after '.', '::' or '->' most likely comes from a
 						// syntax error, so no snippet-only list is shown.
@@ -239,7 +239,7 @@ internal partial class CppParseController : IParseService
 						var result = new ParseResult { BraceMatches = highlights };
 						using (var handle = context.AcquireSearchContext(request.View, request.TextBuffer, false))
 							if (handle?.Owner != null)
-								result.n = new ErrorCheckHandler(context);
+								result.ParserOutput = new ErrorCheckHandler(context);
 						return result;
 					}
 					catch (Exception ex)
@@ -308,7 +308,7 @@ internal partial class CppParseController : IParseService
 				if (token.State == 0)
 					return null;
 				ErrorHandler.ThrowOnFailure(request.View.GetTextStream(request.Line, token.Start, request.Line, token.End + 1, out line));
-				txt = context.h4(new TextPoint(request.Line, token.Start), CppCompletionSource.GetTokenKind(token.State), line, request.TextBuffer);
+				txt = context.GetSymbolTipText(new TextPoint(request.Line, token.Start), CppCompletionSource.GetTokenKind(token.State), line, request.TextBuffer);
 			}
 
 			var area = new SourceSpan { StartLine = span[0].iStartLine, EndLine = span[0].iEndLine, StartIndex = span[0].iStartIndex, EndIndex = span[0].iEndIndex };
@@ -842,7 +842,7 @@ internal partial class CppParseController : IParseService
 										offsets[i] = seeds[i].d;
 
 									if (fileContent.IsMultibyte)
-										zo.b(fileContent.Utf8Bytes, offsets);
+										Utf8OffsetConverter.ConvertByteOffsets(fileContent.Utf8Bytes, offsets);
 
 									for (var i = 0; i < seeds.Count; i++)
 									{
@@ -1364,7 +1364,7 @@ internal partial class CppParseController : IParseService
 
 				if (symbols.Length > 1 && isDeclarationSearch)
 				{ //Show all declarations
-					context.Engine.Bindings.n(symbols, context.FileManager);
+					context.Engine.Bindings.ShowSymbols(symbols, context.FileManager);
 					throw new OperationCanceledException();
 				}
 
@@ -1390,7 +1390,7 @@ internal partial class CppParseController : IParseService
 				{
 					var referenceSearch = ReferenceSearch.CreateForSymbol(context, selected);
 					referenceSearch.Start(false);
-					context.Engine.Bindings.q(context.FileManager, referenceSearch, selected);
+					context.Engine.Bindings.ShowReferences(context.FileManager, referenceSearch, selected);
 					throw new OperationCanceledException();
 				}
 
@@ -1487,7 +1487,7 @@ internal partial class CppParseController : IParseService
 					if (progress.IsComplete && progress.Items != null && progress.Items.Count == 1)
 						return new KeyValuePair<string, SourceSpan>(progress.Items[0].FileName, context.FileManager.GetLineInfo(progress.Items[0].FileName, progress.Items[0].b));
 
-					context.Engine.Bindings.l(context.FileManager, search, selected.Info);
+					context.Engine.Bindings.GoToDefinition(context.FileManager, search, selected.Info);
 					throw new OperationCanceledException();
 				}
 			}
@@ -1497,7 +1497,7 @@ internal partial class CppParseController : IParseService
 				if (selected.Info.g())
 				{
 					var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { options = selected.Info.ToSearchOptions(), language = selected.IsFunctionKind ? LanguageKind.FunctionReferences : LanguageKind.References }, context.FileManager, context.FileManager.Backend.Settings.Indexing.Search.FindReferencesScope, selected.Overloads);
-					context.Engine.Bindings.l(context.FileManager, search, selected.Info);
+					context.Engine.Bindings.GoToDefinition(context.FileManager, search, selected.Info);
 					throw new OperationCanceledException();
 				}
 			}
@@ -1526,7 +1526,7 @@ internal partial class CppParseController : IParseService
 				}
 			}
 
-			context.Engine.Bindings.m(symbols, context.FileManager);
+			context.Engine.Bindings.ShowSymbols(symbols, context.FileManager);
 			throw new OperationCanceledException();
 		}
 
@@ -1543,7 +1543,7 @@ internal partial class CppParseController : IParseService
 		}
 	}
 
-	private class ErrorCheckHandler : ao1
+	private class ErrorCheckHandler : RegionTracker
 	{
 		private ParseContext context;
 		public ErrorCheckHandler(ParseContext context) { this.context = context; }

@@ -226,7 +226,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 	{
 		try
 		{
-			EntityInfo sourceEntityRange = _Query.GetEntityInfo(RdbKind.Definitions, true);
+			EntityInfo sourceEntityRange = _Query.QueryRdb(RdbKind.Definitions, true);
 			if (sourceEntityRange == null || sourceEntityRange.ClassLayout == null || sourceEntityRange.Relations == null)
 				throw new Exception("Cannot fetch entity range information block");
 
@@ -369,7 +369,7 @@ class ImplementationSmartTag : ISmartTagFactory, ISmartTagSource, IUniversalSmar
 			EditApplier.InsertLines(_Query.Engine, initp, -1, injectedDecl.Finish(), 0);
 			_Query.Implementations.MarkImplemented(_internalName);
 			// The function now has a body, so the tag is removed and cannot insert a second copy.
-			_Query.SmartTagHost.RemoveDynamicTag(this);
+			_Query.TagHost.RemoveDynamicTag(this);
 		}
 		catch (Exception ex)
 		{

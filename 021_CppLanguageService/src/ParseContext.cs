@@ -4,13 +4,14 @@ using System.IO;
 using System.Threading;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.TextManager.Interop;
+using Dravidor.LanguageServices.Interfaces;
 
 /// <summary>
 /// The C/C++ service's context for one open document (SourceFileManager.GetTranslationUnit): the
 /// engine and the project back end that own it, its translation unit, and the last parse of its
 /// text (a SearchContext) that symbol lookups run against.
 /// </summary>
-internal class ParseContext
+internal class ParseContext : IUniversalSmartTagManager
 {
 	public readonly CppEngine2 Engine;
 	public readonly SourceFileManager FileManager;
@@ -210,6 +211,30 @@ internal class ParseContext
 	}
 
 	/// <summary>
+	/// The completion list at a position of the file (SourceFileManager.GetCompletionData for the
+	/// file's unit).
+	/// </summary>
+	internal CompletionSet GetCompletionData(int line, int column, bool allowBroken, bool ignoreCache, bool retrieveForDefinitionAtPoint, SourceFileManager.CompletionRequest details, string altCodeContext)
+	{
+		return FileManager.GetCompletionData(Unit, FileName, line, column, allowBroken, ignoreCache, retrieveForDefinitionAtPoint, details, altCodeContext);
+	}
+
+	/// <summary>
+	/// The quick-info text of the symbol at a position: its declarations as the engine gives them,
+	/// found in the last parse or, when there is none, in a parse of the buffer's text; null when
+	/// nothing is known.
+	/// </summary>
+	public string GetSymbolTipText(TextPoint position, CompletionMode.TokenKind kind, string text, CompletionContext buffer)
+	{
+		using (SearchContext.SearchContextHandle handle = AcquireSearchContext(null, buffer, true))
+		{
+			if (handle == null)
+				return null;
+			return FileManager.GetFunctionOverloadText(Unit, FileName, handle.Owner, position, kind, text);
+		}
+	}
+
+	/// <summary>
 	/// What the last parse knows of the symbol at a position (nothing when the file has not been
 	/// parsed yet): colouring and quick actions ask this as the user types, so it never parses.
 	/// </summary>
@@ -219,6 +244,71 @@ internal class ParseContext
 		if (symbols == null || symbols.Length == 0)
 			return default(SymbolInfo);
 		return new SymbolInfo { Kind = symbols[0].Info.Kind };
+	}
+
+	/// <summary>
+	/// True when the line lies in a block the preprocessor skipped in the last parse (between an
+	/// inactive #if and its #endif); false when the file has not been parsed.
+	/// </summary>
+	public bool IsLineInactive(int line)
+	{
+		using (SearchContext.SearchContextHandle handle = AcquireSearchContext(AccessMode.Read))
+			return handle?.Owner != null && handle.Owner.Owner.IsOffsetInRun(line);
+	}
+
+	/// <summary>
+	/// The engine's signature of a symbol of the file's symbol database (a symbol browser's item),
+	/// found by its index in the unit; a signature with no Id when the engine does not know it.
+	/// </summary>
+	public MethodSignature ResolveEntity(EntityDetails.EntityDetailItem item, EntityInfo.Entity entity)
+	{
+		return FileManager.GetSymbolInfo(Unit, FileName, item.Id) ?? new MethodSignature { Name = entity.Name, Scope = entity.Scope };
+	}
+
+	/// <summary>
+	/// The file a definition of something declared here goes to: this file when it is a source
+	/// file; for a header, the source file of the same name beside it or, with lookInProject, in
+	/// the project; the header itself when there is none (the definition is then written inline).
+	/// </summary>
+	public string GetImplementationFilePath(bool lookInProject)
+	{
+		if (IsSourceFile)
+			return FileName;
+		string baseName = Path.GetFileNameWithoutExtension(FileName);
+		foreach (string ext in CppEngine2.CodeExtensions)
+		{
+			string candidate = Path.Combine(Path.GetDirectoryName(FileName), baseName + "." + ext);
+			if (File.Exists(candidate))
+				return candidate;
+		}
+		if (lookInProject)
+			foreach (string file in FileManager.GetProjectFileNames())
+				if (StringComparer.InvariantCultureIgnoreCase.Compare(baseName, Path.GetFileNameWithoutExtension(file)) == 0 && Engine.IsSourceExtension(Path.GetExtension(file)))
+					return file;
+		return FileName;
+	}
+
+	/// <summary>
+	/// Goes to the place of a symbol that the kind asks for, as go-to-definition does
+	/// (CppParseController.GoToDefinitionTarget): the places are looked up in the last parse; where
+	/// there is no single place, the target shows the choice or the search in the results window.
+	/// </summary>
+	public void Navigate(MethodSignature signature, ParseResult.NavigationKind kind)
+	{
+		SourceFileManager.SymbolEntry entry = null;
+		using (SearchContext.SearchContextHandle handle = AcquireSearchContext(AccessMode.Read))
+			if (handle != null)
+				entry = handle.Lookup(signature, FileName, true, ScanOptions.None);
+		if (entry == null)
+			entry = new SourceFileManager.SymbolEntry { Info = signature };
+		try
+		{
+			KeyValuePair<string, SourceSpan> target = new CppParseController.GoToDefinitionTarget(new SourceFileManager.SymbolEntry[] { entry }, this, TextPoint.Invalid).ResolveTarget(kind);
+			FileManager.ShowDocument(target.Key, target.Value);
+		}
+		catch (OperationCanceledException)
+		{
+		}
 	}
 
 	/// <summary>
@@ -237,6 +327,32 @@ internal class ParseContext
 		SourceSpan span = FileManager.GetLineInfo(FileName, offset);
 		if (span != null)
 			FileManager.ShowDocument(FileName, span);
+	}
+
+	/// <summary>
+	/// The editor's smart-tag back end of the document while one is attached (null otherwise): the
+	/// fix-it tags of a parse go to it, and a tag that has done its work removes itself through it.
+	/// </summary>
+	public IUniversalSmartTagBackend TagHost { get; private set; }
+
+	public void OnBackendAttached(IUniversalSmartTagBackend backend)
+	{
+		TagHost = backend;
+	}
+
+	public void OnBackendDetached()
+	{
+		TagHost = null;
+	}
+
+	public void OnBackendException(Exception ex)
+	{
+		Logger.LogException(ex, "in the smart tag back end");
+	}
+
+	public void RemoveDynamicTag(IUniversalSmartTag tag)
+	{
+		TagHost?.RemoveDynamicTag(tag);
 	}
 
 	/// <summary>
