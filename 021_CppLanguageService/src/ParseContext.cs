@@ -24,6 +24,11 @@ internal class ParseContext : IUniversalSmartTagManager
 	SourceFile _Unit;
 	bool _UnitResolved;
 	SearchContext.SearchContextHandle _LastParse;
+	readonly LinkedListNode<ParseContext> _Node;
+	DateTime _LastTextChange = DateTime.MinValue;
+	SourceFileManager.SymbolEntry[] _HighlightedSymbols;
+	public readonly ImplementationTracker Implementations = new ImplementationTracker();
+	readonly BracketPairer _Pairer = new BracketPairer();
 
 	/// <summary>
 	/// How a search context is obtained: Read takes the last parse as it is (none if the file was
@@ -55,6 +60,114 @@ internal class ParseContext : IUniversalSmartTagManager
 		FileName = fileName;
 		_Request = request;
 		Logger = engine.logger.CreateContext(global::Logger.Component.CppParser, Path.GetFileName(fileName), false);
+		_Node = new LinkedListNode<ParseContext>(this);
+	}
+
+	/// <summary>
+	/// Set while the context is unloaded (evicted from the engine's cache of loaded documents or
+	/// closed): its errors are no longer listed until it is parsed again.
+	/// </summary>
+	public bool l { get; private set; }
+
+	/// <summary>
+	/// A parse of the document begins (CppParseController.ParseSource): an unloaded context is
+	/// live again.
+	/// </summary>
+	public void u1()
+	{
+		l = false;
+	}
+
+	/// <summary>
+	/// Milliseconds since the text of the document last changed: references of the symbol under
+	/// the caret are highlighted only once typing has paused for the ReferenceHighlightDelay.
+	/// </summary>
+	public int r1
+	{
+		get
+		{
+			double elapsed = (DateTime.Now - _LastTextChange).TotalMilliseconds;
+			return elapsed > int.MaxValue ? int.MaxValue : (int)elapsed;
+		}
+	}
+
+	/// <summary>
+	/// Keeps the symbols whose references are highlighted in the view.
+	/// </summary>
+	public void n4(SourceFileManager.SymbolEntry[] symbols)
+	{
+		lock (_Lock)
+			_HighlightedSymbols = symbols;
+	}
+
+	/// <summary>
+	/// The argument hints of the call at a position (SourceFileManager.GetSignatureHelp for the
+	/// file's unit).
+	/// </summary>
+	internal ArgumentHintInfo g3(int line, int column, SourceFileManager.CompletionRequest details)
+	{
+		return FileManager.GetSignatureHelp(Unit, FileName, line, column, details);
+	}
+
+	/// <summary>
+	/// Puts the results of the last parse into the document's editor (the host's RegionTracker
+	/// step after a Check parse): its diagnostics go to the error list and its folding regions
+	/// become the outline, unless outlining is turned off.
+	/// </summary>
+	public void i3(IVsTextView view, CompletionContext source)
+	{
+		LanguageSource document = source as LanguageSource;
+		if (document == null)
+			return;
+		using (SearchContext.SearchContextHandle handle = AcquireSearchContext(AccessMode.Read))
+		{
+			DiagnosticsFile parsed = handle?.Owner?.Owner;
+			if (parsed == null)
+				return;
+			document.SetOutlineRegions(parsed.BuildErrorTasks(this, source, source.GetTextLines()));
+			if (!Engine.Settings.Other.DisableOutlining)
+				document.AddHiddenRegions(parsed.GetFoldingOutlines());
+		}
+	}
+
+	/// <summary>
+	/// The functions of the file that were given a body by an implement action since the file
+	/// was last parsed: the parse the tags come from does not know these bodies yet, so no second
+	/// one is offered.
+	/// </summary>
+	public class ImplementationTracker
+	{
+		readonly HashSet<string> _Implemented = new HashSet<string>();
+
+		/// <summary>
+		/// A declaration can be implemented when its span was found in the document.
+		/// </summary>
+		public bool CanImplement(ReferenceQuery declaration)
+		{
+			return declaration.IsFound();
+		}
+
+		public bool HasImplementation(string id)
+		{
+			lock (_Implemented)
+				return id != null && _Implemented.Contains(id);
+		}
+
+		public void MarkImplemented(EntityInfo.Entity entity)
+		{
+			lock (_Implemented)
+				if (entity.Id != null)
+					_Implemented.Add(entity.Id);
+		}
+
+		/// <summary>
+		/// A new parse knows the bodies that were written.
+		/// </summary>
+		internal void Reset()
+		{
+			lock (_Implemented)
+				_Implemented.Clear();
+		}
 	}
 
 	/// <summary>
@@ -175,6 +288,7 @@ internal class ParseContext : IUniversalSmartTagManager
 			_LastParse?.Dispose();
 			_LastParse = handle.Clone();
 		}
+		Implementations.Reset();
 		return handle;
 	}
 
@@ -364,6 +478,127 @@ internal class ParseContext : IUniversalSmartTagManager
 		{
 			_LastParse?.Dispose();
 			_LastParse = null;
+			_HighlightedSymbols = null;
+			l = true;
 		}
+	}
+
+	// ITextViewFilter: what the editor host (023's LanguageSource, SnippetViewFilter, SourceBuffer)
+	// asks of the document's C/C++ service for each of its views.
+
+	public bool IsEnabled
+	{
+		get { return Engine.IsEnabled; }
+	}
+
+	/// <summary>
+	/// The engine's id; a service with one offers the Insert Snippet and Surround With commands
+	/// (CppEngine2.GetSnippets).
+	/// </summary>
+	public Guid ServiceId
+	{
+		get { return Engine.Id; }
+	}
+
+	public IUniversalSmartTagManager SmartTagManager
+	{
+		get { return this; }
+	}
+
+	/// <summary>
+	/// A view of the document got the focus: the document moves to the front of the engine's cache
+	/// of loaded documents and the header discovery bar now describes it.
+	/// </summary>
+	public void CloseView(IVsTextView view)
+	{
+		Engine.CloseView(view, _Node);
+	}
+
+	/// <summary>
+	/// The text changed (the first change of a batch): the last parse's positions and the
+	/// brackets inserted by typing follow the edit, and the time of the change holds back
+	/// reference highlighting (r1).
+	/// </summary>
+	public void HandleKeyDown(CompletionContext source, TextPoint start, TextPoint oldEnd, TextPoint newEnd, bool last)
+	{
+		_LastTextChange = DateTime.Now;
+		_Pairer.UpdatePairs(source, start, oldEnd, newEnd);
+		using (SearchContext.SearchContextHandle handle = AcquireSearchContext(AccessMode.Read))
+			handle?.Owner?.Owner?.ApplyTextChange(start, oldEnd, newEnd);
+	}
+
+	/// <summary>
+	/// A character was typed (or '\b' for Backspace, '\n' for Return): the closing bracket or quote
+	/// is inserted when the setting asks for it.
+	/// </summary>
+	public void HandleTypedChar(IVsTextView view, char ch, CompletionContext source)
+	{
+		_Pairer.IsEnabled = Engine.Settings.TypingAssist.InsertMatchingBrackets;
+		_Pairer.HandleTypedChar(view, ch, source);
+	}
+
+	/// <summary>
+	/// The view is shown again: a document the engine unloaded (l) has lost its last parse and its
+	/// errors, so it is parsed again.
+	/// </summary>
+	public void IsSessionActive(IVsTextView view, out bool needsReparse)
+	{
+		lock (_Lock)
+			needsReparse = l || _LastParse == null;
+	}
+
+	/// <summary>
+	/// Before a copy or cut: the clipboard text that the copy replaces, so SetPropertyValue keeps
+	/// it in the clipboard history.
+	/// </summary>
+	public void GetPropertyValue(IVsTextView view, CompletionContext source, out object data)
+	{
+		data = Engine.Settings.TypingAssist.TrackClipboardHistory ? ClipboardNative.c(IntPtr.Zero) : null;
+	}
+
+	/// <summary>
+	/// After a copy or cut: the old and the new clipboard text go to the clipboard history.
+	/// </summary>
+	public void SetPropertyValue(IVsTextView view, CompletionContext source, object data)
+	{
+		Engine.hostBridge.CaptureClipboard(data as string);
+	}
+
+	/// <summary>
+	/// The alternate paste command: the clipboard history menu opens at the caret and pastes the
+	/// chosen entry through the given paste command; false (the plain paste goes on) when the
+	/// history is off or has nothing to choose from.
+	/// </summary>
+	public bool TryInvokeOnUiThread(IVsTextView view, CompletionContext source, ThreadStart paste)
+	{
+		System.Drawing.Point caret = SmartSuggestionListForm.GetCaretScreenLocation(view);
+		return Engine.hostBridge.ShowHistoryMenu(caret.X, caret.Y, view, paste);
+	}
+
+	/// <summary>
+	/// The token that the text before the caret ends with when it opens a member list or a method
+	/// tip (after '.', '->', '::', '(' ...), as the C/C++ scanner flags it; no flags otherwise.
+	/// </summary>
+	public TokenSpan FindDeclaration(IVsTextLines lines, string text)
+	{
+		if (string.IsNullOrEmpty(text))
+			return default(TokenSpan);
+		int state = 0;
+		TokenSpan found = default(TokenSpan);
+		foreach (TokenSpan span in Engine.GetCompletionHelper().GetCompletionItems(lines, -1, text, ref state, this))
+			found = span;
+		if ((found.Flags & (ColorCategory.TriggerCompletion | ColorCategory.MethodTip)) == 0)
+			return default(TokenSpan);
+		return found;
+	}
+
+	/// <summary>
+	/// The view is gone: the engine stops tracking the document and its last parse is dropped.
+	/// </summary>
+	public void Dispose()
+	{
+		Engine.UntrackDocument(_Node);
+		Unload();
+		TagHost = null;
 	}
 }
