@@ -29,6 +29,7 @@ internal class ParseContext : IUniversalSmartTagManager
 	SourceFileManager.SymbolEntry[] _HighlightedSymbols;
 	public readonly ImplementationTracker Implementations = new ImplementationTracker();
 	readonly BracketPairer _Pairer = new BracketPairer();
+	readonly NavigationBarController _NavigationBar;
 
 	/// <summary>
 	/// How a search context is obtained: Read takes the last parse as it is (none if the file was
@@ -61,6 +62,7 @@ internal class ParseContext : IUniversalSmartTagManager
 		_Request = request;
 		Logger = engine.logger.CreateContext(global::Logger.Component.CppParser, Path.GetFileName(fileName), false);
 		_Node = new LinkedListNode<ParseContext>(this);
+		_NavigationBar = new NavigationBarController(this);
 	}
 
 	/// <summary>
@@ -112,7 +114,7 @@ internal class ParseContext : IUniversalSmartTagManager
 	/// <summary>
 	/// Puts the results of the last parse into the document's editor (the host's RegionTracker
 	/// step after a Check parse): its diagnostics go to the error list and its folding regions
-	/// become the outline, unless outlining is turned off.
+	/// become the outline, unless outlining is turned off; the navigation bar shows its scopes.
 	/// </summary>
 	public void i3(IVsTextView view, CompletionContext source)
 	{
@@ -127,6 +129,9 @@ internal class ParseContext : IUniversalSmartTagManager
 			document.SetOutlineRegions(parsed.BuildErrorTasks(this, source, source.GetTextLines()));
 			if (!Engine.Settings.Other.DisableOutlining)
 				document.AddHiddenRegions(parsed.GetFoldingOutlines());
+			int line, column;
+			if (view != null && ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)))
+				_NavigationBar.HandleContextChanged(view, source, parsed, source.GetLine(line));
 		}
 	}
 
@@ -512,6 +517,37 @@ internal class ParseContext : IUniversalSmartTagManager
 	public void CloseView(IVsTextView view)
 	{
 		Engine.CloseView(view, _Node);
+		_NavigationBar.ShowSmartBar(view);
+	}
+
+	/// <summary>
+	/// A code window of the document gets its adornments (add) or loses them: its navigation bar.
+	/// </summary>
+	public void SetCodeWindowState(IVsCodeWindow window, bool add)
+	{
+		_NavigationBar.ToggleDropdownBar(window, add, Unit, null);
+	}
+
+	/// <summary>
+	/// The caret moved: the navigation bar selects the scope and item under it.
+	/// </summary>
+	public void DetachView(IVsTextView view, CompletionContext source, TextPoint caret)
+	{
+		_NavigationBar.UpdateLeafTargets(view, source, caret);
+	}
+
+	/// <summary>
+	/// The caret went to another line: the smart navigation bar's inclusion stack follows the
+	/// line's text.
+	/// </summary>
+	public void MoveCaret(IVsTextView view, CompletionContext source, int newLine, int oldLine)
+	{
+		using (SearchContext.SearchContextHandle handle = AcquireSearchContext(AccessMode.Read))
+		{
+			DiagnosticsFile parsed = handle?.Owner?.Owner;
+			if (parsed != null)
+				_NavigationBar.HandleContextChanged(view, source, parsed, source.GetLine(newLine));
+		}
 	}
 
 	/// <summary>
