@@ -564,6 +564,15 @@ internal class ParseContext : IUniversalSmartTagManager
 	}
 
 	/// <summary>
+	/// A parse of the document is about to be requested: it counts as a request to the engine, so
+	/// search contexts check again whether they are up to date (SearchContext.TryRefresh).
+	/// </summary>
+	public void RequestParse(ParseReasonWrapper reason, int changeCount, int line, int column, CompletionContext source)
+	{
+		Engine.IncrementRequestCount(FileName);
+	}
+
+	/// <summary>
 	/// A character was typed (or '\b' for Backspace, '\n' for Return): the closing bracket or quote
 	/// is inserted when the setting asks for it.
 	/// </summary>
