@@ -638,6 +638,47 @@ internal class ParseContext : IUniversalSmartTagManager
 	}
 
 	/// <summary>
+	/// The names the debugger's Autos window shows for the lines around a statement (the host's
+	/// GetProximityExpressions): the identifiers of the lines, each once, as the C/C++ lexer finds
+	/// them.
+	/// </summary>
+	public string[] GetLineTexts(IVsTextLines lines, CompletionContext source, int line, int column, int lineCount)
+	{
+		CppCompletionSource lexer = Engine.GetCompletionHelper();
+		List<string> names = new List<string>();
+		CompletionMode.TokenKind state = CompletionMode.TokenKind.Normal;
+		int end = Math.Min(source.GetLineCount(), line + Math.Max(lineCount, 1));
+		for (int i = line; i < end; i++)
+		{
+			string text = source.GetLine(i);
+			if (text == null)
+				continue;
+			foreach (CompletionMode.LexToken token in lexer.TokenizeWithState(text, ref state, IsCpp))
+			{
+				if (token.Kind != CompletionMode.TokenKind.Identifier)
+					continue;
+				string name = text.Substring(token.Start, token.GetLength());
+				if (!names.Contains(name))
+					names.Add(name);
+			}
+		}
+		return names.ToArray();
+	}
+
+	/// <summary>
+	/// The word at a position (the editor's find-word extent): the identifier token there as the
+	/// colourizer sees it; a range that is not found elsewhere.
+	/// </summary>
+	public ReferenceQuery CreateSession(IVsTextView view, CompletionContext source, TextPoint point)
+	{
+		TokenSpan token = source.GetTokenAt(point.Line, point.Column);
+		CompletionMode.TokenKind kind = CppCompletionSource.GetTokenKind(token.State);
+		if (token.End < token.Start || (kind != CompletionMode.TokenKind.Identifier && kind != CompletionMode.TokenKind.TypeName && kind != CompletionMode.TokenKind.MacroIdentifier))
+			return new ReferenceQuery(TextPoint.Invalid, TextPoint.Invalid);
+		return new ReferenceQuery(new TextPoint(point.Line, token.Start), new TextPoint(point.Line, token.End + 1));
+	}
+
+	/// <summary>
 	/// The view is gone: the engine stops tracking the document and its last parse is dropped.
 	/// </summary>
 	public void Dispose()
