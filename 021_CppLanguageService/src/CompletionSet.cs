@@ -7,6 +7,7 @@ using System.Text;
 /// of all entries are kept in one Buffer, each symbol pointing into it by Offset and Length. When
 /// the list was computed on patched text, Text, Line and Column give that text and the position in
 /// it (Line and Column are -1 otherwise); FormatCompletionItem hands them back to the engine.
+/// Request is what the engine found at the position, CompletionFlags how the list was asked for.
 /// </summary>
 internal class CompletionSet
 {
@@ -17,6 +18,8 @@ internal class CompletionSet
 	public readonly string Text;
 	public readonly int Line;
 	public readonly int Column;
+	public readonly CompletionRequestContext Request;
+	public readonly CompletionFlags? CompletionFlags;
 
 	public struct Symbol
 	{
@@ -28,8 +31,8 @@ internal class CompletionSet
 		public SymbolAccess Access;
 	}
 
-	public CompletionSet(RawCompletionList completions, string text, int line, int column)
-		: this(completions.RawData, completions.Symbols ?? new RawCompletionList.Entry[0], text, line, column)
+	public CompletionSet(RawCompletionList completions, CompletionFlags flags, string text, int line, int column)
+		: this(completions.RawData, completions.Symbols ?? new RawCompletionList.Entry[0], completions.Request ?? new CompletionRequestContext(), flags, text, line, column)
 	{
 	}
 
@@ -38,14 +41,16 @@ internal class CompletionSet
 	/// snippets.
 	/// </summary>
 	public CompletionSet(CompletionSet source, List<string> snippets)
-		: this(source.RawData, Append(source.Entries, snippets), source.Text, source.Line, source.Column)
+		: this(source.RawData, Append(source.Entries, snippets), source.Request, source.CompletionFlags, source.Text, source.Line, source.Column)
 	{
 	}
 
-	CompletionSet(byte[] rawData, RawCompletionList.Entry[] entries, string text, int line, int column)
+	CompletionSet(byte[] rawData, RawCompletionList.Entry[] entries, CompletionRequestContext request, CompletionFlags? flags, string text, int line, int column)
 	{
 		RawData = rawData;
 		Entries = entries;
+		Request = request;
+		CompletionFlags = flags;
 		Text = text;
 		Line = line;
 		Column = column;

@@ -201,7 +201,7 @@ internal partial class CppParseController : IParseService
 					// trigger, not to explicit completion requests.
 					if (request.Reason == ParseReasonWrapper.MemberSelectAndHighlightBraces)
 					{
-						if (completionSet.g.f)
+						if (completionSet.Request.EnteringVariableName)
 						{
 							log.Info2("Suppressing code suggestion list while entering variable name");
 							return null;
@@ -213,7 +213,7 @@ internal partial class CppParseController : IParseService
 							return null;
 						}
 
-						if (completionSet.g.b == oi1.TypeQualifier)
+						if (completionSet.Request.Expected == oi1.TypeQualifier)
 						{
 							log.Info2("Suppressing code suggestion list while expecting type qualifiers");
 							return null;
@@ -588,8 +588,8 @@ internal partial class CppParseController : IParseService
 		if (kind == CompletionMode.TokenKind.StringLiteral || kind == CompletionMode.TokenKind.CharLiteral)
 			column = token.Start;
 
-		w1 tip = context.g3(request.Line, column, completionRequest);
-		if (tip.i == null)
+		ArgumentHintInfo tip = context.g3(request.Line, column, completionRequest);
+		if (tip.Overloads == null)
 			return null;
 
 		return new MethodTipSource(tip, request.Text, request.Line, column, context);
@@ -1045,9 +1045,9 @@ internal partial class CppParseController : IParseService
 
 			if (backend.Engine.Settings.CodeCompletion.EnableCodeSnippets)
 			{
-				var snippetStore = completionSet.g;
+				var snippetStore = completionSet.Request;
 
-				if (snippetStore.e())
+				if (snippetStore.AcceptsSnippets)
 				{
 					try
 					{
@@ -1583,8 +1583,8 @@ internal partial class CppParseController : IParseService
 	private class MethodTipSource : y2, ParseResult.IMethodTipSource, IDisposable
 	{
 		private readonly ParseContext context;
-		public MethodTipSource(w1 tip, string fileName, int line, int column, ParseContext context)
-			: base(tip, fileName, line, column)
+		public MethodTipSource(ArgumentHintInfo tip, string text, int line, int column, ParseContext context)
+			: base(tip, text, line, column)
 		{
 			this.context = context;
 		}
@@ -1607,9 +1607,9 @@ internal partial class CppParseController : IParseService
 					{
 						try
 						{
-							using (context.Logger.BeginOperation("Parsing function comments for " + this.b[i].d, new object[0]))
+							using (context.Logger.BeginOperation("Parsing function comments for " + this.b[i].Name, new object[0]))
 							{
-								comment = DocCommentParser.Parse(this.b[i].c);
+								comment = DocCommentParser.Parse(this.b[i].Comment);
 								if (comment != null)
 									switch (context.Engine.Settings.ArgumentHints.CommentVerbosityLevel)
 									{
@@ -1623,23 +1623,23 @@ internal partial class CppParseController : IParseService
 						}
 						catch (Exception ex)
 						{
-							context.Logger.LogException(ex, "while trying to parse function comments for " + this.b[i].d);
+							context.Logger.LogException(ex, "while trying to parse function comments for " + this.b[i].Name);
 						}
 					}
 
 					result[i] = new DeclarationInfo
 					{
-						Title = string.Join(" ", new string[] { this.b[i].b, this.b[i].d }),
-						Version = this.b[i].a,
-						Parts = new DeclarationInfo.DeclarationPart[this.b[i].e.Length],
+						Title = string.Join(" ", new string[] { this.b[i].ReturnType, this.b[i].Name }),
+						Version = this.b[i].Version,
+						Parts = new DeclarationInfo.DeclarationPart[this.b[i].Parameters.Length],
 						Language = description,
 					};
 
-					for (int j = 0; j < this.b[i].e.Length; j++)
+					for (int j = 0; j < this.b[i].Parameters.Length; j++)
 					{
-						result[i].Parts[j] = new DeclarationInfo.DeclarationPart { Display = this.b[i].e[j].b, Prefix = this.b[i].e[j].a };
-						if (comment != null && comment.Parameters != null && this.b[i].e[j].b != null)
-							comment.Parameters.TryGetValue(this.b[i].e[j].b, out result[i].Parts[j].Suffix);
+						result[i].Parts[j] = new DeclarationInfo.DeclarationPart { Display = this.b[i].Parameters[j].Name, Prefix = this.b[i].Parameters[j].Display };
+						if (comment != null && comment.Parameters != null && this.b[i].Parameters[j].Name != null)
+							comment.Parameters.TryGetValue(this.b[i].Parameters[j].Name, out result[i].Parts[j].Suffix);
 					}
 				}
 
@@ -1672,7 +1672,7 @@ internal partial class CppParseController : IParseService
 			{
 				return new ParseResult.ArgumentHint
 				{
-					Start = new TextPoint(this.j.g - 1, this.j.a - 1),
+					Start = new TextPoint(this.j.StartLine - 1, this.j.StartColumn - 1),
 					Open = this.g == r1.Template ? '<' : '(',
 					Close = this.g == r1.Template ? '>' : ')'
 				};

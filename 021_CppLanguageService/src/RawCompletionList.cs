@@ -3,13 +3,15 @@ using System;
 /// <summary>
 /// The completion entries the engine gives at a position (SymbolUtilities.ExecuteCompletion).
 /// RawData is the list as the front end packed it; it goes back to the engine to describe an
-/// entry (SymbolUtilities.FormatCompletionEntry).
+/// entry (SymbolUtilities.FormatCompletionEntry). Request is what the front end found at the
+/// position.
 /// </summary>
 [Serializable]
 public class RawCompletionList
 {
 	public byte[] RawData;
 	public Entry[] Symbols;
+	public CompletionRequestContext Request;
 
 	[Serializable]
 	public struct Entry

@@ -558,8 +558,8 @@ internal partial class SourceFileManager : CodeSenseBackEnd, IDisposable
 		// Line and column are -1 when no patched text exists, so FormatCompletionItem keeps the
 		// caller's position rather than one inside the synthetic text.
 		if (details == null || text == null)
-			return new CompletionSet(completions, null, -1, -1);
-		return new CompletionSet(completions, text, derivedLine, derivedOffset);
+			return new CompletionSet(completions, flags, null, -1, -1);
+		return new CompletionSet(completions, flags, text, derivedLine, derivedOffset);
 	}
 	/// <summary>
 	/// Builds a virtual source: the file text up to the request point, followed by the pending text
