@@ -339,6 +339,19 @@ internal class ParseContext : IUniversalSmartTagManager
 	}
 
 	/// <summary>
+	/// The tooltip of an entry of a completion list opened at a line and column: the engine's
+	/// formatted entry (SourceFileManager.FormatCompletionItem), compact for quick info. The
+	/// engine's entry details give no place of the declaration, so the location stays empty and no
+	/// link is shown.
+	/// </summary>
+	internal string GenerateSymbolDescription(int line, int column, bool allowBroken, CompletionSet completions, int index, bool compact, out SourceLocation declaration)
+	{
+		declaration = default(SourceLocation);
+		CompletionEntryDetails details;
+		return FileManager.FormatCompletionItem(FileName, line, column, allowBroken, completions, index, compact, out details);
+	}
+
+	/// <summary>
 	/// The quick-info text of the symbol at a position: its declarations as the engine gives them,
 	/// found in the last parse or, when there is none, in a parse of the buffer's text; null when
 	/// nothing is known.
