@@ -288,6 +288,8 @@ internal partial class CppParseController : IParseService
 
 	public ParseResult.IQuickInfoSource GetQuickInfo(ParseRequest request, ParseContext context)
 	{
+		if (context.TooltipsBlocked)
+			return null;
 		try
 		{
 			Microsoft.VisualStudio.TextManager.Interop.TextSpan[] span = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];

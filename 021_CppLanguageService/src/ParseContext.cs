@@ -11,7 +11,7 @@ using Dravidor.LanguageServices.Interfaces;
 /// engine and the project back end that own it, its translation unit, and the last parse of its
 /// text (a SearchContext) that symbol lookups run against.
 /// </summary>
-internal class ParseContext : IUniversalSmartTagManager
+internal class ParseContext : IUniversalSmartTagManager, ITextViewFilter
 {
 	public readonly CppEngine2 Engine;
 	public readonly SourceFileManager FileManager;
@@ -689,6 +689,108 @@ internal class ParseContext : IUniversalSmartTagManager
 		if (token.End < token.Start || (kind != CompletionMode.TokenKind.Identifier && kind != CompletionMode.TokenKind.TypeName && kind != CompletionMode.TokenKind.MacroIdentifier))
 			return new ReferenceQuery(TextPoint.Invalid, TextPoint.Invalid);
 		return new ReferenceQuery(new TextPoint(point.Line, token.Start), new TextPoint(point.Line, token.End + 1));
+	}
+
+	/// <summary>
+	/// Comment and uncomment are left to the host (false), which writes them with the language's
+	/// CommentSettings (CppEngine2.CommentSettings: "//" lines, "/* */" blocks).
+	/// </summary>
+	public bool TryAdjustSpan(CompletionContext source, ref TextSpan span, bool comment)
+	{
+		return false;
+	}
+
+	/// <summary>
+	/// The service has no command group of its own (Guid.Empty), so the host routes none of its
+	/// commands to GetCommandState and ExecuteCommand.
+	/// </summary>
+	public Guid CommandGroupId
+	{
+		get { return Guid.Empty; }
+	}
+
+	public int GetCommandState(IVsTextView view, CompletionContext source, uint commandId)
+	{
+		return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
+	}
+
+	public int ExecuteCommand(IVsTextView view, CompletionContext source, uint commandId, uint options, IntPtr input, IntPtr output)
+	{
+		return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
+	}
+
+	/// <summary>
+	/// Whether the view offers a hooked command. The service takes over none of them (Code Map,
+	/// symbol search, reformat), so the host reports their state as it would without it.
+	/// </summary>
+	public bool ShouldSuppressCommand(HookedVSCommand command, IVsTextView view, CompletionContext source)
+	{
+		return false;
+	}
+
+	/// <summary>
+	/// A hooked command was run in the view; none is taken over (ShouldSuppressCommand).
+	/// </summary>
+	public void RegisterCodeMap(HookedVSCommand command, IVsTextView view, CompletionContext source, ICodeMapProvider map)
+	{
+	}
+
+	/// <summary>
+	/// Before a character is typed: the service neither indents the line itself (smart indent)
+	/// nor keeps the completion list closed, so the flag is left as it is.
+	/// </summary>
+	public void QueryTypedChar(IVsTextView view, char ch, CompletionContext source, ref bool suppressCompletionList)
+	{
+	}
+
+	/// <summary>
+	/// The document was saved: the engine reads the saved file, so a live document is parsed
+	/// again; an unloaded one (l) is parsed when it is shown again (IsSessionActive).
+	/// </summary>
+	public void QueryEnabled(out bool needsReparse)
+	{
+		needsReparse = !l;
+	}
+
+	/// <summary>
+	/// Reformat: the service gives no edits (null), so the host changes nothing.
+	/// </summary>
+	public IEnumerable<KeyValuePair<TextSpan, string>> GetTaggedSpans(IVsTextView view, CompletionContext source, TextSpan span, bool keepOtherTags)
+	{
+		return null;
+	}
+
+	/// <summary>
+	/// Smart indent: the service computes no indent (null), so the host keeps its own.
+	/// </summary>
+	public string GetCompletionText(IVsTextView view, CompletionContext source, int line, int tabSize, bool useTabs, out string additionalEnterText)
+	{
+		additionalEnterText = null;
+		return null;
+	}
+
+	/// <summary>
+	/// Set while the completion list types the opening bracket of the call it inserted
+	/// (CppCompletionSet).
+	/// </summary>
+	public bool Retrigger { get; set; }
+
+	DateTime _TooltipsBlockedUntil = DateTime.MinValue;
+
+	/// <summary>
+	/// After the completion list has typed an opening bracket, quick-info tooltips stay away for a
+	/// moment so they do not cover the argument hints that the bracket opens.
+	/// </summary>
+	public void BlockTooltipsTemporarily(char bracket)
+	{
+		_TooltipsBlockedUntil = DateTime.Now.AddMilliseconds(TooltipBlockMilliseconds);
+	}
+
+	const int TooltipBlockMilliseconds = 1000;
+
+	public bool TooltipsBlocked
+	{
+		get { return DateTime.Now < _TooltipsBlockedUntil; }
 	}
 
 	/// <summary>
