@@ -196,7 +196,7 @@ internal class GlobalSymbolSearch
 					{
 						this.results.AddRange(found);
 					}
-					if (this.request.language == LanguageKind.SYSTEM)
+					if (this.request.language == LanguageKind.Files)
 					{
 						byte[] keyData = current.a();
 						// Key data is packed as 12-byte records of three Int32 values: file id,

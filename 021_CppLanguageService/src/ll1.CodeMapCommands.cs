@@ -125,4 +125,29 @@ internal abstract class ReferenceCodeMapCommand : QueuedCommand, ICodeMapCommand
             CppEngine2.ReportException(ex, true);
         }
     }
+
+    /// <summary>
+    /// Links the C/C++ nodes on the map to each other (calls, overrides, data references, base
+    /// types, as each node's type asks: CodeMapCommandProvider.ToNodeFlags), so the nodes a command
+    /// added show their connections to the nodes that were already there.
+    /// </summary>
+    void AddSupertypeRelationships(ICodeMapTransaction transaction, ICodeMapProgress progress, SourceFileManager parser)
+    {
+        var nodes = transaction.GetAllGraphNodes().Where(n => n.LanguageID == typeof(CppEngine2).GUID).ToArray();
+        if (nodes.Length == 0)
+            return;
+        var search = new GlobalSymbolSearch(new GlobalSymbolSearch.SearchRequest { language = LanguageKind.Files, sources = nodes.Select(CodeMapCommandProvider.ToNodeFlags).ToArray() }, parser, parser.Backend.Settings.Indexing.Search.FindReferencesScope, null);
+        ActiveSolutionSearch = search;
+        while (true)
+        {
+            var batch = search.PollProgress(500);
+            if (batch.IsComplete)
+            {
+                CodeMapCommandProvider.CreateLinks(transaction, nodes, batch.Keys);
+                return;
+            }
+            if (progress != null)
+                progress.ReportProgress(batch.Message, batch.Fraction);
+        }
+    }
 }
