@@ -37,6 +37,22 @@ public class CompletionMode
 		DirectiveLine,
 		None,
 		Expression,
+		// Kinds of the definitions QueryDefinitions returns.
+		kindFunctionDefinition,
+		kindFunctionPrototype,
+		kindVariableDefinition,
+		kindVariableDeclaration,
+		kindDefineMacro,
+	}
+
+	/// <summary>
+	/// Where a name is defined or declared.
+	/// </summary>
+	public struct Definition
+	{
+		public TokenKind kind;
+		public string fileName;
+		public int lineInFile;
 	}
 
 	/// <summary>
@@ -137,6 +153,16 @@ public class CompletionMode
 	bool IsKeyword(string word, bool isCpp)
 	{
 		return m_CKeywords.Contains(word) || (isCpp && m_CppKeywords.Contains(word));
+	}
+
+	/// <summary>
+	/// The places that define or declare name, as seen from the given line (passed in and out
+	/// through line). The lexer sees single lines and keeps no symbol table, so it knows no
+	/// definition sites: it returns none and leaves the line as it is.
+	/// </summary>
+	public Definition[] QueryDefinitions(string name, ref TokenKind line, bool expandIncludes)
+	{
+		return new Definition[0];
 	}
 
 	public LexToken[] Tokenize(string text, ref TokenKind state, bool isCpp)
