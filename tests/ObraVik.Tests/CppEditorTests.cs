@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
+using Microsoft.VisualStudio.TextManager.Interop;
+using Moq;
 using Xunit;
 
 namespace ObraVik.Tests
@@ -11,6 +14,32 @@ namespace ObraVik.Tests
     /// </summary>
     public class CppEditorTests
     {
+        /// <summary>
+        /// CppEngine2 with the settings it starts with, its host a mock editor. Its constructor is not
+        /// run: it asks Visual Studio's ServiceProvider for the solution, which needs WPF (not on Mono).
+        /// </summary>
+        static readonly Lazy<CppEngine2> s_Engine = new Lazy<CppEngine2>(() =>
+        {
+            var engine = (CppEngine2)FormatterServices.GetUninitializedObject(typeof(CppEngine2));
+            typeof(CppEngine2).GetField("Settings").SetValue(engine, new CppLanguageService.CppLanguageServiceSettings());
+            var host = new Mock<ColorizerSink>();
+            host.Setup(h => h.GetFilePath(It.IsAny<IVsTextLines>())).Returns("main.cpp");
+            engine.SetSource(host.Object);
+            return engine;
+        });
+
+        CppEngine2 m_Engine => s_Engine.Value;
+
+        [Fact]
+        public void TheScannerColoursALineOfCpp()
+        {
+            int state = 0;
+            string line = "if (x) return \"a\"; // done";
+            var spans = m_Engine.CreateScanner().ClassifySpans(null, line, ref state, null).Where(s => s.End >= s.Start && s.Color != ColorType.Unknown)
+                .Select(s => line.Substring(s.Start, s.End - s.Start + 1) + "=" + s.Color).ToArray();
+            Assert.Equal(new[] { "if=Keyword", "(=Identifier", "x=Identifier", ")=Identifier", "return=Keyword", "\"a\"=String", ";=Identifier", "// done=Comment" }, spans);
+        }
+
         static string Map(TextChangeTracker tracker, int line, int column)
         {
             var point = new TextPoint(line, column);
