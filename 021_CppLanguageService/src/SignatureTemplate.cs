@@ -118,9 +118,8 @@ class SignatureTemplate
 							atoms.Add(new TypeToken { Text = token.b, IsReference = !lastTokenIsScopeSeparator && token.c.Kind == CompletionMode.TokenKind.Identifier, Location = location, Separator = token.f });
 						}
 
-						// This tests the whole input, not the token, so it holds only when the
-						// input is exactly "::".
-						if (inputString == "::")
+						// A name right after "::" is qualified by what precedes it, so it is no reference of its own.
+						if (token.b == "::")
 							lastTokenIsScopeSeparator = true;
 					}
 				}

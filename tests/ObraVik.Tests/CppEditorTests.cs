@@ -44,10 +44,12 @@ namespace ObraVik.Tests
         public void ImplementRendersADeclarationAsAnOutOfClassDefinition()
         {
             // As ImplementationSmartTag: the member's declaration, its name qualified, rendered without modifiers.
-            var signature = SignatureTemplate.Parse("virtual unsigned long Area(int scale = 2, const char *label) const", new TextPoint(3, 4), "Area", true, true);
+            var signature = SignatureTemplate.Parse("virtual std::string Area(int scale = 2, const char *label) const", new TextPoint(3, 4), "Area", true, true);
             signature.ReplaceName("Shape::Area");
-            Assert.Equal(new[] { "", "unsigned long Shape::Area(int scale /* = 2 */, const char *label) const" },
+            Assert.Equal(new[] { "", "std::string Shape::Area(int scale /* = 2 */, const char *label) const" },
                 signature.Render(m_Engine, false, 4, false, SignatureTemplate.RenderMode.Minimal).Finish());
+            // Only the type names that the smart tag may qualify further are references: not one after "::".
+            Assert.Equal(new[] { "std" }, signature.Elements.OfType<SignatureTemplate.TypeToken>().Where(t => t.IsReference).Select(t => t.Text));
             Assert.Null(SignatureTemplate.Parse("virtual int Area() = 0", new TextPoint(0, 0), "Area", true, true));
         }
 
