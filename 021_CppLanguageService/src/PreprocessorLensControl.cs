@@ -38,7 +38,8 @@ public class PreprocessorLensControl : UserControl
 				continue;
 			if (token.a && text.TextLength > 0)
 				text.AppendText("\n");
-			AppendColored(token.f, colors.NormalText);
+			// A line's first token keeps its indentation only (f holds a blank there when the line has none).
+			AppendColored(token.a ? token.e.d.Substring(0, token.c.Start) : token.f, colors.NormalText);
 			AppendColored(token.b, GetColor(token.c.Kind, colors));
 		}
 	}

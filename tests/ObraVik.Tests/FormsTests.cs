@@ -1,9 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
+using Moq;
 using Xunit;
 
 namespace ObraVik.Tests
@@ -324,6 +329,232 @@ namespace ObraVik.Tests
                 Assert.Equal("int x;1\nint y;", editor.Text);
                 Assert.Equal("int x;1\r\nint y;", editor.TextBuffer.GetConvertedText(new TextBufferBase.TextPosition(0, 0), new TextBufferBase.TextPosition(9, 1)));
             }
+        }
+        /// <summary>
+        /// CppEngine2 with the settings it starts with, its host a mock editor (its constructor asks
+        /// Visual Studio's ServiceProvider, which needs WPF; see CppEditorTests).
+        /// </summary>
+        static CppEngine2 NewEngine(bool enabled = true)
+        {
+            var engine = (CppEngine2)FormatterServices.GetUninitializedObject(typeof(CppEngine2));
+            typeof(CppEngine2).GetField("Settings").SetValue(engine, new CppLanguageService.CppLanguageServiceSettings());
+            var host = new Mock<ColorizerSink>();
+            host.Setup(h => h.GetImageList()).Returns(new ImageList());
+            engine.SetSource(host.Object);
+            var state = new Mock<CppEngine2.IObservableValue<bool>>();
+            state.SetupProperty(v => v.Value, enabled);
+            typeof(CppEngine2).GetField("enabledState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(engine, state.Object);
+            return engine;
+        }
+
+        static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        /// <summary>
+        /// Runs show (which opens a modal dialog), and act on the first shown form of type T from the
+        /// dialog's message loop; a failure in act closes the form and is thrown here.
+        /// </summary>
+        static void Modal<T>(Action show, Action<T> act) where T : Form
+        {
+            Exception failure = null;
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form == null)
+                    return;
+                timer.Dispose();
+                try
+                {
+                    act(form);
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                    form.Close();
+                }
+            };
+            timer.Start();
+            show();
+            if (failure != null)
+                throw failure;
+        }
+
+        [Fact]
+        public void WelcomeDialogShowsTheEngineSettingsAndStoresTheChoiceOnOk()
+        {
+            var engine = NewEngine();
+            engine.Settings.Indexing.Search.FindReferencesScope = CppLanguageService.CppLanguageServiceSettings.ProjectSearchMode.EntireSolution;
+            var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Dravidor\ObraVik\Settings\CppEngine");
+            key.SetValue("ShowWelcomeMessage", 1);
+            key.SetValue("ShowVAXWarning", 0);
+            string shownScope = null;
+            bool enabled = true;
+            Modal<WelcomeDialog>(() => engine.ShowStartupDialogs(ref enabled, "ObraVik"), dialog =>
+            {
+                shownScope = Find<ComboBox>(dialog, "cbFindRefs").Text;
+                Find<CheckBox>(dialog, "cbEnableEngine").Checked = false;
+                Find<ComboBox>(dialog, "cbCompletionMode").SelectedIndex = 1;
+                Find<CheckBox>(dialog, "cbAutoShow").Checked = false;
+                Find<Button>(dialog, "button1").PerformClick();
+            });
+            Assert.Equal("Entire solution", shownScope);
+            Assert.False(enabled);
+            Assert.True(engine.Settings.CodeCompletion.SuggestNamesWhileTyping);
+            Assert.Equal(0, key.GetValue("ShowWelcomeMessage"));
+        }
+
+        [Fact]
+        public void ClipboardRingListsTheNewestEntryFirstAndHandsBackTheFilteredOne()
+        {
+            var entries = new List<ClipboardHistory.ClipboardEntry>
+            {
+                new ClipboardHistory.ClipboardEntry { Text = "int a;", CopiedAt = DateTime.Now.AddMinutes(-5) },
+                new ClipboardHistory.ClipboardEntry { Text = "if (a)\n  return b;\n", CopiedAt = DateTime.Now.AddMinutes(-2) },
+                new ClipboardHistory.ClipboardEntry { Text = "x = a + 1;", CopiedAt = DateTime.Now },
+            };
+            string[] listed = null, filtered = null;
+            using (var form = new ClipboardRingForm(entries))
+            {
+                Modal<ClipboardRingForm>(() => Assert.Equal(DialogResult.OK, form.ShowDialog()), f =>
+                {
+                    var list = Find<ListView>(f, "listView1");
+                    listed = Enumerable.Range(0, list.VirtualListSize).Select(i => list.Items[i].Text + " | " + list.Items[i].SubItems[1].Text).ToArray();
+                    Find<TextBox>(f, "txtFilter").Text = "RETURN";
+                    filtered = Enumerable.Range(0, list.VirtualListSize).Select(i => list.Items[i].Text).ToArray();
+                    Find<Button>(f, "btnOK").PerformClick();
+                });
+                Assert.Same(entries[1], form.SelectedEntry);
+            }
+            Assert.Equal(new[] { "x = a + 1; | 0 seconds ago", "if (a) +1 line | 2 minutes ago", "int a; | 5 minutes ago" }, listed);
+            Assert.Equal(new[] { "return b; +1 line" }, filtered);
+        }
+
+        [Fact]
+        public void DiagnosticsConsoleShowsTheLogBacklogAndNewEntriesFromAnyThread()
+        {
+            DiagnosticsConsole.WriteEntries(Logger.EntryType.Error, Logger.Component.Unknown, "backlog one\r\nbacklog two", DateTime.Now, null, null);
+            using (var form = new Form())
+            using (var console = new DiagnosticsConsole(NewEngine(false)) { Dock = DockStyle.Fill })
+            {
+                form.Controls.Add(console);
+                form.Show();
+                var log = Find<CppEngineLogBox>(console, "cppEngineLogBox1");
+                Assert.Contains(" backlog one" + Environment.NewLine, log.Text);
+                Assert.Contains(" backlog two" + Environment.NewLine, log.Text);
+                Assert.Equal("Visual C++ IntelliSense", Field<ToolStripComboBox>(console, "cbEnabled").Text);
+
+                new Thread(() => DiagnosticsConsole.WriteEntries(Logger.EntryType.Info, Logger.Component.External, "from a worker", DateTime.Now, TimeSpan.FromMilliseconds(12), null)).Start();
+                PumpUntil(() => log.Text.Contains(" from a worker [12 msec]"));
+
+                Field<ToolStripButton>(console, "tsbtnClear").PerformClick();
+                Assert.Equal("", log.Text);
+                form.Close();
+            }
+        }
+
+        class TestSearch : ReferenceSearch
+        {
+            public bool Cancelled;
+
+            public TestSearch() : base(null)
+            {
+            }
+
+            protected override ReferenceSet BuildResult()
+            {
+                lock (syncLock)
+                    result.searchState = new GlobalSymbolSearch.SearchProgress { Message = "Scanning main.cpp", Fraction = 0.5 };
+                Cancelled = cancelEvent.WaitOne(1000);
+                return new ReferenceSet();
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SearchStatusShowsProgressUntilTheSearchEndsOrIsCancelled(bool cancel)
+        {
+            var search = new TestSearch();
+            search.Start(false);
+            string status = null;
+            Modal<SearchStatusDialog>(() => SearchStatusDialog.ShowSearch(search, "Foo::bar"), dialog =>
+            {
+                PumpUntil(() => Find<Label>(dialog, "lblStatus").Text != "Searching...");
+                status = dialog.Text + ": " + Find<Label>(dialog, "lblStatus").Text;
+                if (cancel)
+                    Find<Button>(dialog, "btnCancel").PerformClick();
+            });
+            Assert.Equal("Searching for references to Foo::bar: Scanning main.cpp", status);
+            Assert.True(search.Wait(5000).found);
+            Assert.Equal(cancel, search.Cancelled);
+        }
+
+        [Theory]
+        [InlineData(true, 1)]
+        [InlineData(false, -1)]
+        public void SymbolPickerHandsBackTheChosenSymbolOrNoneOnCancel(bool ok, int picked)
+        {
+            var manager = (SourceFileManager)FormatterServices.GetUninitializedObject(typeof(SourceFileManager));
+            typeof(SourceFileManager).GetField("_ManagerConfiguration", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, NewEngine());
+            var symbols = new[] { "void f(int)", "void f(char)" }.Select(d => new SourceFileManager.SymbolEntry { Info = new MethodSignature { Declaration = d, Kind = SymbolKind.Function } }).ToArray();
+            string[] shown = null;
+            int index = -2;
+            Modal<SymbolPickerForm>(() => index = SymbolPickerForm.ShowSymbolPicker(symbols, manager), form =>
+            {
+                var list = Find<ListView>(form, "lvSymbols");
+                shown = list.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+                list.Items[1].Selected = true;
+                Find<Button>(form, ok ? "btnOK" : "btnCancel").PerformClick();
+            });
+            Assert.Equal(picked, index);
+            Assert.Equal(new[] { "void f(int)", "void f(char)" }, shown);
+        }
+
+        [Fact]
+        public void TreeBrowserControlShowsLoadingProgressInPlaceOfTheScopeAndCancelsTheLoad()
+        {
+            var slow = new Loader();
+            slow.Load = () => { slow.Cancelled.WaitOne(10000); throw new OperationCanceledException("search cancelled"); };
+            using (var form = new Form())
+            using (var control = new TreeBrowserControl { Dock = DockStyle.Fill })
+            {
+                form.Controls.Add(control);
+                form.Show();
+                control.NavigateTo(new TreeBrowserView.TreeBrowserNode(new Provider { Root = slow }));
+                var progress = Field<ToolStripLabel>(control, "tslblProgress");
+                var scope = Field<ToolStripComboBox>(control, "cbSearchScope");
+                Assert.Equal(new[] { true, false }, new[] { progress.Available, scope.Available });
+                Assert.Equal("Loading...", progress.Text);
+                Field<ToolStripButton>(control, "tsbtnCancel").PerformClick();
+                Assert.True(slow.Cancelled.WaitOne(0));
+                PumpUntil(() => scope.Available && !progress.Available);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void PreprocessorLensShowsThePreprocessedTextWithItsKeywordsColoured()
+        {
+            var tokenizer = new SourceTokens(null);
+            var tokens = tokenizer.f(tokenizer.j("int x = 1; // one\nreturn \"s\";", null, 0, int.MaxValue), true, false).ToArray();
+            var colors = new GalleRio.CppEngine.CodeVisualSettings { NormalText = Color.Black, Keyword = Color.Blue, String = Color.DarkRed, TextEditorBackground = Color.White };
+            PreprocessorLensControl.Factory = () => new PreprocessorLensControl();
+            using (var form = new Form())
+            using (var lens = PreprocessorLensControl.Factory())
+            {
+                form.Controls.Add(lens);
+                form.Show();
+                lens.SetSource(tokens, colors, NewEngine());
+                var text = (RichTextBox)lens.Controls[0];
+                Assert.Equal("int x = 1;\nreturn \"s\";", text.Text);
+                text.Select(text.Text.IndexOf("return"), 6);
+                Assert.Equal(Color.Blue.ToArgb(), text.SelectionColor.ToArgb());
+                form.Close();
+            }
+            PreprocessorLensControl.Factory = null;
         }
     }
 }
