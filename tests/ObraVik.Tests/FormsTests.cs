@@ -330,6 +330,23 @@ namespace ObraVik.Tests
                 Assert.Equal("int x;1\r\nint y;", editor.TextBuffer.GetConvertedText(new TextBufferBase.TextPosition(0, 0), new TextBufferBase.TextPosition(9, 1)));
             }
         }
+        [Fact]
+        public void CodePreviewShowsTheStubInItsRegionAndKeepsTheRestOfTheFile()
+        {
+            // As CreateStubForm: the file's text, then the stub previewed at the insertion line.
+            var stub = new SourceText(new[] { new SourceText.i(1, new[] { "-void ", "+Resize", "-(int count);" }), new SourceText.i(1, new[] { "-int size;" }) });
+            using (var editor = new CodePreviewEditor())
+            {
+                editor.SetText("class A\n{\n};\n");
+                editor.LoadPreview(stub, 2);
+                Assert.Equal(new[] { "\tvoid Resize(int count);", "\tint size;" }, editor.GetPreviewLines());
+                Assert.Equal("class A\n{\n\tvoid Resize(int count);\n\tint size;\n};\n", editor.Text);
+                // Previewing again replaces the earlier stub.
+                editor.LoadPreview(new SourceText(new[] { new SourceText.i(1, new[] { "-int size;" }) }), 2);
+                Assert.Equal("class A\n{\n\tint size;\n};\n", editor.Text);
+            }
+        }
+
         /// <summary>
         /// CppEngine2 with the settings it starts with, its host a mock editor (its constructor asks
         /// Visual Studio's ServiceProvider, which needs WPF; see CppEditorTests).
