@@ -30,6 +30,7 @@ internal class ParseContext : IUniversalSmartTagManager, ITextViewFilter
 	public readonly ImplementationTracker Implementations = new ImplementationTracker();
 	readonly BracketPairer _Pairer = new BracketPairer();
 	readonly NavigationBarController _NavigationBar;
+	readonly List<ISmartTagFactory> _DynamicTags = new List<ISmartTagFactory>();
 
 	/// <summary>
 	/// How a search context is obtained: Read takes the last parse as it is (none if the file was
@@ -475,6 +476,7 @@ internal class ParseContext : IUniversalSmartTagManager, ITextViewFilter
 	public void OnBackendDetached()
 	{
 		TagHost = null;
+		_DynamicTags.Clear();
 	}
 
 	public void OnBackendException(Exception ex)
@@ -484,6 +486,7 @@ internal class ParseContext : IUniversalSmartTagManager, ITextViewFilter
 
 	public void RemoveDynamicTag(IUniversalSmartTag tag)
 	{
+		_DynamicTags.Remove(tag as ISmartTagFactory);
 		TagHost?.RemoveDynamicTag(tag);
 	}
 
@@ -542,11 +545,23 @@ internal class ParseContext : IUniversalSmartTagManager, ITextViewFilter
 	}
 
 	/// <summary>
-	/// The caret moved: the navigation bar selects the scope and item under it.
+	/// The caret moved: the navigation bar selects the scope and item under it, and a function
+	/// declaration there gets its implementation smart tag.
 	/// </summary>
 	public void DetachView(IVsTextView view, CompletionContext source, TextPoint caret)
 	{
 		_NavigationBar.UpdateLeafTargets(view, source, caret);
+		// A function declaration under the caret offers its implementation: a dynamic smart tag on
+		// its name, unless a tag already covers the caret.
+		NavigationBarController.NavigationTarget target = _NavigationBar.CurrentTarget;
+		if (TagHost == null || target == null || _DynamicTags.Exists(t => t.IsSupported(caret)))
+			return;
+		FlatSpan span;
+		ISmartTagFactory tag = ImplementationSmartTag.TryCreate(this, target, view, source, caret, out span);
+		if (tag == null)
+			return;
+		_DynamicTags.Add(tag);
+		TagHost.AddDynamicTag(tag, span);
 	}
 
 	/// <summary>
@@ -565,13 +580,24 @@ internal class ParseContext : IUniversalSmartTagManager, ITextViewFilter
 
 	/// <summary>
 	/// The text changed (the first change of a batch): the last parse's positions and the
-	/// brackets inserted by typing follow the edit, and the time of the change holds back
+	/// brackets inserted by typing and the dynamic smart tags follow the edit, and the time of the change holds back
 	/// reference highlighting (r1).
 	/// </summary>
 	public void HandleKeyDown(CompletionContext source, TextPoint start, TextPoint oldEnd, TextPoint newEnd, bool last)
 	{
 		_LastTextChange = DateTime.Now;
 		_Pairer.UpdatePairs(source, start, oldEnd, newEnd);
+		// The dynamic smart tags follow the edit, or go when it breaks their declaration.
+		EditContext edit = new EditContext { Start = start, OldEnd = oldEnd, NewEnd = newEnd };
+		foreach (ISmartTagFactory tag in _DynamicTags.ToArray())
+		{
+			ApplyOutcome outcome;
+			ApplyResult result = tag.CreateSmartTags(source, edit, out outcome);
+			if (result == ApplyResult.Remove)
+				RemoveDynamicTag(tag);
+			else if (result != ApplyResult.Unaffected)
+				TagHost?.UpdateDynamicTag(tag, outcome.NewSpan, result == ApplyResult.KeepHidden);
+		}
 		using (SearchContext.SearchContextHandle handle = AcquireSearchContext(AccessMode.Read))
 			handle?.Owner?.Owner?.ApplyTextChange(start, oldEnd, newEnd);
 	}
