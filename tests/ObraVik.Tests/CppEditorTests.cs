@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.Serialization;
 using Microsoft.VisualStudio.TextManager.Interop;
 using Moq;
 using Xunit;
@@ -14,19 +13,7 @@ namespace ObraVik.Tests
     /// </summary>
     public class CppEditorTests
     {
-        /// <summary>
-        /// CppEngine2 with the settings it starts with, its host a mock editor. Its constructor is not
-        /// run: it asks Visual Studio's ServiceProvider for the solution, which needs WPF (not on Mono).
-        /// </summary>
-        static readonly Lazy<CppEngine2> s_Engine = new Lazy<CppEngine2>(() =>
-        {
-            var engine = (CppEngine2)FormatterServices.GetUninitializedObject(typeof(CppEngine2));
-            typeof(CppEngine2).GetField("Settings").SetValue(engine, new CppLanguageService.CppLanguageServiceSettings());
-            var host = new Mock<ColorizerSink>();
-            host.Setup(h => h.GetFilePath(It.IsAny<IVsTextLines>())).Returns("main.cpp");
-            engine.SetSource(host.Object);
-            return engine;
-        });
+        static readonly Lazy<CppEngine2> s_Engine = new Lazy<CppEngine2>(() => FormsTests.NewEngine());
 
         CppEngine2 m_Engine => s_Engine.Value;
 

@@ -348,10 +348,10 @@ namespace ObraVik.Tests
         }
 
         /// <summary>
-        /// CppEngine2 with the settings it starts with, its host a mock editor (its constructor asks
-        /// Visual Studio's ServiceProvider, which needs WPF; see CppEditorTests).
+        /// CppEngine2 with the settings it starts with, its host a mock editor. Its constructor is not
+        /// run: it asks Visual Studio's ServiceProvider for the solution, which needs WPF (not on Mono).
         /// </summary>
-        static CppEngine2 NewEngine(bool enabled = true)
+        internal static CppEngine2 NewEngine(bool enabled = true)
         {
             var engine = (CppEngine2)FormatterServices.GetUninitializedObject(typeof(CppEngine2));
             typeof(CppEngine2).GetField("Settings").SetValue(engine, new CppLanguageService.CppLanguageServiceSettings());
