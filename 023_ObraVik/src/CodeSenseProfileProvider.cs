@@ -54,7 +54,7 @@ public class CodeSenseProfileProvider : GalleRio.CppEngine.IProjectArgumentExtra
                 // place.
                 try
                 {
-                    var info = LaunchSettings.GetSettingsFileInfo(ProjectResolver.GetLaunchSettings(project, false, null));
+                    var info = LaunchSettings.ToFileInfo(ProjectResolver.GetLaunchSettings(project, false, null));
                     if (info.SettingsFileExists)
                     {
                         // This tag is what CanAccessCodeSenseSettings later checks for, to decide

@@ -10,4 +10,17 @@ public static class ErrorReporter
 	{
 		ObraVik.DiagnosticsLog.ReportException(ex, "ObraVik");
 	}
+
+	/// <summary>
+	/// Warns the user: shown by the shell when the package is loaded, otherwise written to the
+	/// diagnostics trace.
+	/// </summary>
+	public static void ShowWarning(string format, params object[] args)
+	{
+		string message = args.Length == 0 ? format : string.Format(format, args);
+		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
+			System.Windows.Forms.MessageBox.Show(message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+		else
+			System.Diagnostics.Trace.TraceWarning(message);
+	}
 }

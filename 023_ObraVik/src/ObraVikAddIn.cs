@@ -3199,7 +3199,7 @@ internal partial class ObraVikAddIn : AddInBase
         System.Windows.Forms.Timer _CleanupTimer;
         readonly ObraVikSettings _Settings;
         int _CppServiceThreadID;
-        IEngineHost _Host;
+        VersionAdapterFactory _Host;
         bool _IsInBreakMode;
 
         public event ValueCallback<string> ProgramOutputWritten;
@@ -3243,7 +3243,7 @@ internal partial class ObraVikAddIn : AddInBase
 
         public SessionCleanup SessionCleanup => _SessionCleanup;
 
-        public IEngineHost Host
+        public VersionAdapterFactory Host
         {
             get { return _Host; }
             private set { _Host = value; }

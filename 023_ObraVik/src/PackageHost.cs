@@ -10,4 +10,10 @@ public static class PackageHost
 	{
 		get { return ObraVikPackage.Instance; }
 	}
+
+	/// <summary>The package assembly's file (ObraVik.exe); the package's other files sit beside it</summary>
+	public static string GetPackagePath()
+	{
+		return typeof(PackageHost).Assembly.Location;
+	}
 }

@@ -295,7 +295,7 @@ class ProjectResolver
 			projectOutput = String.Format("{0}-{1}{2}", baseName, config, ".vgdbsettings");
 		}
 
-		return new LaunchSettings() { ProjectFileName = p.FullName, SettingsFileName = projectOutput, configurationName = config, platformName = platform, CommandArguments = commandArguments };
+		return new LaunchSettings() { ProjectFileName = p.FullName, SettingsFile = projectOutput, configurationName = config, platformName = platform, CommandArguments = commandArguments };
 	}
 
 	/// <summary>
@@ -450,8 +450,8 @@ class ProjectResolver
 
 						// Full paths are compared so that relative and absolute forms of the same
 						// file match.
-						if (!string.IsNullOrEmpty(settings.SettingsFileName) && StringComparer.InvariantCultureIgnoreCase.Compare(
-							Path.GetFullPath(settings.SettingsFileName),
+						if (!string.IsNullOrEmpty(settings.SettingsFile) && StringComparer.InvariantCultureIgnoreCase.Compare(
+							Path.GetFullPath(settings.SettingsFile),
 							Path.GetFullPath(settingsFile)) == 0)
 						{
 							return new ProjectConfiguration() { Project = project, Configuration = config };
@@ -479,7 +479,7 @@ class ProjectResolver
 		{
 			// GetLaunchSettings is called without throwing, so projects whose settings fail to
 			// load simply give no match.
-			Project result = FindProjectRecursive(dte, project, x => string.Compare(GetLaunchSettings(x, false, null).SettingsFileName, settingsFile, true) == 0);
+			Project result = FindProjectRecursive(dte, project, x => string.Compare(GetLaunchSettings(x, false, null).SettingsFile, settingsFile, true) == 0);
 			if (result != null)
 				return result;
 		}
@@ -524,7 +524,7 @@ class ProjectResolver
 					{
 						try
 						{
-							result.Add(LaunchSettings.ToSettingsFileInfo(GetLaunchSettings(reference, true, null)));
+							result.Add(LaunchSettings.ToFileInfo(GetLaunchSettings(reference, true, null)));
 						}
 						catch (Exception ex)
 						{
@@ -553,7 +553,7 @@ class ProjectResolver
 		{
 			// First throws when no configuration carries the exact "Configuration|Platform" name;
 			// the catch below turns that into a null result.
-			VSVersionAdapter.IVCConfiguration config = ((IEnumerable<VSVersionAdapter.IVCConfiguration>)EngineHost.GetProject(project.DTE.Solution, project).Configurations)
+			VSVersionAdapter.IVCConfiguration config = ((IEnumerable<VSVersionAdapter.IVCConfiguration>)EngineHost.GetProjectAdapter(project.DTE.Solution, project).Configurations)
 				.First(c => c.NameIncludingPlatform == configName);
 
 			commandArguments = config.ExpandMacros("$(LocalDebuggerCommandArguments)");

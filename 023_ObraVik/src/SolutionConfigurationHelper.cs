@@ -53,7 +53,7 @@ class SolutionConfigurationHelper
 
 				builder.Append("Please go to Configuration Manager and recheck configurations selected for those projects.");
 
-				ErrorReporter.ViewError(builder.ToString());
+				ErrorReporter.ShowWarning(builder.ToString());
 			}
 
 			// Closing and reopening the solution drops the earlier activation, so the
@@ -169,7 +169,7 @@ class SolutionConfigurationHelper
 			}
 
 			int counter = 0;
-			foreach (SolutionFile.SectionEntry sectionEntry in solutionFile.Sections.Values)
+			foreach (SolutionFile.SectionEntry sectionEntry in solutionFile.Platforms.Values)
 			{
 				SolutionFile.ConfigurationSection section;
 				// Sections without the required configuration are counted, and the project is then
@@ -181,7 +181,7 @@ class SolutionConfigurationHelper
 				}
 
 				SolutionFile.ConfigurationEntry entry;
-				if (!section.TryGetValue(projectEntry.Guid, out entry))
+				if (!section.TryGetValue(projectEntry.ProjectGuid, out entry))
 					entry = new SolutionFile.ConfigurationEntry()
 					{
 						Section = section,

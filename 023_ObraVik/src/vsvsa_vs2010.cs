@@ -452,7 +452,7 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
     /// </summary>
     public void Refresh(EnvDTE.Project newProject)
     {
-        var newWrapper = EngineHost.DecodeVCProject(RootSolution, newProject);
+        var newWrapper = EngineHost.GetProjectAdapter(RootSolution, newProject);
         RootSolution = newWrapper.RootSolution;
         Owner = newWrapper.Owner;
         ResourcesFilter = newWrapper.ResourcesFilter;
@@ -720,7 +720,7 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
             // Every project in the solution is decoded from the solution root, not only projects
             // this one references.
             foreach (EnvDTE.Project prj in RootSolution.Projects)
-                lst.Add(EngineHost.DecodeVCProject(RootSolution, prj));
+                lst.Add(EngineHost.GetProjectAdapter(RootSolution, prj));
             return lst;
         }
     }

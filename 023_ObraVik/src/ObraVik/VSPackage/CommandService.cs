@@ -46,7 +46,7 @@ public class SolutionWizardBase : IProjectWizardHost
 		Project project = Dte.Solution.AddFromFile(projectFile, false);
 		if (project == null)
 			return null;
-		return EngineHost.GetVCProject(Dte.Solution, project);
+		return EngineHost.GetProjectAdapter(Dte.Solution, project);
 	}
 
 	public IGeneratedProject CreateProject(string location, string name)

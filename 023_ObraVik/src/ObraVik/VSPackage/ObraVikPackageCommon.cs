@@ -75,7 +75,7 @@ namespace ObraVik.VSPackage
 			// Tolerance rules are set up in the constructor, before Initialize runs and before any
 			// other package code resolves these assemblies.
 			AssemblyRegistry.SetupAssemblyToleranceRules(typeof(ObraVikPackageCommon).Assembly);
-			AssemblyRegistry.SetupAssemblyToleranceRules(typeof(IEngineHost).Assembly);
+			AssemblyRegistry.SetupAssemblyToleranceRules(typeof(VersionAdapterFactory).Assembly);
 			VsBrushKeyBinder.BindBrushKeys();
 			try
 			{
