@@ -31,12 +31,12 @@ public class ControlHostToolWindow<_ControlTy> : IRefreshable
 	}
 }
 
-public class FirstControlToolWindow : ControlHostToolWindow<p21>
+public class FirstControlToolWindow : ControlHostToolWindow<PreprocessorLensControl>
 {
     public FirstControlToolWindow () : base ((ToolWindowIcon)9) { }
 }
 
-public class SecondControlToolWindow : ControlHostToolWindow<cf>
+public class SecondControlToolWindow : ControlHostToolWindow<TreeBrowserControl>
 {
     public SecondControlToolWindow () : base ((ToolWindowIcon)12) { }
 }

@@ -49,7 +49,7 @@ public class CppEngineToolWindow : IRefreshable
         CppEngine2 service = ObraVikAddIn.GetLanguageService();
         // The is-not check keeps an existing console from being rebuilt; only the placeholder
         // label is replaced.
-        if (service != null && content is not oq)
+        if (service != null && content is not DiagnosticsConsole)
         {
             if (content != null)
             {
@@ -57,7 +57,7 @@ public class CppEngineToolWindow : IRefreshable
                 content = null;
             }
 
-            content = new oq (service);
+            content = new DiagnosticsConsole (service);
 
             content.Parent = this;
             content.Dock = DockStyle.Fill;

@@ -205,8 +205,8 @@ internal partial class ObraVikAddIn : AddInBase
         if (symbolResults != null)
             symbolResults.ControlFactory = CreateSymbolResultsControl;
 
-        PreprocessorLens.Factory = CreatePreprocessorLens;
-        TreeBrowser.Factory = CreateTreeBrowser;
+        PreprocessorLensControl.Factory = CreatePreprocessorLens;
+        TreeBrowserControl.Factory = CreateTreeBrowser;
 
         // Registration order here is the order AttachSession evaluates and stops the listeners.
         _GDBSessionTWFactory.CommandQueried += OnGdbSessionQueried;
@@ -1158,17 +1158,17 @@ internal partial class ObraVikAddIn : AddInBase
         return result;
     }
 
-    private PreprocessorLens CreatePreprocessorLens()
+    private PreprocessorLensControl CreatePreprocessorLens()
     {
-        PreprocessorLens result = null;
-        _PreprocessorLensTWFactory.ShowToolWindow(c => result = c.Content, true);
+        PreprocessorLensControl result = null;
+        _PreprocessorLensTWFactory.ShowToolWindow(c => result = c.HostedControl, true);
         return result;
     }
 
-    private TreeBrowser CreateTreeBrowser()
+    private TreeBrowserControl CreateTreeBrowser()
     {
-        TreeBrowser result = null;
-        _TreeBrowserTWFactory.ShowToolWindow(c => result = c.Content, true);
+        TreeBrowserControl result = null;
+        _TreeBrowserTWFactory.ShowToolWindow(c => result = c.HostedControl, true);
         return result;
     }
 

@@ -288,6 +288,14 @@ public class ToolWindowAdapter<_Control> : IToolWindowBase where _Control : Syst
         }
     }
 
+    bool IToolWindowBase.IsEnabled
+    {
+        get
+        {
+            return Control.IsEnabled;
+        }
+    }
+
     ToolWindowIcon IToolWindowBase.IconIndex
     {
         get

@@ -2,7 +2,7 @@ using System;
 
 namespace GalleRio.GUI
 {
-	public enum ToolWindowIcon { Tux, ConsoleOld, Logcat, Embedded, Vgdb, Comport, FileManager, Profiler, Console, Lens, Find, Graph, Tree, Memory, Timer };
+	public enum ToolWindowIcon { Tux, ConsoleOld, Logcat, Embedded, Vgdb, Comport, FileManager, Profiler, Console, Lens, Find, Graph, Tree, Memory, Timer, RunningScript, Information, RealTimeWatch };
 
 	public interface IToolWindowBase
 	{
@@ -10,6 +10,7 @@ namespace GalleRio.GUI
 		event EventHandler TextChanged;
 		ToolWindowIcon IconIndex { get; }
 		bool IsEnabled { get; }
+		bool VisibleTabToolWindow { get; }
 		void OnToolWindowActivating();
 		void OnWindowDisablingFromArbitraryThread();
 		void OnShownViaMenuCommand();
