@@ -10,4 +10,15 @@ public static class ErrorReporter
 	{
 		ObraVik.DiagnosticsLog.ReportException(ex, "ObraVik");
 	}
+
+	/// <summary>
+	/// Reports a failure the user should know of: shown by the shell when the package is loaded,
+	/// otherwise written to the diagnostics log.
+	/// </summary>
+	public static void ReportException(Exception ex, string message = null)
+	{
+		ObraVik.DiagnosticsLog.ReportException(ex, message ?? "ObraVik");
+		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
+			System.Windows.Forms.MessageBox.Show((message != null ? message + ": " : "") + ex.Message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+	}
 }

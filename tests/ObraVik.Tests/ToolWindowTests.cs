@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
+using AlviVia;
 using GalleRio.GUI;
 using Xunit;
 
@@ -43,6 +46,120 @@ namespace ObraVik.Tests
                 Assert.True(tree.HostedControl.Visible);
                 form.Close();
             }
+        }
+    }
+
+    // The memory editor's document model and its shared caret, as FastBlockEditor drives them (the
+    // editor itself is WPF). Positions here are columns of one line of one-byte hex items.
+    public class MemoryEditorTests
+    {
+        class Column : IAbstractCursorPosition
+        {
+            public int Value;
+            public IAbstractCursorPosition Move(CursorMoveKind kind)
+            {
+                return kind == CursorMoveKind.Left ? new Column { Value = Value - 3 } : kind == CursorMoveKind.Right ? new Column { Value = Value + 3 } : null;
+            }
+            public IAbstractCursorPosition AdjustPositionFromMouseAction(MouseCursorActionKind kind)
+            {
+                return kind == MouseCursorActionKind.AfterEdit ? new Column { Value = Value / 3 * 3 + 3 } : this;
+            }
+            public int CompareTo(IAbstractCursorPosition right) => Value.CompareTo(((Column)right).Value);
+        }
+
+        class Carets : IBlockEditorCaretManager
+        {
+            public void EnsureLocationVisible(IAbstractCursorPosition coord) { }
+            public IAbstractCursorPosition ParseCursorPosition(int line, int col) => new Column { Value = col };
+            public BlockDocument.Coordinates TranslateCursorPosition(IAbstractCursorPosition pos) => new BlockDocument.Coordinates(0, ((Column)pos).Value);
+            public AbstractCursorRange HandleDoubleClick(IAbstractCursorPosition coord) => null;
+            public bool CopyToClipboard(BlockDocument doc, AbstractCursorRange range) => false;
+            public bool InsertSpacesBetweenCopiedRuns => true;
+            public bool TryHandleTextWithActiveSelection(AbstractCursorRange range, string text) => false;
+        }
+
+        // Overwrites hex digits of the run and writes the byte once the caret leaves it.
+        class HexEdits : IBlockEditorEditManager, IPendingBlockEdit
+        {
+            public Dictionary<ulong, byte> Written = new Dictionary<ulong, byte>();
+            BlockDocument.Run _Run;
+            char[] _Text;
+            public IPendingBlockEdit ActiveEdit { get; private set; }
+            public void HandleKey(char key, BlockDocument.Run run)
+            {
+                if (Uri.IsHexDigit(key))
+                {
+                    _Run = run;
+                    _Text = run.Text.ToCharArray();
+                    ActiveEdit = this;
+                }
+            }
+            public void CancelEdit() => ActiveEdit = null;
+            public string AlignedText => new string(_Text);
+            public ulong RunAddress => _Run.Address;
+            public void HandleKey(char key, ref int offsetInRun)
+            {
+                _Text[offsetInRun] = key;
+                if (++offsetInRun < _Text.Length)
+                    return;
+                Written[_Run.Address] = Convert.ToByte(AlignedText, 16);
+                ActiveEdit = null;
+            }
+        }
+
+        static BlockDocument HexLine(params byte[] bytes)
+        {
+            var line = new BlockDocument.Line();
+            for (int i = 0; i < bytes.Length; i++)
+                line.Runs.Add(new BlockDocument.Run { Address = 0x1000 + (ulong)i, Text = bytes[i].ToString("x2"), RightPadding = i < bytes.Length - 1 ? 1 : 0 });
+            return new BlockDocument { Lines = { line } };
+        }
+
+        [Fact]
+        public void TypedDigitsEditTheItemUnderTheCaretAndMoveToTheNextOneOnCommit()
+        {
+            var doc = HexLine(0x00, 0xff, 0x10);
+            var edits = new HexEdits();
+            IAbstractCursorPosition caret = new Column { Value = 3 };
+
+            caret = doc.HandleTypedChar('a', caret, new Carets(), edits);
+            Assert.Equal(4, ((Column)caret).Value);
+            Assert.Equal("00 af 10", doc.GetLineText(0, edits.ActiveEdit));
+            Assert.Empty(edits.Written);
+
+            caret = doc.HandleTypedChar('b', caret, new Carets(), edits);
+            Assert.Equal(0xab, edits.Written[0x1001]);
+            Assert.Null(edits.ActiveEdit);
+            Assert.Equal(6, ((Column)caret).Value);
+
+            // Padding belongs to no item: nothing is edited there, and keys no edit accepts do nothing.
+            Assert.Null(doc.FindRun(new BlockDocument.Coordinates(0, 2), out _, out _));
+            Assert.Equal(2, ((Column)doc.HandleTypedChar('1', new Column { Value = 2 }, new Carets(), edits)).Value);
+            Assert.Equal(6, ((Column)doc.HandleTypedChar('x', caret, new Carets(), edits)).Value);
+            Assert.Single(edits.Written);
+        }
+
+        [Fact]
+        public void SharedCaretExtendsAndCollapsesTheSelectionForEveryEditorUsingIt()
+        {
+            var shared = new SharedSelectionManager();
+            int moves = 0;
+            shared.CursorMoved += (s, e) => moves++;
+            shared.SetCursor(new Column { Value = 6 }, false);
+            Assert.Null(shared.SelectedRange);
+
+            shared.MoveCursor(CursorMoveKind.Left, true);
+            shared.MoveCursor(CursorMoveKind.Left, true);
+            var range = shared.SelectedRange;
+            Assert.Equal(new[] { 0, 6 }, new[] { ((Column)range.Start).Value, ((Column)range.End).Value });
+            Assert.True(range.Contains(new Column { Value = 3 }));
+            Assert.False(range.Contains(new Column { Value = 6 }));
+
+            shared.MoveCursor(CursorMoveKind.Right, true);
+            shared.MoveCursor(CursorMoveKind.Right, true);
+            Assert.False(shared.Selection.Active);
+            shared.MoveCursor(CursorMoveKind.Up, true);
+            Assert.Equal(5, moves);
         }
     }
 }

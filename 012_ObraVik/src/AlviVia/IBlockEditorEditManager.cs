@@ -24,5 +24,5 @@ namespace AlviVia
 		ulong RunAddress { get; } 
 	}
 
-	public enum MouseCursorActionKind { Click, BeginSelecting, SelectForward, SelectBackward, AfterEdit }
+	public enum MouseCursorActionKind { Click, BeginSelecting, SelectForward, SelectBackward, BeforeEdit, AfterEdit }
 }

@@ -78,6 +78,11 @@ namespace AlviVia
             edtHex.EditManager = new HexEditManager(_Controller, FormatWrapper);
             edtText.EditManager = new TextEditManager(_Controller, FormatWrapper);
 
+            // The hex and text columns show one caret and selection.
+            var selection = new SharedSelectionManager();
+            selection.CursorMoved += SharedSelectionManager_CursorMoved;
+            edtHex.SelectionManager = edtText.SelectionManager = selection;
+
             FormatWrapper.PropertyChanged += (s, e) =>
             {
                 RecomputeLayout();
@@ -1167,7 +1172,7 @@ namespace AlviVia
                 key = Char.ToLower(key);
                 // Hex typing edits digits in place only for integer widths; other formats and
                 // floats use free typing that is parsed on commit.
-                if (_Format.DataFormat == MemoryWindowDataFormat.Hex && _Format.DataWidth != MemoryWindowDataWidth.Float && _Format.DataWidth != MemoryWindowDataWidth.Double)
+                if (_Format.DataFormat == MemoryWindowDataFormat.Hexadecimal && _Format.DataWidth != MemoryWindowDataWidth.Float && _Format.DataWidth != MemoryWindowDataWidth.Double)
                 {
                     if ((key >= 'a' && key <= 'f') || (key >= '0' && key <= '9') || key == ' ')
                         ActiveEdit = new HexEdit(this, run);
@@ -1220,18 +1225,18 @@ namespace AlviVia
                         byte[] parsedValue;
                         switch (_Manager._Format.DataWidth)
                         {
-                            case MemoryWindowDataWidth.Byte:
+                            case MemoryWindowDataWidth.OneByte:
                                 // Values are parsed from the typed hex text and written in the
                                 // byte order of BitConverter.
                                 parsedValue = new[] { byte.Parse(AlignedText, System.Globalization.NumberStyles.HexNumber) };
                                 break;
-                            case MemoryWindowDataWidth.Short:
+                            case MemoryWindowDataWidth.TwoBytes:
                                 parsedValue = BitConverter.GetBytes(UInt16.Parse(AlignedText, System.Globalization.NumberStyles.HexNumber));
                                 break;
-                            case MemoryWindowDataWidth.Int:
+                            case MemoryWindowDataWidth.FourBytes:
                                 parsedValue = BitConverter.GetBytes(UInt32.Parse(AlignedText, System.Globalization.NumberStyles.HexNumber));
                                 break;
-                            case MemoryWindowDataWidth.Long:
+                            case MemoryWindowDataWidth.EightBytes:
                                 parsedValue = BitConverter.GetBytes(UInt64.Parse(AlignedText, System.Globalization.NumberStyles.HexNumber));
                                 break;
                             default:
@@ -1309,16 +1314,16 @@ namespace AlviVia
                             {
                                 switch (_Format.DataWidth)
                                 {
-                                    case MemoryWindowDataWidth.Byte:
+                                    case MemoryWindowDataWidth.OneByte:
                                         encodedItem = new[] { byte.Parse(str) };
                                         break;
-                                    case MemoryWindowDataWidth.Short:
+                                    case MemoryWindowDataWidth.TwoBytes:
                                         encodedItem = BitConverter.GetBytes(ushort.Parse(str));
                                         break;
-                                    case MemoryWindowDataWidth.Int:
+                                    case MemoryWindowDataWidth.FourBytes:
                                         encodedItem = BitConverter.GetBytes(uint.Parse(str));
                                         break;
-                                    case MemoryWindowDataWidth.Long:
+                                    case MemoryWindowDataWidth.EightBytes:
                                         encodedItem = BitConverter.GetBytes(ulong.Parse(str));
                                         break;
                                 }
@@ -1327,18 +1332,18 @@ namespace AlviVia
                             {
                                 switch (_Format.DataWidth)
                                 {
-                                    case MemoryWindowDataWidth.Byte:
+                                    case MemoryWindowDataWidth.OneByte:
                                         // Signed bytes go through int so negative values fit;
                                         // values outside byte range wrap.
                                         encodedItem = new[] { (byte)int.Parse(str) };
                                         break;
-                                    case MemoryWindowDataWidth.Short:
+                                    case MemoryWindowDataWidth.TwoBytes:
                                         encodedItem = BitConverter.GetBytes(Int16.Parse(str));
                                         break;
-                                    case MemoryWindowDataWidth.Int:
+                                    case MemoryWindowDataWidth.FourBytes:
                                         encodedItem = BitConverter.GetBytes(Int32.Parse(str));
                                         break;
-                                    case MemoryWindowDataWidth.Long:
+                                    case MemoryWindowDataWidth.EightBytes:
                                         encodedItem = BitConverter.GetBytes(Int64.Parse(str));
                                         break;
                                 }
@@ -1425,7 +1430,7 @@ namespace AlviVia
                         byte[] rawBytes;
                         switch (_Manager._Format.TextFormat)
                         {
-                            case MemoryWindowTextFormat.Utf16:
+                            case MemoryWindowTextFormat.Unicode:
                                 rawBytes = Encoding.Unicode.GetBytes(_NewText);
                                 break;
                             default:

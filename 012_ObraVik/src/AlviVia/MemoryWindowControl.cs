@@ -80,11 +80,11 @@ namespace AlviVia
                 // stepping through memory still advances.
                 switch (_Format.DataWidth)
                 {
-                    case MemoryWindowDataWidth.Byte: return 1;
-                    case MemoryWindowDataWidth.Int16: return 2;
-                    case MemoryWindowDataWidth.Int32:
+                    case MemoryWindowDataWidth.OneByte: return 1;
+                    case MemoryWindowDataWidth.TwoBytes: return 2;
+                    case MemoryWindowDataWidth.FourBytes:
                     case MemoryWindowDataWidth.Float: return 4;
-                    case MemoryWindowDataWidth.Int64:
+                    case MemoryWindowDataWidth.EightBytes:
                     case MemoryWindowDataWidth.Double: return 8;
                     default: return 1;
                 }
@@ -100,7 +100,7 @@ namespace AlviVia
             get
             {
                 var fmt = _Format.TextFormat;
-                if (fmt == MemoryWindowTextFormat.UnicodeUtf16)
+                if (fmt == MemoryWindowTextFormat.Unicode)
                     return 2;
                 return 1;
             }
@@ -115,13 +115,13 @@ namespace AlviVia
         {
             switch(_Format.DataWidth)
             {
-                case MemoryWindowDataWidth.Byte:
+                case MemoryWindowDataWidth.OneByte:
                     return signed ? -128 : 255;
-                case MemoryWindowDataWidth.Int16:
+                case MemoryWindowDataWidth.TwoBytes:
                     return signed ? (object)short.MinValue :(object) ushort.MaxValue;
-                case MemoryWindowDataWidth.Int32:
+                case MemoryWindowDataWidth.FourBytes:
                     return signed ? (object)int.MinValue : (object)uint.MaxValue;
-                case MemoryWindowDataWidth.Int64:
+                case MemoryWindowDataWidth.EightBytes:
                     return signed ? (object)long.MinValue : (object)ulong.MaxValue;
                 case MemoryWindowDataWidth.Float:
                     return float.MinValue;
@@ -219,13 +219,13 @@ namespace AlviVia
             {
                 // Bytes are always returned unsigned, even when the format is Signed, so 0xFF
                 // shows as 255 rather than -1.
-                case MemoryWindowDataWidth.Byte:
+                case MemoryWindowDataWidth.OneByte:
                     return bytes[offset];
-                case MemoryWindowDataWidth.Int16:
+                case MemoryWindowDataWidth.TwoBytes:
                     return _Format.DataFormat == MemoryWindowDataFormat.Signed ? (object)BitConverter.ToInt16(bytes, offset) :(object)BitConverter.ToUInt16(bytes, offset);
-                case MemoryWindowDataWidth.Int32:
+                case MemoryWindowDataWidth.FourBytes:
                     return _Format.DataFormat == MemoryWindowDataFormat.Signed ? (object)BitConverter.ToInt32(bytes, offset) : (object)BitConverter.ToUInt32(bytes, offset);
-                case MemoryWindowDataWidth.Int64:
+                case MemoryWindowDataWidth.EightBytes:
                     return _Format.DataFormat == MemoryWindowDataFormat.Signed ? (object)BitConverter.ToInt64(bytes, offset) : (object)BitConverter.ToUInt64(bytes, offset);
                 case MemoryWindowDataWidth.Double:
                     return BitConverter.ToDouble(bytes, offset);
@@ -238,7 +238,7 @@ namespace AlviVia
         public char[] ConvertToChars(byte[] bytes, int offset)
         {
             var t = _Format.TextFormat;
-            if (t == MemoryWindowTextFormat.UnicodeUtf16)
+            if (t == MemoryWindowTextFormat.Unicode)
             {
                 // With byte-wide items, a UTF-16 character spans two items. Only even offsets that
                 // have a following byte produce a character, so each pair is decoded once and not
