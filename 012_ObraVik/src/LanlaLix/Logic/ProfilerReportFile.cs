@@ -148,8 +148,8 @@ namespace LanlaLix.Logic
 			if (s.Read(layoutInfo, 0, layoutInfo.Length) != layoutInfo.Length)
 				throw new Exception("Cannot read profiler report header");
 
-			// The decoded string still ends with the NUL byte that was written after the name.
-			projectName = Encoding.UTF8.GetString(layoutInfo);
+			// The NUL byte written after the name is not part of it.
+			projectName = Encoding.UTF8.GetString(layoutInfo).TrimEnd('\0');
 		}
 
 		public ProfilerReportFile(string filePath)

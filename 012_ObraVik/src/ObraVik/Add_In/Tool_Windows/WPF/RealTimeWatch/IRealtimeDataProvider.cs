@@ -1,6 +1,5 @@
 using System;
 using ObraVikExpressions;
-using GalleRio.BSPEngine;
 using GalleRio;
 using ObraVikExtensibility;
 using System.ComponentModel;
