@@ -47,6 +47,9 @@ namespace LanlaLix.Logic
 				Node child;
 				if (!node.Children.TryGetValue(key, out child))
 				{
+					// The report saves the string table before the trees: names go into it as they come.
+					_Strings.GetID(frame.FunctionName);
+					_Strings.GetID(frame.SourceFile);
 					child = new Node { Info = frame, Type = _ByLine ? CallTreeNodeType.Line : CallTreeNodeType.Function };
 					if (!_ByLine)
 					{
