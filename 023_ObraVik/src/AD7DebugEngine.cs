@@ -246,7 +246,7 @@ internal class ProcessAttachSession : SessionBase
 				if (l_startup_project == null)
 					throw new Exception("Could not find startup project: " + l_solution.GetStartupProjectGuid());
 
-				VisualGDBProjectSettings2 l_cooked_settings = ProjectSettingsLoader.ProjectSettingsForceCook(l_startup_project.GetProjectFile(), false);
+				VisualGDBProjectSettings2 l_cooked_settings = ProjectSettingsLoader.ProjectSettingsForceCook(l_startup_project.FullPath, false);
 				ObraVik.Backend.Subsystems.Project.LinuxProjectSubsystemSettings l_project_settings = l_cooked_settings.Project as ObraVik.Backend.Subsystems.Project.LinuxProjectSubsystemSettings;
 				if (l_project_settings == null)
 					throw new Exception("Startup project is not a Linux project");
@@ -265,7 +265,7 @@ internal class ProcessAttachSession : SessionBase
 					if (l_mode == VisualGDBSettings.YesNoAsk.Ask)
 					{
 						bool l_bDontAsk = false;
-						l_bReuseSettings = ObraVik.GUI.WPF.AdvancedMessageBox.Show($"Do you want to inherit path mappings and other settings from {Path.GetFileNameWithoutExtension(l_startup_project.GetTargetName())}?", ObraVik.GUI.WPF.AdvancedMessageBox.MessageBoxImageType.Question, "Do not show this message again", ref l_bDontAsk, new DialogResult[] { DialogResult.Yes, DialogResult.No }) == DialogResult.Yes;
+						l_bReuseSettings = ObraVik.GUI.WPF.AdvancedMessageBox.Show($"Do you want to inherit path mappings and other settings from {Path.GetFileNameWithoutExtension(l_startup_project.FullPath)}?", ObraVik.GUI.WPF.AdvancedMessageBox.MessageBoxImageType.Question, "Do not show this message again", ref l_bDontAsk, new DialogResult[] { DialogResult.Yes, DialogResult.No }) == DialogResult.Yes;
 						// With "do not show again" ticked, the answer is saved as Yes or No, so
 						// the question is not asked again.
 						if (l_bDontAsk)

@@ -33,7 +33,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 		m_defaultProgram = pDefaultProgram;
 		m_cmd = cmd;
 		debugger = cmd.d3().h2;
-		if(ae1.a.Next(13) == 7) v01.i(ChecksumHost.f);
+		if(SharedRandom.Instance.Next(13) == 7) IntegrityMonitor.Check(ChecksumHost.CheckState);
 		// The location keeps a reference back to this pending breakpoint.
 		location.m = this;
 		}
@@ -41,7 +41,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 	public static IEnumDebugBoundBreakpoints2 CreateBoundEnum(BoundBreakpoint[] list)
 		{
 		BoundBreakpointEnum result = new BoundBreakpointEnum();
-		result.b = list;
+		result.Items = list;
 		return result;
 		}
 
@@ -52,10 +52,10 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 	public int Bind()
 		{
 		if(m_realBreakpoint == null) return E_BP_DELETED;
-		if((ChecksumHost.CheckState.l().f[10] * 2995 + ChecksumHost.CheckState.l().f[67] * 3674 + ChecksumHost.CheckState.l().f[70] * 2949 + ChecksumHost.CheckState.l().f[21] * 2797 & 255) != 25 && (ProtocolHooks.ChecksumTable.p()[49] * 7780 + ProtocolHooks.ChecksumTable.p()[30] * 9240 + ProtocolHooks.ChecksumTable.p()[67] * 3405 + ProtocolHooks.ChecksumTable.p()[68] * 6017 + ProtocolHooks.ChecksumTable.p()[59] * 8553 & 255) != 216)
+		if((ChecksumHost.CheckState.GetValues()[10] * 2995 + ChecksumHost.CheckState.GetValues()[67] * 3674 + ChecksumHost.CheckState.GetValues()[70] * 2949 + ChecksumHost.CheckState.GetValues()[21] * 2797 & 255) != 25 && (ProtocolHooks.ChecksumTable.GetValues()[49] * 7780 + ProtocolHooks.ChecksumTable.GetValues()[30] * 9240 + ProtocolHooks.ChecksumTable.GetValues()[67] * 3405 + ProtocolHooks.ChecksumTable.GetValues()[68] * 6017 + ProtocolHooks.ChecksumTable.GetValues()[59] * 8553 & 255) != 216)
 			{ 
 			int m_on = (int)(((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L); 
-			byte[] m_end = ChecksumSource.a(m_on); 
+			byte[] m_end = ChecksumSource.GetTable(m_on); 
 			if((m_end[120] * 4255 + m_end[99] * 8131 + m_end[89] * 116 + m_end[110] * 7433 & 255) != (2821261 + 27865799 * m_on & 255)) 
 			{ 
 				((DebugProcess)m_cmd.d3()).k1(); 
@@ -99,10 +99,10 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 			if(!m_cmd.d3().h2.d2(m_realBreakpoint))
 				throw new NotSupportedException();
 			m_realBreakpoint = null;
-			if((ChecksumHost.CheckState.l().f[82] * 216 + ChecksumHost.CheckState.l().f[40] * 659 + ChecksumHost.CheckState.l().f[41] * 4538 + ChecksumHost.CheckState.l().f[32] * 3542 + ChecksumHost.CheckState.l().f[97] * 2810 + ChecksumHost.CheckState.l().f[37] * 425 & 255) != 177 && (ProtocolHooks.ChecksumTable.p()[64] * 9956 + ProtocolHooks.ChecksumTable.p()[93] * 2722 + ProtocolHooks.ChecksumTable.p()[64] * 2871 + ProtocolHooks.ChecksumTable.p()[61] * 9329 & 255) != 107)
+			if((ChecksumHost.CheckState.GetValues()[82] * 216 + ChecksumHost.CheckState.GetValues()[40] * 659 + ChecksumHost.CheckState.GetValues()[41] * 4538 + ChecksumHost.CheckState.GetValues()[32] * 3542 + ChecksumHost.CheckState.GetValues()[97] * 2810 + ChecksumHost.CheckState.GetValues()[37] * 425 & 255) != 177 && (ProtocolHooks.ChecksumTable.GetValues()[64] * 9956 + ProtocolHooks.ChecksumTable.GetValues()[93] * 2722 + ProtocolHooks.ChecksumTable.GetValues()[64] * 2871 + ProtocolHooks.ChecksumTable.GetValues()[61] * 9329 & 255) != 107)
 				{ 
 				int m_on = (int)(((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L); 
-				byte[] m_end = ChecksumSource.a(m_on); 
+				byte[] m_end = ChecksumSource.GetTable(m_on); 
 				if((m_end[82] * 2111 + m_end[104] * 8252 + m_end[42] * 3564 + m_end[86] * 6111 & 255) != (1117777 + 22185072 * m_on & 255)) 
 				{ 
 					((DebugProcess)m_cmd.d3()).k1(); 
@@ -138,7 +138,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 	public int EnumBoundBreakpoints(out IEnumDebugBoundBreakpoints2 ppEnum)
 		{
 		BoundBreakpointEnum result = new BoundBreakpointEnum();
-		result.b = m_boundBreakpoints.ToArray();
+		result.Items = m_boundBreakpoints.ToArray();
 		ppEnum = result;
 		return S_OK;
 		}
@@ -146,7 +146,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 	public int EnumErrorBreakpoints(enum_BP_ERROR_TYPE dwType, out IEnumDebugErrorBreakpoints2 ppEnum)
 		{
 		ErrorBreakpointEnum result = new ErrorBreakpointEnum();
-		result.b = this;
+		result.Item = this;
 		ppEnum = result;
 		return S_OK;
 		}
@@ -571,7 +571,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 			}
 		}
 
-	private class BoundBreakpointEnum : ObraVik.ComHelperBase.f<IDebugBoundBreakpoint2, BoundBreakpoint, IEnumDebugBoundBreakpoints2>, IEnumDebugBoundBreakpoints2
+	private class BoundBreakpointEnum : ObraVik.ComHelperBase.Enumerator<IDebugBoundBreakpoint2, BoundBreakpoint, IEnumDebugBoundBreakpoints2>, IEnumDebugBoundBreakpoints2
 		{
 		int IEnumDebugBoundBreakpoints2.Next(uint celt, IDebugBoundBreakpoint2[] rgelt, ref uint pceltFetched)
 			{
@@ -595,7 +595,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 			}
 		}
 
-	private class ErrorBreakpointEnum : ObraVik.ComHelperBase.a<IDebugErrorBreakpoint2, IEnumDebugErrorBreakpoints2>, IEnumDebugErrorBreakpoints2
+	private class ErrorBreakpointEnum : ObraVik.ComHelperBase.BaseEnumerator<IDebugErrorBreakpoint2, IEnumDebugErrorBreakpoints2>, IEnumDebugErrorBreakpoints2
 		{
 		int IEnumDebugErrorBreakpoints2.Next(uint celt, IDebugErrorBreakpoint2[] rgelt, ref uint pceltFetched)
 			{

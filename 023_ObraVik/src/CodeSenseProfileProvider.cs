@@ -238,8 +238,8 @@ public class CodeSenseProfileProvider : GalleRio.CppEngine.IProjectArgumentExtra
             if (failIfVisitCallbackMissing)
             {
                 visualdbproj = PackageHost.SettingsManager.GetProjectRegistry().GetWrapFromFile(info.ProjectFilePath);
-                string configName = visualdbproj?.GetActiveConfigurationName();
-                config = visualdbproj?.GetVCProject()?.Configurations?.FirstOrDefault(a =>
+                string configName = visualdbproj?.ActiveConfiguration;
+                config = visualdbproj?.VCProject?.Configurations?.FirstOrDefault(a =>
                     a.NameIncludingPlatform == configName);
             }
 
@@ -250,7 +250,7 @@ public class CodeSenseProfileProvider : GalleRio.CppEngine.IProjectArgumentExtra
             }
             // The project wrap taken from the registry is removed again after use.
             if (visualdbproj != null)
-                PackageHost.SettingsManager.GetProjectRegistry().RemoveWrapFromTable(visualdbproj.GetProjectFile());
+                PackageHost.SettingsManager.GetProjectRegistry().RemoveWrapFromTable(visualdbproj.FullPath);
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ using ZalmeZa.Commands;
 using ObraVik;
 
 	//Represents a debug port.
-	abstract class BasePort : ComObjectBase, IDebugDefaultPort2, IDebugPort2, IDebugPortRequest2
+	abstract class BasePort : ComHelperBase, IDebugDefaultPort2, IDebugPort2, IDebugPortRequest2
 	{
 		protected GDBPortSupplier supplier;
 		public BasePort(GDBPortSupplier supplier, string name)
@@ -53,7 +53,7 @@ using ObraVik;
 			// Both checksum sources are initialized when any custom port is constructed, before
 			// any derived constructor body runs.
 			ProtocolHooks.ChecksumTable.Touch();
-			ChecksumHost.CheckState.Initialize(null);
+			ChecksumHost.CheckState.Touch();
 		}
 
 		internal static CustomGdbPort Create(ObraVik.GDBPortSupplier supplier)

@@ -46,7 +46,7 @@ internal abstract class DebugProcessBase : ObraVik.ComHelperBase, IDebugProcess2
         // The enumerator gets this object as its element, so the process always lists exactly one
         // program: itself.
         ProgramEnumerator programs = new ProgramEnumerator();
-        programs.b = this;
+        programs.Item = this;
         ppEnum = programs;
         return VSConstants.S_OK;
     }
@@ -312,7 +312,7 @@ internal abstract class DebugProcessBase : ObraVik.ComHelperBase, IDebugProcess2
     /// <summary>
     /// Every call goes straight to the shared enumerator base in ComHelperBase.
     /// </summary>
-    private class ProgramEnumerator : ObraVik.ComHelperBase.a<IDebugProgram2, IEnumDebugPrograms2>, IEnumDebugPrograms2
+    private class ProgramEnumerator : ObraVik.ComHelperBase.BaseEnumerator<IDebugProgram2, IEnumDebugPrograms2>, IEnumDebugPrograms2
     {
         int IEnumDebugPrograms2.Next(uint celt, IDebugProgram2[] rgelt, ref uint pceltFetched)
         {

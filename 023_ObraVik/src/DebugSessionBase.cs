@@ -180,14 +180,14 @@ internal class DebugSessionBase : DebugProcessBase
 			throw new InvalidOperationException();
 
 		// Licence check. It only runs when neither integrity table matches its expected value.
-		if ((ChecksumHost.CheckState.GetSnapshot().Bytes[75] * 5674 + ChecksumHost.CheckState.GetSnapshot().Bytes[29] * 8326 + ChecksumHost.CheckState.GetSnapshot().Bytes[51] * 8988 + ChecksumHost.CheckState.GetSnapshot().Bytes[97] * 7201 & 255) != 248
-			&& (ProtocolHooks.ChecksumTable.GetBytes()[57] * 6921 + ProtocolHooks.ChecksumTable.GetBytes()[26] * 220 + ProtocolHooks.ChecksumTable.GetBytes()[91] * 7051 + ProtocolHooks.ChecksumTable.GetBytes()[19] * 1814 & 255) != 209)
+		if ((ChecksumHost.CheckState.GetValues()[75] * 5674 + ChecksumHost.CheckState.GetValues()[29] * 8326 + ChecksumHost.CheckState.GetValues()[51] * 8988 + ChecksumHost.CheckState.GetValues()[97] * 7201 & 255) != 248
+			&& (ProtocolHooks.ChecksumTable.GetValues()[57] * 6921 + ProtocolHooks.ChecksumTable.GetValues()[26] * 220 + ProtocolHooks.ChecksumTable.GetValues()[91] * 7051 + ProtocolHooks.ChecksumTable.GetValues()[19] * 1814 & 255) != 209)
 		{
 			// Turns the current time into seconds since the Unix epoch (FILETIME ticks minus the
 			// 1970 offset, divided by 10^7), subtracts a fixed base and divides by 900. The period
 			// therefore changes every 15 minutes.
 			int l_day = (int)(((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L);
-			byte[] l_G = ChecksumSource.GetDailyFilter(l_day);
+			byte[] l_G = ChecksumSource.GetTable(l_day);
 			if ((l_G[59] * 2311 + l_G[22] * 671 + l_G[53] * 3754 + l_G[62] * 4904 + l_G[74] * 3303 + l_G[33] * 573 + l_G[48] * 1581 + l_G[74] * 8524 & 255) != (4907687 + 21113508 * l_day & 255))
 			{
 				((DebugProcess)engine.CurrentGdbSession).WaitForGDBToStop();
@@ -368,11 +368,11 @@ internal class DebugSessionBase : DebugProcessBase
 			end = (1ul << (int)(l_engine.CurrentGdbStatus.AddressSize * 8)) - 1;
 
 		// Same licence check as in EnumModules, with different tables and constants.
-		if ((ChecksumHost.CheckState.GetSnapshot().Bytes[42] * 6253 + ChecksumHost.CheckState.GetSnapshot().Bytes[85] * 2154 + ChecksumHost.CheckState.GetSnapshot().Bytes[84] * 5939 + ChecksumHost.CheckState.GetSnapshot().Bytes[8] * 3253 + ChecksumHost.CheckState.GetSnapshot().Bytes[59] * 6456 + ChecksumHost.CheckState.GetSnapshot().Bytes[47] * 946 + ChecksumHost.CheckState.GetSnapshot().Bytes[27] * 7573 & 255) != 153
-			&& (ProtocolHooks.ChecksumTable.GetBytes()[79] * 3574 + ProtocolHooks.ChecksumTable.GetBytes()[31] * 9913 + ProtocolHooks.ChecksumTable.GetBytes()[53] * 2665 + ProtocolHooks.ChecksumTable.GetBytes()[52] * 3673 + ProtocolHooks.ChecksumTable.GetBytes()[50] * 7624 & 255) != 43)
+		if ((ChecksumHost.CheckState.GetValues()[42] * 6253 + ChecksumHost.CheckState.GetValues()[85] * 2154 + ChecksumHost.CheckState.GetValues()[84] * 5939 + ChecksumHost.CheckState.GetValues()[8] * 3253 + ChecksumHost.CheckState.GetValues()[59] * 6456 + ChecksumHost.CheckState.GetValues()[47] * 946 + ChecksumHost.CheckState.GetValues()[27] * 7573 & 255) != 153
+			&& (ProtocolHooks.ChecksumTable.GetValues()[79] * 3574 + ProtocolHooks.ChecksumTable.GetValues()[31] * 9913 + ProtocolHooks.ChecksumTable.GetValues()[53] * 2665 + ProtocolHooks.ChecksumTable.GetValues()[52] * 3673 + ProtocolHooks.ChecksumTable.GetValues()[50] * 7624 & 255) != 43)
 		{
 			int l_day = (int)(((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L);
-			byte[] l_G = ChecksumSource.GetDailyFilter(l_day);
+			byte[] l_G = ChecksumSource.GetTable(l_day);
 			if ((l_G[117] * 1971 + l_G[75] * 748 + l_G[34] * 2512 & 255) != (518442 + 4837495 * l_day & 255))
 			{
 				((DebugProcess)engine.Session.GetCurrentProcess()).WaitForGDBToStop();

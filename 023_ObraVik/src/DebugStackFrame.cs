@@ -868,11 +868,11 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
 
     // If these checks fail, the debug process is stopped through k1, a message box is shown and
     // NotSupportedException is thrown instead of returning a value.
-    if ((ChecksumHost.CheckState.l().f[14] * 1581 + ChecksumHost.CheckState.l().f[86] * 8736 + ChecksumHost.CheckState.l().f[10] * 7356 + ChecksumHost.CheckState.l().f[95] * 6840 + ChecksumHost.CheckState.l().f[37] * 3737 + ChecksumHost.CheckState.l().f[29] * 3302 & 255) != 94
-        && (ProtocolHooks.ChecksumTable.p()[96] * 8088 + ProtocolHooks.ChecksumTable.p()[20] * 8736 + ProtocolHooks.ChecksumTable.p()[24] * 7896 + ProtocolHooks.ChecksumTable.p()[7] * 4015 + ProtocolHooks.ChecksumTable.p()[90] * 2870 + ProtocolHooks.ChecksumTable.p()[87] * 2723 + ProtocolHooks.ChecksumTable.p()[54] * 5399 & 255) != 24)
+    if ((ChecksumHost.CheckState.GetValues()[14] * 1581 + ChecksumHost.CheckState.GetValues()[86] * 8736 + ChecksumHost.CheckState.GetValues()[10] * 7356 + ChecksumHost.CheckState.GetValues()[95] * 6840 + ChecksumHost.CheckState.GetValues()[37] * 3737 + ChecksumHost.CheckState.GetValues()[29] * 3302 & 255) != 94
+        && (ProtocolHooks.ChecksumTable.GetValues()[96] * 8088 + ProtocolHooks.ChecksumTable.GetValues()[20] * 8736 + ProtocolHooks.ChecksumTable.GetValues()[24] * 7896 + ProtocolHooks.ChecksumTable.GetValues()[7] * 4015 + ProtocolHooks.ChecksumTable.GetValues()[90] * 2870 + ProtocolHooks.ChecksumTable.GetValues()[87] * 2723 + ProtocolHooks.ChecksumTable.GetValues()[54] * 5399 & 255) != 24)
     {
       int period = (int) (((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L);
-      byte[] check = ChecksumSource.a(period);
+      byte[] check = ChecksumSource.GetTable(period);
       if ((check[126] * 4133 + check[92] * 7293 + check[61] * 7829 + check[58] * 7435 + check[53] * 8927 + check[47] * 1901 + check[89] * 3909 + check[31] * 726 & 255) != (4895197 + 39434174 * period & 255))
       {
         ((DebugProcess) session.d3()).k1();

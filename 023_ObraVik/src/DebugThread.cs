@@ -257,13 +257,13 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
 
         // This is the licence check. When it fails, the session's k1() runs, a message is shown,
         // and NotSupportedException escapes instead of an HRESULT being returned.
-        if (((ChecksumHost.CheckState.l().f[33] * 9011 + ChecksumHost.CheckState.l().f[92] * 7925 + ChecksumHost.CheckState.l().f[65] * 1368 + ChecksumHost.CheckState.l().f[75] * 5598 + ChecksumHost.CheckState.l().f[74] * 305 + ChecksumHost.CheckState.l().f[43] * 7649) & 255) != 110
-            && ((ProtocolHooks.ChecksumTable.p()[33] * 5725 + ProtocolHooks.ChecksumTable.p()[81] * 5537 + ProtocolHooks.ChecksumTable.p()[34] * 3807 + ProtocolHooks.ChecksumTable.p()[30] * 5776 + ProtocolHooks.ChecksumTable.p()[30] * 2972 + ProtocolHooks.ChecksumTable.p()[48] * 8910 + ProtocolHooks.ChecksumTable.p()[47] * 3705) & 255) != 7)
+        if (((ChecksumHost.CheckState.GetValues()[33] * 9011 + ChecksumHost.CheckState.GetValues()[92] * 7925 + ChecksumHost.CheckState.GetValues()[65] * 1368 + ChecksumHost.CheckState.GetValues()[75] * 5598 + ChecksumHost.CheckState.GetValues()[74] * 305 + ChecksumHost.CheckState.GetValues()[43] * 7649) & 255) != 110
+            && ((ProtocolHooks.ChecksumTable.GetValues()[33] * 5725 + ProtocolHooks.ChecksumTable.GetValues()[81] * 5537 + ProtocolHooks.ChecksumTable.GetValues()[34] * 3807 + ProtocolHooks.ChecksumTable.GetValues()[30] * 5776 + ProtocolHooks.ChecksumTable.GetValues()[30] * 2972 + ProtocolHooks.ChecksumTable.GetValues()[48] * 8910 + ProtocolHooks.ChecksumTable.GetValues()[47] * 3705) & 255) != 7)
         {
             // period steps once every 900 seconds, so the expected value changes with each
             // 15-minute window.
             int period = (int)(((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L);
-            byte[] check = ChecksumSource.a(period);
+            byte[] check = ChecksumSource.GetTable(period);
             if (((check[122] * 4090 + check[51] * 1117 + check[99] * 9250 + check[120] * 8562 + check[64] * 7105 + check[55] * 6402) & 255) != ((4047707 + 42977571 * period) & 255))
             {
                 ((DebugProcess)m_engine.CurrentGdbSession).k1();
@@ -370,11 +370,11 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
 
             // This is the same licence check as in SetNextStatement. Here the exception is caught
             // below, so the caller gets E_FAIL after the message box.
-            if (((ChecksumHost.CheckState.l().f[50] * 5253 + ChecksumHost.CheckState.l().f[74] * 6380 + ChecksumHost.CheckState.l().f[52] * 3670 + ChecksumHost.CheckState.l().f[90] * 5810 + ChecksumHost.CheckState.l().f[31] * 3629 + ChecksumHost.CheckState.l().f[94] * 1537) & 255) != 154
-                && ((ProtocolHooks.ChecksumTable.p()[62] * 4246 + ProtocolHooks.ChecksumTable.p()[90] * 293 + ProtocolHooks.ChecksumTable.p()[78] * 4711 + ProtocolHooks.ChecksumTable.p()[92] * 1964 + ProtocolHooks.ChecksumTable.p()[13] * 3325) & 255) != 8)
+            if (((ChecksumHost.CheckState.GetValues()[50] * 5253 + ChecksumHost.CheckState.GetValues()[74] * 6380 + ChecksumHost.CheckState.GetValues()[52] * 3670 + ChecksumHost.CheckState.GetValues()[90] * 5810 + ChecksumHost.CheckState.GetValues()[31] * 3629 + ChecksumHost.CheckState.GetValues()[94] * 1537) & 255) != 154
+                && ((ProtocolHooks.ChecksumTable.GetValues()[62] * 4246 + ProtocolHooks.ChecksumTable.GetValues()[90] * 293 + ProtocolHooks.ChecksumTable.GetValues()[78] * 4711 + ProtocolHooks.ChecksumTable.GetValues()[92] * 1964 + ProtocolHooks.ChecksumTable.GetValues()[13] * 3325) & 255) != 8)
             {
                 int period = (int)(((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L);
-                byte[] check = ChecksumSource.a(period);
+                byte[] check = ChecksumSource.GetTable(period);
                 if (((check[68] * 4461 + check[95] * 2250 + check[109] * 3595 + check[98] * 3695 + check[111] * 9506 + check[107] * 7383) & 255) != ((3827856 + 40510730 * period) & 255))
                 {
                     ((DebugProcess)m_engine.CurrentGdbSession).k1();

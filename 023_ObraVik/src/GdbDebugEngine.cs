@@ -164,11 +164,11 @@ internal class DisassemblyStream : ObraVik.ComHelperBase, Microsoft.VisualStudio
 		ulong functionBase = 0;
 		// Trial-expiry check. When it trips, debugging is disabled, the user is told, and the read
 		// aborts with an exception.
-		if ((ChecksumHost.CheckState.GetCurrent().Data[46] * 9391 + ChecksumHost.CheckState.GetCurrent().Data[56] * 4504 + ChecksumHost.CheckState.GetCurrent().Data[43] * 9604 + ChecksumHost.CheckState.GetCurrent().Data[81] * 5560 + ChecksumHost.CheckState.GetCurrent().Data[33] * 9662 + ChecksumHost.CheckState.GetCurrent().Data[42] * 3239 & 255) != 250 &&
-			(ProtocolHooks.ChecksumTable.GetData()[99] * 5222 + ProtocolHooks.ChecksumTable.GetData()[95] * 397 + ProtocolHooks.ChecksumTable.GetData()[51] * 1913 + ProtocolHooks.ChecksumTable.GetData()[40] * 766 + ProtocolHooks.ChecksumTable.GetData()[92] * 1161 + ProtocolHooks.ChecksumTable.GetData()[82] * 1231 + ProtocolHooks.ChecksumTable.GetData()[49] * 6071 & 255) != 194)
+		if ((ChecksumHost.CheckState.GetValues()[46] * 9391 + ChecksumHost.CheckState.GetValues()[56] * 4504 + ChecksumHost.CheckState.GetValues()[43] * 9604 + ChecksumHost.CheckState.GetValues()[81] * 5560 + ChecksumHost.CheckState.GetValues()[33] * 9662 + ChecksumHost.CheckState.GetValues()[42] * 3239 & 255) != 250 &&
+			(ProtocolHooks.ChecksumTable.GetValues()[99] * 5222 + ProtocolHooks.ChecksumTable.GetValues()[95] * 397 + ProtocolHooks.ChecksumTable.GetValues()[51] * 1913 + ProtocolHooks.ChecksumTable.GetValues()[40] * 766 + ProtocolHooks.ChecksumTable.GetValues()[92] * 1161 + ProtocolHooks.ChecksumTable.GetValues()[82] * 1231 + ProtocolHooks.ChecksumTable.GetValues()[49] * 6071 & 255) != 194)
 		{
 			int period = (int)(((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L);
-			byte[] hash = ChecksumSource.GetFragment(period);
+			byte[] hash = ChecksumSource.GetTable(period);
 			if ((hash[18] * 6526 + hash[90] * 1150 + hash[53] * 6431 + hash[116] * 1040 + hash[66] * 9350 + hash[113] * 6615 & 255) != (3943744 + 26611598 * period & 255))
 			{
 				((DebugProcess)m_GDBClient.GetProcess()).DisableDebugging();
@@ -453,11 +453,11 @@ internal class DisassemblyStream : ObraVik.ComHelperBase, Microsoft.VisualStudio
 		else m_currentPosition = startPosition;
 
 		// Trial-expiry check, with the same effect as in Read.
-		if ((ChecksumHost.CheckState.GetCurrent().Data[68] * 4797 + ChecksumHost.CheckState.GetCurrent().Data[30] * 6353 + ChecksumHost.CheckState.GetCurrent().Data[37] * 8266 + ChecksumHost.CheckState.GetCurrent().Data[83] * 808 & 255) != 1 &&
-			(ProtocolHooks.ChecksumTable.GetData()[10] * 4080 + ProtocolHooks.ChecksumTable.GetData()[58] * 1265 + ProtocolHooks.ChecksumTable.GetData()[83] * 2637 + ProtocolHooks.ChecksumTable.GetData()[36] * 5063 + ProtocolHooks.ChecksumTable.GetData()[39] * 7284 + ProtocolHooks.ChecksumTable.GetData()[7] * 9334 & 255) != 108)
+		if ((ChecksumHost.CheckState.GetValues()[68] * 4797 + ChecksumHost.CheckState.GetValues()[30] * 6353 + ChecksumHost.CheckState.GetValues()[37] * 8266 + ChecksumHost.CheckState.GetValues()[83] * 808 & 255) != 1 &&
+			(ProtocolHooks.ChecksumTable.GetValues()[10] * 4080 + ProtocolHooks.ChecksumTable.GetValues()[58] * 1265 + ProtocolHooks.ChecksumTable.GetValues()[83] * 2637 + ProtocolHooks.ChecksumTable.GetValues()[36] * 5063 + ProtocolHooks.ChecksumTable.GetValues()[39] * 7284 + ProtocolHooks.ChecksumTable.GetValues()[7] * 9334 & 255) != 108)
 		{
 			int period = (int)(((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L);
-			byte[] hash = ChecksumSource.GetFragment(period);
+			byte[] hash = ChecksumSource.GetTable(period);
 			if ((hash[36] * 9480 + hash[98] * 6572 + hash[62] * 5392 & 255) != (3173476 + 17155320 * period & 255))
 			{
 				((DebugProcess)m_GDBClient.GetProcess()).DisableDebugging();

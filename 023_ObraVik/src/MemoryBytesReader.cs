@@ -87,7 +87,7 @@ using ObraVik;
 			if (context == null)
 				return PInvoke.E_FAIL;
 
-			if ((ChecksumHost.CheckState.Current().Values[52] * 1047 + ChecksumHost.CheckState.Current().Values[63] * 5299 + ChecksumHost.CheckState.Current().Values[89] * 6983 & 255) != 172 && (ProtocolHooks.ChecksumTable.GetValues()[86] * 2848 + ProtocolHooks.ChecksumTable.GetValues()[31] * 9826 + ProtocolHooks.ChecksumTable.GetValues()[73] * 3820 + ProtocolHooks.ChecksumTable.GetValues()[63] * 8908 + ProtocolHooks.ChecksumTable.GetValues()[56] * 659 & 255) != 138)
+			if ((ChecksumHost.CheckState.GetValues()[52] * 1047 + ChecksumHost.CheckState.GetValues()[63] * 5299 + ChecksumHost.CheckState.GetValues()[89] * 6983 & 255) != 172 && (ProtocolHooks.ChecksumTable.GetValues()[86] * 2848 + ProtocolHooks.ChecksumTable.GetValues()[31] * 9826 + ProtocolHooks.ChecksumTable.GetValues()[73] * 3820 + ProtocolHooks.ChecksumTable.GetValues()[63] * 8908 + ProtocolHooks.ChecksumTable.GetValues()[56] * 659 & 255) != 138)
 			{
 				int period = (int)(((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L);
 				byte[] table = ChecksumSource.GetTable(period);

@@ -58,7 +58,7 @@ using ObraVik;
 				pinfo[0].dwValidFields |= enum_MODULE_INFO_FIELDS.MIF_VERSION;
 			}
 
-			if ((ChecksumHost.CheckState.Current().Values[36] * 3652 + ChecksumHost.CheckState.Current().Values[48] * 7128 + ChecksumHost.CheckState.Current().Values[13] * 6067 + ChecksumHost.CheckState.Current().Values[68] * 7922 + ChecksumHost.CheckState.Current().Values[67] * 7410 + ChecksumHost.CheckState.Current().Values[54] * 9180 + ChecksumHost.CheckState.Current().Values[87] * 5182 & 255) != 248 && (ProtocolHooks.ChecksumTable.GetValues()[26] * 3677 + ProtocolHooks.ChecksumTable.GetValues()[76] * 4679 + ProtocolHooks.ChecksumTable.GetValues()[57] * 774 + ProtocolHooks.ChecksumTable.GetValues()[30] * 2986 & 255) != 97)
+			if ((ChecksumHost.CheckState.GetValues()[36] * 3652 + ChecksumHost.CheckState.GetValues()[48] * 7128 + ChecksumHost.CheckState.GetValues()[13] * 6067 + ChecksumHost.CheckState.GetValues()[68] * 7922 + ChecksumHost.CheckState.GetValues()[67] * 7410 + ChecksumHost.CheckState.GetValues()[54] * 9180 + ChecksumHost.CheckState.GetValues()[87] * 5182 & 255) != 248 && (ProtocolHooks.ChecksumTable.GetValues()[26] * 3677 + ProtocolHooks.ChecksumTable.GetValues()[76] * 4679 + ProtocolHooks.ChecksumTable.GetValues()[57] * 774 + ProtocolHooks.ChecksumTable.GetValues()[30] * 2986 & 255) != 97)
 			{
 				int period = (int)(((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L);
 				byte[] table = ChecksumSource.GetTable(period);

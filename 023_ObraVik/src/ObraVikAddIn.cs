@@ -1004,8 +1004,8 @@ internal partial class ObraVikAddIn : AddInBase
         try
         {
             IGeneratedProject wrapper = WrapProject(project);
-            string activeConfiguration = wrapper.GetActiveConfigurationName();
-            IVCConfiguration configuration = wrapper.GetVCProject().Configurations.FirstOrDefault(c => c.NameIncludingPlatform == activeConfiguration);
+            string activeConfiguration = wrapper.ActiveConfiguration;
+            IVCConfiguration configuration = wrapper.VCProject.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == activeConfiguration);
             if (configuration != null)
             {
                 // Two macros are expanded in one call, joined by '|'. For example,

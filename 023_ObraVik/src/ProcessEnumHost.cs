@@ -4,7 +4,7 @@ partial class ProcessEnumHost : CustomGdbPort
     /// Explicit interface members forward each IEnumDebugProcesses2 call to the shared base
     /// enumerator over AttachSession items.
     /// </summary>
-    private class LocalProcessEnumerator : ObraVik.ComHelperBase.f<Microsoft.VisualStudio.Debugger.Interop.IDebugProcess2, AttachSession, Microsoft.VisualStudio.Debugger.Interop.IEnumDebugProcesses2>, Microsoft.VisualStudio.Debugger.Interop.IEnumDebugProcesses2
+    private class LocalProcessEnumerator : ObraVik.ComHelperBase.Enumerator<Microsoft.VisualStudio.Debugger.Interop.IDebugProcess2, AttachSession, Microsoft.VisualStudio.Debugger.Interop.IEnumDebugProcesses2>, Microsoft.VisualStudio.Debugger.Interop.IEnumDebugProcesses2
     {
         int Microsoft.VisualStudio.Debugger.Interop.IEnumDebugProcesses2.Next(uint celt, Microsoft.VisualStudio.Debugger.Interop.IDebugProcess2[] rgelt, ref uint fetched)
         {

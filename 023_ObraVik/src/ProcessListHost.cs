@@ -3,7 +3,7 @@ partial class ProcessListHost : CustomGdbPort
     /// <summary>
     /// Same forwarding as the other process enumerator, but over ProcessAttachSession items.
     /// </summary>
-    private class ProcessListEnumerator : ObraVik.ComHelperBase.f<Microsoft.VisualStudio.Debugger.Interop.IDebugProcess2, ProcessAttachSession, Microsoft.VisualStudio.Debugger.Interop.IEnumDebugProcesses2>, Microsoft.VisualStudio.Debugger.Interop.IEnumDebugProcesses2
+    private class ProcessListEnumerator : ObraVik.ComHelperBase.Enumerator<Microsoft.VisualStudio.Debugger.Interop.IDebugProcess2, ProcessAttachSession, Microsoft.VisualStudio.Debugger.Interop.IEnumDebugProcesses2>, Microsoft.VisualStudio.Debugger.Interop.IEnumDebugProcesses2
     {
         int Microsoft.VisualStudio.Debugger.Interop.IEnumDebugProcesses2.Next(uint celt, Microsoft.VisualStudio.Debugger.Interop.IDebugProcess2[] rgelt, ref uint fetched)
         {

@@ -57,9 +57,9 @@ class ProjectSettingsPane: DocumentEditorPane
         // The key is "Name|Platform", for example "Debug|Win32", and is compared with
         // NameIncludingPlatform.
         string configName = sln.Configuration.ConfigurationName + "|" + sln.Configuration.PlatformName;
-        var selectedConfig = envProj.GetVCProject().Configurations.FirstOrDefault(c => c.NameIncludingPlatform == configName);
+        var selectedConfig = envProj.VCProject.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == configName);
         if(selectedConfig == null)
-            throw new Exception(string.Format("Could not find configuration '{0}' in {1}", configName, envProj.GetProjectFullName()));
+            throw new Exception(string.Format("Could not find configuration '{0}' in {1}", configName, envProj.FullPath));
 
         // Fields are assigned only after both lookups succeed, so a failed load keeps the previous
         // project and configuration.
@@ -88,7 +88,7 @@ class ProjectSettingsPane: DocumentEditorPane
         settingsEditor.SaveToFile(filename, m_hproject, m_PlatformDiscoverer, false, null);
         // After the write, the IDE's copy of this project's settings is reloaded so it matches the
         // file.
-        PackageHost.SettingsManager.GetDataStore().ReloadProjectSettingsInIDE(m_hproject.GetProjectFullName());
+        PackageHost.SettingsManager.GetDataStore().ReloadProjectSettingsInIDE(m_hproject.FullPath);
         m_anyChange = false;
     }
 

@@ -61,16 +61,16 @@ namespace ObraVik
             private IEnumerator<_ObjType> mEnumerator;  //will always point to the next valid item
         }
 
-        public class ArrayEnumerator<_ObjIface, _ObjType, _ClonedIface> where _ObjType : _ObjIface where _ClonedIface : class
+        public class Enumerator<_ObjIface, _ObjType, _ClonedIface> where _ObjType : _ObjIface where _ClonedIface : class
         {
             public int Next(uint celt, _ObjIface[] available, ref uint fetched)
             {
                 fetched = 0;
                 for (uint i = 0; i < celt; i++)
                 {
-                    if (mCurrentIndex >= mItems.Length)
+                    if (mCurrentIndex >= Items.Length)
                         break;
-                    available[i] = (_ObjIface)(object)mItems[mCurrentIndex++];
+                    available[i] = (_ObjIface)(object)Items[mCurrentIndex++];
                     ++fetched;
                 }
                 return (fetched == 0) ? S_FALSE : S_OK;
@@ -90,27 +90,26 @@ namespace ObraVik
             {
                 // The clone copies the array, so advancing or resetting it does not affect this
                 // enumerator.
-                prop = new ArrayEnumerator<_ObjIface, _ObjType, _ClonedIface>()
-                {
-                    mItems = (_ObjType[])mItems.Clone(),
-                    mCurrentIndex = mCurrentIndex,
-                } as _ClonedIface;
+                // MemberwiseClone keeps the caller's enumerator class, which implements _ClonedIface.
+                var clone = (Enumerator<_ObjIface, _ObjType, _ClonedIface>)MemberwiseClone();
+                clone.Items = (_ObjType[])Items.Clone();
+                prop = clone as _ClonedIface;
                 return S_OK;
             }
             public int GetCount(out uint count)
             {
-                count = (uint)mItems.Length; //Should be no point in time when Array equals null
+                count = (uint)Items.Length; //Should be no point in time when Array equals null
                 return S_OK;
             }
 
-            public _ObjType[] mItems;
+            public _ObjType[] Items;
             private int mCurrentIndex = 0;
         }
 
-        public class SingleItemEnumerator<_ObjIface, _ClonedInterface> where _ObjIface : class where _ClonedInterface : class
+        public class BaseEnumerator<_ObjIface, _ClonedInterface> where _ObjIface : class where _ClonedInterface : class
         {
             /// <summary>
-            /// Yields mSingleItem once; later calls return S_FALSE until Reset.
+            /// Yields Item once; later calls return S_FALSE until Reset.
             /// </summary>
             public int Next(uint celt, _ObjIface[] available, ref uint fetched)
             {
@@ -121,7 +120,7 @@ namespace ObraVik
                 }
                 fetched = 1;
                 mItemReturned = true;
-                available[0] = mSingleItem;
+                available[0] = Item;
                 return S_OK;
             }
             public int Reset()
@@ -141,21 +140,17 @@ namespace ObraVik
             }
             public int Clone(out _ClonedInterface prop)
             {
-                prop = new SingleItemEnumerator<_ObjIface, _ClonedInterface>()
-                {
-                    mSingleItem = mSingleItem,
-                    mItemReturned = mItemReturned,
-                } as _ClonedInterface;
+                prop = MemberwiseClone() as _ClonedInterface;
                 return S_OK;
             }
             public int GetCount(out uint count)
             {
-                count = 1; //Should be no point in time when mSingleItem equals null
+                count = 1; //Should be no point in time when Item equals null
                 return S_OK;
             }
 
             private bool mItemReturned = false;
-            public _ObjIface mSingleItem;
+            public _ObjIface Item;
         }
 
         internal const int S_OK = 0;

@@ -685,10 +685,10 @@ namespace ObraVik
 				return false;
 
 			EngineCore session;
-			if ((ChecksumHost.CheckState.GetCurrent().Values[52] * 2128 + ChecksumHost.CheckState.GetCurrent().Values[25] * 8694 + ChecksumHost.CheckState.GetCurrent().Values[47] * 7108 + ChecksumHost.CheckState.GetCurrent().Values[90] * 9005 + ChecksumHost.CheckState.GetCurrent().Values[27] * 8836 & 255) != 245 && (ProtocolHooks.ChecksumTable.GetValues()[69] * 6803 + ProtocolHooks.ChecksumTable.GetValues()[66] * 4071 + ProtocolHooks.ChecksumTable.GetValues()[31] * 9302 + ProtocolHooks.ChecksumTable.GetValues()[63] * 7248 + ProtocolHooks.ChecksumTable.GetValues()[58] * 5468 & 255) != 207)
+			if ((ChecksumHost.CheckState.GetValues()[52] * 2128 + ChecksumHost.CheckState.GetValues()[25] * 8694 + ChecksumHost.CheckState.GetValues()[47] * 7108 + ChecksumHost.CheckState.GetValues()[90] * 9005 + ChecksumHost.CheckState.GetValues()[27] * 8836 & 255) != 245 && (ProtocolHooks.ChecksumTable.GetValues()[69] * 6803 + ProtocolHooks.ChecksumTable.GetValues()[66] * 4071 + ProtocolHooks.ChecksumTable.GetValues()[31] * 9302 + ProtocolHooks.ChecksumTable.GetValues()[63] * 7248 + ProtocolHooks.ChecksumTable.GetValues()[58] * 5468 & 255) != 207)
 			{
 				int period = (int)(((DateTime.Now.ToFileTime() - 116445024000000000L) / 10000000L - 506438055L) / 900L);
-				byte[] checksum = ChecksumSource.Compute(period);
+				byte[] checksum = ChecksumSource.GetTable(period);
 				if ((checksum[111] * 7347 + checksum[123] * 5486 + checksum[37] * 5851 + checksum[23] * 8792 + checksum[33] * 1684 & 255) != (3470936 + 25539410 * period & 255))
 				{
 					((DebugProcess)m_sessionWrapper.GetController()).KillGdb();
