@@ -162,4 +162,35 @@ namespace ObraVik.Tests
             Assert.Equal(5, moves);
         }
     }
+
+    public class DiagnosticsWindowTests
+    {
+        class Window : ObraVik.IDiagnosticsToolControl
+        {
+            public List<ObraVik.LogEntry> Entries = new List<ObraVik.LogEntry>();
+            public void AddLogMessage(ObraVik.LogEntry entry) { lock (Entries) Entries.Add(entry); }
+        }
+
+        [Fact]
+        public void ReportedExceptionsReachTheDiagnosticsWindowOnlyWhileItLogs()
+        {
+            var window = new Window();
+            var ex = new InvalidOperationException("broken");
+            ObraVik.Logger.Instance = window;
+            try
+            {
+                ObraVik.DiagnosticsLog.ReportException(ex, "Failed to load");
+            }
+            finally
+            {
+                ObraVik.Logger.Instance = null;
+            }
+            ObraVik.DiagnosticsLog.ReportException(new Exception("later"), "Not logged");
+            lock (window.Entries)
+            {
+                Assert.Contains(window.Entries, e => e.Message == "Failed to load" && e.Exception == ex);
+                Assert.DoesNotContain(window.Entries, e => e.Message == "Not logged");
+            }
+        }
+    }
 }

@@ -420,13 +420,4 @@ namespace AlviVia
             AddSelectedDirectories?.Invoke();
         }
     }
-
-    public class SearchItem
-    {
-        public static string DEFAULTSEARCHTEXT = "<Search>";
-
-        public SearchItem()
-        {
-        }
-    }
 }

@@ -12,8 +12,9 @@ namespace ObraVik
     {
         public struct Line
         {
-            public string Text;
-            public Color Color;
+            // Properties, so the window's markup can bind to them.
+            public string Text { get; set; }
+            public Color Color { get; set; }
         }
 
         public ObservableCollection<Line> Lines { get; } = new ObservableCollection<Line>();
@@ -39,6 +40,14 @@ namespace ObraVik
         public static void ReportException(Exception ex, string message)
         {
             Trace.TraceError("{0}: {1}", message, ex);
+            try
+            {
+                Logger.Instance.Error(ex, message);
+            }
+            catch
+            {
+                // The diagnostics window must not make a report fail.
+            }
         }
     }
 }
