@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using AlviVia;
+using Diag = ObraVik.Add_In.Tool_Windows.WPF;
 using GalleRio.GUI;
 using Xunit;
 
@@ -165,10 +166,10 @@ namespace ObraVik.Tests
 
     public class DiagnosticsWindowTests
     {
-        class Window : ObraVik.IDiagnosticsToolControl
+        class Window : Diag.IDiagnosticsToolControl
         {
-            public List<ObraVik.LogEntry> Entries = new List<ObraVik.LogEntry>();
-            public void AddLogMessage(ObraVik.LogEntry entry) { lock (Entries) Entries.Add(entry); }
+            public List<Diag.LogEntry> Entries = new List<Diag.LogEntry>();
+            public void AddLogMessage(Diag.LogEntry entry) { lock (Entries) Entries.Add(entry); }
         }
 
         [Fact]
@@ -176,16 +177,16 @@ namespace ObraVik.Tests
         {
             var window = new Window();
             var ex = new InvalidOperationException("broken");
-            ObraVik.Logger.Instance = window;
+            Diag.Logger.Instance = window;
             try
             {
-                ObraVik.DiagnosticsLog.ReportException(ex, "Failed to load");
+                DiagnosticsLog.ReportException(ex, "Failed to load");
             }
             finally
             {
-                ObraVik.Logger.Instance = null;
+                Diag.Logger.Instance = null;
             }
-            ObraVik.DiagnosticsLog.ReportException(new Exception("later"), "Not logged");
+            DiagnosticsLog.ReportException(new Exception("later"), "Not logged");
             lock (window.Entries)
             {
                 Assert.Contains(window.Entries, e => e.Message == "Failed to load" && e.Exception == ex);

@@ -42,7 +42,7 @@ namespace ObraVik
             Trace.TraceError("{0}: {1}", message, ex);
             try
             {
-                Logger.Instance.Error(ex, message);
+                Add_In.Tool_Windows.WPF.Logger.Instance.Error(ex, message);
             }
             catch
             {

@@ -1,6 +1,6 @@
 using System;
 
-namespace ObraVik
+namespace ObraVik.Add_In.Tool_Windows.WPF
 {
     /// <summary>
     /// One message for the ObraVik diagnostics window; Exception is null for plain messages.
