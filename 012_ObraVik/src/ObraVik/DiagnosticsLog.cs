@@ -42,7 +42,7 @@ namespace ObraVik
             Trace.TraceError("{0}: {1}", message, ex);
             try
             {
-                Add_In.Tool_Windows.WPF.Logger.Instance.Error(ex, message);
+                Add_In.Tool_Windows.WPF.Logger.Error(Add_In.Tool_Windows.WPF.Logger.Instance, ex, message);
             }
             catch
             {
