@@ -93,7 +93,7 @@ public abstract class DocumentEditorPane : WindowPane, Microsoft.VisualStudio.OL
         }
         catch (Exception e)
         {
-            ErrorReporter.Log(e);
+            ErrorReporter.LogException(e);
             // This is E_FAIL. The exception is logged and not rethrown, so the IDE sees only a
             // failing HRESULT.
             return -2147467259;

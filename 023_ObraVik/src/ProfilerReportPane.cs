@@ -61,6 +61,6 @@ internal class ProfilerReportPane : DocumentEditorPane
         if (_Report != null)
             _Report.Dispose();
         _Report = new ProfilerReportFile(fileName);
-        _View.b(_Report.FunctionLevelTree, _Report.LineLevelTree, _Report.h());
+        _View.b(_Report.FunctionLevelTree, _Report.LineLevelTree, _Report.IsInstrumentationReport);
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.TextManager.Interop;
 
 namespace ObraVik.VSPackage
 {
@@ -14,6 +16,20 @@ namespace ObraVik.VSPackage
         public ObraVikSettings GetSettings()
         {
             return Config;
+        }
+
+        /// <summary>What the package's windows open source locations with (s1().h2(file, line)): the package itself</summary>
+        public ObraVikPackage s1()
+        {
+            return this;
+        }
+
+        /// <summary>Opens a source file in the editor with the caret on a line (1-based)</summary>
+        public void h2(string file, int line)
+        {
+            VsShellUtilities.OpenDocument(ServiceProvider.GlobalProvider, file, Guid.Empty, out _, out _, out _, out IVsTextView view);
+            view?.SetCaretPos(line - 1, 0);
+            view?.CenterLines(line - 1, 1);
         }
 
         public void LogException(Exception ex)
