@@ -100,7 +100,7 @@ public class AndroidFileManagerControl : IRefreshable
         var device = Device;
         if (device == null)
             return;
-        string output = device.Run(_AdbPath, "shell ls -la \"" + path + "/\"", out int exitCode);
+        string output = device.Run(_AdbPath, "shell ls -la \"" + path.TrimEnd('/') + "/\"", out int exitCode);
         Files.BeginUpdate();
         Files.Items.Clear();
         foreach (var line in output.Split('\n').Select(l => l.TrimEnd('\r')))
@@ -157,7 +157,7 @@ public class AndroidFileManagerControl : IRefreshable
     void Delete()
     {
         string remote = SelectedPath();
-        if (remote != null && MessageBox.Show("Delete " + remote + "?", Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
+        if (remote != null && ErrorReporter.Ask("Delete " + remote + " from the device?"))
             RunAndRefresh("shell rm -r \"" + remote + "\"");
     }
 }

@@ -21,4 +21,18 @@ public static class ErrorReporter
 		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
 			System.Windows.Forms.MessageBox.Show((message != null ? message + ": " : "") + ex.Message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 	}
+
+	/// <summary>
+	/// Asks the user a yes/no question: shown by the shell when the package is loaded, otherwise
+	/// written to the diagnostics trace and answered no.
+	/// </summary>
+	public static bool Ask(string question)
+	{
+		if (ObraVik.VSPackage.ObraVikPackage.Instance == null)
+		{
+			System.Diagnostics.Trace.TraceInformation("{0} (answered no: Visual Studio is not running)", question);
+			return false;
+		}
+		return System.Windows.Forms.MessageBox.Show(question, "ObraVik", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes;
+	}
 }
