@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using BSPEngine;
-using GalleRio.BSPEngine;
 using ZalmeZa;
 using System.Windows.Forms;
 using ZalmeZa.Commands;
@@ -32,7 +31,7 @@ namespace ObraVik.Wizard.Linux
 		/// Not serialized, since the toolchain test result is only kept for this session.
 		/// </summary>
 		[XmlIgnore]
-		internal mg.er ToolchainTestResult;
+		internal ObraVik.Wizard.Toolchains.ToolchainTestResults ToolchainTestResult;
 		public ZalmeZa.Commands.RemoteHostSettings BuildHost;
 		/// <summary>
 		/// Can differ from BuildHost when output is deployed to another machine.

@@ -1,0 +1,6 @@
+#include "$$PROJECTNAMEBASE$$.h"
+
+int LibraryFunction(int value)
+{
+    return value * 2;
+}

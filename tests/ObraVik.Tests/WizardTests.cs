@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Moq;
+using ObraVik.Wizard;
+using ObraVik.Wizard.Linux;
+using ObraVik.Wizard.Toolchains;
+using VSVersionAdapter;
+using Xunit;
+
+namespace ObraVik.Tests
+{
+    /// <summary>
+    /// The new-project wizards writing projects into empty folders. Visual Studio's project is a mock with a Debug
+    /// and a Release configuration that records what the wizard sets.
+    /// </summary>
+    public class WizardTests : IDisposable
+    {
+        static readonly string OutputDir = Path.GetDirectoryName(typeof(ProjectWizardImpl).Assembly.Location);
+        readonly string _Dir = Path.Combine(Path.GetTempPath(), "ObraVikWizardTests-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            if (Directory.Exists(_Dir))
+                Directory.Delete(_Dir, true);
+        }
+
+        internal class VisualStudioProject
+        {
+            public readonly Mock<IVCProject> Project = new Mock<IVCProject>();
+            public readonly List<string> Files = new List<string>();
+            public readonly Dictionary<string, Mock<IMakeConfiguration>> Configurations = new Dictionary<string, Mock<IMakeConfiguration>>();
+
+            public VisualStudioProject(string dir, string name)
+            {
+                var folder = new Mock<IProjectFolder>();
+                folder.Setup(f => f.AddFile(It.IsAny<string>())).Callback<string>(Files.Add);
+                folder.Setup(f => f.AddFolder(It.IsAny<string>(), It.IsAny<string>())).Returns(folder.Object);
+                var configurations = new List<IVCConfiguration>();
+                foreach (var cfgName in new[] { "Debug", "Release" })
+                {
+                    var make = new Mock<IMakeConfiguration>();
+                    make.SetupAllProperties();
+                    make.Object.Name = cfgName;
+                    make.Setup(c => c.IsMakefileConfiguration).Returns(true);
+                    Configurations[cfgName] = make;
+                    configurations.Add(make.Object);
+                }
+                Project.Setup(p => p.FullPath).Returns(Path.Combine(dir, name + ".vcxproj"));
+                Project.Setup(p => p.SourceFilesFolder).Returns(folder.Object);
+                Project.Setup(p => p.HeaderFilesFolder).Returns(folder.Object);
+                Project.Setup(p => p.RootPseudofolder).Returns(folder.Object);
+                Project.Setup(p => p.Configurations).Returns(configurations.ToArray());
+                Project.Setup(p => p.AllFiles).Returns(() => Files.ToArray());
+            }
+
+            public SetupProjectEntry Entry => new SetupProjectEntry(Project.Object, null);
+        }
+
+        [Fact]
+        public void LinuxTemplateWritesAMakeProjectThatObraVikBuildsWithGcc()
+        {
+            var project = new VisualStudioProject(_Dir, "Greeter");
+            var toolchain = new ToolchainDefinition { GCC = "gcc", GXX = "g++", GDB = "gdb" };
+            var state = new LinuxWizardState
+            {
+                ProjectType = LinuxProjectType.NewApp,
+                NewProjectTemplate = ProjectTemplateCatalog.LoadTemplates("Linux").Single(t => t.Name == "Hello world"),
+                TargetSettings = new LinuxTargetSettings { BuildOnWindows = true, Toolchain = toolchain, ToolchainTestResult = ToolchainTestResults.TestToolchain(toolchain) },
+                SourceDispositionSettings = new LinuxSourceDispositionSettings(),
+            };
+            new LinuxProjectTemplate().GenerateProject(state, project.Entry, _Dir, "Greeter");
+
+            Assert.Equal(new[] { "Greeter.cpp" }, project.Files);
+            foreach (var file in new[] { "Greeter.cpp", "Makefile", "Debug.mak", "Release.mak", "Greeter-Debug.vgdbsettings", "Greeter-Release.vgdbsettings" })
+                Assert.True(File.Exists(Path.Combine(_Dir, file)), file);
+            Assert.Contains("-O0", File.ReadAllText(Path.Combine(_Dir, "Debug.mak")));
+            var debug = project.Configurations["Debug"].Object;
+            Assert.Contains("Build \"$(ProjectDir)Greeter-Debug.vgdbsettings\"", debug.BuildCommand);
+            Assert.Contains("__GNUC__", debug.PreprocessorDefinitions);
+
+            string settings = Path.Combine(_Dir, "Greeter-Debug.vgdbsettings");
+            Assert.True(BuildTests.Run("mono", $"\"{Path.Combine(OutputDir, "ObraVik.exe")}\" Build \"{settings}\"", _Dir, out string output) == 0, output);
+            Assert.True(BuildTests.Run(Path.Combine(_Dir, "Debug", "Greeter"), "", _Dir, out output) == 0, output);
+            Assert.Equal("Hello from Greeter!\n", output);
+        }
+    }
+}
