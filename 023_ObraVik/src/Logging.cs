@@ -27,14 +27,14 @@ public static class Logging
 			return new ActivityScope.ActivityTracker(this);
 		}
 
-		/// <summary>Logs how long the section took when the returned object is disposed</summary>
-		public IDisposable TimeThisSection()
+		/// <summary>Logs the time of each event in the section and, when it is disposed, how long it took</summary>
+		public SectionTimer TimeThisSection()
 		{
 			return new SectionTimer(this);
 		}
 	}
 
-	class SectionTimer : IDisposable
+	public class SectionTimer : IDisposable
 	{
 		readonly PackageLog _Log;
 		readonly Stopwatch _Watch = Stopwatch.StartNew();
@@ -42,6 +42,11 @@ public static class Logging
 		public SectionTimer(PackageLog log)
 		{
 			_Log = log;
+		}
+
+		public void TimeEvent(string text)
+		{
+			_Log.Log(string.Format("[{0} msec] {1}", _Watch.ElapsedMilliseconds, text));
 		}
 
 		public void Dispose()
