@@ -3,8 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Moq;
+using ObraVik.Backend.Subsystems.Build;
+using ObraVik.Backend.Subsystems.Settings;
 using ObraVik.Wizard;
+using ObraVik.Wizard.Custom;
 using ObraVik.Wizard.Linux;
+using ObraVik.Wizard.VSIntegration;
+using ObraVikProjectHelpers;
+using ZalmeZa.Commands;
 using ObraVik.Wizard.Toolchains;
 using VSVersionAdapter;
 using Xunit;
@@ -84,6 +90,41 @@ namespace ObraVik.Tests
             Assert.True(BuildTests.Run("mono", $"\"{Path.Combine(OutputDir, "ObraVik.exe")}\" Build \"{settings}\"", _Dir, out string output) == 0, output);
             Assert.True(BuildTests.Run(Path.Combine(_Dir, "Debug", "Greeter"), "", _Dir, out output) == 0, output);
             Assert.Equal("Hello from Greeter!\n", output);
+        }
+    
+        [Fact]
+        public void CustomWizardStateGivesEachConfigurationItsCommandsAndSettingsFile()
+        {
+            var project = new VisualStudioProject(_Dir, "Tool");
+            var state = new CustomWizardState
+            {
+                BuildCommand = new CommandLineAction { Command = "gcc", Arguments = "-o tool tool.c", WorkingDirectory = "$(ProjectDir)" },
+                CleanCommand = new CommandLineAction { Command = "rm", Arguments = "-f tool", WorkingDirectory = "$(ProjectDir)" },
+                AbsoluteTargetPath = "$(ProjectDir)/tool",
+                GDBLaunch = new GDBLaunchParametersNewInstance { GDBExe = "gdb", DebuggedProgram = "$(ProjectDir)/tool" },
+                Completion = new CustomWizardCompletionResult(),
+            };
+            var results = new ObraVikVSTemplateWrapper.WizardResults { Entry = project.Entry };
+            typeof(CustomProjectWizardImpl).GetMethod("GenerateProjectFiles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(new CustomProjectWizardImpl(), new object[] { state, results, _Dir, "Tool" });
+
+            SettingsSerializers.GetSerializers(out var serializer, out _);
+            foreach (var cfg in new[] { "Debug", "Release" })
+            {
+                var settings = ObraVikProjectSettings2.Load(serializer, Path.Combine(_Dir, "Tool-" + cfg + ".vgdbsettings"));
+                Assert.Equal(cfg, settings.ConfigurationName);
+                Assert.Equal("-o tool tool.c", ((BasicCustomBuildSubsystemSettings)settings.Build).BuildCommand.Arguments);
+                Assert.IsType<ObraVik.Backend.Subsystems.Project.WindowsProjectSubsystemSettings>(settings.Project);
+                Assert.Contains("Clean \"$(ProjectDir)Tool-" + cfg + ".vgdbsettings\"", project.Configurations[cfg].Object.CleanCommand);
+            }
+        }
+
+        [Fact]
+        public void CustomWizardNeedsAnEditionThatSupportsIt()
+        {
+            var host = new Mock<IProjectWizardHost>(MockBehavior.Strict);
+            Assert.Throws<OperationCanceledException>(() => new CustomProjectWizardImpl().AddProject(host.Object, _Dir, "Tool"));
+            Assert.False(Directory.Exists(_Dir));
         }
     }
 }

@@ -9,6 +9,8 @@ namespace ObraVik
         public enum Feature
         {
             CustomProjectSettings,
+            CustomProjects,
+            EmbeddedProjects,
         }
 
         public static bool IsAvailable(Feature feature)

@@ -6,7 +6,6 @@ using ObraVik.Wizard.Common;
 using ObraVik.Wizard.Pages;
 using ObraVik.Wizard.VSIntegration;
 using ObraVik.Wizard.Panes;
-using ObraVik.Wizard.Cygwin;
 using MeldeTia;
 using System.Runtime.InteropServices;
 using ObraVik.Wizard.Linux;
@@ -70,7 +69,7 @@ namespace ObraVik.Wizard.Custom
 
 		public override VSVersionAdapter.IVCProject InstantiateProject(ObraVikVSTemplateWrapper wrapper, string directory, string name)
 		{
-			if(!Product.IsEditionSupported(Product.Editions.Custom))
+			if(!EditionFeatures.IsAvailable(EditionFeatures.Feature.CustomProjects))
 			{
 				Trace.ShowError("Your edition of ObraVik does not support custom projects.");
 				throw new OperationCanceledException();
