@@ -82,9 +82,9 @@ namespace ObraVikDebugService
             string projectConfiguration = ((dynamic)this.ConfiguredProject).ProjectConfiguration.Dimensions["Platform"];
 
             Guid debugEngineGuid = default(Guid), portSupplierGuid = default(Guid);
-            // The helper fills both GUIDs through ref; if it leaves them untouched they stay
-            // Guid.Empty and the launch setting names no engine or port supplier.
-            var engineOptions = DebugServiceHelper.GetEngineOptionsForProject(projectPath, projectConfiguration, ref debugEngineGuid, ref portSupplierGuid);
+            // The package gives the engine's options for the project (the same launch options a
+            // normal launch uses) and fills in the GUIDs of the engine and the port supplier.
+            var engineOptions = ObraVikAddIn.GetProjectSettingsXml(projectPath, projectConfiguration, out debugEngineGuid, out portSupplierGuid);
             // Exactly one launch target is returned, so a single debug session starts per request.
             return new IDebugLaunchSettings[] { new ObraVikDebugLauncher.DebugLaunchSettings(debugEngineGuid, portSupplierGuid, engineOptions, launchOptions) };
         }
