@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using AlviVia;
+using Diag = ObraVik.Add_In.Tool_Windows.WPF;
 using GalleRio.GUI;
 using Xunit;
 
@@ -160,6 +161,37 @@ namespace ObraVik.Tests
             Assert.False(shared.Selection.Active);
             shared.MoveCursor(CursorMoveKind.Up, true);
             Assert.Equal(5, moves);
+        }
+    }
+
+    public class DiagnosticsWindowTests
+    {
+        class Window : Diag.IDiagnosticsToolControl
+        {
+            public List<Diag.LogEntry> Entries = new List<Diag.LogEntry>();
+            public void AddLogMessage(Diag.LogEntry entry) { lock (Entries) Entries.Add(entry); }
+        }
+
+        [Fact]
+        public void ReportedExceptionsReachTheDiagnosticsWindowOnlyWhileItLogs()
+        {
+            var window = new Window();
+            var ex = new InvalidOperationException("broken");
+            Diag.Logger.Instance = window;
+            try
+            {
+                DiagnosticsLog.ReportException(ex, "Failed to load");
+            }
+            finally
+            {
+                Diag.Logger.Instance = null;
+            }
+            DiagnosticsLog.ReportException(new Exception("later"), "Not logged");
+            lock (window.Entries)
+            {
+                Assert.Contains(window.Entries, e => e.Message == "Failed to load" && e.Exception == ex);
+                Assert.DoesNotContain(window.Entries, e => e.Message == "Not logged");
+            }
         }
     }
 }
