@@ -205,8 +205,8 @@ internal partial class ObraVikAddIn : AddInBase
         if (symbolResults != null)
             symbolResults.ControlFactory = CreateSymbolResultsControl;
 
-        PreprocessorLens.Factory = CreatePreprocessorLens;
-        TreeBrowser.Factory = CreateTreeBrowser;
+        PreprocessorLensControl.Factory = CreatePreprocessorLens;
+        TreeBrowserControl.Factory = CreateTreeBrowser;
 
         // Registration order here is the order AttachSession evaluates and stops the listeners.
         _GDBSessionTWFactory.CommandQueried += OnGdbSessionQueried;
@@ -1004,8 +1004,8 @@ internal partial class ObraVikAddIn : AddInBase
         try
         {
             IGeneratedProject wrapper = WrapProject(project);
-            string activeConfiguration = wrapper.GetActiveConfigurationName();
-            IVCConfiguration configuration = wrapper.GetVCProject().Configurations.FirstOrDefault(c => c.NameIncludingPlatform == activeConfiguration);
+            string activeConfiguration = wrapper.ActiveConfiguration;
+            IVCConfiguration configuration = wrapper.VCProject.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == activeConfiguration);
             if (configuration != null)
             {
                 // Two macros are expanded in one call, joined by '|'. For example,
@@ -1158,17 +1158,17 @@ internal partial class ObraVikAddIn : AddInBase
         return result;
     }
 
-    private PreprocessorLens CreatePreprocessorLens()
+    private PreprocessorLensControl CreatePreprocessorLens()
     {
-        PreprocessorLens result = null;
-        _PreprocessorLensTWFactory.ShowToolWindow(c => result = c.Content, true);
+        PreprocessorLensControl result = null;
+        _PreprocessorLensTWFactory.ShowToolWindow(c => result = c.HostedControl, true);
         return result;
     }
 
-    private TreeBrowser CreateTreeBrowser()
+    private TreeBrowserControl CreateTreeBrowser()
     {
-        TreeBrowser result = null;
-        _TreeBrowserTWFactory.ShowToolWindow(c => result = c.Content, true);
+        TreeBrowserControl result = null;
+        _TreeBrowserTWFactory.ShowToolWindow(c => result = c.HostedControl, true);
         return result;
     }
 

@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using AlviVia;
+using Diag = ObraVik.Add_In.Tool_Windows.WPF;
+using GalleRio.GUI;
+using Xunit;
+
+namespace ObraVik.Tests
+{
+    // The contents of the package's tool windows, made as their panes make them (AutoCreatedToolWindow
+    // calls the parameterless constructor; the pane itself needs WPF) and driven through
+    // IToolWindowBase as ToolWindowHost2 and ToolWindowHost drive them.
+    [Collection("WinForms screens")]
+    public class ToolWindowTests
+    {
+        static void ShowIn(Form form, Control content)
+        {
+            content.Dock = DockStyle.Fill;
+            form.Controls.Add(content);
+            form.Show();
+            Application.DoEvents();
+        }
+
+        [Fact]
+        public void LensAndTreeBrowserWindowsHostTheEditorControlsFillingThePane()
+        {
+            using (var form = new Form())
+            using (var lens = new FirstControlToolWindow())
+            {
+                IToolWindowBase pane = lens;
+                Assert.Equal("Preprocessor Lens [Clang]", pane.Text);
+                Assert.Equal(ToolWindowIcon.Lens, pane.IconIndex);
+                Assert.Null(pane.GetFrameworkElement());
+                ShowIn(form, lens);
+                Assert.Equal(lens.ClientSize, lens.HostedControl.Size);
+                form.Close();
+            }
+            using (var form = new Form())
+            using (var tree = new SecondControlToolWindow())
+            {
+                Assert.IsType<TreeBrowserControl>(tree.HostedControl);
+                Assert.Equal("Tree Browser [Clang]", ((IToolWindowBase)tree).Text);
+                Assert.Equal(ToolWindowIcon.Tree, ((IToolWindowBase)tree).IconIndex);
+                ShowIn(form, tree);
+                Assert.True(tree.HostedControl.Visible);
+                form.Close();
+            }
+        }
+    }
+
+    // The memory editor's document model and its shared caret, as FastBlockEditor drives them (the
+    // editor itself is WPF). Positions here are columns of one line of one-byte hex items.
+    public class MemoryEditorTests
+    {
+        class Column : IAbstractCursorPosition
+        {
+            public int Value;
+            public IAbstractCursorPosition Move(CursorMoveKind kind)
+            {
+                return kind == CursorMoveKind.Left ? new Column { Value = Value - 3 } : kind == CursorMoveKind.Right ? new Column { Value = Value + 3 } : null;
+            }
+            public IAbstractCursorPosition AdjustPositionFromMouseAction(MouseCursorActionKind kind)
+            {
+                return kind == MouseCursorActionKind.AfterEdit ? new Column { Value = Value / 3 * 3 + 3 } : this;
+            }
+            public int CompareTo(IAbstractCursorPosition right) => Value.CompareTo(((Column)right).Value);
+        }
+
+        class Carets : IBlockEditorCaretManager
+        {
+            public void EnsureLocationVisible(IAbstractCursorPosition coord) { }
+            public IAbstractCursorPosition ParseCursorPosition(int line, int col) => new Column { Value = col };
+            public BlockDocument.Coordinates TranslateCursorPosition(IAbstractCursorPosition pos) => new BlockDocument.Coordinates(0, ((Column)pos).Value);
+            public AbstractCursorRange HandleDoubleClick(IAbstractCursorPosition coord) => null;
+            public bool CopyToClipboard(BlockDocument doc, AbstractCursorRange range) => false;
+            public bool InsertSpacesBetweenCopiedRuns => true;
+            public bool TryHandleTextWithActiveSelection(AbstractCursorRange range, string text) => false;
+        }
+
+        // Overwrites hex digits of the run and writes the byte once the caret leaves it.
+        class HexEdits : IBlockEditorEditManager, IPendingBlockEdit
+        {
+            public Dictionary<ulong, byte> Written = new Dictionary<ulong, byte>();
+            BlockDocument.Run _Run;
+            char[] _Text;
+            public IPendingBlockEdit ActiveEdit { get; private set; }
+            public void HandleKey(char key, BlockDocument.Run run)
+            {
+                if (Uri.IsHexDigit(key))
+                {
+                    _Run = run;
+                    _Text = run.Text.ToCharArray();
+                    ActiveEdit = this;
+                }
+            }
+            public void CancelEdit() => ActiveEdit = null;
+            public string AlignedText => new string(_Text);
+            public ulong RunAddress => _Run.Address;
+            public void HandleKey(char key, ref int offsetInRun)
+            {
+                _Text[offsetInRun] = key;
+                if (++offsetInRun < _Text.Length)
+                    return;
+                Written[_Run.Address] = Convert.ToByte(AlignedText, 16);
+                ActiveEdit = null;
+            }
+        }
+
+        static BlockDocument HexLine(params byte[] bytes)
+        {
+            var line = new BlockDocument.Line();
+            for (int i = 0; i < bytes.Length; i++)
+                line.Runs.Add(new BlockDocument.Run { Address = 0x1000 + (ulong)i, Text = bytes[i].ToString("x2"), RightPadding = i < bytes.Length - 1 ? 1 : 0 });
+            return new BlockDocument { Lines = { line } };
+        }
+
+        [Fact]
+        public void TypedDigitsEditTheItemUnderTheCaretAndMoveToTheNextOneOnCommit()
+        {
+            var doc = HexLine(0x00, 0xff, 0x10);
+            var edits = new HexEdits();
+            IAbstractCursorPosition caret = new Column { Value = 3 };
+
+            caret = doc.HandleTypedChar('a', caret, new Carets(), edits);
+            Assert.Equal(4, ((Column)caret).Value);
+            Assert.Equal("00 af 10", doc.GetLineText(0, edits.ActiveEdit));
+            Assert.Empty(edits.Written);
+
+            caret = doc.HandleTypedChar('b', caret, new Carets(), edits);
+            Assert.Equal(0xab, edits.Written[0x1001]);
+            Assert.Null(edits.ActiveEdit);
+            Assert.Equal(6, ((Column)caret).Value);
+
+            // Padding belongs to no item: nothing is edited there, and keys no edit accepts do nothing.
+            Assert.Null(doc.FindRun(new BlockDocument.Coordinates(0, 2), out _, out _));
+            Assert.Equal(2, ((Column)doc.HandleTypedChar('1', new Column { Value = 2 }, new Carets(), edits)).Value);
+            Assert.Equal(6, ((Column)doc.HandleTypedChar('x', caret, new Carets(), edits)).Value);
+            Assert.Single(edits.Written);
+        }
+
+        [Fact]
+        public void SharedCaretExtendsAndCollapsesTheSelectionForEveryEditorUsingIt()
+        {
+            var shared = new SharedSelectionManager();
+            int moves = 0;
+            shared.CursorMoved += (s, e) => moves++;
+            shared.SetCursor(new Column { Value = 6 }, false);
+            Assert.Null(shared.SelectedRange);
+
+            shared.MoveCursor(CursorMoveKind.Left, true);
+            shared.MoveCursor(CursorMoveKind.Left, true);
+            var range = shared.SelectedRange;
+            Assert.Equal(new[] { 0, 6 }, new[] { ((Column)range.Start).Value, ((Column)range.End).Value });
+            Assert.True(range.Contains(new Column { Value = 3 }));
+            Assert.False(range.Contains(new Column { Value = 6 }));
+
+            shared.MoveCursor(CursorMoveKind.Right, true);
+            shared.MoveCursor(CursorMoveKind.Right, true);
+            Assert.False(shared.Selection.Active);
+            shared.MoveCursor(CursorMoveKind.Up, true);
+            Assert.Equal(5, moves);
+        }
+    }
+
+    public class DiagnosticsWindowTests
+    {
+        class Window : Diag.IDiagnosticsToolControl
+        {
+            public List<Diag.LogEntry> Entries = new List<Diag.LogEntry>();
+            public void AddLogMessage(Diag.LogEntry entry) { lock (Entries) Entries.Add(entry); }
+        }
+
+        [Fact]
+        public void ReportedExceptionsReachTheDiagnosticsWindowOnlyWhileItLogs()
+        {
+            var window = new Window();
+            var ex = new InvalidOperationException("broken");
+            Diag.Logger.Instance = window;
+            try
+            {
+                DiagnosticsLog.ReportException(ex, "Failed to load");
+            }
+            finally
+            {
+                Diag.Logger.Instance = null;
+            }
+            DiagnosticsLog.ReportException(new Exception("later"), "Not logged");
+            lock (window.Entries)
+            {
+                Assert.Contains(window.Entries, e => e.Message == "Failed to load" && e.Exception == ex);
+                Assert.DoesNotContain(window.Entries, e => e.Message == "Not logged");
+            }
+        }
+    }
+}
