@@ -35,4 +35,17 @@ public static class ErrorReporter
 		}
 		return System.Windows.Forms.MessageBox.Show(question, "ObraVik", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes;
 	}
+
+	/// <summary>
+	/// Warns the user: shown by the shell when the package is loaded, otherwise written to the
+	/// diagnostics trace.
+	/// </summary>
+	public static void ShowWarning(string format, params object[] args)
+	{
+		string message = args.Length == 0 ? format : string.Format(format, args);
+		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
+			System.Windows.Forms.MessageBox.Show(message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+		else
+			System.Diagnostics.Trace.TraceWarning(message);
+	}
 }
