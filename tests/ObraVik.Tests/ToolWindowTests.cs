@@ -194,4 +194,23 @@ namespace ObraVik.Tests
             }
         }
     }
+
+    public class GdbConsoleTests
+    {
+        [Fact]
+        public void CommandHistoryBrowsesOlderAndNewerCommandsAndRestartsAfterEachNewOne()
+        {
+            var history = new ObraVik.Add_In.History();
+            Assert.Null(history.GetHistoricCommand(-1));
+            foreach (var cmd in new[] { "info threads", "bt", "bt", "p x" })
+                history.AddCommand(cmd);
+            Assert.Equal("p x", history.PreviousCommand);
+            Assert.Equal(new[] { "p x", "bt", "info threads", null }, Enumerable.Range(0, 4).Select(i => history.GetHistoricCommand(-1)));
+            Assert.Equal("bt", history.GetHistoricCommand(1));
+            Assert.Equal("p x", history.GetHistoricCommand(1));
+            Assert.Null(history.GetHistoricCommand(1));
+            history.AddCommand("c");
+            Assert.Equal("c", history.GetHistoricCommand(-1));
+        }
+    }
 }
