@@ -10,10 +10,10 @@ using Xunit;
 
 namespace ObraVik.Tests
 {
-    // The LogCat, Android file manager and profiling reports windows, made as their panes make them and run under
-    // Xvfb. No Android device is here: the device windows talk to a small adb script that answers as adb does.
+    // The LogCat, Android file manager, profiler and profiling reports windows, made as their panes make them and
+    // run under Xvfb. No Android device is here: the device windows talk to a small adb script that answers as adb does.
     [Collection("WinForms screens")]
-    public class AndroidWindowsTests : IDisposable
+    public class SessionWindowsTests : IDisposable
     {
         const string FakeAdb = @"#!/bin/sh
 case ""$*"" in
@@ -35,7 +35,7 @@ esac
         readonly string _Dir = Path.Combine(Path.GetTempPath(), "ObraVikAndroid-" + Guid.NewGuid().ToString("N"));
         readonly string _Path = Environment.GetEnvironmentVariable("PATH");
 
-        public AndroidWindowsTests()
+        public SessionWindowsTests()
         {
             Directory.CreateDirectory(_Dir);
         }
@@ -159,6 +159,36 @@ esac
                 reports.Refresh();
                 Assert.Equal(new[] { "second", "first", "broken" }, reports.Reports.Items.Cast<ListViewItem>().Select(i => i.Text));
                 Assert.Equal("Bootloader", reports.Reports.Items[0].SubItems[1].Text);
+                form.Close();
+            }
+        }
+    
+        [Fact]
+        public void ProfilerShowsTheSessionsCallTreesAsCollectedSoFar()
+        {
+            var session = new ProfilerSession();
+            var main = new AddressInfo { FunctionName = "main", FunctionAddr = 0x100, SourceFile = "main.c", LineNumber = 5 };
+            var work = new AddressInfo { FunctionName = "work", FunctionAddr = 0x200, SourceFile = "main.c", LineNumber = 20 };
+            session.AddSample(new[] { main, work }, CallTreeNodeType.Function, 0);
+            session.AddSample(new[] { main }, CallTreeNodeType.Function, 0);
+
+            using (var profiler = new ProfilerControl())
+            using (var form = ShowIn(profiler))
+            {
+                profiler.AttachProfiler(session, "Firmware");
+                Assert.Equal("Firmware: 2 samples", profiler.Status.Text);
+                var top = profiler.View.FunctionTree.Nodes.Cast<TreeNode>().Single();
+                Assert.Equal("main - 2 samples (100.0%), 1 own", top.Text);
+                top.Expand();
+                Assert.Equal("work - 1 samples (50.0%), 1 own", top.Nodes.Cast<TreeNode>().Single().Text);
+                Assert.Equal("main.c:5 (main) - 2 samples (100.0%), 1 own", profiler.View.LineTree.Nodes[0].Text);
+
+                session.AddSample(new[] { work }, CallTreeNodeType.InterruptHandler, 0);
+                profiler.Refresh();
+                Assert.Equal(new[] { "main - 2 samples (66.7%), 1 own", "work [interrupt] - 1 samples (33.3%), 1 own" }, profiler.View.FunctionTree.Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+                profiler.AttachProfiler(null, null);
+                Assert.Empty(profiler.View.FunctionTree.Nodes);
                 form.Close();
             }
         }
