@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Drawing;
 using System.Windows.Forms;
+using ObraVik.Add_In;
+using ObraVik.GUI.WinForms;
 using AlviVia;
 using Diag = ObraVik.Add_In.Tool_Windows.WPF;
 using GalleRio.GUI;
@@ -211,6 +214,85 @@ namespace ObraVik.Tests
             Assert.Null(history.GetHistoricCommand(1));
             history.AddCommand("c");
             Assert.Equal("c", history.GetHistoricCommand(-1));
+        }
+    }
+
+    // The GDB session window's console (WinForms, hosted by the WPF session window) as the session fills it.
+    [Collection("WinForms screens")]
+    public class GdbConsoleViewTests
+    {
+        class Console : GDBConsoleTextBox
+        {
+            public ColoredChunk[] Chunks(int line) => RetrieveChunks(line);
+            public string[] Lines => Enumerable.Range(0, Editor.Document.LineCount).Select(i => Editor.Document[i]).ToArray();
+        }
+
+        static Console Fill(Form form)
+        {
+            var console = new Console { Dock = DockStyle.Fill };
+            form.Controls.Add(console);
+            form.Show();
+            var t = new DateTime(2024, 1, 2, 10, 0, 0);
+            console.AppendLine(LogType.Command, LogDirection.Tx, "5-exec-continue", "continue", false, t);
+            console.AppendLine(LogType.Running, LogDirection.Rx, "5^running", "Running", false, t.AddMilliseconds(40));
+            console.AppendLine(LogType.Command, LogDirection.Tx, "6-stack-list-frames", "-stack-list-frames", true, t.AddSeconds(1));
+            console.AppendLine(LogType.Error, LogDirection.Rx, "6^error,msg=\"No stack.\"", "No stack.", true, t.AddSeconds(7));
+            console.AppendLine(LogType.TargetOutput, LogDirection.Rx, "@\"hello\\n\"", "hello", false, t.AddSeconds(8));
+            console.HandleDocumentChanges(true);
+            return console;
+        }
+
+        [Fact]
+        public void ConsoleShowsUserTrafficColouredByKindAndInternalCommandsOnlyInWiderViews()
+        {
+            using (var form = new Form { Size = new Size(500, 300), BackColor = Color.White })
+            using (var console = Fill(form))
+            {
+                Assert.Equal(new[] { "continue", "Running", "hello" }, console.Lines);
+                Assert.Equal(Brushes.DarkOliveGreen, console.Chunks(0).Single().Brush);
+                Assert.Null(console.Chunks(1));
+                Assert.Equal(Brushes.DarkCyan, console.Chunks(2).Single().Brush);
+
+                console.ViewMode = GDBConsoleViewFilter.UserCommandsAndErrors;
+                Assert.Equal(new[] { "continue", "Running", "No stack.", "hello" }, console.Lines);
+                Assert.Equal(Brushes.Red, console.Chunks(2).Single().Brush);
+                console.ViewMode = GDBConsoleViewFilter.RawGDBOutput;
+                Assert.Equal("6-stack-list-frames", console.Lines[2]);
+                Assert.Equal(5, console.ExportContents().Count);
+
+                // The timing bar draws each command's time from its Command to its Running/Done/Error line.
+                using (var bitmap = new Bitmap(console.Width, console.Height))
+                {
+                    console.DrawToBitmap(bitmap, new Rectangle(Point.Empty, console.Size));
+                    var colors = Enumerable.Range(0, 60).SelectMany(x => Enumerable.Range(0, console.Height).Select(y => bitmap.GetPixel(x, y).ToArgb())).ToList();
+                    Assert.Contains(Color.DarkGreen.ToArgb(), colors);
+                    Assert.Contains(Color.DarkRed.ToArgb(), colors);
+                    Assert.DoesNotContain(Color.DarkGoldenrod.ToArgb(), colors);
+                }
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void SearchHighlightsMatchesAndCanKeepOnlyTheMatchingCommandsWithTheirReplies()
+        {
+            using (var form = new Form { Size = new Size(500, 300) })
+            using (var console = Fill(form))
+            {
+                console.ViewMode = GDBConsoleViewFilter.AllCommands;
+                console.SetTextToHighlight("stack", true, false);
+                Assert.Equal(new TextLocation(2, 1), console.CurrentLocation);
+                var chunks = console.Chunks(2);
+                Assert.Equal(new[] { 0, 1, 6 }, chunks.Select(c => c.First));
+                Assert.Equal(Brushes.Yellow, chunks[1].TextColorBrush);
+                Assert.Equal("stack", console.SelectedText);
+
+                console.SetTextToHighlight("No STACK", true, true);
+                Assert.Equal(new[] { "-stack-list-frames", "No stack.", "hello" }, console.Lines);
+                console.SetTextToHighlight(null, false, false);
+                Assert.Equal(5, console.Lines.Length);
+                form.Close();
+            }
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using ObraVik.Common_Backend.Subsystems;
 using ObraVik.GUI.WinForms;
 
 namespace ObraVik.Add_In
@@ -17,8 +16,8 @@ namespace ObraVik.Add_In
         public class GDBLine
         {
             public string UnescapedLine, RawLine;
-            public GDBLineType Type;
-            public GDBLineDirection Direction;
+            public LogType Type;
+            public LogDirection Direction;
             public bool IsInternalCommand;
             public DateTime Timestamp;
         }
@@ -32,7 +31,7 @@ namespace ObraVik.Add_In
             set { _AutoScrollToEnd = value; }
         }
 
-        Dictionary<GDBLineType, Brush> _LineColoring = new Dictionary<GDBLineType, Brush>();
+        Dictionary<LogType, Brush> _LineColoring = new Dictionary<LogType, Brush>();
         Brush _OutgoingLineColor = Brushes.DarkOliveGreen;
         bool _AutoScrollToEnd = true;
         object _SyncContext = new object();
@@ -60,10 +59,10 @@ namespace ObraVik.Add_In
             // are chosen to stay readable.
             bool darkTheme = c.GetBrightness() < 0.5;
 
-            _LineColoring[GDBLineType.StdErr] = _LineColoring[GDBLineType.Error] = _LineColoring[GDBLineType.Exit] = darkTheme ? Brushes.OrangeRed : Brushes.Red;
-            _LineColoring[GDBLineType.LogOutput] = darkTheme ? Brushes.LightGoldenrodYellow : Brushes.DarkGoldenrod;
-            _LineColoring[GDBLineType.TargetOutput] = darkTheme ? Brushes.Cyan : Brushes.DarkCyan;
-            _LineColoring[GDBLineType.Done] = darkTheme ? Brushes.LightGreen : Brushes.DarkGreen;
+            _LineColoring[LogType.StdErr] = _LineColoring[LogType.Error] = _LineColoring[LogType.Exit] = darkTheme ? Brushes.OrangeRed : Brushes.Red;
+            _LineColoring[LogType.LogOutput] = darkTheme ? Brushes.LightGoldenrodYellow : Brushes.DarkGoldenrod;
+            _LineColoring[LogType.TargetOutput] = darkTheme ? Brushes.Cyan : Brushes.DarkCyan;
+            _LineColoring[LogType.Done] = darkTheme ? Brushes.LightGreen : Brushes.DarkGreen;
         }
 
         GDBConsoleViewFilter _ViewMode;
@@ -129,7 +128,7 @@ namespace ObraVik.Add_In
                             lastOutgoingCommand = -1;
                             continue;
                         }
-                        else if (AllLines[k].Direction == GDBLineDirection.Tx)
+                        else if (AllLines[k].Direction == LogDirection.Tx)
                             lastOutgoingCommand = k;
 
                         if (GetMatches(text, _HighlightedText, _CaseInsensitiveSearch) != null)
@@ -150,7 +149,7 @@ namespace ObraVik.Add_In
                             continue;
                         }
 
-                        if (AllLines[k].Direction == GDBLineDirection.Tx)
+                        if (AllLines[k].Direction == LogDirection.Tx)
                             lastOutgoingCommand = k;
 
                         // The bounds check covers lines added after matchingLines was sized; such
@@ -202,7 +201,7 @@ namespace ObraVik.Add_In
                 // In this mode internal commands still show target output, errors and log output.
                 case GDBConsoleViewFilter.UserCommandsAndErrors:
                     if (line.IsInternalCommand)
-                        if (line.Type != GDBLineType.TargetOutput && line.Type != GDBLineType.Error && line.Type != GDBLineType.LogOutput)
+                        if (line.Type != LogType.TargetOutput && line.Type != LogType.Error && line.Type != LogType.LogOutput)
                             return null;
                     break;
             }
@@ -244,7 +243,7 @@ namespace ObraVik.Add_In
         }
 
         //Thread safe wrapper
-        public void AppendLine(GDBLineType type, GDBLineDirection direction, string rawLine, string parsedLine, bool isInternalCommand, DateTime timestamp)
+        public void AppendLine(LogType type, LogDirection direction, string rawLine, string parsedLine, bool isInternalCommand, DateTime timestamp)
         {
             lock (_SyncContext)
             {
@@ -269,7 +268,7 @@ namespace ObraVik.Add_In
                 return null;
 
             // Outgoing commands always use one color, whatever their type.
-            if (lineObj.Direction == GDBLineDirection.Tx)
+            if (lineObj.Direction == LogDirection.Tx)
                 return _OutgoingLineColor;
 
             Brush ret;
@@ -469,13 +468,13 @@ namespace ObraVik.Add_In
                             continue;
                         if (commandStartLine == -1)
                         {
-                            if (line.Type == GDBLineType.Command)
+                            if (line.Type == LogType.Command)
                             {
                                 commandStartLine = i;
                                 commandStartTime = line.Timestamp;
                             }
                         }
-                        else if (line.Type == GDBLineType.Running || line.Type == GDBLineType.Done || line.Type == GDBLineType.Error)
+                        else if (line.Type == LogType.Running || line.Type == LogType.Done || line.Type == LogType.Error)
                         {
                             if (i < firstVisibleLine)
                                 commandStartLine = -1;
