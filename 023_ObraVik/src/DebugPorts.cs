@@ -230,7 +230,7 @@ using ObraVik;
 				{
 					HostName = serverStr,
 					UserName = username,
-					Transport = TransportType.ssh,
+					Transport = TransportType.SSH,
 				};
 			}
 			else
@@ -288,7 +288,7 @@ using ObraVik;
 					// An empty list is reported to the user but still returns S_OK with an empty
 					// enumerator.
 					if (processes.Count == 0)
-						ErrorReporter.Error("Could not find any processes on the remote machine. Add the '@<PID>' suffix to port name to attach to a specific PID.");
+						ErrorReporter.ShowError("Could not find any processes on the remote machine. Add the '@<PID>' suffix to port name to attach to a specific PID.");
 					ppEnum = new ProcessListEnumerator() { Items = processes.ToArray() };
 					return PInvoke.S_OK;
 				}

@@ -22,7 +22,7 @@ class ProjectSettingsPane: DocumentEditorPane
     {
         settingsEditor = new ProjectSettingsControl();
         settingsEditor.ValueChanged += new EventHandler(OnSettingsChanged);
-        settingsEditor.onPreviewChange += new ConfigurationChangedHandler(OnPreviewChange);
+        settingsEditor.onPreviewChange += new SettingsChanged(OnPreviewChange);
         m_Dte = (DTE)sp.GetService(typeof(DTE));
     }
 
@@ -108,7 +108,7 @@ class ProjectSettingsPane: DocumentEditorPane
         return VSConstants.S_OK;
     }
 
-    void OnPreviewChange(object sender, SettingsChangedArgs newSettingState)
+    void OnPreviewChange(object sender, SettingsChangedEventArgs newSettingState)
     {
         settingsEditor.SaveToFile(null, m_hproject, m_PlatformDiscoverer, false, newSettingState);
     }
