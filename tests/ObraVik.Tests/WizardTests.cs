@@ -50,6 +50,8 @@ namespace ObraVik.Tests
                     make.SetupAllProperties();
                     make.Object.Name = cfgName;
                     make.Setup(c => c.IsMakefileConfiguration).Returns(true);
+                    make.Setup(c => c.NameIncludingPlatform).Returns(cfgName + "|Win32");
+                    make.Setup(c => c.ExpandMacros(It.IsAny<string>())).Returns<string>(text => text.Replace("$(ProjectDir)", dir + "/"));
                     Configurations[cfgName] = make;
                     configurations.Add(make.Object);
                 }
@@ -125,6 +127,51 @@ namespace ObraVik.Tests
             var host = new Mock<IProjectWizardHost>(MockBehavior.Strict);
             Assert.Throws<OperationCanceledException>(() => new CustomProjectWizardImpl().AddProject(host.Object, _Dir, "Tool"));
             Assert.False(Directory.Exists(_Dir));
+        }
+    
+        [Fact]
+        public void ProjectPropertiesLoadAConfigurationsSettingsAndSaveAChangeBack()
+        {
+            var project = new VisualStudioProject(_Dir, "App");
+            var debug = project.Configurations["Debug"].Object;
+            ConfigurationSelections.StoreBuildConfiguration(project.Project.Object, debug);
+            Directory.CreateDirectory(_Dir);
+            new ObraVikProjectSettings2
+            {
+                ConfigurationName = "Debug",
+                Project = new ObraVik.Backend.Subsystems.Project.LinuxProjectSubsystemSettings(),
+                Build = new BasicCustomBuildSubsystemSettings { AbsoluteTargetPath = "$(SourceDir)/app" },
+                Debug = new ObraVik.Backend.Subsystems.Debugging.RemoteDebugSubsystemSettings(),
+            }.SaveAsOrThrow(Path.Combine(_Dir, "App-Debug.vgdbsettings"));
+
+            var selection = new ConfigurationSelections.ConfigurationSelection(debug, true);
+            var context = selection.CreateContext();
+            Assert.Equal(Path.Combine(_Dir, "App-Debug.vgdbsettings"), context.EngineSettings.SavedFileName);
+            // What the Additional GDB Commands page saves into the settings it is given.
+            selection.MakefileSettings.As<ObraVik.Backend.Subsystems.DebugSubsystemSettingsBase>().AdditionalStartupCommands = new GDBStartup { GDBStartupCommands = new[] { "set print pretty on" } };
+            selection.Save();
+
+            var reloaded = new ConfigurationSelections.ConfigurationSelection(debug, true);
+            Assert.Equal(new[] { "set print pretty on" }, reloaded.MakefileSettings.As<ObraVik.Backend.Subsystems.DebugSubsystemSettingsBase>().AdditionalStartupCommands.GDBStartupCommands);
+            Assert.Throws<InvalidCastException>(() => reloaded.MakefileSettings.As<ObraVik.Backend.Subsystems.Build.MSBuild.MSBuildSubsystemSettings>());
+
+            // A configuration that ObraVik does not build has no settings.
+            var release = project.Configurations["Release"].Object;
+            Assert.Null(new ConfigurationSelections.ConfigurationSelection(release, false).MakefileSettings);
+            Assert.Throws<Exception>(() => new ConfigurationSelections.ConfigurationSelection(release, true));
+
+            // The window lists the configurations that ObraVik builds and the pages, by their sort order.
+            var generated = new Mock<IGeneratedProject>();
+            generated.Setup(p => p.FullPath).Returns(project.Project.Object.FullPath);
+            generated.Setup(p => p.ActiveConfiguration).Returns("Debug|Win32");
+            generated.Setup(p => p.VCProject).Returns(project.Project.Object);
+            using (var window = new ConfigurationSelections(generated.Object))
+            {
+                Assert.Equal(new[] { "Debug|Win32" }, window.Controls.OfType<System.Windows.Forms.ComboBox>().Single().Items.Cast<object>().Select(i => i.ToString()));
+                var pages = window.Controls.OfType<System.Windows.Forms.ListBox>().Single().Items.Cast<object>().Select(i => i.ToString()).ToList();
+                Assert.True(pages.IndexOf("Advanced GDB Settings") >= 0 && pages.IndexOf("Advanced GDB Settings") < pages.IndexOf("Additional GDB Commands"), string.Join(", ", pages));
+                Assert.False(window.IsSaved());
+            }
         }
     }
 }

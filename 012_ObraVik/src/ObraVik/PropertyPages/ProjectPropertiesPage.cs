@@ -76,11 +76,38 @@ namespace ObraVik
         /// </summary>
         public static IProjectPropertiesPageDescription[] CreateAll()
         {
-            return typeof(ProjectPropertiesPageDescriptionStub).Assembly.GetTypes()
-                .Where(t => !t.IsAbstract && typeof(ProjectPropertiesPageDescriptionStub).IsAssignableFrom(t) && typeof(IProjectPropertiesPageDescription).IsAssignableFrom(t))
-                .Select(t => (IProjectPropertiesPageDescription)Activator.CreateInstance(t))
-                .OrderBy(d => d.SortOrder)
-                .ToArray();
+            return CreateDerived<ProjectPropertiesPageDescriptionStub, IProjectPropertiesPageDescription>().OrderBy(d => d.SortOrder).ToArray();
+        }
+
+        /// <summary>
+        /// An instance of each class of the assembly that derives from TBase and implements TPage. Where WPF is
+        /// missing, the WPF pages' types do not load; they are left out.
+        /// </summary>
+        internal static IEnumerable<TPage> CreateDerived<TBase, TPage>()
+        {
+            Type[] types;
+            try
+            {
+                types = typeof(ProjectPropertiesPageDescriptionStub).Assembly.GetTypes();
+            }
+            catch (System.Reflection.ReflectionTypeLoadException ex)
+            {
+                types = ex.Types.Where(t => t != null).ToArray();
+            }
+            foreach (var type in types)
+            {
+                bool isPage;
+                try
+                {
+                    isPage = !type.IsAbstract && typeof(TBase).IsAssignableFrom(type) && typeof(TPage).IsAssignableFrom(type);
+                }
+                catch (TypeLoadException)
+                {
+                    isPage = false;
+                }
+                if (isPage)
+                    yield return (TPage)Activator.CreateInstance(type);
+            }
         }
     }
 

@@ -78,11 +78,7 @@ namespace ObraVik
     {
         public static IPropertyPageStub[] CreateAll()
         {
-            return typeof(SettingsPageStubFromDataContext).Assembly.GetTypes()
-                .Where(t => !t.IsAbstract && typeof(SettingsPageStubFromDataContext).IsAssignableFrom(t) && typeof(IPropertyPageStub).IsAssignableFrom(t))
-                .Select(t => (IPropertyPageStub)Activator.CreateInstance(t))
-                .OrderBy(d => d.SortOrder)
-                .ToArray();
+            return ProjectPropertiesPageDescriptionStub.CreateDerived<SettingsPageStubFromDataContext, IPropertyPageStub>().OrderBy(d => d.SortOrder).ToArray();
         }
     }
 

@@ -130,7 +130,7 @@ namespace ObraVik.Wizard
         /// </summary>
         public static string SettingsFilePath(string projectDirectory, string projectName, IVCConfiguration configuration)
         {
-            return Path.Combine(projectDirectory, string.Format("{0}-{1}.vgdbsettings", Path.GetFileNameWithoutExtension(projectName), configuration.Name));
+            return Path.Combine(projectDirectory, string.Format("{0}-{1}.vgdbsettings", projectName, configuration.Name));
         }
 
         /// <summary>
@@ -170,11 +170,7 @@ namespace ObraVik.Wizard
             var make = config as IMakeConfiguration;
             if (make == null)
                 return;
-            string builder = string.Format("\"{0}\"", typeof(ProjectWizardImpl).Assembly.Location);
-            string settingsFile = string.Format("\"$(ProjectDir){0}\"", Path.GetFileName(services.SavedFileName));
-            make.BuildCommand = string.Join(" ", builder, "Build", settingsFile);
-            make.RebuildCommandLine = string.Join(" ", builder, "Rebuild", settingsFile);
-            make.CleanCommand = string.Join(" ", builder, "Clean", settingsFile);
+            ConfigurationSelections.StoreBuildConfiguration(proj.VcProject, make);
             string target = (services.Build as BasicCustomBuildSubsystemSettings)?.AbsoluteTargetPath;
             if (target != null)
                 make.MainExecutable = target.Replace("$(BuildDir)/", "").Replace("$(ConfigurationName)", config.Name);
