@@ -44,6 +44,8 @@ public enum LogType
 	StdErr,
 	StandardError,
 	Exception,
+	/// <summary>A line of no kind: the GDB session window does not show it</summary>
+	None,
 }
 
 public enum StopReason

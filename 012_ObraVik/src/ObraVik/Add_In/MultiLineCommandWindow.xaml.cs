@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Linq;
 using System.ComponentModel;
-using ObraVik.Common_Backend.Subsystems;
 using ObraVik.GUI.WPF;
 
 namespace ObraVik.Add_In
@@ -15,12 +14,12 @@ namespace ObraVik.Add_In
 	/// </summary>
 	public partial class MultiLineCommandWindow : Window
 	{
-		InteractiveGDBCommand _Command;
+		CommandCompletion _Command;
 		DispatcherTimer _Timer;
 		string[] _LastOutput;
-		Log _Log = new Log();
+		DiagnosticsLog _Log = new DiagnosticsLog();
 
-		public MultiLineCommandWindow(string commandText, InteractiveGDBCommand cmd)
+		public MultiLineCommandWindow(string commandText, CommandCompletion cmd)
 		{
 			InitializeComponent();
 			AdvancedMessageBox.FixWindowParent(this);
@@ -34,9 +33,9 @@ namespace ObraVik.Add_In
 			_LastOutput = _Command.OutputLines ?? new string[0];
 
 			fastLogTextBox.DataContext = _Log;
-			_Log.Add(commandText, new System.Windows.Media.Color());
+			_Log.AddLine(commandText, new System.Windows.Media.Color());
 			foreach (var line in _LastOutput)
-				_Log.Add(line, new System.Windows.Media.Color());
+				_Log.AddLine(line, new System.Windows.Media.Color());
 
 			FocusManager.SetFocusedElement(this, txtLine);
 		}
@@ -58,7 +57,7 @@ namespace ObraVik.Add_In
 			// snapshot's length are new. If the array ever shrank, nothing would be added until it
 			// grew past the old length again.
 			foreach (var line in newOutput.Skip(_LastOutput.Length))
-				_Log.Add(line, new System.Windows.Media.Color());
+				_Log.AddLine(line, new System.Windows.Media.Color());
 
 			_LastOutput = newOutput;
 		}
@@ -75,7 +74,7 @@ namespace ObraVik.Add_In
 
 		private void SendButton_Click(object sender, RoutedEventArgs e)
 		{
-			_Log.Add(txtLine.Text, new System.Windows.Media.Color());
+			_Log.AddLine(txtLine.Text, new System.Windows.Media.Color());
 			_Command.SendInput(txtLine.Text);
 			txtLine.Text = "";
 		}

@@ -56,9 +56,9 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 		public event SendEventHandler LineSent;
 		public event PropertyChangedEventHandler PropertyChanged;
 
-		public void AppendLine(eTextType type, eTextDirection direction, string rawLine, string parsedLine, bool isInternalCommand, DateTime timestamp)
+		public void AppendLine(LogType type, LogDirection direction, string rawLine, string parsedLine, bool isInternalCommand, DateTime timestamp)
 		{
-			if (type == eTextType.None)
+			if (type == LogType.None)
 				return;
 
 			gdbConsoleTextBox1.AppendLine(type, direction, rawLine, parsedLine, isInternalCommand, timestamp);
