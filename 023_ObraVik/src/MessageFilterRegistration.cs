@@ -7,7 +7,7 @@ using EnvDTE;
 using EnvDTE80;
 
 /// <summary>
-/// COM message filter that tells incoming EnvDTE.Debugger calls to retry later while DebugProcess.z
+/// COM message filter that tells incoming EnvDTE.Debugger calls to retry later while DebugProcess.CommandsInProgress
 /// is nonzero. All other calls go to the previous filter, or are accepted when there is none.
 /// </summary>
 internal class MessageFilterRegistration : IDisposable, IComCallFilter
@@ -70,7 +70,7 @@ internal class MessageFilterRegistration : IDisposable, IComCallFilter
     {
         // The interface id is read one pointer size into the INTERFACEINFO structure, after the
         // leading IUnknown pointer.
-        if (DebugProcess.z != 0 && (Guid)Marshal.PtrToStructure(new IntPtr(interfaceInfo.ToInt64() + IntPtr.Size), typeof(Guid)) == typeof(EnvDTE.Debugger).GUID)
+        if (DebugProcess.CommandsInProgress != 0 && (Guid)Marshal.PtrToStructure(new IntPtr(interfaceInfo.ToInt64() + IntPtr.Size), typeof(Guid)) == typeof(EnvDTE.Debugger).GUID)
             return ServerCallRetryLater;
 
         int result = _PreviousFilter == null ? ServerCallIsHandled : _PreviousFilter.OnIncomingCall(callType, taskCaller, tickCount, interfaceInfo);
