@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using VisualTTY.DeviceTerminal;
 using System.Drawing;
 using System.Windows.Forms;
 using ObraVik.Add_In;
@@ -24,6 +28,63 @@ namespace ObraVik.Tests
             form.Controls.Add(content);
             form.Show();
             Application.DoEvents();
+        }
+
+        static void PumpUntil(Func<bool> done)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!done() && watch.ElapsedMilliseconds < 10000)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.True(done());
+        }
+
+        [Fact]
+        public void RawTerminalShowsWhatTheDeviceSendsAndSendsTypedLinesWithTheConfiguredEnding()
+        {
+            var device = new TcpListener(IPAddress.Loopback, 0);
+            device.Start();
+            var settings = new DeviceTerminalSettings
+            {
+                Connection = new DeviceTerminalSettings.ConnectionSettings.Tcp { Host = "127.0.0.1", Port = ((IPEndPoint)device.LocalEndpoint).Port },
+                EchoTypedCharacters = true,
+                LineEnding = DeviceTerminalSettings.LineEndingType.CRLF,
+            };
+            using (var form = new Form())
+            using (var terminal = new RawTerminalControl())
+            {
+                ShowIn(form, terminal);
+                terminal.Connect(settings, true);
+                using (var client = device.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    var hello = Encoding.ASCII.GetBytes("boot ok\r\n> ");
+                    stream.Write(hello, 0, hello.Length);
+                    PumpUntil(() => terminal.Terminal.GetText() == "boot ok\n> ");
+                    Assert.Equal("Raw Terminal - 127.0.0.1:" + ((IPEndPoint)device.LocalEndpoint).Port, ((IToolWindowBase)terminal).Text);
+
+                    foreach (char ch in "ls\r")
+                        terminal.Terminal.HandleTypedChar(ch);
+                    var received = new byte[4];
+                    int count = 0;
+                    while (count < 4)
+                        count += stream.Read(received, count, 4 - count);
+                    Assert.Equal("ls\r\n", Encoding.ASCII.GetString(received));
+                    Assert.Equal("boot ok\n> ls\n", terminal.Terminal.GetText());
+                }
+                PumpUntil(() => terminal.Terminal.GetText().EndsWith("[Disconnected]\n"));
+                Assert.False(terminal.IsConnected);
+
+                settings.DisplayMode = DeviceTerminalSettings.CharacterDisplayMode.HEX;
+                settings.HexSettings.MaximumBytesPerLine = 2;
+                terminal.Connect(settings, false);
+                device.AcceptTcpClient().Dispose();
+                Assert.Equal("41 42\n43", terminal.FormatReceived(Encoding.ASCII.GetBytes("ABC"), 3));
+                form.Close();
+            }
+            device.Stop();
         }
 
         [Fact]
