@@ -13,6 +13,8 @@ namespace BSPEngine
 
     public class HardwareRegisterSet
     {
+        /// <summary>The peripheral's name, as the register window shows it</summary>
+        public string UserFriendlyName;
         public HardwareRegister[] Registers;
     }
 
@@ -33,6 +35,8 @@ namespace BSPEngine
     public class HardwareSubRegister
     {
         public string Name;
+        /// <summary>The field's bits within its register</summary>
+        public int FirstBit, SizeInBits;
 
         [XmlIgnore]
         public HardwareRegister ParentRegister;

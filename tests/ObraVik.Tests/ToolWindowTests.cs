@@ -356,4 +356,185 @@ namespace ObraVik.Tests
             }
         }
     }
+
+    // The windows that follow a debug session (watches, live variables, hardware registers) with the machine's gdb
+    // on a small program built here, and the Memory Explorer on that program's ELF file.
+    [Collection("WinForms screens")]
+    public class SessionToolWindowTests : IDisposable
+    {
+        const string Source = @"#include <stdio.h>
+unsigned int counter = 0x1234;
+unsigned char flags = 5;
+short level = -3;
+int main(void)
+{
+    counter++;
+    flags |= 2;
+    printf(""%u\n"", counter);
+    return 0;
+}
+";
+        readonly string _Dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ObraVikWindows-" + Guid.NewGuid().ToString("N"));
+        readonly string _Program;
+
+        public SessionToolWindowTests()
+        {
+            System.IO.Directory.CreateDirectory(_Dir);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(_Dir, "regs.c"), Source);
+            _Program = System.IO.Path.Combine(_Dir, "regs");
+            using (var gcc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gcc", "-g -O0 -o regs regs.c") { WorkingDirectory = _Dir, UseShellExecute = false }))
+            {
+                gcc.WaitForExit();
+                Assert.Equal(0, gcc.ExitCode);
+            }
+        }
+
+        public void Dispose()
+        {
+            System.IO.Directory.Delete(_Dir, true);
+        }
+
+        static void PumpUntil(Func<bool> done)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!done() && watch.ElapsedMilliseconds < 20000)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.True(done());
+        }
+
+        // A session stopped at the program's entry; Continue runs it to the line after counter++.
+        DebugSession StartSession(System.Threading.AutoResetEvent stopped)
+        {
+            var session = new DebugSession(new GDBSessionLaunchOptions
+            {
+                QuickDebugPreset = new QuickDebugPreset { Name = "test", Settings = new ProgramQuickDebugSettings { DebuggedProgram = new ZalmeZa.Commands.CommandLineAction { Command = _Program } } }
+            }, null, null, true);
+            session.StartGDBSession();
+            session.GetController().AddStopHandler((gdb, args) => stopped.Set());
+            Assert.True(session.GetController().RootMIContext.CreateLineBreakpoint(System.IO.Path.Combine(_Dir, "regs.c"), 8, true).IsBound());
+            session.StartTarget();
+            Assert.True(stopped.WaitOne(30000));
+            return session;
+        }
+
+        static void Continue(DebugSession session, System.Threading.AutoResetEvent stopped)
+        {
+            Assert.True(session.GetController().Resume());
+            Assert.True(stopped.WaitOne(30000));
+        }
+
+        static Form Show(Control content)
+        {
+            var form = new Form();
+            content.Dock = DockStyle.Fill;
+            form.Controls.Add(content);
+            form.Show();
+            return form;
+        }
+
+        [Fact]
+        public void VisualWatchEvaluatesItsExpressionsWhenAddedAndAtEachStop()
+        {
+            var stopped = new System.Threading.AutoResetEvent(false);
+            using (var session = StartSession(stopped))
+            using (var watch = new VisualWatchControl())
+            using (var form = Show(watch))
+            {
+                watch.AttachSession(session, "Debug");
+                watch.AddWatch("counter", null);
+                watch.AddWatch("no_such_thing", null);
+                Assert.Equal(new[] { "4660", "<cannot evaluate>" }, watch.Watches.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
+                Continue(session, stopped);
+                PumpUntil(() => watch.Watches.Items[0].SubItems[1].Text == "4661");
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void LiveVariablesReadTheirMemoryInTheFormOfTheirType()
+        {
+            var stopped = new System.Threading.AutoResetEvent(false);
+            using (var session = StartSession(stopped))
+            using (var live = new LiveVariablesControl())
+            using (var form = Show(live))
+            {
+                live.AttachSession(session, "Debug");
+                live.AddNewVariableFromExpression("level");
+                ulong flags = ulong.Parse(session.GetController().EvaluateExpression("(unsigned long)&flags", -1, -1, true));
+                live.ActivateVariable("flags", "flags", flags, ObraVik.Backend.Subsystems.Debugging.ScalarVariableType.HexInt8);
+                Assert.Equal(new[] { "65533", "0x05" }, live.Variables.Items.Cast<ListViewItem>().Select(i => i.SubItems[3].Text));
+                Assert.Equal("flags", live.Variables.SelectedItems.Cast<ListViewItem>().Single().Text);
+                Assert.Throws<Exception>(() => live.AddNewVariableFromExpression("no_such_variable"));
+
+                session.GetController().EvaluateExpression("flags = 0x7f", -1, -1, true);
+                live.Refresh();
+                Assert.Equal("0x7f", live.Variables.Items[1].SubItems[3].Text);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void RegisterTableShowsPeripheralsRegistersAndFieldsInHexAndMarksChangedValues()
+        {
+            var stopped = new System.Threading.AutoResetEvent(false);
+            var definition = new BSPEngine.MCUDefinition
+            {
+                RegisterSets = new[] { new BSPEngine.HardwareRegisterSet { UserFriendlyName = "PERIPH", Registers = new[] {
+                    new BSPEngine.HardwareRegister { Name = "COUNTER", SizeInBits = 32, GDBExpression = "counter", Address = "0x1000",
+                        SubRegisters = new[] { new BSPEngine.HardwareSubRegister { Name = "LOW", FirstBit = 0, SizeInBits = 8 } } },
+                    new BSPEngine.HardwareRegister { Name = "FLAGS", SizeInBits = 8, GDBExpression = "flags", Address = "0x1004" } } } }
+            };
+            using (var session = StartSession(stopped))
+            using (var registers = new EmbeddedRegisterControl())
+            using (var form = Show(registers))
+            {
+                var gdb = session.GetController();
+                registers.ShowRegisters(definition, expression => gdb.EvaluateExpression(expression, -1, -1, true));
+                var table = registers.Table;
+                Assert.Equal(new[] { "PERIPH" }, table.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[1].Value));
+                table.ToggleRow(0);
+                Assert.True(registers.IsRowExpanded(0));
+                table.ToggleRow(1);
+                Assert.Equal(new[] { "PERIPH", "PERIPH.COUNTER", "PERIPH.COUNTER.LOW", "PERIPH.FLAGS" }, table.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[1].Value));
+                Assert.Equal(new[] { "", "0x00001234", "0x34", "0x05" }, table.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[2].Value));
+
+                Continue(session, stopped);
+                registers.Refresh();
+                Assert.Equal(new[] { "", "0x00001235", "0x35", "0x05" }, table.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[2].Value));
+                Assert.Equal(new[] { Color.Red, Color.Red }, new[] { table.Rows[1].Cells[2].Style.ForeColor, table.Rows[2].Cells[2].Style.ForeColor });
+                Assert.NotEqual(Color.Red, table.Rows[3].Cells[2].Style.ForeColor);
+
+                registers.AttachSession(session);
+                Assert.Empty(table.Rows);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void MemoryExplorerShowsTheMemoriesSectionsAndSymbolsOfTheBuiltProgram()
+        {
+            var settings = new ObraVikProjectSettings2 { Build = new ObraVik.Backend.Subsystems.Build.BasicCustomBuildSubsystemSettings { AbsoluteTargetPath = _Program } };
+            using (var explorer = new MemoryExplorerControl())
+            using (var form = Show(explorer))
+            {
+                explorer.LoadProject(settings, "Debug");
+                Assert.Contains(explorer.LookupNode("FLASH"), n => n.StartsWith(".text ("));
+                Assert.DoesNotContain(explorer.LookupNode("RAM"), n => n.StartsWith(".text ("));
+                var data = explorer.LookupNode("RAM/.data");
+                Assert.Contains(data, n => n.StartsWith("counter (0x") && n.EndsWith(", 4 bytes)"));
+                Assert.Contains(explorer.LookupNode("RAM/.bss") ?? new string[0], n => n.StartsWith("level ") || n.StartsWith("completed"));
+                Assert.StartsWith("RAM: ", explorer.GetMemoryStatistics("RAM"));
+                Assert.Null(explorer.GetMemoryStatistics("EEPROM"));
+                Assert.Null(explorer.LookupNode("RAM/.nothing"));
+
+                System.IO.File.Delete(_Program);
+                explorer.OnShownViaMenuCommand();
+                Assert.Empty(explorer.Tree.Nodes);
+                form.Close();
+            }
+        }
+    }
 }

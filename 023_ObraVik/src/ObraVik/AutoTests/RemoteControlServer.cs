@@ -61,12 +61,12 @@ namespace ObraVik.AutoTests
 
         public string GetProgramConsoleContents()
         {
-            return DoInvoke<string>(() => _Package.ShowToolWindow<ProgramConsoleToolWindow>().Control.p1());
+            return DoInvoke<string>(() => _Package.ShowToolWindow<ProgramConsoleToolWindow>().Control.GetText());
         }
 
         public string[] LookupMemoryExplorerNode(string path)
         {
-            return DoInvoke<string[]>(() => _Package.ShowToolWindow<MemoryExplorerToolWindow>().Control.f3(path));
+            return DoInvoke<string[]>(() => _Package.ShowToolWindow<MemoryExplorerToolWindow>().Control.LookupNode(path));
         }
 
         public string GetMemoryExplorerStatistics(string memName)
@@ -76,7 +76,7 @@ namespace ObraVik.AutoTests
             {
                 MemoryExplorerControl control = _Package.ShowToolWindow<MemoryExplorerToolWindow>().Control;
                 ((IRefreshable)control).OnShownViaMenuCommand();
-                result = control.y1(memName);
+                result = control.GetMemoryStatistics(memName);
             }, null);
             return result;
         }
@@ -251,7 +251,7 @@ namespace ObraVik.AutoTests
             public PeripheralRegisterController(EmbeddedRegisterControl embeddedRegisterToolControl)
             {
                 _Control = embeddedRegisterToolControl;
-                _Table = _Control.l1();
+                _Table = _Control.Table;
             }
 
             public long Hwnd
@@ -264,7 +264,7 @@ namespace ObraVik.AutoTests
 
             public bool IsRowExpanded(int row)
             {
-                return DoInvoke<bool>(() => _Control.n4(row));
+                return DoInvoke<bool>(() => _Control.IsRowExpanded(row));
             }
 
             public void ScrollRowIntoView(int row)
@@ -282,7 +282,7 @@ namespace ObraVik.AutoTests
                 {
                     DoInvoke<int>(() =>
                     {
-                        _Control.t(value);
+                        _Control.AutoRefreshValues = value;
                         return 0;
                     });
                 }
