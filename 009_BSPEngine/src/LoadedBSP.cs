@@ -58,6 +58,8 @@ namespace BSPEngine
         {
             public DebugMethod Method;
             public ICustomBSPConfiguratorProvider Extension;
+            /// <summary>What reads the target's memory while it runs (live variables, real-time watch); null when the method cannot</summary>
+            public GalleRio.IBackgroundMemoryAccessor LiveMemoryEngine;
 
             public override string ToString()
             {

@@ -5,6 +5,9 @@ using System.Linq;
 using System.Xml.Serialization;
 using LanlaLix;
 using LanlaLix.Logic;
+using ObraVik.Backend;
+using ObraVik.Backend.Subsystems.Settings;
+using ObraVik.Backend.Subsystems.Debugging;
 using ObraVik.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings;
 using Xunit;
 
@@ -26,14 +29,20 @@ namespace ObraVik.Tests
             Directory.Delete(_Dir, true);
         }
 
-        [Fact]
-        public void HookableFunctionsOfAGccBuiltProgramCarryTheirHookability()
+        /// <summary>The sample program, built with the machine's gcc as its header says</summary>
+        string BuildSample()
         {
             string source = Path.Combine(OutputDir, "RealTimeData", "HookableSample.cpp");
             string program = Path.Combine(_Dir, "HookableSample");
             int code = BuildTests.Run("gcc", $"-g -O0 -nostdlib -static -no-pie -Wl,-q -o \"{program}\" \"{source}\"", _Dir, out string output);
             Assert.True(code == 0, output);
+            return program;
+        }
 
+        [Fact]
+        public void HookableFunctionsOfAGccBuiltProgramCarryTheirHookability()
+        {
+            string program = BuildSample();
             var symbols = PotentiallyHookableSymbol.LoadHookableSymbols(program, null, new[] { "thumb_unreferenced" });
             var byName = symbols.ToDictionary(s => s.Name);
 
@@ -131,12 +140,12 @@ namespace ObraVik.Tests
             Assert.Equal("Profiler report version mismatch", e.Message);
         }
 
-        [Fact]
-        public void RtosFeaturesFollowTheSavedSettingsElseTheProfileDefaults()
-        {
-            const string profileXml = @"<EmbeddedRTOSProfile xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'>
-  <UniqueID>com.example.rtos</UniqueID>
-  <Name>Example RTOS</Name>
+        const string ProfileXml = @"<EmbeddedRTOSProfile xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'>
+  <UniqueID>{0}</UniqueID>
+  <Name>{1}</Name>
+  <AutoDetectPriority>{2}</AutoDetectPriority>
+  <RequiredSymbols>{3}</RequiredSymbols>
+  {4}
   <AnalysisFeatures>
     <AnalysisFeature><ID>threads</ID><UserFriendlyName>Thread switches</UserFriendlyName><EnabledByDefault>true</EnabledByDefault></AnalysisFeature>
     <AnalysisFeature><ID>queues</ID><UserFriendlyName>Queues</UserFriendlyName><EnabledByDefault>true</EnabledByDefault>
@@ -148,16 +157,59 @@ namespace ObraVik.Tests
     <AnalysisFeature><ID>mutexes</ID><UserFriendlyName>Mutexes</UserFriendlyName></AnalysisFeature>
   </AnalysisFeatures>
 </EmbeddedRTOSProfile>";
-            var profile = (EmbeddedRTOSProfile)new XmlSerializer(typeof(EmbeddedRTOSProfile)).Deserialize(new StringReader(profileXml));
-            Assert.IsType<RTOSObjectPresentation.QueuePresentation>(profile.AnalysisFeatures[1].AnalyzedObjects[0].PresentationForms[0]);
 
-            var saved = new EmbeddedDynamicAnalysisSettings { RTOSFeatures = new[] { new RTOSFeatureSetting { FeatureID = "queues", Enabled = false } } };
-            var list = new RTOSFeatureList(profile, saved.RTOSFeatures.ToDictionary(f => f.FeatureID, f => f.Enabled));
+        static string Required(params string[] symbols)
+        {
+            return string.Concat(symbols.Select(s => "<ELFSymbolReference><SymbolName>" + s + "</SymbolName></ELFSymbolReference>"));
+        }
 
-            Assert.Equal("Example RTOS", list.RTOSName);
-            Assert.Equal(new[] { "Thread switches", "Queues", "Mutexes" }, list.Features.Select(f => f.Name));
-            Assert.Equal(new[] { true, false, false }, list.Features.Select(f => f.IsEnabled));
-            Assert.Equal(new[] { true, true, false }, new RTOSFeatureList(profile, null).Features.Select(f => f.IsEnabled));
+        [Fact]
+        public void TheRtosOfAProgramIsDetectedAndItsFeaturesFollowTheProjectSettings()
+        {
+            string program = BuildSample();
+            string profiles = ResourceUtils.GetPluginFile("RTOSProfiles");
+            Directory.CreateDirectory(profiles);
+            try
+            {
+                // The program refers to add_sample and thumb_referenced (relocation records); it defines but never
+                // refers to thumb_unreferenced.
+                File.WriteAllText(Path.Combine(profiles, "example.xml"), string.Format(ProfileXml, "com.example.rtos", "Example RTOS", 1, Required("_ZN8sampling10add_sampleEi", "thumb_referenced"), ""));
+                File.WriteAllText(Path.Combine(profiles, "unreferenced.xml"), string.Format(ProfileXml, "com.example.other", "Other RTOS", 10, Required("thumb_unreferenced"), ""));
+                File.WriteAllText(Path.Combine(profiles, "machine.xml"), string.Format(ProfileXml, "com.example.machine", "Other machine", 20, Required("thumb_referenced"), "<SupportedMachineIDs><int>9999</int></SupportedMachineIDs>"));
+
+                EmbeddedRTOSProfile profile;
+                using (var elf = new Elf32File(program))
+                    profile = EmbeddedDebugSubsystem.DetectRTOS(elf.GetRelocationRelatedSymbols(Elf32File.RelocationSearchOption.IncludeActualRelocsAndCalls, true, true).ToLookup(s => s.RawName), ((ElfFileBase)elf).LSLExtData.ArmSettings);
+                Assert.Equal("Example RTOS", profile.Name);
+                Assert.Equal(profiles, profile.BaseDirectory);
+                Assert.IsType<RTOSObjectPresentation.QueuePresentation>(profile.AnalysisFeatures[1].AnalyzedObjects[0].PresentationForms[0]);
+
+                string settingsFile = Path.Combine(_Dir, "Firmware-Debug.vgdbsettings");
+                File.WriteAllText(settingsFile, @"<?xml version=""1.0""?>
+<ObraVikProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <Debug xsi:type=""com.obravik.debug.embedded"">
+    <DebugMethodID>com.example.swd</DebugMethodID>
+    <DynamicAnalysisSettings>
+      <RealTimeWatch><SupportRTOSAnalysis>true</SupportRTOSAnalysis></RealTimeWatch>
+      <RTOSFeatures><RTOSFeatureSetting><FeatureID>queues</FeatureID><Enabled>false</Enabled></RTOSFeatureSetting></RTOSFeatures>
+    </DynamicAnalysisSettings>
+  </Debug>
+</ObraVikProjectSettings2>");
+                SettingsSerializers.GetSerializers(out XmlSerializer serializer, out _);
+                var evaluated = (EmbeddedDebugSubsystemSettings)ObraVikProjectSettings2.Load(serializer, settingsFile).Debug;
+                Assert.True(evaluated.DynamicAnalysisSettings.RealTimeWatch.SupportRTOSAnalysis);
+
+                // As the Dynamic Analysis page's controller lists them: saved states by ID, else the profile's defaults.
+                var list = new RTOSFeatureList(profile, CollectionHelpers.MakeDictionary(evaluated.DynamicAnalysisSettings.RTOSFeatures, f => new KeyValuePair<string, bool>(f.FeatureID, f.Enabled)));
+                Assert.Equal("Example RTOS", list.RTOSName);
+                Assert.Equal(new[] { "Thread switches", "Queues", "Mutexes" }, list.Features.Select(f => f.Name));
+                Assert.Equal(new[] { true, false, false }, list.Features.Select(f => f.IsEnabled));
+                Assert.Equal(new[] { true, true, false }, new RTOSFeatureList(profile, CollectionHelpers.MakeDictionary<RTOSFeatureSetting, string, bool>(null, null)).Features.Select(f => f.IsEnabled));
+            }
+            finally
+            {
+                Directory.Delete(profiles, true);
+            }
         }
     }
 }

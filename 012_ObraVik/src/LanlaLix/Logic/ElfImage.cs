@@ -112,6 +112,8 @@ namespace LanlaLix.Logic
 			public ushort Type;
 			public ushort Machine;
 			public ulong EntryPoint;
+			/// <summary>The processor-specific flags (for ARM: the EABI version and the floating-point ABI)</summary>
+			public uint Flags;
 		}
 
 		public struct SectionHeader
@@ -162,6 +164,7 @@ namespace LanlaLix.Logic
 			{
 				Header.EntryPoint = ReadUInt64(data, 24);
 				sectionTable = ReadUInt64(data, 40);
+				Header.Flags = ReadUInt32(data, 48);
 				sectionEntrySize = ReadUInt16(data, 58);
 				sectionCount = ReadUInt16(data, 60);
 				namesIndex = ReadUInt16(data, 62);
@@ -170,6 +173,7 @@ namespace LanlaLix.Logic
 			{
 				Header.EntryPoint = ReadUInt32(data, 24);
 				sectionTable = ReadUInt32(data, 32);
+				Header.Flags = ReadUInt32(data, 36);
 				sectionEntrySize = ReadUInt16(data, 46);
 				sectionCount = ReadUInt16(data, 48);
 				namesIndex = ReadUInt16(data, 50);

@@ -15,6 +15,8 @@ namespace ObraVik.Backend.Subsystems.Debugging
     {
         public string DebugMethodID;
         public PropertyDictionary DebugMethodProperties;
+        /// <summary>What the Dynamic Analysis page sets: stack checks, real-time watch, instrumented functions, RTOS features</summary>
+        public LanlaLix.Logic.EmbeddedDynamicAnalysisSettings DynamicAnalysisSettings;
     }
 
     [XmlType("com.obravik.debug.android")]
