@@ -74,7 +74,7 @@ namespace ObraVik.Tests
             var state = new LinuxWizardState
             {
                 ProjectType = LinuxProjectType.NewApp,
-                NewProjectTemplate = ProjectTemplateCatalog.LoadTemplates("Linux").Single(t => t.Name == "Hello world"),
+                NewProjectTemplate = ProjectTemplateCatalog.LoadTemplates("GCC").Single(t => t.Name == "Hello world"),
                 TargetSettings = new LinuxTargetSettings { BuildOnWindows = true, Toolchain = toolchain, ToolchainTestResult = ToolchainTestResults.TestToolchain(toolchain) },
                 SourceDispositionSettings = new LinuxSourceDispositionSettings(),
             };
@@ -122,11 +122,36 @@ namespace ObraVik.Tests
         }
 
         [Fact]
-        public void CustomWizardNeedsAnEditionThatSupportsIt()
+        public void CustomAndAndroidWizardsNeedALicenceThatSupportsThem()
         {
             var host = new Mock<IProjectWizardHost>(MockBehavior.Strict);
             Assert.Throws<OperationCanceledException>(() => new CustomProjectWizardImpl().AddProject(host.Object, _Dir, "Tool"));
+            Assert.Throws<OperationCanceledException>(() => new AndroidProjectTemplate().AddProject(host.Object, _Dir, "App"));
             Assert.False(Directory.Exists(_Dir));
+        }
+
+        [Fact]
+        public void WindowsAndAndroidTemplatesWriteTheirFilesAndSettings()
+        {
+            var windows = new VisualStudioProject(Path.Combine(_Dir, "Win"), "Tool");
+            var mingw = new ToolchainDefinition { Location = "C:/MinGW", GCC = "C:/MinGW/bin/gcc.exe", GXX = "C:/MinGW/bin/g++.exe", GDB = "C:/MinGW/bin/gdb.exe" };
+            new WindowsProjectTemplate().GenerateProject(ObraVik.Wizard.Windows.WindowsProjectType.NewDynamicLibrary, ProjectTemplateCatalog.LoadTemplates("GCC").Single(t => t.Name == "Library"),
+                mingw, windows.Entry, Path.Combine(_Dir, "Win"), "Tool");
+            Assert.Equal(new[] { "Tool.cpp", "Tool.h" }, windows.Files.OrderBy(f => f));
+            Assert.Contains("TARGETTYPE := SHARED", File.ReadAllText(Path.Combine(_Dir, "Win", "Makefile")));
+            Assert.Contains("AR := C:/MinGW/bin/ar.exe", File.ReadAllText(Path.Combine(_Dir, "Win", "Release.mak")));
+            SettingsSerializers.GetSerializers(out var serializer, out _);
+            var settings = ObraVikProjectSettings2.Load(serializer, Path.Combine(_Dir, "Win", "Tool-Release.vgdbsettings"));
+            Assert.Equal("$(ConfigurationName)/Tool.dll", ((BasicCustomBuildSubsystemSettings)settings.Build).AbsoluteTargetPath);
+            Assert.Equal("C:/MinGW/bin/gdb.exe", ((ObraVik.Backend.Subsystems.DirectDebugSubsystemSettingsBase)settings.Debug).LaunchGDBSettings.GDBExe);
+
+            var android = new VisualStudioProject(Path.Combine(_Dir, "Droid"), "App");
+            new AndroidProjectTemplate().GenerateProject(ProjectTemplateCatalog.LoadTemplates("Android").Single(), "/opt/ndk", android.Entry, Path.Combine(_Dir, "Droid"), "App");
+            Assert.Contains("LOCAL_MODULE := App", File.ReadAllText(Path.Combine(_Dir, "Droid", "jni", "Android.mk")));
+            Assert.Contains(Path.Combine("jni", "App.c"), android.Files);
+            var build = (BasicCustomBuildSubsystemSettings)ObraVikProjectSettings2.Load(serializer, Path.Combine(_Dir, "Droid", "App-Debug.vgdbsettings")).Build;
+            Assert.Equal("/opt/ndk/ndk-build", build.BuildCommand.Command);
+            Assert.Equal("libs/armeabi-v7a/libApp.so", build.AbsoluteTargetPath);
         }
     
         [Fact]

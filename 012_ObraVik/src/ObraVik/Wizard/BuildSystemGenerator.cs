@@ -201,7 +201,7 @@ $(BINARYDIR)/%.ihex: $(BINARYDIR)/$(TARGETNAME)
 
         /// <summary>
         /// Takes the flags, and the tools of the toolchain (binutils named after its compiler, e.g. arm-eabi-ar
-        /// beside arm-eabi-gcc); toolchainDir, when set, is the folder of the tools instead of the toolchain's.
+        /// beside arm-eabi-gcc, ar.exe beside gcc.exe); toolchainDir, when set, is the folder of the tools instead of the toolchain's.
         /// </summary>
         public void ImportFlags(ToolFlags flags, ToolchainDefinition toolchain, string toolchainDir)
         {
@@ -210,9 +210,11 @@ $(BINARYDIR)/%.ihex: $(BINARYDIR)/$(TARGETNAME)
             {
                 CC = Relocate(toolchain.GCC, toolchainDir);
                 CXX = Relocate(toolchain.GXX, toolchainDir);
-                string prefix = CC.EndsWith("gcc") ? CC.Substring(0, CC.Length - 3) : "";
-                AR = prefix + "ar";
-                OBJCOPY = prefix + "objcopy";
+                string exe = CC.EndsWith(".exe", StringComparison.InvariantCultureIgnoreCase) ? CC.Substring(CC.Length - 4) : "";
+                string stem = CC.Substring(0, CC.Length - exe.Length);
+                string prefix = stem.EndsWith("gcc") ? stem.Substring(0, stem.Length - 3) : "";
+                AR = prefix + "ar" + exe;
+                OBJCOPY = prefix + "objcopy" + exe;
             }
             if (flags == null)
                 return;

@@ -10,7 +10,8 @@ namespace ObraVik.Wizard
 {
     /// <summary>
     /// The templates of new projects that ship with ObraVik: the folder ProjectTemplates beside it holds a folder
-    /// per kind of project (Linux ...), and in it a folder per template with its template.xml and its files.
+    /// per kind of project (GCC: programs and libraries built by GCC on Linux or Windows; Android), and in it a
+    /// folder per template with its template.xml and its files.
     /// </summary>
     public static class ProjectTemplateCatalog
     {

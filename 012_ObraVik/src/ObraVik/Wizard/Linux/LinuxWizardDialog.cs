@@ -18,7 +18,7 @@ namespace ObraVik.Wizard.Linux
             : base("New Linux Project", new WizardPage("Project type and template", new TableLayoutPanel { ColumnCount = 2 }), new WizardPage("Build machine and toolchain", new TableLayoutPanel { ColumnCount = 2 }))
         {
             ExceptionHandler = SupportClass.ShowErrorMessage;
-            var templates = ProjectTemplateCatalog.LoadTemplates("Linux");
+            var templates = ProjectTemplateCatalog.LoadTemplates("GCC");
 
             var typePage = (TableLayoutPanel)_Pages[0].Control;
             var type = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 300 };

@@ -1,0 +1,7 @@
+LOCAL_PATH := $(call my-dir)
+
+include $(CLEAR_VARS)
+LOCAL_MODULE := $$PROJECTNAMEBASE$$
+LOCAL_SRC_FILES := $$PROJECTNAMEBASE$$.c
+LOCAL_LDLIBS := -llog -landroid
+include $(BUILD_SHARED_LIBRARY)
