@@ -198,5 +198,44 @@ namespace ObraVik.Tests
                 Assert.False(window.IsSaved());
             }
         }
+    
+        [Fact]
+        public void ATestFrameworkPackageOfTheCatalogIsInstalledAndFound()
+        {
+            string catalogFile = ObraVik.Backend.DownloadablePackageCatalog.CatalogFile, packageDir = Path.Combine(ObraVik.Backend.ResourceUtils.ToolPackageDirectory, "com.example.tests.minitest");
+            Assert.False(File.Exists(catalogFile) || Directory.Exists(packageDir), "A catalog or package of this machine is in the way");
+            try
+            {
+                Directory.CreateDirectory(_Dir);
+                string archive = Path.Combine(_Dir, "minitest.zip");
+                using (var zip = System.IO.Compression.ZipFile.Open(archive, System.IO.Compression.ZipArchiveMode.Create))
+                using (var writer = new StreamWriter(zip.CreateEntry("TestFramework.xml").Open()))
+                    writer.Write("<TestFrameworkDefinition><ID>com.example.tests.minitest</ID><Name>MiniTest</Name><Linux /></TestFrameworkDefinition>");
+                Directory.CreateDirectory(Path.GetDirectoryName(catalogFile));
+                BSPEngine.XmlTools.SaveObject(new ObraVik.Backend.DownloadablePackageCatalog
+                {
+                    Packages = new ObraVik.Backend.DownloadablePackageCatalog.PackageSummary[]
+                    {
+                        new ObraVik.Backend.DownloadablePackageCatalog.TFPSummary { PackageID = "com.example.tests.minitest", PackageDescription = "MiniTest", PackageURL = new Uri(archive).AbsoluteUri },
+                    }
+                }, catalogFile);
+
+                var catalog = ObraVik.Backend.DownloadablePackageCatalog.DownloadCatalog(false, true);
+                var job = catalog.Packages.Single().ToInstallationJob();
+                Assert.Equal(1, ObraVik.Wizard.Toolchains.Installation.PackageInstaller.InstallPackages(new[] { job }, 2));
+                var framework = ObraVikGlobals.MakeTestFrameworkMapAndFlushCaches().Single(f => f.Key.ID == "com.example.tests.minitest");
+                Assert.NotNull(framework.Key.GetProjectData(BSPEngine.ToolchainType.Linux));
+                Assert.Null(framework.Key.GetProjectData(BSPEngine.ToolchainType.Embedded));
+
+                job.URL = new Uri(Path.Combine(_Dir, "missing.zip")).AbsoluteUri;
+                Assert.Equal(0, ObraVik.Wizard.Toolchains.Installation.PackageInstaller.InstallPackages(new[] { job }, 1));
+            }
+            finally
+            {
+                File.Delete(catalogFile);
+                if (Directory.Exists(packageDir))
+                    Directory.Delete(packageDir, true);
+            }
+        }
     }
 }

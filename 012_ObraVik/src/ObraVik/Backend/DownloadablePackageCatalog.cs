@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Xml.Serialization;
 using ObraVik.Wizard.Toolchains.Installation;
 
@@ -6,6 +8,51 @@ namespace ObraVik.Backend
     public class DownloadablePackageCatalog
     {
         public PackageSummary[] Packages;
+
+        /// <summary>
+        /// The catalog file kept in the packages folder. The package server that it comes from is not part of this
+        /// tree: the kept file is the catalog.
+        /// </summary>
+        public static string CatalogFile => Path.Combine(BSPEngine.BSPManager.BaseDirectory, "PackageCatalog.xml");
+
+        static DownloadablePackageCatalog _Cached;
+        static DateTime _CachedTimestamp;
+
+        /// <summary>
+        /// The package catalog, read again when forceRefresh is set, when the file changed or after
+        /// ObraVikGlobals.ResetDownloadablePackageCatalogTimestamp; null when there is none. A catalog that does not
+        /// load throws when throwOnError is set and is otherwise null.
+        /// </summary>
+        public static DownloadablePackageCatalog DownloadCatalog(bool forceRefresh, bool throwOnError)
+        {
+            try
+            {
+                if (!File.Exists(CatalogFile))
+                    return null;
+                var timestamp = File.GetLastWriteTimeUtc(CatalogFile);
+                lock (typeof(DownloadablePackageCatalog))
+                {
+                    if (forceRefresh || _Cached == null || timestamp != _CachedTimestamp)
+                    {
+                        _Cached = BSPEngine.XmlTools.LoadObject<DownloadablePackageCatalog>(CatalogFile);
+                        _CachedTimestamp = timestamp;
+                    }
+                    return _Cached;
+                }
+            }
+            catch (Exception)
+            {
+                if (throwOnError)
+                    throw;
+                return null;
+            }
+        }
+
+        internal static void ResetTimestamp()
+        {
+            lock (typeof(DownloadablePackageCatalog))
+                _Cached = null;
+        }
 
         /// <summary>
         /// Each concrete summary must be listed here so the catalog XML can hold mixed package

@@ -14,5 +14,10 @@ namespace ObraVik.Backend
         {
             return Path.Combine(Path.GetDirectoryName(typeof(ResourceUtils).Assembly.Location), fileName);
         }
+
+        /// <summary>
+        /// The folder that tool packages (test frameworks ...) are installed in, a folder per package.
+        /// </summary>
+        public static string ToolPackageDirectory => Path.Combine(BSPEngine.BSPManager.BaseDirectory, "ToolPackages");
     }
 }

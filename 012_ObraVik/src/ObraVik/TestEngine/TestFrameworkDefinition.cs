@@ -102,6 +102,20 @@ namespace ObraVik.TestEngine
 			}
 		}
 
+		/// <summary>
+		/// What the framework has for projects of the given kind; null when it does not support them.
+		/// </summary>
+		public TestPlatform GetProjectData(ToolchainType projectType)
+		{
+			switch (projectType)
+			{
+				case ToolchainType.Embedded: return Embedded;
+				case ToolchainType.Linux: return Linux;
+				case ToolchainType.Android: return AndroidCommandLine;
+				default: return null;
+			}
+		}
+
 		public class TestFrameworkSample
 		{
 			public string UserFriendlyName;

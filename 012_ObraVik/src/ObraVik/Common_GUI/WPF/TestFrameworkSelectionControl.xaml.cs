@@ -100,7 +100,7 @@ namespace ObraVik.Common_GUI.WPF
                 {
                     string newID = dl.Summary.PackageID;
 
-                    if (ObraVik.Backend.InstallationHelper.RunInstallationAndAbortOnErrors(new List<ObraVik.Backend.InstallationJob>() { dl.Summary.ToInstallationJob() }, ObraVikGlobals.Instance.Settings.Common.Other.DownloadThreads) > 0)
+                    if (ObraVik.Wizard.Toolchains.Installation.PackageInstaller.InstallPackages(new List<ObraVik.Wizard.Toolchains.Installation.InstallationJob>() { dl.Summary.ToInstallationJob() }, ObraVikGlobals.Instance.Settings.Common.Other.DownloadThreads) > 0)
                     {
                         ObraVikGlobals.ResetDownloadablePackageCatalogTimestamp();
                         UpdateItemList();
