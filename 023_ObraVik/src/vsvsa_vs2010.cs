@@ -11,7 +11,7 @@ using Dravidor;
 using System.IO;
 using Microsoft.VisualStudio.TextManager.Interop;
 
-class NMakeConfiguration : VCConfigurationAdapter, VSVersionAdapter.IMakeConfiguration
+class NMakeConfiguration : VcConfigurationAdapter, VSVersionAdapter.IMakeConfiguration
 {
     VCNMakeTool m_NMakeTool;
     public NMakeConfiguration(VCConfiguration cfg)
@@ -22,7 +22,7 @@ class NMakeConfiguration : VCConfigurationAdapter, VSVersionAdapter.IMakeConfigu
 
     /// <summary>
     /// Copies settings from another makefile configuration. With a null source the tool keeps its
-    /// current values. ForcedIncludePaths is not copied.
+    /// current values. ForcedIncludes is not copied.
     /// </summary>
     public NMakeConfiguration(VCConfiguration cfg, VSVersionAdapter.IMakeConfiguration src)
         : this(cfg)
@@ -118,7 +118,7 @@ class NMakeConfiguration : VCConfigurationAdapter, VSVersionAdapter.IMakeConfigu
         }
     }
 
-    public string ForcedIncludePaths
+    public string ForcedIncludes
     {
         get
         {
@@ -145,7 +145,7 @@ class NMakeConfiguration : VCConfigurationAdapter, VSVersionAdapter.IMakeConfigu
     }
 }
 
-class MSBuildConfiguration : VCConfigurationAdapter, VSVersionAdapter.IMSBuildConfiguration
+class MSBuildConfiguration : VcConfigurationAdapter, VSVersionAdapter.IMSBuildConfiguration
 {
     VCCLCompilerTool m_CompilerTool;
     VCLinkerTool m_LinkerTool;
@@ -164,8 +164,8 @@ class MSBuildConfiguration : VCConfigurationAdapter, VSVersionAdapter.IMSBuildCo
         return this;
     }
 
-    public string AdditionalIncludeDirectories { get { return m_CompilerTool.AdditionalIncludeDirectories; } set { m_CompilerTool.AdditionalIncludeDirectories = value; } }
-    public string PreprocessorDefinitions { get { return m_CompilerTool.PreprocessorDefinitions; } set { m_CompilerTool.PreprocessorDefinitions = value; } }
+    public string IncludeDirectories { get { return m_CompilerTool.AdditionalIncludeDirectories; } set { m_CompilerTool.AdditionalIncludeDirectories = value; } }
+    public string PreprocessorMacros { get { return m_CompilerTool.PreprocessorDefinitions; } set { m_CompilerTool.PreprocessorDefinitions = value; } }
     public string AdditionalDependencies { get { return m_LinkerTool.AdditionalDependencies; } set { m_LinkerTool.AdditionalDependencies = value; } }
     public string AdditionalLibraryDirectories { get { return m_LinkerTool.AdditionalLibraryDirectories; } set { m_LinkerTool.AdditionalLibraryDirectories = value; } }
     /// <summary>
@@ -179,7 +179,7 @@ class MSBuildConfiguration : VCConfigurationAdapter, VSVersionAdapter.IMSBuildCo
         m_CompilerTool.Optimization = isDebug ? optimizeOption.optimizeDisabled : optimizeOption.optimizeFull;
     }
 
-    public string WorkingDirectory { get { return m_DebugSettings.WorkingDirectory; } set { m_DebugSettings.WorkingDirectory = value; } }
+    public string DebugDirectory { get { return m_DebugSettings.WorkingDirectory; } set { m_DebugSettings.WorkingDirectory = value; } }
 }
 
 class ProjectFile : VSVersionAdapter.IProjectFile
@@ -452,7 +452,7 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
     /// </summary>
     public void Refresh(EnvDTE.Project newProject)
     {
-        var newWrapper = EngineHost.DecodeVCProject(RootSolution, newProject);
+        var newWrapper = VcxProjectTemplate.CreateAdapter(RootSolution, newProject);
         RootSolution = newWrapper.RootSolution;
         Owner = newWrapper.Owner;
         ResourcesFilter = newWrapper.ResourcesFilter;
@@ -466,7 +466,7 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
         get { return Owner.Name; }
     }
 
-    public string ProjectFile
+    public string FullPath
     {
         get { return Owner.ProjectFile; }
     }
@@ -585,12 +585,12 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
         return result;
     }
 
-    public VSVersionAdapter.IProjectFolder RootFolder
+    public VSVersionAdapter.IProjectFolder SourceFilesFolder
     {
         get { return new ProjectFolder(ResourcesFilter); }
     }
 
-    public VSVersionAdapter.IProjectFolder FilesFolder
+    public VSVersionAdapter.IProjectFolder HeaderFilesFolder
     {
         get { return new ProjectFolder(AssemblyFilter); }
     }
@@ -601,7 +601,7 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
         Owner.AddFile(path);
     }
 
-    public string[] FilePaths
+    public string[] AllFiles
     {
         get
         {
@@ -612,7 +612,7 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
         }
     }
 
-    public VSVersionAdapter.IProjectFile[] Files
+    public VSVersionAdapter.IProjectFile[] AllFileObjects
     {
         get
         {
@@ -663,7 +663,7 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
         return res.ToArray();
     }
 
-    public string[] DependencyProjectFiles
+    public string[] ReferencedProjectFullPaths
     {
         get
         {
@@ -679,7 +679,7 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
         }
     }
 
-    public object ProjectObject
+    public object Object
     {
         get { return (EnvDTE.Project)Owner.Object; }
     }
@@ -712,7 +712,7 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
         return new ProjectFolder(filter);
     }
 
-    public List<VSVersionAdapter.IVCProject> Projects
+    public List<VSVersionAdapter.IVCProject> AllSolutionProjects
     {
         get
         {
@@ -720,7 +720,7 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
             // Every project in the solution is decoded from the solution root, not only projects
             // this one references.
             foreach (EnvDTE.Project prj in RootSolution.Projects)
-                lst.Add(EngineHost.DecodeVCProject(RootSolution, prj));
+                lst.Add(VcxProjectTemplate.CreateAdapter(RootSolution, prj));
             return lst;
         }
     }
@@ -756,7 +756,7 @@ class VCProjectAdapter : VSVersionAdapter.IVCProject
         return new ProjectFile(file);
     }
 
-    public VSVersionAdapter.IProjectFolder ItemsFolder
+    public VSVersionAdapter.IProjectFolder RootPseudofolder
     {
         get { return new ProjectRootFolder(this); }
     }

@@ -10,7 +10,6 @@ using VSVersionAdapter;
 using EnvDTE;
 using EnvDTE80;
 
-using VCFolder = Microsoft.VisualStudio.VCProjectEngine.VCFolder;
 
 /// <summary>
 /// Wraps a VCConfiguration and exposes it through IVCConfiguration; the subclasses add makefile or
@@ -29,25 +28,25 @@ internal class VcConfigurationAdapter : IVCConfiguration
 		config = null;
 	}
 
-	public string ConfigurationName
+	public string Name
 	{
 		get { return config.ConfigurationName; }
 		// Null is stored as an empty string so the project model never receives null.
 		set { config.ConfigurationName = value != null ? value : ""; }
 	}
 
-	public string FullName
+	public string NameIncludingPlatform
 	{
 		get { return config.Name; }
 		set { config.Name = value != null ? value : ""; }
 	}
 	
-	public bool IsTypeUnknown
+	public bool IsMakefileConfiguration
 	{
 		get { return config.ConfigurationType == ConfigurationTypes.typeUnknown; }
 	}
 	
-	public string OutputDirectory
+	public string OutputDirectoryName
 	{
 		get { return config.OutputDirectory; }
 		set { config.OutputDirectory = value; }
@@ -84,7 +83,7 @@ internal class VcConfigurationAdapter : IVCConfiguration
 		platform.LibraryDirectories = "";
 	}
 	
-	public string ConfigPlatformArguments
+	public string PlatformAndConfigSuffix
 	{
 		get { return " \"/config:$(Configuration)\" \"/platform:$(Platform)\""; }
 	}
@@ -132,7 +131,7 @@ internal class VcConfigurationAdapter : IVCConfiguration
 		// The task is started before the dialog is built so the dialog can watch it and the same
 		// token source can cancel it.
 		System.Threading.Tasks.Task<Microsoft.VisualStudio.ProjectSystem.Build.IBuildResult> task = buildProject.BuildAsync(targetNames, cancellationSource.Token, true, null, null, Microsoft.VisualStudio.ProjectSystem.Build.BuildRequestPriority.High, null, null);
-		var frm = new WaitForTaskDialog(task, "Querying IntelliSense settings...", cancellationSource);
+		var frm = new AsyncWaitForm(task, "Querying IntelliSense settings...", cancellationSource);
 		// ShowDialog blocks until the dialog closes, so the checks below run only after the user
 		// cancels or the dialog ends on its own.
 		frm.ShowDialog();
@@ -161,7 +160,7 @@ internal class VcConfigurationAdapter : IVCConfiguration
 			private Microsoft.Build.Framework.ITaskItem item;
 			public TaskItemAdapter(Microsoft.Build.Framework.ITaskItem item) {this.item = item;}
 			
-			public string ItemSpec { get {return item.ItemSpec;} }
+			public string RelativePath { get {return item.ItemSpec;} }
 			public string GetMetadata(string name) {return item.GetMetadata(name);}
 		}
 		
@@ -213,7 +212,7 @@ internal class MakeConfigurationAdapter : VcConfigurationAdapter, IMakeConfigura
 	
 	/// <summary>
 	/// Copies settings from an earlier configuration; the order follows the setters, and
-	/// ForcedIncludeFiles is not copied.
+	/// ForcedIncludes is not copied.
 	/// </summary>
 	public MakeConfigurationAdapter(VCConfiguration innerConfig, IMakeConfiguration prevConfig) : this(innerConfig)
 	{
@@ -262,7 +261,7 @@ internal class MakeConfigurationAdapter : VcConfigurationAdapter, IMakeConfigura
 		set { tool.IncludeSearchPath = value != null ? value : ""; }
 	}
 	
-	public string ForcedIncludeFiles
+	public string ForcedIncludes
 	{
 		get { return tool.ForcedIncludes; }
 		set { tool.ForcedIncludes = value != null ? value : ""; }
@@ -294,13 +293,13 @@ internal class MSBuildConfigurationAdapter : VcConfigurationAdapter, IMSBuildCon
 	
 	public override IMSBuildConfiguration ConvertToMSBuildConfiguration() {return this;}
 
-	public string AdditionalIncludeDirectories
+	public string IncludeDirectories
 	{
 		get { return compilerTool.AdditionalIncludeDirectories; }
 		set { compilerTool.AdditionalIncludeDirectories = value; }
 	}
 	
-	public string PreprocessorDefinitions
+	public string PreprocessorMacros
 	{
 		get { return compilerTool.PreprocessorDefinitions; }
 		set { compilerTool.PreprocessorDefinitions = value; }
@@ -329,7 +328,7 @@ internal class MSBuildConfigurationAdapter : VcConfigurationAdapter, IMSBuildCon
 		compilerTool.Optimization = debug ? optimizeOption.optimizeDisabled : optimizeOption.optimizeFull;
 	}
 	
-	public string WorkingDirectory
+	public string DebugDirectory
 	{
 		get { return debugSettings.WorkingDirectory; }
 		set { debugSettings.WorkingDirectory = value; }
