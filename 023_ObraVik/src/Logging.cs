@@ -27,7 +27,7 @@ public static class Logging
 			return new ActivityScope.ActivityTracker(this);
 		}
 
-		/// <summary>Logs each event of the section (TimeEvent) and how long it took when the returned object is disposed</summary>
+		/// <summary>Logs the time of each event in the section and, when it is disposed, how long it took</summary>
 		public SectionTimer TimeThisSection()
 		{
 			return new SectionTimer(this);
@@ -44,7 +44,6 @@ public static class Logging
 			_Log = log;
 		}
 
-		/// <summary>Logs a step of the section with the time since it began</summary>
 		public void TimeEvent(string text)
 		{
 			_Log.Log(string.Format("[{0} msec] {1}", _Watch.ElapsedMilliseconds, text));
