@@ -8,6 +8,7 @@ using LanlaLix.Logic;
 using ObraVik.Backend;
 using ObraVik.Backend.Subsystems.Settings;
 using ObraVik.Backend.Subsystems.Debugging;
+using ObraVik.Add_In.Tool_Windows.WPF.RealTimeWatch;
 using ObraVik.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings;
 using Xunit;
 
@@ -210,6 +211,37 @@ namespace ObraVik.Tests
             {
                 Directory.Delete(profiles, true);
             }
+        }
+
+        [Fact]
+        public void RealTimeViewsScrollSelectAndZoomTheSharedSpan()
+        {
+            // Views pass offsets from the visible span's start, in timestamp units.
+            var span = new RealTimeSpanController { Span = new RealTimeSpan { Start = 1000, Size = 400 } };
+            span.HandleMouseDown(300, false);
+            span.HandleMouseMove(100, false);
+            span.HandleMouseUp(100);
+            Assert.Equal(1100UL, span.Selection.Start);
+            Assert.Equal(200UL, span.Selection.Size);
+            span.HandleMouseMove(50, false);
+            Assert.Equal(200UL, span.Selection.Size);
+
+            span.HandleMouseDown(200, true);
+            span.HandleMouseMove(250, true);
+            span.HandleMouseUp(250);
+            Assert.Equal(950UL, span.Span.Start);
+            span.HandleMouseDown(0, true);
+            span.HandleMouseMove(2000, true);
+            Assert.Equal(0UL, span.Span.Start);
+            span.HandleMouseUp(2000);
+
+            span.Span = new RealTimeSpan { Start = 1000, Size = 400 };
+            span.HandleMouseWheel(120, 100);
+            Assert.Equal(1050UL, span.Span.Start);
+            Assert.Equal(200UL, span.Span.Size);
+            span.HandleMouseWheel(-120, 50);
+            Assert.Equal(1000UL, span.Span.Start);
+            Assert.Equal(400UL, span.Span.Size);
         }
     }
 }
