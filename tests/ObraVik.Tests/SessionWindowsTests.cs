@@ -122,7 +122,8 @@ esac
         [Fact]
         public void WithoutAdbTheAndroidWindowsSayNoDeviceCanBeReached()
         {
-            Environment.SetEnvironmentVariable("PATH", _Dir);
+            // The PATH without adb (other tests run programs from it meanwhile).
+            Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator.ToString(), _Path.Split(Path.PathSeparator).Where(d => d == "" || !File.Exists(Path.Combine(d, "adb")))));
             using (var logCat = new LogCatControl())
             using (var files = new AndroidFileManagerControl())
             {
