@@ -54,15 +54,30 @@ namespace BSPEngine
         public string Name;
         public string Description;
         public PropertyList ConfigurableProperties;
+        public string[] RequiredFrameworks;
+        /// <summary>
+        /// GCC's -std= values of the sample's C and C++ sources (e.g. "gnu99"), null for the compiler's default.
+        /// </summary>
+        public string CLanguageStandard, CPPLanguageStandard;
+        public string[] AdditionalIncludeDirectories;
+        public string[] PreprocessorMacros;
+        public string[] IgnoredFiles;
+        public string[] BinaryFiles;
+        public bool DoNotUpgradeCToCpp;
+        public VirtualSourceDir AdditionalSourcesFromBSP;
+        public AdditionalSourceFile[] AdditionalSourcesToCopy;
     }
 
     /// <summary>
-    /// A sample chosen for a project with the values of its configurable properties.
+    /// A sample chosen for a project with the values of its configurable properties; its frameworks (resolved
+    /// for the project's device) with their parameters.
     /// </summary>
     public class ConfiguredSample
     {
         public LoadedBSP.LoadedSample Sample;
         public Dictionary<string, string> Parameters;
+        public EmbeddedFramework[] Frameworks;
+        public Dictionary<string, string> FrameworkParameters;
     }
 
     /// <summary>

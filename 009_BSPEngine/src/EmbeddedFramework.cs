@@ -13,6 +13,10 @@ namespace BSPEngine
         public string ProjectFolderName;
         public string[] AdditionalIncludeDirs;
         public string[] AdditionalPreprocessorMacros;
+        /// <summary>
+        /// The framework's sources that a project referencing it builds ($$variables$$ allowed).
+        /// </summary>
+        public string[] AdditionalSourceFiles;
         public PropertyList ConfigurableProperties;
         public SysVarEntry[] AdditionalSystemVars;
 
@@ -40,8 +44,14 @@ namespace BSPEngine
     public class EmbeddedFrameworkPackage
     {
         public DownloadablePackage Package;
-        public string Directory;
+        /// <summary>
+        /// The GNU targets the frameworks build for (a regular expression); null for any.
+        /// </summary>
+        public string GNUTargetRegex;
         public EmbeddedFramework[] Frameworks;
+
+        [XmlIgnore]
+        public string Directory;
     }
 
     /// <summary>

@@ -19,5 +19,6 @@ namespace BSPEngine
         public string[] ReferencedFrameworks;
         public PropertyDictionary FrameworkProperties;
         public string TestFrameworkID;
+        public PropertyDictionary TestFrameworkProperties;
     }
 }

@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
 namespace BSPEngine
 {
     /// <summary>
@@ -6,6 +10,31 @@ namespace BSPEngine
     public class LoadedBSP
     {
         public LoadedMCU[] MCUs = new LoadedMCU[0];
+        public BoardSupportPackage BSP;
+        /// <summary>
+        /// The folder the BSP is installed in.
+        /// </summary>
+        public string Directory;
+        /// <summary>
+        /// The installed toolchain of the BSP's GNU target; null when none is installed.
+        /// </summary>
+        public LoadedToolchain Toolchain;
+        public LoadedDebugMethod[] KnownDebugMethods = new LoadedDebugMethod[0];
+        public LoadedSample[] Samples = new LoadedSample[0];
+
+        /// <summary>
+        /// Loads the BSP.xml file with its devices, debug methods and samples (each sample in a folder of the BSP's
+        /// Samples folder, named as the sample).
+        /// </summary>
+        public static LoadedBSP Load(string file, ToolchainManager toolchains)
+        {
+            var bsp = new LoadedBSP { BSP = XmlTools.LoadObject<BoardSupportPackage>(file, PropertyEntry.EntryTypes), Directory = Path.GetDirectoryName(file) };
+            bsp.Toolchain = toolchains?.FindToolchain(bsp.BSP.GNUTargetID);
+            bsp.MCUs = (bsp.BSP.SupportedMCUs ?? new MCU[0]).Select(m => new LoadedMCU { BSP = bsp, ExpandedMCU = m }).ToArray();
+            bsp.KnownDebugMethods = (bsp.BSP.DebugMethods ?? new DebugMethod[0]).Select(m => new LoadedDebugMethod { Method = m }).ToArray();
+            bsp.Samples = (bsp.BSP.Samples ?? new EmbeddedProjectSample[0]).Select(s => new LoadedSample { Sample = s, Directory = Path.Combine(bsp.Directory, "Samples", s.Name) }).ToArray();
+            return bsp;
+        }
 
         /// <summary>
         /// The two arrays one after the other; null when both are null, the other one when one is null.
@@ -41,6 +70,29 @@ namespace BSPEngine
         {
             public LoadedBSP BSP;
             public MCU ExpandedMCU;
+
+            /// <summary>
+            /// The variables that a project's generated files and flags may use ($$SYS:BSP_ROOT$$ ...): the BSP's
+            /// folder, the device, and the toolchain's folder.
+            /// </summary>
+            public Dictionary<string, string> BuildSystemDictionary(BSPManager bspManager, ToolchainManager toolchainManager)
+            {
+                var result = new Dictionary<string, string>
+                {
+                    { "SYS:BSP_ROOT", BSP?.Directory?.Replace('\\', '/') },
+                    { "SYS:BSP_ID", BSP?.BSP?.PackageID },
+                    { "SYS:MCU_ID", ExpandedMCU?.ID },
+                };
+                var toolchain = BSP?.Toolchain ?? toolchainManager?.FindToolchain(BSP?.BSP?.GNUTargetID);
+                if (toolchain != null)
+                    result["SYS:TOOLCHAIN_ROOT"] = toolchain.Directory.Replace('\\', '/');
+                return result;
+            }
+
+            public override string ToString()
+            {
+                return ExpandedMCU?.UserFriendlyName ?? ExpandedMCU?.ID ?? base.ToString();
+            }
         }
 
         /// <summary>
@@ -48,6 +100,15 @@ namespace BSPEngine
         /// </summary>
         public class ConfiguredMCU : LoadedMCU
         {
+            public ConfiguredMCU()
+            {
+            }
+
+            public ConfiguredMCU(LoadedMCU mcu)
+            {
+                BSP = mcu.BSP;
+                ExpandedMCU = mcu.ExpandedMCU;
+            }
         }
 
         /// <summary>
@@ -67,9 +128,18 @@ namespace BSPEngine
             }
         }
 
+        /// <summary>
+        /// A sample project and the folder of its files. AllFilesCopiedAsIs copies them without expanding the
+        /// variables in them; NoImplicitCopy copies only the files the sample lists; RelatedTestSample is the test
+        /// framework's sample that comes with it.
+        /// </summary>
         public class LoadedSample
         {
             public EmbeddedProjectSample Sample;
+            public string Directory;
+            public bool AllFilesCopiedAsIs;
+            public bool NoImplicitCopy;
+            public object RelatedTestSample;
 
             public override string ToString()
             {

@@ -11,5 +11,6 @@ namespace BSPEngine
         public string HierarchicalPath;
         public int RAMSize;
         public int FLASHSize;
+        public ToolFlags CompilationFlags;
     }
 }

@@ -87,6 +87,32 @@ namespace BSPEngine
             }
             return null;
         }
+
+        /// <summary>
+        /// The default value of every entry, keyed by group UniqueID followed by entry UniqueID: a Boolean entry's
+        /// ValueForTrue when it is set by default (else ""), an Enumerated entry's default suggestion.
+        /// </summary>
+        public Dictionary<string, string> GetDefaultPropertyValues()
+        {
+            var result = new Dictionary<string, string>();
+            foreach (var group in PropertyGroups ?? new List<PropertyGroup>())
+                foreach (var entry in group.Properties ?? new List<PropertyEntry>())
+                {
+                    string value;
+                    if (entry is PropertyEntry.String str)
+                        value = str.DefaultValue;
+                    else if (entry is PropertyEntry.Boolean flag)
+                        value = flag.DefaultValue ? flag.ValueForTrue : "";
+                    else if (entry is PropertyEntry.Integral number)
+                        value = number.DefaultValue.ToString();
+                    else if (entry is PropertyEntry.Enumerated list && list.SuggestionList != null && list.DefaultEntryIndex >= 0 && list.DefaultEntryIndex < list.SuggestionList.Length)
+                        value = list.SuggestionList[list.DefaultEntryIndex].InternalValue;
+                    else
+                        continue;
+                    result[group.UniqueID + entry.UniqueID] = value ?? "";
+                }
+            return result;
+        }
     }
 
     public class PropertyGroup

@@ -122,10 +122,11 @@ namespace ObraVik.Tests
         }
 
         [Fact]
-        public void CustomAndAndroidWizardsNeedALicenceThatSupportsThem()
+        public void CustomEmbeddedAndAndroidWizardsNeedALicenceThatSupportsThem()
         {
             var host = new Mock<IProjectWizardHost>(MockBehavior.Strict);
             Assert.Throws<OperationCanceledException>(() => new CustomProjectWizardImpl().AddProject(host.Object, _Dir, "Tool"));
+            Assert.Throws<OperationCanceledException>(() => new ObraVik.Wizard.Embedded.EmbeddedProjectWizardImpl().AddProject(host.Object, _Dir, "Blink"));
             Assert.Throws<OperationCanceledException>(() => new AndroidProjectTemplate().AddProject(host.Object, _Dir, "App"));
             Assert.False(Directory.Exists(_Dir));
         }
@@ -236,6 +237,52 @@ namespace ObraVik.Tests
                 if (Directory.Exists(packageDir))
                     Directory.Delete(packageDir, true);
             }
+        }
+    
+        [Fact]
+        public void EmbeddedWizardStateGivesANewProgramItsProfileSourcesAndMakefile()
+        {
+            // A BSP with one device, whose toolchain folder has the machine's gcc as its compiler.
+            string toolchainDir = Path.Combine(_Dir, "toolchain");
+            Directory.CreateDirectory(Path.Combine(toolchainDir, "bin"));
+            BuildTests.Run("ln", $"-s /usr/bin/gcc \"{toolchainDir}/bin/gcc\"", _Dir, out _);
+            BuildTests.Run("ln", $"-s /usr/bin/g++ \"{toolchainDir}/bin/g++\"", _Dir, out _);
+            var bsp = new BSPEngine.LoadedBSP
+            {
+                BSP = new BSPEngine.BoardSupportPackage { PackageID = "com.example.bsp", GeneratedMakFileName = "board.mak", Flags = new BSPEngine.ToolFlags { PreprocessorMacros = new[] { "BOARD_REV=2" } } },
+                Directory = Path.Combine(_Dir, "bsp"),
+                Toolchain = new BSPEngine.LoadedToolchain { Directory = toolchainDir, Toolchain = new BSPEngine.Toolchain { ToolchainID = "host-gcc" } },
+            };
+            var mcu = new BSPEngine.LoadedBSP.LoadedMCU { BSP = bsp, ExpandedMCU = new BSPEngine.MCU { ID = "DEMO42", CompilationFlags = new BSPEngine.ToolFlags { CFLAGS = "-DDEMO_CHIP" } } };
+            var state = new ObraVik.Wizard.Embedded.EmbeddedWizardState
+            {
+                ProjectType = ObraVik.Wizard.Embedded.EmbeddedProjectType.NewELF,
+                MCUSettings = ObraVik.Wizard.Embedded.EmbeddedMCUSelectionPage.MakeSettings(mcu),
+            };
+            var wizard = new ObraVik.Wizard.Embedded.EmbeddedProjectWizardImpl();
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            state.Completion = (ObraVik.Wizard.Embedded.EmbeddedCompletionEntry)typeof(ObraVik.Wizard.Embedded.EmbeddedProjectWizardImpl).GetMethod("GenerateCompletion", flags).Invoke(wizard, new object[] { state, "Blink" });
+            string dir = Path.Combine(_Dir, "Blink");
+            var project = new VisualStudioProject(dir, "Blink");
+            Directory.CreateDirectory(dir);
+            typeof(ObraVik.Wizard.Embedded.EmbeddedProjectWizardImpl).GetMethod("SetupProject", flags).Invoke(wizard, new object[] { state, project.Entry, dir, "Blink", null });
+
+            Assert.Equal(new[] { "Blink.c" }, project.Files);
+            var profile = BSPEngine.XmlTools.LoadObject<BSPEngine.EmbeddedProfile>(Path.Combine(dir, "board.xml"));
+            Assert.Equal("DEMO42", profile.MCUID);
+            Assert.Equal("com.example.bsp", profile.BspID);
+            string debugFlags = File.ReadAllText(Path.Combine(dir, "Debug.mak"));
+            Assert.Contains("BOARD_REV=2", debugFlags);
+            Assert.Contains("-DDEMO_CHIP", debugFlags);
+            Assert.Contains("BSP_ROOT := " + bsp.Directory, debugFlags);
+            SettingsSerializers.GetSerializers(out var serializer, out _);
+            var settings = ObraVikProjectSettings2.Load(serializer, Path.Combine(dir, "Blink-Debug.vgdbsettings"));
+            Assert.Equal("board.xml", ((ObraVik.Backend.Subsystems.Project.EmbeddedProjectSubsystemSettings)settings.Project).EmbeddedProfileFile);
+            Assert.Equal("CONFIG=Debug", ((ObraVik.Backend.Subsystems.Build.Make.MakeBuildSubsystemSettings)settings.Build).AdditionalMakeArguments);
+
+            // The generated makefile builds the program with the toolchain's compiler.
+            Assert.True(BuildTests.Run("make", "CONFIG=Debug", dir, out string output) == 0, output);
+            Assert.True(File.Exists(Path.Combine(dir, "Debug", "Blink.elf")), output);
         }
     }
 }

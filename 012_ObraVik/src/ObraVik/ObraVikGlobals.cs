@@ -19,6 +19,17 @@ namespace ObraVik
         public ObraVikSettings Settings => ObraVik.VSPackage.ObraVikPackage.Instance?.Config ?? (_Settings ?? (_Settings = new ObraVikSettings(true)));
         ObraVikSettings _Settings;
 
+        public readonly BSPManager BSPManager = new BSPManager();
+        public readonly ToolchainManager ToolchainManager = new ToolchainManager();
+
+        /// <summary>
+        /// Makes the next look at the embedded framework packages read them again (after installing some).
+        /// </summary>
+        public void ReloadExternalFrameworks()
+        {
+            BSPManager.ReloadExternalFrameworks();
+        }
+
         /// <summary>
         /// Makes the next look at the package catalog read it again (after packages were installed).
         /// </summary>
@@ -43,6 +54,18 @@ namespace ObraVik
                     result[XmlTools.LoadObject<TestFrameworkDefinition>(file)] = dir;
             }
             return result;
+        }
+    }
+
+    /// <summary>
+    /// The product's usage statistics (which wizards are completed or cancelled). The service that collects them
+    /// is not part of this tree: the codes go to the diagnostics trace only.
+    /// </summary>
+    public static class ProductUsageCollection
+    {
+        public static void LogUsage(string code)
+        {
+            System.Diagnostics.Trace.TraceInformation("ObraVik usage: {0}", code);
         }
     }
 

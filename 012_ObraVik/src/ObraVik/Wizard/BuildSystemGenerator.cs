@@ -65,7 +65,7 @@ namespace ObraVik.Wizard
                 .Where(f => SourceExtensions.Contains(Path.GetExtension(f)))
                 .Select(f => FileInfoHelper.CreatePseudoRelativeName(directory, Path.Combine(directory, f), false).Replace('\\', '/'))
                 .ToArray();
-            var generated = new GeneratedMakefile(directory, makefileName, targetFileName, targetType, generateBin, generateIntelHex, multiThreaded);
+            var generated = new GeneratedMakefile(directory, makefileName, targetFileName, targetType, generateBin, generateIntelHex, multiThreaded) { BSPDirectory = mcu?.BSP?.Directory };
             generated.WriteMakefile(sources);
             return generated;
         }
@@ -75,6 +75,10 @@ namespace ObraVik.Wizard
             readonly string _Directory, _MakefileName, _TargetFileName;
             readonly ProjectTargetType _TargetType;
             readonly bool _GenerateBin, _GenerateIntelHex, _MultiThreaded;
+            /// <summary>
+            /// The folder of the device's BSP, which the flags refer to as $(BSP_ROOT).
+            /// </summary>
+            public string BSPDirectory;
 
             public GeneratedMakefile(string directory, string makefileName, string targetFileName, ProjectTargetType targetType, bool generateBin, bool generateIntelHex, bool multiThreaded)
             {
@@ -104,7 +108,7 @@ include $(CONFIG).mak
 
 TARGETNAME := {_TargetFileName}
 TARGETTYPE := {type}
-SOURCEFILES := {string.Join(" ", sources)}
+SOURCEFILES += {string.Join(" ", sources)}
 
 OBJECTS := $(addprefix $(BINARYDIR)/,$(addsuffix .o,$(basename $(SOURCEFILES))))
 COMMONFLAGS := $(addprefix -I,$(INCLUDE_DIRS)) $(addprefix -D,$(PREPROCESSOR_MACROS))
@@ -148,8 +152,10 @@ $(BINARYDIR)/%.ihex: $(BINARYDIR)/$(TARGETNAME)
                 string flagsPath = Path.Combine(_Directory, file.FileName);
                 if (!(keepExistingFlags && File.Exists(flagsPath)))
                     file.ImportFlags(flags, toolchain, toolchainTest?.m_ToolchainDirOverride);
+                if (BSPDirectory != null && !file.AdditionalLines.Exists(l => l.StartsWith("BSP_ROOT :=")))
+                    file.AdditionalLines.Insert(0, "BSP_ROOT := " + BSPDirectory.Replace('\\', '/'));
                 if (extraSourceFiles != null)
-                    file.extraProperties.Add("SOURCEFILES += " + string.Join(" ", extraSourceFiles));
+                    file.AdditionalLines.Add("SOURCEFILES += " + string.Join(" ", extraSourceFiles));
                 if (flagsFile == null)
                     file.Save(_Directory, configuration);
 
@@ -168,7 +174,8 @@ $(BINARYDIR)/%.ihex: $(BINARYDIR)/$(TARGETNAME)
 
     /// <summary>
     /// The flags file of a configuration (Debug.mak): the tools, directories, macros and options that the
-    /// makefile builds it with. extraFlags holds them; extraProperties are more "NAME := value" lines.
+    /// makefile builds it with. extraFlags holds them; AdditionalLines are more lines, written before them;
+    /// extraProperties are include directories that only IntelliSense uses (not written to the file).
     /// </summary>
     public class ProjectFlagsFile
     {
@@ -186,6 +193,7 @@ $(BINARYDIR)/%.ihex: $(BINARYDIR)/$(TARGETNAME)
         public string BinaryDirectory, CC = "gcc", CXX = "g++", AR = "ar", OBJCOPY = "objcopy";
         public FlagSet extraFlags = new FlagSet();
         public List<string> extraProperties = new List<string>();
+        public List<string> AdditionalLines = new List<string>();
         /// <summary>
         /// Set once flags were imported: the configuration is built by a generated makefile that includes the file.
         /// </summary>
@@ -240,6 +248,7 @@ $(BINARYDIR)/%.ihex: $(BINARYDIR)/$(TARGETNAME)
         public void Save(string projectDirectory, IVCConfiguration configuration)
         {
             var lines = new List<string> { string.Format("# Flags of the {0} configuration, written by ObraVik; the Makefile includes this file with CONFIG={0}.", ConfigurationName) };
+            lines.AddRange(AdditionalLines);
             void Add(string name, string value) => lines.Add(string.Format("{0} := {1}", name, value).TrimEnd());
             Add("BINARYDIR", BinaryDirectory);
             Add("CC", CC);
@@ -256,13 +265,12 @@ $(BINARYDIR)/%.ihex: $(BINARYDIR)/$(TARGETNAME)
             Add("CXXFLAGS", extraFlags.CXXFLAGS);
             Add("ASFLAGS", extraFlags.ASFLAGS);
             Add("LDFLAGS", extraFlags.LDFLAGS);
-            lines.AddRange(extraProperties);
             File.WriteAllText(Path.Combine(projectDirectory, FileName), string.Join("\n", lines) + "\n");
         }
 
         /// <summary>
         /// Reads the flags file of a configuration back (lines other than the file's own variables are kept in
-        /// extraProperties).
+        /// AdditionalLines).
         /// </summary>
         public static ProjectFlagsFile Import(SetupProjectEntry proj, IMakeConfiguration configuration, string projectDirectory)
         {
@@ -291,7 +299,7 @@ $(BINARYDIR)/%.ihex: $(BINARYDIR)/$(TARGETNAME)
                     case "CXXFLAGS": file.extraFlags.CXXFLAGS = value; break;
                     case "ASFLAGS": file.extraFlags.ASFLAGS = value; break;
                     case "LDFLAGS": file.extraFlags.LDFLAGS = value; break;
-                    default: file.extraProperties.Add(line); break;
+                    default: file.AdditionalLines.Add(line); break;
                 }
             }
             return file;

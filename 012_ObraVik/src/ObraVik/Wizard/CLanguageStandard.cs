@@ -1,7 +1,8 @@
 namespace ObraVik.Wizard
 {
     /// <summary>
-    /// A C or C++ language standard: GCC's option for it and the value that MSBuild projects store.
+    /// A C or C++ language standard: GCC's option for it and the value that MSBuild projects store (the GCC
+    /// rule's CLanguageStandard, which the build passes as -std=).
     /// </summary>
     public class CLanguageStandard
     {
@@ -19,18 +20,18 @@ namespace ObraVik.Wizard
     {
         public static readonly CLanguageStandard[] AllLanguages =
         {
-            new CLanguageStandard { Name = "C89", CompilerOption = "-std=c89", MSBuildOption = "C89" },
-            new CLanguageStandard { Name = "C99", CompilerOption = "-std=c99", MSBuildOption = "C99" },
-            new CLanguageStandard { Name = "C11", CompilerOption = "-std=c11", MSBuildOption = "C11" },
-            new CLanguageStandard { Name = "GNU99", CompilerOption = "-std=gnu99", MSBuildOption = "GNU99" },
-            new CLanguageStandard { Name = "GNU11", CompilerOption = "-std=gnu11", MSBuildOption = "GNU11" },
-            new CLanguageStandard { Name = "C++98", CompilerOption = "-std=c++98", MSBuildOption = "CPP98" },
-            new CLanguageStandard { Name = "C++11", CompilerOption = "-std=c++11", MSBuildOption = "CPP11" },
-            new CLanguageStandard { Name = "C++14", CompilerOption = "-std=c++14", MSBuildOption = "CPP14" },
-            new CLanguageStandard { Name = "C++17", CompilerOption = "-std=c++17", MSBuildOption = "CPP17" },
-            new CLanguageStandard { Name = "GNU++11", CompilerOption = "-std=gnu++11", MSBuildOption = "GNUPP11" },
-            new CLanguageStandard { Name = "GNU++14", CompilerOption = "-std=gnu++14", MSBuildOption = "GNUPP14" },
-            new CLanguageStandard { Name = "GNU++17", CompilerOption = "-std=gnu++17", MSBuildOption = "GNUPP17" },
+            new CLanguageStandard { Name = "C89", CompilerOption = "-std=c89", MSBuildOption = "c89" },
+            new CLanguageStandard { Name = "C99", CompilerOption = "-std=c99", MSBuildOption = "c99" },
+            new CLanguageStandard { Name = "C11", CompilerOption = "-std=c11", MSBuildOption = "c11" },
+            new CLanguageStandard { Name = "GNU99", CompilerOption = "-std=gnu99", MSBuildOption = "gnu99" },
+            new CLanguageStandard { Name = "GNU11", CompilerOption = "-std=gnu11", MSBuildOption = "gnu11" },
+            new CLanguageStandard { Name = "C++98", CompilerOption = "-std=c++98", MSBuildOption = "c++98" },
+            new CLanguageStandard { Name = "C++11", CompilerOption = "-std=c++11", MSBuildOption = "c++11" },
+            new CLanguageStandard { Name = "C++14", CompilerOption = "-std=c++14", MSBuildOption = "c++14" },
+            new CLanguageStandard { Name = "C++17", CompilerOption = "-std=c++17", MSBuildOption = "c++17" },
+            new CLanguageStandard { Name = "GNU++11", CompilerOption = "-std=gnu++11", MSBuildOption = "gnu++11" },
+            new CLanguageStandard { Name = "GNU++14", CompilerOption = "-std=gnu++14", MSBuildOption = "gnu++14" },
+            new CLanguageStandard { Name = "GNU++17", CompilerOption = "-std=gnu++17", MSBuildOption = "gnu++17" },
         };
     }
 }

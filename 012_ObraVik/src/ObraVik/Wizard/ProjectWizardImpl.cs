@@ -154,11 +154,73 @@ namespace ObraVik.Wizard
                 var make = config as IMakeConfiguration;
                 if (make != null && intelliSense != null)
                 {
-                    make.IncludePaths = intelliSense.IncludePath(flags.extraFlags.RawIncludeDirs.Select(d => Path.Combine(projectDirectory, d)));
+                    make.IncludePaths = intelliSense.IncludePath(flags.extraFlags.RawIncludeDirs.Where(d => !d.Contains("$(")).Select(d => Path.Combine(projectDirectory, d)).Concat(flags.extraProperties));
                     make.PreprocessorDefinitions = intelliSense.PreprocessorDefinitions(flags.extraFlags.PreprocessorMacros);
                     make.ForcedIncludes = string.Join(";", intelliSense.ForcedIncludes);
                 }
             }
+        }
+
+        /// <summary>
+        /// Makes every configuration of the project an MSBuild configuration built by ObraVik's GCC targets: the
+        /// toolchain, flags, kind of output and language standards of the setup, then the settings that
+        /// setupConfiguration returns, saved to the configuration's settings file. saveProject saves the project.
+        /// </summary>
+        protected void SetupMSBuildProject(SetupProjectEntry proj, Func<IVCConfiguration, bool, ObraVikProjectSettings2> setupConfiguration, WizardArguments wizardArguments, MSBuildSetupParams setup, bool saveProject)
+        {
+            string projectDirectory = Path.GetDirectoryName(proj.ProjectFileName);
+            string projectName = Path.GetFileNameWithoutExtension(proj.ProjectFileName);
+            foreach (var cfg in proj.VcProject.Configurations)
+            {
+                var config = cfg.ConvertToMSBuildConfiguration();
+                bool isDebug = IsDebugConfiguration(config);
+                config.SetBasicSettings(isDebug);
+                var flags = (setup.setupData?.Flags?.GetFlags(isDebug) ?? new ToolFlags()).Merge(setup.setupData?.EndFlags?.Flags);
+                config.IncludeDirectories = string.Join(";", LoadedBSP.Combine(flags.IncludeDirectories, setup.additionalIncludes) ?? new string[0]);
+                config.PreprocessorMacros = string.Join(";", LoadedBSP.Combine(flags.PreprocessorMacros, setup.additionalMacros) ?? new string[0]);
+                config.AdditionalDependencies = string.Join(";", flags.AdditionalLibraries ?? new string[0]);
+                if (!string.IsNullOrEmpty(setup.projectType))
+                    config.SetCustomPropertyValue("ConfigurationGeneral", "ConfigurationType", setup.projectType);
+                if (setup.cStandard != null)
+                    config.SetCustomPropertyValue("GCC", "CLanguageStandard", setup.cStandard);
+                if (setup.cxxStandard != null)
+                    config.SetCustomPropertyValue("GCC", "CPPLanguageStandard", setup.cxxStandard);
+                if (setup.setupData?.Toolchain?.GCC != null)
+                    config.SetCustomPropertyValue("ConfigurationGeneral", "ToolchainBinDir", Path.GetDirectoryName(setup.setupData.Toolchain.GCC));
+                setup.templateSetup?.Apply(config);
+                var settings = setupConfiguration(config, isDebug);
+                if (settings != null)
+                {
+                    settings.SaveAsOrThrow(SettingsFilePath(projectDirectory, projectName, config));
+                    SetupProjectSettings(proj, config, settings);
+                }
+            }
+            if (saveProject)
+                proj.GeneratedProject?.Save();
+        }
+
+        /// <summary>
+        /// Adds the files of a template's folders to the project's folder, each subfolder as a folder of its own.
+        /// </summary>
+        protected static void PopulateWithPseudoFolders(IProjectFolder folder, VirtualSourceDir dir)
+        {
+            if (dir == null)
+                return;
+            foreach (var file in dir.Files ?? new string[0])
+                folder.AddFile(file);
+            foreach (var sub in dir.Subdirs ?? new VirtualSourceDir[0])
+                PopulateWithPseudoFolders(folder.AddFolder(sub.Name, null), sub);
+        }
+
+        /// <summary>
+        /// Takes the build settings that a user's template carries for its build system (CMake, qmake).
+        /// </summary>
+        protected static void SetupFilesFromTemplateProjects(ObraVikProjectSettings2 settings, ObraVik.Backend.UserProjectTemplate.EmbeddedUserProjectTemplate template)
+        {
+            if (template.BuildSettings is ObraVik.Backend.UserProjectTemplate.CMakeBuildSettingsTemplate cmake && cmake.BuildSettings != null)
+                settings.Build = cmake.BuildSettings;
+            else if (template.BuildSettings is ObraVik.Backend.UserProjectTemplate.QMakeBuildSettingsTemplate qmake && qmake.BuildSettings != null)
+                settings.Build = qmake.BuildSettings;
         }
 
         /// <summary>

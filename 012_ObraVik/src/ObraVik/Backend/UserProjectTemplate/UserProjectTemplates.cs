@@ -63,3 +63,37 @@ namespace ObraVik.Backend.UserProjectTemplate
         }
     }
 }
+
+namespace ObraVik.Backend.UserProjectTemplate
+{
+    /// <summary>
+    /// A template of embedded projects that the user saved from a project: its build settings, its board profile
+    /// (BSP, device, frameworks) and its files, kept in the folder beside the template's file that has its name.
+    /// </summary>
+    public class EmbeddedUserProjectTemplate : XmlTools.SerializableObjectWithFileNameTracking
+    {
+        public string Name;
+        public BuildSettingsTemplate BuildSettings;
+        public EmbeddedProfile Profile;
+        /// <summary>
+        /// How the files appear in the project's folders.
+        /// </summary>
+        public VirtualSourceDir RootVirtualFolder;
+
+        string ContentsDirectory => FileName == null ? null : System.IO.Path.Combine(System.IO.Path.GetDirectoryName(FileName), System.IO.Path.GetFileNameWithoutExtension(FileName));
+
+        /// <summary>
+        /// Copies the template's files into the project's folder.
+        /// </summary>
+        public void ExtractPackageContents(string projectDirectory)
+        {
+            if (ContentsDirectory != null && System.IO.Directory.Exists(ContentsDirectory))
+                DirectoryReader.CopyDirectory(ContentsDirectory, projectDirectory, null);
+        }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+    }
+}

@@ -11,6 +11,8 @@ using ObraVik.TestEngine;
 using ObraVik.Wizard.Linux;
 using ObraVik.Wizard.Windows;
 using ObraVikProjectHelpers;
+using ObraVik.Wizard.Toolchains;
+using ObraVik.Wizard.Toolchains.Installation;
 
 namespace ObraVik.Wizard.Embedded
 {
@@ -21,9 +23,9 @@ namespace ObraVik.Wizard.Embedded
 
         public override VSVersionAdapter.IVCProject CreateProject(WizardArguments wizardArguments, string projectDirectory, string projectName)
         {            
-            if (!Features.IsAvailable(Features.Type.EmbeddedWizard))
+            if (!EditionFeatures.IsAvailable(EditionFeatures.Feature.EmbeddedProjects))
             {
-                AppLogic.ShowBalloonSupportForPostPrompt("Your edition of ObraVik does not support embedded projects.");
+                SupportClass.ShowBalloonTipInCenterOfScreen("Your edition of ObraVik does not support embedded projects.");
                 throw new System.OperationCanceledException();
             }
 
@@ -111,7 +113,7 @@ namespace ObraVik.Wizard.Embedded
                     // Default values of each required test-support framework's configurable
                     // properties are written into the framework parameters. They overwrite any
                     // same-named keys from the sample or template.
-                    var externalFrameworks = GlobalState.BSPManager.LoadCompatibleExternalFrameworks(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain)
+                    var externalFrameworks = ObraVikGlobals.Instance.BSPManager.LoadCompatibleExternalFrameworks(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain)
                         .ToDictionary(x => x.ID, x => x);
 
                     foreach (var reqfw in testFrameworkIDs)
@@ -281,8 +283,8 @@ namespace ObraVik.Wizard.Embedded
                 // The project then references the copies, not the originals.
                 if (state.CopyImportedSources)
                 {
-                    AnyOSFile.CopyDirectory(state.ImportSourceDir, path, null);
-                    proj.AddSourceFiles(SourceFileScanner.GetSourceFilesRecursive(path, false, null, null, false), createSubdirs, false);
+                    DirectoryReader.CopyDirectory(state.ImportSourceDir, path, null);
+                    proj.AddSourceFiles(ObraVik.Wizard.Pages.SourceTreeScanner.ScanDirectory(path, false, null, null, false), createSubdirs, false);
                 }
                 else
                     proj.AddSourceFiles(state.AllSourceFiles, createSubdirs, false);
@@ -467,7 +469,7 @@ namespace ObraVik.Wizard.Embedded
                         mergedFlags.PreprocessorMacros = LoadedBSP.Combine(mergedFlags.PreprocessorMacros, VariableHelper.ExpandVariables(sampleSettings.PreprocessorMacros, tcVars));
                 }
 
-                var toolchain = new LinuxToolchainTypeAdapter(ToolchainType.Embedded).GetToolchainDefinition(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain, false);
+                var toolchain = new ToolchainListAdapter(ToolchainType.Embedded).FindToolchain(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain, false);
                 settings.Build = makefileSettings.GenerateBuildSettings(vsProject, (vsConfig as VSVersionAdapter.IMakeConfiguration),
                     isDebug, toolchain, mergedFlags, state.MCUSettings.ToolchainTestResult, false, null, boardSetup, null, null);
             }
@@ -543,7 +545,7 @@ namespace ObraVik.Wizard.Embedded
             customBuildSettingsPage.PageInitialized += page =>
             {
                 customBuildSettingsPage.AutoDetect(
-                    new LinuxToolchainTypeAdapter(ToolchainType.Embedded).GetToolchainDefinition(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain, false),
+                    new ToolchainListAdapter(ToolchainType.Embedded).FindToolchain(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain, false),
                     state.ImportSourceDir);
             };
 
@@ -606,7 +608,7 @@ namespace ObraVik.Wizard.Embedded
             };
 
             ObraVikWizardDialog ret = new ObraVikWizardDialog("New Embedded Project", settingsPage, mcuPage, importSettingsPage, customBuildSettingsPage,
-                sampleSelectionPage, cmakePage, hardwareSettings, configurePage, executeBuildSettingsPage) { ExceptionHandler = AppLogic.ReportException };
+                sampleSelectionPage, cmakePage, hardwareSettings, configurePage, executeBuildSettingsPage) { ExceptionHandler = SupportClass.ShowErrorMessage };
 
             ret.WizardFinished += (s, e) =>
             {
@@ -644,7 +646,7 @@ namespace ObraVik.Wizard.Embedded
                 // below use it. An unknown ID stops the wizard.
                 if (state.ProjectTemplate?.Profile?.TestFrameworkID != null && state.TestFrameworkObject == null)
                 {
-                    var testFramework = GlobalState.GetTestFrameworks().FirstOrDefault(kv => kv.Key.ID == state.ProjectTemplate.Profile.TestFrameworkID);
+                    var testFramework = ObraVikGlobals.MakeTestFrameworkMapAndFlushCaches().FirstOrDefault(kv => kv.Key.ID == state.ProjectTemplate.Profile.TestFrameworkID);
                     if (testFramework.Key == null)
                         throw new Exception("Unknown test framework: " + state.ProjectTemplate.Profile.TestFrameworkID);
                     state.TestFrameworkObject = testFramework.Key;
@@ -656,7 +658,7 @@ namespace ObraVik.Wizard.Embedded
             int? requiredCount = state.TestFrameworkObject?.Embedded?.RequiredFrameworks?.Length;
             if ((requiredCount ?? 0) > 0)
             {
-                var externalFrameworks = GlobalState.BSPManager.LoadCompatibleExternalFrameworks(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain)
+                var externalFrameworks = ObraVikGlobals.Instance.BSPManager.LoadCompatibleExternalFrameworks(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain)
                     .ToDictionary(x => x.ID, x => x);
 
                 bool needNewerVersion = false;
@@ -688,7 +690,7 @@ namespace ObraVik.Wizard.Embedded
                     // gives up.
                     for (int pass = 0; pass < 2; pass++)
                     {
-                        var catalog = PackageCatalogCache.GetCatalog(needNewerVersion || pass == 1, false);
+                        var catalog = Backend.DownloadablePackageCatalog.DownloadCatalog(needNewerVersion || pass == 1, false);
                         var packagesToInstall = new Dictionary<Backend.DownloadablePackageCatalog.EFPSummary, bool>();
                         if (catalog?.Packages != null)
                         {
@@ -724,9 +726,9 @@ namespace ObraVik.Wizard.Embedded
                             // A positive return counts as success. External frameworks are then
                             // reloaded so that the framework resolution below can see them. Zero
                             // throws, which ends project creation.
-                            if (PackageInstaller.InstallPackages(jobs, GlobalState.Settings.Data.Common.Other.DownloadThreads) > 0)
+                            if (PackageInstaller.InstallPackages(jobs, ObraVikGlobals.Instance.Settings.Common.Other.DownloadThreads) > 0)
                             {
-                                GlobalState.ReloadExternalFrameworks();
+                                ObraVikGlobals.Instance.ReloadExternalFrameworks();
                                 break;
                             }
                             throw new Exception("Package download failed");
@@ -765,7 +767,7 @@ namespace ObraVik.Wizard.Embedded
             EmbeddedCompletionEntry result = new EmbeddedCompletionEntry();
             var mcu = (LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU;
             Dictionary<string, string> variables = state.MCUSettings.SelectedMCU != null
-                ? state.MCUSettings.SelectedMCU.BuildSystemDictionary(GlobalState.BSPManager, GlobalState.ToolchainManager)
+                ? state.MCUSettings.SelectedMCU.BuildSystemDictionary(ObraVikGlobals.Instance.BSPManager, ObraVikGlobals.Instance.ToolchainManager)
                 : new Dictionary<string, string>();
 
             // Both names are set to the raw project name, which may still include an extension.

@@ -53,7 +53,7 @@ namespace ObraVik.Wizard.Embedded
 
 		public EmbeddedUserProjectTemplate ProjectTemplate;
 		public TestFrameworkDefinition TestFrameworkObject;
-		public EmbeddedWizardCompletionResult Completion;
+		public EmbeddedCompletionEntry Completion;
 
 		public bool UseMSBuild;
 
