@@ -394,7 +394,7 @@ internal partial class ObraVikAddIn : AddInBase
             {
                 // A failure to create the inline builder is reported but does not abort the
                 // remaining initialization.
-                _InlineBuilder = new InlineBuilder(SettingsManager.GetUserSettingsStore());
+                _InlineBuilder = new InlineBuilder(SettingsManager.GetSettings());
             }
             catch (Exception e)
             {
@@ -1532,7 +1532,7 @@ internal partial class ObraVikAddIn : AddInBase
                     // For a .androidproj project, deployment settings are taken from the project
                     // itself. Otherwise a ObraVik settings file must exist.
                     if (prj.FullName != null && StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetExtension(prj.FullName), ".androidproj") == 0)
-                        args = new ContextInfo(DebugSession.GetAndroidDeploymentSettings(prj.FullName), SettingsManager.GetUserSettingsStore(), new GDBSessionLaunchOptions(), null, false);
+                        args = new ContextInfo(DebugSession.GetAndroidDeploymentSettings(prj.FullName), SettingsManager.GetSettings(), new GDBSessionLaunchOptions(), null, false);
                     else
                     {
                         if (ext.SettingsFile == null)
@@ -1546,7 +1546,7 @@ internal partial class ObraVikAddIn : AddInBase
                             return;
                         }
 
-                        args = new ContextInfo(ProjectSettingsLoader.Load(LaunchSettings.ToFileInfo(ext), false), SettingsManager.GetUserSettingsStore(), new GDBSessionLaunchOptions(), null, false);
+                        args = new ContextInfo(ProjectSettingsLoader.Load(LaunchSettings.ToFileInfo(ext), false), SettingsManager.GetSettings(), new GDBSessionLaunchOptions(), null, false);
                     }
 
                     launcher = new AndroidAppLauncher((IProjectEnvironment)args, true);
@@ -1973,7 +1973,7 @@ internal partial class ObraVikAddIn : AddInBase
                     // Reporting -1 for both values presumably means the progress has no known
                     // amount.
                     reporter.ReportProgress(-1, -1, null);
-                    using (var ctx = new ContextInfo(settings, SettingsManager.GetUserSettingsStore(), options, new LauncherLogForwarder(reporter), true))
+                    using (var ctx = new ContextInfo(settings, SettingsManager.GetSettings(), options, new LauncherLogForwarder(reporter), true))
                     {
                         // Registered so the context is disposed if the progress ends outside the
                         // normal flow. The using block covers the normal path.
@@ -1987,7 +1987,7 @@ internal partial class ObraVikAddIn : AddInBase
                         // Code inside the progress operation expects a synchronization context.
                         // When the thread has none, it is given the main thread's context.
                         if (SynchronizationContext.Current == null)
-                            SynchronizationContext.SetSynchronizationContext(SettingsManager.GetMainThreadContext());
+                            SynchronizationContext.SetSynchronizationContext(SettingsManager.GetSynchronizationContext());
 
                         ctx.ExecuteCustomShortcuts(programLog);
                     }
@@ -2800,7 +2800,7 @@ internal partial class ObraVikAddIn : AddInBase
         public RunCustomActionListToolbar(ObraVikAddIn parent) : base(parent.CommonPackage, InputCode.Code770, InputCode.Code771, WindowEvent.Event532, "{F1536EF8-92EC-443C-9ED7-FDADF150DA82}")
         {
             Instance = parent;
-            listCommand.BeforeComboDropped += RefreshValues;
+            listCommand.Selected += RefreshValues;
             toggleCommand.Invoked += ExecuteInternal;
             toggleCommand.useEnabledState = true;
         }
@@ -2808,10 +2808,10 @@ internal partial class ObraVikAddIn : AddInBase
         protected void ExecuteInternal(object sender, EventArgs e)
         {
             // The index must be inside the current action list; otherwise the click is ignored.
-            if (_Context == null || _Context.CustomActions.GetActionCount() < 0 || listCommand.Current >= _Context.CustomActions.GetActionCount())
+            if (_Context == null || _Context.CustomActions.GetActionCount() < 0 || listCommand.selectedIndex >= _Context.CustomActions.GetActionCount())
                 return;
 
-            _Context.CustomActions.ExecuteAction(listCommand.Current);
+            _Context.CustomActions.ExecuteAction(listCommand.selectedIndex);
         }
 
         protected void RefreshValues(object sender, EventArgs e)
@@ -2887,7 +2887,7 @@ internal partial class ObraVikAddIn : AddInBase
             if (((PairedMenuCommands)listCommand).history != null && ((PairedMenuCommands)listCommand).history.Count > 0)
             {
                 ((PairedMenuCommands)listCommand).selectedValue = ((PairedMenuCommands)listCommand).history[0];
-                listCommand.Current = 0;
+                listCommand.selectedIndex = 0;
             }
 
             toggleCommand.ConfigEnabled = true;

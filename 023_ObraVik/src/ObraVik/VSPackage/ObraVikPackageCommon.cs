@@ -288,7 +288,7 @@ namespace ObraVik.VSPackage
 
 			// Hooking runs after all three services are registered, because it needs the C++
 			// service's GUID and filter.
-			if (PackageHost.SettingsManager.GetGlobalSettings().Common.IntelliSense.PatchTextManager)
+			if (PackageHost.SettingsManager.GetSettings().Common.IntelliSense.PatchTextManager)
 				DoHookTextManager(dte);
 
 			_EarlyDTEDependentInitializationPerformed = true;
@@ -649,22 +649,22 @@ namespace ObraVik.VSPackage
 						authorizedFeatures = "*";
 					// Wrapping the list in ';' makes the match whole-token only, so "CppEngineX"
 					// does not match.
-					PackageHost.SettingsManager.GetGlobalSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault = authorizedFeatures == "*" || (";" + authorizedFeatures + ";").Contains(";CppEngine;");
-					PackageHost.SettingsManager.GetGlobalSettings().Save();
+					PackageHost.SettingsManager.GetSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault = authorizedFeatures == "*" || (";" + authorizedFeatures + ";").Contains(";CppEngine;");
+					PackageHost.SettingsManager.GetSettings().Save();
 					regRoot.SetValue("FeatureCheckoutComplete", 1);
 				}
 
 				string enabledFeatures = "";
-				bool enableIntelliSense = PackageHost.SettingsManager.GetGlobalSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault;
+				bool enableIntelliSense = PackageHost.SettingsManager.GetSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault;
 				((CppEngine2)_CppLanguageService.GetImplementation()).ShowStartupDialogs(ref enableIntelliSense, "ObraVik");
 				if (enableIntelliSense)
 					enabledFeatures += "CppEngine;";
 				// EnabledFeatures is rewritten on every call. It is "CppEngine;" or empty.
 				regRoot.SetValue("EnabledFeatures", enabledFeatures);
-				if (enableIntelliSense != PackageHost.SettingsManager.GetGlobalSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault)
+				if (enableIntelliSense != PackageHost.SettingsManager.GetSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault)
 				{
-					PackageHost.SettingsManager.GetGlobalSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault = enableIntelliSense;
-					PackageHost.SettingsManager.GetGlobalSettings().Save();
+					PackageHost.SettingsManager.GetSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault = enableIntelliSense;
+					PackageHost.SettingsManager.GetSettings().Save();
 				}
 			}
 		}
@@ -762,12 +762,12 @@ namespace ObraVik.VSPackage
 			{
 				get
 				{
-					return PackageHost.SettingsManager.GetGlobalSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault;
+					return PackageHost.SettingsManager.GetSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault;
 				}
 				set
 				{
-					PackageHost.SettingsManager.GetGlobalSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault = value;
-					PackageHost.SettingsManager.GetGlobalSettings().Save();
+					PackageHost.SettingsManager.GetSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault = value;
+					PackageHost.SettingsManager.GetSettings().Save();
 				}
 			}
 			public event Action<bool> ValueChanged;			
