@@ -48,4 +48,17 @@ public static class ErrorReporter
 		else
 			System.Diagnostics.Trace.TraceWarning(message);
 	}
+
+	/// <summary>
+	/// Tells the user something: shown by the shell when the package is loaded, otherwise written to
+	/// the diagnostics trace.
+	/// </summary>
+	public static void ShowMessage(string format, params object[] args)
+	{
+		string message = args.Length == 0 ? format : string.Format(format, args);
+		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
+			System.Windows.Forms.MessageBox.Show(message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+		else
+			System.Diagnostics.Trace.TraceInformation(message);
+	}
 }

@@ -157,7 +157,7 @@ public class ComProjectWizard<_WizardClass> : SolutionWizardBase, EnvDTE.IDTWiza
 		else vsSolution.SaveAs(vsSolution.FullName);
 	}
 	
-	public void Execute(object application, int bitmap, ref object[] data, ref object[] replacementsDictionary, ref wizardResult result)
+	public void Execute(object application, IntPtr bitmap, ref object[] data, ref object[] replacementsDictionary, ref wizardResult result)
 	{
 		try 
 		{
@@ -202,7 +202,7 @@ public class ComProjectWizard<_WizardClass> : SolutionWizardBase, EnvDTE.IDTWiza
 				{
 					CppEngine2 languageService = ObraVikAddIn.GetLanguageService();
 					if (languageService != null)
-						languageService.CustomizeProject(vsProject.FullPath);
+						languageService.ResetProject(vsProject.FullPath);
 				}
 			}
 
