@@ -136,17 +136,17 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 			fastGDBConsole1.ResetContentFromWorkerThread();
 		}
 
-		internal void HandleGDBLineFromWorkerThread(GDBLineType type, ConsoleDirection direction, string line, object tag, DateTime timestamp)
+		internal void HandleGDBLineFromWorkerThread(LogType type, LogDirection direction, string line, object tag, DateTime timestamp)
 		{
 			DoHandleGDBLineFromWorkerThread(type, direction, line, tag, _UserCommandCookie, fastGDBConsole1, timestamp);
 		}
 
-		internal static void DoHandleGDBLineFromWorkerThread(GDBLineType type, ConsoleDirection direction, string line, object tag, object cookie, IGDBSessionControl consoleControl, DateTime timestamp)
+		internal static void DoHandleGDBLineFromWorkerThread(LogType type, LogDirection direction, string line, object tag, object cookie, IGDBConsoleView consoleControl, DateTime timestamp)
 		{
 			List<string> parts = null;
 			bool isEvaluation = false;
 
-			if (type == GDBLineType.RawGdbOutput || type == GDBLineType.LogText)
+			if (type == LogType.RawGdbOutput || type == LogType.LogText)
 			{
 				if ((line.StartsWith("~\"") || line.StartsWith("@\"")) && line.EndsWith("\""))
 				{
@@ -159,7 +159,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 					catch { parts = null; }
 				}
 			}
-			else if (type == GDBLineType.StandardError)
+			else if (type == LogType.StandardError)
 			{
 				const string prefix = "^error,msg=\"";
 				if (line.StartsWith(prefix) && line.EndsWith("\""))
@@ -170,21 +170,21 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 						foreach (var str in line.Substring(prefix.Length - 1).Unescape().Trim(new char[] { '\n' }).Split(new char[] { '\n' }))
 							parts.Add(str.Trim(new char[] { '\r' }));
 						if (tag == MainCommands.EvaluateExpressionCookie)
-							type = GDBLineType.EvaluationError;
+							type = LogType.EvaluationError;
 						else
-						type = GDBLineType.CommandError;
+						type = LogType.CommandError;
 					}
 					catch { parts = null; }
 				}
 				else if (line == "^done")
 				{
-					type = GDBLineType.CommandSuccess;
+					type = LogType.CommandSuccess;
 					parts = new List<string>();
 					parts.Add("OK");
 				}
 
 			}
-			else if (type == GDBLineType.Prompt)
+			else if (type == LogType.Prompt)
 			{
 				if (line == "000-data-evaluate-expression 0")
 					isEvaluation = true;
@@ -193,12 +193,12 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 			bool notUserCommand = tag != cookie;
 
 			if (parts == null || parts.Count == 1)
-				consoleControl.ShowLine(type, direction, line, parts == null ? (isEvaluation ? null : line) : parts[0], notUserCommand, timestamp);
+				consoleControl.AppendLine(type, direction, line, parts == null ? (isEvaluation ? null : line) : parts[0], notUserCommand, timestamp);
 			else
 			{
-				consoleControl.ShowLine(type, direction, line, null, notUserCommand, timestamp);
+				consoleControl.AppendLine(type, direction, line, null, notUserCommand, timestamp);
 				foreach (var part in parts)
-					consoleControl.ShowLine(type, direction, null, part, notUserCommand, timestamp);
+					consoleControl.AppendLine(type, direction, null, part, notUserCommand, timestamp);
 			}
 		}
 
@@ -286,8 +286,8 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 				}
 				if (!ws.Session.ExecuteManualGDBCommand(command) && ws.Session.SendCommand(_UserCommandCookie, command) == null)
 				{
-					HandleGDBLineFromWorkerThread(GDBLineType.CommandError, ConsoleDirection.LocalConsoleOutput, "Cannot execute command. GDB is not ready.", _UserCommandCookie, DateTime.MinValue);
-					HandleGDBLineFromWorkerThread(GDBLineType.CommandError, ConsoleDirection.LocalConsoleOutput, "Please halt the debugged program by selecting Debug->Break All.", _UserCommandCookie, DateTime.MinValue);
+					HandleGDBLineFromWorkerThread(LogType.CommandError, LogDirection.LocalConsoleOutput, "Cannot execute command. GDB is not ready.", _UserCommandCookie, DateTime.MinValue);
+					HandleGDBLineFromWorkerThread(LogType.CommandError, LogDirection.LocalConsoleOutput, "Please halt the debugged program by selecting Debug->Break All.", _UserCommandCookie, DateTime.MinValue);
 				}
 			}
 		}
@@ -387,7 +387,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 			ProgressPresenter.IsActive = true;
 			var msg = OptionsPage.Instance.SessionStartMessage ?? EmbeddedSessionStartMessage.DefaultConfigureDebugserverMessage;
 			if (msg != null)
-				HandleGDBLineFromWorkerThread(GDBLineType.Information, ConsoleDirection.LocalConsoleOutput, msg, null, DateTime.MinValue);
+				HandleGDBLineFromWorkerThread(LogType.Information, LogDirection.LocalConsoleOutput, msg, null, DateTime.MinValue);
 		}
 
 		private void ek_Click(object sender, RoutedEventArgs e)
