@@ -284,5 +284,24 @@ namespace ObraVik.Tests
             Assert.True(BuildTests.Run("make", "CONFIG=Debug", dir, out string output) == 0, output);
             Assert.True(File.Exists(Path.Combine(dir, "Debug", "Blink.elf")), output);
         }
+    
+        [Fact]
+        public void LinuxWizardPagesFillTheWizardState()
+        {
+            var state = new LinuxWizardState();
+            using (var wizard = new LinuxWizardDialog(state, "Greeter"))
+            {
+                Assert.Equal("Project type and template", wizard.CurrentPage.Title);
+                wizard.GoForward();
+                Assert.Equal("Build machine and toolchain", wizard.CurrentPage.Title);
+                wizard.GoForward();
+                Assert.Equal(System.Windows.Forms.DialogResult.OK, wizard.DialogResult);
+            }
+            Assert.Equal(LinuxProjectType.NewApp, state.ProjectType);
+            Assert.Equal("Hello world", state.NewProjectTemplate.Name);
+            Assert.True(state.TargetSettings.BuildOnWindows);
+            Assert.Equal("g++", state.TargetSettings.Toolchain.GXX);
+            Assert.Contains(state.TargetSettings.ToolchainTestResult.Symbols.PreprocessorMacros, m => m.Name == "__GNUC__");
+        }
     }
 }

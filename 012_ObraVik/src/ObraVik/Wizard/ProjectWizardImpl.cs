@@ -142,7 +142,7 @@ namespace ObraVik.Wizard
         {
             foreach (var cfg in proj.VcProject.Configurations)
             {
-                IVCConfiguration config = cfg.IsMakefileConfiguration ? cfg : cfg.ConvertToMakefileConfiguration();
+                IVCConfiguration config = (cfg as IMakeConfiguration) ?? cfg.ConvertToMakefileConfiguration();
                 var flags = new ProjectFlagsFile(config.Name);
                 var settings = setupConfiguration(config, IsDebugConfiguration(config), flags);
                 if (settings == null)
