@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Debugger.Interop;
 using ObraVik;
-using VisualGDBProjectHelpers;
+using ObraVikProjectHelpers;
 using ZalmeZa.Commands;
 
 #region Custom Session Start
@@ -49,6 +49,9 @@ internal class ExecutableSession : DebugSessionBase
 			return executableName;
 		}
 	}
+
+	/// <summary>The program's name: Linux names each thread after it unless the thread was renamed</summary>
+	public string DescriptionToken => executableName;
 }
 #endregion
 
@@ -58,6 +61,11 @@ internal abstract class SessionBase : DebugSessionBase
 	protected SessionBase(CustomGdbPort p_port) : base(p_port)
 	{
 	}
+
+	/// <summary>The settings a session attached to this process debugs with</summary>
+	public abstract ExtendedLaunchOptions CreateLaunchOptions();
+
+	public FinishSessionConfigurationParameters GetDbgEngOptions() => CreateLaunchOptions();
 }
 
 /// <summary>
@@ -139,7 +147,7 @@ internal class AttachSession : SessionBase
 	/// </summary>
 	public override ExtendedLaunchOptions CreateLaunchOptions()
 	{
-		VisualGDBProjectSettings2 l_settings = new VisualGDBProjectSettings2();
+		ObraVikProjectSettings2 l_settings = new ObraVikProjectSettings2();
 		l_settings.Project = new ObraVik.Backend.Subsystems.Project.WindowsProjectSubsystemSettings() { CustomSourceDirectories = m_ProcessHost.SourceMapping };
 		l_settings.Build = new ObraVik.Backend.Subsystems.Build.DummyBuildSubsystemSettings() { AbsoluteTargetPath = attachInfo.GetExecutablePath() };
 		l_settings.Debug = new ObraVik.Backend.Subsystems.Debugging.LocalDebugSubsystemSettings()
@@ -150,7 +158,7 @@ internal class AttachSession : SessionBase
 		// Cleared so the attach does not break at a new-instance entry point.
 		l_settings.Debug.AdditionalGDBSettings.StepIntoNewInstanceEntry = null;
 
-		return new ExtendedLaunchOptions() { CookedSettings = l_settings, augmentEngineObjectForSessionLaunch = AttachToPID };
+		return new ExtendedLaunchOptions() { CookedSettings = l_settings, PostGDBInitializationHook = AttachToPID };
 	}
 
 	/// <summary>
@@ -201,7 +209,7 @@ internal class ProcessAttachSession : SessionBase
 		}
 	}
 
-	public override string IsElevated
+	public override string UserName
 	{
 		get
 		{
@@ -233,12 +241,12 @@ internal class ProcessAttachSession : SessionBase
 	/// </summary>
 	public override ExtendedLaunchOptions CreateLaunchOptions()
 	{
-		VisualGDBProjectSettings2 l_settings;
+		ObraVikProjectSettings2 l_settings;
 
 		try
 		{
 			// Any setting other than No, meaning Yes or Ask, goes on to check the startup project.
-			if (PackageHost.SettingsManager.GetSettings().Common.Debug.UseProjectSettingsWhenAttaching != VisualGDBSettings.YesNoAsk.No)
+			if (PackageHost.SettingsManager.GetSettings().Common.Debug.UseProjectSettingsWhenAttaching != ObraVikSettings.YesNoAsk.No)
 			{
 				Logging.Logger.Log("Checking if we can reuse startup project settings while attaching...");
 				ISolutionInformation l_solution = PackageHost.SettingsManager.QuerySolutionInformation();
@@ -246,7 +254,7 @@ internal class ProcessAttachSession : SessionBase
 				if (l_startup_project == null)
 					throw new Exception("Could not find startup project: " + l_solution.GetStartupProjectGuid());
 
-				VisualGDBProjectSettings2 l_cooked_settings = ProjectSettingsLoader.ProjectSettingsForceCook(l_startup_project.FullPath, false);
+				ObraVikProjectSettings2 l_cooked_settings = ProjectSettingsLoader.ProjectSettingsForceCook(l_startup_project.FullPath, false);
 				ObraVik.Backend.Subsystems.Project.LinuxProjectSubsystemSettings l_project_settings = l_cooked_settings.Project as ObraVik.Backend.Subsystems.Project.LinuxProjectSubsystemSettings;
 				if (l_project_settings == null)
 					throw new Exception("Startup project is not a Linux project");
@@ -260,9 +268,9 @@ internal class ProcessAttachSession : SessionBase
 				// host, has the same name as the host being attached to.
 				if ((l_project_settings.DeploymentHost ?? l_project_settings.BuildHost)?.HostName == ((CustomActionWithSingleHost)hostContext.CommandLine).RemoteHost.HostName)
 				{
-					VisualGDBSettings.YesNoAsk l_mode = PackageHost.SettingsManager.GetSettings().Common.Debug.UseProjectSettingsWhenAttaching;
-					bool l_bReuseSettings = (l_mode == VisualGDBSettings.YesNoAsk.Yes);
-					if (l_mode == VisualGDBSettings.YesNoAsk.Ask)
+					ObraVikSettings.YesNoAsk l_mode = PackageHost.SettingsManager.GetSettings().Common.Debug.UseProjectSettingsWhenAttaching;
+					bool l_bReuseSettings = (l_mode == ObraVikSettings.YesNoAsk.Yes);
+					if (l_mode == ObraVikSettings.YesNoAsk.Ask)
 					{
 						bool l_bDontAsk = false;
 						l_bReuseSettings = ObraVik.GUI.WPF.AdvancedMessageBox.Show($"Do you want to inherit path mappings and other settings from {Path.GetFileNameWithoutExtension(l_startup_project.FullPath)}?", ObraVik.GUI.WPF.AdvancedMessageBox.MessageBoxImageType.Question, "Do not show this message again", ref l_bDontAsk, new DialogResult[] { DialogResult.Yes, DialogResult.No }) == DialogResult.Yes;
@@ -270,7 +278,7 @@ internal class ProcessAttachSession : SessionBase
 						// the question is not asked again.
 						if (l_bDontAsk)
 						{
-							PackageHost.SettingsManager.GetSettings().Common.Debug.UseProjectSettingsWhenAttaching = l_bReuseSettings ? VisualGDBSettings.YesNoAsk.Yes : VisualGDBSettings.YesNoAsk.No;
+							PackageHost.SettingsManager.GetSettings().Common.Debug.UseProjectSettingsWhenAttaching = l_bReuseSettings ? ObraVikSettings.YesNoAsk.Yes : ObraVikSettings.YesNoAsk.No;
 							PackageHost.SettingsManager.GetSettings().Save();
 						}
 					}
@@ -309,7 +317,7 @@ internal class ProcessAttachSession : SessionBase
 
 		// Fallback when reuse is off, declined, or failed: minimal settings for the remote host,
 		// with sudo as chosen for the host.
-		l_settings = new VisualGDBProjectSettings2()
+		l_settings = new ObraVikProjectSettings2()
 		{
 			Project = new ObraVik.Backend.Subsystems.Project.LinuxProjectSubsystemSettings() { BuildHost = ((CustomActionWithSingleHost)hostContext.CommandLine).RemoteHost },
 			Build = new ObraVik.Backend.Subsystems.Build.DummyBuildSubsystemSettings() { AbsoluteTargetPath = processName },
@@ -317,7 +325,7 @@ internal class ProcessAttachSession : SessionBase
 		};
 		(l_settings.Debug as ObraVik.Backend.Subsystems.DirectDebugSubsystemSettingsBase).LaunchGDBSettings = GDBLaunchParametersCustom.FromCommandLineAction(hostContext.CommandLine, SessionStartMode.AttachJIT);
 		l_settings.Debug.AdditionalGDBSettings.StepIntoNewInstanceEntry = null;
-		return new ExtendedLaunchOptions() { CookedSettings = l_settings, augmentEngineObjectForSessionLaunch = AttachToPID };
+		return new ExtendedLaunchOptions() { CookedSettings = l_settings, PostGDBInitializationHook = AttachToPID };
 	}
 
 	private void AttachToPID(DebugProcess p_process)

@@ -16,26 +16,26 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 	internal const int E_FAIL = unchecked((int)0x80004005);
 	internal const int E_BP_DELETED = unchecked((int)0x80040060);
 
-	EngineCore.r.p1 m_realBreakpoint;
+	EngineCore.MIContext.BreakpointEntry m_realBreakpoint;
 	ObraVik.GDBDebugEngine m_engine;
 	List<BoundBreakpoint> m_boundBreakpoints = new List<BoundBreakpoint>();
 	DebugSession m_cmd;
-	EngineCore.r debugger;
+	EngineCore.MIContext debugger;
 	IDebugBreakpointRequest2 m_breakpointRequest;
 	IDebugProgram2 m_defaultProgram;
 	PENDING_BP_STATE_INFO m_info;
 
-	public PendingBreakpoint2(IDebugBreakpointRequest2 _request, EngineCore.r.p1 location, ObraVik.GDBDebugEngine engine, DebugSession cmd, IDebugProgram2 pDefaultProgram)
+	public PendingBreakpoint2(IDebugBreakpointRequest2 _request, EngineCore.MIContext.BreakpointEntry location, ObraVik.GDBDebugEngine engine, DebugSession cmd, IDebugProgram2 pDefaultProgram)
 		{
 		m_breakpointRequest = _request;
 		m_realBreakpoint = location;
 		m_engine = engine;
 		m_defaultProgram = pDefaultProgram;
 		m_cmd = cmd;
-		debugger = cmd.d3().h2;
+		debugger = cmd.GetController().RootMIContext;
 		if(SharedRandom.Instance.Next(13) == 7) IntegrityMonitor.Check(ChecksumHost.CheckState);
 		// The location keeps a reference back to this pending breakpoint.
-		location.m = this;
+		location.Owner = this;
 		}
 
 	public static IEnumDebugBoundBreakpoints2 CreateBoundEnum(BoundBreakpoint[] list)
@@ -58,19 +58,19 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 			byte[] m_end = ChecksumSource.GetTable(m_on); 
 			if((m_end[120] * 4255 + m_end[99] * 8131 + m_end[89] * 116 + m_end[110] * 7433 & 255) != (2821261 + 27865799 * m_on & 255)) 
 			{ 
-				((DebugProcess)m_cmd.d3()).k1(); 
+				((DebugProcess)m_cmd.GetController()).KillGdb(); 
 				MessageBox.Show("Your ObraVik trial has expired!", "ObraVik", MessageBoxButtons.OK, MessageBoxIcon.Error); 
 				throw new NotSupportedException(); 
 			} 
 			}
-		if(!m_realBreakpoint.o()) m_engine.PostEvent(new BreakpointErrorEvent(this), false);
+		if(!m_realBreakpoint.IsBound()) m_engine.PostEvent(new BreakpointErrorEvent(this), false);
 		else
 			{
 			m_boundBreakpoints.Clear();
 			// Each BoundBreakpoint constructor writes itself into the entry's back-reference.
 			// After a rebind those references point at the new wrappers, which CollectChanges
 			// relies on.
-			foreach(EngineCore.r.p1.l bl in m_realBreakpoint.b()) m_boundBreakpoints.Add(new BoundBreakpoint(this, bl, m_cmd));
+			foreach(EngineCore.MIContext.BoundLocation bl in m_realBreakpoint.GetLocations()) m_boundBreakpoints.Add(new BoundBreakpoint(this, bl, m_cmd));
 			m_engine.PostEvent(new BreakpointBoundEvent(m_defaultProgram, this), false);
 			}
 		return S_OK;
@@ -89,14 +89,14 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 			{
 			// With no session or process left there is nothing to remove from the debugger, so
 			// this counts as success.
-			if(m_cmd == null || m_cmd.d3() == null)
+			if(m_cmd == null || m_cmd.GetController() == null)
 				return S_OK;
 			if(m_realBreakpoint == null)
 				return E_BP_DELETED;
 			// The debugger must accept the removal before the location is dropped. On refusal the
 			// exception is turned into E_FAIL by the catch below, and the location stays set so a
 			// later call can retry.
-			if(!m_cmd.d3().h2.d2(m_realBreakpoint))
+			if(!m_cmd.GetController().RootMIContext.DeleteBreakpoint(m_realBreakpoint))
 				throw new NotSupportedException();
 			m_realBreakpoint = null;
 			if((ChecksumHost.CheckState.GetValues()[82] * 216 + ChecksumHost.CheckState.GetValues()[40] * 659 + ChecksumHost.CheckState.GetValues()[41] * 4538 + ChecksumHost.CheckState.GetValues()[32] * 3542 + ChecksumHost.CheckState.GetValues()[97] * 2810 + ChecksumHost.CheckState.GetValues()[37] * 425 & 255) != 177 && (ProtocolHooks.ChecksumTable.GetValues()[64] * 9956 + ProtocolHooks.ChecksumTable.GetValues()[93] * 2722 + ProtocolHooks.ChecksumTable.GetValues()[64] * 2871 + ProtocolHooks.ChecksumTable.GetValues()[61] * 9329 & 255) != 107)
@@ -105,7 +105,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 				byte[] m_end = ChecksumSource.GetTable(m_on); 
 				if((m_end[82] * 2111 + m_end[104] * 8252 + m_end[42] * 3564 + m_end[86] * 6111 & 255) != (1117777 + 22185072 * m_on & 255)) 
 				{ 
-					((DebugProcess)m_cmd.d3()).k1(); 
+					((DebugProcess)m_cmd.GetController()).KillGdb(); 
 					MessageBox.Show("Your ObraVik trial has expired!", "ObraVik", MessageBoxButtons.OK, MessageBoxIcon.Error); 
 					throw new NotSupportedException(); 
 				} 
@@ -123,10 +123,10 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 	/// bound instance, which passes its own entry. A refusal from the debugger throws instead of
 	/// returning E_FAIL.
 	/// </summary>
-	public int SetEnabledState(int fEnable, EngineCore.r.p1.l fakeBreakpoint)
+	public int SetEnabledState(int fEnable, EngineCore.MIContext.BoundLocation fakeBreakpoint)
 		{
 		if(m_realBreakpoint == null) return E_BP_DELETED;
-		if(!debugger.s(m_realBreakpoint, fEnable != 0, fakeBreakpoint))
+		if(!debugger.SetBreakpointEnabled(m_realBreakpoint, fEnable != 0, fakeBreakpoint))
 			throw new NotSupportedException();
 		return S_OK;
 		}
@@ -164,7 +164,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 	public int GetState(PENDING_BP_STATE_INFO[] pState)
 		{
 		if(m_realBreakpoint == null) return E_BP_DELETED;
-		if(m_realBreakpoint.i())
+		if(m_realBreakpoint.IsEnabled())
 			m_info.state = enum_PENDING_BP_STATE.PBPS_ENABLED;
 		else
 			m_info.state = enum_PENDING_BP_STATE.PBPS_DISABLED;
@@ -180,13 +180,13 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 		switch(bpCondition.styleCondition)
 			{
 			case enum_BP_COND_STYLE.BP_COND_NONE:
-				result = m_cmd.d3().h2.x(m_realBreakpoint, null, false);
+				result = m_cmd.GetController().RootMIContext.SetBreakpointCondition(m_realBreakpoint, null, false);
 				break;
 			case enum_BP_COND_STYLE.BP_COND_WHEN_CHANGED:
-				result = m_cmd.d3().h2.x(m_realBreakpoint, bpCondition.bstrCondition, true);
+				result = m_cmd.GetController().RootMIContext.SetBreakpointCondition(m_realBreakpoint, bpCondition.bstrCondition, true);
 				break;
 			case enum_BP_COND_STYLE.BP_COND_WHEN_TRUE:
-				result = m_cmd.d3().h2.x(m_realBreakpoint, bpCondition.bstrCondition, false);
+				result = m_cmd.GetController().RootMIContext.SetBreakpointCondition(m_realBreakpoint, bpCondition.bstrCondition, false);
 				break;		
 			}
 		if(!result)
@@ -197,27 +197,27 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 	public int SetPassCount(BP_PASSCOUNT bpPassCount)
 		{
 		if(m_realBreakpoint == null) return E_BP_DELETED;
-		EngineCore.r.p1.u s;
+		EngineCore.MIContext.PassCountMode s;
 		switch(bpPassCount.stylePassCount)
 			{
 			case enum_BP_PASSCOUNT_STYLE.BP_PASSCOUNT_NONE:
-				s = EngineCore.r.p1.u.i;
+				s = EngineCore.MIContext.PassCountMode.None;
 				break;
 			case enum_BP_PASSCOUNT_STYLE.BP_PASSCOUNT_EQUAL_OR_GREATER:
-				s = EngineCore.r.p1.u.k;
+				s = EngineCore.MIContext.PassCountMode.EqualOrGreater;
 				break;
 			case enum_BP_PASSCOUNT_STYLE.BP_PASSCOUNT_EQUAL:
-				s = EngineCore.r.p1.u.j;
+				s = EngineCore.MIContext.PassCountMode.Equal;
 				break;
 			case enum_BP_PASSCOUNT_STYLE.BP_PASSCOUNT_MOD:
-				s = EngineCore.r.p1.u.l;
+				s = EngineCore.MIContext.PassCountMode.Modulo;
 				break;
 			default:
 				throw new NotSupportedException();
 			}
 		// The pass count is passed as a signed int, so values above int.MaxValue wrap to negative
 		// numbers.
-		if(!debugger.b(m_realBreakpoint, s, (int)bpPassCount.dwPassCount))
+		if(!debugger.SetPassCount(m_realBreakpoint, s, (int)bpPassCount.dwPassCount))
 			return E_FAIL;
 		return S_OK;
 		}
@@ -248,14 +248,14 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 		{
 		pdwHitCount = 0;
 		if(m_realBreakpoint == null) return E_BP_DELETED;
-		pdwHitCount = (uint)m_realBreakpoint.k();
+		pdwHitCount = (uint)m_realBreakpoint.GetHitCount();
 		return S_OK;
 		}
 
 	public int GetBreakpointState(enum_BP_STATE[] pState)
 		{
 		if(m_realBreakpoint == null) return E_BP_DELETED;
-		if(m_realBreakpoint.i())
+		if(m_realBreakpoint.IsEnabled())
 			pState[0] = enum_BP_STATE.BPS_ENABLED;
 		else
 			pState[0] = enum_BP_STATE.BPS_DISABLED;
@@ -267,15 +267,15 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 		if(m_realBreakpoint == null) return E_BP_DELETED;
 		// The unsigned hit count is cast to int before it is stored; for example 4294967295
 		// becomes -1.
-		m_realBreakpoint.a((int)dwHitCount);
-		debugger.s1(m_realBreakpoint);
+		m_realBreakpoint.SetHitCount((int)dwHitCount);
+		debugger.ApplyHitCount(m_realBreakpoint);
 		return S_OK;
 		}
 
 	public int GetBreakpointType(enum_BP_TYPE[] pType)
 		{
 		if(m_realBreakpoint == null) return E_BP_DELETED;
-		if(m_realBreakpoint.x())
+		if(m_realBreakpoint.IsDataBreakpoint())
 			pType[0] = enum_BP_TYPE.BPT_DATA;
 		else
 			pType[0] = enum_BP_TYPE.BPT_CODE;
@@ -319,7 +319,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 			// When the location no longer resolves, every known instance is reported unbound
 			// before the error event, so the IDE never keeps instances for a breakpoint it has
 			// just been told failed.
-			if(!m_realBreakpoint.o())
+			if(!m_realBreakpoint.IsBound())
 				{
 				foreach(BoundBreakpoint m_bl in m_boundBreakpoints)
 					callback.Add(new BreakpointUnboundEvent(m_bl));
@@ -333,12 +333,12 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 			foreach(BoundBreakpoint m_bl in m_boundBreakpoints)
 				m_bl.IsStale = true;
 			List<BoundBreakpoint> m_added = new List<BoundBreakpoint>();
-			foreach(EngineCore.r.p1.l m_bl in m_realBreakpoint.b())
+			foreach(EngineCore.MIContext.BoundLocation m_bl in m_realBreakpoint.GetLocations())
 				{
 				// A location entry that already has a wrapper carries it in its back-reference,
 				// set by the BoundBreakpoint constructor. This keeps one wrapper per entry, so the
 				// IDE is not sent a second bound event for an instance it already knows.
-				BoundBreakpoint m_existing = m_bl.c as BoundBreakpoint;
+				BoundBreakpoint m_existing = m_bl.Tag as BoundBreakpoint;
 				if(m_existing == null)
 					{
 					BoundBreakpoint m_bound = new BoundBreakpoint(this, m_bl, m_cmd);
@@ -367,7 +367,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 			}
 		}
 
-	internal EngineCore.r.p1 Location { get { return m_realBreakpoint; } }
+	internal EngineCore.MIContext.BreakpointEntry Location { get { return m_realBreakpoint; } }
 
 	/// <summary>
 	/// Returns only the instance whose address equals the parsed value. If parsing fails or no
@@ -391,13 +391,13 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 
 	public abstract class BreakpointLocation
 		{
-		public abstract EngineCore.r.p1 Resolve(EngineCore.r debugger);
+		public abstract EngineCore.MIContext.BreakpointEntry Resolve(EngineCore.MIContext debugger);
 		/// <summary>
 		/// Converts an IDE location request into a location object that can be resolved later, then
 		/// frees the request's marshalled strings and interface pointers. If an early HRESULT
 		/// failure is returned, the request is not freed here.
 		/// </summary>
-		internal static int CreateFromRequest(BP_REQUEST_INFO bpRequestInfo, out BreakpointLocation objectSettings, c41 m_documentMapper, uy manager)
+		internal static int CreateFromRequest(BP_REQUEST_INFO bpRequestInfo, out BreakpointLocation objectSettings, c41 m_documentMapper, VariableLocalizationContext manager)
 			{
 			bool freeLocation = true;
 			objectSettings = null;
@@ -409,7 +409,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 				int hr = documentPosition.GetFileName(out fileName);
 				if(hr < 0)
 					return hr;
-				string mappedFile = m_documentMapper.h(fileName, manager);
+				string mappedFile = m_documentMapper.TranslatePath(fileName, manager);
 				TEXT_POSITION[] startPosition = new TEXT_POSITION[1], endPosition = new TEXT_POSITION[1];
 				hr = documentPosition.GetRange(startPosition, endPosition);
 				if(hr < 0)
@@ -438,7 +438,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 				// Only code contexts created by this engine carry an address; any other context is
 				// rejected.
 				if(!(codeContext is BreakpointCodeContext)) return E_FAIL;
-				objectSettings = new CodeContextLocation() { Address = (codeContext as BreakpointCodeContext).b, UseHardware = (codeContext as BreakpointCodeContext).i };
+				objectSettings = new CodeContextLocation() { Address = (codeContext as BreakpointCodeContext).m_address, UseHardware = (codeContext as BreakpointCodeContext).IsHardware };
 				}
 			else if(locationType == enum_BP_LOCATION_TYPE.BPLT_CODE_ADDRESS)
 				{
@@ -515,13 +515,13 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 			}
 		public class DocumentLocation : BreakpointLocation
 			{
-			public override EngineCore.r.p1 Resolve(EngineCore.r debugger)
+			public override EngineCore.MIContext.BreakpointEntry Resolve(EngineCore.MIContext debugger)
 				{
 				// The mapped path is used for resolution, and the name as the IDE supplied it is
 				// stored back on the result.
-				EngineCore.r.p1 result = debugger.b1(ResolvedPath, Line, true);
+				EngineCore.MIContext.BreakpointEntry result = debugger.CreateLineBreakpoint(ResolvedPath, Line, true);
 				if(result != null)
-					result.d = FileName;
+					result.FileName = FileName;
 				return result;
 				}
 			public string FileName;
@@ -530,21 +530,21 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 			}
 		public class FunctionLocation : BreakpointLocation
 			{
-			public override EngineCore.r.p1 Resolve(EngineCore.r debugger)
+			public override EngineCore.MIContext.BreakpointEntry Resolve(EngineCore.MIContext debugger)
 				{
-				return debugger.y1(FunctionName, Offset);
+				return debugger.CreateFunctionBreakpoint(FunctionName, Offset);
 				}
 			public string FunctionName;
 			public int Offset;
 			}
 		public class CodeContextLocation : BreakpointLocation
 			{
-			public override EngineCore.r.p1 Resolve(EngineCore.r debugger)
+			public override EngineCore.MIContext.BreakpointEntry Resolve(EngineCore.MIContext debugger)
 				{
-				EngineCore.r.p1 result = debugger.w1(Address, false);
+				EngineCore.MIContext.BreakpointEntry result = debugger.CreateAddressBreakpoint(Address, false);
 				// The hardware flag is applied only after resolution succeeds.
 				if(result != null && UseHardware)
-					result.v = EngineCore.r.p1.c.h;
+					result.Kind = EngineCore.MIContext.BreakpointKind.Hardware;
 				return result;
 				}
 			public ulong Address;
@@ -552,20 +552,20 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 			}
 		public class ExpressionLocation : BreakpointLocation
 			{
-			public override EngineCore.r.p1 Resolve(EngineCore.r debugger)
+			public override EngineCore.MIContext.BreakpointEntry Resolve(EngineCore.MIContext debugger)
 				{
-				return debugger.w(Expression);
+				return debugger.CreateExpressionBreakpoint(Expression);
 				}
 			public string Expression;
 			}
 		public class DataLocation : BreakpointLocation
 			{
-			public override EngineCore.r.p1 Resolve(EngineCore.r debugger)
+			public override EngineCore.MIContext.BreakpointEntry Resolve(EngineCore.MIContext debugger)
 				{
 				// Any-access mode clears the first flag and write mode clears the second, so each
 				// mode passes a different combination of the two flags to the debugger.
-				ObraVik.ObraVikSettings.CommonSettings.DataBreakpointMode mode = PackageHost.SettingsManager.l3().Common.Debug.DataBreakpointMode;
-				return debugger.t1(DataExpression, mode != ObraVik.ObraVikSettings.CommonSettings.DataBreakpointMode.AnyAccess, mode != ObraVik.ObraVikSettings.CommonSettings.DataBreakpointMode.Write);
+				ObraVik.ObraVikSettings.CommonSettings.DataBreakpointMode mode = PackageHost.SettingsManager.GetSettings().Common.Debug.DataBreakpointMode;
+				return debugger.CreateDataBreakpoint(DataExpression, mode != ObraVik.ObraVikSettings.CommonSettings.DataBreakpointMode.AnyAccess, mode != ObraVik.ObraVikSettings.CommonSettings.DataBreakpointMode.Write);
 				}
 			public string DataExpression;
 			}
@@ -628,20 +628,20 @@ class BoundBreakpoint : ObraVik.ComHelperBase, IDebugBoundBreakpoint2, IDebugBre
 	/// Returns 0 once the entry is gone, so a zero address can also mean an instance that is no
 	/// longer bound.
 	/// </summary>
-	public ulong Address { get { if(m_bl == null) return 0; return m_bl.b; } }
+	public ulong Address { get { if(m_bl == null) return 0; return m_bl.Address; } }
 	readonly PendingBreakpoint2 m_parent;
-	EngineCore.r.p1.l m_bl;
+	EngineCore.MIContext.BoundLocation m_bl;
 	readonly DebugSession m_cmd;
 	CodeContext m_nativeContext;
-	public BoundBreakpoint(PendingBreakpoint2 parent, EngineCore.r.p1.l bl, DebugSession cmd)
+	public BoundBreakpoint(PendingBreakpoint2 parent, EngineCore.MIContext.BoundLocation bl, DebugSession cmd)
 		{
 		m_parent = parent;
 		m_bl = bl;
 		m_cmd = cmd;
-		m_nativeContext = new CodeContext(cmd, bl.b, null, null, null);
-		m_nativeContext.g();
+		m_nativeContext = new CodeContext(cmd, bl.Address, null, null, null);
+		m_nativeContext.ResolveSource();
 		// The back-reference lets CollectChanges find this wrapper again from the location entry.
-		bl.c = this;
+		bl.Tag = this;
 		}
 
 	public int GetBreakpointType(enum_BP_TYPE[] ptype)
@@ -658,12 +658,12 @@ class BoundBreakpoint : ObraVik.ComHelperBase, IDebugBoundBreakpoint2, IDebugBre
 		enum_BPRESI_FIELDS fetch = dwFields, fetched = 0;
 		if((fetch & enum_BPRESI_FIELDS.BPRESI_BPRESLOCATION) != 0)
 			{
-			if(target.x())
+			if(target.IsDataBreakpoint())
 				{
 				info[0].bpResLocation.bpType = (uint)enum_BP_TYPE.BPT_DATA;
 				// For data breakpoints the location is a BSTR with the formatted address instead
 				// of a code context, and the caller owns the string.
-				info[0].bpResLocation.unionmember1 = Marshal.StringToBSTR(m_cmd.x(m_bl.b, 0));
+				info[0].bpResLocation.unionmember1 = Marshal.StringToBSTR(m_cmd.FormatAddress(m_bl.Address, 0));
 				}
 			else
 				{
@@ -672,10 +672,10 @@ class BoundBreakpoint : ObraVik.ComHelperBase, IDebugBoundBreakpoint2, IDebugBre
 				IDebugCodeContext2 ctx;
 				// The cached context is reused only while its address still matches the entry;
 				// otherwise a new context is made for the current address.
-				if(existingContext != null && existingContext.b == m_bl.b)
+				if(existingContext != null && existingContext.m_address == m_bl.Address)
 					ctx = existingContext;
 				else
-					ctx = new CodeContext(m_cmd, m_bl.b, null, null, null);
+					ctx = new CodeContext(m_cmd, m_bl.Address, null, null, null);
 				info[0].bpResLocation.unionmember1 = Marshal.GetComInterfaceForObject(ctx, typeof(IDebugCodeContext2));
 				}
 			fetched |= enum_BPRESI_FIELDS.BPRESI_BPRESLOCATION;
@@ -690,7 +690,7 @@ class BoundBreakpoint : ObraVik.ComHelperBase, IDebugBoundBreakpoint2, IDebugBre
 			{
 			// An entry that is gone, or detached from its parent location, has nothing left to
 			// remove, so the call succeeds without doing anything.
-			if(m_bl == null || m_bl.a == null)
+			if(m_bl == null || m_bl.Parent == null)
 				return PendingBreakpoint2.S_OK;
 			return Enable(0); //Will notify the parent breakpoint about deactivation
 			}

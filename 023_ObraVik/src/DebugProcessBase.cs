@@ -142,30 +142,30 @@ internal abstract class DebugProcessBase : ObraVik.ComHelperBase, IDebugProcess2
 
     protected abstract bool IsElevated { get; }
     protected abstract bool IsStopped { get; }
-    protected abstract string ProcessName { get; }
+    protected abstract string DisplayName { get; }
 
     public virtual int GetName(enum_GETNAME_TYPE gnType, out string pbstrName)
     {
         switch (gnType)
         {
-            // GN_NAME, GN_BASENAME and GN_TITLE all give the same text. A null ProcessName falls
+            // GN_NAME, GN_BASENAME and GN_TITLE all give the same text. A null DisplayName falls
             // back to "(GDB session)".
             case enum_GETNAME_TYPE.GN_NAME:
             case enum_GETNAME_TYPE.GN_BASENAME:
             case enum_GETNAME_TYPE.GN_TITLE:
-                pbstrName = ProcessName;
+                pbstrName = DisplayName;
                 if (pbstrName == null)
                     pbstrName = "(GDB session)";
                 return VSConstants.S_OK;
             case enum_GETNAME_TYPE.GN_FILENAME:
-                // For GN_FILENAME the order is ProcessInfo.b first, then ProcessName, then "???".
+                // For GN_FILENAME the order is ProcessInfo.ExecutablePath first, then DisplayName, then "???".
                 // A file name is always returned.
-                if (ProcessInfo.b != null)
-                    pbstrName = ProcessInfo.b;
+                if (ProcessInfo.ExecutablePath != null)
+                    pbstrName = ProcessInfo.ExecutablePath;
                 else
                 {
-                    if (ProcessName != null)
-                        pbstrName = ProcessName;
+                    if (DisplayName != null)
+                        pbstrName = DisplayName;
                     else
                         pbstrName = "???";
                 }
@@ -180,8 +180,8 @@ internal abstract class DebugProcessBase : ObraVik.ComHelperBase, IDebugProcess2
     public int GetPhysicalProcessId(AD_PROCESS_ID[] pProcessId)
     {
         // Process id type 0 marks a system process id. The cast takes the numeric id from
-        // ProcessInfo.a.
-        pProcessId[0] = new AD_PROCESS_ID() { ProcessIdType = 0, dwProcessId = (uint)ProcessInfo.a };
+        // ProcessInfo.ProcessId.
+        pProcessId[0] = new AD_PROCESS_ID() { ProcessIdType = 0, dwProcessId = (uint)ProcessInfo.ProcessId };
         return VSConstants.S_OK;
     }
 
@@ -241,14 +241,14 @@ internal abstract class DebugProcessBase : ObraVik.ComHelperBase, IDebugProcess2
         return VSConstants.E_NOTIMPL;
     }
 
-    public virtual string EngineName
+    public virtual string Architecture
     {
         get { return null; }
     }
 
     public int GetEngineInfo(out string pbstrEngine, out Guid pguidEngine)
     {
-        pbstrEngine = EngineName;
+        pbstrEngine = Architecture;
         if (pbstrEngine == null)
             pbstrEngine = "GDB";
         pguidEngine = GDBDebugEngine.engineId;
@@ -258,7 +258,7 @@ internal abstract class DebugProcessBase : ObraVik.ComHelperBase, IDebugProcess2
     public int GetName(out string pbstrName)
     {
         // Unlike GetName(gnType), this has no fallback: it may return a null name with S_OK.
-        pbstrName = ProcessName;
+        pbstrName = DisplayName;
         return VSConstants.S_OK;
     }
 

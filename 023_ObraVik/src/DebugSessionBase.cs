@@ -279,23 +279,23 @@ internal class DebugSessionBase : DebugProcessBase
 							{
 								// Skips disassembled lines that fall outside [current address,
 								// function end].
-								if (l_insn.Address >= l_context.m_address && l_insn.Address <= l_cookedAddress.lastFunctionAddress)
+								if (l_insn.m_address >= l_context.m_address && l_insn.m_address <= l_cookedAddress.lastFunctionAddress)
 								{
 									foreach (StepIntoSpecificRules.CallInstructionTemplate l_call_template in p_rules.CallInstructionTemplates)
 									{
 										try
 										{
-											Match l_match = l_call_template.Match(l_insn.Code);
+											Match l_match = l_call_template.Match(l_insn.raw_opcode);
 											if (l_match.Success)
 											{
 												// The format arguments are: {0} the instruction
 												// address, then the regex groups in order. Group 0
 												// is the whole match, so the first capture is {2}.
-												List<object> l_format_params = new List<object>() { l_insn.Address };
+												List<object> l_format_params = new List<object>() { l_insn.m_address };
 												foreach (Group l_group in l_match.Groups)
 													l_format_params.Add(l_group);
 
-												l_step_in_paths.Add(new CODE_PATH() { bstrName = String.Format(l_call_template.LabelFormat, l_format_params.ToArray()), pCode = new CodeContext(engine.Session, l_insn.Address, null, null, null) { m_bIsCallSite = l_call_template.IsCallSite } });
+												l_step_in_paths.Add(new CODE_PATH() { bstrName = String.Format(l_call_template.LabelFormat, l_format_params.ToArray()), pCode = new CodeContext(engine.Session, l_insn.m_address, null, null, null) { m_bIsCallSite = l_call_template.IsCallSite } });
 												// The first matching template wins, so each
 												// instruction yields at most one path.
 												break;
@@ -375,7 +375,7 @@ internal class DebugSessionBase : DebugProcessBase
 			byte[] l_G = ChecksumSource.GetTable(l_day);
 			if ((l_G[117] * 1971 + l_G[75] * 748 + l_G[34] * 2512 & 255) != (518442 + 4837495 * l_day & 255))
 			{
-				((DebugProcess)engine.Session.GetCurrentProcess()).WaitForGDBToStop();
+				((DebugProcess)engine.Session.GetController()).WaitForGDBToStop();
 				MessageBox.Show("Your VisualGDB trial has expired!", "VisualGDB", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				throw new NotSupportedException();
 			}
@@ -388,7 +388,7 @@ internal class DebugSessionBase : DebugProcessBase
 			var l_fun = l_engine.FindVariableAt(context.m_address, m_threadID);
 			if (l_fun != null)
 			{
-				start = l_fun.Address;
+				start = l_fun.LoadAddress;
 				end = l_fun.FunctionEndAddress();
 			}
 		}
@@ -418,7 +418,7 @@ internal class DebugSessionBase : DebugProcessBase
 		return VSConstants.S_OK;
 	}
 
-	protected override bool EngineName
+	protected override bool IsElevated
 	{
 		get
 		{

@@ -18,7 +18,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
 
   private static NativeEngine.FrameRecord GetFrameRecord(ObraVikExtensibility.IStackFrame frame)
   {
-    return (frame as NativeFrameHolder)?.i;
+    return (frame as NativeFrameHolder)?.Record;
   }
 
   public DebugStackFrame(DebugSession session, DebugThread thread, ObraVikExtensibility.IStackFrame frame, int index)
@@ -42,7 +42,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
   {
     get
     {
-      return this.session.d3();
+      return this.session.GetController();
     }
   }
 
@@ -67,7 +67,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
       }
 
       int result;
-      if (ValueFormatter.q(s, out result))
+      if (ValueFormatter.TryGetHexDigitCount(s, out result))
       {
         // Values that q reports at 16 or less stay whole. Longer hex text is cut into 16-digit
         // chunks after the "0x" prefix is removed. For example, "0x" followed by 40 digits gives
@@ -148,10 +148,10 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
   {
     int result;
     // Values that q reports at 8 or less are formatted whole by h and are never split.
-    if (ValueFormatter.q(s, out result))
+    if (ValueFormatter.TryGetHexDigitCount(s, out result))
       if (result <= 8)
     {
-      return ValueFormatter.h(s);
+      return ValueFormatter.FormatAsSingle(s);
     }
 
     string[] split = SplitValueParts(s);
@@ -163,7 +163,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
     List<string> processed = new List<string>();
     foreach (string str in split)
     {
-      processed.Add(ValueFormatter.d(str));
+      processed.Add(ValueFormatter.FormatAsDouble(str));
     }
 
     return JoinBraced(processed);
@@ -172,10 +172,10 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
   public static string FormatElementsWide(string s)
   {
     int result;
-    if (ValueFormatter.q(s, out result))
+    if (ValueFormatter.TryGetHexDigitCount(s, out result))
       if (result <= 8)
     {
-      return ValueFormatter.h(s);
+      return ValueFormatter.FormatAsSingle(s);
     }
 
     string[] split = SplitValueParts(s);
@@ -188,7 +188,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
     foreach (string str in split)
     {
       // i can return several elements per chunk, so they are flattened into one braced list.
-      processed.AddRange(ValueFormatter.i(str));
+      processed.AddRange(ValueFormatter.FormatAsSingles(str));
     }
 
     return JoinBraced(processed);
@@ -205,7 +205,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
     List<string> processed = new List<string>();
     foreach (string str in split)
     {
-      processed.Add(ValueFormatter.v(str));
+      processed.Add(ValueFormatter.FormatAsUInt64(str));
     }
 
     return JoinBraced(processed);
@@ -235,18 +235,18 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
         // With no function name but a frame record whose i.c is non-zero, the name is shown as i.k
         // plus the offset of c from i.c. For example, c=0x401234 and i.c=0x401000 give "k +
         // 0x234".
-        if (frame?.i != null && frame.i.c != 0)
+        if (frame?.Module != null && frame.Module.LoadAddress != 0)
         {
-          var offset = frame.c - frame.i.c;
-          result.m_bstrFuncName = string.Format("{0} + 0x{1:x}", frame.i.k, offset);
+          var offset = frame.Address - frame.Module.LoadAddress;
+          result.m_bstrFuncName = string.Format("{0} + 0x{1:x}", frame.Module.ModuleName, offset);
         }
         else if (del.ModuleName != null)
         {
-          result.m_bstrFuncName = session.x(del.Address, 0) + string.Format(" (in {0})", del.ModuleName);
+          result.m_bstrFuncName = session.FormatAddress(del.Address, 0) + string.Format(" (in {0})", del.ModuleName);
         }
         else
         {
-          result.m_bstrFuncName = session.x(del.Address, 0);
+          result.m_bstrFuncName = session.FormatAddress(del.Address, 0);
         }
       }
       else
@@ -262,7 +262,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
           }
           else
           {
-            funcName = string.Format("{0}!{1}", b5.g(del.ModuleName), del.FunctionName);
+            funcName = string.Format("{0}!{1}", System.IO.Path.GetFileName(del.ModuleName), del.FunctionName);
           }
         }
         else
@@ -272,11 +272,11 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
 
         // The argument list is appended only when the frame record has one. Names and values are
         // each included only if their flag is set.
-        if (frame?.g != null)
+        if (frame?.Arguments != null)
         {
           System.Text.StringBuilder arguments = new System.Text.StringBuilder();
           arguments.Append("(");
-          for (int i = 0; i < frame.g.Count; i++)
+          for (int i = 0; i < frame.Arguments.Count; i++)
           {
             if (i != 0)
             {
@@ -285,7 +285,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
 
             if (0 != (flags & enum_FRAMEINFO_FLAGS.FIF_FUNCNAME_ARGS_NAMES))
             {
-              arguments.Append(frame.g[i].b);
+              arguments.Append(frame.Arguments[i].Name);
               if (0 != (flags & enum_FRAMEINFO_FLAGS.FIF_FUNCNAME_ARGS_VALUES))
               {
                 arguments.Append(" = ");
@@ -294,7 +294,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
 
             if (0 != (flags & enum_FRAMEINFO_FLAGS.FIF_FUNCNAME_ARGS_VALUES))
             {
-              arguments.Append(frame.g[i].a);
+              arguments.Append(frame.Arguments[i].Value);
             }
           }
 
@@ -330,9 +330,9 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
       result.m_dwValidFields |= enum_FRAMEINFO_FLAGS.FIF_MODULE;
     }
 
-    if (0 != (flags & enum_FRAMEINFO_FLAGS.FIF_DEBUG_MODULEP) && frame?.i != null)
+    if (0 != (flags & enum_FRAMEINFO_FLAGS.FIF_DEBUG_MODULEP) && frame?.Module != null)
     {
-      result.m_pModule = this.thread.Engine.GetOrCreateValueWrapper(frame.i);
+      result.m_pModule = this.thread.Engine.GetOrCreateValueWrapper(frame.Module);
       result.m_dwValidFields |= enum_FRAMEINFO_FLAGS.FIF_DEBUG_MODULEP;
     }
 
@@ -381,7 +381,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
       pbstrError = null;
       pichError = 0;
       // With no session or no h1, the reported count is 0.
-      System.Nullable<int> reloadedCount = session?.h1?.k();
+      System.Nullable<int> reloadedCount = session?.ExpressionFilters?.Reload();
       int updated = reloadedCount ?? 0;
       var text = "Reloaded " + updated + " .natvis files";
       ppExpr = new FrameExpression(session, null, new VirtualExpressionNode(pszCode, text, null), evaluator);
@@ -423,7 +423,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
 
     // If o1.a reports an error for this expression, frame level and thread, parsing stops with
     // S_FALSE (1) and that error is returned.
-    if (session.d3().o1.a( pszCode,  stackFrame.Level,  thread.ThreadId, out pbstrError))
+    if (session.GetController().ExpressionErrors.TryGetError( pszCode,  stackFrame.Level,  thread.ThreadId, out pbstrError))
     {
       pichError = pbstrError != null ? (uint) pbstrError.Length : 0;
       ppExpr = null;
@@ -431,7 +431,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
     }
 
     // Names that q accepts get a leading "$" before they are parsed.
-    if (((NativeEngine) session.d3()).q( pszCode))
+    if (session.GetController().IsRegisterName( pszCode))
     {
       pszCode = pszCode.Insert(0,  "$");
     }
@@ -439,7 +439,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
     // Resolution order is: the session's y1 lookup, then the frame's own parser, then the
     // language-service-preprocessed text with the original kept alongside. Exceptions from
     // preprocessing are ignored, so a failure there only leaves the earlier error in place.
-    IExpression expr = session.y1( pszCode);
+    IExpression expr = session.FindReplacementExpression( pszCode);
     if (expr == null)
     {
       expr = this.stackFrame.CreateExpressionObject( pszCode, null,  out pbstrError) as IExpression;
@@ -464,7 +464,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
         // A non-empty error is recorded through o1.e, keyed by the same expression, level and
         // thread that o1.a checks above.
         if (!string.IsNullOrEmpty(pbstrError))
-          session.d3().o1.e( pszCode, stackFrame.Level, thread.ThreadId, pbstrError);
+          session.GetController().ExpressionErrors.Remember( pszCode, stackFrame.Level, thread.ThreadId, pbstrError);
         ppExpr = null;
         return 1;
       }
@@ -521,7 +521,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
         return VSConstants.E_FAIL;
       }
 
-      List<KeyValuePair<string, string>> registers = ((NativeEngine) session.d3()).a(this.thread.ThreadId, this.stackFrame.Level, (int) nRadix);
+      List<KeyValuePair<string, string>> registers = session.GetController().GetRegisters(this.thread.ThreadId, this.stackFrame.Level, (int) nRadix);
 
       // Activity is marked even when the register query returns null.
       RegisterWarning?.MarkActivity();
@@ -554,7 +554,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
       foreach (KeyValuePair<string, string> reg in registers)
       {
         // Every register is added to the fallback group, whatever group it is sorted into below.
-        cpuRegisters.c(reg.Key, reg.Value, this.RegisterWarning.OnActivity);
+        cpuRegisters.AddRegister(reg.Key, reg.Value, this.RegisterWarning.OnActivity);
 
         // A name that matches none of the tests stays in otherRegs. An empty or null name is added
         // only to the fallback group.
@@ -562,7 +562,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
         var op = reg.Key;
         if (!string.IsNullOrEmpty(op))
         {
-          if (((NativeEngine) session.d3()).j() == NativeEngine.x.arm)
+          if (session.GetController().GetArchitecture() == NativeEngine.TargetArchitecture.arm)
           {
             // ARM core registers are r-names, sp, lr, pc and the status and FP control names.
             // Other s/q/d names are treated as NEON/VFP and are also copied into the three
@@ -628,14 +628,14 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
             }
           }
 
-          container.c(reg.Key, reg.Value, this.RegisterWarning.OnActivity);
+          container.AddRegister(reg.Key, reg.Value, this.RegisterWarning.OnActivity);
 
           if (container == nrawRegisters)
           {
             // Duplicate registers for easier viewing of FP and integer auxiliary values
-            nrawRegistersDouble.c(reg.Key, FormatElements( reg.Value), this.RegisterWarning.OnActivity);
-            nrawRegistersFloat.c(reg.Key, FormatElementsWide( reg.Value), this.RegisterWarning.OnActivity);
-            nrawRegistersInt.c(reg.Key, FormatElementsText( reg.Value), this.RegisterWarning.OnActivity);
+            nrawRegistersDouble.AddRegister(reg.Key, FormatElements( reg.Value), this.RegisterWarning.OnActivity);
+            nrawRegistersFloat.AddRegister(reg.Key, FormatElementsWide( reg.Value), this.RegisterWarning.OnActivity);
+            nrawRegistersInt.AddRegister(reg.Key, FormatElementsText( reg.Value), this.RegisterWarning.OnActivity);
           }
         }
       }
@@ -643,7 +643,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
       // The group set is chosen by which groups got members. If any x86 general register was
       // found, the x86 layout wins over ARM. If neither was found, only the flat fallback list is
       // returned.
-      if (generalRegisters.f > 0)
+      if (generalRegisters.Count > 0)
       {
         // Groups of 'standard' x86 architectures
         foreach (RegisterGroupNode regg in new RegisterGroupNode[]
@@ -652,18 +652,18 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
           otherRegs
         })
         {
-          if (regg.f > 0)
+          if (regg.Count > 0)
           {
             result.Add( new FrameExpression( session, null, regg, evaluator));
           }
         }
       }
-      else if (cpuArmRegisters.f > 0)
+      else if (cpuArmRegisters.Count > 0)
       {
         // Groups of arm architectures
         foreach (RegisterGroupNode regg in new RegisterGroupNode[] {cpuArmRegisters, nrawRegistersInt, nrawRegistersFloat, nrawRegistersDouble, nrawRegisters, otherRegs})
         {
-          if (regg.f > 0)
+          if (regg.Count > 0)
           {
             result.Add( new FrameExpression( session, null, regg, evaluator));
           }
@@ -683,7 +683,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
     }
 
     pcelt = (uint) result.Count;
-    ppEnum = FrameExpression.l( result,  dwFields,  nRadix);
+    ppEnum = FrameExpression.CreateEnumerator( result,  dwFields,  nRadix);
     return VSConstants.S_OK;
   }
 
@@ -740,7 +740,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
     }
     else
     {
-      pbstrName = session.x(this.stackFrame.Address, 0);
+      pbstrName = session.FormatAddress(this.stackFrame.Address, 0);
     }
   
     return 0;
@@ -843,7 +843,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
   public byte[] ReadMemory(ulong address, int size)
   {
     uint code;
-    byte[] ready = session.d3().x2( address,  size, out code);
+    byte[] ready = session.GetController().ReadMemory( address,  size, out code);
     // Any non-zero status code from the engine gives null, even if bytes were returned.
     if (code != 0)
     {
@@ -855,12 +855,12 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
 
   public void WriteMemory(ulong address, byte[] data)
   {
-    session.d3().y( address, data, data.Length);
+    session.GetController().WriteMemoryBytes( address, data, data.Length);
   }
 
   public ObraVikExpressions.ExpressionValue EvaluateInFrame(string expression, string format)
   {
-    string typeName = session.d3().q2( expression, this.thread.ThreadId, this.stackFrame.Level, true);
+    string typeName = session.GetController().EvaluateExpression( expression, this.thread.ThreadId, this.stackFrame.Level, true);
     if (typeName == null)
     {
       return null;
@@ -875,7 +875,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
       byte[] check = ChecksumSource.GetTable(period);
       if ((check[126] * 4133 + check[92] * 7293 + check[61] * 7829 + check[58] * 7435 + check[53] * 8927 + check[47] * 1901 + check[89] * 3909 + check[31] * 726 & 255) != (4895197 + 39434174 * period & 255))
       {
-        ((DebugProcess) session.d3()).k1();
+        ((DebugProcess) session.GetController()).KillGdb();
         char[] message = new char[33];
         message[18] = 'a';
         message[13] = 'B';
@@ -915,8 +915,8 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
       }
     }
 
-    m5.a pointerFormat = session.o.c(format, session.d3().a2());
-    return ExpressionValueNode.l(typeName, pointerFormat, session.d3().a2().e);
+    m5.a pointerFormat = session.ValueFormats.Parse(format, session.GetController().GetStatus());
+    return ExpressionValueNode.Parse(typeName, pointerFormat, session.GetController().GetStatus().AddressSize);
   }
 
   public ObraVikExpressions.ExpressionValue EvaluateMember(IExpression expression, string member, string format)
@@ -925,25 +925,25 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
     if (def == null)
       return null;
 
-    string typeName = this.session.d3().i2( def.c1(), member);
+    string typeName = this.session.GetController().EvaluateMember( def.FullNameForEvaluator, member);
     if (typeName == null)
       return null;
 
-    m5.a pointerFormat = this.session.o.c(format, this.session.d3().a2());
-    return ExpressionValueNode.l(typeName, pointerFormat, this.session.d3().a2().e);
+    m5.a pointerFormat = this.session.ValueFormats.Parse(format, this.session.GetController().GetStatus());
+    return ExpressionValueNode.Parse(typeName, pointerFormat, this.session.GetController().GetStatus().AddressSize);
   }
 
   public IExpression CreateExpression(string expr, bool evaluate = false)
   {
     // A y1 replacement is returned as it is, and the evaluate flag is not applied to it.
-    IExpression replacement = this.session.y1(expr);
+    IExpression replacement = this.session.FindReplacementExpression(expr);
     if ((replacement != null))
     {
       return replacement;
     }
 
     string errmsg;
-    var expression = session.d3().w(expr,  this.thread.ThreadId, stackFrame.Level, out errmsg, null);
+    var expression = session.GetController().CreateVariable(expr,  this.thread.ThreadId, stackFrame.Level, out errmsg, null);
     if (expression == null)
     {
       return null;
@@ -953,7 +953,7 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
 
     if (evaluate)
     {
-      var = this.session.h1.e( var, this.evaluator);
+      var = this.session.ExpressionFilters.Apply( var, this.evaluator);
     }
 
     return var;
@@ -990,6 +990,8 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
 internal partial class ThreadContextManager
 {
   private object syncRoot;
+  private DebugSessionBase n;
+  private Dictionary<string, DebugSessionBase> t;
   private Dictionary<int, DebugThread> threads;
   private readonly EngineCore engineCore;
   private readonly ObraVik.GDBDebugEngine engine;
@@ -1010,8 +1012,8 @@ internal partial class ThreadContextManager
     this.n = defaultContext;
     this.engineCore = engineCore;
     this.engine = engine;
-    ((DebugProcess) engineCore).y3(new el1(OnThreadCreated));
-    ((DebugProcess) engineCore).g5(new el1(OnThreadExited));
+    ((DebugProcess) engineCore).AddThreadCreatedHandler(new el1(OnThreadCreated));
+    ((DebugProcess) engineCore).AddThreadExitedHandler(new el1(OnThreadExited));
     // Thread 1 is created up front under the default context, so the first thread event has an
     // owner.
     GetOrCreate(1, true);
@@ -1171,8 +1173,8 @@ internal partial class ThreadContextManager
 
   public void Unsubscribe()
   {
-    ((DebugProcess) this.engineCore).m3(new el1(this.OnThreadCreated));
-    ((DebugProcess) this.engineCore).f2(new el1(this.OnThreadExited));
+    ((DebugProcess) this.engineCore).RemoveThreadCreatedHandler(new el1(this.OnThreadCreated));
+    ((DebugProcess) this.engineCore).RemoveThreadExitedHandler(new el1(this.OnThreadExited));
   }
 
   public IEnumerable<DebugThread> GetContextsFor(DebugSessionBase context)
@@ -1196,7 +1198,7 @@ internal partial class ThreadContextManager
 
   private void RefreshThreads()
   {
-    NativeEngine.ThreadRecord[] currentThreads = ComEnumerationHelper.f<NativeEngine.ThreadRecord>(((NativeEngine) this.engineCore).i());
+    NativeEngine.ThreadRecord[] currentThreads = ((NativeEngine) this.engineCore).GetThreads();
     // An empty or failed thread list returns early, so no thread is dropped on a failed query.
     if (currentThreads == null || currentThreads.Length == 0)
       return;
@@ -1213,10 +1215,10 @@ internal partial class ThreadContextManager
 
       foreach (var thr in currentThreads)
       {
-        currentStale[thr.a] = null;
+        currentStale[thr.Id] = null;
         // GetOrCreate takes syncRoot again. This is allowed because C# lock is reentrant on the
         // same thread.
-        var existing = this.GetOrCreate(thr.a, true);
+        var existing = this.GetOrCreate(thr.Id, true);
         if (existing != null)
         {
           existing.ThreadInfo = thr;

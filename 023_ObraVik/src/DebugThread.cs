@@ -57,9 +57,9 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
         // Only an ExecutableSession gives a description token. Otherwise ThreadInfo.b receives
         // null.
         if (program is ExecutableSession)
-            m_descriptionToken = ((ExecutableSession)program).c;
+            m_descriptionToken = ((ExecutableSession)program).DescriptionToken;
 
-        NativeBridge.q();
+        NativeBridge.Prepare();
     }
 
     public int CanSetNextStatement(IDebugStackFrame2 pStackFrame, IDebugCodeContext2 pCodeContext)
@@ -72,16 +72,16 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
         bool getParameterInfo = ((int)dwFieldSpec & 7340032) != 0;
         bool getParameterValues = ((int)dwFieldSpec & 4194304) != 0;
 
-        // With no session, or with d3() returning null, no frames can be read: the result is
+        // With no session, or with no gdb in it, no frames can be read: the result is
         // E_FAIL and a null enumerator.
         DebugSession si = m_engine.Session;
-        if (si == null || si.d3() == null)
+        if (si == null || si.GetController() == null)
         {
             ppEnum = null;
             return VSConstants.E_FAIL;
         }
 
-        NativeEngine.FrameRecord[] frames = ((NativeEngine)si.d3()).d1(m_streamID, getParameterInfo, getParameterValues, -1, 0);
+        NativeEngine.FrameRecord[] frames = si.GetController().GetFrames(m_streamID, getParameterInfo, getParameterValues, -1, 0);
         if (frames == null)
         {
             ppEnum = null;
@@ -90,15 +90,15 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
 
         // si.a moves off zero the first time, so this block runs at most once per session, however
         // many threads ask for frames.
-        if (si.a == 0)
+        if (si.FramesRequested == 0)
         {
-            si.a++;
+            si.FramesRequested++;
 
-            byte[] data = NativeBridge.a();
+            byte[] data = NativeBridge.TakeDeliveredData();
             if (data != null)
-                NativeBridge.o(data);
+                NativeBridge.Deliver(data);
 
-            si.a3 = true;
+            si.NativeDataDelivered = true;
         }
 
         // Capacity is only a hint. The filters below may add or remove frames, so the final count
@@ -109,9 +109,8 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
 
         // Filters run in list order, and each one sees the list left by the one before. Each
         // filter's out value is stored in its own entry.
-        if (si.d1 != null)
-            foreach (DebugSession.FilterEntry callback in si.d1)
-                callback.a.FilterStackFrames(this, frameInfo, out callback.b);
+        foreach (DebugSession.FilterEntry callback in si.HighLevelLanguageBreakpointFactories)
+            callback.Factory.FilterStackFrames(this, frameInfo, out callback.FrameListCookie);
 
         // The result is sized after filtering, so it matches what the filters left.
         FRAMEINFO[] result = new FRAMEINFO[frameInfo.Count];
@@ -137,8 +136,8 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
         // The process may rewrite the name. With no session or process, the name is left as it is,
         // including null.
         DebugSession session = m_engine.Session;
-        if (session != null && session.d3() != null)
-            session.d3().j1_2(m_streamID, ref name);
+        if (session != null && session.GetController() != null)
+            session.GetController().TranslateThreadName(m_streamID, ref name);
     }
 
     public int GetName(out string name)
@@ -150,7 +149,7 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
             return VSConstants.E_FAIL;
         }
 
-        name = ThreadInfo.b(m_descriptionToken);
+        name = ThreadInfo.GetDisplayName(m_descriptionToken);
         UpdateThreadName(ref name);
         return VSConstants.S_OK;
     }
@@ -166,26 +165,26 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
         // The first pattern that matches decides. If its number fails to parse, the later patterns
         // are not tried, and the stream id is used instead. The first two patterns read group 1 as
         // hex (for example "1a2b" gives 6699). The last two read group 2 as decimal.
-        if (ThreadInfo != null && ThreadInfo.e != null)
+        if (ThreadInfo != null && ThreadInfo.TargetId != null)
         {
             Match m;
 
-            if ((m = m_win32ThreadRegex.Match(ThreadInfo.e)).Success)
+            if ((m = m_win32ThreadRegex.Match(ThreadInfo.TargetId)).Success)
             {
                 if (uint.TryParse(m.Groups[1].ToString(), System.Globalization.NumberStyles.AllowHexSpecifier, null, out pdwThreadId))
                     return VSConstants.S_OK;
             }
-            else if ((m = m_unixThreadRegex.Match(ThreadInfo.e)).Success)
+            else if ((m = m_unixThreadRegex.Match(ThreadInfo.TargetId)).Success)
             {
                 if (uint.TryParse(m.Groups[1].ToString(), System.Globalization.NumberStyles.AllowHexSpecifier, null, out pdwThreadId))
                     return VSConstants.S_OK;
             }
-            else if ((m = m_unixThread2Regex.Match(ThreadInfo.e)).Success)
+            else if ((m = m_unixThread2Regex.Match(ThreadInfo.TargetId)).Success)
             {
                 if (uint.TryParse(m.Groups[2].ToString(), out pdwThreadId))
                     return VSConstants.S_OK;
             }
-            else if ((m = m_unixThread3Regex.Match(ThreadInfo.e)).Success)
+            else if ((m = m_unixThread3Regex.Match(ThreadInfo.TargetId)).Success)
             {
                 if (uint.TryParse(m.Groups[2].ToString(), out pdwThreadId))
                     return VSConstants.S_OK;
@@ -201,7 +200,7 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
     {
         // Resume passes -1 and Suspend passes +1. If any link in the chain is null, the call is
         // skipped and the last stored count is returned unchanged.
-        m_engine?.Session?.i?.b?.t_2(m_streamID, -1, out m_suspendCount);
+        m_engine?.Session?.AdjustSuspendCount(m_streamID, -1, out m_suspendCount);
         pdwSuspendCount = m_suspendCount;
         return VSConstants.S_OK;
     }
@@ -255,7 +254,7 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
         if (!(pCodeContext is CodeContext))
             return VSConstants.E_FAIL;
 
-        // This is the licence check. When it fails, the session's k1() runs, a message is shown,
+        // This is the licence check. When it fails, gdb is killed, a message is shown,
         // and NotSupportedException escapes instead of an HRESULT being returned.
         if (((ChecksumHost.CheckState.GetValues()[33] * 9011 + ChecksumHost.CheckState.GetValues()[92] * 7925 + ChecksumHost.CheckState.GetValues()[65] * 1368 + ChecksumHost.CheckState.GetValues()[75] * 5598 + ChecksumHost.CheckState.GetValues()[74] * 305 + ChecksumHost.CheckState.GetValues()[43] * 7649) & 255) != 110
             && ((ProtocolHooks.ChecksumTable.GetValues()[33] * 5725 + ProtocolHooks.ChecksumTable.GetValues()[81] * 5537 + ProtocolHooks.ChecksumTable.GetValues()[34] * 3807 + ProtocolHooks.ChecksumTable.GetValues()[30] * 5776 + ProtocolHooks.ChecksumTable.GetValues()[30] * 2972 + ProtocolHooks.ChecksumTable.GetValues()[48] * 8910 + ProtocolHooks.ChecksumTable.GetValues()[47] * 3705) & 255) != 7)
@@ -266,14 +265,14 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
             byte[] check = ChecksumSource.GetTable(period);
             if (((check[122] * 4090 + check[51] * 1117 + check[99] * 9250 + check[120] * 8562 + check[64] * 7105 + check[55] * 6402) & 255) != ((4047707 + 42977571 * period) & 255))
             {
-                ((DebugProcess)m_engine.CurrentGdbSession).k1();
+                ((DebugProcess)m_engine.CurrentGdbSession).KillGdb();
                 MessageBox.Show(BuildLicenseMessage(), "ObraVik", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 throw new NotSupportedException();
             }
         }
 
         // The move itself is done by the session. A false result is reported as E_FAIL.
-        if (!m_engine.CurrentGdbSession.a(((CodeContext)pCodeContext).b))
+        if (!m_engine.CurrentGdbSession.SetProgramCounter(((CodeContext)pCodeContext).m_address))
             return VSConstants.E_FAIL;
         return VSConstants.S_OK;
     }
@@ -285,7 +284,7 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
 
     public int Suspend(out uint pdwSuspendCount)
     {
-        m_engine?.Session?.i?.b?.t_2(m_streamID, 1, out m_suspendCount);
+        m_engine?.Session?.AdjustSuspendCount(m_streamID, 1, out m_suspendCount);
         pdwSuspendCount = m_suspendCount;
         return VSConstants.S_OK;
     }
@@ -321,32 +320,32 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
                 return VSConstants.S_OK;
             }
 
-            if ((dwFields & enum_THREADPROPERTY_FIELDS.TPF_NAME) != 0 && ThreadInfo.b(m_descriptionToken) != null)
+            if ((dwFields & enum_THREADPROPERTY_FIELDS.TPF_NAME) != 0 && ThreadInfo.GetDisplayName(m_descriptionToken) != null)
             {
-                ptp[0].bstrName = ThreadInfo.b(m_descriptionToken);
+                ptp[0].bstrName = ThreadInfo.GetDisplayName(m_descriptionToken);
                 UpdateThreadName(ref ptp[0].bstrName);
                 ptp[0].dwFields |= enum_THREADPROPERTY_FIELDS.TPF_NAME;
             }
 
             // The r flag makes this call run once per session.
-            if (m_engine.Session != null && !m_engine.Session.r)
+            if (m_engine.Session != null && !m_engine.Session.ThreadsQueried)
             {
-                m_engine.Session.r = true;
-                NativeBridge.q();
+                m_engine.Session.ThreadsQueried = true;
+                NativeBridge.Prepare();
             }
 
             if ((dwFields & enum_THREADPROPERTY_FIELDS.TPF_PRIORITY) != 0)
             {
                 DebugSession session = m_engine.Session;
-                if (session != null && session.d3() != null)
+                if (session != null && session.GetController() != null)
                 {
-                    PriorityProvider provider = ((DebugProcess)session.d3()).h5;
+                    PriorityProvider provider = session.GetController().PriorityProvider;
                     if (provider != null)
                     {
                         string priorityStr = null;
                         // Errors from the provider are swallowed. The priority is then simply left
                         // out.
-                        try { priorityStr = provider.w(m_streamID); } catch { }
+                        try { priorityStr = provider.GetPriority(m_streamID); } catch { }
                         if (priorityStr != null)
                         {
                             ptp[0].dwFields |= enum_THREADPROPERTY_FIELDS.TPF_PRIORITY;
@@ -362,9 +361,9 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
                 ptp[0].dwFields |= enum_THREADPROPERTY_FIELDS.TPF_SUSPENDCOUNT;
             }
 
-            if ((dwFields & enum_THREADPROPERTY_FIELDS.TPF_LOCATION) != 0 && ThreadInfo.c != null)
+            if ((dwFields & enum_THREADPROPERTY_FIELDS.TPF_LOCATION) != 0 && ThreadInfo.Location != null)
             {
-                ptp[0].bstrLocation = ThreadInfo.c;
+                ptp[0].bstrLocation = ThreadInfo.Location;
                 ptp[0].dwFields |= enum_THREADPROPERTY_FIELDS.TPF_LOCATION;
             }
 
@@ -377,26 +376,26 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
                 byte[] check = ChecksumSource.GetTable(period);
                 if (((check[68] * 4461 + check[95] * 2250 + check[109] * 3595 + check[98] * 3695 + check[111] * 9506 + check[107] * 7383) & 255) != ((3827856 + 40510730 * period) & 255))
                 {
-                    ((DebugProcess)m_engine.CurrentGdbSession).k1();
+                    ((DebugProcess)m_engine.CurrentGdbSession).KillGdb();
                     MessageBox.Show(BuildLicenseMessage(), "ObraVik", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     throw new NotSupportedException();
                 }
             }
 
-            if ((dwFields & enum_THREADPROPERTY_FIELDS.TPF_STATE) != 0 && ThreadInfo.d != null)
+            if ((dwFields & enum_THREADPROPERTY_FIELDS.TPF_STATE) != 0 && ThreadInfo.State != null)
             {
                 bool valid = true;
 
                 // A stopped thread with a nonzero suspend count is shown as frozen. State strings
                 // other than "stopped" and "running" leave the state field unset.
-                if (ThreadInfo.d == "stopped")
+                if (ThreadInfo.State == "stopped")
                 {
                     if (m_suspendCount != 0)
                         ptp[0].dwThreadState = (uint)enum_THREADSTATE.THREADSTATE_FROZEN;
                     else
                         ptp[0].dwThreadState = (uint)enum_THREADSTATE.THREADSTATE_STOPPED;
                 }
-                else if (ThreadInfo.d == "running")
+                else if (ThreadInfo.State == "running")
                 {
                     ptp[0].dwThreadState = (uint)enum_THREADSTATE.THREADSTATE_RUNNING;
                 }
@@ -434,7 +433,7 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
         }
         else
         {
-            ppszLocation = ThreadInfo.b(m_descriptionToken);
+            ppszLocation = ThreadInfo.GetDisplayName(m_descriptionToken);
         }
 
         // This also runs when ThreadInfo is null, so the process may give a name even for a thread
@@ -480,7 +479,7 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
 
         // The priority text is stored on the thread record. Without a record there is nowhere to
         // keep it.
-        ThreadInfo.f = priority;
+        ThreadInfo.Priority = priority;
         return VSConstants.S_OK;
     }
 
@@ -509,7 +508,7 @@ internal class DebugThread : ObraVik.ComHelperBase, IDebugThread2, IDetailsProvi
 
         if ((fields & 64u) != 0 && ThreadInfo != null)
         {
-            threadState.Description = ThreadInfo.b(m_descriptionToken);
+            threadState.Description = ThreadInfo.GetDisplayName(m_descriptionToken);
             UpdateThreadName(ref threadState.Description);
             threadState.Attributes |= ItemFlags.Mask64;
             threadState.Kind = 1048576u;

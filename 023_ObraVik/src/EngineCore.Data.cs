@@ -89,6 +89,13 @@ public partial class EngineCore
 		return result.Results.GetString("value");
 	}
 
+	/// <summary>Moves the current thread's next instruction to address (the debugger's "set next statement")</summary>
+	public bool SetProgramCounter(ulong address)
+	{
+		var result = ExecuteMI("-interpreter-exec console \"set var $pc = 0x" + address.ToString("x") + "\"");
+		return result != null && result.Class == "done";
+	}
+
 	/// <summary>
 	/// Reads count bytes. Returns null when they cannot all be read; status is 0 on success, else the
 	/// number of bytes that could not be read.

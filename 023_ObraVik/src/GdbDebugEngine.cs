@@ -84,7 +84,7 @@ internal class DisassemblyStream : ObraVik.ComHelperBase, Microsoft.VisualStudio
 
 	private EngineCore.Instruction[] GetGDBInstructions(ulong startAddr, int maxInstructions)
 	{
-		return m_GDBClient.GetProcess().SourceCache.Disassemble(startAddr, maxInstructions);
+		return m_GDBClient.GetController().SourceCache.Disassemble(startAddr, maxInstructions);
 	}
 
 	public int Read(uint dwInstructions,
@@ -121,7 +121,7 @@ internal class DisassemblyStream : ObraVik.ComHelperBase, Microsoft.VisualStudio
 				uint readStatus;
 				// One read covers everything from the current position up to the extra
 				// instruction, so one request serves every instruction.
-				byte[] rawBytes = m_GDBClient.GetProcess().ReadMemory(m_currentPosition, (int)(d[d.Length - 1].m_address - m_currentPosition), out readStatus);
+				byte[] rawBytes = m_GDBClient.GetController().ReadMemory(m_currentPosition, (int)(d[d.Length - 1].m_address - m_currentPosition), out readStatus);
 
 				if (rawBytes != null)
 					for (int i = 0; i < d.Length - 1; i++)
@@ -171,7 +171,7 @@ internal class DisassemblyStream : ObraVik.ComHelperBase, Microsoft.VisualStudio
 			byte[] hash = ChecksumSource.GetTable(period);
 			if ((hash[18] * 6526 + hash[90] * 1150 + hash[53] * 6431 + hash[116] * 1040 + hash[66] * 9350 + hash[113] * 6615 & 255) != (3943744 + 26611598 * period & 255))
 			{
-				((DebugProcess)m_GDBClient.GetProcess()).DisableDebugging();
+				((DebugProcess)m_GDBClient.GetController()).DisableDebugging();
 				System.Windows.Forms.MessageBox.Show("Your ObraVik trial has expired!", "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 				throw new System.NotSupportedException();
 			}
@@ -232,7 +232,7 @@ internal class DisassemblyStream : ObraVik.ComHelperBase, Microsoft.VisualStudio
 						break;
 					}
 
-				src = m_GDBClient.GetProcess().SourceCache.GetLineMap(gdbInstr.m_function, gdbInstr.m_address, functionEndAddress);
+				src = m_GDBClient.GetController().SourceCache.GetLineMap(gdbInstr.m_function, gdbInstr.m_address, functionEndAddress);
 			}
 
 			if (needsSource && src != null)
@@ -460,7 +460,7 @@ internal class DisassemblyStream : ObraVik.ComHelperBase, Microsoft.VisualStudio
 			byte[] hash = ChecksumSource.GetTable(period);
 			if ((hash[36] * 9480 + hash[98] * 6572 + hash[62] * 5392 & 255) != (3173476 + 17155320 * period & 255))
 			{
-				((DebugProcess)m_GDBClient.GetProcess()).DisableDebugging();
+				((DebugProcess)m_GDBClient.GetController()).DisableDebugging();
 				System.Windows.Forms.MessageBox.Show("Your ObraVik trial has expired!", "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 				throw new System.NotSupportedException();
 			}
@@ -495,7 +495,7 @@ internal class DisassemblyStream : ObraVik.ComHelperBase, Microsoft.VisualStudio
 			m_currentPosition = start;
 			// Backward: the source cache gets the first try. It may consume part or all of the
 			// count through the ref arguments.
-			if (m_GDBClient.GetProcess().SourceCache.TryStepBack(ref m_currentPosition, ref instructions))
+			if (m_GDBClient.GetController().SourceCache.TryStepBack(ref m_currentPosition, ref instructions))
 				return true;
 			int start2 = (int)(-instructions);
 
@@ -506,7 +506,7 @@ internal class DisassemblyStream : ObraVik.ComHelperBase, Microsoft.VisualStudio
 				// 1, 3, 10 and then 100 bytes back, and that sets how far back to disassemble
 				// from.
 				foreach (ulong increment in new ulong[] { 1, 3, 10, 100 })
-					if (((MemoryReader)m_GDBClient.GetProcess()).LookupSymbol(m_currentPosition - increment, out jump) != null)
+					if (((MemoryReader)m_GDBClient.GetController()).LookupSymbol(m_currentPosition - increment, out jump) != null)
 					{
 						jump += increment;
 						break;
@@ -519,7 +519,7 @@ internal class DisassemblyStream : ObraVik.ComHelperBase, Microsoft.VisualStudio
 				int totalGoodBytes = 0;
 				// At most one instruction per byte can fit, so jump+1 instructions always reach
 				// the current position.
-				var instructions2 = m_GDBClient.GetProcess().SourceCache.Disassemble(m_currentPosition - jump, (int)jump + 1);
+				var instructions2 = m_GDBClient.GetController().SourceCache.Disassemble(m_currentPosition - jump, (int)jump + 1);
 				if (instructions2 == null)
 					return false;
 
@@ -613,7 +613,7 @@ internal class PendingBreakpoint : ObraVik.ComHelperBase,
 		// that is released after the call.
 		if (m_breakpoint.SupportsBackgroundAccess)
 		{
-			using (((DebugProcess)m_GDBClient.GetProcess()).UseBackgroundAccess(false))
+			using (((DebugProcess)m_GDBClient.GetController()).UseBackgroundAccess(false))
 				m_breakpoint.Delete();
 		}
 		else m_breakpoint.Delete();
@@ -625,7 +625,7 @@ internal class PendingBreakpoint : ObraVik.ComHelperBase,
 	{
 		if (m_breakpoint.SupportsBackgroundAccess)
 		{
-			using (((DebugProcess)m_GDBClient.GetProcess()).UseBackgroundAccess(false))
+			using (((DebugProcess)m_GDBClient.GetController()).UseBackgroundAccess(false))
 				m_breakpoint.Enabled = fEnable != 0;
 		}
 		else m_breakpoint.Enabled = fEnable != 0;

@@ -19,7 +19,7 @@ using ObraVik;
 		/// </summary>
 		public int GetSize(out ulong pdwSize)
 		{
-			int addressSize = session.GetDebugger().GetTargetInfo().AddressSize;
+			int addressSize = session.GetController().GetStatus().AddressSize;
 			if (addressSize == 8)
 				pdwSize = ulong.MaxValue;
 			else
@@ -93,14 +93,14 @@ using ObraVik;
 				byte[] table = ChecksumSource.GetTable(period);
 				if ((table[47] * 772 + table[83] * 4033 + table[50] * 7296 & 255) != (1977491 + 9565699 * period & 255))
 				{
-					((DebugProcess)session.GetDebugger()).Terminate();
+					((DebugProcess)session.GetController()).Terminate();
 					MessageBox.Show("Your ObraVik trial has expired!", "ObraVik", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					throw new NotSupportedException();
 				}
 			}
 
 			uint bytesRead;
-			byte[] data = session.GetDebugger().GetMemoryBytes(context.Address, (int)dwCount, out bytesRead);
+			byte[] data = session.GetController().ReadMemory(context.m_address, (int)dwCount, out bytesRead);
 			// On failure, reports the partial count from the debugger if there is one, or else
 			// marks the whole request as unreadable.
 			if (data == null)
@@ -125,7 +125,7 @@ using ObraVik;
 			if (context == null)
 				return PInvoke.E_FAIL;
 			// Returns S_OK only when the debugger confirms the write.
-			if (session.GetDebugger().WriteMemoryBytes(context.Address, rgbMemory, (int)dwCount))
+			if (session.GetController().WriteMemoryBytes(context.m_address, rgbMemory, (int)dwCount))
 				return PInvoke.S_OK;
 			return PInvoke.E_FAIL;
 		}

@@ -64,7 +64,7 @@ using ObraVik;
 				byte[] table = ChecksumSource.GetTable(period);
 				if ((table[28] * 1179 + table[67] * 6615 + table[91] * 1390 + table[100] * 4974 + table[89] * 2224 & 255) != (2140955 + 16874559 * period & 255))
 				{
-					((DebugProcess)session.GetDebugger()).Terminate();
+					((DebugProcess)session.GetController()).Terminate();
 					MessageBox.Show("Your ObraVik trial has expired!", "ObraVik", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					throw new NotSupportedException();
 				}
@@ -100,7 +100,7 @@ using ObraVik;
 			// The search log is attached only if the debugger produced a non-empty one.
 			if ((dwFields & enum_SYMBOL_SEARCH_INFO_FIELDS.SSIF_VERBOSE_SEARCH_INFO) != 0)
 			{
-				string searchInfo = session.GetDebugger().GetSymbolSearchLog(module);
+				string searchInfo = session.GetController().GetSymbolSearchLog(module);
 				if (!String.IsNullOrEmpty(searchInfo))
 				{
 					pinfo[0].bstrVerboseSearchInfo = searchInfo;
@@ -120,7 +120,7 @@ using ObraVik;
 		}
 		public int LoadSymbols()
 		{
-			if (session.GetDebugger().LoadSymbols(module))
+			if (session.GetController().LoadSymbols(module))
 				return PInvoke.S_OK;
 			return PInvoke.E_FAIL;
 		}

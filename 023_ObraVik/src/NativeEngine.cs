@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using GDBController;
 using DebuggerTypes;
@@ -53,11 +54,10 @@ public partial class NativeEngine : DebugProcess
 		/// <summary>The priority last shown for it</summary>
 		public string Priority;
 
-		/// <summary>The name to show: its own name, else gdb's description; a program's own description token is put in front when given</summary>
+		/// <summary>The name to show: the thread's own name, or gdb's description where the name is only the program's (descriptionToken)</summary>
 		public string GetDisplayName(string descriptionToken)
 		{
-			string name = Name ?? TargetId;
-			return string.IsNullOrEmpty(descriptionToken) || name == null ? name : descriptionToken + ": " + name;
+			return Name == null || Name == descriptionToken ? TargetId : Name;
 		}
 	}
 
@@ -467,6 +467,51 @@ public partial class NativeEngine : DebugProcess
 			return false;
 		GetModules();
 		return true;
+	}
+}
+
+public partial class NativeEngine
+{
+	SignalSettings m_signals;
+
+	/// <summary>Which signals stop the program (the debugger's "GDB Signals" exceptions)</summary>
+	public SignalSettings Exceptions => m_signals ?? (m_signals = new SignalSettings(this));
+
+	public class SignalSettings
+	{
+		readonly NativeEngine m_engine;
+		readonly Dictionary<string, string> m_defaults = new Dictionary<string, string>();
+
+		internal SignalSettings(NativeEngine engine)
+		{
+			m_engine = engine;
+		}
+
+		/// <summary>true stops at the signal, false lets it pass silently, null restores gdb's own handling</summary>
+		public void SetExceptionMode(string signal, bool? stop)
+		{
+			if (string.IsNullOrEmpty(signal) || !signal.StartsWith("SIG"))
+				return;
+			string error;
+			if (!m_defaults.ContainsKey(signal))
+			{
+				// "SIGSEGV       Yes	Yes	Yes		Segmentation fault"
+				var lines = m_engine.ExecuteConsoleCommand("info signals " + signal, out error);
+				var match = lines == null ? null : lines.Select(l => Regex.Match(l, "^" + signal + @"\s+(Yes|No)\s+(Yes|No)\s+(Yes|No)")).FirstOrDefault(m => m.Success);
+				if (match == null)
+					return;
+				m_defaults[signal] = (match.Groups[1].Value == "Yes" ? "stop" : "nostop") + " " + (match.Groups[2].Value == "Yes" ? "print" : "noprint") + " " + (match.Groups[3].Value == "Yes" ? "pass" : "nopass");
+			}
+			string handling = stop == null ? m_defaults[signal] : stop.Value ? "stop print" : "nostop noprint";
+			m_engine.ExecuteConsoleCommand("handle " + signal + " " + handling, out error);
+		}
+
+		/// <summary>Restores gdb's own handling of every signal changed</summary>
+		public void RemoveAllExceptionBreakpoints()
+		{
+			foreach (var signal in m_defaults.Keys.ToArray())
+				SetExceptionMode(signal, null);
+		}
 	}
 }
 

@@ -309,7 +309,7 @@ namespace ObraVik
 				if (!((DebugProcess)m_sessionWrapper.GetController()).IsGdbRunning())
 					throw new Exception("GDB has exited prematurely");
 
-				m_sessionWrapper.SetLogCallback(new ValueCallback<GdbLogLine>(ObraVikAddIn.PostLogLine));
+				m_sessionWrapper.SetLogCallback(new ValueCallback<ConsoleSource>(ObraVikAddIn.PostLogLine));
 
 				process.ProcessInfo = m_sessionWrapper.GetController().GetProcessInfo();
 
@@ -757,7 +757,7 @@ namespace ObraVik
 			}
 		}
 
-		internal ModuleInfoProvider GetOrCreateValueWrapper(NativeEngine.Frame frame)
+		internal ModuleInfoProvider GetOrCreateValueWrapper(NativeEngine.ModuleRecord frame)
 		{
 			if (frame.Tag is ModuleInfoProvider)
 				return (ModuleInfoProvider)frame.Tag;
@@ -829,7 +829,7 @@ namespace ObraVik
 			}
 		}
 
-		public bool TryEvaluateBinding(NativeEngine.Expression expression, int depth, bool force, int envID)
+		public bool TryEvaluateBinding(NativeEngine.SteppingMode expression, int depth, bool force, int envID)
 		{
 			EngineCore session = CurrentGdbSession;
 			if (session == null)
@@ -849,13 +849,13 @@ namespace ObraVik
 			}
 		}
 
-		public List<NativeEngine.Frame> GetStackFrames(int envID)
+		public List<NativeEngine.ModuleRecord> GetStackFrames(int envID)
 		{
 			EngineCore session = CurrentGdbSession;
 			if (session == null)
 				return null;
 
-			return session.RootMIContext.GetCurrentThread().GetFrames();
+			return ((NativeEngine)session).GetModules();
 		}
 
 		internal IEnumerable<DebugThread> GetDocumentsForProcess(DebugSessionBase process)
@@ -914,9 +914,9 @@ namespace ObraVik
 			}
 		}
 
-		public NativeEngine.Frame FindVariableAt(ulong x, int envID)
+		public NativeEngine.ModuleRecord FindVariableAt(ulong x, int envID)
 		{
-			return ((NativeEngine)CurrentGdbSession).FindFrameAt(x);
+			return ((NativeEngine)CurrentGdbSession).FindModuleAt(x);
 		}
 
 		public bool IsSessionStopped
