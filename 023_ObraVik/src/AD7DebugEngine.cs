@@ -50,6 +50,8 @@ internal class ExecutableSession : DebugSessionBase
 		}
 	}
 
+	public GDBSessionLaunchOptions Options => m_LaunchOptions;
+
 	/// <summary>The program's name: Linux names each thread after it unless the thread was renamed</summary>
 	public string DescriptionToken => executableName;
 }
@@ -152,7 +154,7 @@ internal class AttachSession : SessionBase
 		l_settings.Build = new ObraVik.Backend.Subsystems.Build.DummyBuildSubsystemSettings() { AbsoluteTargetPath = attachInfo.GetExecutablePath() };
 		l_settings.Debug = new ObraVik.Backend.Subsystems.Debugging.LocalDebugSubsystemSettings()
 		{
-			LaunchGDBSettings = GDBLaunchParametersCustom.FromCommandLineAction(m_ProcessHost.PortId, SessionStartMode.AttachJIT),
+			LaunchGDBSettings = GDBLaunchParametersCustom.FromCommandLineAction(m_ProcessHost.PortId, SessionStartMode.AttachToPID),
 			GenerateCtrlBreakInsteadOfCtrlC = m_bCtrlBreakInsteadOfCtrlC
 		};
 		// Cleared so the attach does not break at a new-instance entry point.
@@ -290,7 +292,7 @@ internal class ProcessAttachSession : SessionBase
 						// the project's launch type has none.
 						l_direct_debugging.LaunchGDBSettings = new GDBLaunchParametersAttach()
 						{
-							AttachMode = AutoAttachMode.ExplicitPID,
+							AttachMode = AutoAttachMode.AttachByPID,
 							AutoAttachPID = processId,
 							DebuggedProgram = (l_launch_settings as GDBLaunchParametersWithMainEXE)?.DebuggedProgram,
 							GDBEnvironment = l_launch_settings.GDBEnvironment,
@@ -323,7 +325,7 @@ internal class ProcessAttachSession : SessionBase
 			Build = new ObraVik.Backend.Subsystems.Build.DummyBuildSubsystemSettings() { AbsoluteTargetPath = processName },
 			Debug = new ObraVik.Backend.Subsystems.Debugging.RemoteDebugSubsystemSettings() { RunGDBUnderSudo = hostContext.useSudo }
 		};
-		(l_settings.Debug as ObraVik.Backend.Subsystems.DirectDebugSubsystemSettingsBase).LaunchGDBSettings = GDBLaunchParametersCustom.FromCommandLineAction(hostContext.CommandLine, SessionStartMode.AttachJIT);
+		(l_settings.Debug as ObraVik.Backend.Subsystems.DirectDebugSubsystemSettingsBase).LaunchGDBSettings = GDBLaunchParametersCustom.FromCommandLineAction(hostContext.CommandLine, SessionStartMode.AttachToPID);
 		l_settings.Debug.AdditionalGDBSettings.StepIntoNewInstanceEntry = null;
 		return new ExtendedLaunchOptions() { CookedSettings = l_settings, PostGDBInitializationHook = AttachToPID };
 	}

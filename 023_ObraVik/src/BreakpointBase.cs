@@ -565,7 +565,7 @@ class PendingBreakpoint2 : ObraVik.ComHelperBase, IDebugPendingBreakpoint2, IDeb
 				// Any-access mode clears the first flag and write mode clears the second, so each
 				// mode passes a different combination of the two flags to the debugger.
 				ObraVik.ObraVikSettings.CommonSettings.DataBreakpointMode mode = PackageHost.SettingsManager.GetSettings().Common.Debug.DataBreakpointMode;
-				return debugger.CreateDataBreakpoint(DataExpression, mode != ObraVik.ObraVikSettings.CommonSettings.DataBreakpointMode.AnyAccess, mode != ObraVik.ObraVikSettings.CommonSettings.DataBreakpointMode.Write);
+				return debugger.CreateDataBreakpoint(DataExpression, mode != ObraVik.ObraVikSettings.CommonSettings.DataBreakpointMode.ReadWrite, mode != ObraVik.ObraVikSettings.CommonSettings.DataBreakpointMode.WriteOnly);
 				}
 			public string DataExpression;
 			}

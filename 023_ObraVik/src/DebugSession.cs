@@ -58,6 +58,8 @@ public class GDBSessionLaunchOptions
 	public string PresetFileName;
 	/// <summary>Program arguments the MSBuild launch adds</summary>
 	public string ArgsFromMSBuild;
+	/// <summary>The settings files of the projects to debug; the first one names the program</summary>
+	public ProjectSettingsFileInfo[] AllSettingsFiles;
 
 	/// <summary>The program of a Quick Debug preset, when it names one</summary>
 	public string TryGetExplicitTargetPath()
@@ -161,6 +163,8 @@ public partial class DebugSession : IDisposable
 		else
 		{
 			m_settings = (m_options as FinishSessionConfigurationParameters)?.CookedSettings;
+			if (m_settings == null && m_options.AllSettingsFiles?.Length > 0)
+				m_settings = ProjectSettingsLoader.LoadOrThrow(m_options.AllSettingsFiles[0], false);
 			if (m_settings == null)
 				throw new Exception("The launch options name nothing to debug");
 			ResolveFromSettings(m_settings, target);
@@ -171,6 +175,20 @@ public partial class DebugSession : IDisposable
 		if (string.IsNullOrEmpty(target.WorkingDirectory) && !string.IsNullOrEmpty(target.Program))
 			target.WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(target.Program));
 		return target;
+	}
+
+	/// <summary>The settings file of the session's launch options (null for a Quick Debug preset)</summary>
+	public static string GetSessionLaunchScriptPath(GDBSessionLaunchOptions options)
+	{
+		return options?.AllSettingsFiles?.Length > 0 ? options.AllSettingsFiles[0].SettingsFile : null;
+	}
+
+	/// <summary>The program that project settings debug</summary>
+	public static string GetProgramPath(ObraVikProjectSettings2 settings)
+	{
+		var target = new LaunchTarget();
+		ResolveFromSettings(settings, target);
+		return target.Program;
 	}
 
 	static void ResolveFromSettings(ObraVikProjectSettings2 settings, LaunchTarget target)
@@ -225,6 +243,16 @@ public partial class DebugSession : IDisposable
 		m_host?.SetProjectSettings(m_settings);
 		m_engine = IsAttachMode() ? new AttachedEngineCore(m_target.GdbPath, m_target.GdbArguments, m_target.GdbDirectory) : new NativeEngine(m_target.GdbPath, m_target.GdbArguments, m_target.GdbDirectory);
 		m_engine.Configuration = m_host;
+		m_engine.AddConsoleHandler((gdb, direction, type, text, context, timestamp) =>
+		{
+			if (type == LogType.TargetOutput)
+				m_programOutput.Write(text + "\n");
+		});
+		m_engine.AddStopHandler((gdb, args) =>
+		{
+			if (args.Reason == StopReason.ProcessExited)
+				OnProgramEnded();
+		});
 		if (m_marshalling.LogTraffic)
 			m_engine.AddLineHandler((gdb, direction, type, text, context, timestamp) => System.Diagnostics.Trace.WriteLine((direction == LogDirection.Tx ? "> " : "< ") + text));
 		m_host?.ConfigureLogging(m_engine);
@@ -288,6 +316,7 @@ public partial class DebugSession : IDisposable
 	/// </summary>
 	public void StartTarget()
 	{
+		OnProgramStarted();
 		StartupHook?.Invoke(m_engine);
 		if (!m_engine.IsProgramStarted)
 		{

@@ -337,9 +337,9 @@ internal class DebugStackFrame : ObraVik.ComHelperBase, IDebugExpressionContext2
     }
 
     // Pseudo frames are flagged as annotated by setting m_dwFlags to 1.
-    if (0 != (flags & enum_FRAMEINFO_FLAGS.FIF_ANNOTATEDFRAME) && del.IsPseudoFrame)
+    if (0 != (flags & enum_FRAMEINFO_FLAGS.FIF_FLAGS) && del.IsPseudoFrame)
     {
-      result.m_dwValidFields |= enum_FRAMEINFO_FLAGS.FIF_ANNOTATEDFRAME;
+      result.m_dwValidFields |= enum_FRAMEINFO_FLAGS.FIF_FLAGS;
       result.m_dwFlags = 1;
     }
 

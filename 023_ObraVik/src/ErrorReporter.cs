@@ -37,6 +37,19 @@ public static class ErrorReporter
 	}
 
 	/// <summary>
+	/// Shows an error: by the shell when the package is loaded, otherwise written to the
+	/// diagnostics trace.
+	/// </summary>
+	public static void ShowError(string format, params object[] args)
+	{
+		string message = args.Length == 0 ? format : string.Format(format, args);
+		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
+			System.Windows.Forms.MessageBox.Show(message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+		else
+			System.Diagnostics.Trace.TraceError(message);
+	}
+
+	/// <summary>
 	/// Warns the user: shown by the shell when the package is loaded, otherwise written to the
 	/// diagnostics trace.
 	/// </summary>

@@ -28,10 +28,10 @@ using ObraVik;
 
 			// The preferred load address is reported as the actual load address, so the IDE sees
 			// no relocation.
-			if ((dwFields & enum_MODULE_INFO_FIELDS.MIF_PREFLOADADDRESS) != 0)
+			if ((dwFields & enum_MODULE_INFO_FIELDS.MIF_PREFFEREDADDRESS) != 0)
 			{
 				pinfo[0].m_addrPreferredLoadAddress = module.LoadAddress;
-				pinfo[0].dwValidFields |= enum_MODULE_INFO_FIELDS.MIF_PREFLOADADDRESS;
+				pinfo[0].dwValidFields |= enum_MODULE_INFO_FIELDS.MIF_PREFFEREDADDRESS;
 			}
 
 			if ((dwFields & enum_MODULE_INFO_FIELDS.MIF_NAME) != 0)

@@ -176,6 +176,7 @@ public partial class NativeEngine : DebugProcess
 	/// <summary>The program and its shared libraries</summary>
 	public List<ModuleRecord> GetModules()
 	{
+		UpdateProgramRange();
 		var result = ExecuteMI("-file-list-shared-libraries");
 		if (result != null && result.Class == "done")
 			lock (m_modules)
@@ -210,10 +211,15 @@ public partial class NativeEngine : DebugProcess
 		ProgramModule = new ModuleRecord { Path = path, ModuleName = Path.GetFileName(path), HasSymbols = true };
 	}
 
+	/// <summary>The program and its process (0 until it runs)</summary>
+	public EngineCore.LaunchSettings GetProcessInfo()
+	{
+		return new EngineCore.LaunchSettings { Name = ProgramModule?.ModuleName, ExecutablePath = ProgramModule?.Path, ProcessId = ProcessId };
+	}
+
 	/// <summary>The module whose code contains address; null when none does</summary>
 	public ModuleRecord FindModuleAt(ulong address)
 	{
-		UpdateProgramRange();
 		foreach (var module in GetModules())
 			if (address >= module.LoadAddress && address < module.LoadAddress + module.SizeBytes)
 				return module;

@@ -120,19 +120,19 @@ internal partial class ObraVikAddIn : AddInBase
     /// Each host copies its text only if its control exists. Logs from windows never opened stay
     /// null in the result.
     /// </summary>
-    public static SessionLogs CaptureSessionLogs()
+    public static DebugLogContext CaptureSessionLogs()
     {
         if (Instance == null)
             return null;
 
-        var logs = new SessionLogs();
-        Instance._GDBSessionTWFactory.InvokeOnControl(c => logs.GdbLog = c.Control.ExportContents());
-        Instance._GDBServerCTWFactory.InvokeOnControl(c => logs.ServerLog = c.GetText());
-        Instance._ProgramCTWFactory.InvokeOnControl(c => logs.ProgramLog = c.GetText());
+        var logs = new DebugLogContext();
+        Instance._GDBSessionTWFactory.InvokeOnControl(c => logs.CommandLog = c.Control.ExportContents());
+        Instance._GDBServerCTWFactory.InvokeOnControl(c => logs.GdbServerOutput = c.GetText());
+        Instance._ProgramCTWFactory.InvokeOnControl(c => logs.ProgramOutput = c.GetText());
         return logs;
     }
 
-    internal static void ForwardGdbLine(DebugProcess process, GdbLineDirection direction, GdbLineKind kind, string line, object tag, DateTime timestamp)
+    internal static void ForwardGdbLine(DebugProcess process, LogDirection direction, LogType kind, string line, object tag, DateTime timestamp)
     {
         // Forwarded lines come from worker threads. The control method is named for that case, and
         // nothing happens when the add-in instance is gone.
@@ -247,9 +247,9 @@ internal partial class ObraVikAddIn : AddInBase
         // so it relies on being queried with a session.
         _GDBServerCTWFactory.CommandQueried += (engine, context, session) =>
         {
-            if (session.GetServerConsole() != null && session.GetServerConsole().Output != null)
+            if (session.GetStartInfo() != null && session.GetStartInfo().Output != null)
             {
-                _GDBServerCTWFactory.ShowToolWindow(c => c.Attach(session.GetServerConsole().Output, clearProgramOutput, false), false);
+                _GDBServerCTWFactory.ShowToolWindow(c => c.Attach(session.GetStartInfo().Output, clearProgramOutput, false), false);
                 return true;
             }
             return false;
@@ -689,7 +689,7 @@ internal partial class ObraVikAddIn : AddInBase
     /// </summary>
     private void AttachSession(DebugSession session)
     {
-        EngineCore engine = session?.GetEngine();
+        EngineCore engine = session?.GetController();
         ContextInfo context = session != null ? session.Context : null;
         _MemoryAccessor = session.GetMemoryAccessor();
 
@@ -1962,7 +1962,7 @@ internal partial class ObraVikAddIn : AddInBase
                 return;
             }
 
-            var programLog = new SessionLogs();
+            var programLog = new DebugLogContext();
 
             try
             {
@@ -2029,7 +2029,7 @@ internal partial class ObraVikAddIn : AddInBase
             /// Each launcher line goes to the progress reporter, if any, and to the Launcher output
             /// pane. No line is ever flagged as an error.
             /// </summary>
-            public void OnLogLine(string line, out bool thisLineIsAnError)
+            public void OnUnrecognizedGDBOutput(string line, out bool thisLineIsAnError)
             {
                 thisLineIsAnError = false;
 
@@ -2038,7 +2038,7 @@ internal partial class ObraVikAddIn : AddInBase
                 SettingsManager.WriteOutput(OutputPaneKind.Launcher, line, true);
             }
 
-            public EventWaitHandle GetCancellationEvent() => null;
+            public EventWaitHandle GetStopEvent() => null;
         }
     }
 

@@ -16,7 +16,7 @@ class RemoteHostSession : DebugSessionBase
     {
         name = "Test host";
         engine = debugEngine;
-        launchSettings = new EngineCore.LaunchSettings { Name = name, ProcessId = process.Id };
+        ProcessInfo = new EngineCore.LaunchSettings { Name = name, ProcessId = process.Id };
         _status = new ConnectionSession(debugEngine, fileName);
     }
 

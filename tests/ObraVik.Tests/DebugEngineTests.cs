@@ -134,6 +134,32 @@ int main(void)
                 Assert.Equal("2", gdb.EvaluateExpression("value * 2", hit.ThreadId, 0, true));
                 Assert.Null(gdb.EvaluateExpression("no_such_variable", hit.ThreadId, 0, true));
 
+                // The frame as the AD7 objects see it: its locals as gdb variable objects, and a step to the next line.
+                var frame = new NativeFrameHolder(session, hit.ThreadId, frames[0]);
+                Assert.Equal(new KeyValuePair<string, int>(Path.Combine(_Dir, "twice.c"), ResultLine), frame.FileAndLine);
+                var locals = frame.GetLocals().Cast<ExpressionValueNode>().ToDictionary(l => l.ShortName);
+                Assert.Equal("int", locals["value"].Type);
+                Assert.Equal("1", locals["value"].Value.ToString());
+                Assert.True(locals["value"].TrySetValue("5", out string error), error);
+                Assert.Equal("5", gdb.EvaluateExpression("value", hit.ThreadId, 0, true));
+                Assert.True(locals["value"].TrySetValue("1", out error), error);
+                Assert.Contains(gdb.GetRegisters(hit.ThreadId, 0, 16), r => r.Key == "rip" || r.Key == "pc");
+                ulong address = EngineCore.ParseNumber(gdb.EvaluateExpression("&value", hit.ThreadId, 0, true));
+                Assert.Equal(new byte[] { 1, 0, 0, 0 }, gdb.ReadMemory(address, 4, out uint status));
+                Assert.True(gdb.TryEvaluate(NativeEngine.SteppingMode.StepOver, hit.ThreadId, true, out error), error);
+                Assert.True(stopped.WaitOne(30000), "step");
+                Assert.Equal(StopReason.StepCompleted, stops.Last().Reason);
+                Assert.Equal(ResultLine + 1, gdb.GetFrames(hit.ThreadId, false, false, 0, 0)[0].Line);
+
+                // Modules reach the debugger through the AD7 module objects, behind a licence check that refuses.
+                var modules = gdb.GetModules();
+                var program = modules.Single(m => m.Path == _Program);
+                Assert.True(program.LoadAddress <= frames[0].Address && frames[0].Address < program.FunctionEndAddress(), program.LoadAddress + " " + program.SizeBytes + " " + frames[0].Address);
+                Assert.Contains(modules, m => m.ModuleName.StartsWith("libc."));
+                var info = new Microsoft.VisualStudio.Debugger.Interop.MODULE_INFO[1];
+                Assert.Throws<NotSupportedException>(() => new ModuleInfoProvider(session, program).GetInfo(Microsoft.VisualStudio.Debugger.Interop.enum_MODULE_INFO_FIELDS.MIF_ALLFIELDS, info));
+                Assert.Equal("twice", info[0].m_bstrName);
+
                 // The breakpoint is passed over until its third hit.
                 Assert.True(gdb.RootMIContext.SetPassCount(breakpoint, EngineCore.MIContext.PassCountMode.Equal, 3));
                 Assert.True(gdb.Resume());
@@ -145,8 +171,19 @@ int main(void)
                 Assert.True(stopped.WaitOne(30000));
                 Assert.Equal(StopReason.ProcessExited, stops.Last().Reason);
                 Assert.Equal("12", stops.Last().Details);
-                Assert.Equal(4, stops.Count);
+                Assert.Equal(5, stops.Count);
+                Assert.Equal("total 12\n", session.GetProgramOutput().GetText());
             }
+        }
+
+        [Fact]
+        public void LocalProcessesAreListed()
+        {
+            var self = new ProcessEnumerator().GetProcesses().Single(p => p.GetProcessId() == Process.GetCurrentProcess().Id);
+            Assert.Equal(Environment.UserName, self.UserName);
+            Assert.Contains("mono", Path.GetFileName(self.GetExecutablePath()));
+            Assert.Equal(Environment.Is64BitProcess, self.Is64Bit);
+            Assert.False(self.IsSuspended);
         }
 
         [Fact]

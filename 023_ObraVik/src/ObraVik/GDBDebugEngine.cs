@@ -174,7 +174,7 @@ namespace ObraVik
 							// returns a new array, even one with the same commands.
 							if(options.QuickDebugPreset.SavedStartupCommands != oldStartupCommands)
 							{
-								options.QuickDebugPreset.SavedFileName = options.PresetFileName;
+								options.QuickDebugPreset.FileName = options.PresetFileName;
 								options.QuickDebugPreset.Save();
 							}
 
@@ -1380,6 +1380,7 @@ namespace ObraVik
 		private partial class DebugSession
 		{
 			private readonly GDBDebugEngine m_engine;
+			private readonly DebugSessionBase process;
 			private EngineCore m_gdbSession;
 			private ThreadContextManager m_sources;
 			private object m_stateLock;
@@ -1579,9 +1580,9 @@ namespace ObraVik
 				if (elapsed.TotalMilliseconds < PackageHost.SettingsManager.GetSettings().Common.Debug.CommandFrozenThresholdMsec)
 					return;
 
-				GDBTimeoutContext context = new GDBTimeoutContext { CommandName = command, CompletedEvent = completedEvent, StartTime = DateTime.Now - elapsed, Type = GDBTimeoutType.Generic };
+				GDBTimeoutContext context = new GDBTimeoutContext { CommandName = command, CompletedEvent = completedEvent, StartTime = DateTime.Now - elapsed, Type = GDBTimeoutType.NormalCommand };
 				if (isInterrupt)
-					context.Type = GDBTimeoutType.Interrupt;
+					context.Type = GDBTimeoutType.BreakIn;
 				else if (command != null)
 				{
 					bool isDisassembly = false;
@@ -1594,9 +1595,9 @@ namespace ObraVik
 						isDisassembly = true;
 
 					if (isDisassembly)
-						context.Type = GDBTimeoutType.Disassembly;
+						context.Type = GDBTimeoutType.DisassemblyCommand;
 					else if (command.StartsWith("-file-list-exec-source-files"))
-						context.Type = GDBTimeoutType.SourceFileList;
+						context.Type = GDBTimeoutType.SourceFilesCommand;
 				}
 
 				if (isInterrupt)
