@@ -74,7 +74,7 @@ namespace ObraVik.Tests
             var state = new LinuxWizardState
             {
                 ProjectType = LinuxProjectType.NewApp,
-                NewProjectTemplate = ProjectTemplateCatalog.LoadTemplates("Linux").Single(t => t.Name == "Hello world"),
+                NewProjectTemplate = ProjectTemplateCatalog.LoadTemplates("GCC").Single(t => t.Name == "Hello world"),
                 TargetSettings = new LinuxTargetSettings { BuildOnWindows = true, Toolchain = toolchain, ToolchainTestResult = ToolchainTestResults.TestToolchain(toolchain) },
                 SourceDispositionSettings = new LinuxSourceDispositionSettings(),
             };
@@ -122,11 +122,36 @@ namespace ObraVik.Tests
         }
 
         [Fact]
-        public void CustomWizardNeedsAnEditionThatSupportsIt()
+        public void CustomAndAndroidWizardsNeedALicenceThatSupportsThem()
         {
             var host = new Mock<IProjectWizardHost>(MockBehavior.Strict);
             Assert.Throws<OperationCanceledException>(() => new CustomProjectWizardImpl().AddProject(host.Object, _Dir, "Tool"));
+            Assert.Throws<OperationCanceledException>(() => new AndroidProjectTemplate().AddProject(host.Object, _Dir, "App"));
             Assert.False(Directory.Exists(_Dir));
+        }
+
+        [Fact]
+        public void WindowsAndAndroidTemplatesWriteTheirFilesAndSettings()
+        {
+            var windows = new VisualStudioProject(Path.Combine(_Dir, "Win"), "Tool");
+            var mingw = new ToolchainDefinition { Location = "C:/MinGW", GCC = "C:/MinGW/bin/gcc.exe", GXX = "C:/MinGW/bin/g++.exe", GDB = "C:/MinGW/bin/gdb.exe" };
+            new WindowsProjectTemplate().GenerateProject(ObraVik.Wizard.Windows.WindowsProjectType.NewDynamicLibrary, ProjectTemplateCatalog.LoadTemplates("GCC").Single(t => t.Name == "Library"),
+                mingw, windows.Entry, Path.Combine(_Dir, "Win"), "Tool");
+            Assert.Equal(new[] { "Tool.cpp", "Tool.h" }, windows.Files.OrderBy(f => f));
+            Assert.Contains("TARGETTYPE := SHARED", File.ReadAllText(Path.Combine(_Dir, "Win", "Makefile")));
+            Assert.Contains("AR := C:/MinGW/bin/ar.exe", File.ReadAllText(Path.Combine(_Dir, "Win", "Release.mak")));
+            SettingsSerializers.GetSerializers(out var serializer, out _);
+            var settings = ObraVikProjectSettings2.Load(serializer, Path.Combine(_Dir, "Win", "Tool-Release.vgdbsettings"));
+            Assert.Equal("$(ConfigurationName)/Tool.dll", ((BasicCustomBuildSubsystemSettings)settings.Build).AbsoluteTargetPath);
+            Assert.Equal("C:/MinGW/bin/gdb.exe", ((ObraVik.Backend.Subsystems.DirectDebugSubsystemSettingsBase)settings.Debug).LaunchGDBSettings.GDBExe);
+
+            var android = new VisualStudioProject(Path.Combine(_Dir, "Droid"), "App");
+            new AndroidProjectTemplate().GenerateProject(ProjectTemplateCatalog.LoadTemplates("Android").Single(), "/opt/ndk", android.Entry, Path.Combine(_Dir, "Droid"), "App");
+            Assert.Contains("LOCAL_MODULE := App", File.ReadAllText(Path.Combine(_Dir, "Droid", "jni", "Android.mk")));
+            Assert.Contains(Path.Combine("jni", "App.c"), android.Files);
+            var build = (BasicCustomBuildSubsystemSettings)ObraVikProjectSettings2.Load(serializer, Path.Combine(_Dir, "Droid", "App-Debug.vgdbsettings")).Build;
+            Assert.Equal("/opt/ndk/ndk-build", build.BuildCommand.Command);
+            Assert.Equal("libs/armeabi-v7a/libApp.so", build.AbsoluteTargetPath);
         }
     
         [Fact]
@@ -171,6 +196,45 @@ namespace ObraVik.Tests
                 var pages = window.Controls.OfType<System.Windows.Forms.ListBox>().Single().Items.Cast<object>().Select(i => i.ToString()).ToList();
                 Assert.True(pages.IndexOf("Advanced GDB Settings") >= 0 && pages.IndexOf("Advanced GDB Settings") < pages.IndexOf("Additional GDB Commands"), string.Join(", ", pages));
                 Assert.False(window.IsSaved());
+            }
+        }
+    
+        [Fact]
+        public void ATestFrameworkPackageOfTheCatalogIsInstalledAndFound()
+        {
+            string catalogFile = ObraVik.Backend.DownloadablePackageCatalog.CatalogFile, packageDir = Path.Combine(ObraVik.Backend.ResourceUtils.ToolPackageDirectory, "com.example.tests.minitest");
+            Assert.False(File.Exists(catalogFile) || Directory.Exists(packageDir), "A catalog or package of this machine is in the way");
+            try
+            {
+                Directory.CreateDirectory(_Dir);
+                string archive = Path.Combine(_Dir, "minitest.zip");
+                using (var zip = System.IO.Compression.ZipFile.Open(archive, System.IO.Compression.ZipArchiveMode.Create))
+                using (var writer = new StreamWriter(zip.CreateEntry("TestFramework.xml").Open()))
+                    writer.Write("<TestFrameworkDefinition><ID>com.example.tests.minitest</ID><Name>MiniTest</Name><Linux /></TestFrameworkDefinition>");
+                Directory.CreateDirectory(Path.GetDirectoryName(catalogFile));
+                BSPEngine.XmlTools.SaveObject(new ObraVik.Backend.DownloadablePackageCatalog
+                {
+                    Packages = new ObraVik.Backend.DownloadablePackageCatalog.PackageSummary[]
+                    {
+                        new ObraVik.Backend.DownloadablePackageCatalog.TFPSummary { PackageID = "com.example.tests.minitest", PackageDescription = "MiniTest", PackageURL = new Uri(archive).AbsoluteUri },
+                    }
+                }, catalogFile);
+
+                var catalog = ObraVik.Backend.DownloadablePackageCatalog.DownloadCatalog(false, true);
+                var job = catalog.Packages.Single().ToInstallationJob();
+                Assert.Equal(1, ObraVik.Wizard.Toolchains.Installation.PackageInstaller.InstallPackages(new[] { job }, 2));
+                var framework = ObraVikGlobals.MakeTestFrameworkMapAndFlushCaches().Single(f => f.Key.ID == "com.example.tests.minitest");
+                Assert.NotNull(framework.Key.GetProjectData(BSPEngine.ToolchainType.Linux));
+                Assert.Null(framework.Key.GetProjectData(BSPEngine.ToolchainType.Embedded));
+
+                job.URL = new Uri(Path.Combine(_Dir, "missing.zip")).AbsoluteUri;
+                Assert.Equal(0, ObraVik.Wizard.Toolchains.Installation.PackageInstaller.InstallPackages(new[] { job }, 1));
+            }
+            finally
+            {
+                File.Delete(catalogFile);
+                if (Directory.Exists(packageDir))
+                    Directory.Delete(packageDir, true);
             }
         }
     }
