@@ -42,11 +42,7 @@ public static class ErrorReporter
 	/// </summary>
 	public static void ShowError(string format, params object[] args)
 	{
-		string message = args.Length == 0 ? format : string.Format(format, args);
-		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
-			System.Windows.Forms.MessageBox.Show(message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-		else
-			System.Diagnostics.Trace.TraceError(message);
+		Show(args.Length == 0 ? format : string.Format(format, args), System.Windows.Forms.MessageBoxIcon.Error, text => System.Diagnostics.Trace.TraceError(text));
 	}
 
 	/// <summary>
@@ -55,10 +51,14 @@ public static class ErrorReporter
 	/// </summary>
 	public static void ShowWarning(string format, params object[] args)
 	{
-		string message = args.Length == 0 ? format : string.Format(format, args);
+		Show(args.Length == 0 ? format : string.Format(format, args), System.Windows.Forms.MessageBoxIcon.Warning, text => System.Diagnostics.Trace.TraceWarning(text));
+	}
+
+	static void Show(string message, System.Windows.Forms.MessageBoxIcon icon, Action<string> trace)
+	{
 		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
-			System.Windows.Forms.MessageBox.Show(message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+			System.Windows.Forms.MessageBox.Show(message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, icon);
 		else
-			System.Diagnostics.Trace.TraceWarning(message);
+			trace(message);
 	}
 }
