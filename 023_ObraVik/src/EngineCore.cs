@@ -60,7 +60,7 @@ public partial class EngineCore : IDisposable
 			RedirectStandardOutput = true,
 			RedirectStandardError = true,
 			CreateNoWindow = true,
-			WorkingDirectory = string.IsNullOrEmpty(GdbDirectory) ? Environment.CurrentDirectory : GdbDirectory,
+			WorkingDirectory = GdbDirectory ?? "",
 		};
 		if (environment != null)
 			foreach (var kv in environment)
