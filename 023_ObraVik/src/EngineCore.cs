@@ -190,8 +190,9 @@ public partial class EngineCore : IDisposable
 				{
 					if (line.Trim() != "(gdb)")
 					{
-						OnLine(LogDirection.Rx, LogType.RawGdbOutput, line);
-						Post(() => OnUnrecognizedLine(line));
+						string output = line;
+						OnLine(LogDirection.Rx, LogType.RawGdbOutput, output);
+						Post(() => OnUnrecognizedLine(output));
 					}
 					continue;
 				}
