@@ -699,7 +699,7 @@ internal partial class ObraVikAddIn : AddInBase
         {
             var wnd = CommonPackage.FindToolWindow(typeof(AdvancedMemoryToolWindow), i, false) as AdvancedMemoryToolWindow;
             if (wnd != null)
-                wnd.Adapter.Control.AttachMemoryAccessor(i, _MemoryAccessor);
+                wnd.Control.Control.AttachMemoryAccessor(i, _MemoryAccessor);
         }
 
         // Each lifecycle listener decides whether it applies to this session. A listener that

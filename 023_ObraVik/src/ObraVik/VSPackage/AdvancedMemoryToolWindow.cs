@@ -38,8 +38,8 @@ namespace ObraVik.VSPackage
 						_InstanceQueried = true;
 						// An accessor is attached only once per control, keyed by the same
 						// zero-based instance index.
-						if(!Control.MemoryAccessors.HasAccessor)
-							Control.MemoryAccessors.AttachMemoryAccessor((int)zeroBasedInstance, ObraVikAddIn.MemoryAccessorFactory);
+						if(!Control.Control.HasAccessor)
+							Control.Control.AttachMemoryAccessor((int)zeroBasedInstance, ObraVikAddIn.MemoryAccessor);
 					}
 				}
 			}

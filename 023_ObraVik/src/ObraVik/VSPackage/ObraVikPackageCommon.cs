@@ -746,7 +746,7 @@ namespace ObraVik.VSPackage
 			if (toolWindow == null || toolWindow.Frame == null)
 				throw new Exception("Cannot create tool window of type " + typeof(AdvancedMemoryToolWindow).Name);
 			((IVsWindowFrame)toolWindow.Frame).Show();
-			return toolWindow.Content2.AdvancedMemoryToolControl;
+			return toolWindow.Control.Control;
 		}
 
 		#endregion
