@@ -117,6 +117,11 @@ internal class CodeLanguageService : Microsoft.VisualStudio.Package.LanguageServ
 
         m_UiShell = GetService(typeof(SVsUIShell)) as IVsUIShell;
 
+        // The language's Code Map commands join Code Map's graph panes, where Visual Studio has Code Map.
+        CompletionSource codeMap = m_Language.ProjectSettingsProvider;
+        if (codeMap != null && GetService(typeof(Microsoft.VisualStudio.Progression.IGraphDocumentManager)) != null)
+            codeMapProvider = new CodeMapProvider(Site, m_Language.GetType().GUID, codeMap.ProviderId, codeMap.Priority, codeMap.j, codeMap.Commands, m_Language.ReportError);
+
         GetIVsDebugger();
     }
 

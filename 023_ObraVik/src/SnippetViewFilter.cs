@@ -265,12 +265,12 @@ internal class SnippetViewFilter : ViewFilter
 
         if(prov != null && guidCmdGroup == s_CodeMapCommandSet && nCmdID == CodeMapCommandId)
         {
-            prov.RegisterCodeMap(HookedVSCommand.CodeMap, TextView, _source, (ICodeMapProvider)null);
+            prov.RegisterCodeMap(HookedVSCommand.CodeMap, TextView, _source, (Source.LanguageService as CodeLanguageService).CodeMap);
             return VSConstants.S_OK;
         }
         else if(guidCmdGroup == VSConstants.VSStd2K && nCmdID == SymbolSearchCommandId && prov != null)
         {
-            prov.RegisterCodeMap(HookedVSCommand.SymbolSearch, TextView, _source, (ICodeMapProvider)null);
+            prov.RegisterCodeMap(HookedVSCommand.SymbolSearch, TextView, _source, (Source.LanguageService as CodeLanguageService).CodeMap);
             return VSConstants.S_OK;
         }
         else if (guidCmdGroup == VSConstants.VSStd2K && (nCmdID == InsertSnippetCommandId || nCmdID == SurroundWithCommandId) && prov != null)

@@ -15,7 +15,7 @@ class CodeMapNode : ICodeMapNode
 		this.GraphNode = gn;
 	}
 
-	public Guid Language
+	public Guid LanguageID
 	{
 		get
 		{
@@ -31,7 +31,7 @@ class CodeMapNode : ICodeMapNode
 		set { this.GraphNode[DgmlProperties.Language] = "{" + value.ToString() + "}"; }
 	}
 
-	public string Label
+	public string Name
 	{
 		get { return this.GraphNode[DgmlProperties.Label] as string; }
 		set { this.GraphNode[DgmlProperties.Label] = value; }
@@ -43,7 +43,7 @@ class CodeMapNode : ICodeMapNode
 		set { this.GraphNode[DgmlProperties.Description] = value; }
 	}
 
-	public CodeMapNodeType NodeType
+	public CodeMapNodeType Type
 	{
 		get { return CodeMapProvider.GetNodeType(this.GraphNode); }
 		set
@@ -54,10 +54,10 @@ class CodeMapNode : ICodeMapNode
 				case CodeMapNodeType.Method:
 					gc = Microsoft.VisualStudio.Progression.CodeSchema.NodeCategories.Method;
 					break;
-				case CodeMapNodeType.Field:
+				case CodeMapNodeType.Data:
 					gc = Microsoft.VisualStudio.Progression.CodeSchema.NodeCategories.Field;
 					break;
-				case CodeMapNodeType.Class:
+				case CodeMapNodeType.Type:
 					gc = Microsoft.VisualStudio.Progression.CodeSchema.NodeCategories.Class;
 					break;
 				default:
@@ -70,7 +70,7 @@ class CodeMapNode : ICodeMapNode
 		}
 	}
 
-	public string Id
+	public string UniqueID
 	{
 		// Node IDs are stored escaped and wrapped in parentheses; this returns the plain entity
 		// ID.
@@ -78,7 +78,7 @@ class CodeMapNode : ICodeMapNode
 	}
 
 
-	public string QueryPath
+	public string IDForLocationSearches
 	{
 		get { return GraphNode[DgmlProperties.QueryPath] as string; }
 		set { GraphNode[DgmlProperties.QueryPath] = value; }

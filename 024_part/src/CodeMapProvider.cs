@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.VisualStudio.GraphModel;
+using Microsoft.VisualStudio.GraphModel.Schemas;
 using Dravidor.LanguageServices.Interfaces;
 using System.Windows.Threading;
 using System.ComponentModel.Design;
@@ -322,9 +323,9 @@ public class CodeMapProvider : ICodeMapProvider, IGraphDocumentNotify
 			if (gc.Id == Microsoft.VisualStudio.Progression.CodeSchema.NodeCategories.Method.Id)
 				return CodeMapNodeType.Method;
 			if (gc.Id == Microsoft.VisualStudio.Progression.CodeSchema.NodeCategories.Field.Id)
-				return CodeMapNodeType.Field;
+				return CodeMapNodeType.Data;
 			if (gc.Id == Microsoft.VisualStudio.Progression.CodeSchema.NodeCategories.Class.Id)
-				return CodeMapNodeType.Class;
+				return CodeMapNodeType.Type;
 		}
 		return CodeMapNodeType.Unknown;
 	}

@@ -21,7 +21,7 @@ class CodeMapTransaction : IOwnedCodeMapTransaction
 		this._SelectedNodes = selection;
 	}
 
-	public ICodeMapNode[] Nodes { get { return _SelectedNodes; }}
+	public ICodeMapNode[] SelectedNodes { get { return _SelectedNodes; }}
 
 	public ICodeMapNode FindNode(string id)
 	{
@@ -38,7 +38,7 @@ class CodeMapTransaction : IOwnedCodeMapTransaction
 		// raw ID.
 		var gn = this.Graph.Nodes.CreateNew(CodeMapProvider.EncodeId(id));
 		var n = new CodeMapNode(gn);
-		n.Language = _Owner.Provider.LanguageId;
+		n.LanguageID = _Owner.Provider.LanguageId;
 		this.Graph.Nodes.Add(gn);
 		return n;
 	}
@@ -53,7 +53,7 @@ class CodeMapTransaction : IOwnedCodeMapTransaction
 
 		// Wrapping the merge in an update scope makes the whole search one undo entry.
 		using (GraphTransactionScope gts = this._Owner.GraphPane.Graph.BeginUpdate(new Object(),
-			"CodeDB search", UndoOption.Enabled))
+			"CodeDB search", UndoOption.Add))
 		{
 			this._Owner.GraphPane.Graph.Merge(this.Graph);
 			gts.Complete();
@@ -77,13 +77,13 @@ class CodeMapTransaction : IOwnedCodeMapTransaction
 			case CodeMapLinkType.Contains:
 				gc = Microsoft.VisualStudio.Progression.CodeSchema.LinkCategories.Contains;
 				break;
-			case CodeMapLinkType.Inherits:
+			case CodeMapLinkType.InheritsFrom:
 				gc = Microsoft.VisualStudio.Progression.CodeSchema.LinkCategories.InheritsFrom;
 				break;
-			case CodeMapLinkType.AccessesField:
+			case CodeMapLinkType.ReferencesData:
 				gc = Microsoft.VisualStudio.Progression.CodeSchema.LinkCategories.FieldReference;
 				break;
-			case CodeMapLinkType.Implements:
+			case CodeMapLinkType.Overrides:
 				gc = Microsoft.VisualStudio.Progression.CodeSchema.LinkCategories.Implements;
 				break;
 			default:
