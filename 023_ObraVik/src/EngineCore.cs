@@ -60,7 +60,7 @@ public partial class EngineCore : IDisposable
 			RedirectStandardOutput = true,
 			RedirectStandardError = true,
 			CreateNoWindow = true,
-			WorkingDirectory = string.IsNullOrEmpty(GdbDirectory) ? Environment.CurrentDirectory : GdbDirectory,
+			WorkingDirectory = GdbDirectory ?? "",
 		};
 		if (environment != null)
 			foreach (var kv in environment)
@@ -190,8 +190,9 @@ public partial class EngineCore : IDisposable
 				{
 					if (line.Trim() != "(gdb)")
 					{
-						OnLine(LogDirection.Rx, LogType.RawGdbOutput, line);
-						Post(() => OnUnrecognizedLine(line));
+						string output = line;
+						OnLine(LogDirection.Rx, LogType.RawGdbOutput, output);
+						Post(() => OnUnrecognizedLine(output));
 					}
 					continue;
 				}
