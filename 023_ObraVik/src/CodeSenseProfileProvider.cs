@@ -202,14 +202,14 @@ public class CodeSenseProfileProvider : GalleRio.CppEngine.IProjectArgumentExtra
                 cachedSettings = new ProjectSettingsBuilder(ProjectSettingsLoader.LoadOrThrow(info, false), null, false, null);
         }
 
-        public GalleRio.CppEngine.IBuildSettingsAccesor BuildSettings
+        public GalleRio.CppEngine.IBuildSettingsAccesor BuildSettingsAccessor
         {
             get { LoadSettingsIfNotCached(); return this; }
         }
 
-        public bool IsIntelliSenseSupported
+        public bool CanEditBuildSettings
         {
-            // This getter does not call LoadSettingsIfNotCached. Unless BuildSettings or another
+            // This getter does not call LoadSettingsIfNotCached. Unless BuildSettingsAccessor or another
             // loading member was used first, it dereferences null.
             get { return cachedSettings.GetMainMakeTarget().RunMakeToUpdateIfNecessary(); }
         }
@@ -282,7 +282,7 @@ public class CodeSenseProfileProvider : GalleRio.CppEngine.IProjectArgumentExtra
                 this.vgdbsettings = vgdbsettings;
             }
 
-            public string CFlags
+            public string CFLAGS
             {
                 get
                 {
@@ -294,7 +294,7 @@ public class CodeSenseProfileProvider : GalleRio.CppEngine.IProjectArgumentExtra
                 }
             }
 
-            public string CxxFlags
+            public string CXXFLAGS
             {
                 get
                 {
