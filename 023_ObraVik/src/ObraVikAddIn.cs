@@ -3092,7 +3092,7 @@ internal partial class ObraVikAddIn : AddInBase
             if (err0 == 0)
                 return true;
 
-            Logging.Default.WriteLine(string.Format("Canceling project template export, SaveSolutionElement() returned 0x{0:x8}", err0));
+            Logging.Logger.Log(string.Format("Canceling project template export, SaveSolutionElement() returned 0x{0:x8}", err0));
             return false;
         }
 
@@ -3725,7 +3725,7 @@ internal partial class ObraVikAddIn : AddInBase
                     }
                     catch (Exception e)
                     {
-                        Logging.Default.WriteException(e, "Failed to open " + path);
+                        Logging.Logger.LogException(e, "Failed to open " + path);
                     }
         }
 

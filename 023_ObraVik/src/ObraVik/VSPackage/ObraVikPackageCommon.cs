@@ -457,8 +457,8 @@ namespace ObraVik.VSPackage
 				LicenseManager.DeleteBinaries();
 
 			TimeSpan startupTime = DateTime.Now - startup;
-			Logging.Instance.LogMessage(string.Format("{0} build {1}", "ObraVik", "5.2.15.1452"));
-			Logging.Instance.LogMessage(string.Format("Startup initialization took {0:f0} msec", startupTime.TotalMilliseconds));
+			Logging.Logger.Log(string.Format("{0} build {1}", "ObraVik", "5.2.15.1452"));
+			Logging.Logger.Log(string.Format("Startup initialization took {0:f0} msec", startupTime.TotalMilliseconds));
 		}
 
 		public IVsOutputWindow VSOutputWindow
