@@ -37,16 +37,29 @@ public static class ErrorReporter
 	}
 
 	/// <summary>
+	/// Shows an error: by the shell when the package is loaded, otherwise written to the
+	/// diagnostics trace.
+	/// </summary>
+	public static void ShowError(string format, params object[] args)
+	{
+		Show(args.Length == 0 ? format : string.Format(format, args), System.Windows.Forms.MessageBoxIcon.Error, text => System.Diagnostics.Trace.TraceError(text));
+	}
+
+	/// <summary>
 	/// Warns the user: shown by the shell when the package is loaded, otherwise written to the
 	/// diagnostics trace.
 	/// </summary>
 	public static void ShowWarning(string format, params object[] args)
 	{
-		string message = args.Length == 0 ? format : string.Format(format, args);
+		Show(args.Length == 0 ? format : string.Format(format, args), System.Windows.Forms.MessageBoxIcon.Warning, text => System.Diagnostics.Trace.TraceWarning(text));
+	}
+
+	static void Show(string message, System.Windows.Forms.MessageBoxIcon icon, Action<string> trace)
+	{
 		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
-			System.Windows.Forms.MessageBox.Show(message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+			System.Windows.Forms.MessageBox.Show(message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, icon);
 		else
-			System.Diagnostics.Trace.TraceWarning(message);
+			trace(message);
 	}
 
 	/// <summary>
