@@ -436,6 +436,27 @@ int main(void)
         }
 
         [Fact]
+        public void ProgramConsoleShowsWhatTheProgramPrintsAndClearsWithItsOwner()
+        {
+            var stopped = new System.Threading.AutoResetEvent(false);
+            using (var session = StartSession(stopped))
+            using (var console = new ProgramConsoleControl())
+            using (var form = Show(console))
+            {
+                int cleared = 0;
+                console.Attach(session.GetProgramOutput(), () => cleared++, false);
+                Continue(session, stopped);
+                Continue(session, stopped);
+                PumpUntil(() => console.GetText() == "4661\n");
+                form.Controls[0].Controls.OfType<Button>().Single().PerformClick();
+                Application.DoEvents();
+                Assert.Equal(1, cleared);
+                Assert.Equal("", console.GetText());
+                form.Close();
+            }
+        }
+
+        [Fact]
         public void VisualWatchEvaluatesItsExpressionsWhenAddedAndAtEachStop()
         {
             var stopped = new System.Threading.AutoResetEvent(false);
