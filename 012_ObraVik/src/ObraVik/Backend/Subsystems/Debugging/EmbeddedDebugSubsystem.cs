@@ -16,6 +16,15 @@ namespace ObraVik.Backend.Subsystems.Debugging
     /// </summary>
     public class EmbeddedDebugSubsystem
     {
+        /// <summary>The toolchain that a step of the subsystem (programming the target, debugging it) needs is not installed</summary>
+        public class MissingToolchainsException : Exception
+        {
+            public MissingToolchainsException(string message)
+                : base(message)
+            {
+            }
+        }
+
         public readonly EmbeddedDebugSubsystemSettings Settings;
         readonly LoadedBSP.LoadedDebugMethod[] _DebugMethods;
 
