@@ -131,7 +131,7 @@ public partial class DebugProcess : EngineCore
 	MultiLineCommandHandler m_multiLineHandlers;
 	el1 m_threadCreatedHandlers, m_threadExitedHandlers;
 	volatile bool m_running, m_started, m_crashed, m_debuggingDisabled, m_interruptRequested;
-	int m_entryBreakpoint = -1;
+	int m_entryBreakpoint = -1, m_stopCount;
 	CommandCompletion m_interactiveCommand;
 	int m_processId;
 
@@ -293,7 +293,26 @@ public partial class DebugProcess : EngineCore
 	{
 		if (m_debuggingDisabled || !IsStopped())
 			return false;
-		return SendMICommand("-exec-continue") == "running";
+		string error;
+		return RunProgram("-exec-continue", DefaultCommandTimeout, out error);
+	}
+
+	/// <summary>
+	/// Sends a command that lets the program run (continue, a step). The program counts as running
+	/// from gdb's answer on: its "*running" record may come later, and so may a stop that follows
+	/// at once (then the program is stopped already).
+	/// </summary>
+	protected bool RunProgram(string command, int timeout, out string error)
+	{
+		int stops = m_stopCount;
+		var result = ExecuteMI(command, timeout);
+		error = result == null ? "GDB did not answer" : result.GetError();
+		if (error != null)
+			return false;
+		lock (m_handlerLock)
+			if (stops == m_stopCount)
+				m_running = true;
+		return true;
 	}
 
 	/// <summary>Stops the running program (it is reported as a break)</summary>
@@ -404,7 +423,11 @@ public partial class DebugProcess : EngineCore
 				m_running = true;
 				break;
 			case "*stopped":
-				m_running = false;
+				lock (m_handlerLock)
+				{
+					m_running = false;
+					m_stopCount++;
+				}
 				OnStopped(record.Results);
 				break;
 			case "=thread-group-started":

@@ -356,9 +356,7 @@ public partial class NativeEngine : DebugProcess
 		}
 		if (threadId >= 0)
 			command += " --thread " + threadId;
-		var result = ExecuteMI(command, wait ? DefaultCommandTimeout : 1000);
-		error = result == null ? "GDB did not answer" : result.GetError();
-		return error == null;
+		return RunProgram(command, wait ? DefaultCommandTimeout : 1000, out error);
 	}
 
 	/// <summary>Attaches gdb to a running process; output is what gdb said</summary>

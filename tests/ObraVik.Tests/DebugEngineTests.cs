@@ -177,6 +177,48 @@ int main(void)
         }
 
         [Fact]
+        public void SessionAttachesToARunningProgramAndBreaksIt()
+        {
+            File.WriteAllText(Path.Combine(_Dir, "loop.c"), "#include <unistd.h>\nint main(void) { volatile int n = 0; for (;;) { n++; usleep(1000); } }\n");
+            using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o loop loop.c") { WorkingDirectory = _Dir, UseShellExecute = false }))
+                gcc.WaitForExit();
+            var program = Process.Start(new ProcessStartInfo(Path.Combine(_Dir, "loop")) { UseShellExecute = false });
+            try
+            {
+                var settings = new ObraVikProjectSettings2
+                {
+                    Build = new ObraVik.Backend.Subsystems.Build.DummyBuildSubsystemSettings { AbsoluteTargetPath = Path.Combine(_Dir, "loop") },
+                    Debug = new ObraVik.Backend.Subsystems.Debugging.LocalDebugSubsystemSettings { LaunchGDBSettings = new ObraVikProjectHelpers.GDBLaunchParametersAttach { AutoAttachPID = program.Id } },
+                };
+                var stopped = new AutoResetEvent(false);
+                StopEventArgs stop = null;
+                using (var session = new DebugSession(new FinishSessionConfigurationParameters { CookedSettings = settings }, null, null, false))
+                {
+                    session.StartGDBSession();
+                    var gdb = session.GetController();
+                    gdb.AddStopHandler((process, args) => { stop = args; stopped.Set(); });
+                    session.StartTarget();
+                    Assert.Equal(program.Id, gdb.GetProcessInfo().ProcessId);
+                    Assert.False(gdb.IsStopped());
+
+                    // Break All: the program stops where it is, as a break rather than a signal.
+                    Assert.True(gdb.SendAsyncInterruptSignal());
+                    Assert.True(stopped.WaitOne(30000));
+                    Assert.Equal(StopReason.SignalReceived, stop.Reason);
+                    Assert.Null(stop.Details);
+                    Assert.Contains(gdb.GetFrames(stop.ThreadId, false, false, -1, -1), f => f.Function == "main" && f.Line == 2);
+
+                    session.StopAndDetach();
+                }
+                Assert.False(program.WaitForExit(500));
+            }
+            finally
+            {
+                program.Kill();
+            }
+        }
+
+        [Fact]
         public void LocalProcessesAreListed()
         {
             var self = new ProcessEnumerator().GetProcesses().Single(p => p.GetProcessId() == Process.GetCurrentProcess().Id);
