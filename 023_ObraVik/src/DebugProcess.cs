@@ -315,6 +315,23 @@ public partial class DebugProcess : EngineCore
 		return true;
 	}
 
+	/// <summary>Sends a command after which gdb reports a stop the engine does not show (an attach), and waits for that stop</summary>
+	protected bool RunAndWaitForSilentStop(string command, out string error)
+	{
+		int stops = m_stopCount;
+		m_silentStop = true;
+		var result = ExecuteMI(command);
+		error = result == null ? "GDB did not answer" : result.GetError();
+		if (error != null)
+		{
+			m_silentStop = false;
+			return false;
+		}
+		for (int i = 0; i < 100 && stops == m_stopCount && IsGdbRunning(); i++)
+			Thread.Sleep(100);
+		return true;
+	}
+
 	/// <summary>Stops the running program (it is reported as a break)</summary>
 	public bool SendAsyncInterruptSignal()
 	{
@@ -509,7 +526,7 @@ public partial class DebugProcess : EngineCore
 		}
 
 		m_interruptRequested = false;
-		if (m_silentStop && args.Reason == StopReason.SignalReceived && args.Details == null)
+		if (m_silentStop && args.Reason == StopReason.SignalReceived)
 		{
 			m_silentStop = false;
 			return;

@@ -362,9 +362,7 @@ public partial class NativeEngine : DebugProcess
 	/// <summary>Attaches gdb to a running process; output is what gdb said</summary>
 	public bool AttachToProcess(int processId, out string output)
 	{
-		var result = ExecuteMI("-target-attach " + processId);
-		output = result == null ? "GDB did not answer" : result.GetError();
-		if (output != null)
+		if (!RunAndWaitForSilentStop("-target-attach " + processId, out output))
 			return false;
 		MarkAttached(processId);
 		return true;
