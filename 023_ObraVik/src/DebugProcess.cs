@@ -131,7 +131,7 @@ public partial class DebugProcess : EngineCore
 	MultiLineCommandHandler m_multiLineHandlers;
 	el1 m_threadCreatedHandlers, m_threadExitedHandlers;
 	volatile bool m_running, m_started, m_crashed, m_debuggingDisabled, m_interruptRequested;
-	int m_entryBreakpoint = -1;
+	int m_entryBreakpoint = -1, m_stopCount;
 	CommandCompletion m_interactiveCommand;
 	int m_processId;
 
@@ -293,7 +293,43 @@ public partial class DebugProcess : EngineCore
 	{
 		if (m_debuggingDisabled || !IsStopped())
 			return false;
-		return SendMICommand("-exec-continue") == "running";
+		string error;
+		return RunProgram("-exec-continue", DefaultCommandTimeout, out error);
+	}
+
+	/// <summary>
+	/// Sends a command that lets the program run (continue, a step). The program counts as running
+	/// from gdb's answer on: its "*running" record may come later, and so may a stop that follows
+	/// at once (then the program is stopped already).
+	/// </summary>
+	protected bool RunProgram(string command, int timeout, out string error)
+	{
+		int stops = m_stopCount;
+		var result = ExecuteMI(command, timeout);
+		error = result == null ? "GDB did not answer" : result.GetError();
+		if (error != null)
+			return false;
+		lock (m_handlerLock)
+			if (stops == m_stopCount)
+				m_running = true;
+		return true;
+	}
+
+	/// <summary>Sends a command after which gdb reports a stop the engine does not show (an attach), and waits for that stop</summary>
+	protected bool RunAndWaitForSilentStop(string command, out string error)
+	{
+		int stops = m_stopCount;
+		m_silentStop = true;
+		var result = ExecuteMI(command);
+		error = result == null ? "GDB did not answer" : result.GetError();
+		if (error != null)
+		{
+			m_silentStop = false;
+			return false;
+		}
+		for (int i = 0; i < 100 && stops == m_stopCount && IsGdbRunning(); i++)
+			Thread.Sleep(100);
+		return true;
 	}
 
 	/// <summary>Stops the running program (it is reported as a break)</summary>
@@ -404,7 +440,11 @@ public partial class DebugProcess : EngineCore
 				m_running = true;
 				break;
 			case "*stopped":
-				m_running = false;
+				lock (m_handlerLock)
+				{
+					m_running = false;
+					m_stopCount++;
+				}
 				OnStopped(record.Results);
 				break;
 			case "=thread-group-started":
@@ -486,7 +526,7 @@ public partial class DebugProcess : EngineCore
 		}
 
 		m_interruptRequested = false;
-		if (m_silentStop && args.Reason == StopReason.SignalReceived && args.Details == null)
+		if (m_silentStop && args.Reason == StopReason.SignalReceived)
 		{
 			m_silentStop = false;
 			return;

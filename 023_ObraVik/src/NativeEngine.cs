@@ -356,17 +356,13 @@ public partial class NativeEngine : DebugProcess
 		}
 		if (threadId >= 0)
 			command += " --thread " + threadId;
-		var result = ExecuteMI(command, wait ? DefaultCommandTimeout : 1000);
-		error = result == null ? "GDB did not answer" : result.GetError();
-		return error == null;
+		return RunProgram(command, wait ? DefaultCommandTimeout : 1000, out error);
 	}
 
 	/// <summary>Attaches gdb to a running process; output is what gdb said</summary>
 	public bool AttachToProcess(int processId, out string output)
 	{
-		var result = ExecuteMI("-target-attach " + processId);
-		output = result == null ? "GDB did not answer" : result.GetError();
-		if (output != null)
+		if (!RunAndWaitForSilentStop("-target-attach " + processId, out output))
 			return false;
 		MarkAttached(processId);
 		return true;
