@@ -194,7 +194,7 @@ namespace ObraVik.Tests
             using (var window = new ConfigurationSelections(generated.Object))
             {
                 Assert.Equal(new[] { "Debug|Win32" }, window.Controls.OfType<System.Windows.Forms.ComboBox>().Single().Items.Cast<object>().Select(i => i.ToString()));
-                var pages = window.Controls.OfType<System.Windows.Forms.ListBox>().Single().Items.Cast<object>().Select(i => i.ToString()).ToList();
+                var pages = window.Controls.OfType<ProjectSettingsControl>().Single().Controls.OfType<System.Windows.Forms.ListBox>().Single().Items.Cast<object>().Select(i => i.ToString()).ToList();
                 Assert.True(pages.IndexOf("Advanced GDB Settings") >= 0 && pages.IndexOf("Advanced GDB Settings") < pages.IndexOf("Additional GDB Commands"), string.Join(", ", pages));
                 Assert.False(window.IsSaved());
             }

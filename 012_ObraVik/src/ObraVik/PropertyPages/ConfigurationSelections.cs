@@ -87,30 +87,16 @@ namespace ObraVik
             configuration.CleanCommand = string.Join(" ", builder, "Clean", settingsFile);
         }
 
-        /// <summary>
-        /// The pages of a configuration: both page APIs, each with its place in the list.
-        /// </summary>
-        class PageEntry
-        {
-            public string Title;
-            public int SortOrder;
-            public IProjectPropertiesPage Page;
-            public IPropertyPageController2 Controller;
-            public Control View;
-
-            public override string ToString() => Title;
-        }
-
         readonly ComboBox _Configurations = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
-        readonly ListBox _PageList = new ListBox { Dock = DockStyle.Left, Width = 200 };
-        readonly Panel _PageArea = new Panel { Dock = DockStyle.Fill };
+        readonly ProjectSettingsControl _Pages = new ProjectSettingsControl { Dock = DockStyle.Fill };
         readonly Button _Apply = new Button { Text = "Apply", Enabled = false };
-        List<PageEntry> _Pages = new List<PageEntry>();
+        readonly IGeneratedProject _Project;
         ConfigurationSelection _Current;
         bool _Saved;
 
         public ConfigurationSelections(IGeneratedProject project)
         {
+            _Project = project;
             Text = "ObraVik Project Properties - " + Path.GetFileNameWithoutExtension(project.FullPath);
             Size = new Size(900, 600);
             StartPosition = FormStartPosition.CenterParent;
@@ -118,8 +104,7 @@ namespace ObraVik
             var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, FlowDirection = FlowDirection.RightToLeft };
             buttons.Controls.AddRange(new Control[] { _Apply, cancel, ok });
-            Controls.Add(_PageArea);
-            Controls.Add(_PageList);
+            Controls.Add(_Pages);
             Controls.Add(_Configurations);
             Controls.Add(buttons);
             AcceptButton = ok;
@@ -136,7 +121,7 @@ namespace ObraVik
                     _Configurations.SelectedItem = selection;
             }
             _Configurations.SelectedIndexChanged += (s, e) => ShowConfiguration((ConfigurationSelection)_Configurations.SelectedItem);
-            _PageList.SelectedIndexChanged += (s, e) => ShowPage(_PageList.SelectedItem as PageEntry);
+            _Pages.ValueChanged += (s, e) => _Apply.Enabled = true;
             _Apply.Click += (s, e) => Apply();
             ok.Click += (s, e) => { if (_Apply.Enabled) Apply(); };
             if (_Configurations.SelectedItem == null && _Configurations.Items.Count > 0)
@@ -158,85 +143,9 @@ namespace ObraVik
             if (_Apply.Enabled && _Current != null && MessageBox.Show("Save the changes of " + _Current + "?", Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
                 Apply();
             _Current = selection;
-            var context = selection.CreateContext();
-            var pageContext = new ProjectPageContext(selection.Configuration);
-            _Pages = new List<PageEntry>();
-            foreach (var description in ProjectPropertiesPageDescriptionStub.CreateAll())
-                TryAdd(() => description.Title, () => description.SortOrder, () => new PageEntry { Page = description.CreateSettingsPage(context, pageContext) });
-            foreach (var stub in SettingsPageStubFromDataContext.CreateAll())
-                TryAdd(() => stub.Title, () => stub.SortOrder, () => new PageEntry { Controller = stub.CreatePageFromDataContext(context, (VCIDEConfiguration)context.CurrentConfiguration) });
-            _PageList.Items.Clear();
-            _PageList.Items.AddRange(_Pages.OrderBy(p => p.SortOrder).ToArray());
+            _Pages.SetConfigurationSelection(selection);
+            _Pages.ShowProjectSettings(selection.MakefileSettings, _Project, selection.Configuration);
             _Apply.Enabled = false;
-            if (_PageList.Items.Count > 0)
-                _PageList.SelectedIndex = 0;
-        }
-
-        /// <summary>
-        /// Creates a page and loads the configuration's settings into it; a page that fails shows its error, and
-        /// one whose description does not load here (a WPF page where WPF is missing) is left out.
-        /// </summary>
-        void TryAdd(Func<string> title, Func<int> sortOrder, Func<PageEntry> create)
-        {
-            PageEntry entry;
-            string pageTitle;
-            int pageOrder;
-            try
-            {
-                pageTitle = title();
-                pageOrder = sortOrder();
-            }
-            catch (TypeLoadException)
-            {
-                return;
-            }
-            try
-            {
-                entry = create();
-                if (entry.Page != null)
-                {
-                    entry.Page.LoadSettings(_Current.MakefileSettings, null);
-                    entry.Page.SettingsChanged += (s, e) => _Apply.Enabled = true;
-                    entry.View = entry.Page.Control ?? HostWPF(entry.Page);
-                }
-                else if (entry.Controller != null)
-                {
-                    entry.Controller.LoadSettings(_Current.MakefileSettings, null);
-                    entry.Controller.SettingsChanged += (s, e) => _Apply.Enabled = true;
-                    entry.View = entry.Controller.Control ?? HostWPF(entry.Controller);
-                }
-                else
-                    return;
-            }
-            catch (Exception ex)
-            {
-                entry = new PageEntry { View = new Label { Text = ex.Message, Dock = DockStyle.Fill } };
-            }
-            entry.Title = pageTitle;
-            entry.SortOrder = pageOrder;
-            _Pages.Add(entry);
-        }
-
-        /// <summary>
-        /// The WPF element of a page in a WinForms host. The WPF types are only touched here, so that the window's
-        /// other methods run where WPF is missing.
-        /// </summary>
-        static Control HostWPF(IProjectPropertiesPage page) => HostWPF(page.WPFControl);
-        static Control HostWPF(IPropertyPageController2 page) => HostWPF(page.WPFControl);
-
-        static Control HostWPF(System.Windows.UIElement element)
-        {
-            return element == null ? null : new System.Windows.Forms.Integration.ElementHost { Child = element };
-        }
-
-        void ShowPage(PageEntry entry)
-        {
-            _PageArea.Controls.Clear();
-            if (entry?.View != null)
-            {
-                entry.View.Dock = DockStyle.Fill;
-                _PageArea.Controls.Add(entry.View);
-            }
         }
 
         /// <summary>
@@ -244,12 +153,7 @@ namespace ObraVik
         /// </summary>
         void Apply()
         {
-            foreach (var entry in _Pages)
-            {
-                entry.Page?.SaveSettings(_Current.MakefileSettings, new PropertyPageEditContext());
-                entry.Controller?.StoreSettings(_Current.MakefileSettings, new EvaluationContext());
-            }
-            _Current.Save();
+            _Pages.SaveToFile(_Current.SettingsFile, _Project, _Current.Configuration, true, null);
             _Saved = true;
             _Apply.Enabled = false;
         }
