@@ -8,6 +8,7 @@ using Microsoft.VisualStudio.TestPlatform.ObjectModel;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio;
 using EnvDTE;
+using ObraVik.TestEngine;
 using System.Threading;
 using Process = System.Diagnostics.Process;
 using SysPath = System.IO.Path;
@@ -17,6 +18,16 @@ public class ObraVikTestDiscoverer : ITestContainerDiscoverer
 {
     readonly EnvDTE.DTE _DTE;
     EnvDTE.BuildEvents _BuildEvents;
+
+    /// <summary>Test Explorer creates the discoverer through MEF; Visual Studio's build events tell it that the
+    /// containers changed.</summary>
+    [ImportingConstructor]
+    public ObraVikTestDiscoverer([Import(typeof(Microsoft.VisualStudio.Shell.SVsServiceProvider))] IServiceProvider serviceProvider)
+    {
+        _DTE = (EnvDTE.DTE)serviceProvider.GetService(typeof(EnvDTE.DTE));
+        _BuildEvents = _DTE.Events.BuildEvents;
+        _BuildEvents.OnBuildDone += OnBuildEvent;
+    }
 
     public Uri ExecutorUri => new Uri("executor://ObraVik/TestRunner");
 
@@ -30,7 +41,7 @@ public class ObraVikTestDiscoverer : ITestContainerDiscoverer
             {
                 try
                 {
-                    using (var exePath = ProjectSettings.Load(project.GetProjectInfo().SettingsFile, true))
+                    using (var exePath = TestContainer.LoadFromSettingsFile(project.GetProjectInfo().SettingsFile, true))
                     {
                         if (exePath == null)
                             continue;
@@ -40,35 +51,32 @@ public class ObraVikTestDiscoverer : ITestContainerDiscoverer
                             // Settings file path and project GUID, joined by a newline, are
                             // written to the mapping file, which then serves as the container
                             // source.
-                            var settingsLocator = $"{exePath.GetSettingsFile()}\n{exePath.GetProjectGuid()}";
+                            var settingsLocator = $"{exePath.SettingsFile}\n{exePath.GetProjectGuid()}";
                             mappingFile = SysPath.Combine(exePath.GetObjDir(), $"{project.GetID()}.vgdbtestcontainer");
 
                             // Rewritten only when missing or different, so an unchanged file keeps
                             // its timestamp across repeated discovery.
                             if (!File.Exists(mappingFile) || File.ReadAllText(mappingFile) != settingsLocator)
                             {
-                                // Creates the parent of the obj directory, not the obj directory
-                                // itself, so the write below needs that directory to exist
-                                // already.
-                                Directory.CreateDirectory(SysPath.GetDirectoryName(exePath.GetObjDir()));
+                                Directory.CreateDirectory(exePath.GetObjDir());
                                 File.WriteAllText(mappingFile, settingsLocator);
                             }
                         }
                         // A project that cannot be executed still gets a container, with no
                         // mapping file, so Source falls back to its settings file.
-                        containers.Add(new ObraVikTestContainer(this, exePath.GetSettingsFile(), exePath.BinaryFileTimeUtc, mappingFile));
+                        containers.Add(new ObraVikTestContainer(this, exePath.SettingsFile, exePath.BinaryFileTimeUtc, mappingFile));
                     }
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog.Instance.ReportException(ex, $"Test dicovery for {project.GetName()} failed");
+                    Logging.Logger.LogException(ex, $"Test dicovery for {project.GetName()} failed");
                 }
             }
 
             var elapsed = DateTime.Now - startTime;
             // Discovery runs synchronously in the getter, so runs over 500 ms are logged.
             if (elapsed.TotalMilliseconds > 500)
-                DiagnosticLog.Instance.LogWarning($"Warning: test discovery took {elapsed.TotalMilliseconds:F0} msec");
+                Logging.Logger.Log($"Warning: test discovery took {elapsed.TotalMilliseconds:F0} msec");
             return containers;
         }
     }
@@ -133,7 +141,7 @@ public class ObraVikTestDiscoverer : ITestContainerDiscoverer
         {
             get
             {
-                return new Guid[] { ObraVik.GDBDebugEngine.EngineGuid };
+                return new Guid[] { ObraVik.GDBDebugEngine.engineId };
             }
         }
 
