@@ -179,9 +179,9 @@ public partial class DebugProcess : EngineCore
 	/// <summary>Whether gdb ended without being asked to</summary>
 	public bool HasCrashed() => m_crashed;
 
-	protected override void OnLine(LogDirection direction, LogType type, string rawLine)
+	protected override void OnLine(LogDirection direction, LogType type, string rawLine, object context)
 	{
-		m_lineHandlers?.Invoke(this, direction, type, rawLine, null, DateTime.Now);
+		m_lineHandlers?.Invoke(this, direction, type, rawLine, context, DateTime.Now);
 		if (type == LogType.LogText && m_interactiveCommand != null)
 			m_interactiveCommand.AddOutput(rawLine);
 	}
@@ -210,12 +210,17 @@ public partial class DebugProcess : EngineCore
 	/// <summary>Sends an MI command; the arguments fill its {0}, {1} ... Returns the result class (done, running, error) or null</summary>
 	public string SendMICommand(string command, params object[] args)
 	{
+		return SendMICommandWithContext(args.Length == 0 ? command : string.Format(command, args), null);
+	}
+
+	string SendMICommandWithContext(string command, object context)
+	{
 		if (m_debuggingDisabled)
 			return null;
 		Interlocked.Increment(ref CommandsInProgress);
 		try
 		{
-			return ExecuteMI(args.Length == 0 ? command : string.Format(command, args))?.Class;
+			return ExecuteMI(command, DefaultCommandTimeout, context)?.Class;
 		}
 		finally
 		{
@@ -230,20 +235,24 @@ public partial class DebugProcess : EngineCore
 	/// </summary>
 	public string SendCommand(string command, params object[] args)
 	{
+		return SendConsoleCommand(args.Length > 0 ? string.Format(command, args) : command, null);
+	}
+
+	/// <summary>SendCommand whose lines (the command, what gdb prints for it, its result) reach the line handlers with context</summary>
+	public string SendConsoleCommand(string command, object context)
+	{
 		if (m_debuggingDisabled)
 			return null;
-		if (args.Length > 0)
-			command = string.Format(command, args);
 		string verb = command.Trim().Split(' ')[0];
 		bool multiLine = Array.IndexOf(new[] { "define", "document", "commands", "while", "if", "python", "compile" }, verb) >= 0 && (verb != "python" || command.Trim() == "python");
 		if (!multiLine || m_multiLineHandlers == null)
-			return SendMICommand("-interpreter-exec console " + Quote(command));
+			return SendMICommandWithContext("-interpreter-exec console " + Quote(command), context);
 
 		var completion = m_interactiveCommand = new CommandCompletion(this);
 		string result = null;
 		var worker = new Thread(() =>
 		{
-			result = SendMICommand("-interpreter-exec console " + Quote(command));
+			result = SendMICommandWithContext("-interpreter-exec console " + Quote(command), context);
 			completion.CompletedEvent.Set();
 		}) { IsBackground = true };
 		worker.Start();

@@ -214,6 +214,13 @@ public partial class EngineCore
 			return true;
 		}
 
+		/// <summary>Every breakpoint, watchpoint and catchpoint gdb has</summary>
+		public List<BreakpointEntry> GetBreakpoints()
+		{
+			lock (m_entries)
+				return new List<BreakpointEntry>(m_entries.Values);
+		}
+
 		public BreakpointEntry FindByNumber(int number)
 		{
 			lock (m_entries)

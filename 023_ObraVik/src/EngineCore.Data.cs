@@ -146,6 +146,9 @@ public partial class EngineCore
 		return result != null && result.Class == "done";
 	}
 
+	/// <summary>Set, the engine disassembles nothing (the GDB Session window's setting for targets where it is slow)</summary>
+	public bool DisableDisassembly;
+
 	/// <summary>Disassembles length bytes from address</summary>
 	public Instruction[] DisassembleMemory(ulong address, int length)
 	{
@@ -168,6 +171,8 @@ public partial class EngineCore
 		/// <summary>The instructions in [start, end)</summary>
 		public Instruction[] DisassembleRange(ulong start, ulong end)
 		{
+			if (m_engine.DisableDisassembly)
+				return null;
 			var result = m_engine.ExecuteMI(string.Format("-data-disassemble -s 0x{0:x} -e 0x{1:x} -- 2", start, end));
 			if (result == null || result.Class != "done")
 				return null;

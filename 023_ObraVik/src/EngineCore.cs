@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -30,6 +31,8 @@ public partial class EngineCore : IDisposable
 	class PendingCommand
 	{
 		public string Command;
+		/// <summary>What the line handlers get with the command's lines</summary>
+		public object Context;
 		public MIRecord Result;
 		public readonly ManualResetEvent Done = new ManualResetEvent(false);
 	}
@@ -83,20 +86,23 @@ public partial class EngineCore : IDisposable
 
 	public bool HasTerminated() => m_exited;
 
-	/// <summary>Sends one MI command (without a token) and returns its result record; null when gdb is gone or the command was aborted</summary>
-	public MIRecord ExecuteMI(string command, int timeout = DefaultCommandTimeout)
+	/// <summary>
+	/// Sends one MI command (without a token) and returns its result record; null when gdb is gone or the command was aborted.
+	/// context goes to the line handlers with the command, the output gdb prints for it and its result.
+	/// </summary>
+	public MIRecord ExecuteMI(string command, int timeout = DefaultCommandTimeout, object context = null)
 	{
 		if (m_gdb == null || m_exited)
 			return null;
 
-		var cmd = new PendingCommand { Command = command };
+		var cmd = new PendingCommand { Command = command, Context = context };
 		int token;
 		lock (m_writeLock)
 		{
 			token = ++m_lastToken;
 			lock (m_pending)
 				m_pending[token] = cmd;
-			OnLine(LogDirection.Tx, LogType.Command, token + command);
+			OnLine(LogDirection.Tx, LogType.Command, token + command, context);
 			try
 			{
 				m_input.WriteLine(token + command);
@@ -199,11 +205,11 @@ public partial class EngineCore : IDisposable
 
 				if (record.Kind == '^')
 				{
-					OnLine(LogDirection.Rx, record.Class == "error" ? LogType.Error : record.Class == "running" ? LogType.Running : record.Class == "exit" ? LogType.Exit : LogType.Done, line);
 					PendingCommand cmd = null;
 					lock (m_pending)
-						if (record.Token >= 0)
-							m_pending.TryGetValue(record.Token, out cmd);
+						if (record.Token >= 0 && m_pending.TryGetValue(record.Token, out cmd))
+							m_pending.Remove(record.Token);
+					OnLine(LogDirection.Rx, record.Class == "error" ? LogType.Error : record.Class == "running" ? LogType.Running : record.Class == "exit" ? LogType.Exit : LogType.Done, line, cmd?.Context);
 					if (cmd != null)
 					{
 						cmd.Result = record;
@@ -219,7 +225,7 @@ public partial class EngineCore : IDisposable
 							foreach (var output in m_consoleCollectors)
 								lock (output)
 									output.Append(record.Text);
-					OnLine(LogDirection.Rx, record.Kind == '~' ? LogType.LogText : record.Kind == '@' ? LogType.TargetOutput : LogType.LogOutput, line);
+					OnLine(LogDirection.Rx, record.Kind == '~' ? LogType.LogText : record.Kind == '@' ? LogType.TargetOutput : LogType.LogOutput, line, CurrentContext());
 					continue;
 				}
 
@@ -289,9 +295,16 @@ public partial class EngineCore : IDisposable
 	/// <summary>True while the caller runs on the thread that reports gdb's events</summary>
 	protected bool IsEventThread => Thread.CurrentThread == m_eventThread;
 
-	/// <summary>Every line sent to or received from gdb, as it was sent or printed</summary>
-	protected virtual void OnLine(LogDirection direction, LogType type, string rawLine)
+	/// <summary>Every line sent to or received from gdb, as it was sent or printed, with the context of the command it belongs to</summary>
+	protected virtual void OnLine(LogDirection direction, LogType type, string rawLine, object context = null)
 	{
+	}
+
+	/// <summary>The context of the command gdb works on (the oldest one waiting for its result): what gdb prints before that result is the command's</summary>
+	object CurrentContext()
+	{
+		lock (m_pending)
+			return m_pending.Count == 0 ? null : m_pending[m_pending.Keys.Min()].Context;
 	}
 
 	/// <summary>Asynchronous records (*, +, =), on the event thread</summary>

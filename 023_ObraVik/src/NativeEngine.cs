@@ -409,6 +409,13 @@ public partial class NativeEngine : DebugProcess
 		return TargetArchitecture.other;
 	}
 
+	/// <summary>The source files of the program and its libraries as gdb names them (its full paths)</summary>
+	public List<string> GetSourceFiles()
+	{
+		var result = ExecuteMI("-file-list-exec-source-files");
+		return (result?.Results["files"]?.Values ?? new MIValue[0]).Select(file => file.GetString("fullname") ?? file.GetString("file")).Distinct().ToList();
+	}
+
 	/// <summary>Whether a name is a register of the target (the IDE may show it without gdb's "$")</summary>
 	public bool IsRegisterName(string name)
 	{
@@ -513,6 +520,27 @@ public partial class NativeEngine
 		{
 			foreach (var signal in m_defaults.Keys.ToArray())
 				SetExceptionMode(signal, null);
+		}
+
+		DebuggerTypes.SignalInfo[] m_initial;
+
+		/// <summary>Every signal and how gdb handles it; changedOnly: those handled otherwise than when first asked</summary>
+		public DebuggerTypes.SignalInfo[] GetAllSignals(bool changedOnly = false)
+		{
+			var template = m_engine.Workarounds.InfoSignals;
+			var signals = template.Parse(m_engine.ExecuteConsoleCommand(template.ListCommand ?? "info signals", out string error) ?? new List<string>());
+			if (m_initial == null)
+				m_initial = signals;
+			return signals.Where(s => !changedOnly || !m_initial.Any(i => i.Name == s.Name && i.Stop == s.Stop && i.Print == s.Print && i.Pass == s.Pass)).ToArray();
+		}
+
+		/// <summary>Has gdb handle the signals as the configuration says; skipUnchanged leaves out those gdb handles so already</summary>
+		public void ApplySignalConfiguration(IEnumerable<DebuggerTypes.SignalInfo> configuration, bool skipUnchanged)
+		{
+			var current = skipUnchanged ? GetAllSignals() : new DebuggerTypes.SignalInfo[0];
+			foreach (var signal in configuration)
+				if (!current.Any(s => s.Name == signal.Name && s.Stop == signal.Stop && s.Print == signal.Print && s.Pass == signal.Pass))
+					m_engine.ExecuteConsoleCommand("handle " + signal.Name + (signal.Stop ? " stop" : " nostop") + (signal.Print ? " print" : " noprint") + (signal.Pass ? " pass" : " nopass"), out string error);
 		}
 	}
 }

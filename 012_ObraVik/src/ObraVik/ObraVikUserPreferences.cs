@@ -31,7 +31,7 @@ namespace ObraVik
 
 		public class DebugPreferencesBase
 		{
-			public GDBSignalList.SignalInfo[] ChangedSignals;
+			public DebuggerTypes.SignalInfo[] ChangedSignals;
 			public CatchpointManager.CatchpointList.CatchpointSummary CatchpointConfiguration;
 			
 			public LiveWatch[] LiveWatches;

@@ -15,7 +15,7 @@ using System.Windows.Threading;
 using System.ComponentModel;
 using System.Threading;
 using System.Windows.Controls.Primitives;
-using Dravidor.VisualStudio.Global;
+using ObraVik.VSPackage;
 using ObraVik.Backend;
 using System.Web;
 using ObraVik.GUI.WPF;
@@ -43,14 +43,14 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 
 			var session = wrapper?.Session;
 
-			TextChanged?.Invoke(session != null && session.CurrentLaunchOptions.UsesLLDB ? "LLDB Session" : "GDB Session");
+			TextChanged?.Invoke(session != null && session.GetController()?.Workarounds.IsLLDB == true ? "LLDB Session" : "GDB Session");
 			var add = session != null;
 			_DriverSession = session as DriverDebugSessionWrapper;
 
 			if (add)
 			{
 				EKVisibility = OptionsPage.Instance.KextAssistanceSetup ? Visibility.Collapsed : Visibility.Visible;
-				SettingsFileText = DebugUtils.SessionSettingsPath;
+				SettingsFileText = DebugSession.GetSessionLaunchScriptPath(session.GetLaunchOptions());
 			}
 			else
 			{
@@ -109,7 +109,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 			SearchState = new SearchStateObject();
 			SearchState.PropertyChanged += SearchState_PropertyChanged;
 
-			try { _VSVersion = ObraVikPackage.Instance.VSMajorVersion + ".0"; }
+			try { _VSVersion = ObraVikPackage.Instance.GetVisualStudioVersion() + ".0"; }
 			catch { }
 
 			new Thread(UpdateThreadBody).Start();
@@ -153,7 +153,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 					try
 					{
 						parts = new List<string>();
-						foreach (var str in line.Substring(1).Unescape().Trim(new char[] { '\n' }).Split(new char[] { '\n' }))
+						foreach (var str in EngineCore.MIRecord.Parse(line).Text.Trim(new char[] { '\n' }).Split(new char[] { '\n' }))
 							parts.Add(str.Trim(new char[] { '\r' }));
 					}
 					catch { parts = null; }
@@ -167,7 +167,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 					try
 					{
 						parts = new List<string>();
-						foreach (var str in line.Substring(prefix.Length - 1).Unescape().Trim(new char[] { '\n' }).Split(new char[] { '\n' }))
+						foreach (var str in EngineCore.MIRecord.Parse(line).GetError().Trim(new char[] { '\n' }).Split(new char[] { '\n' }))
 							parts.Add(str.Trim(new char[] { '\r' }));
 						if (tag == MainCommands.EvaluateExpressionCookie)
 							type = LogType.EvaluationError;
@@ -239,34 +239,34 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 		{
 			if (_SessionWrapper != null)
 			{
-				var token = line.GetFirstTokens(' ');
+				var token = StringUtilities.SubstringBefore(line, ' ', line);
                 if (token != null && token.Length >= 3 && token.Length <= 6 && token == "signal".Substring(0, token.Length))
                 {
-                    var parameter = line.GetAfterFirstToken(' ');
+                    var parameter = StringUtilities.SplitPair(line, ' ', line, "").Value;
 					_SessionWrapper.Session.ChangeSignal(parameter);
-                    ObraVikPackage.Instance.DebugApi?.NotifyDebugOperationBegins(DebugOperationTypes.Continue, false);
+                    ObraVikPackage.Instance.DebugApi?.PerformDebuggerOperation(DebuggerOperation.Continue, false);
                     return;
                 }
 			}
 
 			if (line == "c" || line == "continue")
 			{
-				ObraVikPackage.Instance.DebugApi?.NotifyDebugOperationBegins(DebugOperationTypes.Continue, false);
+				ObraVikPackage.Instance.DebugApi?.PerformDebuggerOperation(DebuggerOperation.Continue, false);
 				return;
 			}
 			else if (line == "s" || line == "step")
 			{
-				ObraVikPackage.Instance.DebugApi?.NotifyDebugOperationBegins(DebugOperationTypes.Step, false);
+				ObraVikPackage.Instance.DebugApi?.PerformDebuggerOperation(DebuggerOperation.StepInto, false);
 				return;
 			}
 			else if (line == "n" || line == "next")
 			{
-				ObraVikPackage.Instance.DebugApi?.NotifyDebugOperationBegins(DebugOperationTypes.Next, false);
+				ObraVikPackage.Instance.DebugApi?.PerformDebuggerOperation(DebuggerOperation.StepOver, false);
 				return;
 			}
 			else if (line == "f" || line == "finish")
 			{
-				ObraVikPackage.Instance.DebugApi?.NotifyDebugOperationBegins(DebugOperationTypes.Finish, false);
+				ObraVikPackage.Instance.DebugApi?.PerformDebuggerOperation(DebuggerOperation.StepOut, false);
 				return;
 			}
 
@@ -281,10 +281,10 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 			{
 				if (command == "\x03")
 				{
-					ws.Session.SendCtrlC(true);
+					ws.Session.GetController()?.SendAsyncInterruptSignal();
 					return;
 				}
-				if (!ws.Session.ExecuteManualGDBCommand(command) && ws.Session.SendCommand(_UserCommandCookie, command) == null)
+				if (ws.Session.GetController()?.TryHandleSpecialCommand(command) != true && ws.Session.SendCommand(_UserCommandCookie, command) == null)
 				{
 					HandleGDBLineFromWorkerThread(LogType.CommandError, LogDirection.LocalConsoleOutput, "Cannot execute command. GDB is not ready.", _UserCommandCookie, DateTime.MinValue);
 					HandleGDBLineFromWorkerThread(LogType.CommandError, LogDirection.LocalConsoleOutput, "Please halt the debugged program by selecting Debug->Break All.", _UserCommandCookie, DateTime.MinValue);
@@ -354,17 +354,17 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 			if (options == null)
 				return;
 
-			var wnd = new SourceDirectoryMappingWindow(RemoteHost) { Mapping = options.CustomSourceDirMapping };
+			var wnd = new SourceDirectoryMappingWindow(RemoteHost) { Mapping = options.CustomSourceDirectories };
 
 			if (wnd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 			{
-				options.CustomSourceDirMapping = wnd.Mapping;
+				options.CustomSourceDirectories = wnd.Mapping;
 
 				if (s.QuickDebugConfiguration?.Settings is ProgramQuickDebugSettings settings)
 				{
 					var mapping = wnd.Mapping;
 					for (int i = 0; i < mapping.Directories.Count; i++)
-						if (mapping.Directories[i].Source != SourceDirectoryType.Relative)
+						if (mapping.Directories[i].Source != ObraVikProjectHelpers.SourceDirMappingEntry.MappingSource.User)
 							mapping.Directories.RemoveAt(i--);
 
 					settings.Toolchain.SourceDirMapping = mapping;
@@ -376,7 +376,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 				{
 					s.VisualStudioProject.Project.CustomSourceDirectories = wnd.Mapping;
 					try { s.VisualStudioProject.SaveOrThrow(); }
-					catch (Exception ex) { ex.ReportUnhandledException(); }
+					catch (Exception ex) { ErrorReporter.ReportException(ex); }
 				}
 			}
 		}
@@ -404,7 +404,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 				var wc = new System.Net.WebClient();
 				string url = "http://updates.example/checkupdate?ver=5.2&vsver=" + _VSVersion;
 
-				var ret = wc.DownloadString(url).PairUp('|');
+				var ret = StringUtilities.SplitPair(wc.DownloadString(url), '|', null, null);
 				var update = new ParsedUpdate() { Text = ret.Value, URL = ret.Key };
 				BeginInvoke(() => FoundUpdate = update);
 			}
@@ -428,10 +428,10 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 
 		private void revertSnapshot_Click(object sender, RoutedEventArgs e)
 		{
-			var vmrevert = Path.Combine(Path.GetDirectoryName(ObraVikPackage.ApplicationFileName), "vmrevert.exe");
+			var vmrevert = Path.Combine(Path.GetDirectoryName(PackageHost.GetPackagePath()), "vmrevert.exe");
 			if (!File.Exists(vmrevert))
 			{
-				ErrorHandling.ShowMessageBox("Cannot find " + vmrevert + ". The file is required to revert virtual machines to snapshots.");
+				ErrorReporter.ShowError("Cannot find " + vmrevert + ". The file is required to revert virtual machines to snapshots.");
 				return;
 			}
 			new Thread(DoRevertVMSnapshot).Start();
@@ -449,11 +449,11 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 				if (vmPath == null)
 					return;
 
-				var vmrevert = Path.Combine(Path.GetDirectoryName(ObraVikPackage.ApplicationFileName), "vmrevert.exe");
+				var vmrevert = Path.Combine(Path.GetDirectoryName(PackageHost.GetPackagePath()), "vmrevert.exe");
 
-				using (ws.Session.ScopedRunControlAcquire(false))
+				using (ws.Session.GetController().UseBackgroundAccess(false))
 				{
-					ws.Session.DisconnectFromGDB();
+					ws.Session.GetController().DisableDebugging();
 					new System.Diagnostics.Process() { StartInfo = { FileName = vmrevert, Arguments = "\"" + vmPath + "\"", UseShellExecute = false, CreateNoWindow = true } }.Start();
 				}
 			}
@@ -487,17 +487,17 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 			var problems = s.Session.MainCommands.GetMIBreakpointsWithProblems(true);
 			if (problems.Count <= 0)
 			{
-				ErrorHandling.ShowInformationMessage("No breakpoint problems detected.");
+				ErrorReporter.ShowMessage("No breakpoint problems detected.");
 				return;
 			}
 
-			var wnd = new BreakpointDiagnosticWindow(_SessionWrapper.Session, _SessionWrapper.Project.CustomSourceDirMapping, problems) { RemoteHost = RemoteHost };
+			var wnd = new BreakpointDiagnosticWindow(_SessionWrapper.Session, _SessionWrapper.Project.CustomSourceDirectories, problems) { RemoteHost = RemoteHost };
 			wnd.ShowDialog();
 			if (_SessionWrapper != null && _SessionWrapper.VisualStudioProject != null)
 			{
 				_SessionWrapper.VisualStudioProject.Project.CustomSourceDirectories = wnd.CustomSourceDirectories;
 				try { _SessionWrapper.VisualStudioProject.SaveOrThrow(); }
-				catch (Exception ex) { ex.ReportUnhandledException(); }
+				catch (Exception ex) { ErrorReporter.ReportException(ex); }
 			}
 		}
 
@@ -505,12 +505,12 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 		{
 			if (_SessionWrapper.VisualStudioProject.Debug.AdditionalGDBSettings.UseRelativePathsOnly)
 			{
-				ErrorHandling.ReportWarning(string.Format("You have disabled source file querying in {0} Project Settings or via Android debugging options. {0} will not be able to show the source file list.", "ObraVik"));
+				ErrorReporter.ShowWarning(string.Format("You have disabled source file querying in {0} Project Settings or via Android debugging options. {0} will not be able to show the source file list.", "ObraVik"));
 				return;
 			}
 			else if (_SessionWrapper.Session.IsTargetRunning)
 			{
-				ErrorHandling.ReportWarning("Cannot query source file list while the target is running. Please stop the target via Debug->Break All.");
+				ErrorReporter.ShowWarning("Cannot query source file list while the target is running. Please stop the target via Debug->Break All.");
 				return;
 			}
 
@@ -527,7 +527,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 		{
 			if (_SessionWrapper.Session.SignalHandlingManager == null)
 			{
-				ErrorHandling.ShowInformationMessage("Signal functionality disabled by settings");
+				ErrorReporter.ShowMessage("Signal functionality disabled by settings");
 				return;
 			}
 
@@ -553,7 +553,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 				}
 				s.ProjectInstance.BuildConfigview.SaveConfigurations();
 				if (s.Session.IsTargetRunning)
-					using (s.Session.ScopedRunControlAcquire(false))
+					using (s.Session.GetController().UseBackgroundAccess(false))
 					{
 					}
 			}
@@ -591,7 +591,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 			}
 			catch (Exception ex)
 			{
-				ex.ReportUnhandledException();
+				ErrorReporter.ReportException(ex);
 			}
 		}
 
