@@ -1,12 +1,15 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Windows.Forms;
 using Moq;
 using ObraVik.Backend.Subsystems;
 using ObraVik.Backend.Subsystems.Build;
 using ObraVik.Backend.Subsystems.Settings;
 using ObraVikProjectHelpers;
+using VisualTTY;
+using ZalmeZa.Commands;
 using Xunit;
 
 namespace ObraVik.Tests
@@ -67,6 +70,43 @@ namespace ObraVik.Tests
 
             SettingsSerializers.GetSerializers(out var serializer, out _);
             Assert.Equal(new[] { "set print pretty on" }, ObraVikProjectSettings2.Load(serializer, file).As<DebugSubsystemSettingsBase>().AdditionalStartupCommands.GDBStartupCommands);
+        }
+    }
+
+    // The port supplier's saved SSH hosts and its connections to them. No remote machine is here: a connection gets as
+    // far as the host's name, which does not resolve.
+    public class RemoteHostTests
+    {
+        [Fact]
+        public void ASavedHostKeepsItsPasswordAndAConnectionToItReportsTheUnreachableHost()
+        {
+            var hosts = new PortSupplierSettings().GetHostList();
+            string user = "obravik-test-" + Guid.NewGuid().ToString("N");
+            var saved = new SSHConnectionSettings
+            {
+                HostName = "nohost.invalid:2222",
+                UserName = user,
+                AuthenticationType = AuthType.Password,
+                EncryptedSavedPassword = PasswordEncryption.Encrypt("secret", LinuxTarget.PasswordPurpose),
+            };
+            hosts.AddHost(saved);
+            try
+            {
+                var found = hosts.FindHost("NOHOST.invalid", user);
+                Assert.Equal("secret", PasswordEncryption.Decrypt(found.EncryptedSavedPassword, LinuxTarget.PasswordPurpose));
+                Assert.ThrowsAny<CryptographicException>(() => PasswordEncryption.Decrypt(found.EncryptedSavedPassword, "another purpose"));
+                Assert.Null(hosts.FindHost("nohost.invalid", "someone-else"));
+
+                // A port named "ssh://nohost.invalid/gdb" gives no user: the host's only saved connection is taken.
+                var ex = Assert.Throws<Exception>(() => new PortSupplierSettings().AcquireConnection(new RemoteHostSettings { HostName = "nohost.invalid", Transport = TransportType.SSH }));
+                Assert.StartsWith("Cannot connect to " + user + "@nohost.invalid:2222: ", ex.Message);
+                ex = Assert.Throws<Exception>(() => new PortSupplierSettings().AcquireConnection(new RemoteHostSettings { HostName = "nohost.invalid", UserName = "someone-else", Transport = TransportType.SSH }));
+                Assert.Contains("No SSH connection to someone-else@nohost.invalid is saved", ex.Message);
+            }
+            finally
+            {
+                File.Delete(saved.FileName);
+            }
         }
     }
 }

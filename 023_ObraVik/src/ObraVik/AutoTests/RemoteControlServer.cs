@@ -129,15 +129,15 @@ namespace ObraVik.AutoTests
         /// </summary>
         public void EnsureSSHConnectionExists(string hostName, string userName, string password)
         {
-            if (PackageHost.SettingsManager.y1().a().b(hostName, userName) != null)
+            if (PackageHost.SettingsManager.GetPortSupplierSettings().GetHostList().FindHost(hostName, userName) != null)
                 return;
 
-            PackageHost.SettingsManager.y1().a().e(new SSHConnectionSettings
+            PackageHost.SettingsManager.GetPortSupplierSettings().GetHostList().AddHost(new SSHConnectionSettings
             {
                 UserName = userName,
                 HostName = hostName,
-                EncryptedSavedPassword = PasswordEncryption.h(password, "com.dravidor.smartty.passwords"),
-                AuthenticationType = default(AuthType)
+                EncryptedSavedPassword = PasswordEncryption.Encrypt(password, "com.dravidor.smartty.passwords"),
+                AuthenticationType = AuthType.Password
             });
         }
 
@@ -168,7 +168,7 @@ namespace ObraVik.AutoTests
 
         public ILinuxTargetWrapper ConnectToRemoteMachine(string hostName, string userName)
         {
-            return DoInvoke<LinuxTargetWrapper>(() => new LinuxTargetWrapper(PackageHost.SettingsManager.y1().o(new RemoteHostSettings
+            return DoInvoke<LinuxTargetWrapper>(() => new LinuxTargetWrapper(PackageHost.SettingsManager.GetPortSupplierSettings().AcquireConnection(new RemoteHostSettings
             {
                 Transport = TransportType.SSH,
                 HostName = hostName,
@@ -365,32 +365,32 @@ namespace ObraVik.AutoTests
             public bool RunCommand(string cmd, string args, string dir = null, bool sudo = false)
             {
                 // A timeout of -1 is passed; sudo maps to the UseSudo flag.
-                return _Target.s2(cmd, args, dir, null, null, -1, sudo ? CommandFlags.UseSudo : CommandFlags.None);
+                return _Target.RunCommand(cmd, args, dir, null, null, -1, sudo ? CommandFlags.UseSUDO : CommandFlags.None);
             }
 
             public string[] RunAndGetOutput(out int exitCode, string cmd, string args, string dir = null, bool failOnBadExitCode = true)
             {
-                return _Target.k(out exitCode, cmd, args, dir, null, -1, failOnBadExitCode, null);
+                return _Target.RunAndGetOutput(out exitCode, cmd, args, dir, null, -1, failOnBadExitCode, null);
             }
 
             public string RetreiveFile(string fileName)
             {
-                return _Target.t1(fileName);
+                return _Target.ReadFile(fileName);
             }
 
             public void UploadFile(string file, string contents)
             {
-                _Target.w2(b5.f(file), b5.g(file), contents);
+                _Target.WriteFile(b5.f(file), b5.g(file), contents);
             }
 
             public IAsyncProcess LaunchProcessAsync(string exe, string dir)
             {
-                return new AsyncProcess(_Target.a2(exe, "", dir, null, CommandFlags.None));
+                return new AsyncProcess(_Target.LaunchCommand(exe, "", dir, null, CommandFlags.None));
             }
 
             public IAsyncProcess LaunchProcessAsyncEx(string exe, string args, string dir, string env)
             {
-                return new AsyncProcess(_Target.a2(exe, args, dir, ModifiedEnvirionment.FromSingleString(env), CommandFlags.None));
+                return new AsyncProcess(_Target.LaunchCommand(exe, args, dir, ModifiedEnvirionment.FromSingleString(env), CommandFlags.None));
             }
 
             public class AsyncProcess : LeasedMarshalByRefObject, IAsyncProcess
@@ -409,18 +409,18 @@ namespace ObraVik.AutoTests
 
                 public bool WaitForExit(int timeout)
                 {
-                    return _Command.e_2(timeout);
+                    return _Command.WaitForExit(timeout);
                 }
 
                 public int ExitCode
                 {
-                    get { return _Command.n(); }
+                    get { return _Command.GetExitCode(); }
                 }
 
                 public bool HasExited
                 {
                     // Waits with a zero timeout, so it checks the state without blocking.
-                    get { return _Command.e_2(0); }
+                    get { return _Command.WaitForExit(0); }
                 }
             }
         }

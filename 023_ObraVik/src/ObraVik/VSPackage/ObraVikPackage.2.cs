@@ -18,6 +18,14 @@ namespace ObraVik.VSPackage
             return Config;
         }
 
+        readonly PortSupplierSettings _PortSupplierSettings = new PortSupplierSettings();
+
+        /// <summary>The saved SSH hosts and the connections to them, as the port supplier's ports share them</summary>
+        public PortSupplierSettings GetPortSupplierSettings()
+        {
+            return _PortSupplierSettings;
+        }
+
         /// <summary>What the package's windows open source locations with (s1().h2(file, line)): the package itself</summary>
         public ObraVikPackage s1()
         {
