@@ -8,13 +8,6 @@ using ObraVikExpressions;
 /// <summary>Runs on the engine once a queue of events has reached the debugger</summary>
 public delegate void DebugEngineCallback(ObraVik.GDBDebugEngine engine);
 
-/// <summary>The logs of a session that a failure report shows: the gdb conversation, and the outputs of the gdb server and of the program</summary>
-public class DebugLogContext
-{
-	public List<GDBConsoleTextBox.GDBLine> CommandLog;
-	public string GdbServerOutput, ProgramOutput;
-}
-
 /// <summary>gdb (or the gdb server a session starts) did not start; with what the server and the program printed</summary>
 public class GdbStartException : Exception
 {

@@ -107,17 +107,6 @@ internal abstract class AddInBase
 }
 
 /// <summary>
-/// What the add-in knows of a project: none of this product's, one with a settings file (.vgdbsettings),
-/// or one that a project extension handles.
-/// </summary>
-public enum ProjectKind
-{
-	None,
-	SettingsFile,
-	Extension,
-}
-
-/// <summary>
 /// State the add-in's commands share (ObraVikAddIn.sharedState).
 /// </summary>
 internal class AddInState

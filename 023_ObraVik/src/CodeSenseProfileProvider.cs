@@ -68,9 +68,9 @@ public class CodeSenseProfileProvider : GalleRio.CppEngine.IProjectArgumentExtra
                         p1.Settings = vgdbsettings.CodeSense.ExtraSettings;
                         switch (vgdbsettings.CodeSense.Enabled)
                         {
-                            case ObraVik.Backend.Subsystems.TriState.Enabled:
+                            case ObraVik.Backend.Subsystems.TriState.True:
                                 break;
-                            case ObraVik.Backend.Subsystems.TriState.Disabled:
+                            case ObraVik.Backend.Subsystems.TriState.False:
                                 return null;
                             default:
                                 if (!PackageHost.SettingsManager.GetSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault) return null;
@@ -126,10 +126,10 @@ public class CodeSenseProfileProvider : GalleRio.CppEngine.IProjectArgumentExtra
         // Enabled or Disabled, the global setting decides.
         switch (psettings.CodeSense.Enabled)
         {
-            case ObraVik.Backend.Subsystems.TriState.Disabled:
+            case ObraVik.Backend.Subsystems.TriState.False:
                 enableIntellisense = false;
                 break;
-            case ObraVik.Backend.Subsystems.TriState.Enabled:
+            case ObraVik.Backend.Subsystems.TriState.True:
                 enableIntellisense = true;
                 break;
             default:

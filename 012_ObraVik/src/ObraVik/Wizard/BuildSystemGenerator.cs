@@ -274,7 +274,12 @@ $(BINARYDIR)/%.ihex: $(BINARYDIR)/$(TARGETNAME)
         /// </summary>
         public static ProjectFlagsFile Import(SetupProjectEntry proj, IMakeConfiguration configuration, string projectDirectory)
         {
-            var file = new ProjectFlagsFile(configuration.Name) { IsUsed = true };
+            return Import(configuration.Name, projectDirectory);
+        }
+
+        public static ProjectFlagsFile Import(string configurationName, string projectDirectory)
+        {
+            var file = new ProjectFlagsFile(configurationName) { IsUsed = true };
             foreach (var line in File.ReadAllLines(Path.Combine(projectDirectory, file.FileName)))
             {
                 int idx = line.IndexOf(" := ");

@@ -21,6 +21,8 @@ namespace ObraVik.Backend.Subsystems
     {
         public GDBStartup AdditionalStartupCommands;
         public GDBSettings AdditionalGDBSettings;
+        /// <summary>The program's consoles stay open after the session ends</summary>
+        public bool KeepConsoleAfterExit;
     }
 
     /// <summary>

@@ -22,6 +22,9 @@ namespace ObraVik.Backend.Subsystems.Debugging
     [XmlType("com.obravik.debug.android")]
     public class AndroidDebugSubsystemSettings : DebugSubsystemSettingsBase
     {
+        /// <summary>The session shows the device's log (LogCat)</summary>
+        public bool ShowLogCat = true;
+
         /// <summary>
         /// Whether to work around the breakpoint that the Android dynamic linker hits when it
         /// loads libraries.

@@ -14,7 +14,7 @@ namespace ObraVik.Backend.Subsystems.Debugging
     /// The embedded debug subsystem of a project or session: its settings, the debug methods its BSP offers, and
     /// the profiler of a profiled session.
     /// </summary>
-    public class EmbeddedDebugSubsystem
+    public class EmbeddedDebugSubsystem : DebugSubsystem
     {
         /// <summary>The toolchain that a step of the subsystem (programming the target, debugging it) needs is not installed</summary>
         public class MissingToolchainsException : Exception
@@ -32,6 +32,7 @@ namespace ObraVik.Backend.Subsystems.Debugging
         public ProfilerSession Profiler;
 
         public EmbeddedDebugSubsystem(EmbeddedDebugSubsystemSettings settings, IEnumerable<LoadedBSP.LoadedDebugMethod> debugMethods)
+            : base(settings)
         {
             Settings = settings;
             _DebugMethods = debugMethods?.ToArray() ?? new LoadedBSP.LoadedDebugMethod[0];
@@ -53,6 +54,17 @@ namespace ObraVik.Backend.Subsystems.Debugging
             if (method == null && throwIfMissing && id != null)
                 throw new Exception("The BSP of the project has no debug method " + id);
             return method;
+        }
+
+        /// <summary>
+        /// Programs the device with the project's debug method. The device and the debug method's gdb server that
+        /// reaches it are not part of this tree, so an installed method is not run on this machine.
+        /// </summary>
+        public override void StartWithoutDebugging(ContextInfo context, DebugLogContext log)
+        {
+            if (CreateCurrentWDEngine(context.ProjectSettings, context, true) == null)
+                throw new MissingToolchainsException("The debug method of the project is not installed. Please install the package that provides it.");
+            throw new NotSupportedException("Programming the device needs the gdb server of its debug method, which does not run on this machine");
         }
 
         /// <summary>

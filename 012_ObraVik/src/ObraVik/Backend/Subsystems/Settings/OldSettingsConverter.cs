@@ -70,6 +70,7 @@ namespace ObraVik.Backend.Subsystems.Settings
                 DeploymentTargetPath = remote == null ? null : remote.DeploymentTargetPath,
                 AdditionalStartupCommands = oldSettings.AdditionalStartupCommands,
                 AdditionalGDBSettings = oldSettings.DefaultGDBSettings,
+                KeepConsoleAfterExit = oldSettings.KeepConsoleAfterExit,
             };
             return ret;
         }
