@@ -154,8 +154,8 @@ public class ProjectSettingsBuilder : DisposableSettings, IProjectEnvironment
 
 	/// <summary>
 	/// Runs a command of the project (its $(variables) expanded, with the user's variables promoted to the
-	/// environment) on the machine it names, until it exits; returns its exit code. Every line it prints goes to
-	/// onLine and to the context's output.
+	/// environment) on the machine it names, until it exits; returns its exit code. The context's output gets the
+	/// command line, then every line the command prints; onLine gets the lines it prints.
 	/// </summary>
 	public int RunCommand(CommandLineAction command, Action<string> onLine)
 	{
@@ -168,6 +168,8 @@ public class ProjectSettingsBuilder : DisposableSettings, IProjectEnvironment
 	{
 		readonly ProjectSettingsBuilder _Context;
 		readonly Action<string> _OnLine;
+		/// <summary>The host reports the command line first</summary>
+		bool _CommandLineSeen;
 
 		public OutputForwarder(ProjectSettingsBuilder context, Action<string> onLine)
 		{
@@ -177,7 +179,9 @@ public class ProjectSettingsBuilder : DisposableSettings, IProjectEnvironment
 
 		public void LineReceived(string line)
 		{
-			_OnLine?.Invoke(line);
+			if (_CommandLineSeen)
+				_OnLine?.Invoke(line);
+			_CommandLineSeen = true;
 			_Context.WriteOutput(line);
 		}
 	}

@@ -23,8 +23,8 @@ namespace ObraVik
         }
 
         /// <summary>
-        /// Runs the command ($(variables) expanded), handing each line it prints to output; returns its exit code.
-        /// Setting cancelEvent stops it (OperationCanceledException).
+        /// Runs the command ($(variables) expanded), handing output the command line, then each line it prints;
+        /// returns its exit code. Setting cancelEvent stops it (OperationCanceledException).
         /// </summary>
         public abstract int RunCommand(CommandLineAction command, Dictionary<string, string> variables, Dictionary<string, string> environment, IBuildCallbacks output, WaitHandle cancelEvent);
 

@@ -62,7 +62,7 @@ namespace ObraVik.Backend.Subsystems.Debugging
         /// </summary>
         public override void StartWithoutDebugging(ContextInfo context, DebugLogContext log)
         {
-            if (CreateCurrentWDEngine(context.ProjectSettings, context, true) == null)
+            if (CreateCurrentWDEngine(context.ProjectSettings, context, false) == null)
                 throw new MissingToolchainsException("The debug method of the project is not installed. Please install the package that provides it.");
             throw new NotSupportedException("Programming the device needs the gdb server of its debug method, which does not run on this machine");
         }
