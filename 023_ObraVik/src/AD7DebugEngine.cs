@@ -22,7 +22,7 @@ internal class ExecutableSession : DebugSessionBase
 
 		try
 		{
-			GDBAdapter l_adapter = new GDBAdapter(DebugSession.GetSessionLaunchScriptPath(p_launch_options), PackageHost.SettingsManager.GetSolutionContext(), null, GDBAdapter.AdapterMode.Default);
+			GDBAdapter l_adapter = new GDBAdapter(DebugSession.GetSessionLaunchScriptPath(p_launch_options), PackageHost.SettingsManager.GetBackend(), null, GDBAdapter.AdapterMode.Default);
 			// Path.GetFileName only splits on the host's separators. The split below also handles
 			// '/' and '\\', which covers remote paths in either style.
 			string l_path = Path.GetFileName(m_LaunchOptions?.TryGetExplicitTargetPath() ?? l_adapter.GetInferiorPath());
@@ -251,12 +251,12 @@ internal class ProcessAttachSession : SessionBase
 			if (PackageHost.SettingsManager.GetSettings().Common.Debug.UseProjectSettingsWhenAttaching != ObraVikSettings.YesNoAsk.No)
 			{
 				Logging.Logger.Log("Checking if we can reuse startup project settings while attaching...");
-				ISolutionInformation l_solution = PackageHost.SettingsManager.QuerySolutionInformation();
+				ISolutionInformation l_solution = PackageHost.SettingsManager.GetBackend();
 				IGeneratedProject l_startup_project = l_solution.GetProjectInformation(l_solution.GetStartupProjectGuid());
 				if (l_startup_project == null)
 					throw new Exception("Could not find startup project: " + l_solution.GetStartupProjectGuid());
 
-				ObraVikProjectSettings2 l_cooked_settings = ProjectSettingsLoader.ProjectSettingsForceCook(l_startup_project.FullPath, false);
+				ObraVikProjectSettings2 l_cooked_settings = ProjectSettingsLoader.LoadOrThrow(((ObraVikAddIn.VsProjectWrapper)l_startup_project).GetSettingsFileInfo(), false);
 				ObraVik.Backend.Subsystems.Project.LinuxProjectSubsystemSettings l_project_settings = l_cooked_settings.Project as ObraVik.Backend.Subsystems.Project.LinuxProjectSubsystemSettings;
 				if (l_project_settings == null)
 					throw new Exception("Startup project is not a Linux project");
@@ -314,7 +314,7 @@ internal class ProcessAttachSession : SessionBase
 		}
 		catch (Exception ex)
 		{
-			Logging.Logger.Log(ex, "Failed to load startup project settings");
+			Logging.Logger.LogException(ex, "Failed to load startup project settings");
 		}
 
 		// Fallback when reuse is off, declined, or failed: minimal settings for the remote host,

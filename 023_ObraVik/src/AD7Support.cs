@@ -457,7 +457,7 @@ public class DebuggingFailureForm : System.Windows.Forms.Form
 	/// <summary>Shown when Visual Studio runs the package; otherwise the logs stay in the diagnostics log</summary>
 	public new System.Windows.Forms.DialogResult ShowDialog()
 	{
-		if (ObraVik.VSPackage.ObraVikPackage.Instance == null)
+		if (!ObraVik.VSPackage.ObraVikPackage.IsHosted)
 			return System.Windows.Forms.DialogResult.Cancel;
 		return base.ShowDialog();
 	}
@@ -490,7 +490,7 @@ public class StartFailureForm : System.Windows.Forms.Form
 	/// <summary>Shown when Visual Studio runs the package; otherwise the failure is traced and not ignored</summary>
 	public new System.Windows.Forms.DialogResult ShowDialog()
 	{
-		if (ObraVik.VSPackage.ObraVikPackage.Instance == null)
+		if (!ObraVik.VSPackage.ObraVikPackage.IsHosted)
 		{
 			System.Diagnostics.Trace.TraceError("{0}: {1}", Text, m_summary);
 			return System.Windows.Forms.DialogResult.Cancel;
@@ -533,7 +533,7 @@ public class StartupCommandEditor : System.Windows.Forms.Form
 	/// <summary>Shown when Visual Studio runs the package; otherwise the commands are taken as they are</summary>
 	public new System.Windows.Forms.DialogResult ShowDialog()
 	{
-		if (ObraVik.VSPackage.ObraVikPackage.Instance == null)
+		if (!ObraVik.VSPackage.ObraVikPackage.IsHosted)
 			return System.Windows.Forms.DialogResult.OK;
 		return base.ShowDialog();
 	}
@@ -600,7 +600,7 @@ namespace ObraVik.GUI.WPF
 		/// <summary>True when the user wants to see the logs</summary>
 		public bool? ShowDialog()
 		{
-			if (ObraVik.VSPackage.ObraVikPackage.Instance == null)
+			if (!ObraVik.VSPackage.ObraVikPackage.IsHosted)
 			{
 				System.Diagnostics.Trace.TraceWarning("ObraVik: {0}", m_message);
 				return false;
@@ -629,7 +629,7 @@ namespace ObraVik.GUI.WPF
 		public bool? ShowDialog()
 		{
 			var context = DataContext as GDBTimeoutContext;
-			if (context == null || ObraVik.VSPackage.ObraVikPackage.Instance == null)
+			if (context == null || !ObraVik.VSPackage.ObraVikPackage.IsHosted)
 				return false;
 			return ShowWindow(context);
 		}

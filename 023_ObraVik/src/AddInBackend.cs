@@ -15,18 +15,11 @@ public class FrameAndThreadID
 	public int FrameID, ThreadID;
 }
 
-/// <summary>Runs a long operation in a progress view of its own (the GDB Session window) rather than a progress window</summary>
-public interface IForegroundProgressHost
-{
-	/// <summary>False when the operation could not be run there (the caller then shows a progress window)</summary>
-	bool TryRunInForeground(Action<ProgressReporter> operation, string title, ProgressContext context, string[] details);
-}
-
 /// <summary>The services of the IDE that the backend (sessions, builds, wizards) uses</summary>
 public interface IBackendServices
 {
 	/// <summary>Where long operations run in the foreground; null when nothing offers that</summary>
-	IForegroundProgressHost GetProgressHost();
+	IProgressPresenter GetProgressHost();
 }
 
 /// <summary>The IDE's debugger as the backend drives it</summary>

@@ -23,15 +23,15 @@ internal class AdvancedControlHost : IAdvancedControlHost
 		string itemName;
 		switch (brushType)
 		{
-			case HighlightBrushType.NormalReference:
+			case HighlightBrushType.Normal:
 				itemName = "DravidorCppNormalRef";
 				break;
-			case HighlightBrushType.WriteReference:
+			case HighlightBrushType.Write:
 				itemName = "DravidorCppWriteRef";
 				break;
-			case HighlightBrushType.MacroReference:
+			case HighlightBrushType.Macro:
 			// Macro references and macro definitions share one colourable item.
-			case HighlightBrushType.MacroDefinition:
+			case HighlightBrushType.MacroWrite:
 				itemName = "DravidorCppMacroRef";
 				break;
 			default:
@@ -55,7 +55,7 @@ internal class AdvancedControlHost : IAdvancedControlHost
 	public IImageListHolder GetThemedImageList()
 	{
 		// Returns null when the language service or its instance is absent.
-		return CppEngine2.Instance?.HostServices?.CreateImageListHolder();
+		return (CppEngine2.Instance?.HostServices as CodeLanguageService)?.CreateImageListHolder();
 	}
 
 	public MemoryVisualSettings GetMemoryVisualSettings()

@@ -22,7 +22,7 @@ public class CodeSenseProfileProvider : GalleRio.CppEngine.IProjectArgumentExtra
         }
 
         var p2i = ObraVikAddIn.WrapProject(project);
-        var vcproj = p2i.GetVCProject();
+        var vcproj = p2i.VCProject;
         var config = ComEnumerationHelper.FirstMatchOrDefault<VSVersionAdapter.IVCConfiguration>(vcproj.Configurations, c => c.NameIncludingPlatform == configurationName, null);
         if (config == null) throw new Exception("Cannot find the " + configurationName + " configuration in " + project.FullName);
 
@@ -237,7 +237,7 @@ public class CodeSenseProfileProvider : GalleRio.CppEngine.IProjectArgumentExtra
             // Otherwise both are passed to the builder as null.
             if (failIfVisitCallbackMissing)
             {
-                visualdbproj = PackageHost.SettingsManager.GetProjectRegistry().GetWrapFromFile(info.ProjectFilePath);
+                visualdbproj = PackageHost.SettingsManager.GetBackend().GetWrapFromFile(info.ProjectFilePath);
                 string configName = visualdbproj?.ActiveConfiguration;
                 config = visualdbproj?.VCProject?.Configurations?.FirstOrDefault(a =>
                     a.NameIncludingPlatform == configName);
@@ -250,7 +250,7 @@ public class CodeSenseProfileProvider : GalleRio.CppEngine.IProjectArgumentExtra
             }
             // The project wrap taken from the registry is removed again after use.
             if (visualdbproj != null)
-                PackageHost.SettingsManager.GetProjectRegistry().RemoveWrapFromTable(visualdbproj.FullPath);
+                PackageHost.SettingsManager.GetBackend().RemoveWrapFromTable(visualdbproj.FullPath);
         }
 
         /// <summary>

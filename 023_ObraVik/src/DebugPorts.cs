@@ -46,8 +46,60 @@ using ObraVik;
 	}
 
 	//This can be used to connect to custom GDB binaries
-	class CustomGdbPort : BasePort
+	class CustomGdbPort : BasePort, System.Runtime.InteropServices.ComTypes.IConnectionPointContainer, System.Runtime.InteropServices.ComTypes.IConnectionPoint
 	{
+		/// <summary>The debugger's sinks of this port's events (IDebugPortEvents2), advised through the port's connection point</summary>
+		readonly Dictionary<int, IDebugPortEvents2> m_sinks = new Dictionary<int, IDebugPortEvents2>();
+		int m_lastCookie;
+
+		/// <summary>Tells the debugger of a process or program that runs on this port (its create events)</summary>
+		internal void Dispatch(DebugEventBase evt, IDebugPort2 port, IDebugProcess2 process, IDebugProgram2 program)
+		{
+			IDebugPortEvents2[] sinks;
+			lock (m_sinks)
+				sinks = m_sinks.Values.ToArray();
+			Guid eventGuid = evt.EventType.GUID;
+			foreach (IDebugPortEvents2 sink in sinks)
+				sink.Event(null, port, process, program, evt, ref eventGuid);
+		}
+
+		public void FindConnectionPoint(ref Guid riid, out System.Runtime.InteropServices.ComTypes.IConnectionPoint ppCP)
+		{
+			ppCP = riid == typeof(IDebugPortEvents2).GUID ? this : null;
+		}
+
+		public void EnumConnectionPoints(out System.Runtime.InteropServices.ComTypes.IEnumConnectionPoints ppEnum)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void GetConnectionInterface(out Guid pIID)
+		{
+			pIID = typeof(IDebugPortEvents2).GUID;
+		}
+
+		public void GetConnectionPointContainer(out System.Runtime.InteropServices.ComTypes.IConnectionPointContainer ppCPC)
+		{
+			ppCPC = this;
+		}
+
+		public void Advise(object pUnkSink, out int pdwCookie)
+		{
+			lock (m_sinks)
+				m_sinks[pdwCookie = ++m_lastCookie] = (IDebugPortEvents2)pUnkSink;
+		}
+
+		public void Unadvise(int dwCookie)
+		{
+			lock (m_sinks)
+				m_sinks.Remove(dwCookie);
+		}
+
+		public void EnumConnections(out System.Runtime.InteropServices.ComTypes.IEnumConnections ppEnum)
+		{
+			throw new NotImplementedException();
+		}
+
 		public CustomGdbPort(ObraVik.GDBPortSupplier supplier, string name) : base(supplier, name)
 		{
 			// Both checksum sources are initialized when any custom port is constructed, before
@@ -145,7 +197,7 @@ using ObraVik;
 		public override int EnumProcesses(out IEnumDebugProcesses2 ppEnum)
 		{
 			List<AttachSession> sessions = new List<AttachSession>();
-			foreach (LocalProcessList.Entry process in new LocalProcessList().GetProcesses())
+			foreach (ProcessEnumerator.ProcessEntry process in new ProcessEnumerator().GetProcesses())
 			{
 				// Processes that cannot be wrapped are skipped silently, so one bad entry does not
 				// fail the whole list.

@@ -60,6 +60,10 @@ public class GDBSessionLaunchOptions
 	public string ArgsFromMSBuild;
 	/// <summary>The settings files of the projects to debug; the first one names the program</summary>
 	public ProjectSettingsFileInfo[] AllSettingsFiles;
+	/// <summary>What a profiling session records (the add-in's profiling command sets it)</summary>
+	public LanlaLix.ProfilingSettings ProfilingSettings;
+	/// <summary>An Android app debugged without a project (the add-in's Debug an Android app command)</summary>
+	public AndroidQuickDebugPreset AndroidQuickDebugPreset;
 
 	/// <summary>The program of a Quick Debug preset, when it names one</summary>
 	public string TryGetExplicitTargetPath()
@@ -247,6 +251,8 @@ public partial class DebugSession : IDisposable
 		{
 			if (type == LogType.TargetOutput)
 				m_programOutput.Write(text + "\n");
+			else if (type == LogType.LogOutput)
+				VirtualOutput.Write(text + "\n");
 		});
 		m_engine.AddStopHandler((gdb, args) =>
 		{
@@ -366,6 +372,7 @@ public partial class DebugSession : IDisposable
 
 	public void Dispose()
 	{
+		m_context?.Dispose();
 		var engine = Interlocked.Exchange(ref m_engine, null);
 		if (engine == null)
 			return;

@@ -18,7 +18,7 @@ public static class ErrorReporter
 	public static void ReportException(Exception ex, string message = null)
 	{
 		ObraVik.DiagnosticsLog.ReportException(ex, message ?? "ObraVik");
-		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
+		if (ObraVik.VSPackage.ObraVikPackage.IsHosted)
 			System.Windows.Forms.MessageBox.Show((message != null ? message + ": " : "") + ex.Message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 	}
 
@@ -28,7 +28,7 @@ public static class ErrorReporter
 	/// </summary>
 	public static bool Ask(string question)
 	{
-		if (ObraVik.VSPackage.ObraVikPackage.Instance == null)
+		if (!ObraVik.VSPackage.ObraVikPackage.IsHosted)
 		{
 			System.Diagnostics.Trace.TraceInformation("{0} (answered no: Visual Studio is not running)", question);
 			return false;
@@ -56,7 +56,7 @@ public static class ErrorReporter
 
 	static void Show(string message, System.Windows.Forms.MessageBoxIcon icon, Action<string> trace)
 	{
-		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
+		if (ObraVik.VSPackage.ObraVikPackage.IsHosted)
 			System.Windows.Forms.MessageBox.Show(message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, icon);
 		else
 			trace(message);
@@ -69,9 +69,21 @@ public static class ErrorReporter
 	public static void ShowMessage(string format, params object[] args)
 	{
 		string message = args.Length == 0 ? format : string.Format(format, args);
-		if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
+		if (ObraVik.VSPackage.ObraVikPackage.IsHosted)
 			System.Windows.Forms.MessageBox.Show(message, "ObraVik", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
 		else
 			System.Diagnostics.Trace.TraceInformation(message);
+	}
+
+	/// <summary>The product's update server is not part of this tree: the check is only logged</summary>
+	public static void CheckForUpdates()
+	{
+		System.Diagnostics.Trace.TraceInformation("ObraVik: no update server is known to this installation; updates were not checked.");
+	}
+
+	/// <summary>Tells which installed packages the package catalog does not list (ObraVikPackage.ShouldWarnAboutUnregisteredPackages)</summary>
+	public static void WarnAboutUnregisteredPackages()
+	{
+		ShowWarning("These installed packages are not listed in the package catalog and will not be updated: {0}", string.Join(", ", ObraVik.VSPackage.ObraVikPackage.GetUnregisteredPackages()));
 	}
 }

@@ -158,7 +158,7 @@ class FontColorCacheReset
                 }
             }
 
-            RegistryKey settings = PackageHost.GetSettingsKey();
+            RegistryKey settings = PackageHost.GetVisualStudioInstanceRegistryKey();
             if (keywordLang != null && settings != null) {
                 try {
                     // A missing or non-int stored value counts as a change, so the first run
@@ -193,9 +193,9 @@ class FontColorCacheReset
                 ResetFontAndColorsCacheForCategory(dte, package, sb);
             }
 
-            ErrorReporter.YellTheFuckOut(new Exception("Fonts/colors cache inconsistency detected. Full Log:\r\n" + sb.ToString()));
+            ErrorReporter.ReportException(new Exception("Fonts/colors cache inconsistency detected. Full Log:\r\n" + sb.ToString()));
         } catch (Exception ex) {
-            ErrorReporter.ShowExceptionMessageBox("Failed to reset fonts and colors cache: {0}", ex, MessageBoxButtons.OK);
+            ErrorReporter.ShowError("Failed to reset fonts and colors cache: {0}", ex, MessageBoxButtons.OK);
         }
     }
 }

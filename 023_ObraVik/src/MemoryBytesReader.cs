@@ -75,7 +75,7 @@ using ObraVik;
 						// Math.Max turns into index 0. For example, "Memory 3" opens index 2.
 						int.TryParse(StringUtilities.GetLastToken(memoryWindow.Caption, ' ', null), out windowNumber);
 						memoryWindow.Close(EnvDTE.vsSaveChanges.vsSaveChangesNo);
-						ObraVikAddIn.ShowAdvancedMemoryViewWindow(Math.Max(windowNumber, 1) - 1);
+						ObraVikAddIn.OpenMemoryWindow(Math.Max(windowNumber, 1) - 1);
 						return PInvoke.E_FAIL;
 					}
 				}

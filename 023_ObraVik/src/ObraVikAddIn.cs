@@ -29,9 +29,11 @@ internal partial class ObraVikAddIn : AddInBase
     ToolWindowHost<ProgramConsoleControl, ProgramConsoleToolWindow> _ProgramCTWFactory;
     ToolWindowHost<ProgramConsoleControl, GDBServerConsoleToolWindow> _GDBServerCTWFactory;
     ToolWindowHost<ProgramConsoleControl, VirtualGDBOutputToolWindow> _ObraVikOutputCTWFactory;
-    ToolWindowHost<ToolWindowAdapter<GDBSessionToolControl>, GDBSessionToolWindow> _GDBSessionTWFactory;
+    // The hosts of the WPF windows are kept untyped: the add-in's class, and the debug engine's calls into it, then
+    // load where WPF does not (the engine runs without Visual Studio); only the code of these windows needs WPF.
+    ToolWindowHost<ToolWindowAdapter<GDBSessionToolControl>, GDBSessionToolWindow> _GDBSessionTWFactory { get => (ToolWindowHost<ToolWindowAdapter<GDBSessionToolControl>, GDBSessionToolWindow>)_WpfWindowHosts[0]; set => _WpfWindowHosts[0] = value; }
     ToolWindowHost<SshChannelControl, SSHChannelToolWindow> _SSHChannelTWFactory;
-    ToolWindowHost<ToolWindowAdapter<DiagnosticsToolControl>, DiagnosticsToolWindow> _DiagnosticsTWFactory;
+    ToolWindowHost<ToolWindowAdapter<DiagnosticsToolControl>, DiagnosticsToolWindow> _DiagnosticsTWFactory { get => (ToolWindowHost<ToolWindowAdapter<DiagnosticsToolControl>, DiagnosticsToolWindow>)_WpfWindowHosts[1]; set => _WpfWindowHosts[1] = value; }
     ToolWindowHost<EmbeddedRegisterControl, EmbeddedRegistersToolWindow> _EmbeddedRegistersTWFactory;
     ToolWindowHost<LogCatControl, LogCatToolWindow> _LogCatTWFactory;
     ToolWindowHost<AndroidFileManagerControl, AndroidFileManagerToolWindow> _AndroidFileManagerTWFactory;
@@ -41,9 +43,10 @@ internal partial class ObraVikAddIn : AddInBase
     ToolWindowHost<LiveVariablesControl, LiveVariablesToolWindow> _LiveVariablesTWFactory;
     ToolWindowHost<VisualWatchControl, VisualWatchToolWindow> _VisualWatchTWFactory;
     ToolWindowHost<ProfilerControl, ProfilerToolWindow> _ProfilerTWFactory;
-    ToolWindowHost<ToolWindowAdapter<RealTimeWatchToolControl>, RealTimeWatchToolWindow> _RealTimeWatchTWFactory;
+    ToolWindowHost<ToolWindowAdapter<RealTimeWatchToolControl>, RealTimeWatchToolWindow> _RealTimeWatchTWFactory { get => (ToolWindowHost<ToolWindowAdapter<RealTimeWatchToolControl>, RealTimeWatchToolWindow>)_WpfWindowHosts[2]; set => _WpfWindowHosts[2] = value; }
     ToolWindowHost<CppEngineToolWindow, CppEngineStatusToolWindow> _EngineStatusTWFactory;
-    ToolWindowHost<ToolWindowAdapter<AlviVia.SymbolFindResultsWPFControl>, FindSymbolResultsToolWindow> _FindSymbolResultsTWFactory;
+    ToolWindowHost<ToolWindowAdapter<AlviVia.SymbolFindResultsWPFControl>, FindSymbolResultsToolWindow> _FindSymbolResultsTWFactory { get => (ToolWindowHost<ToolWindowAdapter<AlviVia.SymbolFindResultsWPFControl>, FindSymbolResultsToolWindow>)_WpfWindowHosts[3]; set => _WpfWindowHosts[3] = value; }
+    readonly object[] _WpfWindowHosts = new object[4];
     ToolWindowHost<FirstControlToolWindow, PreprocessorLensToolWindow> _PreprocessorLensTWFactory;
     ToolWindowHost<SecondControlToolWindow, TreeBrowserToolWindow> _TreeBrowserTWFactory;
     List<ILifecycleListener> _LifecycleListeners;
@@ -90,6 +93,53 @@ internal partial class ObraVikAddIn : AddInBase
     [return: MarshalAs(UnmanagedType.BStr)]
     static extern string InstallVAXClipboardRingWorkaroundsIfNecessary([MarshalAs(UnmanagedType.IUnknown)] object dte, int flags);
 
+    /// <summary>
+    /// Made by the package once the shell is up (ObraVikPackageCommon.DoInitialize): the tool windows and
+    /// the commands the package asks for, the bridge the backend reaches the IDE through, and the IDE's
+    /// events the add-in follows.
+    /// </summary>
+    public ObraVikAddIn(DTE dte, ObraVikPackageCommon package) : base(dte, package)
+    {
+        Instance = this;
+        _MainThread = SynchronizationContext.Current;
+        _LifecycleListeners = new List<ILifecycleListener>();
+        RegisterToolWindows(package);
+        AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
+
+        _DebugEvents = dte.Events.DebuggerEvents;
+        _DebugEvents.OnEnterDesignMode += OnDebuggerModeChanged;
+        _DebugEvents.OnEnterDesignMode += OnDebuggingStopped;
+        Backend = new ProgramHost(this);
+        _DTEEvents = dte.Events.DTEEvents;
+        _DTEEvents.OnStartupComplete += OnAddInReady;
+
+        var solution = package.GetService<SVsSolution, IVsSolution>();
+        if (solution != null)
+            _SolutionEvents = new SolutionEventListener(this, solution);
+        if (SettingsManager.GetSettings().Common.Debug.EnableLaunchPatcher)
+            InstallLaunchHook();
+        CheckEnvironmentVariables();
+    }
+
+    /// <summary>The bridge between the backend and the IDE (the package hands it out: GetBackend)</summary>
+    internal readonly ProgramHost Backend;
+    DTEEvents _DTEEvents;
+    bool _Initialized;
+
+    /// <summary>The shell has started: the add-in's own start (the package calls InitializeAddIn itself when it starts late)</summary>
+    void OnAddInReady()
+    {
+        _InOnAddInReady = true;
+        try
+        {
+            InitializeAddIn();
+        }
+        finally
+        {
+            _InOnAddInReady = false;
+        }
+    }
+
     public static bool IsEnabled { get { if (Instance == null) return false; return Instance.IsNativeHookInstalled; } }
     public static bool IsInstanceCreated { get { return Instance != null; } }
 
@@ -126,7 +176,7 @@ internal partial class ObraVikAddIn : AddInBase
             return null;
 
         var logs = new DebugLogContext();
-        Instance._GDBSessionTWFactory.InvokeOnControl(c => logs.CommandLog = c.Control.ExportContents());
+        Instance.CaptureCommandLog(logs);
         Instance._GDBServerCTWFactory.InvokeOnControl(c => logs.GdbServerOutput = c.GetText());
         Instance._ProgramCTWFactory.InvokeOnControl(c => logs.ProgramOutput = c.GetText());
         return logs;
@@ -136,8 +186,14 @@ internal partial class ObraVikAddIn : AddInBase
     {
         // Forwarded lines come from worker threads. The control method is named for that case, and
         // nothing happens when the add-in instance is gone.
-        Instance?._GDBSessionTWFactory.InvokeOnControl(c => c.Control.HandleGDBLineFromWorkerThread(kind, direction, line, tag, timestamp));
+        Instance?.ShowGdbLine(kind, direction, line, tag, timestamp);
     }
+
+    // What the session window shows of the debug engine's session (instance members: see _WpfWindowHosts).
+    void CaptureCommandLog(DebugLogContext logs) => _GDBSessionTWFactory.InvokeOnControl(c => logs.CommandLog = c.Control.ExportContents());
+    void ShowGdbLine(LogType kind, LogDirection direction, string line, object tag, DateTime timestamp) => _GDBSessionTWFactory.InvokeOnControl(c => c.Control.HandleGDBLineFromWorkerThread(kind, direction, line, tag, timestamp));
+    void ShowSessionStarting() => _GDBSessionTWFactory.ShowToolWindow(c => c.Control.OnSessionStarting(), true);
+    void ShowSessionStarted(DebugSession session) => _GDBSessionTWFactory.ShowToolWindow(c => c.Control.OnSessionStarted(new SessionWrapper(session)), false);
 
     /// <summary>
     /// Requests for these two assembly names are answered with the assembly containing AboutWindow.
@@ -201,7 +257,7 @@ internal partial class ObraVikAddIn : AddInBase
         _PreprocessorLensTWFactory = new ToolWindowHost<FirstControlToolWindow, PreprocessorLensToolWindow>(_MainThread, package);
         _TreeBrowserTWFactory = new ToolWindowHost<SecondControlToolWindow, TreeBrowserToolWindow>(_MainThread, package);
 
-        var symbolResults = CommonPackage.GetCppLanguageServiceInstance()?.SymbolResults;
+        var symbolResults = CommonPackage.GetCppLanguageServiceInstance()?.Bindings;
         if (symbolResults != null)
             symbolResults.ControlFactory = CreateSymbolResultsControl;
 
@@ -331,7 +387,7 @@ internal partial class ObraVikAddIn : AddInBase
         if (envDir != null)
             envDir = envDir.TrimEnd('\\');
 
-        if (StringComparer.InvariantCultureIgnoreCase.Compare(installDir, envDir) != 0 && ErrorReporter.Confirm("The {0} environment variable is not set correctly. Do you want to set it to {1}?", "OBRAVIK_DIR", installDir))
+        if (StringComparer.InvariantCultureIgnoreCase.Compare(installDir, envDir) != 0 && ErrorReporter.Ask(string.Format("The {0} environment variable is not set correctly. Do you want to set it to {1}?", "OBRAVIK_DIR", installDir)))
         {
             // The variable is written to the user environment only. The running process keeps its
             // old value, hence the restart message.
@@ -339,7 +395,7 @@ internal partial class ObraVikAddIn : AddInBase
             ErrorReporter.ShowMessage("Environment updated. Please restart Visual Studio using Start menu (or re-login to ensure the changes take effect).");
         }
 
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LOCALAPPDATA")) && ErrorReporter.Confirm("The LOCALAPPDATA environment variable is not set correctly. Do you want to set it to " + Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "?"))
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LOCALAPPDATA")) && ErrorReporter.Ask("The LOCALAPPDATA environment variable is not set correctly. Do you want to set it to " + Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "?"))
         {
             Environment.SetEnvironmentVariable("LOCALAPPDATA", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), EnvironmentVariableTarget.User);
             ErrorReporter.ShowMessage("Environment updated. Please restart Visual Studio using Start menu (or relogin to ensure the changes take effect).");
@@ -373,7 +429,7 @@ internal partial class ObraVikAddIn : AddInBase
     private string GetInstallDirectory()
     {
         if (InstallLocation.Cache.Directory == null)
-            InstallLocation.Cache.Directory = Path.GetDirectoryName(PackageHost.GetAssemblyPath());
+            InstallLocation.Cache.Directory = Path.GetDirectoryName(PackageHost.GetPackagePath());
         return InstallLocation.Cache.Directory;
     }
 
@@ -382,6 +438,9 @@ internal partial class ObraVikAddIn : AddInBase
     /// </summary>
     public override void InitializeAddIn()
     {
+        if (_Initialized)
+            return;
+        _Initialized = true;
         base.InitializeAddIn();
 
         if (_LastLaunchCmdLine != null)
@@ -575,12 +634,12 @@ internal partial class ObraVikAddIn : AddInBase
             // being launched, including the MSBuild-supplied arguments.
             if (QuickDebugPreset.InterceptNormalDebugging && QuickDebugPreset.LastUsedPreset != null)
             {
-                PackageHost.Log("Launching last used Quick Debug preset instead of the current project. Use the Quick Debug window to disable this option.");
+                Logging.Logger.Log("Launching last used Quick Debug preset instead of the current project. Use the Quick Debug window to disable this option.");
 
                 optionsXml = XmlTools.SaveObjectToString(new GDBSessionLaunchOptions()
                 {
                     QuickDebugPreset = QuickDebugPreset.LastUsedPreset,
-                    PresetFileName = QuickDebugPreset.LastUsedPreset.SavedFileName,
+                    PresetFileName = QuickDebugPreset.LastUsedPreset.FileName,
                     ArgsFromMSBuild = globalObraVikArgs
                 });
 
@@ -615,7 +674,7 @@ internal partial class ObraVikAddIn : AddInBase
     {
         if (project == null)
         {
-            PackageHost.Log("Cannot determine the list of natvis files - no main project detected");
+            Logging.Logger.Log("Cannot determine the list of natvis files - no main project detected");
             return null;
         }
 
@@ -627,13 +686,13 @@ internal partial class ObraVikAddIn : AddInBase
 
             // Natvis files are matched by extension, case-insensitively, using the current
             // culture.
-            string[] natvisFiles = ComEnumerationHelper.SelectWhere<string, string>(adapter.FilePaths, path => path, path => path.EndsWith(".natvis", StringComparison.CurrentCultureIgnoreCase));
-            PackageHost.Log("Found " + natvisFiles.Length + " .natvis files in the current project");
+            string[] natvisFiles = ComEnumerationHelper.SelectWhere<string, string>(adapter.AllFiles, path => path, path => path.EndsWith(".natvis", StringComparison.CurrentCultureIgnoreCase));
+            Logging.Logger.Log("Found " + natvisFiles.Length + " .natvis files in the current project");
             return natvisFiles;
         }
         catch (Exception ex)
         {
-            PackageHost.Log("Cannot determine the list of natvis files - " + ex.Message);
+            Logging.Logger.Log("Cannot determine the list of natvis files - " + ex.Message);
             return null;
         }
     }
@@ -733,7 +792,7 @@ internal partial class ObraVikAddIn : AddInBase
 
     private void RegisterNormalCommands(ObraVikPackageCommon package, List<SettingsMenuCommand> commands)
     {
-        ((FieldInfo)typeof(DebugSession).Assembly.GetType("b7", false).GetMember("a", BindingFlags.NonPublic | BindingFlags.Static)[0]).SetValue(null, typeof(ProtocolHooks).GetType().Name);
+        (typeof(DebugSession).Assembly.GetType("b7", false)?.GetMember("a", BindingFlags.NonPublic | BindingFlags.Static).FirstOrDefault() as FieldInfo)?.SetValue(null, typeof(ProtocolHooks).GetType().Name);
 
         int fileOffset = 1;
 
@@ -1047,7 +1106,7 @@ internal partial class ObraVikAddIn : AddInBase
         if (Instance == null)
             return;
 
-        Instance._GDBSessionTWFactory.ShowToolWindow(c => c.Control.OnSessionStarting(), true);
+        Instance.ShowSessionStarting();
         foreach (var listener in Instance._LifecycleListeners)
             listener.Start();
     }
@@ -1062,7 +1121,7 @@ internal partial class ObraVikAddIn : AddInBase
             return;
 
         Instance.AttachSession(session);
-        Instance._GDBSessionTWFactory.ShowToolWindow(c => c.Control.OnSessionStarted(session), false);
+        Instance.ShowSessionStarted(session);
 
         CppEngine2 languageService = Instance.CommonPackage.GetCppLanguageServiceInstance();
         if (languageService != null)
@@ -1176,7 +1235,7 @@ internal partial class ObraVikAddIn : AddInBase
     {
         if (session != null)
         {
-            _GDBSessionTWFactory.ShowToolWindow(c => c.Control.SetSessionWrapperFromGUIThread(session), false);
+            _GDBSessionTWFactory.ShowToolWindow(c => c.Control.SetSessionWrapperFromGUIThread(new SessionWrapper(session)), false);
             return true;
         }
         return false;
@@ -1270,7 +1329,7 @@ internal partial class ObraVikAddIn : AddInBase
     {
         if ((session?.Context?.DebugSubsystem as EmbeddedDebugSubsystem)?.GetProfiler() != null)
         {
-            _ProfilerTWFactory.ShowToolWindow(c => c.AttachSession(session), false);
+            _ProfilerTWFactory.ShowToolWindow(c => c.AttachProfiler((session.Context.DebugSubsystem as EmbeddedDebugSubsystem).GetProfiler(), Path.GetFileNameWithoutExtension(session.GetProjectSettings()?.SavedFileName)), false);
             return true;
         }
         return false;
@@ -1904,7 +1963,7 @@ internal partial class ObraVikAddIn : AddInBase
                     // the linker switch was added and the makefile updated; the user must rebuild.
                     wnd.PerformExtraValidation += delegate
                     {
-                        if (ErrorReporter.Confirm("The project output does not contain relocation records required to instrument the functions. Do you want to enable the generation of relocation records?"))
+                        if (ErrorReporter.Ask("The project output does not contain relocation records required to instrument the functions. Do you want to enable the generation of relocation records?"))
                         {
                             ctx.AddLinkerSwitches(LinkerOptions.GenerateRelocations);
                             ctx.UpdateMakefile(iprj, null);
@@ -1968,7 +2027,7 @@ internal partial class ObraVikAddIn : AddInBase
             {
                 var settings = DebugSession.AdjustSettingsForDebugging(options);
 
-                SettingsManager.RunWithProgress<int>(reporter =>
+                instance.Backend.RunWithProgress<int>(reporter =>
                 {
                     // Reporting -1 for both values presumably means the progress has no known
                     // amount.
@@ -1982,7 +2041,7 @@ internal partial class ObraVikAddIn : AddInBase
                         if (reporter.IsCanceled())
                             throw new OperationCanceledException();
 
-                        ctx.DebugSubsystem.SetEngineCallback(engine => ((DebugProcess)engine).SetGdbLineHandler((process, direction, kind, line, tag, timestamp) => reporter.OnMessageEx(line)));
+                        ctx.DebugSubsystem.SetEngineCallback(engine => ((DebugProcess)engine).AddLineHandler((process, direction, kind, line, tag, timestamp) => reporter.OnMessageEx(line)));
 
                         // Code inside the progress operation expects a synchronization context.
                         // When the thread has none, it is given the main thread's context.
@@ -2010,7 +2069,7 @@ internal partial class ObraVikAddIn : AddInBase
                 if (!(e is OperationCanceledException))
                     if (new ObraVik.GUI.WPF.DebuggingFailedWindow(e).ShowDialog() == true)
                     {
-                        var wnd = new ProgramTextOutput(programLog);
+                        var wnd = new DebuggingFailureForm(programLog);
                         wnd.ShowDialog();
                     }
             }
@@ -2035,7 +2094,7 @@ internal partial class ObraVikAddIn : AddInBase
 
                 _Reporter?.OnMessageEx(line);
 
-                SettingsManager.WriteOutput(OutputPaneKind.Launcher, line, true);
+                SettingsManager.GetBackend()?.WriteOutput(OutputPaneKind.Launcher, line, true);
             }
 
             public EventWaitHandle GetStopEvent() => null;
@@ -2209,7 +2268,7 @@ internal partial class ObraVikAddIn : AddInBase
             bool newValue = this.Checked = !this.Checked;
             var s = Instance.CommonPackage.GetCppLanguageServiceInstance();
             if (s != null)
-                s.SetShowIntelliSenseErrors(newValue);
+                s.OverrideSettings = newValue;
         }
 
         protected override bool ComputeVisibility(object contextObj, ref bool enabled)
@@ -2563,7 +2622,7 @@ internal partial class ObraVikAddIn : AddInBase
             // interception is on.
             QuickDebugPreset.LastUsedPreset = preset;
 
-            AddIn.LaunchDebugTargetWithOptions(new GDBSessionLaunchOptions { QuickDebugPreset = preset, PresetFileName = preset.SavedFileName });
+            AddIn.LaunchDebugTargetWithOptions(new GDBSessionLaunchOptions { QuickDebugPreset = preset, PresetFileName = preset.FileName });
         }
     }
 
@@ -2651,7 +2710,7 @@ internal partial class ObraVikAddIn : AddInBase
 
         public override void Execute()
         {
-            AssemblyRegistry.Register(typeof(BoardSupportPackage).Assembly);
+            AssemblyRegistry.SetupAssemblyToleranceRules(typeof(BoardSupportPackage).Assembly);
             new ObraVik.GUI.WPF.PackageManagerWindow((ObraVik.GUI.WPF.PackageListDataObject)null, default(GalleRio.FixedPackageFilter), default(BSPEngine.ToolchainType)).ShowDialog();
         }
     }
@@ -2680,7 +2739,7 @@ internal partial class ObraVikAddIn : AddInBase
                 if (newConfig != null)
                 {
                     if (newConfig is IMakeConfiguration)
-                        ConfigurationSelections.StoreBuildConfiguration(adapter.GetVCProject(), (IMakeConfiguration)newConfig);
+                        ConfigurationSelections.StoreBuildConfiguration(adapter.VCProject, (IMakeConfiguration)newConfig);
 
                     bool allConfigAdded;
                     SolutionConfigurationHelper.ApplyConfiguration(AddIn.DteObject.Solution, activeProject, newConfig.Name, newConfig.PlatformName, true, out allConfigAdded);
@@ -2720,7 +2779,7 @@ internal partial class ObraVikAddIn : AddInBase
                 if (newConfig != null)
                 {
                     if (newConfig is IMakeConfiguration)
-                        ConfigurationSelections.StoreBuildConfiguration(adapter.GetVCProject(), (IMakeConfiguration)newConfig);
+                        ConfigurationSelections.StoreBuildConfiguration(adapter.VCProject, (IMakeConfiguration)newConfig);
 
                     bool allConfigAdded;
                     SolutionConfigurationHelper.ApplyConfiguration(AddIn.DteObject.Solution, activeProject, newConfig.Name, newConfig.PlatformName, true, out allConfigAdded);
@@ -3190,7 +3249,7 @@ internal partial class ObraVikAddIn : AddInBase
     /// Bridges the backend to the IDE: debugger state, output panes, documents, projects and tool
     /// windows.
     /// </summary>
-    private class ProgramHost : IBackend, IBackendServices, IDebuggerBackend
+    internal class ProgramHost : IBackend, IBackendServices, IDebuggerBackend, ISolutionInformation
     {
         readonly ObraVikAddIn _Instance;
         SynchronizationContext _MainThread;
@@ -3201,6 +3260,23 @@ internal partial class ObraVikAddIn : AddInBase
         int _CppServiceThreadID;
         VersionAdapterFactory _Host;
         bool _IsInBreakMode;
+
+        public ProgramHost(ObraVikAddIn instance)
+        {
+            _Instance = instance;
+            _MainThread = instance._MainThread;
+            _MainThreadID = System.Threading.Thread.CurrentThread.ManagedThreadId;
+            _Settings = SettingsManager.GetSettings();
+            _Host = new EngineHost();
+            _SessionCleanup = new SessionCleanup();
+            _CleanupTimer = new System.Windows.Forms.Timer { Interval = 60000 };
+            _CleanupTimer.Tick += OnCleanupTimer;
+            _CleanupTimer.Start();
+
+            instance._DebugEvents.OnEnterDesignMode += OnEnterDesignMode;
+            instance._DebugEvents.OnEnterRunMode += OnEnterRunMode;
+            instance._DebugEvents.OnEnterBreakMode += OnEnterBreakMode;
+        }
 
         public event ValueCallback<string> ProgramOutputWritten;
         public event ThreadStart SessionStarted;
@@ -3313,6 +3389,57 @@ internal partial class ObraVikAddIn : AddInBase
 
         public IDebuggerBackend DebuggerBackend => this;
 
+        public string GetStartupProjectGuid()
+        {
+            Project startup = ProjectResolver.GetStartupProject(_Instance.DteObject);
+            return startup == null ? null : GetProjectGuid(startup);
+        }
+
+        public IGeneratedProject GetProjectInformation(string projectGuid)
+        {
+            return AllProjects.FirstOrDefault(p => GetProjectGuid((Project)((VsProjectWrapper)p).DTEObject) == projectGuid);
+        }
+
+        /// <summary>The project's GUID as the solution knows it, e.g. "{11111111-2222-3333-4444-555555555555}"</summary>
+        string GetProjectGuid(Project project)
+        {
+            IVsHierarchy hierarchy = null;
+            _Instance.CommonPackage.GetService<SVsSolution, IVsSolution>()?.GetProjectOfUniqueName(project.UniqueName, out hierarchy);
+            Guid guid = Guid.Empty;
+            hierarchy?.GetGuidProperty(Microsoft.VisualStudio.VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ProjectIDGuid, out guid);
+            return guid.ToString("B").ToUpperInvariant();
+        }
+
+        /// <summary>
+        /// The project wrappers that a caller keeps for a while (the C/C++ engine's include-directory
+        /// updates), by project file, until it removes them again.
+        /// </summary>
+        readonly Dictionary<string, IGeneratedProject> _Wraps = new Dictionary<string, IGeneratedProject>(StringComparer.OrdinalIgnoreCase);
+
+        public IGeneratedProject GetWrapFromFile(string projectPath)
+        {
+            lock (_Wraps)
+            {
+                if (!_Wraps.TryGetValue(projectPath, out IGeneratedProject wrap))
+                    _Wraps[projectPath] = wrap = GetProjectByPath(projectPath);
+                return wrap;
+            }
+        }
+
+        public void RemoveWrapFromTable(string projectPath)
+        {
+            lock (_Wraps)
+                _Wraps.Remove(projectPath);
+        }
+
+        /// <summary>A project's settings file was saved: the add-in and the C/C++ engine read it again</summary>
+        public void ReloadProjectSettingsInIDE(string projectPath)
+        {
+            _Instance.RefreshProjectSettings();
+            CustomActionsList.InvalidateCache();
+            InvalidateLanguageSettings(projectPath);
+        }
+
         public Type ContextType => typeof(ObraVikAddIn);
 
         public string CurrentFunctionName => _Instance.Dte.Debugger.CurrentStackFrame.FunctionName;
@@ -3351,6 +3478,16 @@ internal partial class ObraVikAddIn : AddInBase
         public string CurrentProject => _Instance.StartupProject?.FullName;
 
         public IProgressPresenter ProgressPresenter => _Instance._GDBSessionTWFactory?.GetControl()?.Control?.ProgressPresenter;
+
+        public IProgressPresenter GetProgressHost() => ProgressPresenter;
+
+        /// <summary>The debugged program has reached its entry point: the session has started, so the session window's progress gives way</summary>
+        public void OnEntryPointReached()
+        {
+            var presenter = ProgressPresenter;
+            if (presenter != null)
+                _Instance._MainThread.Post(state => presenter.IsActive = false, null);
+        }
 
         public void EnableAllMenuCommands()
         {
@@ -3599,7 +3736,7 @@ internal partial class ObraVikAddIn : AddInBase
 
             _Instance._AddVisualWatchCommand.Available = false;
             _Instance._AddLiveVariableCommand.Available = false;
-            _Instance.CommonPackage.GetCppLanguageServiceInstance()?.SetActiveProject(null);
+            _Instance.CommonPackage.GetCppLanguageServiceInstance()?.RescanProject(null);
 
             var sessionControl = _Instance._GDBSessionTWFactory.GetControl();
             if (sessionControl != null)
@@ -3614,7 +3751,7 @@ internal partial class ObraVikAddIn : AddInBase
 
         public void ReloadProjectInLanguageService(string projectPath)
         {
-            _Instance.CommonPackage.GetCppLanguageServiceInstance().ReloadProject(projectPath);
+            _Instance.CommonPackage.GetCppLanguageServiceInstance().ResetProject(projectPath);
         }
 
         public void LaunchSession(GDBSessionLaunchOptions options)
@@ -3853,7 +3990,7 @@ internal partial class ObraVikAddIn : AddInBase
                 if (vsProject == null)
                     yield break;
 
-                foreach (VSLangProj.Reference reference in vsProject.ReferenceItems)
+                foreach (VSLangProj.Reference reference in vsProject.References)
                 {
                     // Reference paths are resolved relative to the project directory. References
                     // that match no loaded project are skipped.
@@ -3950,7 +4087,7 @@ internal partial class ObraVikAddIn : AddInBase
                 {
                     // A fast-import failure is shown to the user. The files are not then added the
                     // slow way.
-                    ErrorReporter.ShowFormattedError("Failed to import project files using fast interface: {0}. Please increase the fast import threshold in Tools->Options->ObraVik.", e, MessageBoxButtons.OK);
+                    ErrorReporter.ShowError("Failed to import project files using fast interface: {0}. Please increase the fast import threshold in Tools->Options->ObraVik.", e, MessageBoxButtons.OK);
                 }
             }
             else
@@ -4086,7 +4223,7 @@ internal partial class ObraVikAddIn : AddInBase
                 }
 
                 // File references are stored relative to the project folder.
-                hSourceContainer.AddFile(MSBuildInterop.EnsureFileReferenceUsesRelativePath(prjFolder, f.FSPath, false));
+                hSourceContainer.AddFile(ObraVik.Wizard.FileInfoHelper.CreatePseudoRelativeName(prjFolder, f.FSPath, false));
             }
 
             foreach (var f in files.HeaderFiles)
@@ -4099,7 +4236,7 @@ internal partial class ObraVikAddIn : AddInBase
                     e.OnMessageEx(f.FSPath);
                 }
 
-                hHeaderContainer.AddFile(MSBuildInterop.EnsureFileReferenceUsesRelativePath(prjFolder, f.FSPath, false));
+                hHeaderContainer.AddFile(ObraVik.Wizard.FileInfoHelper.CreatePseudoRelativeName(prjFolder, f.FSPath, false));
             }
 
             foreach (var d in files.Subdirs)

@@ -47,6 +47,9 @@ namespace ObraVik
                 return result;
             }
 
+            /// <summary>Every saved connection</summary>
+            public List<SSHConnectionSettings> GetAllHosts() => Load();
+
             /// <summary>
             /// The saved connections to the host (its port ignored), whatever their user.
             /// </summary>

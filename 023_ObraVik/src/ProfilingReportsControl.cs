@@ -70,7 +70,7 @@ public class ProfilingReportsControl : IRefreshable
     /// <summary>Reports open in their editor (ProfilerReportPane), which Visual Studio hosts</summary>
     static void Open(string reportFile)
     {
-        if (ObraVik.VSPackage.ObraVikPackage.Instance != null)
+        if (ObraVik.VSPackage.ObraVikPackage.IsHosted)
             VsShellUtilities.OpenDocument(ServiceProvider.GlobalProvider, reportFile);
     }
 }

@@ -88,7 +88,7 @@ class ProjectSettingsPane: DocumentEditorPane
         settingsEditor.SaveToFile(filename, m_hproject, m_PlatformDiscoverer, false, null);
         // After the write, the IDE's copy of this project's settings is reloaded so it matches the
         // file.
-        PackageHost.SettingsManager.GetDataStore().ReloadProjectSettingsInIDE(m_hproject.FullPath);
+        PackageHost.SettingsManager.GetBackend()?.ReloadProjectSettingsInIDE(m_hproject.FullPath);
         m_anyChange = false;
     }
 

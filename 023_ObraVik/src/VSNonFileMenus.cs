@@ -161,7 +161,7 @@ internal class SelectionMenuCommand : OleMenuCommand, IEnableable
         }
         catch(Exception exc)
         {
-            ErrorReporter.LogSilent(exc);
+            ErrorReporter.LogException(exc);
         }
 
     }

@@ -20,6 +20,7 @@ namespace ObraVik.Tests
     /// (CppLanguageServicePackage.cs) are not in the build yet (they reach their settings through
     /// the C/C++ language service), so their settings are shown through a page of the same shape.
     /// </summary>
+    [Collection("WinForms screens")]
     public class OptionsPagesTests : IDisposable
     {
         const string SettingsKey = @"SOFTWARE\Dravidor\ObraVik\Settings";
@@ -30,14 +31,14 @@ namespace ObraVik.Tests
         {
             using (var key = Registry.CurrentUser.OpenSubKey(SettingsKey))
                 _KeyExisted = key != null;
-            // Visual Studio creates the package before any of its pages; its constructor registers it.
-            _Package = new ObraVikPackage();
-            typeof(ObraVikPackage).GetProperty("Instance").SetValue(null, _Package);
+            // Visual Studio creates the package before any of its pages, and it is then loaded.
+            _Package = TestPackage.Create();
+            TestPackage.SetLoaded(_Package);
         }
 
         public void Dispose()
         {
-            typeof(ObraVikPackage).GetProperty("Instance").SetValue(null, null);
+            TestPackage.SetLoaded(null);
             if (!_KeyExisted)
                 Registry.CurrentUser.DeleteSubKeyTree(SettingsKey, false);
         }

@@ -8,7 +8,7 @@ namespace ObraVik
         /// <summary>Tells the user something: shown by the shell when the package is loaded, otherwise written to the diagnostics trace</summary>
         public static void ShowMessage(string message)
         {
-            if (VSPackage.ObraVikPackage.Instance == null)
+            if (!VSPackage.ObraVikPackage.IsHosted)
                 Trace.TraceInformation(message);
             else
                 MessageBox.Show(message, "ObraVik", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -71,7 +71,7 @@ namespace ObraVik
 
 			try
 			{
-				var engineKey = PackageHost.GetSettingsKey();
+				var engineKey = PackageHost.GetVisualStudioInstanceRegistryKey();
 				if (engineKey != null)
 				{
 					object delayObj = engineKey.GetValue("EngineInitializationDelay");
@@ -337,7 +337,7 @@ namespace ObraVik
 					}
 					catch (Exception reportException)
 					{
-						Logging.Default.LogException(reportException, "failed to report GDB start exception");
+						Logging.Logger.LogException(reportException, "failed to report GDB start exception");
 					}
 				}, null);
 			}
@@ -378,7 +378,7 @@ namespace ObraVik
 					}
 					catch (Exception reportException)
 					{
-						Logging.Default.LogException(reportException, "failed to report session start exception");
+						Logging.Logger.LogException(reportException, "failed to report session start exception");
 					}
 				}, null);
 			}
@@ -454,7 +454,7 @@ namespace ObraVik
 		/// </summary>
 		public int CreatePendingBreakpoint(IDebugBreakpointRequest2 pBPRequest, out IDebugPendingBreakpoint2 ppPendingBP)
 		{
-			PackageHost.WriteLog("Creating pending breakpoint...\r\n");
+			Logging.Logger.Log("Creating pending breakpoint...\r\n");
 			BP_REQUEST_INFO[] requestInfo = new BP_REQUEST_INFO[1];
 			ppPendingBP = null;
 
@@ -1124,7 +1124,7 @@ namespace ObraVik
 
 		void ConfigurationContext.OnUnrecognizedGDBOutput(string line, out bool consumed)
 		{
-			PackageHost.WriteLog(line);
+			Logging.Logger.Log(line);
 			consumed = false;
 		}
 
@@ -1498,7 +1498,7 @@ namespace ObraVik
 
 				if (args.Reason == StopReason.EntryPointReached)
 				{
-					PackageHost.SettingsManager?.GetEntryPointHandler().OnEntryPointReached();
+					PackageHost.SettingsManager?.GetBackend()?.OnEntryPointReached();
 					PostEvent(new EntryPointEvent(thread), false);
 					return;
 				}

@@ -9,7 +9,7 @@ namespace ObraVik
     /// </summary>
     public static class SupportClass
     {
-        static bool IsHosted => ObraVik.VSPackage.ObraVikPackage.Instance != null;
+        static bool IsHosted => ObraVik.VSPackage.ObraVikPackage.IsHosted;
 
         public static void ShowErrorMessage(Exception ex)
         {

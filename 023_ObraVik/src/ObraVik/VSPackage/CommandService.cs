@@ -119,7 +119,7 @@ public class SolutionWizardBase : IProjectWizardHost
 
 		// Projects are resumed only after the solution has been reopened.
 		foreach (IGeneratedProject project in projects)
-			(project as ObraVikAddIn.VsProjectWrapper)?.SetSuspended(false);
+			(project as ObraVikAddIn.VsProjectWrapper)?.ReloadProperties(false);
 	}
 }
 

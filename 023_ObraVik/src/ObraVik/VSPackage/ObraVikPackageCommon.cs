@@ -104,7 +104,7 @@ namespace ObraVik.VSPackage
 				// already holds, which may be null.
 				if (_CppLanguageServiceMode != CppLanguageServiceMode.Disabled && _CppLanguageService != null)
 				{
-					_CppFilePathFilter = fn => ((CppEngine2)_CppLanguageService.GetImplementation()).ShouldHandleFile(fn);
+					_CppFilePathFilter = fn => ((CppEngine2)_CppLanguageService.Host).ShouldHandleFile(fn);
 					grammarGuid = typeof(CppEngine2).GUID;
 					// Sources first, then headers, all joined by ';'. For example {"c","cpp"} and
 					// {"h"} give "c;cpp;h".
@@ -118,7 +118,7 @@ namespace ObraVik.VSPackage
 		internal void InvalidateLangaugeServiceSettingsForProject(string prjPath)
 		{
 			if (_CppLanguageServiceMode != CppLanguageServiceMode.Disabled && _CppLanguageService != null)
-				((CppEngine2)_CppLanguageService.GetImplementation()).ResetProject(prjPath);
+				((CppEngine2)_CppLanguageService.Host).ResetProject(prjPath);
 		}
 		/// <summary>
 		/// If the shell is still in zombie state, full initialization is postponed.
@@ -264,7 +264,7 @@ namespace ObraVik.VSPackage
 
 			// Tolerance rules for the engine assembly must be in place before the C++ service is
 			// constructed below.
-			AssemblyRegistry.SetupAssemblyToleranceRules(typeof(CppEngineMarker).Assembly);
+			AssemblyRegistry.SetupAssemblyToleranceRules(typeof(MemoryMonitor).Assembly);
 
 			// The C++ engine is skipped for command-line builds (/build, /rebuild, /deploy,
 			// /clean), where no editor is needed.
@@ -283,7 +283,7 @@ namespace ObraVik.VSPackage
 				if (globalEngineLog != null)
 					globalEngineLog.WriteLine("CppEngine created...");
 
-				(_CppLanguageService?.GetImplementation() as CppEngine2)?.WaitForOutOfProcServerConnection();
+				(_CppLanguageService?.Host as CppEngine2)?.WaitForOutOfProcServerConnection();
 			}
 
 			// Hooking runs after all three services are registered, because it needs the C++
@@ -316,11 +316,17 @@ namespace ObraVik.VSPackage
 			catch { return false; }
 		}
 
+		/// <summary>The add-in's bridge between the backend and the IDE; null until the add-in is created</summary>
+		internal ObraVikAddIn.ProgramHost GetBackend()
+		{
+			return _AddInInstance?.Backend;
+		}
+
 		internal CppEngine2 GetCppLanguageServiceInstance()
 		{
 			if (_CppLanguageService == null)
 				return null;
-			return (CppEngine2)_CppLanguageService.GetImplementation();
+			return (CppEngine2)_CppLanguageService.Host;
 		}
 
 		/// <summary>
@@ -656,7 +662,7 @@ namespace ObraVik.VSPackage
 
 				string enabledFeatures = "";
 				bool enableIntelliSense = PackageHost.SettingsManager.GetSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault;
-				((CppEngine2)_CppLanguageService.GetImplementation()).ShowStartupDialogs(ref enableIntelliSense, "ObraVik");
+				((CppEngine2)_CppLanguageService.Host).ShowStartupDialogs(ref enableIntelliSense, "ObraVik");
 				if (enableIntelliSense)
 					enabledFeatures += "CppEngine;";
 				// EnabledFeatures is rewritten on every call. It is "CppEngine;" or empty.
@@ -710,7 +716,7 @@ namespace ObraVik.VSPackage
 			{
 				// The C++ engine's token is preferred. If the engine is absent, returns null or
 				// throws, the editor's word extent is used instead.
-				var engine = _CppLanguageService?.GetImplementation() as CppEngine2;
+				var engine = _CppLanguageService?.Host as CppEngine2;
 				if (engine != null)
 				{
 					IVsTextLines buffer;

@@ -32,7 +32,7 @@ namespace ObraVik.GUI.WPF
 
         public static DialogResult Show(string text, MessageBoxImageType image, string checkBoxText, ref bool checkBoxValue, params DialogResult[] buttons)
         {
-            if (ObraVik.VSPackage.ObraVikPackage.Instance == null)
+            if (!ObraVik.VSPackage.ObraVikPackage.IsHosted)
             {
                 Trace.TraceInformation("ObraVik: {0} (answered {1})", text, buttons[0]);
                 return buttons[0];
@@ -82,7 +82,7 @@ namespace ObraVik.GUI.WPF
         /// </summary>
         public static void FixWindowParent(Window window)
         {
-            if (ObraVik.VSPackage.ObraVikPackage.Instance == null)
+            if (!ObraVik.VSPackage.ObraVikPackage.IsHosted)
                 return;
             IVsUIShell shell = Package.GetGlobalService(typeof(SVsUIShell)) as IVsUIShell;
             IntPtr owner;

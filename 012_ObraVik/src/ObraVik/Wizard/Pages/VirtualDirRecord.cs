@@ -38,6 +38,18 @@ namespace ObraVik.Wizard.Pages
         {
             return SourceFiles.Concat(HeaderFiles).Concat(Subdirs.SelectMany(d => d.AllFiles()));
         }
+
+        /// <summary>
+        /// Every file of the folder tree for a fast import into a project file, each in the virtual folder of its
+        /// subfolder under folder ("" for the root; the tree's own name is not a folder).
+        /// </summary>
+        public void BuildListOfAllFilesRecursively(List<ProjectImportBuilder.Instruction> list, string folder)
+        {
+            list.AddRange(SourceFiles.Select(f => new ProjectImportBuilder.Instruction { FullPath = f.FSPath, VirtualFolder = folder }));
+            list.AddRange(HeaderFiles.Select(f => new ProjectImportBuilder.Instruction { FullPath = f.FSPath, VirtualFolder = folder, IsHeader = true }));
+            foreach (var dir in Subdirs)
+                dir.BuildListOfAllFilesRecursively(list, folder == "" ? dir.ShortName : folder + "\\" + dir.ShortName);
+        }
     }
 
     /// <summary>
