@@ -209,23 +209,17 @@ namespace ObraVik.Tests
         {
             var engine = CreateEngine();
             var host = new DebuggerHost(engine);
-            var log = new StringWriter();
-            var listener = new TextWriterTraceListener(log);
-            Trace.Listeners.Add(listener);
-            try
-            {
-                string missing = Path.Combine(_Dir, "missing");
-                Assert.Equal(0, engine.LaunchSuspended(null, AddPort(host), missing, null, _Dir, null, LaunchOptions(missing), 0, 0, 0, 0, host, out IDebugProcess2 process));
-                Assert.Equal(0, engine.ResumeProcess(process));
-                host.WaitFor<IDebugProgramDestroyEvent2>();
-            }
-            finally
-            {
-                Trace.Listeners.Remove(listener);
-            }
-            // The engine reports the failure (to the log: Visual Studio does not show it here) and ends the session.
-            Assert.Contains("Failed to start the debugging session: ", log.ToString());
-            Assert.Contains(Path.Combine(_Dir, "missing") + ": No such file or directory", log.ToString());
+            string missing = Path.Combine(_Dir, "missing");
+            Assert.Equal(0, engine.LaunchSuspended(null, AddPort(host), missing, null, _Dir, null, LaunchOptions(missing), 0, 0, 0, 0, host, out IDebugProcess2 process));
+            Assert.Equal(0, engine.ResumeProcess(process));
+
+            // The engine tells the debugger the failure (its output shows it), then ends the session.
+            var error = host.WaitFor<IDebugMessageEvent2>();
+            var type = new enum_MESSAGETYPE[1];
+            Assert.Equal(0, error.GetMessage(type, out string message, out _, out _, out _));
+            Assert.StartsWith("Failed to start the debugging session: ", message);
+            Assert.Contains(missing + ": No such file or directory", message);
+            host.WaitFor<IDebugProgramDestroyEvent2>();
         }
     
         /// <summary>The local gdb's port (a toolchain's gdb.exe): the Attach dialog lists this machine's processes through it</summary>

@@ -386,8 +386,8 @@ namespace ObraVik
 
 		/// <summary>
 		/// Runs on the engine thread. A cancelled start only logs the exception and ends the
-		/// session. Other failures offer a diagnostics form whose command log has the exception
-		/// text appended, one line per entry.
+		/// session. Other failures are sent to the debugger's output (a message event) and offer a
+		/// diagnostics form whose command log has the exception text appended, one line per entry.
 		/// </summary>
 		private void ReportInitializationFailure(DebugSessionBase sender, Exception e)
 		{
@@ -397,6 +397,8 @@ namespace ObraVik
 
 			if (!(e is OperationCanceledException))
 			{
+				PostEvent(new MessageEvent(sender) { message = "Failed to start the debugging session: " + e.Message + "\n" }, true);
+
 				bool startAgain = new DebuggingFailedWindow(e).ShowDialog() == true;
 
 				if (startAgain)
