@@ -188,18 +188,18 @@ internal class ProcessAttachSession : SessionBase
 	string processName;
 	int processId;
 	ProcessListHost hostContext;
-	string commandLine;
-	string displayName;
-	string sourcePath;
+	string userName;
+	string title;
+	string architecture;
 
-	public ProcessAttachSession(ProcessListHost p_host, string p_process_name, int p_PID, string p_command_line, string p_display_name = null, string p_source_path = null) : base(p_host)
+	public ProcessAttachSession(ProcessListHost p_host, string p_process_name, int p_PID, string p_architecture, string p_user_name = null, string p_title = null) : base(p_host)
 	{
 		this.processName = p_process_name;
 		this.processId = p_PID;
 		this.hostContext = p_host;
-		this.commandLine = p_command_line;
-		this.displayName = p_display_name;
-		this.sourcePath = p_source_path;
+		this.userName = p_user_name;
+		this.title = p_title;
+		this.architecture = p_architecture;
 		ProcessInfo = new EngineCore.LaunchSettings() { ExecutablePath = p_process_name, ProcessId = p_PID };
 	}
 
@@ -215,7 +215,7 @@ internal class ProcessAttachSession : SessionBase
 	{
 		get
 		{
-			return commandLine;
+			return userName;
 		}
 	}
 
@@ -223,7 +223,7 @@ internal class ProcessAttachSession : SessionBase
 	{
 		get
 		{
-			return sourcePath;
+			return architecture;
 		}
 	}
 
@@ -231,7 +231,7 @@ internal class ProcessAttachSession : SessionBase
 	{
 		if (gnType == enum_GETNAME_TYPE.GN_TITLE)
 		{
-			pbstrName = displayName;
+			pbstrName = title;
 			return VSConstants.S_OK;
 		}
 		return base.GetName(gnType, out pbstrName);

@@ -8,8 +8,8 @@ using ObraVik;
 /// </summary>
 class RemoteProcessLister
 {
-	/// <summary>shell: the login shell of the process's user (null when it is not known)</summary>
-	public delegate void ProcessCallback(string commandLine, int processId, string userName, string shell);
+	/// <summary>title: the process's window title (null: these processes have none)</summary>
+	public delegate void ProcessCallback(string commandLine, int processId, string userName, string title);
 
 	readonly LinuxTarget _Connection;
 
