@@ -54,9 +54,9 @@ namespace ObraVik.Tests
             TestPackage.SetLoaded(null);
         }
 
-        ObraVikAddIn CreateAddIn()
+        ObraVikAddIn CreateAddIn(Mock<DTE> dte = null)
         {
-            var dte = new Mock<DTE>();
+            dte = dte ?? new Mock<DTE>();
             dte.Setup(d => d.Version).Returns("17.0");
             var addIn = (ObraVikAddIn)FormatterServices.GetUninitializedObject(typeof(ObraVikAddIn));
             typeof(AddInBase).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(DTE), typeof(ObraVikPackageCommon) }, null).Invoke(addIn, new object[] { dte.Object, _Package });
@@ -133,6 +133,76 @@ namespace ObraVik.Tests
                 instance.SetValue(null, null);
             }
             Assert.Equal(5, System.Text.RegularExpressions.Regex.Matches(log.ToString(), "Your trial has expired").Count);
+        }
+
+        /// <summary>
+        /// The .vgdbsettings editor's document (ProjectSettingsPane). Its factory makes it with MPF's service provider,
+        /// whose GetService needs WPF, which Mono lacks: here the pane gets Visual Studio's automation object from the
+        /// test. It opens the settings of the solution's project configuration that uses the file, and saves them back.
+        /// </summary>
+        [Fact]
+        public void TheSettingsEditorOpensTheSettingsOfTheConfigurationThatUsesTheFile()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ObraVikSettingsPane-" + Guid.NewGuid().ToString("N"));
+            string file = Path.Combine(dir, "App-Debug.vgdbsettings");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "App.vcxproj"), "<Project/>");
+            new ObraVikProjectSettings2
+            {
+                ConfigurationName = "Debug",
+                Project = new ObraVik.Backend.Subsystems.Project.LinuxProjectSubsystemSettings(),
+                Build = new ObraVik.Backend.Subsystems.Build.BasicCustomBuildSubsystemSettings { AbsoluteTargetPath = "$(SourceDir)/app" },
+                Debug = new ObraVik.Backend.Subsystems.Debugging.RemoteDebugSubsystemSettings(),
+            }.SaveAsOrThrow(file);
+            var project = PackageTests.VcProject(Path.Combine(dir, "App.vcxproj"), PackageTests.VcConfiguration("Debug|Win32", Microsoft.VisualStudio.VCProjectEngine.ConfigurationTypes.typeApplication, new Dictionary<string, string> { { "$(ObraVikSettingsFile)", "App-Debug.vgdbsettings" } }));
+            // The solution's projects and the project's configurations, as Visual Studio's automation lists them.
+            var dte = Mock.Get(project.Object.DTE);
+            var projects = new Mock<Projects>();
+            projects.SetupGet(p => p.Count).Returns(1);
+            projects.Setup(p => p.Item(1)).Returns(project.Object);
+            Mock.Get(dte.Object.Solution).SetupGet(s => s.Projects).Returns(projects.Object);
+            var configuration = new Mock<Configuration>();
+            configuration.SetupGet(c => c.ConfigurationName).Returns("Debug");
+            configuration.SetupGet(c => c.PlatformName).Returns("Win32");
+            var configurations = new Mock<ConfigurationManager>();
+            configurations.SetupGet(c => c.Count).Returns(1);
+            configurations.Setup(c => c.Item(1, "")).Returns(configuration.Object);
+            project.SetupGet(p => p.ConfigurationManager).Returns(configurations.Object);
+            var services = new Mock<IServiceProvider>();
+            services.Setup(s => s.GetService(typeof(DTE))).Returns(dte.Object);
+
+            var instance = typeof(ObraVikAddIn).GetField("Instance", BindingFlags.Static | BindingFlags.NonPublic);
+            instance.SetValue(null, CreateAddIn(dte));
+            try
+            {
+                var pane = new ProjectSettingsPane(services.Object);
+                using (var form = new System.Windows.Forms.Form())
+                {
+                    var editor = (ProjectSettingsControl)pane.Window;
+                    form.Controls.Add(editor);
+                    form.Show();
+
+                    // A file that no configuration of the solution uses does not open.
+                    Assert.NotEqual(0, pane.LoadDocData(Path.Combine(dir, "Other.vgdbsettings")));
+                    Assert.Equal(0, pane.LoadDocData(file));
+                    System.Windows.Forms.Application.DoEvents();
+                    Assert.Contains(editor.Controls.OfType<System.Windows.Forms.Label>(), l => l.Text == "Debug|Win32");
+                    pane.GetCurFile(out string current, out _);
+                    Assert.Equal(file, current);
+                    pane.IsDocDataDirty(out int dirty);
+                    Assert.Equal(0, dirty);
+
+                    File.Delete(file);
+                    Assert.Equal(0, pane.SaveDocData(Microsoft.VisualStudio.Shell.Interop.VSSAVEFLAGS.VSSAVE_Save, out string saved, out _));
+                    Assert.Equal(file, saved);
+                    Assert.Equal("Debug", ProjectSettingsLoader.Load(new ProjectSettingsFileInfo(file, null), false).ConfigurationName);
+                }
+            }
+            finally
+            {
+                instance.SetValue(null, null);
+                Directory.Delete(dir, true);
+            }
         }
     }
 }

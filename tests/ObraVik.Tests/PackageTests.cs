@@ -122,7 +122,7 @@ namespace ObraVik.Tests
 
         // A Visual C++ project as Visual Studio's automation hands it out: its solution context is
         // Debug|Win32, its configurations answer macros from the given table.
-        static Mock<Project> VcProject(string path, params Mock<VCConfiguration>[] configurations)
+        internal static Mock<Project> VcProject(string path, params Mock<VCConfiguration>[] configurations)
         {
             var filters = new Mock<IVCCollection>();
             filters.Setup(f => f.GetEnumerator()).Returns(() => new object[0].GetEnumerator());
@@ -153,7 +153,7 @@ namespace ObraVik.Tests
             return project;
         }
 
-        static Mock<VCConfiguration> VcConfiguration(string name, ConfigurationTypes type, Dictionary<string, string> macros, string makeOutput = null)
+        internal static Mock<VCConfiguration> VcConfiguration(string name, ConfigurationTypes type, Dictionary<string, string> macros, string makeOutput = null)
         {
             var makeTool = new Mock<VCNMakeTool>();
             makeTool.SetupGet(t => t.Output).Returns(makeOutput);
