@@ -746,19 +746,40 @@ internal class ParseContext : IUniversalSmartTagManager, ITextViewFilter
 	}
 
 	/// <summary>
-	/// Whether the view offers a hooked command. The service takes over none of them (Code Map,
-	/// symbol search, reformat), so the host reports their state as it would without it.
+	/// Whether the service takes over a hooked command of the view: Code Map and the symbol search
+	/// (RegisterCodeMap runs them); reformatting is left to the host, as the service gives no edits
+	/// (GetTaggedSpans).
 	/// </summary>
 	public bool ShouldSuppressCommand(HookedVSCommand command, IVsTextView view, CompletionContext source)
 	{
-		return false;
+		return command != HookedVSCommand.Reformat;
 	}
 
 	/// <summary>
-	/// A hooked command was run in the view; none is taken over (ShouldSuppressCommand).
+	/// A hooked command was run in the view, on the symbol the engine finds under the caret: Code
+	/// Map opens the project's code map (Visual Studio's, when it has one), puts the symbol on it
+	/// and marks it as the entity at the cursor; the symbol search lists the symbol's references
+	/// through the engine's own search (Find Symbol Results).
 	/// </summary>
 	public void RegisterCodeMap(HookedVSCommand command, IVsTextView view, CompletionContext source, ICodeMapProvider map)
 	{
+		int line, column;
+		if (ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
+			return;
+		SourceFileManager.SymbolEntry[] symbols = FindSymbolsAt(new TextPoint(line, column), CompletionMode.TokenKind.Identifier, null, false, ScanMode.Default, ScanOptions.None, true, SymbolLookupMode.Normal);
+		MethodSignature symbol = symbols != null && symbols.Length > 0 ? symbols[0].Info : null;
+		if (command == HookedVSCommand.SymbolSearch && symbol != null)
+			Navigate(symbol, ParseResult.NavigationKind.References);
+		else if (command == HookedVSCommand.CodeMap && map != null)
+		{
+			ICodeMapWindow window = map.CreateOrGetCodeMapForCurrentProject();
+			if (symbol == null)
+				return;
+			IOwnedCodeMapTransaction transaction = window.BeginTransaction();
+			CodeMapCommandProvider.GetOrCreateNode(transaction, symbol.ToSearchOptions(), CodeMapCommandProvider.ToNodeType(symbol.Kind), Engine.Settings.CodeMap.StripScopeFromNodeNames);
+			transaction.Complete();
+			map.SetEntityAtCursorLocation(symbol.Id);
+		}
 	}
 
 	/// <summary>
