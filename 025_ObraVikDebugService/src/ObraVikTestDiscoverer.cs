@@ -37,11 +37,11 @@ public class ObraVikTestDiscoverer : ITestContainerDiscoverer
         {
             var containers = new List<ITestContainer>();
             var startTime = DateTime.Now;
-            foreach (TestProject project in ProjectCatalog.Instance.GetCurrent().GetAllProjects())
+            foreach (ObraVikAddIn.VsProjectWrapper project in PackageHost.SettingsManager.GetBackend().AllProjects)
             {
                 try
                 {
-                    using (var exePath = TestContainer.LoadFromSettingsFile(project.GetProjectInfo().SettingsFile, true))
+                    using (var exePath = TestContainer.LoadFromSettingsFile(project.GetSettingsFileInfo().SettingsFile, true))
                     {
                         if (exePath == null)
                             continue;
@@ -52,7 +52,7 @@ public class ObraVikTestDiscoverer : ITestContainerDiscoverer
                             // written to the mapping file, which then serves as the container
                             // source.
                             var settingsLocator = $"{exePath.SettingsFile}\n{exePath.GetProjectGuid()}";
-                            mappingFile = SysPath.Combine(exePath.GetObjDir(), $"{project.GetID()}.vgdbtestcontainer");
+                            mappingFile = SysPath.Combine(exePath.GetObjDir(), $"{project.ProjectName}.vgdbtestcontainer");
 
                             // Rewritten only when missing or different, so an unchanged file keeps
                             // its timestamp across repeated discovery.
@@ -69,7 +69,7 @@ public class ObraVikTestDiscoverer : ITestContainerDiscoverer
                 }
                 catch (Exception ex)
                 {
-                    Logging.Logger.LogException(ex, $"Test dicovery for {project.GetName()} failed");
+                    Logging.Logger.LogException(ex, $"Test dicovery for {project.ProjectName} failed");
                 }
             }
 

@@ -1,19 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using BSPEngine;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Adapter;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Logging;
+using Microsoft.VisualStudio.TestWindow.Extensibility;
+using Moq;
 using ObraVik;
 using ObraVik.TestEngine;
 using ObraVikTestExtensionShared;
-using TestTestDiscoverer;
 using Xunit;
 
 namespace ObraVik.Tests
@@ -22,6 +26,7 @@ namespace ObraVik.Tests
     /// The test platform adapter on a small C test program (TestAdapterData/SampleTests.c, built here
     /// with gcc) that a .vgdbsettings describes, its test framework in the project's TestFramework folder.
     /// </summary>
+    [Collection("WinForms screens")]
     public class TestAdapterTests : IDisposable
     {
         readonly string _Dir = Path.Combine(Path.GetTempPath(), "ObraVikTestAdapter-" + Guid.NewGuid().ToString("N"));
@@ -69,8 +74,70 @@ namespace ObraVik.Tests
         List<TestCase> Discover(string source)
         {
             var recorder = new Recorder();
-            new ObraVikTestDiscoverer().DiscoverTests(new[] { source }, null, recorder, recorder);
+            new TestTestDiscoverer.ObraVikTestDiscoverer().DiscoverTests(new[] { source }, null, recorder, recorder);
             return recorder.Discovered;
+        }
+
+        /// <summary>
+        /// Test Explorer creates the package's container discoverer through MEF and lists the containers of the open
+        /// solution: here one project, the sample's, whose settings name its test framework. Each container's file
+        /// goes to the adapter above; after a build, Test Explorer is told to list them again.
+        /// </summary>
+        [Fact]
+        public void TestExplorerListsTheTestContainersOfTheSolutionsProjects()
+        {
+            var dte = new Mock<EnvDTE.DTE>();
+            var project = new Mock<EnvDTE.Project>();
+            project.SetupGet(p => p.Kind).Returns("{8BC9CEB8-8B4A-11D0-8D11-00A0C91BC942}");
+            project.SetupGet(p => p.FullName).Returns(Path.Combine(_Dir, "SampleTests.vcxproj"));
+            project.SetupGet(p => p.UniqueName).Returns("SampleTests.vcxproj");
+            project.SetupGet(p => p.Name).Returns("SampleTests");
+            project.SetupGet(p => p.DTE).Returns(dte.Object);
+            var context = new Mock<EnvDTE.SolutionContext>();
+            context.SetupGet(c => c.ConfigurationName).Returns("Debug");
+            context.SetupGet(c => c.PlatformName).Returns("Win32");
+            dte.Setup(d => d.Solution.Projects.Count).Returns(1);
+            dte.Setup(d => d.Solution.Projects.Item(1)).Returns(project.Object);
+            dte.Setup(d => d.Solution.SolutionBuild.ActiveConfiguration.SolutionContexts.Item("SampleTests.vcxproj")).Returns(context.Object);
+            var buildEvents = new Mock<EnvDTE.BuildEvents>();
+            dte.Setup(d => d.Events.BuildEvents).Returns(buildEvents.Object);
+            dte.Setup(d => d.Events.DebuggerEvents).Returns(new Mock<EnvDTE.DebuggerEvents>().Object);
+
+            // The package and its add-in as Visual Studio's start-up leaves them (their constructors need WPF).
+            var package = TestPackage.Create();
+            TestPackage.SetLoaded(package);
+            var addIn = (ObraVikAddIn)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(ObraVikAddIn));
+            typeof(AddInBase).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(EnvDTE.DTE), typeof(ObraVik.VSPackage.ObraVikPackageCommon) }, null).Invoke(addIn, new object[] { dte.Object, package });
+            typeof(ObraVikAddIn).GetField("_DebugEvents", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(addIn, dte.Object.Events.DebuggerEvents);
+            typeof(ObraVikAddIn).GetField("Backend", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(addIn, new ObraVikAddIn.ProgramHost(addIn));
+            typeof(ObraVik.VSPackage.ObraVikPackageCommon).GetField("_AddInInstance", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(package, addIn);
+            try
+            {
+                var services = new Mock<Microsoft.VisualStudio.Shell.SVsServiceProvider>();
+                services.As<IServiceProvider>().Setup(s => s.GetService(typeof(EnvDTE.DTE))).Returns(dte.Object);
+                var mef = new CompositionContainer(new TypeCatalog(typeof(global::ObraVikTestDiscoverer)));
+                mef.ComposeExportedValue(services.Object);
+                var discoverer = mef.GetExportedValue<ITestContainerDiscoverer>();
+
+                var container = discoverer.TestContainers.Single();
+                Assert.Equal(Path.Combine(_Dir, "obj", "Debug", "SampleTests.vgdbtestcontainer"), container.Source);
+                Assert.Equal(new[] { _Settings, "6f1c2b7a-3d4e-4a5b-8c9d-0e1f2a3b4c5d" }, File.ReadAllLines(container.Source));
+                Assert.Equal(new[] { GDBDebugEngine.engineId }, container.DebugEngines);
+                Assert.Equal(new Uri("executor://ObraVik/TestRunner"), discoverer.ExecutorUri);
+                Assert.Equal(new[] { "Addition", "Crash", "Subtraction", "Warning" }, Discover(container.Source).Select(t => t.FullyQualifiedName).OrderBy(n => n));
+
+                bool updated = false;
+                discoverer.TestContainersUpdated += (s, e) => updated = true;
+                buildEvents.Raise(b => b.OnBuildDone += null, EnvDTE.vsBuildScope.vsBuildScopeSolution, EnvDTE.vsBuildAction.vsBuildActionClean);
+                Assert.True(updated);
+                // Cleaned: the program is gone, and the container is the settings file itself until the next build.
+                File.Delete(Path.Combine(_Dir, "SampleTests"));
+                Assert.Equal(_Settings, discoverer.TestContainers.Single().Source);
+            }
+            finally
+            {
+                TestPackage.SetLoaded(null);
+            }
         }
 
         [Theory]
