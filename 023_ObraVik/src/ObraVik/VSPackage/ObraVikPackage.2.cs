@@ -20,8 +20,8 @@ namespace ObraVik.VSPackage
         /// <summary>The global settings, loaded from the registry when the package is created</summary>
         public readonly ObraVikSettings Config = new ObraVikSettings();
 
-        /// <summary>The IDE's debugger as the backend drives it (the add-in's ProgramHost); null until the add-in hands it over</summary>
-        public IDebuggerBackend DebugApi;
+        /// <summary>The IDE's debugger as the backend drives it: the add-in's bridge (GetBackend); null until the add-in is created</summary>
+        public IDebuggerBackend DebugApi => GetBackend();
 
         /// <summary>The global settings (Config), as PackageHost.SettingsManager hands them out</summary>
         public ObraVikSettings GetSettings()
