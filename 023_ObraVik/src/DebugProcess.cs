@@ -42,7 +42,6 @@ public enum LogType
 	Prompt,
 	RawGdbOutput,
 	StdErr,
-	StandardError,
 	Exception,
 	/// <summary>A line of no kind: the GDB session window does not show it</summary>
 	None,

@@ -64,7 +64,6 @@ public partial class DebugSession
 {
 	readonly ConsoleSource m_programOutput = new ConsoleSource();
 	ValueCallback<ConsoleSource> m_logCallback;
-	c41 m_pathMapper;
 	VariableLocalizationContext m_variables;
 	ServerConsoleInfo m_serverConsole;
 	readonly Dictionary<int, uint> m_suspendCounts = new Dictionary<int, uint>();
@@ -118,10 +117,10 @@ public partial class DebugSession
 		return m_variables;
 	}
 
-	/// <summary>The mapping between the IDE's source paths and gdb's</summary>
+	/// <summary>The mapping between the IDE's source paths and gdb's (as the settings have it now: the GDB Session window edits it)</summary>
 	public c41 GetPathMapper()
 	{
-		return m_pathMapper ?? (m_pathMapper = new c41(m_settings?.Project?.CustomSourceDirectories, GetSessionSettings()));
+		return new c41(m_settings?.Project?.CustomSourceDirectories, GetSessionSettings());
 	}
 
 	/// <summary>How far the program's image was moved from its link address; gdb reports addresses relocated already</summary>

@@ -83,7 +83,7 @@ public partial class EngineCore
 			command += " --thread " + threadId;
 		if (frame >= 0)
 			command += " --frame " + frame;
-		var result = ExecuteMI(command + " " + Quote(expression));
+		var result = ExecuteMI(command + " " + Quote(expression), context: MainCommands.EvaluateExpressionCookie);
 		if (result == null || result.Class != "done")
 			return null;
 		return result.Results.GetString("value");

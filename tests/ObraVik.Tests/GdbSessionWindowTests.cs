@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -6,6 +7,8 @@ using System.Threading;
 using System.Windows.Forms;
 using ObraVik.Add_In;
 using ObraVik.Add_In.Tool_Windows.WPF;
+using ObraVik.Backend.Subsystems.Build;
+using ObraVik.Backend.Subsystems.Project;
 using ObraVikProjectHelpers;
 using Xunit;
 
@@ -104,6 +107,40 @@ int main(void)
             }
             _Session.Dispose();
             Assert.Null(wrapper.Session.SendCommand(cookie, "print 1"));
+        }
+
+        [Fact]
+        public void ErrorResultsReachTheWindowWithTheContextOfTheirCommand()
+        {
+            var cookie = new object();
+            var errors = new List<KeyValuePair<string, object>>();
+            _Session.GetController().AddLineHandler((gdb, direction, type, text, context, timestamp) => { if (type == LogType.Error) lock (errors) errors.Add(new KeyValuePair<string, object>(text, context)); });
+
+            // The window shows an error result's message: as a command error for the user's command, as an
+            // evaluation error for an expression that a window of the debugger evaluates.
+            Assert.Equal("error", _Session.SendCommand(cookie, "print nosuch"));
+            Assert.Null(_Session.GetController().EvaluateExpression("nosuch", -1, -1, true));
+            Assert.Equal(new[] { cookie, MainCommands.EvaluateExpressionCookie }, errors.Select(e => e.Value));
+            Assert.All(errors, e => Assert.Matches("^[0-9]+\\^error,msg=\"No symbol .+\"$", e.Key));
+        }
+
+        [Fact]
+        public void SourceDirectoryMappingEditedInTheWindowReachesTheRunningSession()
+        {
+            var settings = new ObraVikProjectSettings2 { Project = new LinuxProjectSubsystemSettings(), Build = new DummyBuildSubsystemSettings { AbsoluteTargetPath = Path.Combine(_Dir, "usr1") } };
+            using (var session = new DebugSession(new FinishSessionConfigurationParameters { CookedSettings = settings }, null, null, true))
+            {
+                session.StartGDBSession();
+                var wrapper = new SessionWrapper(session);
+                var file = Path.Combine(_Dir, "usr1.c");
+                Assert.Equal(file, session.GetPathMapper().MapPath(file, 0, null, false));
+
+                // What the window's mapping button does when its dialog is closed with OK.
+                var mapping = new SourceDirMapping { Directories = { new SourceDirMappingEntry { LocalDir = "/here/src", RemoteDir = _Dir } } };
+                using (var window = new SourceDirectoryMappingWindow(null) { Mapping = mapping })
+                    wrapper.Project.CustomSourceDirectories = window.Mapping;
+                Assert.Equal("/here/src\\usr1.c", session.GetPathMapper().MapPath(file, 0, null, false));
+            }
         }
 
         [Fact]

@@ -159,10 +159,12 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 					catch { parts = null; }
 				}
 			}
-			else if (type == LogType.StandardError)
+			else if (type == LogType.Error || type == LogType.Done)
 			{
+				// The engine's result lines begin with the token of their command
+				string result = line.TrimStart("0123456789".ToCharArray());
 				const string prefix = "^error,msg=\"";
-				if (line.StartsWith(prefix) && line.EndsWith("\""))
+				if (result.StartsWith(prefix) && result.EndsWith("\""))
 				{
 					try
 					{
@@ -176,7 +178,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
 					}
 					catch { parts = null; }
 				}
-				else if (line == "^done")
+				else if (result == "^done")
 				{
 					type = LogType.CommandSuccess;
 					parts = new List<string>();
