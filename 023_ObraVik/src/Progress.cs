@@ -21,10 +21,33 @@ public abstract class ProgressReporter
 	/// <summary>A line of the operation's output</summary>
 	public abstract void OnMessageEx(string line);
 
-	public abstract bool IsCanceled();
+	readonly List<Action> _OutOfProgressCallbacks = new List<Action>();
+	volatile bool _Canceled;
+
+	public bool IsCanceled()
+	{
+		return _Canceled;
+	}
 
 	/// <summary>The callback runs if the display ends before the operation does (the user cancelled it)</summary>
-	public abstract void RegisterOutOfProgressCallback(Action callback);
+	public void RegisterOutOfProgressCallback(Action callback)
+	{
+		lock (_OutOfProgressCallbacks)
+			_OutOfProgressCallbacks.Add(callback);
+	}
+
+	/// <summary>The display ended before the operation: it is cancelled and its callbacks run, once</summary>
+	public void Cancel()
+	{
+		if (_Canceled)
+			return;
+		_Canceled = true;
+		Action[] callbacks;
+		lock (_OutOfProgressCallbacks)
+			callbacks = _OutOfProgressCallbacks.ToArray();
+		foreach (Action callback in callbacks)
+			callback();
+	}
 }
 
 /// <summary>
@@ -55,10 +78,8 @@ public interface IProgressPresenter
 public class AwaitableProgress : ProgressReporter
 {
 	readonly ProgressWindow _Window;
-	readonly List<Action> _OutOfProgressCallbacks = new List<Action>();
 	readonly int _Total;
 	int _Done;
-	volatile bool _Canceled;
 
 	AwaitableProgress(ProgressWindow window, int total)
 	{
@@ -107,18 +128,6 @@ public class AwaitableProgress : ProgressReporter
 		}
 	}
 
-	void Cancel()
-	{
-		if (_Canceled)
-			return;
-		_Canceled = true;
-		Action[] callbacks;
-		lock (_OutOfProgressCallbacks)
-			callbacks = _OutOfProgressCallbacks.ToArray();
-		foreach (Action callback in callbacks)
-			callback();
-	}
-
 	public override void ReportProgress(int done, int total, string text)
 	{
 		_Window.Post(() => _Window.SetProgress(done, total, text));
@@ -135,16 +144,6 @@ public class AwaitableProgress : ProgressReporter
 		});
 	}
 
-	public override bool IsCanceled()
-	{
-		return _Canceled;
-	}
-
-	public override void RegisterOutOfProgressCallback(Action callback)
-	{
-		lock (_OutOfProgressCallbacks)
-			_OutOfProgressCallbacks.Add(callback);
-	}
 
 	class ProgressWindow : Form
 	{

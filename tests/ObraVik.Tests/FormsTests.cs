@@ -24,10 +24,10 @@ namespace ObraVik.Tests
     [Collection("WinForms screens")]
     public class FormsTests
     {
-        static void PumpUntil(Func<bool> done)
+        internal static void PumpUntil(Func<bool> done, int timeoutMilliseconds = 10000)
         {
             var watch = Stopwatch.StartNew();
-            while (!done() && watch.ElapsedMilliseconds < 10000)
+            while (!done() && watch.ElapsedMilliseconds < timeoutMilliseconds)
             {
                 Application.DoEvents();
                 Thread.Sleep(10);

@@ -55,17 +55,6 @@ esac
             Environment.SetEnvironmentVariable("PATH", _Dir + Path.PathSeparator + _Path);
         }
 
-        static void PumpUntil(Func<bool> done)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!done() && watch.ElapsedMilliseconds < 10000)
-            {
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-            Assert.True(done());
-        }
-
         static Form ShowIn(Control content)
         {
             var form = new Form();
@@ -84,7 +73,7 @@ esac
             using (var form = ShowIn(logCat))
             {
                 logCat.OnShownViaMenuCommand();
-                PumpUntil(() => logCat.Status.Text.Contains("ended"));
+                FormsTests.PumpUntil(() => logCat.Status.Text.Contains("ended"));
                 Assert.Equal("emulator-5554", logCat.GetLogSource().GetSerial());
                 Assert.Equal(3, logCat.List.Items.Count);
                 var first = logCat.List.Items[0];

@@ -30,17 +30,6 @@ namespace ObraVik.Tests
             Application.DoEvents();
         }
 
-        static void PumpUntil(Func<bool> done)
-        {
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!done() && watch.ElapsedMilliseconds < 10000)
-            {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(10);
-            }
-            Assert.True(done());
-        }
-
         [Fact]
         public void RawTerminalShowsWhatTheDeviceSendsAndSendsTypedLinesWithTheConfiguredEnding()
         {
@@ -62,7 +51,7 @@ namespace ObraVik.Tests
                     var stream = client.GetStream();
                     var hello = Encoding.ASCII.GetBytes("boot ok\r\n> ");
                     stream.Write(hello, 0, hello.Length);
-                    PumpUntil(() => terminal.Terminal.GetText() == "boot ok\n> ");
+                    FormsTests.PumpUntil(() => terminal.Terminal.GetText() == "boot ok\n> ");
                     Assert.Equal("Raw Terminal - 127.0.0.1:" + ((IPEndPoint)device.LocalEndpoint).Port, ((IToolWindowBase)terminal).Text);
 
                     foreach (char ch in "ls\r")
@@ -74,7 +63,7 @@ namespace ObraVik.Tests
                     Assert.Equal("ls\r\n", Encoding.ASCII.GetString(received));
                     Assert.Equal("boot ok\n> ls\n", terminal.Terminal.GetText());
                 }
-                PumpUntil(() => terminal.Terminal.GetText().EndsWith("[Disconnected]\n"));
+                FormsTests.PumpUntil(() => terminal.Terminal.GetText().EndsWith("[Disconnected]\n"));
                 Assert.False(terminal.IsConnected);
 
                 settings.DisplayMode = DeviceTerminalSettings.CharacterDisplayMode.HEX;
@@ -394,17 +383,6 @@ int main(void)
             System.IO.Directory.Delete(_Dir, true);
         }
 
-        static void PumpUntil(Func<bool> done)
-        {
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!done() && watch.ElapsedMilliseconds < 20000)
-            {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(10);
-            }
-            Assert.True(done());
-        }
-
         // A session stopped at the program's entry; Continue runs it to the line after counter++.
         DebugSession StartSession(System.Threading.AutoResetEvent stopped)
         {
@@ -447,7 +425,7 @@ int main(void)
                 console.Attach(session.GetProgramOutput(), () => cleared++, false);
                 Continue(session, stopped);
                 Continue(session, stopped);
-                PumpUntil(() => console.GetText() == "4661\n");
+                FormsTests.PumpUntil(() => console.GetText() == "4661\n", 20000);
                 form.Controls[0].Controls.OfType<Button>().Single().PerformClick();
                 Application.DoEvents();
                 Assert.Equal(1, cleared);
@@ -469,7 +447,7 @@ int main(void)
                 watch.AddWatch("no_such_thing", null);
                 Assert.Equal(new[] { "4660", "<cannot evaluate>" }, watch.Watches.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
                 Continue(session, stopped);
-                PumpUntil(() => watch.Watches.Items[0].SubItems[1].Text == "4661");
+                FormsTests.PumpUntil(() => watch.Watches.Items[0].SubItems[1].Text == "4661", 20000);
                 form.Close();
             }
         }

@@ -80,24 +80,10 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
         class Reporter : ProgressReporter
         {
             readonly DockedProgressPresenter _Owner;
-            readonly List<Action> _Callbacks = new List<Action>();
-            volatile bool _Canceled;
 
             public Reporter(DockedProgressPresenter owner)
             {
                 _Owner = owner;
-            }
-
-            public void Cancel()
-            {
-                if (_Canceled)
-                    return;
-                _Canceled = true;
-                Action[] callbacks;
-                lock (_Callbacks)
-                    callbacks = _Callbacks.ToArray();
-                foreach (var callback in callbacks)
-                    callback();
             }
 
             public override void ReportProgress(int done, int total, string text)
@@ -122,14 +108,6 @@ namespace ObraVik.Add_In.Tool_Windows.WPF
                     _Owner._Lines.Items.Add(line);
                     _Owner._Lines.ScrollIntoView(line);
                 }));
-            }
-
-            public override bool IsCanceled() => _Canceled;
-
-            public override void RegisterOutOfProgressCallback(Action callback)
-            {
-                lock (_Callbacks)
-                    _Callbacks.Add(callback);
             }
         }
 
